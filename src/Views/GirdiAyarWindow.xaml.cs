@@ -1,0 +1,499 @@
+using CynoBex.Core;
+using CynoBex.Core.Mixer;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+namespace CynoBex.Views;
+
+public partial class GirdiAyarWindow : Window
+{
+    private void KonumPaneli()
+    {
+        FrameworkElement p = PanelEkle(new Grid { Margin = new Thickness(6, 4, 10, 6) });
+        _pKonum = p;
+        var g = (Grid)p;
+        g.ColumnDefinitions.Add(new() { Width = new GridLength(470) });
+        g.ColumnDefinitions.Add(new());
+        var sol = new StackPanel(); var sag = new StackPanel { Margin = new Thickness(10, 30, 0, 0) };
+        Grid.SetColumn(sag, 1);
+        g.Children.Add(sol); g.Children.Add(sag);
+
+        // Konum hedefi: Ana + 1..10 (Main ve Layer 1..10)
+        var satir = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
+        _konumHedef = new ComboBox
+        {
+            Width = 258,
+            Height = 22,
+            ItemsSource = new[] { Y("Main") }.Concat(Enumerable.Range(1, 10).Select(i => i.ToString())).ToList(),
+            SelectedIndex = 0
+        };
+        _konumHedef.SetValue(AutomationProperties.AutomationIdProperty, "kmHedef");
+        var kopyalaBtn = Dugme(Dil.T("kopyala"), "kmKopya", 76, 23);
+        kopyalaBtn.Margin = new Thickness(6, 0, 0, 0); kopyalaBtn.Padding = new Thickness(2, 0, 2, 0);
+        var yapistirBtn = Dugme(Dil.T("yapistir"), "kmYapistir", 76, 23);
+        yapistirBtn.Margin = new Thickness(2, 0, 0, 0); yapistirBtn.Padding = new Thickness(2, 0, 2, 0);
+        satir.Children.Add(_konumHedef); satir.Children.Add(kopyalaBtn); satir.Children.Add(yapistirBtn);
+        sol.Children.Add(satir);
+        // Zoom X/Y
+        void Kaydirici(string ad, double min, double max, double varsayilan, string yol, bool kalinla,
+            Func<double> al, Action<double> yaz, string bicim)
+        {
+            var ck = new VKaydirici(ad, min, max, varsayilan, bicim, true,
+                (Brush)Application.Current.Resources["Text1"], true, 100, 240, yol, null, null);
+            // Refilling sets GosterilenDeger, which raises Degisti. The _konumYukleniyor check
+            // keeps a refill from writing the value back and re-applying it.
+            ck.Degisti += v => { if (!_konumYukleniyor) { yaz(v); _ = UygulaAsync(); } };
+            _konumDoldurucular.Add(() =>
+            {
+                // The cast assumes the slider is a Panel whose first child is its label TextBlock.
+                // The label weight follows the kalinla flag.
+                ck.GosterilenDeger = al(); ck.KalinYap(kalinla);
+                ((TextBlock)((Panel)ck).Children[0]).FontWeight = kalinla ? FontWeights.Bold : FontWeights.Normal;
+            });
+            sol.Children.Add(ck);
+        }
+        Kaydirici(Y("Zoom:"), 0, 2, 1.0, "kmZoom", true, () => KonumHedefi.Zoom, v => KonumHedefi.Zoom = v, "0.###");
+        Kaydirici(Y("Zoom X:"), 0, 2, 1.0, "kmZoomX", false, () => KonumHedefi.ZoomX, v => KonumHedefi.ZoomX = v, "0.###");
+        Kaydirici(Y("Zoom Y:"), 0, 2, 1.0, "kmZoomY", false, () => KonumHedefi.ZoomY, v => KonumHedefi.ZoomY = v, "0.###");
+        sol.Children.Add(new Border { Height = 6 });
+        // Panx/Pany
+        Kaydirici(Y("Pan X:"), -2, 2, 0, "kmPanX", true, () => KonumHedefi.PanX, v => KonumHedefi.PanX = v, "0.###");
+        Kaydirici(Y("Pan Y:"), -2, 2, 0, "kmPanY", true, () => KonumHedefi.PanY, v => KonumHedefi.PanY = v, "0.###");
+        // Döndürme (+ eksen butonu: Z/X/Y döner) + 90°
+        var donmeSatir = new Grid();
+        _donmeK = new VKaydirici(Y("Rotate:"), -180, 180, 0, "0.#", true,
+            (Brush)Application.Current.Resources["Text1"], true, 100, 240, "kmDonme", null, null);
+        _donmeK.Degisti += v => { if (!_konumYukleniyor) { DonmeYaz(v); _ = UygulaAsync(); } };
+        _konumDoldurucular.Add(() => { _donmeK.GosterilenDeger = DonmeOku(); _donmeK.KalinYap(true); });
+        ((TextBlock)((Panel)_donmeK).Children[0]).Margin = new Thickness(0, 0, 46, 4);
+        _eksenDugme = Dugme(Y("Z"), "kmEksen", 31, 29);
+        _eksenDugme.HorizontalAlignment = HorizontalAlignment.Left;
+        _eksenDugme.Margin = new Thickness(62, 0, 0, 4);
+        _eksenDugme.FontWeight = FontWeights.Bold;
+        _eksenDugme.ToolTip = Dil.T("km_eksen");
+        _eksenDugme.Click += (_, _) =>
+        {
+            // Cycles Z to X to Y to Z. Any other value goes back to Z.
+            _eksen = _eksen == "Z" ? "X" : _eksen == "X" ? "Y" : "Z";
+            _eksenDugme.Content = _eksen;
+            // eksen değişince çubuğu yeni değere oturt
+            _konumYukleniyor = true; _donmeK.GosterilenDeger = DonmeOku(); _konumYukleniyor = false;
+        };
+        donmeSatir.Children.Add(_donmeK); donmeSatir.Children.Add(_eksenDugme);
+        sol.Children.Add(donmeSatir);
+        var donBtn = new Button
+        {
+            Content = new Grid { Children = {
+                          new TextBlock { Text = "\uE7AD", FontFamily = (FontFamily)FindResource("Simge"), FontSize = 20 },
+                          new TextBlock { Text = "90", FontSize = 8, FontWeight = FontWeights.Bold,
+                                          HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+                        }
+            },
+            Width = 38,
+            Height = 30,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Margin = new Thickness(60, 0, 0, 0),
+            ToolTip = Dil.T("km_90"),
+            Padding = new Thickness(0)
+        };
+        donBtn.SetValue(AutomationProperties.AutomationIdProperty, "km90");
+        // Adds 90 to whichever axis is selected, then refills so the slider shows the new angle.
+        donBtn.Click += (_, _) => { DonmeYaz(DonmeOku() + 90); _ = UygulaAsync(); KonumDoldur(); };
+        sol.Children.Add(donBtn);
+
+        // Kesme (Crop)
+        var kirpAcik = Kutucuk(Y("Cropping"), "kmKirpAcik");
+        kirpAcik.VerticalAlignment = VerticalAlignment.Top;
+        kirpAcik.Margin = new Thickness(0, 8, 0, 0);
+        // Ticking Cropping creates a full-frame crop if none exists. The crop setters below
+        // dereference Kirp with ! and depend on it already being there.
+        Degisince(kirpAcik, () => { KonumHedefi.Kirp ??= new[] { 0d, 0d, 1d, 1d }; return Task.CompletedTask; });
+        var kirp = new StackPanel();
+        // The getters fall back to the full-frame edges 0,0,1,1 when there is no crop.
+        Kucuk(kirp, Y("Crop X1:"), "kmKirpX1", 0, true, () => KonumHedefi.Kirp?[0] ?? 0, v => KonumHedefi.Kirp![0] = v);
+        Kucuk(kirp, Y("Crop Y1:"), "kmKirpY1", 0, false, () => KonumHedefi.Kirp?[1] ?? 0, v => KonumHedefi.Kirp![1] = v);
+        Kucuk(kirp, Y("Crop X2:"), "kmKirpX2", 1, true, () => KonumHedefi.Kirp?[2] ?? 1, v => KonumHedefi.Kirp![2] = v);
+        Kucuk(kirp, Y("Crop Y2:"), "kmKirpY2", 1, false, () => KonumHedefi.Kirp?[3] ?? 1, v => KonumHedefi.Kirp![3] = v);
+        var kisaltmali = new Grid();
+        kisaltmali.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
+        kisaltmali.ColumnDefinitions.Add(new ColumnDefinition());
+        kisaltmali.Children.Add(kirpAcik);
+        Grid.SetColumn(kirp, 1);
+        kisaltmali.Children.Add(kirp);
+        sag.Children.Add(kisaltmali);
+
+        static TextBox Sayi(string id)
+        {
+            var o = new TextBox { Width = 42, Height = 21 };
+            o.SetValue(AutomationProperties.AutomationIdProperty, id); return o;
+        }
+        static TextBlock Etiket(string t) => new TextBlock
+        {
+            Text = t,
+            FontWeight = FontWeights.Bold,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 0, 6, 0)
+        };
+
+        // Kenarlık + Sıfırla
+        var kenar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
+        var kAcik = Kutucuk(Y("Border"), "kmKenar");
+        kAcik.Width = 96;
+        var renk = new Border
+        {
+            Width = 28,
+            Height = 24,
+            BorderBrush = Brushes.Gray,
+            BorderThickness = new Thickness(1),
+            Cursor = Cursors.Hand,
+            Margin = new Thickness(46, 0, 18, 0)
+        }; renk.SetValue(AutomationProperties.AutomationIdProperty, "kmKenarRenk");
+        TextBox kalin = Sayi("kmKenarKalinlik"), yari = Sayi("kmKenarYaricap");
+        kenar.Children.Add(kAcik); kenar.Children.Add(Etiket(Y("Colour:"))); kenar.Children.Add(renk);
+        kenar.Children.Add(Etiket(Y("Thickness:"))); kenar.Children.Add(kalin);
+        var lr = Etiket(Y("Radius:")); lr.Margin = new Thickness(18, 0, 6, 0);
+        kenar.Children.Add(lr); kenar.Children.Add(yari);
+        sag.Children.Add(kenar);
+        // The border write is awaited before the redraw, so the redraw sees the new border.
+        Degisince(kAcik, async () => { await PKenarYazAsync(); HerseyiGoster(); });
+        // Thickness and radius are committed on Enter or when focus leaves the box.
+        kalin.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = PKenarYazAsync(); };
+        kalin.LostKeyboardFocus += (_, _) => _ = PKenarYazAsync();
+        yari.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = PKenarYazAsync(); };
+        yari.LostKeyboardFocus += (_, _) => _ = PKenarYazAsync();
+
+        renk.MouseLeftButtonUp += (_, _) =>
+        {
+            // Uses white when the border array holds fewer than seven values.
+            var r = KonumHedefi.Kenarlik?.Length >= 7 ? (Renk)KonumHedefi.Kenarlik[6] : Renkler.Beyaz;
+            if (BaseRenk((Window)GetWindow(this), r, out Renk yeni)) { _ = PKenarYazAsync(); HerseyiGoster(); }
+        };
+
+        var sifirla = Dugme(Y("Reset All"), "kmResetAll", 160, 32);
+        sifirla.HorizontalAlignment = HorizontalAlignment.Right;
+        sifirla.Margin = new Thickness(0, 12, 6, 0);
+        // Order matters: reset the values, push them to the mixer, then refill the controls from
+        // the reset target.
+        sifirla.Click += async (_, _) => { KonumHedefi.Sifirla(); await UygulaAsync(); KonumDoldur(); };
+        sag.Children.Add(sifirla);
+        _konumDoldurucular.Add(KenarDoldur);
+        _konumHedef.SelectionChanged += (_, _) => KonumDoldur();
+        kopyalaBtn.Click += (_, _) =>
+        {
+            // Only the Z rotation is copied. X and Y rotation stay as they are on paste. A missing
+            // crop is stored as 0,0,1,1, a missing thickness as 0 and a missing colour as white.
+            _konumKopya = new[] {
+                                KonumHedefi.Zoom, KonumHedefi.ZoomX, KonumHedefi.ZoomY, KonumHedefi.PanX, KonumHedefi.PanY, KonumHedefi.Dondurme,
+                                KonumHedefi.Kirp?[0] ?? 0, KonumHedefi.Kirp?[1] ?? 0, KonumHedefi.Kirp?[2] ?? 1, KonumHedefi.Kirp?[3] ?? 1,
+                                KonumHedefi.Kenarlik?.Length >= 6 ? (double)KonumHedefi.Kenarlik[5] : 0,
+                                KonumHedefi.Kenarlik?.Length >= 7 ? (double)KonumHedefi.Kenarlik[6] : Renkler.Beyaz
+                            };
+            _konumBlok = null;
+        };
+        yapistirBtn.Click += async (_, _) =>
+        {
+            // Paste does nothing until Copy has filled _konumKopya. Copy always stores twelve
+            // values: zoom, zoom X, zoom Y, pan X, pan Y, Z rotation, the four crop edges, then
+            // border thickness and colour.
+            if (_konumKopya is not double[] s || _konumKopya.Length < 10) return;
+            KonumHedefi.Zoom = s[0]; KonumHedefi.ZoomX = s[1]; KonumHedefi.ZoomY = s[2];
+            KonumHedefi.PanX = s[3]; KonumHedefi.PanY = s[4]; KonumHedefi.Dondurme = s[5];
+            // Crop is restored only if some edge differs from the full frame 0,0,1,1 by more than
+            // 1e-6. Otherwise it is set to null, so a full-frame copy turns cropping off instead
+            // of storing a no-op crop.
+            KonumHedefi.Kirp = Math.Abs(s[6]) > 1e-6 || Math.Abs(s[7]) > 1e-6
+                          || Math.Abs(s[8] - 1) > 1e-6 || Math.Abs(s[9] - 1) > 1e-6
+                ? new[] { s[6], s[7], s[8], s[9] } : null;
+            // The colour travels through the copy buffer as a double, so it is cast back to int
+            // before decoding.
+            var kRenk = Renk.Coz((int)s[11]);
+            // A border is rebuilt only if the thickness is positive or the colour has a non-zero
+            // alpha. Otherwise it is cleared.
+            KonumHedefi.Kenarlik = s[10] > 0 || kRenk.A > 0 ? new[] { 0.0, 0, 1, 1, s[10], (double)kRenk.BirBir() } : null;
+            await UygulaAsync();
+            KonumDoldur();
+        };
+    }
+
+    private double DonmeOku() => _eksen == "X" ? KonumHedefi.DondurmeX : _eksen == "Y" ? KonumHedefi.DondurmeY : KonumHedefi.Dondurme;
+    private void DonmeYaz(double v) { if (_eksen == "X") KonumHedefi.DondurmeX = v; else if (_eksen == "Y") KonumHedefi.DondurmeY = v; else KonumHedefi.Dondurme = v; }
+
+    private void KonumDoldur()
+    {
+        if (_pKonum is null) return;
+        // The previous flag value is restored rather than set to false. This way a refill nested
+        // inside another refill does not reopen the guard early.
+        bool eski = _konumYukleniyor; _konumYukleniyor = true;
+        foreach (var d in _konumDoldurucular) d();
+        _konumYukleniyor = eski;
+    }
+
+    private void RenkPanelleriniKur()
+    {
+        // The colour panels are built on first use only. A non-null _pAyar marks them as done.
+        if (_pAyar is not null) return;   // bir kez kurulur
+        AyarPaneli(); AnahtarPaneli(); DuzeltmePaneli(); EfektPaneli();
+    }
+
+    #region Katman panelleri
+    private void KatmanDuzenle(int n)
+    {
+        SekmeSec("ga_position");
+        _konumHedef.SelectedIndex = n;
+    }
+
+    private void KatmanPaneli()
+    {
+        FrameworkElement p = PanelEkle(new Grid
+        {
+            Background = Koyu
+        }); _pKatman = p;
+        var g = (Grid)p;
+        g.ColumnDefinitions.Add(new() { Width = new GridLength(400) });
+        g.ColumnDefinitions.Add(new());
+        var sol = new StackPanel { Margin = new Thickness(6, 4, 0, 0) };
+        g.Children.Add(sol);
+        for (int n = 0; n < 10; n++)
+        {
+            // A for-loop variable is shared by all iterations. Without this copy, every closure
+            // below would see n == 10 and index past the last layer.
+            int i = n; // index
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Height = 28 };
+            row.Children.Add(new Border
+            {
+                Width = 24,
+                Height = 24,
+                Background = Brushes.Black,
+                Child = new TextBlock
+                {
+                    Text = (n + 1).ToString(),
+                    Foreground = Brushes.White,
+                    FontWeight = FontWeights.Bold,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                }
+            });
+            var acik = new CheckBox { Margin = new Thickness(8, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
+            acik.SetValue(AutomationProperties.AutomationIdProperty, $"ktAcik{n + 1}");
+            var gir = new ComboBox
+            {
+                Width = 252,
+                Height = 21,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            gir.SetValue(AutomationProperties.AutomationIdProperty, $"ktGirdi{n + 1}");
+            var edit = new Button { Content = Y("Edit"), Width = 77, Height = 23, Margin = new Thickness(5, 0, 0, 0) };
+            edit.SetValue(AutomationProperties.AutomationIdProperty, $"ktEdit{n + 1}");
+            row.Children.Add(acik); row.Children.Add(gir); row.Children.Add(edit);
+            sol.Children.Add(row);
+            // secenek mirrors the combo items shifted by one, because item 0 is "none". While dol
+            // is true, refills do not trigger SelectionChanged.
+            var secenek = new List<Girdi>(); bool dol = false;
+            _katmanDoldurucular.Add(() =>
+            {
+                dol = true; secenek.Clear();
+                gir.Items.Clear(); gir.Items.Add(Dil.T("Yok"));
+                foreach (var c in _g.Bagli) { gir.Items.Add(c.Girdi.Ad); secenek.Add(c.Girdi); }
+                var k = _m.Katmanlar[i];
+                // The source is selected only if it is still among the bound sources. Its item
+                // index is its position in secenek plus one.
+                if (k.Girdi is not null && _g.Bagli.Any(c => c.Girdi == k.Girdi) && _g.Bagli.First(c => c.Girdi == k.Girdi) is Girdi x)
+                { gir.SelectedIndex = 1 + secenek.IndexOf(x); edit.IsEnabled = false; }
+                else gir.SelectedIndex = 0;
+                acik.IsChecked = k.Acik; dol = false;
+            });
+            // A selection of -1 is turned into 0 so that the dropdown opens on "none".
+            gir.DropDownOpened += (_, _) => gir.SelectedIndex = Math.Max(0, gir.SelectedIndex); // seçili satır göstermesin
+            gir.SelectionChanged += (_, _) =>
+            {
+                if (dol) return;
+                var k = _m.Katmanlar[i];
+                // The layer's previous source is removed from the bound list before the new one is
+                // assigned.
+                if (k.Girdi is not null) _g.BagliCikar(k.Girdi);
+                k.Girdi = gir.SelectedIndex > 0 ? secenek[gir.SelectedIndex - 1] : null;
+                // Yeni katmanın zoom/pan değerleri general sekmesindeki aktif slider'larla
+                // aynı olsun; yoksa kaymalar karışıyor (ref tek Slider, katmanlar ondan okuyor).
+                if (k.Girdi is not null)
+                {
+                    k.Gorunum.Zoom = _m.Gorunum.Zoom;
+                    k.Gorunum.ZoomX = _m.Gorunum.ZoomX;
+                    k.Gorunum.ZoomY = _m.Gorunum.ZoomY;
+                    k.Gorunum.PanX = _m.Gorunum.PanX;
+                    k.Gorunum.PanY = _m.Gorunum.PanY;
+                }
+                // Edit is enabled only for a source that is neither Renkli nor has an Uygulama.
+                // "None" also leaves it enabled.
+                edit.IsEnabled = !(k.Girdi?.Renkli ?? false) && k.Girdi?.Uygulama is null; _ = UygulaAsync();
+            };
+            Degisince(acik, () => { _m.Katmanlar[i].Acik = acik.IsChecked == true; return Task.CompletedTask; });
+            edit.Click += (_, _) => { var k = _m.Katmanlar[i]; if (k.Girdi is not null) GirdiAyarWindow.Ac(_m, k.Girdi); };
+        }
+        // Galeri: katman düzenleri
+        var sag = new Grid { Margin = new Thickness(6, 4, 8, 0) };
+        Grid.SetColumn(sag, 1); g.Children.Add(sag);
+        sag.RowDefinitions.Add(new() { Height = new GridLength(231) });
+        sag.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        _galeri = new WrapPanel();
+        var galeri = new ScrollViewer
+        {
+            Content = _galeri,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Visible,
+            Padding = new Thickness(4)
+        };
+        galeri.SetValue(AutomationProperties.AutomationIdProperty, "ktGaleri");
+        sag.Children.Add(galeri);
+        var butonlar = new DockPanel
+        {
+            Margin = new Thickness(0, 10, 0, 0),
+            LastChildFill = false
+        };
+        Grid.SetRow(butonlar, 1); sag.Children.Add(butonlar);
+        Button Btn(string t, string id, Dock d)
+        {
+            var b = new Button { Content = t, Width = 125, Height = 27 };
+            b.SetValue(AutomationProperties.AutomationIdProperty, id);
+            DockPanel.SetDock(b, d); butonlar.Children.Add(b); return b;
+        }
+        var imp = Btn(Y("Import"), "ktImport", Dock.Left);
+        var exp = Btn(Y("Export"), "ktExport", Dock.Left);
+        var rem = Btn(Y("Remove"), "ktRemove", Dock.Right); rem.Width = 125;
+        var add = Btn(Y("Add"), "ktAdd", Dock.Right); add.Width = 125;
+        add.Click += async (_, _) =>
+        {
+            // The first layer with no source. It is -1 when all ten are filled, and then nothing
+            // is added.
+            int hedef = _m.Katmanlar.Select((k, i) => (k, i)).Where(x => x.k.Girdi is null).Select(x => x.i).DefaultIfEmpty(-1).First();
+            if (hedef < 0) return;
+            // Picks the first bound source not already on any layer. If every source is placed,
+            // only the apply runs.
+            if (_g.Bagli.FirstOrDefault(c => !_m.Katmanlar.Any(k => k.Girdi == c.Girdi)) is Girdi yeni)
+            {
+                // Görünüm her zaman o anki zoom/pan/rotation değerlerinden başlasın
+                // (DonmeYaz gibi — UI'deki değer değil, canlı katman değeri)
+                yeni.Gorunum.Zoom = _m.Gorunum.Zoom;
+                yeni.Gorunum.ZoomX = _m.Gorunum.ZoomX;
+                yeni.Gorunum.ZoomY = _m.Gorunum.ZoomY;
+                yeni.Gorunum.PanX = _m.Gorunum.PanX;
+                yeni.Gorunum.PanY = _m.Gorunum.PanY;
+                yeni.Gorunum.Dondurme = _m.Gorunum.Dondurme;
+                yeni.Gorunum.DondurmeX = _m.Gorunum.DondurmeX;
+                yeni.Gorunum.DondurmeY = _m.Gorunum.DondurmeY;
+                _m.Katmanlar[hedef].Girdi = yeni;
+            _m.Katmanlar[hedef].Acik = true;
+                // The selected layout is updated only if it has a position slot for this layer
+                // index.
+                if (_seciliDuzen is not null && hedef < _seciliDuzen.Konumlar.Count)
+                    _seciliDuzen.Konumlar[hedef] = _m.Katmanlar[hedef].Gorunum.Kopyala();
+                GaleriDoldur();
+            }
+            await UygulaAsync();
+        };
+        // Removes the sources of every enabled layer, not just one, and then applies.
+        rem.Click += async (_, _) => { foreach (var k in _m.Katmanlar) if (k.Acik && k.Girdi is Girdi g2) _g.BagliCikar(g2); await UygulaAsync(); };
+        exp.Click += (_, _) => DuzenIceyeAktar(false);
+        imp.Click += (_, _) => DuzenIceyeAktar(true);
+        _katmanDoldurucular.Add(GaleriDoldur);
+    }
+
+    private void GaleriDoldur()
+    {
+        if (_galeri is null) return;
+        _galeri.Children.Clear();
+        // Built-in layouts come first, then the user's saved ones. The gallery is cleared and
+        // rebuilt each time, so the selection border always reflects _seciliDuzen.
+        foreach (var d in KatmanDuzeni.Hazir.Concat(_m.Ayarlar.KatmanDuzenleri))
+        {
+            var onizleme = new Canvas
+            {
+                Width = 160,
+                Height = 90,
+                Background = Brushes.Black,
+                ClipToBounds = true
+            };
+            for (int i = 0; i < d.Konumlar.Count; i++)
+            {
+                var s = d.Konumlar[i];
+                var dik = s.Dikdortgen();
+                // Köşeler Perspektif()'ten (TL, TR, BR, BL).
+                double[] p = s.Perspektif() ?? new[] { 0.0, 0, 1, 0, 1, 1, 0, 1 };
+                // Düzen koordinatından önizleme kanvasına çevrilmiş nokta
+                Point N(double a, double b) => new((dik.X + a * dik.Width) * 160, (dik.Y + b * dik.Height) * 90);
+                // Colours repeat once there are more layers than KatmanRenkleri entries.
+                var kose = new Polygon { Points = { N(p[0], p[1]), N(p[2], p[3]), N(p[4], p[5]), N(p[6], p[7]) }, Fill = new SolidColorBrush(KatmanRenkleri[i % KatmanRenkleri.Length]) };
+                onizleme.Children.Add(kose);
+                var no = new TextBlock
+                {
+                    Text = (i + 1).ToString(),
+                    Foreground = Brushes.White,
+                    FontWeight = FontWeights.Bold,
+                    FontSize = 16
+                };
+                Canvas.SetLeft(no, dik.X * 160 + 6); Canvas.SetTop(no, dik.Y * 90 + 3);
+                onizleme.Children.Add(no);
+            }
+            var kart = new Button
+            {
+                Content = onizleme,
+                Margin = new Thickness(3),
+                Padding = new Thickness(0),
+                Background = Brushes.Black,
+                BorderThickness = new Thickness(2),
+                BorderBrush = d == _seciliDuzen ? (Brush)FindResource("Program") : Brushes.Transparent,
+                ToolTip = d.Ad
+            };
+            kart.SetValue(AutomationProperties.AutomationIdProperty, "ktDuzen-" + d.Ad);
+            kart.SetValue(AutomationProperties.NameProperty, d.Ad);
+            var d2 = d;
+            // Applies at most the first ten positions of the layout. The gallery is then rebuilt
+            // so the highlight moves to the clicked card.
+            kart.Click += async (_, _) => { _seciliDuzen = d2; for (int i = 0; i < d2.Konumlar.Count && i < 10; i++) _g.Katmanlar[i].Gorunum.KonumAl(d2.Konumlar[i]); GaleriDoldur(); await KatmanUygulaAsync(); };
+            _galeri.Children.Add(kart);
+        }
+    }
+
+    /// <summary>
+    /// Same guard pattern as KonumDoldur: the flag is saved, raised while the fillers run, then
+    /// restored.
+    /// </summary>
+    private void KatmanDoldur() { bool e = _konumYukleniyor; _konumYukleniyor = true; foreach (var d in _katmanDoldurucular) d(); _konumYukleniyor = e; }
+    #endregion
+    #region Yardımcılar
+    private Gorunum R => _g.Gorunum;
+    /// <summary>
+    /// Panels start collapsed and appear only when their tab is selected.
+    /// </summary>
+    private T PanelEkle<T>(T p) where T : FrameworkElement { p.Visibility = Visibility.Collapsed; PanelKabi.Children.Add(p); return p; }                   // gösterim sekmeyi seçince
+
+    private static Button Dugme(string t, string id, double w = 0, double h = 27)
+    {
+        var b = new Button { Content = t, Height = h, Padding = new Thickness(10, 0, 10, 0) };
+        // A width of 0 leaves the width to layout.
+        if (w > 0) b.Width = w;
+        b.SetValue(AutomationProperties.AutomationIdProperty, id); return b;
+    }
+    private static CheckBox Kutucuk(string t, string id, bool koyu = false)
+    {
+        var k = new CheckBox
+        {
+            Content = t,
+            Foreground = (Brush)Application.Current.Resources["Text1"],
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        k.SetValue(AutomationProperties.AutomationIdProperty, id); return k;
+    }
+    /// <summary>
+    /// ConvertFromString throws on a string it cannot parse. Freezing makes the brush immutable so
+    /// it can be shared.
+    /// </summary>
+    private static SolidColorBrush Firca(string renk) { var f = new SolidColorBrush((Color)ColorConverter.ConvertFromString(renk)); f.Freeze(); return f; }
+    #endregion
+}

@@ -1,0 +1,895 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Media;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using CynoBex.Core;
+using CynoBex.Core.Mixer;
+
+namespace CynoBex.Views;
+
+public partial class MainWindow : Window
+{
+	public async System.Threading.Tasks.Task<CynoBex.Core.Mixer.Girdi> DosyaGirdisiEkleAsync(string y)
+	{
+		// The extension is lower-cased and prefixed with "*" so it can be compared straight
+		// against the ";"-separated filter patterns.
+		string ext = "*" + Path.GetExtension(y).ToLowerInvariant();
+		GirdiTuru turu;
+		// A folder is checked first and becomes a photo input whatever its name looks like.
+		if (Directory.Exists(y))
+		{
+			turu = GirdiTuru.Photos;
+		}
+		else if (ext == "*.pptx" || ext == "*.ppt")
+		{
+			turu = GirdiTuru.PowerPoint;
+		}
+		else if (MixerMotoru.ResimFiltresi.Split(';').Contains(ext) && ext != "*.gif")
+		{
+			turu = GirdiTuru.Image;
+		}
+		else if (new string[11]
+		{
+			"*.mp3", "*.wav", "*.aac", "*.m4a", "*.flac", "*.ogg", "*.wma", "*.opus", "*.aif", "*.aiff",
+			"*.ac3"
+		}.Contains(ext))
+		{
+			turu = GirdiTuru.Audio;
+		}
+		else
+		{
+			// Any extension not recognised above is handed to the engine as video.
+			turu = GirdiTuru.Video;
+		}
+		Girdi girdi = await _m.GirdiEkleAsync(turu, y);
+		if (girdi != null)
+		{
+			GirdiTuru girdiTuru = turu;
+			string tur;
+			switch (girdiTuru)
+			{
+			case GirdiTuru.Image:
+				tur = "image";
+				break;
+			case GirdiTuru.Audio:
+				tur = "audio";
+				break;
+			case GirdiTuru.PowerPoint:
+				tur = "powerpoint";
+				break;
+			case GirdiTuru.Photos:
+				tur = "photos";
+				break;
+			default:
+				tur = "video";
+				break;
+			}
+			// The add is recorded only when the engine returned an input, so failed adds never
+			// reach the recent list.
+			GirdiEkleWindow.SonaEkle(tur, y);
+		}
+		return girdi;
+	}
+
+	private void GecisGorunumuUygula()
+	{
+		static Visibility V(bool b)
+		{
+			if (!b)
+			{
+				return Visibility.Collapsed;
+			}
+			return Visibility.Visible;
+		}
+		((UIElement)BtnQuickPlay).Visibility = V(_ayarlar.GosterQuickPlay);
+		((UIElement)BtnKes).Visibility = V(_ayarlar.GosterGecisler);
+		((UIElement)GecisListesi).Visibility = V(_ayarlar.GosterGecisler);
+		((UIElement)BtnFtb).Visibility = V(_ayarlar.GosterFtb);
+		((UIElement)OverlaySutunu).Visibility = V(_ayarlar.GosterOverlay);
+		((UIElement)Tbar).Visibility = V(_ayarlar.GosterTbar);
+		((UIElement)UretimSaatleri).Visibility = V(_ayarlar.GosterSaat);
+		// Strips are rebuilt only when the hide-category setting actually changes, because this
+		// method runs on every settings apply.
+		if (_sonKategoriGizle != _ayarlar.MikserKategoriGizle)
+		{
+			_sonKategoriGizle = _ayarlar.MikserKategoriGizle;
+			_model.SeritleriYenile();
+		}
+		((UIElement)MasterMetre).Visibility = V(_ayarlar.MasterMetreGoster);
+		((UIElement)GecisMetre).Visibility = V(_ayarlar.MasterMetreGoster);
+		_model.KartMetreGizli = !_ayarlar.GirdiMetreGoster;
+		MidiYenile();
+		_ = _m.BusAygitlariniUygulaAsync();
+		_ = _m.SesCikisAygitlariUygulaAsync();
+		GenelKisayollariKaydet();
+		if (_m.SoloVar)
+		{
+			_ = _m.KulaklikYenileAsync(false);
+		}
+		// The warning timer is made once and keeps running. Later calls only change what it shows.
+		if (_uyariDenetim == null)
+		{
+			_uyariDenetim = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, delegate
+			{
+				string text = _m.UyarilariDenetle();
+				if (text != null)
+				{
+					DurumMesaj.Text = "⚠ " + text;
+					DurumMesaj.Foreground = (Brush)FindResource("HataYazi");
+					if (_ayarlar.UyariSesli)
+					{
+						SystemSounds.Exclamation.Play();
+					}
+				}
+			}, base.Dispatcher);
+			_uyariDenetim.Start();
+		}
+	}
+
+	public void MikserYenile()
+	{
+		_model.SeritleriYenile();
+	}
+
+	private void MidiYenile()
+	{
+		// The MIDI handler is attached only once; without this flag each settings apply would add
+		// another handler and every message would fire several times.
+		if (!_midiBagli)
+		{
+			Midi.Mesaj += delegate(string ad, int deger)
+			{
+				// MIDI messages arrive off the UI thread, so all handling is marshalled onto the
+				// dispatcher.
+				base.Dispatcher.BeginInvoke((Func<Task>)async delegate
+				{
+					bool flag = _midi.OgrenmeModu;
+					// In learn mode, or when routing is off, messages are learned instead of acted
+					// on. A name that is already known is learned again only in learn mode.
+					if (!_midi.YonlendirmeEtkin || flag)
+					{
+						if (!_midi.OrnekleriniAl.Any((MixerMidi.Ornek o) => o.Ad == ad) || flag)
+						{
+							_midi.Ogren(ad);
+						}
+					}
+					else
+					{
+						switch (ad)
+						{
+						case "SLC":
+							MidiSec(_m.Durum.SliderHareketli ? 1 : 0);
+							break;
+						case "CUT":
+							await _m.KesAsync();
+							break;
+						case "PVW":
+							await _m.PvwGeciseBaslatAsync();
+							break;
+						case "FTB":
+							await _m.FadeToBlackAsync();
+							break;
+						case "AUT":
+							await _m.ODedeGeciseBaslatAsync();
+							break;
+						default:
+						{
+							if (ad.StartsWith("SCN"))
+							{
+								BtnSablonSave_Click(null, null);
+								break;
+							}
+							if (ad.StartsWith("G:"))
+							{
+								// Skip(1) passes over the first row, so a value of 0 selects the
+								// second row. Values past the end select nothing.
+								FonPanel.Satirlar().Skip(1).ElementAtOrDefault(deger)?.GirdiSec();
+								break;
+							}
+							// For the toggle commands below, values under 64 count as a button
+							// release and are ignored, so each press toggles only once.
+							if (deger < 64)
+							{
+								break;
+							}
+							switch (ad)
+							{
+							case "REC":
+								await _m.KayitToggleAsync();
+								break;
+							case "STREAM":
+								await _m.YayinToggleAsync();
+								break;
+							case "RDMP":
+								if (_oynatList.Oynatiyor)
+								{
+									await _oynatList.DurdurAsync();
+								}
+								else
+								{
+									await _oynatList.BaslatAsync();
+								}
+								break;
+							default:
+								if (ad.StartsWith("YT"))
+								{
+									// Switching to a stream key is skipped when that key is
+									// already live on the internal stream.
+									if (!(_m.Durum.Yayin && !_m.Durum.Harici && _m.Durum.YayinAcik.Contains(int.Parse(ad.Substring(2)))))
+									{
+										YayinAnahtarSec(int.Parse(ad.Substring(2)));
+										await _m.GirdiSecAsync(_m.Durum.Program ?? _m.Durum.Program);
+									}
+								}
+								else if (ad.StartsWith("AD:"))
+								{
+									// Passes only the single character right after "AD:".
+									MasterKonum(ad[3]);
+								}
+								else if (ad == "DCUT")
+								{
+									await _m.KesAsync();
+									if (_oynatList.Oynatiyor)
+									{
+										await _oynatList.GecAsync(1);
+									}
+									else
+									{
+										await _m.PlayListToggleAsync();
+									}
+								}
+								break;
+							}
+							break;
+						}
+						}
+					}
+				});
+			};
+			_midiBagli = true;
+		}
+		if (_ayarlar.MidiEtkin)
+		{
+			Midi.Baslat(_ayarlar.MidiAygiti ?? "");
+		}
+		else
+		{
+			Midi.Durdur();
+		}
+		if (_aktivatorler != null)
+		{
+			_midiCikis.Uygula(_aktivatorler, _ayarlar.MidiCikisAygiti, _ayarlar.AktivatorEslemeleri);
+		}
+	}
+
+	private void SaatYaz()
+	{
+		if (((UIElement)UretimSaatleri).Visibility == Visibility.Visible)
+		{
+			SaatYazi.Text = DateTime.Now.ToString("HH:mm:ss");
+			CynoBex.Core.Mixer.MikserDurumu durum = _m.Durum;
+			SaatKayit.Text = (durum.Kayit ? ("REC " + durum.KayitSuresi.ToString("hh\\:mm\\:ss")) : (durum.Yayin ? "ON AIR" : ""));
+		}
+	}
+
+	public static string BicimAdi(string kod)
+	{
+		Match match = Regex.Match(kod ?? "", "^(\\d+)([pi])(\\d{2})(\\d{2})$");
+		if (!match.Success)
+		{
+			return kod ?? "";
+		}
+		// Builds a label from a format code. Example: "1080p2997" gives "1080p29.97", "720p5000"
+		// gives "720p50", and "1080i5994" gives "1080i59.94". Anything that does not match comes
+		// back unchanged, and null becomes "".
+		string text = ((match.Groups[4].Value == "00") ? "" : ("." + match.Groups[4].Value.TrimEnd('0')));
+		string value = match.Groups[1].Value;
+		string value2 = match.Groups[2].Value;
+		string value3 = match.Groups[3].Value;
+		// int.Parse drops a leading zero in the rate, so "0800" gives "8".
+		int num = int.Parse(value3);
+		return $"{value}{value2}{num}{text}";
+	}
+
+	private void GostergeleriYaz()
+	{
+		CynoBex.Core.Mixer.MikserDurumu durum = _m.Durum;
+		foreach (var item in new List<(string Metin, bool Acik, string Renk)>
+		{
+			("REC" + (durum.Kayit ? (" " + durum.KayitSuresi.ToString("hh\\:mm\\:ss")) : ""), durum.Kayit, "#E03A2E"),
+			("STREAM" + ((durum.YayinAcik.Count > 0) ? (" " + string.Join(",", from x in durum.YayinAcik
+				orderby x
+				select x)) : ""), durum.Yayin, "#E03A2E"),
+			("EXT", durum.Harici, "#E03A2E"),
+			("SRT", _m.SrtAcik, "#2FA9D6"),
+			("MC", durum.MultiCorder, "#E03A2E"),
+			("SOLO", _m.Girdiler.Any((Girdi g) => g.Solo), "#E8C53A"),
+			("FTB", durum.FadeToBlack, "#E03A2E")
+		})
+		{
+			string text = item.Metin;
+			bool acik = item.Acik;
+			string renk = item.Renk;
+			string key = text.Split(' ')[0];
+			// Badges are created lazily, one per first word of their text, and reused after that.
+			// Their Border starts hidden until the first update sets its state.
+			if (!_gostergeler.TryGetValue(key, out var value))
+			{
+				value = new TextBlock
+				{
+					VerticalAlignment = VerticalAlignment.Center,
+					FontWeight = FontWeights.Bold,
+					FontSize = 13.0,
+					Foreground = Brushes.White
+				};
+				value.Typography.NumeralAlignment = FontNumeralAlignment.Tabular;
+				AutomationProperties.SetAutomationId(value, "gosterge" + key);
+				Border border = new Border
+				{
+					CornerRadius = new CornerRadius(3.0),
+					Padding = new Thickness(8.0, 0.0, 8.0, 0.0),
+					Margin = new Thickness(0.0, 0.0, 6.0, 0.0),
+					Height = 24.0,
+					Child = value,
+					Visibility = Visibility.Collapsed
+				};
+				_gostergeler[key] = value;
+				((Panel)DurumGostergeleri).Children.Add(border);
+			}
+			value.Text = (acik ? "● " : "") + text;
+			// Visibility and colour sit on the parent Border, so an inactive badge takes up no
+			// space.
+			if (value.Parent is Border border2)
+			{
+				border2.Visibility = (acik ? Visibility.Visible : Visibility.Collapsed);
+				border2.Background = (acik ? GostergeFircasi(renk) : GostergeKapali);
+			}
+			AutomationProperties.SetName(value, text.Split(' ')[0] + (acik ? " on" : " off"));
+		}
+	}
+
+	private static Brush GostergeFircasi(string renk)
+	{
+		if (!_gostergeFircalari.TryGetValue(renk, out var value))
+		{
+			// Brushes are frozen and cached per colour string, so a redraw reuses one shared brush
+			// instead of making a new one each time.
+			_gostergeFircalari[renk] = (value = Dondur(new SolidColorBrush((Color)ColorConverter.ConvertFromString(renk))));
+		}
+		return value;
+	}
+
+	private static Brush Dondur(Brush b)
+	{
+		b.Freeze();
+		return b;
+	}
+
+	public static string Surum
+	{
+		get
+		{
+			Version version = Assembly.GetExecutingAssembly().GetName().Version;
+			if (version == null)
+			{
+				return "";
+			}
+			return $"{version.Major}.{version.Minor}.{version.Build}";
+		}
+	}
+
+	private void BaslikYaz()
+	{
+		string text = "cynoBex " + Surum;
+		if (base.Title != text)
+		{
+			base.Title = text;
+		}
+	}
+
+	private bool ProjeAcik
+	{
+		get
+		{
+			// A project counts as open only when both a name is shown and a last preset path is
+			// stored.
+			if (PresetAdi.Text.Length > 0)
+			{
+				return !string.IsNullOrEmpty(_ayarlar.SonPreset);
+			}
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// Returns false only when the user cancels or closes the save picker. In those cases the
+	/// caller must not go on.
+	/// </summary>
+	private bool DegisiklikleriSor()
+	{
+		if (!PresetYoneticisi.Degisti(_m))
+		{
+			return true;
+		}
+		// The environment variable turns off the unsaved-changes prompt and lets the caller go on
+		// without saving.
+		if (Environment.GetEnvironmentVariable("CYNOBEX_SORMA") == "1")
+		{
+			return true;
+		}
+		switch (KoyuMesaj.Goster(this, Dil.T("yeni_kaydet_sor"), "cynoBex", MessageBoxButton.YesNoCancel, MessageBoxImage.Question))
+		{
+		case MessageBoxResult.Cancel:
+			return false;
+		case MessageBoxResult.No:
+			return true;
+		default:
+		{
+			// An open project is saved in place. Otherwise the user is asked for a path, and null
+			// means they backed out.
+			string text = (ProjeAcik ? _ayarlar.SonPreset : PresetSec(saving: true));
+			if (text == null)
+			{
+				return false;
+			}
+			PresetYoneticisi.Kaydet(_m, text);
+			PresetAdi.Text = Path.GetFileNameWithoutExtension(text);
+			return true;
+		}
+		}
+	}
+
+	private async Task PresetAcSorarakAsync(string yol, bool ekle = false)
+	{
+		// Appending to the current project skips the unsaved-changes prompt, because nothing is
+		// replaced.
+		if (ekle || DegisiklikleriSor())
+		{
+			// A non-null result is an error message, and the project name and restart are then
+			// skipped.
+			string text = await PresetYoneticisi.AcAsync(_m, yol, ekle, EksikDosyaBul);
+			if (text != null)
+			{
+				DurumMesaj.Text = "⚠ " + text;
+				return;
+			}
+			if (!ekle)
+			{
+				PresetAdi.Text = Path.GetFileNameWithoutExtension(yol);
+			}
+			if (VmixPresetIceAktarici.VmixMi(yol))
+			{
+				VmixPresetIceAktarici.Sonuc sonSonuc = VmixPresetIceAktarici.SonSonuc;
+				if (sonSonuc != null)
+				{
+					DurumMesaj.Text = Dil.T("vmix_aktarildi", sonSonuc.Preset.Girdiler.Count, sonSonuc.Uyarilar.Count);
+				}
+			}
+			BaslikYaz();
+			if (!ekle)
+			{
+				await ProjeYenidenBaslatAsync();
+			}
+		}
+	}
+
+	/// <summary>
+	/// Returns "" to cancel the whole load when the user picks Cancel, null to skip this one file
+	/// when they pick No or close the dialog, or else the chosen replacement path.
+	/// </summary>
+	private string EksikDosyaBul(string eksik)
+	{
+		switch (KoyuMesaj.Goster(this, Dil.T("eksik_dosya", eksik), Dil.T("eksik_dosya_baslik"), MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation))
+		{
+		case MessageBoxResult.Cancel:
+			return "";
+		case MessageBoxResult.No:
+			return null;
+		default:
+		{
+			OpenFileDialog openFileDialog = new OpenFileDialog
+			{
+				Title = Path.GetFileName(eksik),
+				FileName = Path.GetFileName(eksik),
+				Filter = Path.GetFileName(eksik) + "|" + Path.GetFileName(eksik) + "|*.*|*.*"
+			};
+			try
+			{
+				string text = Path.GetDirectoryName(eksik);
+				// Walks up to the nearest parent folder that still exists, so the dialog opens
+				// near where the file used to be.
+				while (!string.IsNullOrEmpty(text) && !Directory.Exists(text))
+				{
+					text = Path.GetDirectoryName(text);
+				}
+				if (!string.IsNullOrEmpty(text))
+				{
+					openFileDialog.InitialDirectory = text;
+				}
+			}
+			catch
+			{
+			}
+			if (!openFileDialog.ShowDialog(this).GetValueOrDefault())
+			{
+				return null;
+			}
+			return openFileDialog.FileName;
+		}
+		}
+	}
+
+	private void PaketKaydetSorarak()
+	{
+		List<(string Yol, long Boyut)> source = PresetYoneticisi.PaketDosyalari(_m);
+		long num = source.Sum(((string Yol, long Boyut) x) => x.Boyut);
+		// The list shows at most 25 files, and the rest are summed up as "+n". Sizes are shown in
+		// MiB.
+		string message = Dil.T("paket_onay", source.Count, ((double)num / 1048576.0).ToString("0.0")) + "\n\n" + string.Join("\n", source.Take(25).Select(((string Yol, long Boyut) x) => $"  {Path.GetFileName(x.Yol)}  ({(double)x.Boyut / 1048576.0:0.0} MB)")) + ((source.Count > 25) ? $"\n  … +{source.Count - 25}" : "");
+		if (KoyuMesaj.Goster(this, message, Dil.T("paket_kaydet"), MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
+		{
+			return;
+		}
+		Microsoft.Win32.OpenFolderDialog openFolderDialog = new Microsoft.Win32.OpenFolderDialog
+		{
+			Title = Dil.T("paket_kaydet")
+		};
+		if (!openFolderDialog.ShowDialog(this).GetValueOrDefault())
+		{
+			return;
+		}
+		try
+		{
+			DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(openFolderDialog.FolderName));
+			// The free-space check is best effort. If drive info throws, for example on a network
+			// path, the save goes ahead anyway.
+			if (driveInfo.AvailableFreeSpace < num)
+			{
+				KoyuMesaj.Goster(this, Dil.T("paket_yer_yok", ((double)driveInfo.AvailableFreeSpace / 1048576.0).ToString("0")), Dil.T("paket_kaydet"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				return;
+			}
+		}
+		catch
+		{
+		}
+		string text = PresetYoneticisi.PaketKaydet(_m, openFolderDialog.FolderName);
+		// PaketKaydet returns an error text, or null when it succeeds.
+		DurumMesaj.Text = text ?? Dil.T("paket_kaydedildi", openFolderDialog.FolderName);
+	}
+
+	private void KayitBilgi_Click(object sender, MouseButtonEventArgs e)
+	{
+		TekPencere.Goster("kayit-bilgi", () => new KayitBilgiWindow(_m)
+		{
+			Owner = this
+		});
+	}
+
+	private void YayinDurumu_Ac()
+	{
+		TekPencere.Goster("yayin-durum", () => new YayinDurumWindow(_m)
+		{
+			Owner = this
+		});
+	}
+
+	private void KayitBilgiDugme_Click(object sender, RoutedEventArgs e)
+	{
+		TekPencere.Goster("kayit-bilgi", () => new KayitBilgiWindow(_m)
+		{
+			Owner = this
+		});
+	}
+
+	private void YayinBilgi_Click(object sender, RoutedEventArgs e)
+	{
+		YayinDurumu_Ac();
+	}
+
+	private void OzelSureSor(GecisDugmesi d)
+	{
+		string text = KoyuMesaj.Sor(this, Dil.T("sure_ms"), Dil.T("ozel_sure_etiket"), d.SureMs.ToString());
+		if (text != null && int.TryParse(text.Trim(), out var result) && result >= 0)
+		{
+			// Negative or non-numeric input is ignored, and any duration above 60000 ms is capped
+			// at 60 s.
+			d.SureMs = Math.Min(result, 60000);
+			_m.AyarlariKaydet();
+		}
+	}
+
+	private void SagTikMenuleriniBagla()
+	{
+		((UIElement)OnizlemeKonum).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			Girdi onizleme3 = _m.Durum.Onizleme;
+			if (onizleme3 != null)
+			{
+				IsaretMenusu(OnizlemeKonum, onizleme3);
+				e.Handled = true;
+			}
+		};
+		((UIElement)ProgramKonum).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			Girdi program3 = _m.Durum.Program;
+			if (program3 != null)
+			{
+				IsaretMenusu(ProgramKonum, program3);
+				e.Handled = true;
+			}
+		};
+		((UIElement)BtnGirdiEkle).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			GirdiEkleOk_Click(BtnGirdiEkleOk, e);
+			e.Handled = true;
+		};
+		((UIElement)BtnPresetAc).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			PresetAcOk_Click(BtnPresetAcOk, e);
+			e.Handled = true;
+		};
+		object obj = ((FrameworkElement)this).FindName("BtnAyarlar");
+		if (obj is Button ayar)
+		{
+			((UIElement)ayar).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+			{
+				AyarSekmeMenusu(ayar);
+				e.Handled = true;
+			};
+		}
+		((UIElement)KategoriCubugu).PreviewMouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			KategoriAdlari();
+			e.Handled = true;
+		};
+		((UIElement)BtnTamEkran).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			TamEkranOk_Click(BtnTamEkranOk, e);
+			e.Handled = true;
+		};
+		((UIElement)BtnPresetFarkli).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			PresetFarkliOk_Click(BtnPresetFarkliOk, e);
+			e.Handled = true;
+		};
+		Button[] array = new Button[3] { BtnYayinAyar, BtnMultiCorderAyar, BtnPlayListAyar };
+		foreach (Button button in array)
+		{
+			((UIElement)button).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
+			{
+				CikisMenusu((UIElement)s);
+				e.Handled = true;
+			};
+		}
+		// Every sibling button tagged "external" gets the same outputs menu as the buttons above.
+		foreach (Button item in from x in LogicalTreeHelper.GetChildren(((FrameworkElement)BtnHarici).Parent).OfType<Button>()
+			where ((FrameworkElement)x).Tag as string == "external"
+			select x)
+		{
+			((UIElement)item).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
+			{
+				CikisMenusu((UIElement)s);
+				e.Handled = true;
+			};
+		}
+		((UIElement)GirdiAra).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			string text = KoyuMesaj.Sor(this, Dil.T("girdi_ara"), Dil.T("girdi_ara"), GirdiAra.Text);
+			if (text != null)
+			{
+				GirdiAra.Text = text;
+			}
+			e.Handled = true;
+		};
+		((UIElement)PvwGoruntu).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			Girdi onizleme2 = _m.Durum.Onizleme;
+			if (onizleme2 != null)
+			{
+				GirdiGoruntuMenusu(onizleme2, PvwGoruntu);
+				e.Handled = true;
+			}
+		};
+		((UIElement)PgmGoruntu).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		{
+			Girdi program2 = _m.Durum.Program;
+			if (program2 != null)
+			{
+				GirdiGoruntuMenusu(program2, PgmGoruntu);
+				e.Handled = true;
+			}
+		};
+		TarayiciEtkilesimiBagla(PvwGoruntu, () => _m.Durum.Onizleme);
+		TarayiciEtkilesimiBagla(PgmGoruntu, () => _m.Durum.Program);
+		// The large preview window reuses this menu handler for its own right-clicks.
+		BuyukOnizlemeWindow.GirdiMenusu = GirdiGoruntuMenusu;
+	}
+
+	/// <summary>
+	/// Only browser inputs with mouse passthrough turned on take pointer input; all other inputs
+	/// keep normal clicks and right-click menus.
+	/// </summary>
+	private static bool TarayiciFareVar(Girdi g)
+	{
+		if (g.Tur == GirdiTuru.Browser)
+		{
+			return g.TarayiciFare;
+		}
+		return false;
+	}
+
+	private void TarayiciEtkilesimiBagla(Image goruntu, Func<Girdi> girdi)
+	{
+		// Shared by the move handler of this one image only; each call of this method gets its own
+		// throttle.
+		DateTime son = DateTime.MinValue;
+		((UIElement)goruntu).PreviewMouseMove += delegate(object s, MouseEventArgs e)
+		{
+			Girdi g = girdi();
+			if (!TarayiciFareVar(g))
+			{
+				return;
+			}
+			// Plain moves are throttled to one every 50 ms, but moves with the left button held
+			// always go through so drags stay smooth.
+			bool flag = DateTime.Now >= son;
+			bool num = flag || e.LeftButton == MouseButtonState.Pressed;
+			e.Handled = true;
+			if (!num)
+			{
+				return;
+			}
+			if (flag)
+			{
+				// The next free slot is set only when the throttle let the move through, so
+				// held-button moves never push the window forward.
+				son = DateTime.Now + TimeSpan.FromMilliseconds(50.0);
+			}
+			// The point is taken relative to the sender and then mapped into the image, so the
+			// offset is correct even when the handler sits on a parent.
+			System.Windows.Point point = ((Visual)goruntu).TransformToVisual((Visual)s).Transform(e.GetPosition((IInputElement)s));
+			double num2 = ((FrameworkElement)goruntu).ActualWidth - 4.0;
+			double num3 = goruntu.Source?.Width ?? ((FrameworkElement)goruntu).ActualWidth;
+			// Maps the pointer from the displayed image to source pixels, treating 2 px at each
+			// edge as inset. Example: ActualWidth 644 and a 1920-wide source put point.X 322 at
+			// (320*1920/640)=960. Max(1, …) keeps a tiny or unmeasured image from dividing by zero
+			// or a negative width.
+			int x = (int)Math.Round((point.X - 2.0) * num3 / Math.Max(1.0, num2));
+			double num4 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
+			double num5 = goruntu.Source?.Height ?? ((FrameworkElement)goruntu).ActualHeight;
+			int y = (int)Math.Round((point.Y - 2.0) * num5 / Math.Max(1.0, num4));
+			_ = _m.FareAsync(g, x, y, "move");
+		};
+		((UIElement)goruntu).PreviewMouseDown += delegate(object s, MouseButtonEventArgs e)
+		{
+			Girdi g = girdi();
+			if (TarayiciFareVar(g))
+			{
+				e.Handled = true;
+				((UIElement)s).Focus();
+				System.Windows.Point position = e.GetPosition((IInputElement)s);
+				double num = ((FrameworkElement)goruntu).ActualWidth - 4.0;
+				double num2 = goruntu.Source?.Width ?? ((FrameworkElement)goruntu).ActualWidth;
+				int x = (int)Math.Round((position.X - 2.0) * num2 / Math.Max(1.0, num));
+				double num3 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
+				double num4 = goruntu.Source?.Height ?? ((FrameworkElement)goruntu).ActualHeight;
+				int y = (int)Math.Round((position.Y - 2.0) * num4 / Math.Max(1.0, num3));
+				string button = ((e.ChangedButton == MouseButton.Right) ? "right" : "left");
+				((UIElement)s).CaptureMouse();
+				_ = _m.FareAsync(g, x, y, "down", button);
+			}
+		};
+		((UIElement)goruntu).PreviewMouseUp += delegate(object s, MouseButtonEventArgs e)
+		{
+			Girdi g = girdi();
+			if (TarayiciFareVar(g))
+			{
+				e.Handled = true;
+				((UIElement)s).ReleaseMouseCapture();
+				// Coordinates are 0,0 for release and wheel, so the browser side is expected to
+				// use the last move position.
+				_ = _m.FareAsync(g, 0, 0, "up", (e.ChangedButton == MouseButton.Right) ? "right" : "left");
+			}
+		};
+		((UIElement)goruntu).PreviewMouseWheel += delegate(object _, MouseWheelEventArgs e)
+		{
+			Girdi g = girdi();
+			if (TarayiciFareVar(g))
+			{
+				e.Handled = true;
+				_ = _m.FareAsync(g, 0, 0, "wheel", "none", e.Delta);
+			}
+		};
+	}
+
+	private void CikisMenusu(UIElement hedef)
+	{
+		ContextMenu menu = Menu(hedef, PlacementMode.Top);
+		// Outputs 2 to 4 are listed here. The SRT item below opens the settings for output 1.
+		for (int c = 2; c <= 4; c++)
+		{
+			// Copied into a local so each menu item keeps its own number instead of the loop's
+			// final value.
+			int secilen = c;
+			menu.Items.Add(Oge($"Output {secilen}", delegate
+			{
+				new CikisAyarWindow(_m, secilen)
+				{
+					Owner = this
+				}.ShowDialog();
+			}));
+		}
+		menu.Items.Add(Oge("SRT", delegate
+		{
+			new CikisAyarWindow(_m, 1)
+			{
+				Owner = this
+			}.ShowDialog();
+		}));
+		menu.Items.Add(Oge("Outputs / NDI / OMT / SRT " + Dil.T("ayarlar"), delegate
+		{
+			AyarlarAc("outputs");
+		}));
+		menu.Items.Add(Oge(Dil.T("st_external"), delegate
+		{
+			AyarlarAc("external");
+		}));
+		menu.IsOpen = true;
+	}
+
+	private void IsaretMenusu(UIElement hedef, Girdi g)
+	{
+		if (g.OynatilabilirVideo)
+		{
+			ContextMenu menu = Menu(hedef, PlacementMode.MousePoint);
+			menu.Items.Add(Oge(Dil.T("isaret_giris"), async delegate
+			{
+				await _m.IsaretAsync(g, "in");
+			}));
+			menu.Items.Add(Oge(Dil.T("isaret_cikis"), async delegate
+			{
+				await _m.IsaretAsync(g, "out");
+			}));
+			menu.Items.Add(Oge(Dil.T("isaret_giris_sifirla"), async delegate
+			{
+				await _m.IsaretAsync(g, "resetin");
+			}, false, g.IsaretGiris >= 0.0));
+			menu.Items.Add(Oge(Dil.T("isaret_cikis_sifirla"), async delegate
+			{
+				await _m.IsaretAsync(g, "resetout");
+			}, false, g.IsaretCikis >= 0.0));
+			menu.Items.Add(Oge(Dil.T("isaret_sifirla"), async delegate
+			{
+				await _m.IsaretAsync(g, "reset");
+			}, false, g.IsaretGiris >= 0.0 || g.IsaretCikis >= 0.0));
+			menu.IsOpen = true;
+		}
+	}
+
+	private void AyarSekmeMenusu(UIElement hedef)
+	{
+		ContextMenu menu = Menu(hedef, PlacementMode.Top);
+		foreach (var item in AyarlarWindow.SekmeListesi)
+		{
+			string tag = item.Kod;
+			string kimlik = item.Kimlik;
+			menu.Items.Add(Oge(Dil.T(kimlik), delegate
+			{
+				AyarlarAc(tag);
+			}));
+		}
+		menu.IsOpen = true;
+	}
+}
