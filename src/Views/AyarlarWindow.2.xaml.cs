@@ -93,6 +93,7 @@ public partial class AyarlarWindow : Window
                              VerticalScrollBarVisibility = ScrollBarVisibility.Auto, TextWrapping = TextWrapping.NoWrap };
         AutomationProperties.SetAutomationId(_kod, "betik-kod");
         Grid.SetColumn(_kod, 1);
+        var bt = new es { bwz = this, liste = _betikListe };
 
         izgara.Children.Add(_betikListe); izgara.Children.Add(_kod);
         _betikListe.SelectionChanged += betikSec;
@@ -108,14 +109,14 @@ public partial class AyarlarWindow : Window
         var dur = Dugme(Dil.T("bt_durdur"), "betik-durdur");
         ekle.Click += BetikEkle_Click;
         sil.Click += BetikSil_Click;
-        bas.Click += BetikBaslat_Click;
-        dur.Click += BetikDurdur_Click;
+        bas.Click += bt.BaslatTiklandi;
+        dur.Click += bt.DurdurTiklandi;
         var tumuDur = Dugme(Dil.T("bt_tumunu_durdur"), "betik-tumunu-durdur");
-        tumuDur.Click += BetikTumunuDurdur_Click;
+        tumuDur.Click += bt.TumunuDurdurTiklandi;
         var ice = Dugme(Dil.T("ice_aktar"), "betik-ice");
         var disa = Dugme(Dil.T("disa_aktar"), "betik-disa");
-        ice.Click += (_, _) => IceAktar();
-        disa.Click += (_, _) => DisaAktar();
+        ice.Click += bt.IceAktarTiklandi;
+        disa.Click += bt.DisaAktarTiklandi;
         foreach (var x in new UIElement[] { Yazi(Dil.T("bt_ad") + " "), _betikAd, ekle, sil, bas, dur, tumuDur, ice, disa })
             s.Children.Add(x);
         _pBetik.Children.Add(s);
@@ -197,17 +198,20 @@ public partial class AyarlarWindow : Window
                                      MaxHeight = 34, Margin = new Thickness(0, 2, 0, 2) };
         AutomationProperties.SetAutomationId(_veriDurum, "veri-durum");
         _veriSatirlar.ToolTip = Dil.T("vk_satir_sec_ipucu");
-        _veriTur.SelectionChanged += VeriTur_SelectionChanged;
-        _veriDosya.TextChanged += VeriDosya_TextChanged;
-        VeriTurGuncelle();
-        _veriListe.SelectionChanged += VeriListe_SelectionChanged;
-        gozat.Click += VeriGozat_Click;
-        ekle.Click += VeriKaydet_Click;
-        sil.Click += VeriSil_Click;
+        var vs = new VeriKaynagiSekmesi { pencere = this, liste = _veriListe, esl = _veriEsl, satirlar = _veriSatirlar, ad = _veriAd, tur = _veriTur,
+            dosya = _veriDosya, yolEtiket = _veriYolEtiket, yol = _veriYol, alanlar = _veriAlanlar, baslik = _veriBaslik, oto = _veriOto,
+            aralik = _veriAralik, dongu = _veriDongu, yenile = _veriYenile, onizle = _veriOnizle, durum = _veriDurum };
+        _veriTur.SelectionChanged += vs.TurDegisti;
+        _veriDosya.TextChanged += vs.DosyaDegisti;
+        vs.TureGoreAyarla();
+        _veriListe.SelectionChanged += vs.KaynakSecildi;
+        gozat.Click += vs.GozatTiklandi;
+        ekle.Click += vs.EkleTiklandi;
+        sil.Click += vs.SilTiklandi;
         _veriOnizlenen = null;
-        _veriOnizle.Click += VeriOnizle_Click;
-        _veriSatirlar.MouseDoubleClick += VeriSatirlar_MouseDoubleClick;
-        veriListele();
+        _veriOnizle.Click += vs.OnizleTiklandi;
+        _veriSatirlar.MouseDoubleClick += vs.SatirCiftTiklandi;
+        vs.KaynaklariGoster();
         _pVeri.Children.Add(_veriListe);
         var s1 = Satir();
         foreach (var x in new UIElement[] { Yazi(Dil.T("bt_ad") + " "), _veriAd, Yazi(Dil.T("vk_tur") + " "), _veriTur, Yazi(Dil.T("vk_kaynak") + " "), _veriDosya, gozat })
@@ -237,9 +241,10 @@ public partial class AyarlarWindow : Window
         AutomationProperties.SetAutomationId(_veriEslemeTur, "veri-esleme-tur");
         var esEkle = Dugme(Dil.T("ky_ekle"), "veri-esleme-ekle");
         var esSil = Dugme(Dil.T("kaldir"), "veri-esleme-sil");
-        _veriEsl.SelectionChanged += VeriEsleme_SelectionChanged;
-        esEkle.Click += VeriEslemeEkle_Click;
-        esSil.Click += VeriEslemeSil_Click;
+        (vs.sut, vs.gir, vs.alan, vs.tablo, vs.satir, vs.bicim, vs.eTur) = (_veriSut, _veriGir, _veriAlan, _veriTablo, _veriSatir, _veriBicim, _veriEslemeTur);
+        _veriEsl.SelectionChanged += vs.EslemeSecildi;
+        esEkle.Click += vs.EslemeEkleTiklandi;
+        esSil.Click += vs.EslemeSilTiklandi;
         var s4 = Satir();
         foreach (var x in new UIElement[] { Yazi(Dil.T("vk_sutun") + " "), _veriSut, Yazi(Dil.T("ky_girdi") + " "), _veriGir, Yazi(Dil.T("vk_alan") + " "), _veriAlan, Yazi(Dil.T("vk_tablo") + " "), _veriTablo })
             s4.Children.Add(x);
@@ -253,7 +258,7 @@ public partial class AyarlarWindow : Window
         {
             var islem = sim;
             var b = Dugme(Dil.T(lbl), "veri-" + islem);
-            b.Click += (_, _) => VeriIslemi(islem);
+            b.Click += new VeriKaynagiIslemi { islem = islem, sekme = vs }.Tiklandi;
             s6.Children.Add(b);
         }
         _pVeri.Children.Add(s6);

@@ -22,13 +22,14 @@ namespace CynoBex.Views
 			var ekranSecenek = new List<string> { Dil.T("ki_kapali") };
 			// Entry n reads like "2 — 1920×1080" for screen n, and value "0" stands for off.
 			// Options and values line up one to one, so there are length+1 of each.
-			ekranSecenek.AddRange(Enumerable.Range(1, ekr.Length).Select(n => n + " — " + ekr[n - 1].str.Width + "×" + ekr[n - 1].str.Height));
+			ekranSecenek.AddRange(Enumerable.Range(1, ekr.Length).Select(n => n + " — " + ekr[n - 1].Bounds.Width + "×" + ekr[n - 1].Bounds.Height));
 			var ekranDeger = Enumerable.Range(0, ekr.Length + 1).Select(n => n.ToString()).ToList();
+			var f = new fg { pencere = this };
 
 			// ── Gösterim: çıktı (tam ekran / kayıt·yayın) ──
 			var disp = new StackPanel(); Grid.SetRow(disp, 5); Grid.SetColumnSpan(disp, 3); P_display.Children.Add(disp);
 			disp.Children.Add(Baslik("tam_ekran2"));
-			Secim(disp, "tam_ekran2_ekrani", "tamEkran2Ekrani", ekranSecenek, ekranDeger, () => A.TamEkran2Ekrani, v => A.TamEkran2Ekrani = v);
+			Secim(disp, "tam_ekran2_ekrani", "tamEkran2Ekrani", ekranSecenek, ekranDeger, f.TamEkran2EkraniAl, f.TamEkran2EkraniAyarla);
 			Secim(disp, "tam_ekran2_kaynak", "tamEkran2Kaynak",
 				["Output", "Preview", "MultiView"], ["output", "preview", "multiview"],
 				() => A.TamEkran2Kaynak, v => A.TamEkran2Kaynak = v);
@@ -48,9 +49,9 @@ namespace CynoBex.Views
 			outs.Children.Add(Baslik("cikis_kaynaklari"));
 			// The stored source is the output number as a string, "1" to "4".
 			var oVal = new[] { "1", "2", "3", "4" };
-			Secim(outs, "kayit_kaynagi", "kayitKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, () => A.KayitKaynagi, v => A.KayitKaynagi = v, 140);
-			Secim(outs, "yayin_kaynagi", "yayinKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, () => A.YayinKaynagi, v => A.YayinKaynagi = v, 140);
-			Secim(outs, "harici_kaynagi", "hariciKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, () => A.HariciKaynagi, v => A.HariciKaynagi = v, 140);
+			Secim(outs, "kayit_kaynagi", "kayitKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, f.KayitKaynagiAl, f.KayitKaynagiAyarla, 140);
+			Secim(outs, "yayin_kaynagi", "yayinKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, f.YayinKaynagiAl, YayinKaynagiYaz, 140);
+			Secim(outs, "harici_kaynagi", "hariciKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, HariciKaynagiOku, HariciKaynagiYaz, 140);
 			// Kaydın / yayının / harici çıkışın gideceği ses yolu ("Output ses gitmesi")
 			var sesSeg = new[] { "Master" }.Concat("ABCDEFG".Select(c => "Bus " + c)).ToArray();
 			var sesDgr = new[] { "M" }.Concat("ABCDEFG".Select(c => c.ToString())).ToArray();
@@ -80,16 +81,16 @@ namespace CynoBex.Views
 
 			// ── Seçenekler ──
 			var sec = PanelEki(P_options);
-			Onay(sec, "onizleme_tik_qp", "onizlemeTikQp", () => A.OnizlemeTikQp, v => A.OnizlemeTikQp = v);
+			Onay(sec, "onizleme_tik_qp", "onizlemeTikQp", OnizlemeTiklamaQuickPlayOku, OnizlemeTiklamaQuickPlayYaz);
 			Onay(sec, "tbar_tetik", "tbarTetik", () => A.TbarTetikleyici, v => A.TbarTetikleyici = v);
 			sec.Children.Add(Baslik("acilis"));
 			var acilis = new WrapPanel(); sec.Children.Add(acilis);
-			Onay(acilis, "acilis_gelismis", "acilisGelismis", () => A.AcilisGelismis, v => A.AcilisGelismis = v);
-			Onay(acilis, "acilis_tam_ekran", "acilisTamEkran", () => A.AcilisTamEkran, v => A.AcilisTamEkran = v);
-			Onay(acilis, "acilis_buyutulmus", "acilisBuyutulmus", () => A.AcilisBuyutulmus, v => A.AcilisBuyutulmus = v);
-			Onay(acilis, "acilis_harici", "acilisHarici", () => A.AcilisHarici, v => A.AcilisHarici = v);
-			Onay(acilis, "acilis_srt", "acilisSrt", () => A.AcilisSrt, v => A.AcilisSrt = v);
-			Onay(acilis, "pencere_konumu", "pencereKonumu", () => A.PencereKonumunuHatirla, v => A.PencereKonumunuHatirla = v);
+			Onay(acilis, "acilis_gelismis", "acilisGelismis", AcilistaGelismisOku, AcilistaGelismisYaz);
+			Onay(acilis, "acilis_tam_ekran", "acilisTamEkran", AcilistaTamEkranOku, AcilistaTamEkranYaz);
+			Onay(acilis, "acilis_buyutulmus", "acilisBuyutulmus", AcilistaBuyutulmusOku, AcilistaBuyutulmusYaz);
+			Onay(acilis, "acilis_harici", "acilisHarici", AcilistaHariciOku, AcilistaHariciYaz);
+			Onay(acilis, "acilis_srt", "acilisSrt", AcilistaSrtOku, AcilistaSrtYaz);
+			Onay(acilis, "pencere_konumu", "pencereKonumu", PencereKonumuHatirlaOku, PencereKonumuHatirlaYaz);
 			sec.Children.Add(Baslik("gecis_gorunumu"));
 			var gor = new WrapPanel(); sec.Children.Add(gor);
 			Onay(gor, "quickplay", "gosterQp", () => A.GosterQuickPlay, v => A.GosterQuickPlay = v);
@@ -97,23 +98,22 @@ namespace CynoBex.Views
 			Onay(gor, "ftb", "gosterFtb", () => A.GosterFtb, v => A.GosterFtb = v);
 			Onay(gor, "overlay", "gosterOverlay", () => A.GosterOverlay, v => A.GosterOverlay = v);
 			Onay(gor, "tbar", "gosterTbar", () => A.GosterTbar, v => A.GosterTbar = v);
-			Onay(gor, "uretim_saati", "gosterSaat", () => A.GosterUretimSaati, v => A.GosterUretimSaati = v);
+			Onay(gor, "uretim_saati", "gosterSaat", GosterSaatOku, GosterSaatYaz);
 
 			// ── Ses Kontrol ──
 			var aud = PanelEki(P_audio);
 			Onay(aud, "master_metre_goster", "masterMetreGoster", () => A.MasterMetreGoster, v => A.MasterMetreGoster = v);
 			Onay(aud, "girdi_metre_goster", "girdiMetreGoster", () => A.GirdiMetreGoster, v => A.GirdiMetreGoster = v);
 			Onay(aud, "metre_fader_oncesi", "metreFaderOncesi", () => A.MetreFaderOncesi, v => A.MetreFaderOncesi = v);
-			Onay(aud, "tekerlek_kapali", "tekerlekKapali", () => A.TekerlekKapali, v => A.TekerlekKapali = v);
+			Onay(aud, "tekerlek_kapali", "tekerlekKapali", FareTekerlegiKapaliOku, FareTekerlegiKapaliYaz);
 			Onay(aud, "mikser_kategori_gizle", "mikserKategoriGizle", () => A.MikserKategoriGizle, v => A.MikserKategoriGizle = v);
 			Onay(aud, "solo_pfl", "soloPfl", () => A.SoloPfl, v => A.SoloPfl = v);
 			// The delay is limited to 0 to 2000 ms.
-			SayiKutusu(aud, "varsayilan_ses_gecikmesi", "varsayilanSesGecikme", () => A.VarsayilanSesGecikmesiMs, v => A.VarsayilanSesGecikmesiMs = v, 0, 2000, "ms");
+			SayiKutusu(aud, "varsayilan_ses_gecikmesi", "varsayilanSesGecikme", VarsayilanSesGecikmeOku, VarsayilanSesGecikmeYaz, 0, 2000, "ms");
 
 			// ── Ses Aygıtları (Master/Bus çıkışları + alıp/ver gecikmesi — değişince hemen uygulanır) ──
-			var aygit = PanelEki(P_audiooutputs);
+			var aygit = sc = PanelEki(P_audiooutputs);
 			aygit.Children.Add(Baslik("ses_aygitlari"));
-			var aygitKutulari = new List<(string, ComboBox)>();
 			Aygit(Dil.T("master"), "M", "aygitMaster");
 			Aygit(Dil.T("kulaklik"), "H", "aygitKulaklik");
 			Aygit("Bus A", "A", "aygitBusA"); Aygit("Bus B", "B", "aygitBusB"); Aygit("Bus C", "C", "aygitBusC");
@@ -121,24 +121,20 @@ namespace CynoBex.Views
 			var yenile = new Button { Content = Dil.T("aygitlari_yenile"), Height = 26, Padding = new Thickness(10, 0, 10, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
 			                          Margin = new Thickness(120, 4, 0, 0) };
 			System.Windows.Automation.AutomationProperties.SetAutomationId(yenile, "aygitlariYenile");
-			// _haritalarHazir is false while DegerNo.SesHaritalari runs and is set true before
-			// AygitTazele, so the refresh sees finished maps.
-			yenile.Click += (_, __) => { _haritalarHazir = false; DegerNo.SesHaritalari(); _haritalarHazir = true; AygitTazele(); };
+			yenile.Click += SesAygitlariniYenile;
 			aygit.Children.Add(yenile);
-			_p2Yukle.Add(() => AygitTazele());
+			_p2Yukle.Add(() => _ = SesAygitlariYuku());
 			_p2Kaydet.Add(() =>
 			{
 				foreach (var (ad, kutu) in aygitKutulari)
 				{
 					string v = kutu.SelectedValue as string ?? "";
-					// The stored device name is read by reflection from the property whose name
-					// was recorded in aygitKutulari. That property must exist and hold a non-null
-					// string, or the null-forgiving accesses throw.
-					string eski = (string)A.GetType().GetProperty(ad)!.GetValue(A)!;
+					// aygitKutulari holds the key of each box: M = master, H = headphones, A to G = bus.
+					string eski = ad == "M" ? A.MasterAygiti : ad == "H" ? A.KulaklikAygiti : A.BusAygitlari.GetValueOrDefault(ad, "");
 					// A device switch is requested only when the selection differs from the stored
 					// value and is not empty. An empty selection never clears a device.
 					if (eski != v && v != "")
-						try { _ = _m.AygitDegistirAsync(ad == "AygitMaster" ? "M" : ad == "AygitKulaklik" ? "H" : ad[^1].ToString(), v); } catch { }
+						try { _ = _m.AygitDegistirAsync(ad, v); } catch { }
 				}
 			});
 			aygit.Children.Add(Not(Dil.T("ses_aygit_not")));
@@ -146,21 +142,17 @@ namespace CynoBex.Views
 			var varsayilanBuslar = new WrapPanel(); aygit.Children.Add(varsayilanBuslar);
 			foreach (char hc in "MABCDEFG")
 			{
-				// Master is stored as its own flag. Buses A to G share one letter string in
-				// VarsayilanBus, so checking B appends "B", unchecking removes every "B", and bus
-				// order follows click order.
-				var bcb = Onay(varsayilanBuslar, "v_none", "varsayilanBus" + hc, () => hc == 'M' ? A.VarsayilanBusMasterMusikMi : A.VarsayilanBus.Contains(hc), v =>
-				{
-					if (hc == 'M') A.VarsayilanBusMasterMusikMi = v; else A.VarsayilanBus = v ? A.VarsayilanBus + hc : A.VarsayilanBus.Replace(hc.ToString(), "");
-				});
+				// Master and buses A to G share one letter string in VarsayilanBuslar, so checking B
+				// appends "B", unchecking removes every "B", and bus order follows click order.
+				var bcb = Onay(varsayilanBuslar, "v_none", "varsayilanBus" + hc, () => VarsayilanBusOku(hc), v => VarsayilanBusYaz(hc, v));
 				bcb.Content = hc == 'M' ? "Master" : "Bus " + hc;
 			}
 			Onay(aygit, "tum_bus_dugmeleri", "tumBusDugmeleri", () => A.TumBusDugmeleri, v => A.TumBusDugmeleri = v);
 
 			// ── Harici ──
-			var hr = PanelEki((Panel)P_external.Parent);
+			hr = PanelEki((Panel)P_external.Parent);
 			hr.Margin = new Thickness(0, 36, 0, 0);
-			P_external.IsVisibleChanged += (_, __) => AltyaziKur();
+			P_external.IsVisibleChanged += HariciGorunurlukDegisti;
 			hr.Visibility = System.Windows.Visibility.Collapsed;
 			Onay(hr, "harici_alfa", "hariciAlfa", () => A.HariciAlfa, v => A.HariciAlfa = v);
 			Onay(hr, "harici_dusuk_gecikme", "hariciDusukGecikme", () => A.HariciDusukGecikme, v => A.HariciDusukGecikme = v);
@@ -168,22 +160,22 @@ namespace CynoBex.Views
 			HariciEkleri(hr);
 
 			// ── Web ──
-			var web = PanelEki(P_web);
+			web = PanelEki(P_web);
 			web.Children.Add(Baslik("web_guvenlik"));
 			var kRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
 			kRow.Children.Add(new TextBlock { Text = Dil.T("kullanici_adi"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
-			var kut = new TextBox { Width = 180, Height = 24 };
+			kut = new TextBox { Width = 180, Height = 24 };
 			System.Windows.Automation.AutomationProperties.SetAutomationId(kut, "apiKullanici");
 			kRow.Children.Add(kut); web.Children.Add(kRow);
 			var pRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
 			pRow.Children.Add(new TextBlock { Text = Dil.T("ca_parola"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
-			var par = new PasswordBox { Width = 180, Height = 24 };
+			par = new PasswordBox { Width = 180, Height = 24 };
 			System.Windows.Automation.AutomationProperties.SetAutomationId(par, "apiParola");
 			pRow.Children.Add(par); web.Children.Add(pRow);
 			// The API user name and password are loaded from A into the boxes and written back
 			// only by the saver below. Changes are not applied as the user types.
-			_p2Yukle.Add(() => { kut.Text = A.ApiKullanici; par.Password = A.ApiParola; });
-			_p2Kaydet.Add(() => { A.ApiKullanici = kut.Text; A.ApiParola = par.Password; });
+			_p2Yukle.Add(ApiGirisiniGoster);
+			_p2Kaydet.Add(ApiGirisiniAl);
 			web.Children.Add(Not(Dil.T("web_guvenlik_not")));
 			// HTTP/TCP/JSON API'ye hangi istemciler (ağ adresi / tarayıcı kökeni) erişebilir?
 			web.Children.Add(Baslik("api_ag_guvenligi"));
@@ -199,7 +191,7 @@ namespace CynoBex.Views
 
 			// Output kaynaklarının (combo/ses haritaları doldurulduktan sonra) güncel değerlerle başlaması için, ilk değerlendirmeden SONRA:
 			foreach (var c in _m.Cikislar) _cikisBaslangic.Add((c.Numara, c.Ndi, c.Omt, c.Srt, c.Kaynak));
-			Closing += FormKapaniyor;
+			Closing += KapanirkenGeriAl;
 
 			// The advanced settings checkbox is added only when the OK button sits in a StackPanel
 			// and the tabs sit in a Grid. It starts checked, and either toggle refreshes the
@@ -209,12 +201,11 @@ namespace CynoBex.Views
 				var gel = new CheckBox { Content = Dil.T("gelismis_ayarlar"), Foreground = System.Windows.Media.Brushes.White, IsChecked = true,
 				                     VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 20, 0) };
 				System.Windows.Automation.AutomationProperties.SetAutomationId(gel, "gelismisAyarlar");
-				gel.Checked += (_, __) => GelismisOrtuYenile();
-				gel.Unchecked += (_, __) => GelismisOrtuYenile();
+				gel.Checked += GelismisGosterDegisti;
+				gel.Unchecked += GelismisGosterDegisti;
 				alt.Children.Insert(0, gel);
 			}
-			// Runs once at the end so the external panel's initial visibility matches the current
-			// tab.
+			// The captions page is built once, after the other pages.
 			AltyaziKur();
 		}
 		/// <summary>P2: çıkış ekran/etiket ayarlarını ve gösterime bağlı Output kaynaklarını uygular.</summary>
@@ -236,7 +227,7 @@ namespace CynoBex.Views
 			// (Output / Preview kaynaklı çıktı hiç değişmez — titremesin)
 			for (int n = 2; n <= 4; n++)
 				if (n - 1 < eskiOvr.Count && eskiOvr[n - 1] != A.CikisOverlay[n - 1] && _m.Cikislar[n - 1].Kaynak == "Output")
-					_ = _m.CikisKaynagiAsync(n, "output");
+					_ = _m.CikisKaynagiAsync(n, "output", null);
 		}
         /// <summary>
         /// Resets every public read/write, non-indexed, non-JsonIgnore property of A to a fresh
@@ -258,7 +249,7 @@ namespace CynoBex.Views
             {
                 if (!p.CanRead || !p.CanWrite || p.GetIndexParameters().Length > 0) continue;
                 // Any property whose name starts with "Pencere" is kept. That covers window
-                // geometry and also PencereKonumunuHatirla.
+                // geometry and also PencereKonumuHatirla.
                 if (atla.Contains(p.Name) || p.Name.StartsWith("Pencere")) continue;
                 if (p.GetCustomAttributes(typeof(JsonIgnoreAttribute), true).Length > 0) continue;
                 p.SetValue(A, p.GetValue(d));

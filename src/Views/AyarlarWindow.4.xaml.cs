@@ -67,23 +67,24 @@ public partial class AyarlarWindow : Window
             // The _acildi check keeps the initial SelectedIndex assignment and filling from
             // sending a source change to the mixer; only user changes after opening are applied at
             // once, not on OK.
-            kaynak.SelectionChanged += (_, _) => { if (_acildi) { _m.CikisKaynakAsync(n, secenek[kaynak.SelectedIndex].Item2); } };
+            kaynak.SelectionChanged += (_, _) => { if (!_acildi) return; var k = secenek[kaynak.SelectedIndex].Item2;
+                _ = _m.CikisKaynagiAsync(n, k.StartsWith("Input:") ? "input" : k, _m.Girdiler.FirstOrDefault(x => "Input:" + x.Anahtar == k)); };
             Grid.SetColumn(kaynak, 1);
             g.Children.Add(kaynak);
 
-            void Ip(int kolon, string baslik, string deger, Func<Task> kaydet)
+            void Ip(int kolon, string baslik, bool deger, Func<bool, Task> kaydet)
             {
-                var t = new TextBox { Text = deger };
+                var t = new CheckBox { Content = baslik.ToUpperInvariant(), IsChecked = deger, VerticalAlignment = VerticalAlignment.Center };
                 System.Windows.Automation.AutomationProperties.SetAutomationId(t, $"cikis{baslik}{n}");
-                t.LostFocus += async (_, _) => { await kaydet(); };
+                t.Click += async (_, _) => { await kaydet(t.IsChecked == true); };
                 Grid.SetColumn(t, kolon);
                 g.Children.Add(t);
             }
-            // The lambdas read c.Ndi, c.Omt and c.Srt when focus leaves, not the typed box text;
+            // Each click applies the box's new state at once (Cancel puts it back, KapanirkenGeriAl);
             // the slots 0, 1 and 2 select NDI, OMT and SRT for output n.
-            Ip(2, "Ndi", c.Ndi, () => _m.CikisOzelligiKaydetAsync(n, 0, false, c.Ndi));
-            Ip(3, "Omt", c.Omt, () => _m.CikisOzelligiKaydetAsync(n, 1, false, c.Omt));
-            Ip(4, "Srt", c.Srt, () => _m.CikisOzelligiKaydetAsync(n, 2, false, c.Srt));
+            Ip(2, "Ndi", c.Ndi, v => _m.CikisOzelligiKaydetAsync(n, 0, true, v));
+            Ip(3, "Omt", c.Omt, v => _m.CikisOzelligiKaydetAsync(n, 1, true, v));
+            Ip(4, "Srt", c.Srt, v => _m.CikisOzelligiKaydetAsync(n, 2, true, v));
 
             var aciklama = new TextBox { Text = A.CikisAyari(n).Aciklama, Height = 22, Margin = new Thickness(6, 0, 4, 0) };
             System.Windows.Automation.AutomationProperties.SetAutomationId(aciklama, $"cikisAciklama{n}");
@@ -98,7 +99,7 @@ public partial class AyarlarWindow : Window
                 Width = 30, Height = 24, ToolTip = Dil.T("ayarlar"),
             };
             System.Windows.Automation.AutomationProperties.SetAutomationId(ayar, $"cikisAyar{n}");
-            ayar.Click += async (_, _) => { await _cmd.CikisAyarlariAcAsync(n); };
+            ayar.Click += (_, _) => new CikisAyarWindow(_m, n) { Owner = this }.ShowDialog();
             Grid.SetColumn(ayar, 6);
             g.Children.Add(ayar);
             CikisSatirlari.Children.Add(g);

@@ -64,7 +64,7 @@ public partial class AyarlarWindow : Window
     void KonusmaSesPortuYaz(double v) => A.KonusmaSesPortu = (int)Math.Round(v);
 
     /// Ayarlar penceresinin bir sekmesi; başlığı dil anahtarından okunur.
-    private sealed record Sekme(string Anahtar, string DilAnahtari, string Faz)
+    private sealed record Sekme(string Anahtar, string DilAnahtari, string? Faz = null)
     {
         /// <summary>
         /// The title is looked up on each read, so it follows the current language.

@@ -78,14 +78,14 @@ public partial class AyarlarWindow
         internal CynoBex.Core.VeriKaynagi SeciliKaynak()
         { return liste.SelectedIndex < 0 || liste.SelectedIndex >= pencere._veriler.Count ? null : pencere._veriler[liste.SelectedIndex]; }
         internal void EslemeleriGoster()
-        { esl.ItemsSource = SeciliKaynak()?.Eslemeler.Select(aye).ToList(); }
+        { esl.ItemsSource = SeciliKaynak()?.Eslemeler.Select(EslemeMetni).ToList(); }
         /// <summary>
         /// The selected index is saved before ItemsSource is reset and then clamped to the new
         /// count. After the last item is deleted it moves to the one above, and an empty list gives
         /// -1.
         /// </summary>
         internal void KaynaklariGoster()
-        { var sec = liste.SelectedIndex; liste.ItemsSource = pencere._veriler.Select(v => $"{v.Ad}   [{ayb(VeriKaynaklari.TurCoz(v))}]   {ayd(v.Dosya)}   {(v.OtoIlerle ? "▶ " : "")}{v.AralikSn.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)} s").ToList(); liste.SelectedIndex = Math.Min(sec, pencere._veriler.Count - 1); EslemeleriGoster(); }
+        { var sec = liste.SelectedIndex; liste.ItemsSource = pencere._veriler.Select(v => $"{v.Ad}   [{VeriTurAdi(VeriKaynaklari.TurCoz(v))}]   {Kisalt(v.Dosya, 60, false)}   {(v.OtoIlerle ? "▶ " : "")}{v.AralikSn.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)} s").ToList(); liste.SelectedIndex = Math.Min(sec, pencere._veriler.Count - 1); EslemeleriGoster(); }
         internal string SeciliTur()
         { var t = (tur.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "Auto"; return t; }
         /// <summary>
@@ -209,11 +209,11 @@ public partial class AyarlarWindow
     {
         public CynoBex.Core.Mixer.VeriTablosu t;
         /// <summary>
-        /// Each row shows its one-based number and at most 8 columns, each passed to ayc with 40. A
+        /// Each row shows its one-based number and at most 8 columns, each cut to 40 characters by Kisalt. A
         /// key missing from the row shows as empty.
         /// </summary>
         internal string SatirMetni(System.Collections.Generic.Dictionary<string, string> s, int i)
-        { return $"{i + 1}.  " + string.Join("  |  ", t.Sutunlar.Take(8).Select(c => ayc(s.GetValueOrDefault(c, ""), 40))); }
+        { return $"{i + 1}.  " + string.Join("  |  ", t.Sutunlar.Take(8).Select(c => Kisalt(s.GetValueOrDefault(c, ""), 40))); }
     }
 
     private sealed class VeriKaynagiIslemi

@@ -75,7 +75,7 @@ public partial class AyarlarWindow : Window
     private void VarsayilanSesGecikmeYaz(double v) => A.VarsayilanSesGecikmeMs = (int)v;
 
     // Ses aygıtı seçimi: M = master, H = kulaklık, diğerleri bus harfi.
-    private ComboBox AygitKutusu(string etiket, string anahtar, string id)
+    private ComboBox Aygit(string etiket, string anahtar, string id)
     {
         var sat = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
         sat.Children.Add(new TextBlock { Text = etiket, Width = 120, VerticalAlignment = VerticalAlignment.Center });
@@ -157,7 +157,7 @@ public partial class AyarlarWindow : Window
     private void TcpApiParolaIsteYaz(bool v) => A.TcpApiParolaIste = v;
 
     // Web sekmesine etiketli metin satırı ekler; yükleme ve kaydetme listelerine bağlanır.
-    private void WebMetinSatiri(string dil, string id, Func<string> al, Action<string> yaz)
+    private void ListeSatiri(string dil, string id, Func<string> al, Action<string> yaz)
     {
         var satir = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
         satir.Children.Add(new TextBlock { Text = Dil.T(dil), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });

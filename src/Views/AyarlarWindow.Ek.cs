@@ -50,8 +50,8 @@ public partial class AyarlarWindow
         _pKodCozucu.Children.Add(Not(Dil.T("dc_gpu_onizleme_not")));
         _pKodCozucu.Children.Add(Baslik("dc_uzantilar"));
         // The semicolon separators of the filter chain are shown as double spaces.
-        _pKodCozucu.Children.Add(Yazi(MixerMotoru.VideoFiltresi.Replace(";", "  "), bold: false));
-        _pAktivator.Children.Add(Yazi(Dil.T("ak_midi_aygitlar"), bold: true));
+        _pKodCozucu.Children.Add(Yazi(MixerMotoru.VideoFiltresi.Replace(";", "  "), kalin: false));
+        _pAktivator.Children.Add(Yazi(Dil.T("ak_midi_aygitlar"), kalin: true));
         var aygitlar = MidiGirisi.Aygitlar();
         _pAktivator.Children.Add(Yazi(aygitlar.Count == 0 ? Dil.T("ak_midi_yok")
             : string.Join("\n", aygitlar.Select(a => "• " + a))));
@@ -173,8 +173,8 @@ public partial class AyarlarWindow
         var altyaziDilleri = MixerMotoru.AltyaziDilleri;
         Secim(p, "oa_altyazi_dili", "oaAltyaziDili", altyaziDilleri.Select(d => Dil.T(d)).ToList(), altyaziDilleri,
             () => A.AltyaziDili, v => A.AltyaziDili = v);
-        SayiKutusu(p, "oa_altyazi_boyut", "oaAltyaziBoyut", () => A.AltyaziBoyut, v => A.AltyaziBoyut = v, 16, 120, "px");
-        SayiKutusu(p, "oa_altyazi_alt", "oaAltyaziAlt", () => A.AltyaziAltYuzde, v => A.AltyaziAltYuzde = v, 0, 45, "%");
+        SayiKutusu(p, "oa_altyazi_boyut", "oaAltyaziBoyut", AltyaziBoyutOku, AltyaziBoyutYaz, 16, 120, "px");
+        SayiKutusu(p, "oa_altyazi_alt", "oaAltyaziAlt", AltyaziAltYuzdeOku, AltyaziAltYuzdeYaz, 0, 45, "%");
         p.Children.Add(Baslik("oa_dublaj_baslik"));
         Onay(p, "oa_dublaj", "oaDublaj", () => A.Dublaj, v => A.Dublaj = v);
         var dublajDilleri = MixerMotoru.DublajDilleri;
@@ -183,10 +183,10 @@ public partial class AyarlarWindow
         var sesler = Selvabex.Konusma.DublajSesi.Hepsi;
         Secim(p, "oa_dublaj_sesi", "oaDublajSesi", sesler.Select(s => Dil.T(s.dil)).ToList(), sesler.Select(s => s.kod).ToList(),
             () => A.DublajSesi, v => A.DublajSesi = v, 360);
-        SayiKutusu(p, "oa_kisma", "oaKisma", () => A.DublajKismaDb, v => A.DublajKismaDb = v, -40, 0, "dB");
+        SayiKutusu(p, "oa_kisma", "oaKisma", DublajKismaDbOku, DublajKismaDbYaz, -40, 0, "dB");
         p.Children.Add(Not(Dil.T("oa_dublaj_not")));
         p.Children.Add(Baslik("oa_gelismis"));
-        SayiKutusu(p, "oa_ses_portu", "oaSesPortu", () => A.KonusmaSesPortu, v => A.KonusmaSesPortu = v, 1025, 65535);
+        SayiKutusu(p, "oa_ses_portu", "oaSesPortu", KonusmaSesPortuOku, KonusmaSesPortuYaz, 1025, 65535);
         p.Children.Add(Not(Dil.T("oa_uzak_not")));
         // Taken after the controls are built, so this records the values as stored before the user
         // edits anything.

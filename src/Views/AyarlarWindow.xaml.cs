@@ -155,15 +155,15 @@ namespace CynoBex.Views
             Closed += (_, _) => KaydetSekme();
             bul.Click += (_, _) =>
             {
-                bul.BeginChangeFeedback("Listening...");
+                bul.Content = Dil.T("ky_midi_bekle");
                 // The callback can run off the UI thread, so every control update is marshalled
                 // through the Dispatcher.
                 _midi.KonumFiltreli(durum => Dispatcher.Invoke(() =>
                 {
                     // The reply can arrive after the button has left the listening state; in that
                     // case it is ignored so a late reply does not overwrite the form.
-                    if (!bul.ChangeState("Listening...")) return;
-                    if (durum.Ad is null) { bul.RevertChange(Dil.T("ak_bul_yok")); return; }
+                    if (bul.Content as string != Dil.T("ky_midi_bekle")) return;
+                    if (durum.Ad is null) { bul.Content = Dil.T("ak_bul"); KoyuMesaj.Goster(this, Dil.T("ak_bul_yok")); return; }
                     // If the event code has no name, the typed event text is kept.
                     olay.Text = CynoBex.Core.Api.Aktivatorler.Ad(durum.Olay) ?? olay.Text;
                     girdi.Text = durum.Girdi.ToString();
@@ -173,7 +173,7 @@ namespace CynoBex.Views
                     // A captured control always gets the full 0 to 127 range; the value reached
                     // during capture is not used.
                     acik.Text = "127"; kapali.Text = "0";
-                    bul.RevertChange();
+                    bul.Content = Dil.T("ak_bul");
                 }));
             };
             Yenile();
@@ -218,7 +218,7 @@ namespace CynoBex.Views
             };
         }
 
-        public static System.Windows.Controls.ListBox AcikListe(double h) => new System.Windows.Controls.ListBox { Height = h };
+        public static System.Windows.Controls.ListBox AcikListe(double h = double.NaN) => new System.Windows.Controls.ListBox { Height = h };
 
         /// <summary>
         /// Literal "\n" sequences in translated strings become real line breaks.

@@ -145,6 +145,7 @@ public partial class GirdiAyarWindow : Window
         hizSat.Children.Add(new TextBlock { Text = Y("Speed"), Foreground = Brushes.Gray, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
         hizSat.Children.Add(hiz);
         var tally = Kutucuk(Y("Tally"), "ptzTally");
+        tally.IsChecked = _g.PtzTally;
         tally.Margin = new Thickness(60, 0, 0, 0);
         hizSat.Children.Add(tally);
         panel.Children.Add(hizSat);
@@ -152,7 +153,7 @@ public partial class GirdiAyarWindow : Window
         var sağ = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 10, 4) };
         var odak = Dugme(Dil.T("ptz_otoodak"), "ptz-focusauto");
         odak.HorizontalAlignment = HorizontalAlignment.Right;
-        odak.Click += (_, _) => _ = _m.PtzAsync(_g, "autofocus", 0);
+        odak.Click += (_, _) => _ = _m.PtzAsync(_g, "focusauto", 0);
         var sanal = Dugme(Dil.T("ptz_sanal"), "ptz-sanal");
         sanal.Margin = new Thickness(0, 6, 0, 6);
         sanal.HorizontalAlignment = HorizontalAlignment.Right;
@@ -160,11 +161,12 @@ public partial class GirdiAyarWindow : Window
         {
             // The returned preset is stored and saved even when negative; the message is shown
             // only for a preset of 0 or more, displayed one-based.
-            _g.PtzPreset = await _m.SanalKaydetAsync(_g); _m.Kaydet();
+            _g.PtzPreset = await _m.SanalKaydetAsync(_g); _m.AyarlariKaydet();
             if (_g.PtzPreset >= 0)
-                MessageBox.Show(Dil.T("ptz_sanal_ok", _g.Ad, _g.PtzPreset + 1), Dil.T("ptz_ekle_baslik"), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(Dil.T("ptz_sanal_ok", _g.Baslik, _g.PtzPreset + 1), Dil.T("ptz_ekle_baslik"), MessageBoxButton.OK, MessageBoxImage.Information);
         };
         var kucuk = Kutucuk(Y("Always show thumbnail in input preview"), "ptzKucuk");
+        kucuk.IsChecked = _g.PtzKucukResim;
         sağ.Children.Add(odak);
         sağ.Children.Add(sanal);
         sağ.Children.Add(kucuk);
@@ -172,6 +174,7 @@ public partial class GirdiAyarWindow : Window
             sağ.Children.Add(GYazi(Dil.T("ptz_sanal_bilgi", _g.PtzPreset + 1)));
         gövde.Children.Add(sağ);
 
+        tip.SelectedIndex = MixerMotoru.SanalPtzMi(_g) ? 2 : _g.PtzTur == PtzTuru.ViscaIp ? 1 : 0;
         tip.SelectionChanged += (_, _) =>
         {
             string secim = tip.SelectedItem as string ?? "";
@@ -181,23 +184,23 @@ public partial class GirdiAyarWindow : Window
             if (_g.PtzTur != PtzTuru.Yok && string.IsNullOrWhiteSpace(_g.PtzAdres))
                 _g.PtzAdres = VarsayilanPtzAdresi();
             adr.Text = _g.PtzAdres;
-            MainWindow.Anasayfa?.SessizKaydetFlag();
-            Tazele();
+            RenkDoldur();
         };
         // The address is trimmed and stored only when the box loses focus, not on each keystroke.
-        adr.LostFocus += (_, _) => { _g.PtzAdres = adr.Text.Trim(); Tazele(); };
+        adr.LostFocus += (_, _) => { _g.PtzAdres = adr.Text.Trim(); RenkDoldur(); };
         Degisince(tally, async () =>
         {
             if (_bayrak) return;
-            string? hata = await _m.PtzAsync(_g, tally.IsChecked == true ? "tallyon" : "tallyoff", 0);
+            _g.PtzTally = tally.IsChecked == true;
+            string? hata = await _m.PtzAsync(_g, _g.PtzTally ? "tallyon" : "tallyoff", 0);
             if (hata != null && hata != "atla") _m.HataBildir("PTZ: " + hata);
         });
         Degisince(kucuk, async () =>
         {
             if (_bayrak) return;
             // Returns early when the value has not changed, so no save and no PTZ command is sent.
-            bool yeni = kucuk.IsChecked == true; if (_g.KucukOnizleme == yeni) return;
-            _g.KucukOnizleme = yeni; _m.Kaydet();
+            bool yeni = kucuk.IsChecked == true; if (_g.PtzKucukResim == yeni) return;
+            _g.PtzKucukResim = yeni; _m.AyarlariKaydet();
             string? hata = await _m.PtzAsync(_g, yeni ? "thumbnailon" : "thumbnailoff", 0);
             if (hata != null && hata != "atla") _m.HataBildir("PTZ: " + hata);
         });
@@ -206,39 +209,37 @@ public partial class GirdiAyarWindow : Window
             // Connect and disconnect apply only to VISCA over IP; for other types the button does
             // nothing.
             if (_g.PtzTur != PtzTuru.ViscaIp) return;
-            // When already connected the button disconnects: it clears the active state, updates
-            // status and marks the matching list element as not user-held, without any network
-            // check.
-            if (_g.PtzAktif) { _g.PtzAktif = false; await DurumuGuncelle(); var el = MainWindow.Anasayfa?.EleminiBul(_g.ViscaListeleyiciEleminin); if (el != null) el.Kullanici = false; Tazele(); return; }
+            // When already connected the button disconnects: it clears the connected state and
+            // updates status, without any network check.
+            if (_ptzBagli) { _ptzBagli = false; RenkDoldur(); return; }
             // The button stays disabled during the probe; the refresh handler below uses that to
             // leave the "Connecting…" text alone.
             baglan.IsEnabled = false; bagDurum.Text = Y("Connecting…");
             bool ok = await ViscaSorgulaAsync(_g.PtzAdres.Trim());
             bagDurum.Text = "";
-            if (ok) { _g.PtzAktif = true; await DurumuGuncelle(); }
-            else _g.PtzAktif = false;
+            _ptzBagli = ok;
             baglan.IsEnabled = true;
-            Tazele();
+            RenkDoldur();
         };
 
         _renkDoldurucular.Add(() =>
         {
-            bool ok = _g.PtzAktif;
+            bool ok = _ptzBagli;
             // While a connect attempt is running the button is disabled, so the refresh is
             // skipped.
             if (!baglan.IsEnabled) return; // bağlanma sürerken durum metniyle uğraşma
             baglan.Content = Y(ok ? "Disconnect" : "Connect");
-            bagDurum.Text = ok ? Y("Connected") + "  —  " + GirdiListesi.VarsayilanViscaPortu + $" {Y("cam_mod")}  " + Y("Scanning")
+            bagDurum.Text = ok ? Y("Connected") + "  —  " + _g.PtzAdres
                                   : (_g.PtzTur == PtzTuru.ViscaIp ? Y("Device is not connected.") : "");
-            if (ok) bagDurum.Foreground = (Brush)FindResource(_vvEnYakinAktif ? "Yesil" : "Uyari");
+            bagDurum.Foreground = ok ? (Brush)FindResource("BasariYazi") : Brushes.Gray;
             // Recursively enables or disables every control in the control grid to match the
-            // connection state, except the connect button, which must stay usable to connect or
-            // disconnect.
+            // connection state (a virtual PTZ needs no connection), except the connect button,
+            // which must stay usable to connect or disconnect.
             void Kilit(System.Windows.Controls.Panel p)
             {
                 foreach (var ch in p.Children)
                     if (ch is Panel ic) Kilit(ic);
-                    else if (ch is Control k && ReferenceEquals(k, baglan) == false) k.IsEnabled = ok;
+                    else if (ch is Control k && ReferenceEquals(k, baglan) == false) k.IsEnabled = ok || MixerMotoru.SanalPtzMi(_g);
             }
             Kilit(govde);
             // Re-enabled after the lock pass in case it was left disabled.
@@ -283,7 +284,7 @@ public partial class GirdiAyarWindow : Window
         // and a tooltip explains why.
         bool gecikmeli = MixerMotoru.GecikmeDestekli(_g);
         gövde.Children.Add(new TextBlock { Text = Y("Delay"), FontWeight = FontWeights.Bold,
-            Foreground = (Brush)Application.Current.Resources[gecikmeli ? "Text1" : "Pasif"] });
+            Foreground = (Brush)Application.Current.Resources[gecikmeli ? "Text1" : "Text2"] });
         var satır = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0), IsEnabled = gecikmeli };
         var kare = new TextBox { Width = 67, Height = 21, Text = _g.KareGecikmesi.ToString(), IsEnabled = gecikmeli };
         AutomationProperties.SetAutomationId(kare, "glGecikme");

@@ -53,22 +53,23 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         bYasal.Click += async (_, __) => { R.SiyahGerdirme = 16; R.BeyazGerdirme = 235; RenkDoldur(); await UygulaAsync(false); };
         rb.Children.Add(bAuto); rb.Children.Add(bTam); rb.Children.Add(bYasal);
         sag.Children.Add(rb);
-        Renk(sag, Y("Alpha"), 0, 255, 255, (System.Windows.Media.Brush)Application.Current.Resources["Text2"], "caAlfa", () => R.AlfaSeviyesi, x => R.AlfaSeviyesi = x);
+        Renk(sag, Y("Alpha"), 0, 255, 255, (System.Windows.Media.Brush)Application.Current.Resources["Text2"], "caAlfa", () => R.Alfa, x => R.Alfa = x);
         var chk = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(125, 6, 0, 0) };
         var pre = Kutucuk(Y("Premultiplied Alpha"), "caOnCarpim", false);
         var rec = Kutucuk(Y("Rec. 601 to 709"), "caRec", false);
         rec.Margin = new Thickness(20, 0, 0, 0);
-        Degisince(pre, async () => { R.PremultipliedAlpha = pre.IsChecked == true; await UygulaAsync(false); });
-        Degisince(rec, async () => { R.Rec601To709 = rec.IsChecked == true; await UygulaAsync(false); });
+        // Alpha is refreshed only after the new premultiplied setting has been applied.
+        Degisince(pre, async () => { R.OnCarpimliAlfa = pre.IsChecked == true; await UygulaAsync(false); await _m.AlfaYenileAsync(_g); });
+        Degisince(rec, async () => { R.Rec601709 = rec.IsChecked == true; await UygulaAsync(false); });
         // Each entry in _renkDoldurucular pushes R back into a control when RenkDoldur runs, which
         // is how the values set by the buttons appear in the UI.
-        _renkDoldurucular.Add(() => { pre.IsChecked = R.PremultipliedAlpha; rec.IsChecked = R.Rec601To709; });
+        _renkDoldurucular.Add(() => { pre.IsChecked = R.OnCarpimliAlfa; rec.IsChecked = R.Rec601709; });
         chk.Children.Add(pre); chk.Children.Add(rec);
         sag.Children.Add(chk);
     }
     private async System.Threading.Tasks.Task OtomatikBeyazDengesiAsync()
     {
-        var ornekAll = _onizleme?.KareOrnekleri(4000);
+        List<(double r, double g, double b)>? ornekAll = _onizleme?.KareOrnekleri(4000);
         if (ornekAll == null || ornekAll.Count == 0)
         {
             _m.HataBildir(Dil.T("ga_kare_yok")); return;
@@ -89,7 +90,7 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
 
     private async System.Threading.Tasks.Task OtomatikGerdirmeAsync()
     {
-        var ornek = _onizleme?.KareOrnekleri(4000);
+        List<(double r, double g, double b)>? ornek = _onizleme?.KareOrnekleri(4000);
         if (ornek == null || ornek.Count == 0)
         {
             _m.HataBildir(Dil.T("ga_kare_yok")); return;
@@ -181,8 +182,9 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         lk.Kutu.Visibility = Visibility.Collapsed;
         // A luma key above 0 hides the whole colour-key group, so only one keying mode can be
         // edited at a time. The filler below repeats this rule so a reload shows the same layout.
-        lk.Degisti += async v => { R.LumaKey = v; lk.Kutu.Visibility = v > 0 ? Visibility.Visible : Visibility.Collapsed; if (grup != null) grup.Visibility = v > 0 ? Visibility.Collapsed : Visibility.Visible; await UygulaAsync(false); };
-        _renkDoldurucular.Add(() => { lk.Deger = R.LumaKey; lk.Kutu.Visibility = R.LumaKey > 0 ? Visibility.Visible : Visibility.Collapsed; if (grup != null) grup.Visibility = R.LumaKey > 0 ? Visibility.Collapsed : Visibility.Visible; });
+        // Luma keying is on only above 0.001; while it is off the slider shows 0, whatever threshold is stored.
+        lk.Degisti += async v => { R.LumaEsik = v; R.LumaAcik = v > 0.001; lk.Kutu.Visibility = R.LumaAcik ? Visibility.Visible : Visibility.Collapsed; if (grup != null) grup.Visibility = R.LumaAcik ? Visibility.Collapsed : Visibility.Visible; await UygulaAsync(false); };
+        _renkDoldurucular.Add(() => { lk.Deger = R.LumaAcik ? R.LumaEsik : 0; lk.Kutu.Visibility = R.LumaAcik ? Visibility.Visible : Visibility.Collapsed; if (grup != null) grup.Visibility = R.LumaAcik ? Visibility.Collapsed : Visibility.Visible; });
         luIc.Children.Add(lk);
         var kfSatir = new StackPanel { Orientation = Orientation.Horizontal };
         kfSatir.Children.Add(new TextBlock { Text = Y("Key/Fill Input"), Width = 150, TextAlignment = TextAlignment.Right, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
@@ -192,32 +194,31 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         kfK.DropDownOpened += (_, __) =>
         {
             // The list is rebuilt each time it opens so that added or removed inputs show up.
-            // Index 0 is always "None", so list positions are one above those in secenek.
+            // Index 0 is always "None", so list positions are one above those in secenek. The
+            // input being edited is left out: it cannot be its own key source.
             kfK.Items.Clear(); secenek.Clear();
             kfK.Items.Add(Dil.T("None"));
             for (int i = 0; i < _m.GirdiSayisi; i++)
             {
                 var g = _m.ListedekiGirdi(i);
-                if (g.KaynakTipi == GirdiTipi.Bos) continue;
+                if (g == _g) continue;
                 kfK.Items.Add(g.Baslik); secenek.Add(g);
             }
             // When no input matches, FindIndex gives -1, which selects "None" at index 0.
-            int idx = secenek.FindIndex(g => CynoBex.Core.Mixer.EmemMotoru.AyniGirdi(HedefGirdi, g));
+            int idx = secenek.FindIndex(g => g.Anahtar == R.KeyFillGirdi);
             kfK.SelectedIndex = idx + 1;
         };
         kfK.SelectionChanged += async (_, __) =>
         {
-            // Index 0 ("None"), or no selection at -1, clears the key/fill source to -1 and clears
-            // its name.
+            // A cleared selection (-1, while the list is rebuilt) changes nothing; index 0 ("None")
+            // clears the key/fill source. The composite is rebuilt with the new source.
+            if (kfK.SelectedIndex < 0) return;
             int i = kfK.SelectedIndex - 1;
-            // The stored Kimlik is used when it is positive. Otherwise the input's position is
-            // looked up through GirdiBul.
-            if (i >= 0 && i < secenek.Count) { R.KeyFillGiris = secenek[i].KaynakTipi == GirdiTipi.Bos ? -1 : (secenek[i].Kimlik > 0 ? secenek[i].Kimlik : _m.GirdiBul(secenek[i])); R.KeyFillGirisIsim = secenek[i].Baslik; }
-            else { R.KeyFillGiris = -1; R.KeyFillGirisIsim = ""; }
-            await UygulaAsync(false);
+            R.KeyFillGirdi = i >= 0 && i < secenek.Count ? secenek[i].Anahtar : Guid.Empty;
+            await UygulaAsync();
         };
         // secenek is empty until the list is first opened, so on a refill this selects "None".
-        _renkDoldurucular.Add(() => { int idx = secenek.FindIndex(g => CynoBex.Core.Mixer.EmemMotoru.AyniGirdi(HedefGirdi, g)); kfK.SelectedIndex = idx + 1; });
+        _renkDoldurucular.Add(() => { int idx = secenek.FindIndex(g => g.Anahtar == R.KeyFillGirdi); kfK.SelectedIndex = idx + 1; });
         kfSatir.Children.Add(kfK);
         luIc.Children.Add(kfSatir);
         p.Children.Add(luGrup);
@@ -228,19 +229,15 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         _renkDoldurucular.Add(() => { acik.IsChecked = R.ChromaAcik; grup.IsEnabled = R.ChromaAcik; AnahtarKutusuBoya(); });
         _anahtarKutusu.MouseLeftButtonUp += (_, __) => PaletAc();
         bPalet.Click += (_, __) => PaletAc();
-        bDamla.Click += async (_, __) =>
+        // The next click on the preview picks the key colour (alpha dropped) and turns chroma on.
+        bDamla.Click += (_, __) => _onizleme?.RenkSec(async c =>
         {
-            // A key-colour source of 0 is changed to 1 before sampling.
-            if (_m.EmemMotoru.CkKaynak == 0) _m.EmemMotoru.CkKaynak = 1;
-            var r = await SorunsuzAsync(() => _m.EmemMotoru.AnahtarRengiAl(R), false);
-            // A null result means sampling failed or gave no colour, so the current key colour
-            // stays as it is.
-            if (r == null) return;
-            R.AnahtarRengi = r; RenkDoldur(); AnahtarKutusuBoya(); await UygulaAsync(false);
-        };
+            R.AnahtarRengi = $"#{c.R:X2}{c.G:X2}{c.B:X2}"; R.ChromaAcik = true;
+            RenkDoldur(); AnahtarKutusuBoya(); await UygulaAsync(false);
+        });
     }
 
-    private Button SimgeDugme(string simge, string id, string ipucu)
+    private Button SimgeDugme(string simge, string id, string? ipucu = null)
     {
         var b = new Button { Content = new TextBlock { Text = simge, FontFamily = (System.Windows.Media.FontFamily)FindResource("Simge"), FontSize = 16 }, Width = 32, Height = 32, ToolTip = ipucu, Padding = new Thickness(0) };
         System.Windows.Automation.AutomationProperties.SetAutomationId(b, id);
@@ -270,7 +267,7 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         else if (n == 2) { R.AnahtarRengi = "#0047BB"; R.ChromaGenislik = .35; R.ChromaFiltreAcik = true; R.ChromaFiltre = .5; R.AntiAlias = true; }
         else
         {
-            var ornek = _onizleme?.KenarOrnekleri(2000);
+            List<(double r, double g, double b)>? ornek = _onizleme?.KenarOrnekleri(2000);
             // If there is no preview frame, the method returns before RenkDoldur and Apply. The
             // reset and the ChromaAcik=true above then stay in R but are not yet applied or shown.
             if (ornek == null || ornek.Count == 0) { _m.HataBildir(Dil.T("ga_kare_yok")); return; }

@@ -11,7 +11,7 @@ using System.Windows.Media;
 using CynoBex.Core;
 using CynoBex.Views;
 using static CynoBex.Core.Dil;
-using static CynoBex.Core.Mixer;
+using CynoBex.Core.Mixer;
 namespace CynoBex.Views
 {
     // Girdi yönetimi penceresi (vMix InputSettingsWindow benzeri: soldaki efekt listesi + sağda
@@ -34,17 +34,18 @@ namespace CynoBex.Views
             EfektListeDoldur();
             if (_g.EfektYuvalari.Count > 0)
                 _efektListe.SelectedIndex = Math.Min(idx, _g.EfektYuvalari.Count - 1);
-            // The removed effect is applied at once with reset, so the output drops it without
-            // waiting for another change.
-            await UygulaAsync(reset: true);
+            // The removed effect is applied at once, so the output drops it without waiting for
+            // another change.
+            await UygulaAsync();
         }
 
         // Seçili efektin ayarlarını doldurur.
         private void EfektOzellikDoldur()
         {
-            // Rows are rebuilt from scratch on every call; with no selected effect the panel is
-            // left empty.
+            // Rows of both tabs (properties and crop) are rebuilt from scratch on every call; with
+            // no selected effect they are left empty.
             _efektOzellik.Children.Clear();
+            _efektKirp.Children.Clear();
             var y = SeciliEfekt;
             if (y == null) return;
             void KirpKaydirici(string ad, string id, double vars, bool yatay, Func<double> al, Action<double> ver)
@@ -58,20 +59,20 @@ namespace CynoBex.Views
                     x => Math.Round(x * boy),
                     x => x / boy);
                 kaydirici.Deger = al();
-                kaydirici.Degisti += async v => { ver(v); await UygulaAsync(reset: true); };
+                kaydirici.Degisti += async v => { ver(v); await UygulaAsync(); };
                 _efektKirp.Children.Add(kaydirici);
             }
-            // Mask shows only the four crop edges and the file row, then returns before the
-            // generic slider helpers are used.
-            if (y.EfektAdi == "Mask")
+            // Every slot gets the four crop edges on the crop tab. KirpX1 is capped at KirpX2 - 0.01
+            // so the left edge always stays at least 0.01 of the width (about 19 px at 1920) left
+            // of the right edge; the other three edges keep the same minimum gap.
+            KirpKaydirici("Left:", "maskL", 0, true, () => y.KirpX1, v => y.KirpX1 = Math.Min(v, y.KirpX2 - 0.01));
+            KirpKaydirici("Top:", "maskU", 0, false, () => y.KirpY1, v => y.KirpY1 = Math.Min(v, y.KirpY2 - 0.01));
+            KirpKaydirici("Right:", "maskR", 1, true, () => y.KirpX2, v => y.KirpX2 = Math.Max(v, y.KirpX1 + 0.01));
+            KirpKaydirici("Bottom:", "maskB", 1, false, () => y.KirpY2, v => y.KirpY2 = Math.Max(v, y.KirpY1 + 0.01));
+            // Alpha Mask shows only the mask file row, then returns before the generic slider
+            // helpers are used.
+            if (y.NormalAd == "AlphaMask")
             {
-                // KirpX1 is capped at KirpX2 - 0.01 so the left edge always stays at least 0.01 of
-                // the width (about 19 px at 1920) left of the right edge; the other three edges
-                // keep the same minimum gap.
-                KirpKaydirici("Left:", "maskL", 0, true, () => y.KirpX1, v => y.KirpX1 = Math.Min(v, y.KirpX2 - 0.01));
-                KirpKaydirici("Top:", "maskU", 0, false, () => y.KirpY1, v => y.KirpY1 = Math.Min(v, y.KirpY2 - 0.01));
-                KirpKaydirici("Right:", "maskR", 1, true, () => y.KirpX2, v => y.KirpX2 = Math.Max(v, y.KirpX1 + 0.01));
-                KirpKaydirici("Bottom:", "maskB", 1, false, () => y.KirpY2, v => y.KirpY2 = Math.Max(v, y.KirpY1 + 0.01));
                 DosyaSatir(T("selvabexMaskeFiltre"), "maskPng");
                 return;
             }
@@ -112,13 +113,13 @@ namespace CynoBex.Views
                     ver(vars);
                     kaydirici.Deger = vars;
                     kutu.Text = vars.ToString(bicim, System.Globalization.CultureInfo.InvariantCulture);
-                    await UygulaAsync(reset: true);
+                    await UygulaAsync();
                 });
                 kaydirici.Degisti += async v =>
                 {
                     ver(v);
                     kutu.Text = v.ToString(bicim, System.Globalization.CultureInfo.InvariantCulture);
-                    await UygulaAsync(reset: true);
+                    await UygulaAsync();
                 };
                 kutu.KeyDown += async (_, e) =>
                 {
@@ -134,7 +135,7 @@ namespace CynoBex.Views
                         d = Math.Clamp(d, min, max);
                         ver(d);
                         kaydirici.Deger = d;
-                        await UygulaAsync(reset: true);
+                        await UygulaAsync();
                     }
                 };
                 satir.Children.Add(kaydirici);
@@ -174,14 +175,14 @@ namespace CynoBex.Views
                     var dlg = new Microsoft.Win32.OpenFileDialog
                     {
                         Filter = filtre,
-                        InitialDirectory = Yollar.VideolarKlasoru
+                        InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos)
                     };
                     if (dlg.ShowDialog() == true)
                     {
                         // After a new file is picked the panel is rebuilt so the file name and
                         // tooltip show the new path.
                         y.Dosya = dlg.FileName;
-                        await UygulaAsync(reset: true);
+                        await UygulaAsync();
                         EfektOzellikDoldur();
                     }
                 };
@@ -189,22 +190,18 @@ namespace CynoBex.Views
                 satir.Children.Add(goz);
                 _efektOzellik.Children.Add(satir);
             }
-            switch (y.EfektAdi)
+            // Every other effect has a strength (0..1, reset to the effect's default); the LUT also
+            // takes its .cube file and the shadow its offset and blur (P1..P3).
+            Kaydirici("Strength:", "efGuc", 0, 1, EfektYuvasi.Yeni(y.NormalAd).Guc, () => y.Guc, v => y.Guc = v);
+            switch (y.NormalAd)
             {
-                case "Chroma Key":
-                    {
-                        // Both Chroma Key sliders read and write Guc.
-                        Kaydirici("Guc:", "chromaGuc", 0, 1, 0.5, () => y.Guc, v => y.Guc = v);
-                        Kaydirici("Tolerans:", "chromaHassas", 0.1, 2.5, 0.25, () => y.Guc, v => y.Guc = v);
-                        break;
-                    }
-                case "Refraction":
-                    Kaydirici("Refractive:", "refraction", 1, 2, 1, () => y.P1, v => y.P1 = v);
-                    Kaydirici("Edge Blur:", "kenarBulanikligi", 0, 1, 0, () => y.P2, v => y.P2 = v);
-                    Kaydirici("Backlight:", "arkaAydinlatma", 0, 1, 0, () => y.P3, v => y.P3 = v);
+                case "LUT":
+                    DosyaSatir("LUT (*.cube)|*.cube", "lutDosya");
                     break;
-                case "Mosaic":
-                    Kaydirici("Blur:", "mosaikBulaniklik", 0, 1, 0, () => y.Guc, v => y.Guc = v);
+                case "Shadow":
+                    Kaydirici("X:", "golgeX", -50, 50, 10, () => y.P1, v => y.P1 = v);
+                    Kaydirici("Y:", "golgeY", -50, 50, 10, () => y.P2, v => y.P2 = v);
+                    Kaydirici("Blur:", "golgeBulaniklik", 0, 50, 8, () => y.P3, v => y.P3 = v);
                     break;
             }
         }

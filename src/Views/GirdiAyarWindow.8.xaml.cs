@@ -2,26 +2,11 @@ using System;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 
 namespace CynoBex.Views;
 
 public partial class GirdiAyarWindow : Window
 {
-
-    private async void Gozat()
-    {
-        var dlg = new OpenFileDialog { Filter = filtre };
-        if (dlg.ShowDialog(cvo) is true)
-        {
-            y.Dosya = dlg.FileName;
-            yol.Text = System.IO.Path.GetFileName(dlg.FileName);
-            yol.ToolTip = dlg.FileName;
-            // Applied right after the path is stored, so the new file takes effect without waiting
-            // for the dialog to close.
-            await cvo.UygulaAsync(true);
-        }
-    }
 
     /// <summary>
     /// Returns a handler that removes the given subscription from the input list, so the dialog

@@ -49,7 +49,7 @@ public partial class GirdiAyarWindow : Window
                  { ("Lift", () => R.CcLift, 0, 0.5), ("Gamma", () => R.CcGamma, 0, 0.5),
                    ("Gain", () => R.CcGain, 1, 0.5) })
         {
-            var a = new TeknikAlan(this, ad, dizi, notr, olcek);
+            var a = new TeknikAlan(this, dizi, notr, olcek);
             // Sıra: başlık → tekerlek+çubuk → R/G/B kutuları.
             var alan = new StackPanel { Margin = new Thickness(12, 0, 12, 0) };
             // Başlık: Reset sağa yaslanır, ad ortalanır
@@ -123,8 +123,8 @@ public partial class GirdiAyarWindow : Window
 
         // Hue / Sat + Basic Auto Correct
         var alt = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(20, 14, 0, 0) };
-        Kaydirici("Hue", RenkKoru, HueYaz);
-        Kaydirici("Sat", SatKoru, SatYaz);
+        Kaydirici(alt, "Hue", () => R.CcHue, v => R.CcHue = v);
+        Kaydirici(alt, "Sat", () => R.CcSaturation, v => R.CcSaturation = v);
         var oto = Dugme(Y("Basic Auto Correct"), "ccOto", 0, 26);
         oto.MinWidth = 134;
         oto.Margin = new Thickness(8, 0, 0, 0);
@@ -133,11 +133,19 @@ public partial class GirdiAyarWindow : Window
         alt.Children.Add(oto);
         s.Children.Add(alt);
 
-        // Added after the three wheel fillers, so the panel-wide filler runs last.
-        _renkDoldurucular.Add(RenkDoldur);
+        // Added after the three wheel fillers, so the panel-wide filler runs last: ON state, the
+        // display label (wheels or bars), and each wheel area shown in that display.
+        _renkDoldurucular.Add(() =>
+        {
+            on.IsChecked = R.CcAcik;
+            on.Content = Y(R.CcAcik ? "ON" : "OFF");
+            gorunum.Content = Y("Display") + ": " + Y(R.CcCubuk ? "Colour Bars" : "Colour Wheels");
+            foreach (var t in tekerlekler) t();
+        });
         // Toggling ON applies the colour state to the live signal right away.
-        Degisince(on, UygulaAsync);
-        gorunum.Click += (_, __) => GorunumMenusu(gorunum);
+        Degisince(on, () => { R.CcAcik = on.IsChecked == true; on.Content = Y(R.CcAcik ? "ON" : "OFF"); return UygulaAsync(false); });
+        // The display button switches between colour wheels and R/G/B bars; nothing is sent.
+        gorunum.Click += (_, __) => { R.CcCubuk = !R.CcCubuk; RenkDoldur(); };
         hazir.Click += (_, __) => HazirMenusu(hazir);
     }
 
@@ -197,7 +205,7 @@ public partial class GirdiAyarWindow : Window
         _efektListe.ItemContainerStyle = EfektSatirStili();
         // Changing the selection refreshes both the properties tab and the crop tab, so neither
         // shows a different slot's fields.
-        _efektListe.SelectionChanged += (_, __) => { EfektOzellikDoldur(); EfektKirpDoldur(); };
+        _efektListe.SelectionChanged += (_, __) => EfektOzellikDoldur();
         izgara.Children.Add(_efektListe);
 
         var sagButonlar = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
@@ -218,7 +226,7 @@ public partial class GirdiAyarWindow : Window
         var eksi = SimgeDugmeKoyu("\uE738", "efSil");
         eksi.Margin = new Thickness(2, 0, 0, 0);
         arti.Click += (_, __) => EfektMenusu();
-        eksi.Click += (_, __) => EfektCikar();
+        eksi.Click += async (_, __) => await EfektSilAsync();
         altButonlar.Children.Add(arti);
         altButonlar.Children.Add(eksi);
         Grid.SetRow(altButonlar, 1);

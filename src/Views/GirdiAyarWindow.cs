@@ -136,9 +136,9 @@ namespace CynoBex.Views
 
             System.Action eylem = () =>
             {
-                // Nothing is changed once the input has stopped, or when there is no event or
+                // Nothing is changed once the input has been removed, or when there is no event or
                 // function to save.
-                if (_g.Durdu || olay.SelectedItem == null || fonk.Text == "") return;
+                if (!_m.Girdiler.Contains(_g) || olay.SelectedItem == null || fonk.Text == "") return;
                 // When a row is selected and still in range, that existing trigger is edited in
                 // place. Otherwise a new one is built, and it is only added to the list when
                 // nothing is selected.
@@ -174,7 +174,6 @@ namespace CynoBex.Views
                 // clamps to Mix 1.
                 t.Mix = Math.Max(1, mix.SelectedIndex + 1);
                 if (_tetikListe.SelectedIndex < 0) _g.Tetikleyiciler.Add(t);
-                _g.Guncelle(false);
                 TetikYenile();
             };
             // Clearing the selection first forces "Add" to append a new trigger instead of
@@ -183,16 +182,15 @@ namespace CynoBex.Views
             duzenle.Click += (_, _) => eylem();
             sil.Click += (_, _) =>
             {
-                if (_g.Durdu || _tetikListe.SelectedIndex < 0) return;
+                if (!_m.Girdiler.Contains(_g) || _tetikListe.SelectedIndex < 0) return;
                 // The list index equals the trigger index because TetikYenile builds the rows in
                 // the same order as Tetikleyiciler.
                 _g.Tetikleyiciler.RemoveAt(_tetikListe.SelectedIndex);
                 _tetikListe.SelectedIndex = -1;
-                _g.Guncelle(false);
                 TetikYenile();
             };
-            yu.Click += (_, _) => TetikKaydir(-1);
-            asa.Click += (_, _) => TetikKaydir(+1);
+            yu.Click += (_, _) => TetikTasi(-1);
+            asa.Click += (_, _) => TetikTasi(+1);
             _tetikListe.SelectionChanged += (_, _) =>
             {
                 // Guards against the list being out of step with Tetikleyiciler, for example right
@@ -275,13 +273,10 @@ namespace CynoBex.Views
             {
                 // The preset is saved under the name typed in the editable combo, so a blank name
                 // is ignored. Saving under an existing name is left to Kaydet.
-                if (_g.Durdu || string.IsNullOrWhiteSpace(liste.Text)) return;
-                _m.BaslikPresetleri.Kaydet(liste.Text.Trim(), _g.Degerler);
+                if (!_m.Girdiler.Contains(_g) || string.IsNullOrWhiteSpace(liste.Text)) return;
+                _m.BaslikPresetleri.Kaydet(liste.Text.Trim(), _g.Alanlar.ToDictionary(a => a.Ad, a => a.Deger));
                 Yukle();
-                Mesaj(Dil.T("bilgi_baslik_preset_kaydedildi"));
-                // Saving a preset can change the preset shortcuts, so the shortcut table is
-                // refreshed.
-                AyarlarPenceresi.Kisayollari = _m.Ayarlar.PresetKisayollari();
+                _m.BilgiBildir(Dil.T("bilgi_baslik_preset_kaydedildi"));
             };
             // ◀▶ liste gezintisi
             void Kaydir(int d)
@@ -303,15 +298,13 @@ namespace CynoBex.Views
             liste.SelectionChanged += Degistir;
             void Degistir(object s, System.Windows.Controls.SelectionChangedEventArgs e)
             {
-                if (_g.Durdu) return;
+                if (!_m.Girdiler.Contains(_g)) return;
                 // The preset is looked up by the combo's text, not by SelectedItem.
                 BaslikPreset? p = _m.BaslikPresetleri.Al(liste.Text.Trim());
                 if (p == null) return;
-                _g.Baslik.PresetYukle(p);
-                // After loading, the field values are copied back from Degerler so the text boxes
-                // show the preset.
+                // The preset's values are copied into the fields, then sent to the title.
                 foreach (BaslikAlani a in _g.Alanlar)
-                    if (_g.Degerler.TryGetValue(a.Ad, out string? d)) a.Deger = d;
+                    if (p.Degerler.TryGetValue(a.Ad, out string? d)) a.Deger = d;
                 BaslikGuncelle();
             }
             Yukle();
@@ -387,16 +380,25 @@ namespace CynoBex.Views
             p.Children.Add(g);
             // Liste doldurulurken seçim değişimi ayara yazılmaz.
             bool dolduruyor = false;
-            com.DropDownOpened += (_, _) => { dolduruyor = true; ComleriDoldur(GenelPencere!.Com); dolduruyor = false; };
-            com.SelectionChanged += (_, _) => { if (GenelPencere != null && com.Text != "" && !dolduruyor) GenelPencere.Com = com.Text; };
-            no.SelectionChanged += (_, _) => { if (GenelPencere != null && no.SelectedItem != null && !dolduruyor) GenelPencere.TallyNo = (int)no.SelectedItem; };
+            // Item 0 is "None" (no port); the port list is read again each time it opens.
+            void Portlar()
+            {
+                dolduruyor = true;
+                var l = new[] { Y("None") }.Concat(MixerMotoru.SeriPortlar()).ToList();
+                com.ItemsSource = l;
+                com.SelectedIndex = Math.Max(0, l.IndexOf(_g.TallyCom));
+                dolduruyor = false;
+            }
+            com.DropDownOpened += (_, _) => Portlar();
+            com.SelectionChanged += (_, _) => { if (com.SelectedIndex >= 0 && !dolduruyor && !_yukleniyor) _m.ArduinoTallyAyarla(_g, com.SelectedIndex == 0 ? "" : (string)com.SelectedItem, _g.TallyNo); };
+            no.SelectionChanged += (_, _) => { if (no.SelectedItem is int n && !dolduruyor && !_yukleniyor) _m.ArduinoTallyAyarla(_g, _g.TallyCom, n); };
             _renkDoldurucular.Add(() =>
             {
-                com.SelectedItem = GenelPencere!.Com;
+                Portlar();
                 // Tally number 1..64 maps to a 0-based index and is clamped, so out-of-range
                 // stored values still select a valid item.
-                no.SelectedIndex = Math.Min(Math.Max(GenelPencere.TallyNo - 1, 0), no.Items.Count - 1);
-                int durumu = _m.TallyDurumu(Kimlik);
+                no.SelectedIndex = Math.Min(Math.Max(_g.TallyNo - 1, 0), no.Items.Count - 1);
+                int durumu = _g.Programda ? 2 : _g.Onizlemede ? 1 : 0;
                 // Status 1 shows preview, 2 shows program, and any other value shows off.
                 durum.Text = durumu == 1 ? Dil.T("tally_preview") : durumu == 2 ? Dil.T("tally_program") : Dil.T("tally_off");
             });

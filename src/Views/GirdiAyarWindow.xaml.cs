@@ -48,19 +48,19 @@ public partial class GirdiAyarWindow : Window
         {
             var ck = new VKaydirici(ad, min, max, varsayilan, bicim, true,
                 (Brush)Application.Current.Resources["Text1"], true, 100, 240, yol, null, null);
-            // Refilling sets GosterilenDeger, which raises Degisti. The _konumYukleniyor check
-            // keeps a refill from writing the value back and re-applying it.
-            ck.Degisti += v => { if (!_konumYukleniyor) { yaz(v); _ = UygulaAsync(); } };
+            // The _konumYukleniyor check keeps a refill from writing the value back and
+            // re-applying it.
+            ck.Degisti += v => { if (!_konumYukleniyor) { yaz(v); _ = KonumUygulaAsync(); } };
             _konumDoldurucular.Add(() =>
             {
                 // The cast assumes the slider is a Panel whose first child is its label TextBlock.
                 // The label weight follows the kalinla flag.
-                ck.GosterilenDeger = al(); ck.KalinYap(kalinla);
+                ck.Deger = al();
                 ((TextBlock)((Panel)ck).Children[0]).FontWeight = kalinla ? FontWeights.Bold : FontWeights.Normal;
             });
             sol.Children.Add(ck);
         }
-        Kaydirici(Y("Zoom:"), 0, 2, 1.0, "kmZoom", true, () => KonumHedefi.Zoom, v => KonumHedefi.Zoom = v, "0.###");
+        Kaydirici(Y("Zoom:"), 0, 2, 1.0, "kmZoom", true, () => KonumHedefi.ZoomX, v => KonumHedefi.Zoom = v, "0.###");
         Kaydirici(Y("Zoom X:"), 0, 2, 1.0, "kmZoomX", false, () => KonumHedefi.ZoomX, v => KonumHedefi.ZoomX = v, "0.###");
         Kaydirici(Y("Zoom Y:"), 0, 2, 1.0, "kmZoomY", false, () => KonumHedefi.ZoomY, v => KonumHedefi.ZoomY = v, "0.###");
         sol.Children.Add(new Border { Height = 6 });
@@ -71,8 +71,8 @@ public partial class GirdiAyarWindow : Window
         var donmeSatir = new Grid();
         _donmeK = new VKaydirici(Y("Rotate:"), -180, 180, 0, "0.#", true,
             (Brush)Application.Current.Resources["Text1"], true, 100, 240, "kmDonme", null, null);
-        _donmeK.Degisti += v => { if (!_konumYukleniyor) { DonmeYaz(v); _ = UygulaAsync(); } };
-        _konumDoldurucular.Add(() => { _donmeK.GosterilenDeger = DonmeOku(); _donmeK.KalinYap(true); });
+        _donmeK.Degisti += v => { if (!_konumYukleniyor) { DonmeYaz(v); _ = KonumUygulaAsync(); } };
+        _konumDoldurucular.Add(() => _donmeK.Deger = DonmeOku());
         ((TextBlock)((Panel)_donmeK).Children[0]).Margin = new Thickness(0, 0, 46, 4);
         _eksenDugme = Dugme(Y("Z"), "kmEksen", 31, 29);
         _eksenDugme.HorizontalAlignment = HorizontalAlignment.Left;
@@ -85,7 +85,7 @@ public partial class GirdiAyarWindow : Window
             _eksen = _eksen == "Z" ? "X" : _eksen == "X" ? "Y" : "Z";
             _eksenDugme.Content = _eksen;
             // eksen değişince çubuğu yeni değere oturt
-            _konumYukleniyor = true; _donmeK.GosterilenDeger = DonmeOku(); _konumYukleniyor = false;
+            _donmeK.Deger = DonmeOku();
         };
         donmeSatir.Children.Add(_donmeK); donmeSatir.Children.Add(_eksenDugme);
         sol.Children.Add(donmeSatir);
@@ -106,22 +106,22 @@ public partial class GirdiAyarWindow : Window
         };
         donBtn.SetValue(AutomationProperties.AutomationIdProperty, "km90");
         // Adds 90 to whichever axis is selected, then refills so the slider shows the new angle.
-        donBtn.Click += (_, _) => { DonmeYaz(DonmeOku() + 90); _ = UygulaAsync(); KonumDoldur(); };
+        donBtn.Click += (_, _) => { DonmeYaz(DonmeOku() + 90); _ = KonumUygulaAsync(); KonumDoldur(); };
         sol.Children.Add(donBtn);
 
         // Kesme (Crop)
         var kirpAcik = Kutucuk(Y("Cropping"), "kmKirpAcik");
         kirpAcik.VerticalAlignment = VerticalAlignment.Top;
         kirpAcik.Margin = new Thickness(0, 8, 0, 0);
-        // Ticking Cropping creates a full-frame crop if none exists. The crop setters below
-        // dereference Kirp with ! and depend on it already being there.
-        Degisince(kirpAcik, () => { KonumHedefi.Kirp ??= new[] { 0d, 0d, 1d, 1d }; return Task.CompletedTask; });
+        // Cropping is switched per layer; the crop sliders work only while it is on.
+        Degisince(kirpAcik, () => { KonumHedefi.KirpAcik = kirpAcik.IsChecked == true; KonumDoldur(); return KonumUygulaAsync(); });
         var kirp = new StackPanel();
-        // The getters fall back to the full-frame edges 0,0,1,1 when there is no crop.
-        Kucuk(kirp, Y("Crop X1:"), "kmKirpX1", 0, true, () => KonumHedefi.Kirp?[0] ?? 0, v => KonumHedefi.Kirp![0] = v);
-        Kucuk(kirp, Y("Crop Y1:"), "kmKirpY1", 0, false, () => KonumHedefi.Kirp?[1] ?? 0, v => KonumHedefi.Kirp![1] = v);
-        Kucuk(kirp, Y("Crop X2:"), "kmKirpX2", 1, true, () => KonumHedefi.Kirp?[2] ?? 1, v => KonumHedefi.Kirp![2] = v);
-        Kucuk(kirp, Y("Crop Y2:"), "kmKirpY2", 1, false, () => KonumHedefi.Kirp?[3] ?? 1, v => KonumHedefi.Kirp![3] = v);
+        // Each edge stays at least 0.001 inside its opposite edge, so left stays below right and
+        // top below bottom.
+        Kucuk(kirp, Y("Crop X1:"), "kmKirpX1", 0, true, () => KonumHedefi.KirpX1, v => KonumHedefi.KirpX1 = Math.Min(v, KonumHedefi.KirpX2 - 0.001));
+        Kucuk(kirp, Y("Crop Y1:"), "kmKirpY1", 0, false, () => KonumHedefi.KirpY1, v => KonumHedefi.KirpY1 = Math.Min(v, KonumHedefi.KirpY2 - 0.001));
+        Kucuk(kirp, Y("Crop X2:"), "kmKirpX2", 1, true, () => KonumHedefi.KirpX2, v => KonumHedefi.KirpX2 = Math.Max(v, KonumHedefi.KirpX1 + 0.001));
+        Kucuk(kirp, Y("Crop Y2:"), "kmKirpY2", 1, false, () => KonumHedefi.KirpY2, v => KonumHedefi.KirpY2 = Math.Max(v, KonumHedefi.KirpY1 + 0.001));
         var kisaltmali = new Grid();
         kisaltmali.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
         kisaltmali.ColumnDefinitions.Add(new ColumnDefinition());
@@ -162,64 +162,69 @@ public partial class GirdiAyarWindow : Window
         var lr = Etiket(Y("Radius:")); lr.Margin = new Thickness(18, 0, 6, 0);
         kenar.Children.Add(lr); kenar.Children.Add(yari);
         sag.Children.Add(kenar);
+        // Writes the border controls to the target; thickness and radius are free numbers 0–200,
+        // text that does not parse leaves its value unchanged. Turning the border on with no
+        // width sets it to 4, so the border can be seen.
+        async Task PKenarYazAsync()
+        {
+            KonumHedefi.Kenarlik = kAcik.IsChecked == true;
+            if (double.TryParse(kalin.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var k))
+                KonumHedefi.KenarlikKalinlik = Math.Clamp(k, 0, 200);
+            if (double.TryParse(yari.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y))
+                KonumHedefi.KenarlikYaricap = Math.Clamp(y, 0, 200);
+            if (KonumHedefi.Kenarlik && KonumHedefi.KenarlikKalinlik <= 0) KonumHedefi.KenarlikKalinlik = 4;
+            await KonumUygulaAsync();
+        }
         // The border write is awaited before the redraw, so the redraw sees the new border.
-        Degisince(kAcik, async () => { await PKenarYazAsync(); HerseyiGoster(); });
+        Degisince(kAcik, async () => { await PKenarYazAsync(); KonumDoldur(); });
         // Thickness and radius are committed on Enter or when focus leaves the box.
         kalin.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = PKenarYazAsync(); };
         kalin.LostKeyboardFocus += (_, _) => _ = PKenarYazAsync();
         yari.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = PKenarYazAsync(); };
         yari.LostKeyboardFocus += (_, _) => _ = PKenarYazAsync();
 
-        renk.MouseLeftButtonUp += (_, _) =>
+        renk.MouseLeftButtonUp += async (_, _) =>
         {
-            // Uses white when the border array holds fewer than seven values.
-            var r = KonumHedefi.Kenarlik?.Length >= 7 ? (Renk)KonumHedefi.Kenarlik[6] : Renkler.Beyaz;
-            if (BaseRenk((Window)GetWindow(this), r, out Renk yeni)) { _ = PKenarYazAsync(); HerseyiGoster(); }
+            if (RenkSeciciWindow.Sec(this, KonumHedefi.KenarlikRengi) is not { } yeni) return;
+            KonumHedefi.KenarlikRengi = yeni;
+            await PKenarYazAsync(); KonumDoldur();
         };
+        // The main position (layer 0) has no crop switch, its crop always applies, and it has no
+        // border; layers show both.
+        void KenarDoldur()
+        {
+            bool katman = _konumKatman > 0;
+            kirpAcik.Visibility = katman ? Visibility.Visible : Visibility.Hidden;
+            kirpAcik.IsChecked = KonumHedefi.KirpAcik;
+            kirp.IsEnabled = !katman || KonumHedefi.KirpAcik;
+            kenar.Visibility = katman ? Visibility.Visible : Visibility.Collapsed;
+            kAcik.IsChecked = KonumHedefi.Kenarlik;
+            foreach (UIElement x in new UIElement[] { renk, kalin, yari }) x.IsEnabled = KonumHedefi.Kenarlik;
+            // A colour string that cannot be parsed shows a white swatch instead of throwing.
+            try { renk.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(KonumHedefi.KenarlikRengi)); }
+            catch { renk.Background = Brushes.White; }
+            kalin.Text = KonumHedefi.KenarlikKalinlik.ToString("0");
+            yari.Text = KonumHedefi.KenarlikYaricap.ToString("0");
+        }
 
         var sifirla = Dugme(Y("Reset All"), "kmResetAll", 160, 32);
         sifirla.HorizontalAlignment = HorizontalAlignment.Right;
         sifirla.Margin = new Thickness(0, 12, 6, 0);
         // Order matters: reset the values, push them to the mixer, then refill the controls from
         // the reset target.
-        sifirla.Click += async (_, _) => { KonumHedefi.Sifirla(); await UygulaAsync(); KonumDoldur(); };
+        sifirla.Click += async (_, _) => { KonumHedefi.KonumSifirla(); await KonumUygulaAsync(); KonumDoldur(); };
         sag.Children.Add(sifirla);
         _konumDoldurucular.Add(KenarDoldur);
-        _konumHedef.SelectionChanged += (_, _) => KonumDoldur();
-        kopyalaBtn.Click += (_, _) =>
-        {
-            // Only the Z rotation is copied. X and Y rotation stay as they are on paste. A missing
-            // crop is stored as 0,0,1,1, a missing thickness as 0 and a missing colour as white.
-            _konumKopya = new[] {
-                                KonumHedefi.Zoom, KonumHedefi.ZoomX, KonumHedefi.ZoomY, KonumHedefi.PanX, KonumHedefi.PanY, KonumHedefi.Dondurme,
-                                KonumHedefi.Kirp?[0] ?? 0, KonumHedefi.Kirp?[1] ?? 0, KonumHedefi.Kirp?[2] ?? 1, KonumHedefi.Kirp?[3] ?? 1,
-                                KonumHedefi.Kenarlik?.Length >= 6 ? (double)KonumHedefi.Kenarlik[5] : 0,
-                                KonumHedefi.Kenarlik?.Length >= 7 ? (double)KonumHedefi.Kenarlik[6] : Renkler.Beyaz
-                            };
-            _konumBlok = null;
-        };
+        _konumHedef.SelectionChanged += (_, _) => { _konumKatman = Math.Max(0, _konumHedef.SelectedIndex); KonumDoldur(); };
+        // Copy keeps a copy of position, crop and border, so later edits do not change what gets
+        // pasted; paste before any copy does nothing.
+        kopyalaBtn.Click += (_, _) => _konumPanosu = KonumHedefi.Kopya();
         yapistirBtn.Click += async (_, _) =>
         {
-            // Paste does nothing until Copy has filled _konumKopya. Copy always stores twelve
-            // values: zoom, zoom X, zoom Y, pan X, pan Y, Z rotation, the four crop edges, then
-            // border thickness and colour.
-            if (_konumKopya is not double[] s || _konumKopya.Length < 10) return;
-            KonumHedefi.Zoom = s[0]; KonumHedefi.ZoomX = s[1]; KonumHedefi.ZoomY = s[2];
-            KonumHedefi.PanX = s[3]; KonumHedefi.PanY = s[4]; KonumHedefi.Dondurme = s[5];
-            // Crop is restored only if some edge differs from the full frame 0,0,1,1 by more than
-            // 1e-6. Otherwise it is set to null, so a full-frame copy turns cropping off instead
-            // of storing a no-op crop.
-            KonumHedefi.Kirp = Math.Abs(s[6]) > 1e-6 || Math.Abs(s[7]) > 1e-6
-                          || Math.Abs(s[8] - 1) > 1e-6 || Math.Abs(s[9] - 1) > 1e-6
-                ? new[] { s[6], s[7], s[8], s[9] } : null;
-            // The colour travels through the copy buffer as a double, so it is cast back to int
-            // before decoding.
-            var kRenk = Renk.Coz((int)s[11]);
-            // A border is rebuilt only if the thickness is positive or the colour has a non-zero
-            // alpha. Otherwise it is cleared.
-            KonumHedefi.Kenarlik = s[10] > 0 || kRenk.A > 0 ? new[] { 0.0, 0, 1, 1, s[10], (double)kRenk.BirBir() } : null;
-            await UygulaAsync();
+            if (_konumPanosu is null) return;
+            KonumHedefi.KonumAl(_konumPanosu);
             KonumDoldur();
+            await KonumUygulaAsync();
         };
     }
 
@@ -294,48 +299,13 @@ public partial class GirdiAyarWindow : Window
             edit.SetValue(AutomationProperties.AutomationIdProperty, $"ktEdit{n + 1}");
             row.Children.Add(acik); row.Children.Add(gir); row.Children.Add(edit);
             sol.Children.Add(row);
-            // secenek mirrors the combo items shifted by one, because item 0 is "none". While dol
-            // is true, refills do not trigger SelectionChanged.
-            var secenek = new List<Girdi>(); bool dol = false;
-            _katmanDoldurucular.Add(() =>
-            {
-                dol = true; secenek.Clear();
-                gir.Items.Clear(); gir.Items.Add(Dil.T("Yok"));
-                foreach (var c in _g.Bagli) { gir.Items.Add(c.Girdi.Ad); secenek.Add(c.Girdi); }
-                var k = _m.Katmanlar[i];
-                // The source is selected only if it is still among the bound sources. Its item
-                // index is its position in secenek plus one.
-                if (k.Girdi is not null && _g.Bagli.Any(c => c.Girdi == k.Girdi) && _g.Bagli.First(c => c.Girdi == k.Girdi) is Girdi x)
-                { gir.SelectedIndex = 1 + secenek.IndexOf(x); edit.IsEnabled = false; }
-                else gir.SelectedIndex = 0;
-                acik.IsChecked = k.Acik; dol = false;
-            });
-            // A selection of -1 is turned into 0 so that the dropdown opens on "none".
-            gir.DropDownOpened += (_, _) => gir.SelectedIndex = Math.Max(0, gir.SelectedIndex); // seçili satır göstermesin
-            gir.SelectionChanged += (_, _) =>
-            {
-                if (dol) return;
-                var k = _m.Katmanlar[i];
-                // The layer's previous source is removed from the bound list before the new one is
-                // assigned.
-                if (k.Girdi is not null) _g.BagliCikar(k.Girdi);
-                k.Girdi = gir.SelectedIndex > 0 ? secenek[gir.SelectedIndex - 1] : null;
-                // Yeni katmanın zoom/pan değerleri general sekmesindeki aktif slider'larla
-                // aynı olsun; yoksa kaymalar karışıyor (ref tek Slider, katmanlar ondan okuyor).
-                if (k.Girdi is not null)
-                {
-                    k.Gorunum.Zoom = _m.Gorunum.Zoom;
-                    k.Gorunum.ZoomX = _m.Gorunum.ZoomX;
-                    k.Gorunum.ZoomY = _m.Gorunum.ZoomY;
-                    k.Gorunum.PanX = _m.Gorunum.PanX;
-                    k.Gorunum.PanY = _m.Gorunum.PanY;
-                }
-                // Edit is enabled only for a source that is neither Renkli nor has an Uygulama.
-                // "None" also leaves it enabled.
-                edit.IsEnabled = !(k.Girdi?.Renkli ?? false) && k.Girdi?.Uygulama is null; _ = UygulaAsync();
-            };
-            Degisince(acik, () => { _m.Katmanlar[i].Acik = acik.IsChecked == true; return Task.CompletedTask; });
-            edit.Click += (_, _) => { var k = _m.Katmanlar[i]; if (k.Girdi is not null) GirdiAyarWindow.Ac(_m, k.Girdi); };
+            var satir = new KatmanSatiri { n = i + 1, gir = gir, acik = acik, sahip = this };
+            _katmanDoldurucular.Add(satir.Doldur);
+            // The source list is read again each time it opens, so added inputs show up.
+            gir.DropDownOpened += satir.DoldurOlayi;
+            gir.SelectionChanged += satir.SecimDegisti;
+            Degisince(acik, satir.AcikDegistiAsync);
+            edit.Click += satir.DuzenleClick;
         }
         // Galeri: katman düzenleri
         var sag = new Grid { Margin = new Thickness(6, 4, 8, 0) };
@@ -367,40 +337,12 @@ public partial class GirdiAyarWindow : Window
         var exp = Btn(Y("Export"), "ktExport", Dock.Left);
         var rem = Btn(Y("Remove"), "ktRemove", Dock.Right); rem.Width = 125;
         var add = Btn(Y("Add"), "ktAdd", Dock.Right); add.Width = 125;
-        add.Click += async (_, _) =>
-        {
-            // The first layer with no source. It is -1 when all ten are filled, and then nothing
-            // is added.
-            int hedef = _m.Katmanlar.Select((k, i) => (k, i)).Where(x => x.k.Girdi is null).Select(x => x.i).DefaultIfEmpty(-1).First();
-            if (hedef < 0) return;
-            // Picks the first bound source not already on any layer. If every source is placed,
-            // only the apply runs.
-            if (_g.Bagli.FirstOrDefault(c => !_m.Katmanlar.Any(k => k.Girdi == c.Girdi)) is Girdi yeni)
-            {
-                // Görünüm her zaman o anki zoom/pan/rotation değerlerinden başlasın
-                // (DonmeYaz gibi — UI'deki değer değil, canlı katman değeri)
-                yeni.Gorunum.Zoom = _m.Gorunum.Zoom;
-                yeni.Gorunum.ZoomX = _m.Gorunum.ZoomX;
-                yeni.Gorunum.ZoomY = _m.Gorunum.ZoomY;
-                yeni.Gorunum.PanX = _m.Gorunum.PanX;
-                yeni.Gorunum.PanY = _m.Gorunum.PanY;
-                yeni.Gorunum.Dondurme = _m.Gorunum.Dondurme;
-                yeni.Gorunum.DondurmeX = _m.Gorunum.DondurmeX;
-                yeni.Gorunum.DondurmeY = _m.Gorunum.DondurmeY;
-                _m.Katmanlar[hedef].Girdi = yeni;
-            _m.Katmanlar[hedef].Acik = true;
-                // The selected layout is updated only if it has a position slot for this layer
-                // index.
-                if (_seciliDuzen is not null && hedef < _seciliDuzen.Konumlar.Count)
-                    _seciliDuzen.Konumlar[hedef] = _m.Katmanlar[hedef].Gorunum.Kopyala();
-                GaleriDoldur();
-            }
-            await UygulaAsync();
-        };
-        // Removes the sources of every enabled layer, not just one, and then applies.
-        rem.Click += async (_, _) => { foreach (var k in _m.Katmanlar) if (k.Acik && k.Girdi is Girdi g2) _g.BagliCikar(g2); await UygulaAsync(); };
-        exp.Click += (_, _) => DuzenIceyeAktar(false);
-        imp.Click += (_, _) => DuzenIceyeAktar(true);
+        // Add saves the current layer positions as a new layout; Remove deletes the selected
+        // saved layout; Import/Export read and write the saved layouts.
+        add.Click += LaneEkleClick;
+        rem.Click += LaneSilClick;
+        exp.Click += LaneDisaAktarClick;
+        imp.Click += LaneIceAktarClick;
         _katmanDoldurucular.Add(GaleriDoldur);
     }
 

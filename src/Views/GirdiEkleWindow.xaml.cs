@@ -679,7 +679,7 @@ public partial class GirdiEkleWindow : Window
                     // An empty playlist shows a message and keeps the dialog open.
                     if (ogeler.Count == 0) { KoyuMesaj.Goster(this, Dil.T("liste_bos")); return; }
                     bool taramali = ListeTaramali.IsChecked == true;
-                    girdi = await _m.GirdiEkleAsync(GirdiTuru.List, string.Join("|", ogeler), "List", no, ogeler: ogeler,
+                    girdi = await _m.GirdiEkleAsync(GirdiTuru.List, string.Join("|", ogeler), "List", no, liste: ogeler,
                         ekle: y => y.Interlaced = taramali);
                     // Looping is switched on only after the input exists.
                     if (girdi != null && ListeDongu.IsChecked == true) await _m.DonguAsync(girdi, true);

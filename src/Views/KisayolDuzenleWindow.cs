@@ -9,7 +9,7 @@ using System.Windows.Media;
 using CynoBex.Core;
 using CynoBex.Core.Api;
 using CynoBex.Core.Mixer;
-using MW = CynoBex.MainWindow;
+using MW = CynoBex.Views.MainWindow;
 
 namespace CynoBex.Views;
 

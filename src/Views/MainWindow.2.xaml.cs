@@ -179,7 +179,7 @@ public partial class MainWindow : Window
 							await _m.PvwGeciseBaslatAsync();
 							break;
 						case "FTB":
-							await _m.FadeToBlackAsync();
+							await _m.FtbAsync();
 							break;
 						case "AUT":
 							await _m.ODedeGeciseBaslatAsync();
@@ -188,14 +188,14 @@ public partial class MainWindow : Window
 						{
 							if (ad.StartsWith("SCN"))
 							{
-								BtnSablonSave_Click(null, null);
+								PresetKaydet_Click(this, new RoutedEventArgs());
 								break;
 							}
 							if (ad.StartsWith("G:"))
 							{
 								// Skip(1) passes over the first row, so a value of 0 selects the
 								// second row. Values past the end select nothing.
-								FonPanel.Satirlar().Skip(1).ElementAtOrDefault(deger)?.GirdiSec();
+								if (_m.Girdiler.Skip(1).ElementAtOrDefault(deger) is { } secilen) await _m.GirdiSecAsync(secilen);
 								break;
 							}
 							// For the toggle commands below, values under 64 count as a button
@@ -207,19 +207,19 @@ public partial class MainWindow : Window
 							switch (ad)
 							{
 							case "REC":
-								await _m.KayitToggleAsync();
+								await _m.KayitAsync();
 								break;
 							case "STREAM":
-								await _m.YayinToggleAsync();
+								await _m.YayinAsync();
 								break;
 							case "RDMP":
-								if (_oynatList.Oynatiyor)
+								if (_m.Durum.PlayList)
 								{
-									await _oynatList.DurdurAsync();
+									await _m.PlayListBaslatAsync("stop", -1);
 								}
 								else
 								{
-									await _oynatList.BaslatAsync();
+									await _m.PlayListBaslatAsync("start", -1);
 								}
 								break;
 							default:
@@ -241,9 +241,9 @@ public partial class MainWindow : Window
 								else if (ad == "DCUT")
 								{
 									await _m.KesAsync();
-									if (_oynatList.Oynatiyor)
+									if (_m.Durum.PlayList)
 									{
-										await _oynatList.GecAsync(1);
+										await _m.PlayListBaslatAsync("next", -1);
 									}
 									else
 									{
@@ -258,6 +258,7 @@ public partial class MainWindow : Window
 					}
 				});
 			};
+			Midi.Mesaj += Kisayol;
 			_midiBagli = true;
 		}
 		if (_ayarlar.MidiEtkin)
@@ -439,7 +440,7 @@ public partial class MainWindow : Window
 		{
 			// An open project is saved in place. Otherwise the user is asked for a path, and null
 			// means they backed out.
-			string text = (ProjeAcik ? _ayarlar.SonPreset : PresetSec(saving: true));
+			string text = (ProjeAcik ? _ayarlar.SonPreset : PresetSec(kaydet: true));
 			if (text == null)
 			{
 				return false;
@@ -770,7 +771,7 @@ public partial class MainWindow : Window
 			double num4 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
 			double num5 = goruntu.Source?.Height ?? ((FrameworkElement)goruntu).ActualHeight;
 			int y = (int)Math.Round((point.Y - 2.0) * num5 / Math.Max(1.0, num4));
-			_ = _m.FareAsync(g, x, y, "move");
+			_ = _m.TarayiciOlayAsync(g, $"MOUSE MOVE {x} {y} 0 0 {(e.LeftButton == MouseButtonState.Pressed ? 16 : 0)}");
 		};
 		((UIElement)goruntu).PreviewMouseDown += delegate(object s, MouseButtonEventArgs e)
 		{
@@ -786,9 +787,8 @@ public partial class MainWindow : Window
 				double num3 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
 				double num4 = goruntu.Source?.Height ?? ((FrameworkElement)goruntu).ActualHeight;
 				int y = (int)Math.Round((position.Y - 2.0) * num4 / Math.Max(1.0, num3));
-				string button = ((e.ChangedButton == MouseButton.Right) ? "right" : "left");
 				((UIElement)s).CaptureMouse();
-				_ = _m.FareAsync(g, x, y, "down", button);
+				_ = _m.TarayiciOlayAsync(g, $"MOUSE DOWN {x} {y} {TarayiciDugmesi(e.ChangedButton)} {Math.Max(1, e.ClickCount)} 0");
 			}
 		};
 		((UIElement)goruntu).PreviewMouseUp += delegate(object s, MouseButtonEventArgs e)
@@ -800,7 +800,7 @@ public partial class MainWindow : Window
 				((UIElement)s).ReleaseMouseCapture();
 				// Coordinates are 0,0 for release and wheel, so the browser side is expected to
 				// use the last move position.
-				_ = _m.FareAsync(g, 0, 0, "up", (e.ChangedButton == MouseButton.Right) ? "right" : "left");
+				_ = _m.TarayiciOlayAsync(g, $"MOUSE UP 0 0 {TarayiciDugmesi(e.ChangedButton)} 1 0");
 			}
 		};
 		((UIElement)goruntu).PreviewMouseWheel += delegate(object _, MouseWheelEventArgs e)
@@ -809,7 +809,7 @@ public partial class MainWindow : Window
 			if (TarayiciFareVar(g))
 			{
 				e.Handled = true;
-				_ = _m.FareAsync(g, 0, 0, "wheel", "none", e.Delta);
+				_ = _m.TarayiciOlayAsync(g, $"WHEEL 0 0 0 {e.Delta} 0");
 			}
 		};
 	}
@@ -883,8 +883,8 @@ public partial class MainWindow : Window
 		ContextMenu menu = Menu(hedef, PlacementMode.Top);
 		foreach (var item in AyarlarWindow.SekmeListesi)
 		{
-			string tag = item.Kod;
-			string kimlik = item.Kimlik;
+			string tag = item.Anahtar;
+			string kimlik = item.DilAnahtari;
 			menu.Items.Add(Oge(Dil.T(kimlik), delegate
 			{
 				AyarlarAc(tag);

@@ -22,9 +22,8 @@ public partial class MainWindow : Window
         var pencere = new Window { Style = (Style)Application.Current.FindResource("KoyuPencere"), Title = Dil.T("kategori_adlari"), Width = 520, Height = 560, FontSize = 13,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, ShowInTaskbar = false, ResizeMode = ResizeMode.CanResizeWithGrip };
         AutomationProperties.SetAutomationId(pencere, "kategoriAdlari");
-        // Editing starts from the names for every built-in colour slot, which Kategoriler.Ad
-        // supplies.
-        var adlar = Enumerable.Range(0, Kategoriler.Renkler.Length).Select(n => Kategoriler.Ad(n)).ToList();
+        // Editing starts from the saved names for every colour slot; a slot with none starts empty.
+        var adlar = Enumerable.Range(0, Kategoriler.Renkler.Length).Select(n => n < _ayarlar.KategoriAdlari.Count ? _ayarlar.KategoriAdlari[n] ?? "" : "").ToList();
         // Edited on a copy; settings change only when OK is pressed, so Cancel discards every
         // change.
         var ekRenk = _ayarlar.EkKategoriRenkleri.ToList();   // #RRGGBB, boş = yerleşik renk
@@ -42,7 +41,7 @@ public partial class MainWindow : Window
                 int n = k;
                 // The modulo keeps added categories beyond the built-in palette cycling through
                 // its colours; with five built-ins, category 6 gets colour 0.
-                var yerleşik = Kategoriler.Renkler[n % Kategoriler.Renkler.Length];
+                var yerleşik = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(Kategoriler.Renkler[n % Kategoriler.Renkler.Length]);
                 var hex = n < ekRenk.Count ? ekRenk[n] : "";
                 // A custom colour counts only as exactly "#" plus six characters; anything else,
                 // including "", falls back to the built-in colour.
@@ -157,29 +156,18 @@ public partial class MainWindow : Window
             // longer than the name list; "" in any slot means the built-in colour.
             while (ekRenk.Count > temiz.Count)
                 ekRenk.RemoveAt(ekRenk.Count - 1);
-            // Media inputs pointing at a category sub-grid are captured by key, title and grid
-            // number before the names are saved, so they can be relinked by title afterwards.
-            var yedek = new List<Girdi>();
-            foreach (var g in _m.Girdiler)
-                if (g.Tur == GirdiTuru.Media && g.AltIzgara is not (null or (<= 0 or > Kategoriler.Adet)))
-                    yedek.Add(new Girdi { Anahtar = g.Anahtar,
-                        Baslik = g.AltIzgara is <= 8 ? MixerMotoru.KaynakBasligi(g.Kaynak) : _m.Girdiler.FirstOrDefault(x => x.Numara == g.Kaynak)?.Baslik ?? "",
-                        AltIzgara = g.AltIzgara!.Value });
-            // Padding back up to Kategoriler.Adet with default names, so the saved list is never
-            // shorter than the fixed category count even after deletes.
-            while (temiz.Count < Kategoriler.Adet)
-                temiz.Add(Kategoriler.Ad(temiz.Count));
-            _ayarlar.IzgaraAdlari.Clear();
-            _ayarlar.IzgaraAdlari.AddRange(temiz);
+            // Padding back up to the built-in category count with empty (default) names, so the
+            // saved list is never shorter than the fixed category count even after deletes.
+            while (temiz.Count < Kategoriler.Temel.Length)
+                temiz.Add("");
+            _ayarlar.KategoriAdlari.Clear();
+            _ayarlar.KategoriAdlari.AddRange(temiz);
             _ayarlar.EkKategoriRenkleri.Clear();
             _ayarlar.EkKategoriRenkleri.AddRange(ekRenk);
             _ayarlar.Kaydet();
             // Any open settings window is closed first so it does not keep showing the old
             // category names.
             TekPencere.Kapat<AyarlarWindow>();
-            // Relinking runs only after the new names are saved, since it works from the titles
-            // captured in yedek.
-            Başliklardan.Kurtar(_m, yedek);
             _model.BuslariYenile();
             pencere.DialogResult = true;
         };
@@ -376,6 +364,8 @@ public partial class MainWindow : Window
             BaslikMenusu(m, g);
         if (g.Tur == GirdiTuru.Mix)
             MixMenusu(m, g);
+        if (g.Tur == GirdiTuru.Telestrator)
+            m.Items.Add(Oge(Dil.T("gt_telestrator"), () => TekPencere.Goster("cizim:" + g.Anahtar, () => new CizimWindow(_m, g, () => GirdiAyarAc(g)) { Owner = this })));
         // The menu is not shown when it has no enabled items, such as for input types with no
         // image options.
         if (m.Items.OfType<MenuItem>().All(x => !x.IsEnabled))
@@ -396,7 +386,7 @@ public partial class MainWindow : Window
                 Filter = "PNG|*.png|JPEG|*.jpg|BMP|*.bmp",
                 FileName = $"{Path.GetFileNameWithoutExtension(g.Baslik)}-{DateTime.Now:yyyyMMdd-HHmmss}.png"
             };
-            if (dlg.ShowDialog(this) == true && await _m.GoruntuAlAsync(dlg.FileName, g) is { } kaydedilen)
+            if (dlg.ShowDialog(this) == true && await _m.GoruntuYakalaAsync(g, dlg.FileName) is { } kaydedilen)
                 DurumMesaj.Text = Dil.T("bilgi_goruntu") + " " + kaydedilen;
         }));
         var tasi = new MenuItem { Header = Dil.T("girdi_tasi") };
@@ -483,7 +473,7 @@ public partial class MainWindow : Window
         m.Items.Add(Oge(Dil.T("tarayici_dogrudan"), async () =>
         {
             DurumMesaj.Text = Dil.T("tarayici_dogrudan") + "…";
-            var (tamam, hata) = await _m.VideoyuDogrudanAlAsync(g);
+            var (tamam, hata) = await _m.GirdiEkleYtHlsAsync(g);
             // On success the status names the new input; otherwise it shows the returned error.
             DurumMesaj.Text = tamam != null ? Dil.T("tarayici_dogrudan_tamam", tamam.Numara, tamam.Baslik) : "⚠ " + hata;
         }));

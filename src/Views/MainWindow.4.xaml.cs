@@ -49,6 +49,7 @@ public partial class MainWindow : Window
             alt.Items.Add(Oge($"{other.Numara}  {other.Baslik}", async () => await _m.MixGecisAsync(g, hedef, "Cut")));
         }
         m.Items.Add(alt);
+        m.Items.Add(Oge(CynoBex.Core.Dil.T("gt_mix"), () => TekPencere.Goster("mix:" + g.Anahtar, () => new MixWindow(_m, g) { Owner = this })));
     }
 
     // ---- Kart hız denetimi ----
@@ -88,7 +89,7 @@ public partial class MainWindow : Window
             TekPencere.Goster("ses:" + g.Anahtar, () => new SesAyarWindow(_m, g) { Owner = this });
     }
 
-    async void SeritSolo_Click(object sender, RoutedEventArgs e) { if (G(sender) is { } g) await _m.SoloAsync(g); }
+    async void SeritSolo_Click(object sender, RoutedEventArgs e) { if (G(sender) is { } g) await _m.SoloAsync(g, null); }
 
     void SeritOto_Click(object sender, RoutedEventArgs e)
     {
@@ -128,26 +129,18 @@ public partial class MainWindow : Window
         {
             var b = new Button { Content = h.ToString(), Width = 20, Height = 18, Margin = new Thickness(0, 0, 1, 1), Style = (Style)FindResource("DugmeKucuk"), FontWeight = FontWeights.Bold };
             AutomationProperties.SetAutomationId(b, "seritBus" + h);
-            // A bus in the input's enabled list uses Renk, and any other bus uses EtkinRenk. The
-            // background is shown only when Audio or Mute is set, and is cleared otherwise.
+            // A bus the input sends to is lit: green while its audio is on, orange while it is
+            // muted; any other bus keeps the style's background.
             void Boya()
             {
-                byte r = g.EtkinBuslar.Contains(h, StringComparison.Ordinal) ? g.Renk.R : g.EtkinRenk.R;
-                byte gg = g.EtkinBuslar.Contains(h, StringComparison.Ordinal) ? g.Renk.G : g.EtkinRenk.G;
-                byte bb = g.EtkinBuslar.Contains(h, StringComparison.Ordinal) ? g.Renk.B : g.EtkinRenk.B;
-                b.Background = g.Audio || g.Mute ? new SolidColorBrush(Color.FromRgb(r, gg, bb)) : null;
+                b.Background = g.Buslar.Contains(h) ? (Brush)FindResource(g.SesAcik ? "YesilBg" : "Orange") : null;
             }
             Boya();
             boyalar.Add(Boya);
-            b.Click += (_, _) =>
+            b.Click += async (_, _) =>
             {
-                // The strip binding is updated and saved before the bus toggles, then the button
-                // repaints right away without waiting for a property notification.
-                var bag = _m.SeritBagi(g);
-                bag.Girdi = g.Anahtar;
-                bag.Bus = !bag.Bus;
-                _m.SeritBagiKaydet();
-                g.BusCevir(h);
+                // The button repaints right away without waiting for a property notification.
+                await _m.GirdiBusuAsync(g, h.ToString());
                 Boya();
             };
             p.Children.Add(b);
@@ -155,8 +148,7 @@ public partial class MainWindow : Window
         // Girdinin bus ya da renk bilgisi değişince düğmeler yeniden boyanır.
         void Bilgi(object? _, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is nameof(Girdi.EtkinBuslar) or nameof(Girdi.EtkinRenk)
-                or nameof(Girdi.Renk) or nameof(Girdi.Audio) or nameof(Girdi.Mute))
+            if (e.PropertyName is nameof(Girdi.Buslar) or nameof(Girdi.SesAcik))
                 foreach (var boya in boyalar) boya();
         }
         g.PropertyChanged += Bilgi;
@@ -276,7 +268,7 @@ public partial class MainWindow : Window
 
     async void AnlikGoruntu_Click(object sender, RoutedEventArgs e)
     {
-        var dosya = await _m.GoruntuAlAsync();
+        var dosya = await _m.GoruntuYakalaAsync(null, null);
         if (dosya != null) { DurumMesaj.Text = CynoBex.Core.Dil.T("bilgi_goruntu") + " " + dosya; DurumMesaj.ToolTip = dosya; }
     }
 

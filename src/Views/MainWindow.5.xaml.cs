@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     private readonly MidiCikisi _midiCikis = new();
     private readonly Dictionary<string, System.Windows.Controls.TextBlock> _gostergeler = new();
     private readonly Dictionary<System.Windows.Controls.WrapPanel,
-        (Girdi, System.ComponentModel.PropertyChangedEventHandler)> _busAbonelikleri = new();
+        (Girdi Girdi, System.ComponentModel.PropertyChangedEventHandler Olay)> _busAbonelikleri = new();
     private DateTime _sonCpuZaman = DateTime.MinValue;
     private double _gecikenTaban = -1;
     private readonly HashSet<System.Windows.Shapes.Rectangle> _srcResimleri = new();
@@ -41,9 +41,9 @@ public partial class MainWindow : Window
     public MainWindow(Ayarlar ayarlar)
     {
         InitializeComponent();
-        GecisGelismis.SizeChanged += (_, _) => bdc();
-        Tbar.SizeChanged += (_, _) => bdc();
-        Tbar.IsVisibleChanged += (_, _) => bdc();
+        GecisGelismis.SizeChanged += (_, _) => GecisMetreYuksekligiSonraAyarla();
+        Tbar.SizeChanged += (_, _) => GecisMetreYuksekligiSonraAyarla();
+        Tbar.IsVisibleChanged += (_, _) => GecisMetreYuksekligiSonraAyarla();
         _ayarlar = ayarlar;
         _m = new MixerMotoru(ayarlar);
         _model = new AnaModel(_m);
@@ -57,8 +57,8 @@ public partial class MainWindow : Window
             if (e.PropertyName == "Kategori")
                 Dispatcher.Invoke(KategorileriCiz);
         };
-        DilSecim.ItemsSource = Dil.Diller.Select(d => new { d.kod, d.ad }).ToList();
-        DilSecim.SelectedIndex = Array.FindIndex(Dil.Diller, d => d.kod == Dil.Kod);
+        DilSecim.ItemsSource = Dil.Diller.Select(d => new { d.Kod, d.Ad }).ToList();
+        DilSecim.SelectedIndex = Array.FindIndex(Dil.Diller, d => d.Kod == Dil.Kod);
         _m.Hata += m =>
         {
             DurumMesaj.Text = "⚠ " + m;
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             }
         });
         _m.ArayuzIstegi += (istek, g) => Dispatcher.BeginInvoke(() => ArayuzIstegiUygula(istek, g));
-        _ekran = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(100), System.Windows.Threading.DispatcherPriority.Render, (_, _) => EkranYenile(), Dispatcher);
+        _ekran = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(100), System.Windows.Threading.DispatcherPriority.Render, (_, _) => EkranYenile(), Dispatcher) { IsEnabled = false };
 
         PencereKonumu();
         YerlesimiBagla();
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
             UstSinirYenile();
             try
             {
-                await BaslatAsync();
+                await Yukle();
             }
             finally
             {

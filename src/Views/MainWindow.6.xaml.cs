@@ -164,7 +164,7 @@ namespace CynoBex.Views
         async void PlayList_Click(object sender, RoutedEventArgs e)
         {
             // The playlist window opens only when the start/stop call returns a non-null result.
-            if (await _m.PlayListAsync(_m.Durum.PlayList ? "stop" : "start", -1) != null)
+            if (await _m.PlayListBaslatAsync(_m.Durum.PlayList ? "stop" : "start", -1) != null)
                 new PlayListWindow(_m) { Owner = this }.ShowDialog();
         }
 

@@ -36,9 +36,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Middle button maps to 1; every other button maps to 0.
     /// </summary>
-    internal static int FareTusuNo(System.Windows.Input.MouseButton b) => b == System.Windows.Input.MouseButton.Middle ? 1 : 0;
+    internal static int TarayiciDugmesi(System.Windows.Input.MouseButton b) => b == System.Windows.Input.MouseButton.Middle ? 1 : 0;
 
-    async void GirdiEkle(GirdiTuru t, string k, string? ad = null)
+    async void TurEkle(GirdiTuru t, string k, string? ad = null)
     {
         if (await _m.GirdiEkleAsync(t, k, ad) == null)
             DurumMesaj.Text = "⚠ " + t;
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         return dlg.ShowDialog(this) == true ? dlg.FileName : null;
     }
 
-    MenuItem SonKullanilanMenusu(string dil, string anahtar, GirdiTuru tur, Func<string?> sec)
+    MenuItem DosyaliOge(string dil, string anahtar, GirdiTuru tur, Func<string?> sec)
     {
         var m = new MenuItem { Header = Dil.T(dil) };
         // Drops recent paths that no longer exist as a file or folder, then keeps at most 8.
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
                      .Where(x => File.Exists(x) || Directory.Exists(x)).Take(8))
             m.Items.Add(Oge(Path.GetFileName(son.TrimEnd('\\', '/')), () =>
             {
-                GirdiEkle(tur, son);
+                TurEkle(tur, son);
                 // Re-recording the path after adding it keeps the recent list in use order.
                 GirdiEkleWindow.SonaEkle(anahtar, son);
             }));
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         m.Items.Add(Oge(Dil.T("gozat") + "…", () =>
         {
             var y = sec();
-            if (y != null) { GirdiEkle(tur, y); GirdiEkleWindow.SonaEkle(anahtar, y); }
+            if (y != null) { TurEkle(tur, y); GirdiEkleWindow.SonaEkle(anahtar, y); }
         }));
         return m;
     }

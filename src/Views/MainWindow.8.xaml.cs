@@ -7,8 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Selvabex.Arayuz;
-using Selvabex.Guvenlik;
-using Selvabex.Guncelleme;
 using CynoBex.Core;
 using CynoBex.Core.Api;
 using CynoBex.Core.Engine;
@@ -46,7 +44,7 @@ namespace CynoBex.Views
             _pgm.BitmapDegisti += () => Dispatcher.Invoke(GpuBitmapCiz);
             _pvw.BitmapDegisti += () => Dispatcher.Invoke(GpuBitmapCiz);
             _src.BitmapDegisti += () => Dispatcher.Invoke(GpuBitmapCiz);
-            _m.SonKapatilanDegisti += () => Dispatcher.Invoke(KapatilanlarMenu);
+            _m.SonKapatilanDegisti += () => Dispatcher.Invoke(GeriGetirIpucu);
             _m.ArayuzEkrani = () =>
             {
                 try
@@ -55,16 +53,14 @@ namespace CynoBex.Views
                     // Before the window has a native handle there is no screen rectangle, so null
                     // is returned.
                     if (h == nint.Zero) return null;
-                    var r = new System.Drawing.Rectangle((int)Left, (int)Top, (int)ActualWidth, (int)ActualHeight);
-                    return r;
+                    return System.Windows.Forms.Screen.FromHandle(h).Bounds;
                 }
                 catch { return null; }
             };
             var tasimaZamani = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-            // The timer is restarted on every move and stops itself after it fires, so the output
-            // window is repositioned only once, 400 ms after the last move. The 24 added to Y
-            // offsets it below the colour page area.
-            tasimaZamani.Tick += (_, _) => { tasimaZamani.Stop(); var s = _m.Sayfalar[_m.AktifSayfa]; if (s.Etkin) _ = _m.WinKonumAsync(s.PgmPencereAdi, RenkSayfaGorunumu.Olcu.X, RenkSayfaGorunumu.Olcu.Y + 24, RenkSayfaGorunumu.Olcu.Width, RenkSayfaGorunumu.Olcu.Height, true); };
+            // The timer is restarted on every move and stops itself after it fires, so the
+            // full-screen outputs' keep-on-top is re-checked only once, 400 ms after the last move.
+            tasimaZamani.Tick += (_, _) => { tasimaZamani.Stop(); if (KonumIzle) Gunluk.Yaz($"Arayüz taşındı: {Left},{Top}"); _ = _m.ArayuzTasindiAsync(); };
             LocationChanged += (_, _) => tasimaZamani.Start();
 
             GeriGetirIpucu();

@@ -104,7 +104,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             return;
         }
-        OverlayKanali overlayKanali = _m.Overlayler.FirstOrDefault((OverlayKanali o) => o.KanalNo == n);
+        OverlayKanali overlayKanali = _m.Overlayler.FirstOrDefault((OverlayKanali o) => o.Numara == n);
         if (overlayKanali == null)
         {
             return;

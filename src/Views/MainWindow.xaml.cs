@@ -6,16 +6,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using CynoBex.ViewModels;
 using CynoBex.Core;
 using CynoBex.Core.Api;
-using CynoBex.Core.Decklink;
 using CynoBex.Core.Engine;
 using CynoBex.Core.Entegrasyon;
 using CynoBex.Core.Mixer;
-using CynoBex.Core.Playout;
-using CynoBex.Core.Stream;
-using CynoBex.Core.Tutanak;
 
 namespace CynoBex.Views
 {
@@ -248,7 +243,7 @@ namespace CynoBex.Views
             // Side-by-side mode uses an opaque backdrop; overlay mode uses alpha 230 so the
             // picture shows faintly through.
             host.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(uzeri ? (byte)255 : (byte)230, 0, 0, 0));
-            foreach (FrameworkElement f in new FrameworkElement[] { goruntu, cizgi, pvw ? _pvwSunum : _pgmSunum })
+            foreach (FrameworkElement f in new FrameworkElement[] { goruntu, cizgi, pvw ? _pvwSunum : _pgmSunum }.Where(x => x != null))
             {
                 f.Width = uzeri ? 640 : double.NaN;
                 f.Height = uzeri ? 360 : double.NaN;

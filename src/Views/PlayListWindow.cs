@@ -46,7 +46,7 @@ public sealed class PlayListWindow : Window
             if (KoyuMesaj.Goster(this, Dil.T("pl_sil_onay", t.Ad), Dil.T("playlist"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             // The player is stopped before the list is removed so it does not keep running a list
             // that no longer exists.
-            if (m.Durum.PlayList) _ = m.PlayListAsync("stop");
+            if (m.Durum.PlayList) _ = m.PlayListBaslatAsync("stop");
             m.Ayarlar.PlayListler.Remove(t);
             if (m.Ayarlar.PlayListler.Count == 0) m.Ayarlar.PlayListler.Add(new PlayListTanimi());
             // The list set is never left empty: after the last list is deleted, a fresh default
@@ -79,16 +79,16 @@ public sealed class PlayListWindow : Window
         // Alt araç çubuğu
         var alt = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
         var once = Dugme("⏮ " + Dil.T("pl_onceki"), "plOnceki", 110);
-        once.Click += async (_, _) => { await m.PlayListAsync("previous"); Yenile(); };
+        once.Click += async (_, _) => { await m.PlayListBaslatAsync("previous"); Yenile(); };
         var sonra = Dugme(Dil.T("pl_sonraki") + " ⏭", "plSonraki", 110);
-        sonra.Click += async (_, _) => { await m.PlayListAsync("next"); Yenile(); };
+        sonra.Click += async (_, _) => { await m.PlayListBaslatAsync("next"); Yenile(); };
         var secil = Dugme(Dil.T("pl_seciliden"), "plSeciliden", 150);
         // A running playlist is stopped before starting again from the clicked row. With no row
         // picked, _seciliSira is -1, and Math.Max turns that into 0, so playback starts from the
         // first item.
-        secil.Click += async (_, _) => { Sakla(); if (m.Durum.PlayList) await m.PlayListAsync("stop"); await m.PlayListAsync("start", Math.Max(0, _seciliSira)); Yenile(); };
+        secil.Click += async (_, _) => { Sakla(); if (m.Durum.PlayList) await m.PlayListBaslatAsync("stop"); await m.PlayListBaslatAsync("start", Math.Max(0, _seciliSira)); Yenile(); };
         AutomationProperties.SetAutomationId(_basla, "plBaslat");
-        _basla.Click += async (_, _) => { Sakla(); await m.PlayListAsync(m.Durum.PlayList ? "stop" : "start"); Yenile(); };
+        _basla.Click += async (_, _) => { Sakla(); await m.PlayListBaslatAsync(m.Durum.PlayList ? "stop" : "start"); Yenile(); };
         var kaydet = Dugme(Dil.T("kaydet_kapat"), "plKaydet", 150);
         kaydet.Click += (_, _) => { Sakla(); m.Ayarlar.Kaydet(); Close(); };
         foreach (UIElement e in new UIElement[] { once, sonra, secil, _basla, kaydet })

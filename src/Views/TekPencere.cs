@@ -36,6 +36,12 @@ public static class TekPencere
         return yeni;
     }
 
+    /// <summary>Bu türden açık tutulan bütün pencereleri kapatır.</summary>
+    public static void Kapat<T>() where T : Window
+    {
+        foreach (var w in _acik.Values.OfType<T>().ToList()) w.Close();
+    }
+
     /// <summary>Açık pencereyi odaklanmadan döndürür; yoksa null.</summary>
     public static Window? Bul(string anahtar)
         => _acik.TryGetValue(anahtar, out var s) && PresentationSource.FromVisual(s) != null ? s : null;

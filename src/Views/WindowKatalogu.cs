@@ -102,7 +102,7 @@ public sealed class MasterSesWindow : KoyuAracPenceresi
 
     internal static VKaydirici Surgu(string dil, string kimlik, double min, double max, double deger, Action<double> degis)
     {
-        var k = new VKaydirici(Ceviri.Y(dil), min, max, 100, "0", true, width: 110, otomasyon: kimlik) { Margin = new Thickness(0, 4, 0, 4), Deger = deger };
+        var k = new VKaydirici(Ceviri.Y(dil), min, max, 100, "0", true, kaydiriciGenislik: 110, id: kimlik) { Margin = new Thickness(0, 4, 0, 4), Deger = deger };
         k.Degisti += degis;
         return k;
     }
@@ -116,6 +116,37 @@ public sealed class MixWindow : KoyuAracPenceresi
     private readonly TextBlock _durum;
     private readonly System.Windows.Controls.Image _resim;
     private OnizlemeKaynagi? _kaynak;
+
+    public MixWindow(MixerMotoru m, Girdi mix) : base(mix.Baslik, 560, 520, "mix")
+    {
+        _m = m;
+        _mix = mix;
+        _resim = new System.Windows.Controls.Image { Height = 270, Stretch = Stretch.Uniform };
+        _durum = new TextBlock { Margin = new Thickness(0, 8, 0, 8) };
+        // Seçilen girdi Mix'in önizlemesine alınır; Kes/Geçiş önizlemeyi Mix'in programına taşır.
+        var liste = new ListBox { Height = 120, ItemsSource = m.Girdiler.Where(x => x.Tur != GirdiTuru.Mix).Select(x => new MixOgesi(x)).ToList() };
+        liste.SelectionChanged += (_, _) => { if (liste.SelectedItem is MixOgesi o) { m.MixOnizlemeAl(mix, o.G); Yaz(); } };
+        var p = new StackPanel { Margin = new Thickness(14) };
+        p.Children.Add(_resim);
+        p.Children.Add(_durum);
+        p.Children.Add(liste);
+        p.Children.Add(DugmeSirasi(
+            Dugme(Ceviri.Y("Cut"), "mixKes", async (_, _) => { await m.MixGecisAsync(mix, null, "Cut"); Yaz(); }),
+            Dugme(Ceviri.Y("Fade"), "mixGecis", async (_, _) => { await m.MixGecisAsync(mix, null); Yaz(); })));
+        Content = p;
+        Loaded += async (_, _) =>
+        {
+            if (await m.GirdiOnizlemeAcAsync(mix) is not { } ad) return;
+            _kaynak = new OnizlemeKaynagi(ad);
+            _kaynak.BitmapDegisti += () => _resim.Source = _kaynak.Bitmap;
+        };
+        Closed += async (_, _) =>
+        {
+            _kaynak?.Dispose();
+            await m.GirdiOnizlemeKapatAsync(mix);
+        };
+        Zamanla(500, Yaz);
+    }
 
     private void Yaz()
     {

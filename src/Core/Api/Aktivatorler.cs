@@ -696,4 +696,20 @@ public sealed class Aktivatorler : IDisposable
     // Yerel aktivatorleri yeniden hesaplatan girdi ozellikleri; metreler ayri ele alinir.
     private static readonly HashSet<string> YerelOzellikler = new() { nameof(Girdi.Oynuyor), nameof(Girdi.Ses),
         nameof(Girdi.SesAcik), nameof(Girdi.OtomatikSes), nameof(Girdi.Solo), nameof(Girdi.Buslar) };
+
+    /// <summary>Girdiye bağlı aktivatörlerin ortak ad öneki; elle yazılan bu önekli adlar da girdi alır.</summary>
+    public const string Cip = "Input";
+
+    /// <summary>Girdinin oynatma durumunu veren aktivatör.</summary>
+    public const string OynatmaBasTik = "InputPlaying";
+
+    /// <summary>Girdi alan aktivatörün <see cref="Adlar"/> içindeki sırası; girdisiz ya da bilinmeyen adda -1.</summary>
+    public static int BulAd(string ad)
+        => Sozluk.TryGetValue((ad ?? "").Trim(), out var t) && t.GirdiVar ? Array.IndexOf(Tanimlar, t) : -1;
+
+    /// <summary>Girdi seviye metrelerinin (sol, sağ) <see cref="BulAd"/> sıraları.</summary>
+    public static readonly int OlcumTik = BulAd("InputMeterF1"), OlcumPik = BulAd("InputMeterF2");
+
+    /// <summary>Olay adının tanımdaki yazılışı; bilinmeyen adda null.</summary>
+    public static string? Ad(string olay) => Sozluk.TryGetValue((olay ?? "").Trim(), out var t) ? t.Ad : null;
 }

@@ -584,7 +584,7 @@ namespace CynoBex.Core.Api
             new FonksiyonBilgisi("Call", "CallWindow", "Input"),
             new FonksiyonBilgisi("Call", "CallCommand", "Value=mikKapat|mikAc|kamKapat|kamAc|yenile|odak|cevir,Input"),
             // --- Output ---
-            new FonksiyonBilgisi("Output", "SelvabexAutoCaption", "Value=On|Off|Toggle"),
+            new FonksiyonBilgisi("Output", "IkraAutoCaption", "Value=On|Off|Toggle"),
         };
         /// <summary>
         /// Case-insensitive lookup table built once from Tum when the class is first used. It must

@@ -390,7 +390,7 @@ public static class FonksiyonYonlendirici
             case "autorestartoff": if (g is not null) g.OtomatikBasaSar = false; break;
             case "snapshot":
             case "snapshotinput":
-                await m.GoruntuAlAsync(dval, f.Equals("snapshotinput", StringComparison.OrdinalIgnoreCase) ? g : null);
+                await m.GoruntuYakalaAsync(f.Equals("snapshotinput", StringComparison.OrdinalIgnoreCase) ? g : null, dval);
                 break;
             case "fullscreen": await m.TamEkranAsync(null); break;
             case "fullscreenon": await m.TamEkranAsync(true); break;

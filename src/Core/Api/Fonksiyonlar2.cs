@@ -212,7 +212,9 @@ public static class Fonksiyonlar2
                 return await m.AramaKonusAsync(oda, konus);
             }
             case "callwindow":
-                if (g == null || AramaOdalari.OdaAdi(g) == null) return "Input not found";
+                if (g == null || AramaOdalari.OdaAdi(g) is not { } pencereOdasi) return "Input not found";
+                // The guest window opens on the room's guest, so it must exist before the request.
+                m.AramaKonugu(pencereOdasi);
                 m.ArayuzIste("callwindow", g);
                 return null;
             case "callcommand":
@@ -247,7 +249,7 @@ public static class Fonksiyonlar2
                 {
                     // A null result means failure. When the engine gives no error text, a generic
                     // message is returned instead.
-                    var (sonuc, hata) = await m.VideoyuDogrudanAlAsync(g);
+                    var (sonuc, hata) = await m.GirdiEkleYtHlsAsync(g);
                     return sonuc != null ? null : (hata ?? "Could not add input");
                 }
             case "ikrabrowseradblock":

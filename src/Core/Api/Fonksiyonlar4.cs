@@ -160,13 +160,13 @@ public static class Fonksiyonlar4
             // ---- Fonksiyonlar 47: Playlist ----
             case "startplaylist":
                 // Playlist commands ignore the target input and always pass -1.
-                return await m.PlayListAsync("start", -1);
+                return await m.PlayListBaslatAsync("start", -1);
             case "stopplaylist":
-                return await m.PlayListAsync("stop", -1);
+                return await m.PlayListBaslatAsync("stop", -1);
             case "nextplaylistentry":
-                return await m.PlayListAsync("next", -1);
+                return await m.PlayListBaslatAsync("next", -1);
             case "previousplaylistentry":
-                return await m.PlayListAsync("previous", -1);
+                return await m.PlayListBaslatAsync("previous", -1);
             case "selectplaylist":
                 return m.PlayListSec(deger ?? "");
 

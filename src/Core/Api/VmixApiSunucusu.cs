@@ -362,7 +362,7 @@ public sealed class VmixApiSunucusu : IDisposable
             int i = v.IndexOf(',');   // Baştaki sayısal alan korunur, gerisi maskelenir
             return i > 0 && int.TryParse(v[..i], out _) ? v[..(i + 1)] + "***" : "***";
         }
-        if (fn.Equals("SelvabexSrtOutputSettings", StringComparison.OrdinalIgnoreCase))
+        if (fn.Equals("IkraSrtOutputSettings", StringComparison.OrdinalIgnoreCase))
         {
             var d = v.Split('|');   // Altıncı alan maskelenir
             // With fewer than six fields, or an empty sixth field, the value is logged unchanged

@@ -29,8 +29,10 @@ public static class GirdiTuruUzanti
 /// <summary>
 /// One input source together with its playback, audio, layer, tally, PTZ and list settings.
 /// </summary>
-public sealed class Girdi : Gozlenebilir
+public sealed class Girdi : Gozlenebilir, INamedInput
 {
+    /// <summary>Tetikleyici hedefi olarak girdi numarası; <see cref="MixerMotoru.Bul"/> numarayı çözer.</summary>
+    string INamedInput.ID => Numara.ToString();
     public Guid Anahtar { get; set; } = Guid.NewGuid();
     public int Katman { get; init; }
     public GirdiTuru Tur { get; init; } = GirdiTuru.Video;

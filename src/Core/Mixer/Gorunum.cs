@@ -173,6 +173,15 @@ public sealed class Gorunum : Gozlenebilir
         return new Rect((1 - zx) / 2 + PanX / 2, (1 - zy) / 2 - PanY / 2, zx, zy);
     }
 
+    /// <summary>Dikdortgen'in tersi: verilen ekran dikdörtgenini ölçek ve kaydırmaya çevirir.</summary>
+    public void DikdortgenAyarla(Rect r)
+    {
+        ZoomX = r.Width;
+        ZoomY = r.Height;
+        PanX = 2 * (r.X - (1 - ZoomX) / 2);
+        PanY = -2 * (r.Y - (1 - ZoomY) / 2);
+    }
+
     /// <summary>
     /// Mirroring, crop switch and border are not part of this check.
     /// </summary>

@@ -24,6 +24,8 @@ public sealed class MikserDurumu : Gozlenebilir
     public Girdi? Onizleme { get => _onizleme; set => Ata(ref _onizleme, value); }
     public bool FadeToBlack { get => _ftb; set => Ata(ref _ftb, value); }
     public int Fader { get => _fader; set => Ata(ref _fader, value); }
+    /// <summary>Fader bar başlangıçtan ayrılmış, yarım bir geçiş sürüyor.</summary>
+    public bool SliderHareketli => Fader > 0;
     public int SonGecisSureMs { get; set; }
     public bool Kayit { get => _kayit; set => Ata(ref _kayit, value); }
     public DateTime? KayitBaslangic { get; set; }

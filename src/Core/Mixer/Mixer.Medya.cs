@@ -28,7 +28,7 @@ public sealed partial class MixerMotoru
     }
 
     public static bool GecikmeDestekli(Girdi g)
-        => g.Tur is GirdiTuru.Camera or GirdiTuru.Capture or GirdiTuru.Ndi or GirdiTuru.Srt;
+        => g.Tur is GirdiTuru.Camera or GirdiTuru.NDI or GirdiTuru.Stream;
 
     public async Task<string?> KareGecikmesiAsync(Girdi g, int kare)
     {
@@ -288,12 +288,12 @@ public sealed partial class MixerMotoru
         g.IsaretCikis = cikis;
         if (giris >= 0)
         {
-            await K($"CALL {SrcL(g)} IN {bgq(giris)}");
+            await K($"CALL {SrcL(g)} IN {bgp(giris)}");
         }
 
         if (cikis >= 0)
         {
-            await K($"CALL {SrcL(g)} OUT {bgq(cikis)}");
+            await K($"CALL {SrcL(g)} OUT {bgp(cikis)}");
         }
     }
 
@@ -441,7 +441,7 @@ public sealed partial class MixerMotoru
             // Çıkış kipi projeyle uyumlu değilse ya da tüketici açıksa kaynağı yeniden uygula.
             if (i > 1 && (kipFarkli || d.Ndi || d.Omt || d.Srt))
             {
-                await CikisKaynagiAsync(i, birinci, girdi, persist: false);
+                await CikisKaynagiAsync(i, birinci, girdi, sakla: false);
             }
 
             // The SRT key covers the address plus the per-output and global bitrates. A change in
@@ -475,7 +475,7 @@ public sealed partial class MixerMotoru
         var tgGirdi = KaynakGirdisi(Ayarlar.TamEkranKaynak);
         string tamEkranKaynak = tgGirdi is not null ? "input"
             : Ayarlar.TamEkranKaynak is "preview" or "multiview" ? Ayarlar.TamEkranKaynak : "output";
-        await TamEkranKaynagiAsync(tamEkranKaynak, tgGirdi, persist: false);
+        await TamEkranKaynagiAsync(tamEkranKaynak, tgGirdi, sakla: false);
     }
 
     #region Otomatik altyazı ve dublaj (Selvabex.Konusma)

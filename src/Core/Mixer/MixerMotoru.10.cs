@@ -6,8 +6,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using Selvabex.Konusma;
-using Selvabex.Currentrack;
-using CynoBex.ProgramIci.Kameras;
 
 namespace CynoBex.Core.Mixer
 {
@@ -22,7 +20,7 @@ namespace CynoBex.Core.Mixer
             lock (_gateGercek)
             {
                 var program = Durum.Program;
-                var izleyen = Durum.OnIzleme ?? Durum.Program;
+                var izleyen = Durum.Onizleme ?? Durum.Program;
                 var prog = Durum.ProgramaCikan;
                 if (izleyen is not null && izleyen.SesAcik)
                 {

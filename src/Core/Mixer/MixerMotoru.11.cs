@@ -28,7 +28,7 @@ namespace CynoBex.Core.Mixer;
 
 public sealed partial class MixerMotoru : IDisposable
 {
-    private async Task<string?> GoruntuYakalaAsync(Girdi? g, string? dosya, CancellationToken iptal = default)
+    public async Task<string?> GoruntuYakalaAsync(Girdi? g, string? dosya, CancellationToken iptal = default)
     {
         var ad = string.IsNullOrWhiteSpace(dosya) ? $"snapshot-{DateTime.Now:yyyyMMdd-HHmmss}" : Path.GetFileNameWithoutExtension(dosya);
         var kanal = 1;
@@ -98,7 +98,7 @@ public sealed partial class MixerMotoru : IDisposable
     }
 
 
-    private async Task<string?> PlayListBaslatAsync(string islem, int baslangic)
+    public async Task<string?> PlayListBaslatAsync(string islem, int baslangic = -1)
     {
         var p = SeciliPlayList;
         if (p is null || p.Ogeler.Count == 0) return "PlayList has not been configured.";
@@ -151,7 +151,7 @@ public sealed partial class MixerMotoru : IDisposable
             if (g.OynatilabilirVideo)
                 await K($"CALL {SrcL(g)} SEEK {Math.Max(0, (int)Math.Round(oge.BaslangicSn * Motor.KareHizi))}");
             await OnizlemeyeAlAsync(g);
-            await GecisAsync(oge.Efekt, oge.EfektMs, g, pvwMu: true, onay: true);
+            await GecisAsync(oge.Efekt, oge.EfektMs, g, onizlemeyiDegistir: true, tetikle: true);
         }
         // Manual mode shows the item but schedules no advance.
         if (p.ElleKip) return;
@@ -173,18 +173,18 @@ public sealed partial class MixerMotoru : IDisposable
         _sanalPtz.TryGetValue(g, out var hiz0);            // (panX, panY, zoomSurat)
         switch (komut)
         {
-            case "up": hiz0 = (0, -adim, hiz0.zoomSurat); break;
-            case "down": hiz0 = (0, adim, hiz0.zoomSurat); break;
-            case "left": hiz0 = (adim, 0, hiz0.zoomSurat); break;
-            case "right": hiz0 = (-adim, 0, hiz0.zoomSurat); break;
-            case "upleft": hiz0 = (adim, -adim, hiz0.zoomSurat); break;
-            case "upright": hiz0 = (-adim, -adim, hiz0.zoomSurat); break;
-            case "downleft": hiz0 = (adim, adim, hiz0.zoomSurat); break;
-            case "downright": hiz0 = (-adim, adim, hiz0.zoomSurat); break;
-            case "stop": hiz0 = (0, 0, hiz0.zoomSurat); break;
-            case "zoomin": hiz0 = (hiz0.panX, hiz0.panY, adim); break;
-            case "zoomout": hiz0 = (hiz0.panX, hiz0.panY, -adim); break;
-            case "zoomstop": hiz0 = (hiz0.panX, hiz0.panY, 0); break;
+            case "up": hiz0 = (0, -adim, hiz0.Z); break;
+            case "down": hiz0 = (0, adim, hiz0.Z); break;
+            case "left": hiz0 = (adim, 0, hiz0.Z); break;
+            case "right": hiz0 = (-adim, 0, hiz0.Z); break;
+            case "upleft": hiz0 = (adim, -adim, hiz0.Z); break;
+            case "upright": hiz0 = (-adim, -adim, hiz0.Z); break;
+            case "downleft": hiz0 = (adim, adim, hiz0.Z); break;
+            case "downright": hiz0 = (-adim, adim, hiz0.Z); break;
+            case "stop": hiz0 = (0, 0, hiz0.Z); break;
+            case "zoomin": hiz0 = (hiz0.X, hiz0.Y, adim); break;
+            case "zoomout": hiz0 = (hiz0.X, hiz0.Y, -adim); break;
+            case "zoomstop": hiz0 = (hiz0.X, hiz0.Y, 0); break;
             case "home":
                 _sanalPtz.Remove(g);
                 g.Gorunum.ZoomX = g.Gorunum.ZoomY = 1; g.Gorunum.PanX = g.Gorunum.PanY = 0;
@@ -197,6 +197,7 @@ public sealed partial class MixerMotoru : IDisposable
         // validity check.
         if (komut is "focusfar" or "focusnear" or "focusstop" or "focusauto" or "focusmanual") return null;
         if (komut.StartsWith("preset")) return null;
+        if (komut is "tallyon" or "tallyoff") return "atla";
         if (komut is not ("up" or "down" or "left" or "right" or "upleft" or "upright" or "downleft" or "downright" or "stop" or "zoomin" or "zoomout" or "zoomstop"))
             return "Invalid PTZ command";
         // The entry is dropped when all motion is zero, so the timer only sees inputs still
@@ -212,7 +213,7 @@ public sealed partial class MixerMotoru : IDisposable
         return null;
     }
 
-    private async Task VeriKaynaklariniUygulaAsync(VeriDurumu d)
+    private async Task VeriUygulaAsync(VeriDurumu d)
     {
         var k = VeriTanimi(d.Tanim.Ad) ?? d.Tanim;
         foreach (var e in k.Eslemeler.ToList())

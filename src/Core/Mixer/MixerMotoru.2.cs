@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CynoBex.Core.Api;
 using CynoBex.Core.Engine;
-using CynoBex.Core.Proje;
 
 namespace CynoBex.Core.Mixer;
 
@@ -40,7 +39,7 @@ public sealed partial class MixerMotoru : IDisposable
     private readonly Dictionary<string, double> _dengeUygulanan = [];
     private readonly Dictionary<string, double> _kanalUygulanan = [];
     private readonly Dictionary<Tetikleyici, DateTime> _sesTetikZamani = [];
-    private readonly Dictionary<int, Guid> _multiCorderKanal = [];
+    private readonly Dictionary<Guid, int> _multiCorderKanal = [];
     public string[] DinamikGirdi { get; } = ["", "", "", ""];
     public string[] DinamikDeger { get; } = ["", "", "", ""];
     private readonly Dictionary<int, int> _cpuOnizlemeIstek = [];  // kanal → talep sayacı (PGM/PVW CPU önizleme)

@@ -598,7 +598,7 @@ public sealed partial class MixerMotoru : IDisposable
 		return FaderGenligi(Durum.MasterSes);
 	}
 
-	private async Task MasterUygulaAsync(int kare)
+	private async Task MasterUygulaAsync(int kare = 0)
 	{
 		await K($"MIXER 1 MASTERVOLUME {S(MasterGenligi())} {kare}".TrimEnd());
 		await CikisMasterlariAsync(kare);

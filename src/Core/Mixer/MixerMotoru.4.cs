@@ -295,7 +295,7 @@ public sealed partial class MixerMotoru : IDisposable
             Durum.TamEkran = true;
             _tamEkranSinir = sinir;
             if (Motor.Surec is not null && !(await EkranPenceresi.UsteAlAsync(Motor.Surec.Id, _tamEkranKanal, Ayarlar.TamEkranUstte && !ayni, true, sinir)))
-                Hata?.Invoke(Dil.T(""));
+                Hata?.Invoke(Dil.T("hata_tam_ekran_pencere"));
         }
     }
 

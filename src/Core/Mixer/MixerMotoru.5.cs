@@ -462,7 +462,7 @@ public sealed partial class MixerMotoru : IDisposable
     public bool BusEtkin(char h) => char.ToUpperInvariant(h) == 'M' || Ayarlar.EtkinBuslar.Contains(char.ToUpperInvariant(h));
 
     /// <summary>Girdinin bir bus'a gönderimini açar/kapatır.</summary>
-    public async Task GirdiBusuAsync(Girdi g, string harf, bool? ac)
+    public async Task GirdiBusuAsync(Girdi g, string harf, bool? ac = null)
     {
         if (string.IsNullOrEmpty(harf)) return;
         char h = char.ToUpperInvariant(harf[0]);

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using CynoBex.Core.Api;
 using CynoBex.Core.Engine;
-using CynoBex.Core.Engine.Video;
 
 namespace CynoBex.Core.Mixer;
 
@@ -30,7 +29,7 @@ public sealed partial class MixerMotoru : IDisposable
         await K($"MIXER {kanal} MASTERVOLUME {S(b.Acik ? FaderGenligi(b.Ses) : 0)} {Kare(fadeMs)}");
         // Headphone mix is rebuilt when solo changes or any solo is active, since bus levels
         // affect the solo feed.
-        if (islem == "solo" || islem == "solodegis" || SoloVar) await KulaklikYenileAsync(tus: false);
+        if (islem == "solo" || islem == "solodegis" || SoloVar) await KulaklikYenileAsync(zorla: false);
         // Master'a kopya aç/kapa: bus kanalı 1. kanaldaki bus katmanına yönlendirilir.
         var busCikis = $"{1}-{CikisKayit + (h - 'A')}";
         if (b.MasteraGonder)
@@ -53,10 +52,10 @@ public sealed partial class MixerMotoru : IDisposable
 
 
     /// <summary>Bir girdinin solosunu açar, kapatır ya da değiştirir.</summary>
-    public async Task SoloAsync(Girdi g, bool? ac)
+    public async Task SoloAsync(Girdi g, bool? ac = null)
     {
         g.Solo = ac ?? !g.Solo;
-        await KulaklikYenileAsync(tus: false);
+        await KulaklikYenileAsync(zorla: false);
     }
 
     /// <summary>Bütün girdi + bus sololarını kapat.</summary>
@@ -64,7 +63,7 @@ public sealed partial class MixerMotoru : IDisposable
     {
         foreach (var g in Girdiler) g.Solo = false;
         foreach (var b in Buslar) b.Solo = false;
-        await KulaklikYenileAsync(tus: false);
+        await KulaklikYenileAsync(zorla: false);
     }
 
     public double[] EtkinEfektler(Girdi g) => EfektDizisi(

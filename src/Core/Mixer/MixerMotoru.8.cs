@@ -58,6 +58,8 @@ public sealed partial class MixerMotoru : IDisposable
     public async Task<string?> PtzAsync(Girdi g, string komut, double hiz)
     {
         g = PtzKamera(g);
+        // The thumbnail option only changes the preview here; nothing is sent to the camera.
+        if (komut is "thumbnailon" or "thumbnailoff") return "atla";
         if (SanalPtzMi(g)) return await SanalPtzAsync(g, komut, hiz);
         if (string.IsNullOrWhiteSpace(g.PtzAdres)) return "PTZ not configured";
         // Speed is expected in 0..1: 0 gives the slowest pan 1 and tilt 1, 1 gives pan 24 and tilt
@@ -88,6 +90,8 @@ public sealed partial class MixerMotoru : IDisposable
             "focusstop" => [0x81, 0x01, 0x04, 0x08, 0x00, 0xFF],
             "focusauto" => [0x81, 0x01, 0x04, 0x38, 0x02, 0xFF],
             "focusmanual" => [0x81, 0x01, 0x04, 0x38, 0x03, 0xFF],
+            "tallyon" => [0x81, 0x01, 0x7E, 0x01, 0x0A, 0x00, 0x02, 0xFF],
+            "tallyoff" => [0x81, 0x01, 0x7E, 0x01, 0x0A, 0x00, 0x03, 0xFF],
             _ => null
         };
         // Preset commands are matched after the switch and override its result; numbers above 127
@@ -225,7 +229,7 @@ public sealed partial class MixerMotoru : IDisposable
         }
         if (_ndiKayit.ContainsKey(g.Anahtar)) return null;
         var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
-            .Concat(_girdiOnizleme.Values.Select(x => x.Kanal)).Concat(MixMinusKanallari()).ToHashSet();
+            .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).ToHashSet();
         // Searches the eight channels from GeriFps upwards, highest first; 0 means none is free,
         // so this relies on GeriFps being above 0.
         int kanal = Enumerable.Range(GeriFps, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));

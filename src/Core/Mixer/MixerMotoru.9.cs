@@ -406,12 +406,12 @@ public sealed partial class MixerMotoru : IDisposable
         // An open preview is shared, and each extra open raises its count.
         if (_girdiOnizleme.TryGetValue(g.Anahtar, out var canli))
         {
-            _girdiOnizleme[g.Anahtar] = (canli.Kanal, canli.Sayim + 1, canli.Ad);
-            return canli.Ad;
+            _girdiOnizleme[g.Anahtar] = (canli.Pgm, canli.Pvw + 1, canli.Sunucu);
+            return canli.Sunucu;
         }
 
         var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
-            .Concat(_girdiOnizleme.Values.Select(x => x.Kanal)).Concat(MixMinusKanallari()).ToHashSet();
+            .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).ToHashSet();
         // Tries eight channels from GeriFps upward, highest first; 0 from FirstOrDefault is taken
         // to mean none is free.
         int k = Enumerable.Range(GeriFps, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
@@ -439,28 +439,28 @@ public sealed partial class MixerMotoru : IDisposable
     private async Task GirdiOnizlemeGorunumuAsync(Girdi g)
     {
         if (_girdiOnizleme.TryGetValue(g.Anahtar, out var c))
-            await KatmanGorunumuAsync($"{c.Kanal}-10", g);
+            await KatmanGorunumuAsync($"{c.Pgm}-10", g);
     }
 
-    public string? GirdiOnizlemeAdi(Girdi g) => _girdiOnizleme.TryGetValue(g.Anahtar, out var c) ? c.Ad : null;
+    public string? GirdiOnizlemeAdi(Girdi g) => _girdiOnizleme.TryGetValue(g.Anahtar, out var c) ? c.Sunucu : null;
 
     public async Task GirdiOnizlemeKapatAsync(Girdi g)
     {
         if (!_girdiOnizleme.TryGetValue(g.Anahtar, out var c)) return;
         // The channel is torn down only when the last opener closes.
-        if (c.Sayim > 1) { _girdiOnizleme[g.Anahtar] = (c.Kanal, c.Sayim - 1, c.Ad); return; }
+        if (c.Pvw > 1) { _girdiOnizleme[g.Anahtar] = (c.Pgm, c.Pvw - 1, c.Sunucu); return; }
         _girdiOnizleme.Remove(g.Anahtar);
-        await K($"REMOVE {c.Kanal}-{CikisGirdiOnizleme}");
-        await K($"REMOVE {c.Kanal}-{CikisGirdiPiksel}");
-        await K($"CLEAR {c.Kanal}");
+        await K($"REMOVE {c.Pgm}-{CikisGirdiOnizleme}");
+        await K($"REMOVE {c.Pgm}-{CikisGirdiPiksel}");
+        await K($"CLEAR {c.Pgm}");
     }
 
     public async Task GirdiOnizlemeYenileAsync(Girdi g)
     {
         if (_girdiOnizleme.TryGetValue(g.Anahtar, out var c))
         {
-            await K($"PLAY {c.Kanal}-10 {Rota(g)}");
-            await KatmanGorunumuAsync($"{c.Kanal}-10", g);
+            await K($"PLAY {c.Pgm}-10 {Rota(g)}");
+            await KatmanGorunumuAsync($"{c.Pgm}-10", g);
         }
     }
 
@@ -494,7 +494,7 @@ public sealed partial class MixerMotoru : IDisposable
         string dizin = Path.Combine(CynoBex.Core.Ayarlar.VeriKoku, "anlik");
         Directory.CreateDirectory(dizin);
         string yol = Path.Combine(dizin, $"{Path.GetFileNameWithoutExtension(g.Baslik)}-{DateTime.Now:yyyyMMdd-HHmmss}.png");
-        string? dosya = await GoruntuAlAsync(yol, g);
+        string? dosya = await GoruntuYakalaAsync(g, yol);
         return dosya is null ? null : await GirdiEkleAsync(GirdiTuru.Image, dosya, Path.GetFileName(dosya));
     }
 

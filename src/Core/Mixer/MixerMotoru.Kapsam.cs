@@ -98,9 +98,9 @@ public sealed partial class MixerMotoru
                 return await KB($"PLAY {l} route://1", ad);
             case GirdiTuru.Virtual:
             {
-                // A Virtual input shows the input one step before it that is not itself virtual.
-                // If there is none, it shows transparent black.
-                var onceki = Girdiler.FirstOrDefault(x => x != g && x.Mil == g.Mil - 1 && x.Tur != GirdiTuru.Virtual);
+                // A Virtual input shows the input whose key is its source, unless that one is itself
+                // virtual. If there is none, it shows transparent black.
+                var onceki = Guid.TryParse(g.Kaynak.Split('|')[0], out var ka) ? Girdiler.FirstOrDefault(x => x != g && x.Anahtar == ka && x.Tur != GirdiTuru.Virtual) : null;
                 return onceki == null
                     ? await KB($"PLAY {l} #00000000", ad)
                     : await KB($"PLAY {l} route://3-{onceki.Katman}", ad);
@@ -353,7 +353,7 @@ public sealed partial class MixerMotoru
     }
 
     /// <summary>NDI/OMT girdisine adla veya NDI listesindeki sırayla kaynak seçer; hata metni ya da null döner.</summary>
-    public async Task<string?> NdiKaynakSecAsync(Girdi g, string? ad, int? index)
+    public async Task<string?> NdiKaynakSecAsync(Girdi g, string? ad, int? index = null)
     {
         if (g.Tur is not (GirdiTuru.NDI or GirdiTuru.OMT)) return "Input is not NDI";
         if (index is { } i)

@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using CynoBex.Core.Cikti;
 
 namespace CynoBex.Core.Mixer;
 
@@ -104,8 +103,8 @@ public sealed partial class MixerMotoru
             if (m3u8.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) m3u8 = new Uri(m3u8).LocalPath;   // dosya akışı konumu
             var ad = (string.IsNullOrWhiteSpace(tarayici.Baslik) ? TarayiciBasligi(sayfa) : tarayici.Baslik) + " (stream)";
             bool hls = System.Text.RegularExpressions.Regex.IsMatch(m3u8, @"\.m3u8(\?|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            var g = await GirdiEkleAsync(System.IO.File.Exists(m3u8) ? GirdiTuru.Dosya : GirdiTuru.Stream, m3u8, ad,
-                setup: hls ? g => SecenekYaz(g, "selvabex_hls", "1") : null);
+            var g = await GirdiEkleAsync(System.IO.File.Exists(m3u8) ? GirdiTuru.Video : GirdiTuru.Stream, m3u8, ad,
+                ekle: hls ? g => SecenekYaz(g, "selvabex_hls", "1") : null);
             return (g, g == null ? "Could not add input" : null);
         }
 
@@ -114,7 +113,7 @@ public sealed partial class MixerMotoru
         if (url == null) return (null, err);
         // The resolved address is cached per page with its UTC time.
         _ytOnbellek[sayfa] = (url, DateTime.UtcNow);
-        var yg = await GirdiEkleAsync(GirdiTuru.Stream, url, baslik ?? "YouTube", setup: g =>
+        var yg = await GirdiEkleAsync(GirdiTuru.Stream, url, baslik ?? "YouTube", ekle: g =>
         {
             SecenekYaz(g, "selvabex_hls", "1");
         });

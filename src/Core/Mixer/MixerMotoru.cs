@@ -431,9 +431,10 @@ public sealed partial class MixerMotoru : IDisposable
     private string CikisAdi(int n) => n == 1 ? Ayarlar.NdiAdi : $"{Ayarlar.NdiAdi} - Output {n}";
 
     /// <summary>2..4 çıkışının kaynağı (Output / Preview / MultiView / girdi); sakla ise ayarlara da yazılır.</summary>
-    public async Task<string?> CikisKaynagiAsync(int n, string kaynak, Girdi? g, bool sakla = true)
+    public async Task<string?> CikisKaynagiAsync(int n, string kaynak, Girdi? g = null, bool sakla = true)
     {
         if (n < 2 || n > 4) return "Invalid output";
+        if (kaynak.StartsWith("Input:", StringComparison.Ordinal)) { g ??= KaynakGirdisi(kaynak); kaynak = "input"; }
         var c = Cikislar[n - 1];
         var kanal = MotorSunucusu.CikisKanali(n);
         string rota;

@@ -112,7 +112,7 @@ public static class PresetYoneticisi
     {
         // A path ending in the vMix extension is saved under the same name with this extension, so
         // the imported file is never overwritten with a different format.
-        if (Vmix.VmixPresetIceAktarici.VmixMi(yol))
+        if (VmixPresetIceAktarici.VmixMi(yol))
             yol = Path.ChangeExtension(yol, Uzanti); // vMix .vmix → .ikramix
         else if (!yol.EndsWith(Uzanti, StringComparison.OrdinalIgnoreCase)) yol += Uzanti;
         // GetFullPath lets a bare file name resolve against the working directory; without it
@@ -276,8 +276,8 @@ public static class PresetYoneticisi
         PresetDosyasi? p;
         try
         {
-            p = Vmix.VmixPresetIceAktarici.VmixMi(yol)
-                ? Vmix.VmixPresetIceAktarici.Donustur(yol)
+            p = VmixPresetIceAktarici.VmixMi(yol)
+                ? VmixPresetIceAktarici.Donustur(yol)
                 : JsonSerializer.Deserialize<PresetDosyasi>(File.ReadAllText(yol));
         }
         catch (Exception ex) { return "Preset load error: " + ex.Message; }
@@ -358,7 +358,7 @@ public static class PresetYoneticisi
             if (pg.Kaynak == "#vmix-colour-bars") pg.Kaynak = m.RenkCubuklariYolu();
             // Only these types are relinked and skipped when missing; other types keep their
             // stored path as is.
-            if (pg.Tur is GirdiTuru.Video or GirdiTuru.VideoList
+            if (pg.Tur is GirdiTuru.Video or GirdiTuru.List
                 or GirdiTuru.Audio or GirdiTuru.PowerPoint)
             {
                 var yeni = YolCoz(pg.Kaynak);
@@ -374,7 +374,7 @@ public static class PresetYoneticisi
             var g = await m.GirdiEkleAsync(pg.Tur, pg.Kaynak, pg.Baslik,
                 liste: pg.Liste is { Count: > 0 } ? pg.Liste : null,
                 alanlar: pg.Alanlar, alfaYoksay: pg.AlfaYoksay,
-                ayarla: x =>
+                ekle: x =>
                 {
                     if (m.AnahtarBos(pg.Anahtar)) x.Anahtar = pg.Anahtar;
                     x.Interlaced = pg.Interlaced;

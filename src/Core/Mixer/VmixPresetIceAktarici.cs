@@ -362,7 +362,7 @@ public static class VmixPresetIceAktarici
             if (AkisSemalari.Contains(s)) return GirdiTuru.Stream;
             if (s == "ndi") return GirdiTuru.NDI;
             if (s is "http" or "https")
-                return metin.Contains(".m3u8", StringComparison.OrdinalIgnoreCase) ? GirdiTuru.HLS : GirdiTuru.WebPage;
+                return metin.Contains(".m3u8", StringComparison.OrdinalIgnoreCase) ? GirdiTuru.Stream : GirdiTuru.Browser;
             return null;
         }
         if (e.Attributes().Any(a => a.Name.LocalName.StartsWith("NDI", StringComparison.Ordinal))) return GirdiTuru.NDI;

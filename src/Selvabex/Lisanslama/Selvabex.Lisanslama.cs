@@ -7,7 +7,8 @@ public enum LisansDurumu
 {
     Lisansli,
     Deneme,
-    DenemeBitti
+    DenemeBitti,
+    HenuzKurulmadi
 }
 
 /// <summary>
