@@ -44,8 +44,6 @@ public sealed partial class MixerMotoru
     public int GirdiSayisi => Girdiler.Count;
     public Girdi ListedekiGirdi(int i) => Girdiler[i];
     /// <summary>Girdinin listedeki numarası (1'den); listede yoksa 0.</summary>
-    public int GirdiBul(Girdi g) => Girdiler.IndexOf(g) + 1;
-
     private static Rect TamEkran => new(0, 0, 1, 1);
     private static string S(double d) => Engine.Amcp.Sayi(d);
     private static string bgi(Rect r) => $"{S(r.X)} {S(r.Y)} {S(r.Width)} {S(r.Height)}";
