@@ -28,5 +28,14 @@ public class DilTests
             .SelectMany(m => new[] { "tr", "de" }.Select(d => (d, k: "d_" + Ceviri.Anahtar(m.Groups[1].Value))));
         var eksik = anahtarlar.Concat(ceviriler).Where(t => !sozluk[t.d].Contains(t.k)).Select(t => t.d + ": " + t.k).Distinct();
         Assert.Empty(eksik);
+
+        // Tema kaynakları: koddan ve XAML'den aranan her anahtar App.xaml'de ya da bir pencerenin kaynaklarında.
+        var xaml = Oku("*.xaml");
+        var tanimli = Regex.Matches(xaml, @"x:Key=""(\w+)""").Select(m => m.Groups[1].Value).ToHashSet();
+        var aranan = Regex.Matches(cs, @"(?:Find|TryFind)Resource\(([^()]*)\)|SetResourceReference\([^,]+,([^)]*)\)|Resources\[([^\]]*)\]")
+            .SelectMany(m => Regex.Matches(m.Value, @"(?<!==\s*)""(\w+)""").Select(l => l.Groups[1].Value))
+            .Concat(Regex.Matches(xaml, @"(?:Dynamic|Static)Resource\s+(\w+)\s*\}").Select(m => m.Groups[1].Value))
+            .Where(k => !k.StartsWith("d_") && !k.StartsWith("L_"));
+        Assert.Empty(aranan.Where(k => !tanimli.Contains(k)).Distinct());
     }
 }
