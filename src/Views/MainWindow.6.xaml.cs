@@ -90,7 +90,7 @@ namespace CynoBex.Views
         // satırın yüksekliği sınırlanıyor; yoksa alt panel için çok az alan kalıyordu.
         void UstSinirYenile()
         {
-            if (Content is not Grid g || g.ColumnDefinitions.Count < 3) return;
+            if (EkranIzgarasi is not { } g || g.ColumnDefinitions.Count < 3) return;
             double en = Math.Max(0, g.ColumnDefinitions[0].ActualWidth - 6);
             if (en <= 0) return;
             // Caps the top row so the 16:9 screens never grow taller than the first column's width
@@ -284,6 +284,7 @@ namespace CynoBex.Views
             _api?.Dispose();
             _tcpApi?.Dispose();
             _midiCikis.Dispose();
+            Midi.Durdur();
             _aktivatorler?.Dispose();
             _m.TumBetikleriDurdur();
             _kayit?.Dispose();

@@ -148,7 +148,7 @@ public sealed class TcpApiSunucusu : IDisposable
         // The timer runs on the UI dispatcher, so Tally reads mixer state on the same thread as
         // the UI.
         _tallyZamanlayici = new DispatcherTimer(TimeSpan.FromMilliseconds(50),
-                                                DispatcherPriority.Background, (_, _) => TallyDegisti(), ui);
+                                                DispatcherPriority.Background, (_, _) => TallyDegisti(), ui) { IsEnabled = false };
     }
 
     /// <summary>vMix TCP TALLY yanıtı: her girdi için bir karakter —

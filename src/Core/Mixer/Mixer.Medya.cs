@@ -449,17 +449,17 @@ public sealed partial class MixerMotoru
             string srt = SrtCikisAdresi(i) + "|" + c.SrtBitrateKbps + "|" + Ayarlar.SrtBitrateKbps;
             if (adDegisti && d.Ndi)
             {
-                await CikisTuketicisiAsync(i, "ndi", false);
+                await CikisTuketicisiAsync(i, "ndi", false, sakla: false);
             }
 
             if (adDegisti && d.Omt)
             {
-                await CikisTuketicisiAsync(i, "omt", false);
+                await CikisTuketicisiAsync(i, "omt", false, sakla: false);
             }
 
             if (d.Srt && srt != _uygulananSrt[i - 1])
             {
-                await CikisTuketicisiAsync(i, "srt", false);
+                await CikisTuketicisiAsync(i, "srt", false, sakla: false);
             }
 
             // The key is stored after the comparison so the next apply compares against what was

@@ -225,7 +225,7 @@ public sealed partial class MixerMotoru : IDisposable
         Durum.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(MikserDurumu.KulaklikSes)) KulaklikUygula(); };
         // Polling runs every 100 ms on the UI dispatcher that created this instance, so the
         // constructor must run on that thread.
-        _yoklama = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Background, (_, _) => Yokla(), _ui);
+        _yoklama = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Background, (_, _) => Yokla(), _ui) { IsEnabled = false };
         // MultiView'ı girdiler değişince yeniden kur
         _multiViewYenile = new DispatcherTimer(TimeSpan.FromMilliseconds(400), DispatcherPriority.Background, async (s, _) =>
         {
@@ -308,11 +308,12 @@ public sealed partial class MixerMotoru : IDisposable
     public async Task BaslatAsync()
     {
         await Motor.BaslatAsync();
-        Amcp = new AmcpIstemci(Motor.AmcpPort);
+        var amcp = new AmcpIstemci(Motor.AmcpPort);
         var bekleme = Stopwatch.StartNew();
         // This waits up to 120 s for the engine's control port, and gives up early if the engine
         // process stops.
-        await Amcp.BaglanAsync(TimeSpan.FromSeconds(120), () => !Motor.Calisiyor);
+        await amcp.BaglanAsync(TimeSpan.FromSeconds(120), () => !Motor.Calisiyor);
+        Amcp = amcp;
         if (bekleme.Elapsed.TotalSeconds >= 20) Gunluk.Yaz($"selvabex Engine geç açıldı ({bekleme.Elapsed.TotalSeconds:0} sn)");
         Amcp.KomutGonderildi += (k, c) =>
         {

@@ -219,6 +219,8 @@ public sealed partial class MixerMotoru : IDisposable
 		if (tetikle && eski != yeni) { Tetikle(yeni, "OnTransitionIn"); Tetikle(eski, "OnTransitionOut"); }
 		if (yeniAc || eskiKapa)
 		{
+			if (yeniAc) yeni.SesAcik = true;
+			if (eskiKapa) eski.SesAcik = false;
 			// With a cut, levels are applied at once. Otherwise they are applied after the
 			// transition, so the engine fade above is not overridden.
 			if (kare == 0) SesleriUygulaAsync();
@@ -427,6 +429,7 @@ public sealed partial class MixerMotoru : IDisposable
 			Tetikle(g, "OnOverlayIn");
 			var kare = Kare(o.EfektSureMs);
 			var (bas, son, _, _) = GecisAnimasyonu.Hesapla(o.Efekt, OverlayDolgu(o, g), TamEkran);
+			son = son with { Opaklik = son.Opaklik * o.Alfa / 255 };
 			await DurumUygulaAsync(L, kare > 0 ? bas : son, g, 0, false, "easeinoutsine");
 			await K($"MIXER {L} VOLUME 0");
 			await RouteYukleAsync(1, katman, g);

@@ -222,7 +222,7 @@ public sealed partial class MixerMotoru : IDisposable
         if (!hedef)
         {
             foreach (var (_, k) in _multiCorderKanal)
-            { await K($"REMOVE {k}-{CikisKayit}"); await K($"CLEAR {k}-10"); }
+            { await K($"REMOVE {k}-{CikisKayit}"); await K($"CLEAR {k}"); }
             _multiCorderKanal.Clear();
             Durum.MultiCorder = false;
             return;

@@ -331,6 +331,7 @@ public sealed partial class MixerMotoru : IDisposable
                 if (mix.MixKanal > 0) await K($"CLEAR {mix.MixKanal}-{10}");
             }
             if (mix.MixOnizleme == g.Anahtar) mix.MixOnizleme = Guid.Empty;
+            mix.MixDegisti();
         }
     }
 
@@ -411,7 +412,7 @@ public sealed partial class MixerMotoru : IDisposable
         }
 
         var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
-            .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).ToHashSet();
+            .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).Append(_konusmaAyna).ToHashSet();
         // Tries eight channels from GeriFps upward, highest first; 0 from FirstOrDefault is taken
         // to mean none is free.
         int k = Enumerable.Range(GeriFps, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
@@ -428,7 +429,7 @@ public sealed partial class MixerMotoru : IDisposable
         {
             // On failure the partly added consumer and the channel are both cleared, so no
             // half-built preview is left behind.
-            await K($"REMOVE {k}-{CikisGirdiPiksel}"); await K($"CLEAR {k}");
+            await K($"REMOVE {k}-{CikisGirdiOnizleme}"); await K($"CLEAR {k}");
             return null;
         }
         _girdiOnizleme[g.Anahtar] = (k, 1, ad);

@@ -198,7 +198,7 @@ public sealed partial class MixerMotoru
         await K($"MIXER {L} CHROMA {chroma}");
     }
 
-    /// <summary>Görünüm değişince girdinin göründüğü her katmanı (program, önizleme, overlay, çıkış, önizleme penceresi, katman olarak kullanan kompozitler) yeniler.</summary>
+    /// <summary>Görünüm değişince girdinin göründüğü her katmanı (program, önizleme, overlay, önizleme penceresi, katman olarak kullanan kompozitler) yeniler.</summary>
     public async Task GorunumYenileAsync(Girdi g)
     {
         if (ReferenceEquals(Durum.Program, g) && !_animasyonVar) await KatmanGorunumuAsync("1-10", g);
@@ -213,9 +213,6 @@ public sealed partial class MixerMotoru
             }
             if (ReferenceEquals(o.OnizlemeGirdi, g)) await KatmanGorunumuAsync($"2-{KatmanOverlayTaban + o.Numara}", g, OverlayDolgu(o, g));
         }
-        foreach (var c in Cikislar.Where(c => c.Kaynak == "Input:" + g.Anahtar))
-            await KatmanGorunumuAsync($"{MotorSunucusu.CikisKanali(c.Numara)}-10", g);
-        if (Ayarlar.TamEkranKaynak == "Input:" + g.Anahtar) await KatmanGorunumuAsync("33-10", g);
         await GirdiOnizlemeGorunumuAsync(g);
         foreach (var u in Girdiler.Where(u => u != g && u.Katmanlar.Any(k => k.Acik && k.Girdi == g.Anahtar)).ToList())
             await KatmanlariUygulaAsync(u);
@@ -346,6 +343,7 @@ public sealed partial class MixerMotoru
             await K($"CLEAR {kanal}");
             foreach (var a in _kompozitIcerik.Keys.Where(a => a.StartsWith(kanal + "-")).ToList()) _kompozitIcerik.Remove(a);
         }
+        await MixlerdenCikarAsync(g);
         _sonArduinoTally.Remove(g.Anahtar);
         DuraklatilanGirdiler.Remove(g);
         Girdiler.Remove(g);
