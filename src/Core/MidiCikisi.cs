@@ -130,8 +130,8 @@ public sealed class MidiCikisi : IDisposable
         if (_akt == null) return;
         List<AktivatorEslemesi> ps;
         // Iterate over a snapshot so that a concurrent Uygula can replace the list without
-        // breaking this loop.
-        lock (_kilit) ps = [.. _eslemeler];
+        // breaking this loop; the last-sent values are forgotten so every mapping goes out.
+        lock (_kilit) { ps = [.. _eslemeler]; _son.Clear(); }
         foreach (var e in ps)
         {
             string? g = CynoBex.Core.Api.Aktivatorler.GirdiGerekir(e.Olay) ? e.Girdi : null;

@@ -99,7 +99,7 @@ public partial class AyarlarWindow : Window
                 Width = 30, Height = 24, ToolTip = Dil.T("ayarlar"),
             };
             System.Windows.Automation.AutomationProperties.SetAutomationId(ayar, $"cikisAyar{n}");
-            ayar.Click += (_, _) => new CikisAyarWindow(_m, n) { Owner = this }.ShowDialog();
+            ayar.Click += (_, _) => { if (new CikisAyarWindow(_m, n) { Owner = this }.ShowDialog() == true) aciklama.Text = A.CikisAyari(n).Aciklama; };
             Grid.SetColumn(ayar, 6);
             g.Children.Add(ayar);
             CikisSatirlari.Children.Add(g);
@@ -228,7 +228,7 @@ public partial class AyarlarWindow : Window
     {
         var d = new Microsoft.Win32.SaveFileDialog { FileName = "CynoBex-ayarlar.json", Filter = "JSON|*.json" };
         if (d.ShowDialog(this) == true)
-            File.WriteAllText(d.FileName, System.Text.Json.JsonSerializer.Serialize(A, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(d.FileName, System.Text.Json.JsonSerializer.Serialize(A, Ayarlar.Js));
     }
 
     private void IceAktar_Click(object sender, RoutedEventArgs e)
@@ -237,7 +237,7 @@ public partial class AyarlarWindow : Window
         if (d.ShowDialog(this) != true) { return; }
         try
         {
-            var alinan = System.Text.Json.JsonSerializer.Deserialize<Ayarlar>(File.ReadAllText(d.FileName));
+            var alinan = System.Text.Json.JsonSerializer.Deserialize<Ayarlar>(File.ReadAllText(d.FileName), Ayarlar.Js);
             if (alinan is null) { return; }
             // Tüm okunur/yazılır ayarları aktar (JsonIgnore olanlar hariç).
             foreach (var pr in typeof(Ayarlar).GetProperties())

@@ -188,5 +188,6 @@ public partial class AyarlarWindow
             ? Dil.T("gn_surum", Guncelleme.SimdikiSurum, Guncelleme.Adres) : Dil.T("gn_kurulu_degil");
         // The extra settings load last, after the base controls have been filled.
         P2Doldur();
+        EkPanelleriYenidenKur();
     }
 }

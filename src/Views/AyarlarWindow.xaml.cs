@@ -283,6 +283,19 @@ namespace CynoBex.Views
             // The second stage runs last, after every panel field is set.
             Kur2();
         }
+
+        /// <summary>İçe aktarma ya da varsayılanlardan sonra tembel kurulan sekmeler A'nın yeni değerleriyle yeniden kurulur.</summary>
+        private void EkPanelleriYenidenKur()
+        {
+            if (_pTally is null) return;
+            var kap = (System.Windows.Controls.Grid)P_display.Parent;
+            foreach (var p in new[] { _pTally, _pKisayol, _pAktivator, _pBetik, _pVeri, _pUyari, _pPerformans, _pKodCozucu }) kap.Children.Remove(p);
+            P_web.Children.Remove(_tcpEtkin); P_web.Children.Remove((UIElement)_tcpPort!.Parent);
+            P_about.Children.RemoveRange(P_about.Children.Count - 2, 2); // Kur2: lisans metni + destek raporu
+            _kisayollar.Clear(); _betikler.Clear(); _veriler.Clear(); _aktEslemeler.Clear();
+            _pTally = null; Kur();
+            Sekmeler_SelectionChanged(Sekmeler, null!);
+        }
         private void TallyKur()
         {
             // When the API listens only on this computer, the loopback address is shown; otherwise

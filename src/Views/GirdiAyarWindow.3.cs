@@ -232,7 +232,7 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         // The next click on the preview picks the key colour (alpha dropped) and turns chroma on.
         bDamla.Click += (_, __) => _onizleme?.RenkSec(async c =>
         {
-            R.AnahtarRengi = $"#{c.R:X2}{c.G:X2}{c.B:X2}"; R.ChromaAcik = true;
+            AnahtarRengiYaz($"#{c.R:X2}{c.G:X2}{c.B:X2}"); R.ChromaAcik = true;
             RenkDoldur(); AnahtarKutusuBoya(); await UygulaAsync(false);
         });
     }
@@ -252,19 +252,26 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         try { _anahtarKutusu.Background = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(R.AnahtarRengi)); }
         catch { _anahtarKutusu.Background = Brushes.White; }
     }
+    /// <summary>Anahtar rengi, motorun CHROMA komutunda kullandığı renk tonuyla birlikte yazılır.</summary>
+    private void AnahtarRengiYaz(string renk)
+    {
+        R.AnahtarRengi = renk;
+        var c = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(renk);
+        R.ChromaHue = System.Drawing.Color.FromArgb(c.R, c.G, c.B).GetHue();
+    }
     private async void PaletAc()
     {
         var s = RenkSeciciWindow.Sec(this, R.AnahtarRengi);
         if (s == null) return;
-        R.AnahtarRengi = s; RenkDoldur(); await UygulaAsync(false);
+        AnahtarRengiYaz(s); RenkDoldur(); await UygulaAsync(false);
     }
     private async System.Threading.Tasks.Task AnahtarHazirAsync(int n)
     {
         // Every preset first resets the key settings, so nothing from an earlier key carries over.
         // Only the fields set below differ from the reset state.
         R.AnahtarSifirla(); R.ChromaAcik = true;
-        if (n == 1) { R.AnahtarRengi = "#00B140"; R.ChromaGenislik = .35; R.ChromaFiltreAcik = true; R.ChromaFiltre = .5; R.AntiAlias = true; }
-        else if (n == 2) { R.AnahtarRengi = "#0047BB"; R.ChromaGenislik = .35; R.ChromaFiltreAcik = true; R.ChromaFiltre = .5; R.AntiAlias = true; }
+        if (n == 1) { AnahtarRengiYaz("#00B140"); R.ChromaGenislik = .35; R.ChromaFiltreAcik = true; R.ChromaFiltre = .5; R.AntiAlias = true; }
+        else if (n == 2) { AnahtarRengiYaz("#0047BB"); R.ChromaGenislik = .35; R.ChromaFiltreAcik = true; R.ChromaFiltre = .5; R.AntiAlias = true; }
         else
         {
             List<(double r, double g, double b)>? ornek = _onizleme?.KenarOrnekleri(2000);
@@ -275,7 +282,7 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
             var grup = ornek.GroupBy(x => ((int)(x.r * 6), (int)(x.g * 6), (int)(x.b * 6))).OrderByDescending(x => x.Count()).First();
             // Averages are scaled to 0..255 and written as #RRGGBB, the same form the other
             // presets use and AnahtarKutusuBoya parses.
-            R.AnahtarRengi = $"#{(byte)(grup.Average(x => x.r) * 255):X2}{(byte)(grup.Average(x => x.g) * 255):X2}{(byte)(grup.Average(x => x.b) * 255):X2}";
+            AnahtarRengiYaz($"#{(byte)(grup.Average(x => x.r) * 255):X2}{(byte)(grup.Average(x => x.g) * 255):X2}{(byte)(grup.Average(x => x.b) * 255):X2}");
             R.ChromaGenislik = .3; R.ChromaFiltreAcik = true; R.AntiAlias = true; R.AntiAliasSeviye = "Medium";
         }
         RenkDoldur(); await UygulaAsync(false);

@@ -237,6 +237,7 @@ namespace CynoBex.Views
             if (_baslikKuruldu || _g.Tur != GirdiTuru.Title) return;
             _baslikKuruldu = true;
             StackPanel panel = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+            List<(BaslikAlani, TextBox)> kutular = new();
             foreach (BaslikAlani a in _g.Alanlar)
             {
                 panel.Children.Add(new TextBlock { Text = a.Ad, FontWeight = FontWeights.Bold });
@@ -248,12 +249,13 @@ namespace CynoBex.Views
                 BaslikAlani h = a;
                 t.LostFocus += (_, _) => { h.Deger = t.Text; BaslikGuncelle(); };
                 t.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) BaslikGuncelle(); };
+                kutular.Add((h, t));
                 panel.Children.Add(t);
             }
             // Presetler — alan-seçici çubuğu
             StackPanel ps = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Margin = new Thickness(0, 4, 0, 0) };
-            ComboBox liste = new ComboBox { Width = 120, Height = 24 };
+            ComboBox liste = new ComboBox { Width = 120, Height = 24, IsEditable = true };
             System.Windows.Automation.AutomationProperties.SetAutomationId(liste, "baslikPresetleri");
             ps.Children.Add(liste);
             Button Pd(string t, string id) { Button d = Dugme(t, null, 0, 22); System.Windows.Automation.AutomationProperties.SetAutomationId(d, id); ps.Children.Add(d); return d; }
@@ -295,19 +297,20 @@ namespace CynoBex.Views
             pOnceki.Click += (_, _) => Kaydir(-1);
             pSonraki.Click += (_, _) => Kaydir(+1);
             // Seçilince içerik o anki anahtara uygulanır (alanlar da yansır)
-            liste.SelectionChanged += Degistir;
             void Degistir(object s, System.Windows.Controls.SelectionChangedEventArgs e)
             {
                 if (!_m.Girdiler.Contains(_g)) return;
-                // The preset is looked up by the combo's text, not by SelectedItem.
-                BaslikPreset? p = _m.BaslikPresetleri.Al(liste.Text.Trim());
+                // SelectionChanged fires before the combo's Text follows the new item, so the selected item comes first.
+                BaslikPreset? p = liste.SelectedItem as BaslikPreset ?? _m.BaslikPresetleri.Al(liste.Text.Trim());
                 if (p == null) return;
                 // The preset's values are copied into the fields, then sent to the title.
                 foreach (BaslikAlani a in _g.Alanlar)
                     if (p.Degerler.TryGetValue(a.Ad, out string? d)) a.Deger = d;
+                foreach (var (a, t) in kutular) t.Text = a.Deger;
                 BaslikGuncelle();
             }
             Yukle();
+            liste.SelectionChanged += Degistir;
             panel.Children.Add(new TextBlock { Text = Dil.T("baslik_presetleri"), FontWeight = FontWeights.Bold,
                 Margin = new Thickness(0, 8, 0, 0) });
             panel.Children.Add(ps);

@@ -762,15 +762,11 @@ public partial class MainWindow : Window
 			// offset is correct even when the handler sits on a parent.
 			System.Windows.Point point = ((Visual)goruntu).TransformToVisual((Visual)s).Transform(e.GetPosition((IInputElement)s));
 			double num2 = ((FrameworkElement)goruntu).ActualWidth - 4.0;
-			double num3 = goruntu.Source?.Width ?? ((FrameworkElement)goruntu).ActualWidth;
-			// Maps the pointer from the displayed image to source pixels, treating 2 px at each
-			// edge as inset. Example: ActualWidth 644 and a 1920-wide source put point.X 322 at
-			// (320*1920/640)=960. Max(1, …) keeps a tiny or unmeasured image from dividing by zero
-			// or a negative width.
-			int x = (int)Math.Round((point.X - 2.0) * num3 / Math.Max(1.0, num2));
+			// Maps the pointer to 0–1 of the displayed image, treating 2 px at each edge as inset,
+			// and then to page pixels of the input. Max(1, …) keeps a tiny or unmeasured image from
+			// dividing by zero or a negative width.
 			double num4 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
-			double num5 = goruntu.Source?.Height ?? ((FrameworkElement)goruntu).ActualHeight;
-			int y = (int)Math.Round((point.Y - 2.0) * num5 / Math.Max(1.0, num4));
+			var (x, y) = _m.TarayiciPikseli(g, (point.X - 2.0) / Math.Max(1.0, num2), (point.Y - 2.0) / Math.Max(1.0, num4));
 			_ = _m.TarayiciOlayAsync(g, $"MOUSE MOVE {x} {y} 0 0 {(e.LeftButton == MouseButtonState.Pressed ? 16 : 0)}");
 		};
 		((UIElement)goruntu).PreviewMouseDown += delegate(object s, MouseButtonEventArgs e)
@@ -782,11 +778,8 @@ public partial class MainWindow : Window
 				((UIElement)s).Focus();
 				System.Windows.Point position = e.GetPosition((IInputElement)s);
 				double num = ((FrameworkElement)goruntu).ActualWidth - 4.0;
-				double num2 = goruntu.Source?.Width ?? ((FrameworkElement)goruntu).ActualWidth;
-				int x = (int)Math.Round((position.X - 2.0) * num2 / Math.Max(1.0, num));
 				double num3 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
-				double num4 = goruntu.Source?.Height ?? ((FrameworkElement)goruntu).ActualHeight;
-				int y = (int)Math.Round((position.Y - 2.0) * num4 / Math.Max(1.0, num3));
+				var (x, y) = _m.TarayiciPikseli(g, (position.X - 2.0) / Math.Max(1.0, num), (position.Y - 2.0) / Math.Max(1.0, num3));
 				((UIElement)s).CaptureMouse();
 				_ = _m.TarayiciOlayAsync(g, $"MOUSE DOWN {x} {y} {TarayiciDugmesi(e.ChangedButton)} {Math.Max(1, e.ClickCount)} 0");
 			}

@@ -121,7 +121,7 @@ namespace CynoBex.Views
             SesMikseriDugme.IsChecked = _ayarlar.SesMikseriAcik;
             // Any settings change marks the page as unsaved; the 3-second background timer writes
             // it back only in that case.
-            _m.AyarlarDegisti += () => _kayitliSayfa = false;
+            _m.AyarlarDegisti += () => { _kayitliSayfa = false; AyarlardanArayuzuYenile(); };
             PresetYoneticisi.Kaydedildi(_m);
 
             // The restart signature is taken here, after saved state has been applied.

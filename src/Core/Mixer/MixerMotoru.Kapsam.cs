@@ -217,7 +217,7 @@ public sealed partial class MixerMotoru
         // Keeps playing only if the input was playing and had not ended, or if it ended and
         // auto-next is set. Otherwise the item is only loaded, not played.
         var oynat = g.Oynuyor && !g.Bitti || (g.Bitti && g.OtomatikSonraki);
-        await K($"{(oynat ? "PLAY" : "LOAD")} {SrcL(g)} {Amcp.Yol(g.Liste[index])}");
+        await K($"{(oynat ? "PLAY" : "LOAD")} {SrcL(g)} {Amcp.Yol(g.Liste[index])}" + Suzgecler(g));
         g.Bitti = false;
         g.KonumMs = 0;
         g.Oynuyor = oynat;

@@ -357,8 +357,9 @@ public static class PresetYoneticisi
         {
             if (pg.Kaynak == "#vmix-colour-bars") pg.Kaynak = m.RenkCubuklariYolu();
             // Only these types are relinked and skipped when missing; other types keep their
-            // stored path as is.
-            if (pg.Tur is GirdiTuru.Video or GirdiTuru.List
+            // stored path as is. A List is relinked item by item below (its source may be a
+            // '|'-joined path list).
+            if (pg.Tur is GirdiTuru.Video
                 or GirdiTuru.Audio or GirdiTuru.PowerPoint)
             {
                 var yeni = YolCoz(pg.Kaynak);
@@ -386,12 +387,12 @@ public static class PresetYoneticisi
                     // eski preset'lerde ses işleme alanı null kalır (varsayılan korunur).
                     if (pg.SesIsleme != null) x.SesIsleme = pg.SesIsleme;
                     x.MikserdeGoster = pg.MikserdeGoster;
+                    x.Kategori = pg.Kategori;
                 });
             if (g is null) continue;
             // Frame delay is set right after creation, before the remaining settings are applied.
             if (pg.KareGecikmesi > 0 && MixerMotoru.GecikmeDestekli(g))
                 await m.KareGecikmesiAsync(g, pg.KareGecikmesi);
-            g.Kategori = pg.Kategori;
             g.Ses = pg.Ses; g.OtomatikSes = pg.OtomatikSes; g.KazancDb = pg.KazancDb; g.Denge = pg.Denge;
             g.OtomatikOynat = pg.OtomatikOynat; g.OtomatikDuraklat = pg.OtomatikDuraklat;
             g.OtomatikBasaSar = pg.OtomatikBasaSar;
