@@ -313,7 +313,7 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
         if (_surekli.IsChecked != true) await KonusAsync(false);
     }
     private async void KonusBasla(object sender, RoutedEventArgs e) => await KonusAsync(true);
-    private async void KonusBitir(object sender, RoutedEventArgs e) => await KonusAsync(false);
+    private async void KonusBitir(object sender, RoutedEventArgs e) { if (_surekli.IsChecked != true) await KonusAsync(false); }
 
     private void TbMikSecildi(object sender, SelectionChangedEventArgs e)
     {
@@ -332,6 +332,7 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
     private void Etkinlesti(object sender, EventArgs e) => _m.AramaSohbetOkundu(_oda);
     private async void Yuklendi(object sender, RoutedEventArgs e)
     {
+        Yenile();
         await MikrofonlariDoldurAsync();
         _metin.Focus();
     }
@@ -339,9 +340,8 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
     private AramaKonukWindow(MixerMotoru m, Girdi g, string oda)
     {
         _m = m; _g = g; _oda = oda;
-        // Throws if no guest with this room exists; the window relies on the guest being present
-        // when it opens.
-        _k = m.AramaKonuklari.First(x => x.Oda == oda);
+        // A room whose guest has not connected yet gets a not-connected guest entry.
+        _k = m.AramaKonugu(oda);
 
         Title = Dil.T("arama_konuk_baslik");
         Width = 340; Height = 460; MinWidth = 280; MinHeight = 320;

@@ -156,6 +156,7 @@ public sealed class KisayolDuzenleWindow : Window
                 MW.Midi.Mesaj -= Onay;
             };
             MW.Midi.Mesaj += Onay;
+            Closed += (_, _) => MW.Midi.Mesaj -= Onay;
         };
         Yay(Etiket(Dil.T("ky_tus")), 0, 0);
         var tusSatiri = new StackPanel();

@@ -159,6 +159,8 @@ namespace CynoBex.Views
                 // Only a startup close that has set no result is decided here; buttons that
                 // already set DialogResult keep their value. Closing with X still lets the program
                 // open during a trial or while licensed.
+                // The state is reloaded so a trial that ran out while the dialog stayed open is seen by the caller.
+                if (_baslangic) Lisans.Yukle();
                 if (_baslangic && DialogResult is null)
                     DialogResult = Lisans.Durum != Selvabex.Lisanslama.LisansDurumu.DenemeBitti;
             };

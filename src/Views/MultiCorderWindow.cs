@@ -46,7 +46,7 @@ namespace CynoBex.Views
             Style = (Style)Application.Current.FindResource("KoyuPencere");
             var a = m.Ayarlar;
 
-            var kok = new Grid { Background = Kaynak("Yuzey") };
+            var kok = new Grid { Background = Kaynak("Bg") };
             kok.RowDefinitions.Add(new RowDefinition { Height = new GridLength(76) });
             kok.RowDefinitions.Add(new RowDefinition());
             kok.RowDefinitions.Add(new RowDefinition { Height = new GridLength(58) });
@@ -317,7 +317,7 @@ namespace CynoBex.Views
             _basla.Content = kayitta ? Dil.T("durdur") : Dil.T("basla");
             _basla.Background = Kaynak(kayitta ? "Canli" : "DugmeZemin");
             _durum.Text = kayitta ? "● " + Dil.T("mc_kayitta") : "";
-            _durum.Foreground = Kaynak("Red");
+            _durum.Foreground = Kaynak("Canli");
             // Input selection is locked while recording, so the set of files being written cannot
             // change mid-recording.
             foreach (var (_, cb) in _secimler) cb.IsEnabled = !kayitta;

@@ -19,6 +19,7 @@ public sealed class PlayListWindow : Window
     private readonly Button _basla = new() { Width = 120, Height = 34 };
     private readonly CheckBox _dongu = new(), _elle = new(), _temizle = new();
     private int _seciliSira = -1;
+    private bool _dolduruyor;
 
     public PlayListWindow(MixerMotoru m)
     {
@@ -104,7 +105,7 @@ public sealed class PlayListWindow : Window
         {
             // While the list set is being refreshed in Doldur, SelectedItem can be null, and that
             // case is ignored. Sakla runs before the switch so the outgoing list keeps its edits.
-            if (_listeler.SelectedItem is not string ad) return;
+            if (_dolduruyor || _listeler.SelectedItem is not string ad) return;
             Sakla(); m.Ayarlar.SeciliPlayList = ad; OgeleriCiz();
         };
         if (m.Ayarlar.PlayListler.Count == 0) m.Ayarlar.PlayListler.Add(new PlayListTanimi());
@@ -140,8 +141,11 @@ public sealed class PlayListWindow : Window
 
     private void Doldur()
     {
+        // Refilling must not run Sakla: the boxes still hold the previous list's options.
+        _dolduruyor = true;
         _listeler.ItemsSource = _m.Ayarlar.PlayListler.Select(p => p.Ad).ToList();
         _listeler.SelectedItem = Secili()?.Ad;
+        _dolduruyor = false;
         OgeleriCiz(); Yenile();
     }
 

@@ -148,6 +148,7 @@ public partial class YayinAyarWindow : Window
     private async void Durdur_Click(object sender, RoutedEventArgs e)
     {
         // Stopping does not save; pending edits are kept until the next switch, start or close.
+        Sakla();
         await _m.YayinAsync(false, _secili);
         Goster(_secili);
     }
