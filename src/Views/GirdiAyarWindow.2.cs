@@ -100,7 +100,7 @@ public partial class GirdiAyarWindow : Window
                                      Background = new SolidColorBrush(Color.FromRgb(58, 70, 82)) };
             AutomationProperties.SetAutomationId(düğme, kimlik);
             düğme.PreviewMouseLeftButtonDown += (_, _) => _ = Ptz(a, hiz.Value);
-            düğme.PreviewMouseLeftButtonUp += (_, _) => _ = Ptz("stop", 0);
+            düğme.PreviewMouseLeftButtonUp += (_, _) => _ = Ptz("zoomstop", 0);
             zoomSütun.Children.Add(düğme);
         }
         Grid.SetColumn(zoomSütun, 1);
@@ -129,7 +129,7 @@ public partial class GirdiAyarWindow : Window
             z.Tick += async (_, _) =>
             {
                 z!.Stop();
-                await _m.PtzAsync(_g, "stop", 0);
+                await _m.PtzAsync(_g, "zoomstop", 0);
                 // The flag keeps the snap back to 0 from raising ValueChanged into a new zoom
                 // command.
                 _bayrak = true;

@@ -13,6 +13,8 @@ public sealed class GeriSayim
     public bool Calisiyor { get; set; }
     public bool Kullanildi { get; set; }
     public DateTime SonTik { get; set; }
+    /// <summary>Sayacın yazıldığı alan; yazılan metin "{0:" işaretini sildiğinden alan adıyla bulunur.</summary>
+    public string Alan { get; set; } = "";
 
     /// <summary>Bu tikten sonra Kalan ve Calisiyor güncellenmiş olur.</summary>
     public void Tik()

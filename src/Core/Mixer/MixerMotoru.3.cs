@@ -580,7 +580,7 @@ public sealed partial class MixerMotoru : IDisposable
 	/// <summary>Girdilerin (ya da yalnız verilenin) ses düzeylerini motora uygular.</summary>
 	public async Task SesleriUygulaAsync(Girdi yalniz = null)
 	{
-		foreach (var g in Girdiler.Where(x => x.SesVar && (yalniz == null || x == yalniz)))
+		foreach (var g in Girdiler.Where(x => x.SesVar && (yalniz == null || x == yalniz)).ToList())
 		{
 			var L = $"1-{SesKatmani(g)}";
 			// Program output audio is sent only for inputs routed to bus M. All other inputs are

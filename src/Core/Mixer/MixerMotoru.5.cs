@@ -476,6 +476,7 @@ public sealed partial class MixerMotoru : IDisposable
         // outside that set.
         g.Buslar = new string("MABCDEFG".Where(set.Contains).ToArray());
         await SesleriUygulaAsync(g);
+        if (!g.SesIsleme.Bos && !SesIslemeDestekli(g)) await MotorSesIslemeAsync(g);
     }
 
     /// <summary>
@@ -490,7 +491,7 @@ public sealed partial class MixerMotoru : IDisposable
             int ba = MotorSunucusu.BusKanali(h);
             string B = $"{ba}-{SesKatmani(g)}";
             // A bus this input does not send to is cleared on every apply.
-            if (!g.Buslar.Contains(h)) { await K($"CLEAR {B}"); }
+            if (!g.Buslar.Contains(h)) { await K($"CLEAR {B}"); _busKatmanlari.Remove(B); }
             else
             {
                 await K($"MIXER {B} FILL 0 0 0 0");

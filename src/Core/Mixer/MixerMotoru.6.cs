@@ -149,7 +149,7 @@ public sealed partial class MixerMotoru : IDisposable
         var arg = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var input = t.Girdi.Equals("Preview", StringComparison.OrdinalIgnoreCase) ? Durum.Onizleme?.Numara.ToString() ?? ""
                   : t.Girdi.Equals("Output", StringComparison.OrdinalIgnoreCase) ? Durum.Program?.Numara.ToString() ?? ""
-                  : t.Girdi;
+                  : t.Girdi.Equals("None", StringComparison.OrdinalIgnoreCase) ? "" : t.Girdi;
         if (input.Length > 0) arg["input"] = input;
         if (t.Deger.Length > 0) arg["value"] = t.Deger;
         arg["duration"] = t.SureMs.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -198,7 +198,7 @@ public sealed partial class MixerMotoru : IDisposable
                     // The numeric suffix of the event name is the level in dB below full scale:
                     // "OnAudioMeterDB12" gives 10^(-12/20) ≈ 0.251 as the linear peak threshold,
                     // DB6 ≈ 0.501, DB18 ≈ 0.126.
-                    var esik = Math.Pow(10, -int.Parse(t.Olay[12..]) / 20.0);   // dB farkından tepe eşik
+                    var esik = Math.Pow(10, -int.Parse(t.Olay[14..]) / 20.0);   // dB farkından tepe eşik
                     // A level trigger fires at most once per second per trigger, while the louder
                     // channel stays at or above the threshold; the last firing time is kept per
                     // trigger object.
@@ -296,7 +296,7 @@ public sealed partial class MixerMotoru : IDisposable
             // An img tag or a name ending in ".Source" is an image field; its inner text is not
             // kept as a value.
             var gorsel = m.Groups[1].Value.Equals("img", StringComparison.OrdinalIgnoreCase) || m.Groups[2].Value.EndsWith(".Source");
-            alanlar.Add(new BaslikAlani { Ad = m.Groups[2].Value, Gorsel = gorsel,
+            alanlar.Add(new BaslikAlani { Ad = System.Net.WebUtility.HtmlDecode(m.Groups[2].Value), Gorsel = gorsel,
                 Deger = gorsel ? "" : System.Net.WebUtility.HtmlDecode(m.Groups[3].Value.Trim()) });
         }
         // Meta etiketinde sıra verilmişse alanlar o sıraya dizilir.
@@ -427,7 +427,8 @@ public sealed partial class MixerMotoru : IDisposable
 
     /// <summary>Adı "Time" ile başlayan ya da "{0:" içeren metin alanı; yoksa ilk metin alanı.</summary>
     private BaslikAlani? SayacAlani(Girdi g) =>
-        g.Alanlar.FirstOrDefault(a => !a.Gorsel && (a.Ad.StartsWith("Time", StringComparison.OrdinalIgnoreCase) || a.Deger.Contains("{0:")))
+        g.Alanlar.FirstOrDefault(a => !a.Gorsel && a.Ad == g.Sayac.Alan)
+        ?? g.Alanlar.FirstOrDefault(a => !a.Gorsel && (a.Ad.StartsWith("Time", StringComparison.OrdinalIgnoreCase) || a.Deger.Contains("{0:")))
         ?? g.Alanlar.FirstOrDefault(a => !a.Gorsel);
 
     /// <summary>Geri sayım denetimi: set (süre) | change (süre + başlangıca dön) | start | pause | suspend | stop | adjust (±sn).</summary>
@@ -436,6 +437,7 @@ public sealed partial class MixerMotoru : IDisposable
         var s = g.Sayac;
         var alan = SayacAlani(g);
         if (alan is null) return "No countdown field";
+        s.Alan = alan.Ad;
         // Advance the running countdown first so set, pause and adjust work on the current
         // remaining time, not the one from the last tick.
         s.Tik();                                        //kalan değer güncel olsun diye önce işle

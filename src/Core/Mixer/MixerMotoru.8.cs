@@ -33,7 +33,7 @@ public sealed partial class MixerMotoru : IDisposable
         var kam = PtzKamera(g);
         if (string.IsNullOrWhiteSpace(kam.PtzAdres)) return "PTZ not configured";
         // Boş ilk preset numarasını bul
-        var dolu = Girdiler.Where(x => x.PtzUst == kam.Anahtar).Select(x => x.PtzPreset).ToHashSet();
+        var dolu = Girdiler.Where(x => PtzKamera(x) == kam).Select(x => x.PtzPreset).ToHashSet();
         // Picks the lowest unused preset number, so a gap left by a deleted virtual input is
         // reused before higher numbers.
         int n = 0;
@@ -112,7 +112,8 @@ public sealed partial class MixerMotoru : IDisposable
         // The address may carry ":port"; a missing or non-numeric port falls back to 52381.
         string[] p = g.PtzAdres.Split(':');
         using var u = new System.Net.Sockets.UdpClient();
-        await u.SendAsync(paket, paket.Length, p[0], p.Length > 1 && int.TryParse(p[1], out int port) ? port : 52381);
+        try { await u.SendAsync(paket, paket.Length, p[0], p.Length > 1 && int.TryParse(p[1], out int port) ? port : 52381); }
+        catch (System.Net.Sockets.SocketException ex) { return ex.Message; }
         return null;
     }
 

@@ -200,7 +200,7 @@ public sealed partial class MixerMotoru : IDisposable
             _kulaklikKip = "solo";
         }
         var istenen = new HashSet<int>();
-        foreach (Girdi g in Girdiler.Where(x => x.Solo && x.SesVar))
+        foreach (Girdi g in Girdiler.Where(x => x.Solo && x.SesVar).ToList())
         {
             int kt = g.Katman;
             istenen.Add(kt);

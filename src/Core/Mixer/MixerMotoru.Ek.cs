@@ -347,6 +347,7 @@ public sealed partial class MixerMotoru
         _sonArduinoTally.Remove(g.Anahtar);
         DuraklatilanGirdiler.Remove(g);
         Girdiler.Remove(g);
+        if (g.Solo) await KulaklikYenileAsync();
         _izgara.Remove(g.Katman);
         if (uzaktan) Gunluk.Yaz($"API: girdi {g.Numara} kaldırıldı ({g.Baslik})");
         Numarala();
