@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         var adlar = Enumerable.Range(0, Kategoriler.Renkler.Length).Select(n => n < _ayarlar.KategoriAdlari.Count ? _ayarlar.KategoriAdlari[n] ?? "" : "").ToList();
         // Edited on a copy; settings change only when OK is pressed, so Cancel discards every
         // change.
-        var ekRenk = _ayarlar.EkKategoriRenkleri.ToList();   // #RRGGBB, boş = yerleşik renk
+        var ekRenk = Enumerable.Repeat("", Kategoriler.Temel.Length).Concat(_ayarlar.EkKategoriRenkleri.Select(x => x ?? "")).ToList();   // #RRGGBB, boş = yerleşik renk
         var hazir = new[] { "#E53935", "#F4511E", "#FDD835", "#7CB342", "#00897B", "#039BE5",
             "#3949AB", "#8E24AA", "#D81B60", "#6D4C41", "#757575", "#ECEFF1" };
 
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
                 var g = özel ? byte.Parse(hex.Substring(3, 2), System.Globalization.NumberStyles.HexNumber) : (byte)0;
                 var b = özel ? byte.Parse(hex.Substring(5, 2), System.Globalization.NumberStyles.HexNumber) : (byte)0;
                 // yuvarlak renk kutusu + Windows’un yerleşik renk iletişimi
-                var kutu = new Button { Width = 22, Height = 22, Margin = new Thickness(4, 0, 2, 0), VerticalAlignment = VerticalAlignment.Center,
+                var kutu = new Button { IsEnabled = n >= Kategoriler.Temel.Length, Width = 22, Height = 22, Margin = new Thickness(4, 0, 2, 0), VerticalAlignment = VerticalAlignment.Center,
                     BorderThickness = new Thickness(1), Background = new System.Windows.Media.SolidColorBrush(
                         özel ? System.Windows.Media.Color.FromRgb(r, g, b) : System.Windows.Media.Color.FromRgb(yerleşik.R, yerleşik.G, yerleşik.B)) };
                 AutomationProperties.SetAutomationId(kutu, "renk");
@@ -89,9 +89,9 @@ public partial class MainWindow : Window
                 var kutuyaz = new TextBox { Text = adlar[n] };
                 AutomationProperties.SetAutomationId(kutuyaz, "ad");
                 kutuyaz.TextChanged += (_, _) => adlar[n] = kutuyaz.Text;
-                // The first category cannot be removed; the button is disabled and the click
-                // handler also returns early for row 0.
-                var sil = new Button { Content = "✕", Width = 28, Height = 26, Margin = new Thickness(4, 0, 0, 0), IsEnabled = n != 0, ToolTip = Dil.T("izgaralari_sil") };
+                // Built-in categories cannot be removed or recoloured; only added ones (stored
+                // after Kategoriler.Temel in EkKategoriRenkleri) can.
+                var sil = new Button { Content = "✕", Width = 28, Height = 26, Margin = new Thickness(4, 0, 0, 0), IsEnabled = n >= Kategoriler.Temel.Length, ToolTip = Dil.T("izgaralari_sil") };
                 AutomationProperties.SetAutomationId(sil, "sil");
                 sil.Click += (_, _) =>
                 {
@@ -163,12 +163,12 @@ public partial class MainWindow : Window
             _ayarlar.KategoriAdlari.Clear();
             _ayarlar.KategoriAdlari.AddRange(temiz);
             _ayarlar.EkKategoriRenkleri.Clear();
-            _ayarlar.EkKategoriRenkleri.AddRange(ekRenk);
+            _ayarlar.EkKategoriRenkleri.AddRange(ekRenk.Skip(Kategoriler.Temel.Length).Select((h, j) => h.Length > 0 ? h : Kategoriler.Renkler[(j + Kategoriler.Temel.Length) % Kategoriler.Renkler.Length]));
             _ayarlar.Kaydet();
             // Any open settings window is closed first so it does not keep showing the old
             // category names.
             TekPencere.Kapat<AyarlarWindow>();
-            _model.BuslariYenile();
+            KategorileriCiz();
             pencere.DialogResult = true;
         };
         Yenile();

@@ -245,6 +245,7 @@ namespace CynoBex.Views
             var kod = (string)secili.GetType().GetProperty("Kod")!.GetValue(secili)!;
             if (kod == Dil.Kod) return;
             Dil.Uygula(kod);
+            KategorileriCiz(); TemelUygula(_model.Temel);
             _ayarlar.Dil = kod;
             _ayarlar.Kaydet();
         }

@@ -172,8 +172,9 @@ namespace CynoBex.Views
                 mi.Click += (_, _) =>
                 {
                     if (pvw) _pvwGuvenli = ad; else _pgmGuvenli = ad;
-                    // Safe-area lines are drawn against a 1280x720 reference.
-                    GirdiOnizlemePaneli.GuvenliAlanCiz(pvw ? PvwCizgi : PgmCizgi, 1280, 720, ad);
+                    // Safe-area lines follow the canvas size: 1280x720, or 640x360 beside a scope.
+                    var c = pvw ? PvwCizgi : PgmCizgi;
+                    GirdiOnizlemePaneli.GuvenliAlanCiz(c, double.IsNaN(c.Width) ? 1280 : c.Width, double.IsNaN(c.Height) ? 720 : c.Height, ad);
                 };
                 m.Items.Add(mi);
             }

@@ -798,7 +798,7 @@ public sealed partial class MixerMotoru
                              || (!ilk && o.Satirlar.Any(s => s.Metin.Length > 0));
                 await DublajTikAsync(tasliyor);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }

@@ -358,8 +358,7 @@ public sealed partial class MixerMotoru
         if (g.Tur is not (GirdiTuru.NDI or GirdiTuru.OMT)) return "Input is not NDI";
         if (index is { } i)
         {
-            var liste = await NdiKaynaklariAsync();
-            // The index refers to the NDI list even when the input is OMT.
+            var liste = g.Tur == GirdiTuru.OMT ? await OmtKaynaklariAsync() : await NdiKaynaklariAsync();
             if (i < 0 || i >= liste.Count) return "Index out of range";
             ad = liste[i];
         }

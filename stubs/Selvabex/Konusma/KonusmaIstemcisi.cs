@@ -54,7 +54,12 @@ public sealed class KonusmaIstemcisi
     public Task OturumAcAsync(string oturum, int sesPortu, string kaynakDil, List<string> hedefDiller, string yedekDil)
         => GonderAsync("oturum/ac", new { oturum, sesPortu, kaynakDil, hedefDiller, yedekDil });
 
-    public Task OturumKapatAsync(string oturum) => GonderAsync("oturum/kapat", new { oturum });
+    /// <summary>Oturumu kapatır; servis yoksa hata yalnız günlüğe yazılır (çağıranlar kapatmayı hatasız sayar).</summary>
+    public async Task OturumKapatAsync(string oturum)
+    {
+        try { await GonderAsync("oturum/kapat", new { oturum }); }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException) { CynoBex.Gunluk.Yaz("Konuşma oturumu kapatılamadı: " + ex.Message); }
+    }
 
     /// <summary><paramref name="son"/> imlecinden sonraki kesin satırları okur.</summary>
     public async Task<KonusmaOkumasi> OkuAsync(string oturum, int son, CancellationToken iptal)
