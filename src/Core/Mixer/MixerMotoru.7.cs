@@ -42,7 +42,7 @@ public sealed partial class MixerMotoru : IDisposable
             : new List<string>();
         if (dosyalar.Count == 0) return null;
         var anahtar = Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(
-            klasor + dosyalar.Count + File.GetLastWriteTimeUtc(dosyalar[^1]).Ticks))).Substring(0, 16);
+            klasor + dosyalar.Count + "|" + fps + File.GetLastWriteTimeUtc(dosyalar[^1]).Ticks))).Substring(0, 16);
         var tempKlasor = Path.Combine(Ayarlar.VeriKoku, "resim-dizisi");
         Directory.CreateDirectory(tempKlasor);
         var cikti = Path.Combine(tempKlasor, anahtar + ".mov");
