@@ -340,8 +340,9 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
     private AramaKonukWindow(MixerMotoru m, Girdi g, string oda)
     {
         _m = m; _g = g; _oda = oda;
-        // A room whose guest has not connected yet gets a not-connected guest entry.
-        _k = m.AramaKonugu(oda);
+        // Throws if no guest with this room exists; the window relies on the guest being present
+        // when it opens.
+        _k = m.AramaKonuklari.First(x => x.Oda == oda);
 
         Title = Dil.T("arama_konuk_baslik");
         Width = 340; Height = 460; MinWidth = 280; MinHeight = 320;

@@ -122,7 +122,7 @@ namespace CynoBex.Views
                 Yenile();
                 // A successful recheck during startup closes the dialog at once and lets the
                 // program open.
-                if (Lisans.Durum == Selvabex.Lisanslama.LisansDurumu.Lisansli && _baslangic && IsVisible) { DialogResult = true; return; }
+                if (Lisans.Durum == Selvabex.Lisanslama.LisansDurumu.Lisansli && _baslangic) { DialogResult = true; return; }
                 // Runs after Yenile so the message describes the state after the recheck. Only an
                 // expired trial blocked by the internet or clock check gets the unreachable text;
                 // every other state clears the message.
@@ -246,7 +246,7 @@ namespace CynoBex.Views
                     Yenile();
                     // The short wait keeps the success message on screen before the startup dialog
                     // closes and the program opens.
-                    if (_baslangic) { await Task.Delay(900); if (IsVisible) DialogResult = true; }
+                    if (_baslangic) { await Task.Delay(900); DialogResult = true; }
                     break;
                 case "dolu":
                     Mesaj(Core.Dil.T("ls_dolu", s.Mesaj), true);

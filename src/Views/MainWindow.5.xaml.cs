@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             var c = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(r);
             // Index 0 is the "all" entry and never shows a name; indices beyond the saved name
             // list fall back to an empty label.
-            string ad = (i > 0 && i < _ayarlar.KategoriAdlari.Count) ? _ayarlar.KategoriAdlari[i] ?? "" : "";
+            string ad = (i > 0 && i < _ayarlar.KategoriAdlari.Count) ? _ayarlar.KategoriAdlari[i] : "";
             // Rec.601 luma weights decide the label colour: above 150 out of 255 the swatch counts
             // as light and gets black text. Pure yellow gives about 226, so it gets black.
             bool koyu = 0.299 * c.R + 0.587 * c.G + 0.114 * c.B > 150;

@@ -112,8 +112,7 @@ public sealed partial class MixerMotoru : IDisposable
         // The address may carry ":port"; a missing or non-numeric port falls back to 52381.
         string[] p = g.PtzAdres.Split(':');
         using var u = new System.Net.Sockets.UdpClient();
-        try { await u.SendAsync(paket, paket.Length, p[0], p.Length > 1 && int.TryParse(p[1], out int port) ? port : 52381); }
-        catch (System.Net.Sockets.SocketException ex) { return ex.Message; }
+        await u.SendAsync(paket, paket.Length, p[0], p.Length > 1 && int.TryParse(p[1], out int port) ? port : 52381);
         return null;
     }
 
