@@ -101,8 +101,9 @@ public static class FonksiyonYonlendirici
 
     private static int Int(Dictionary<string, string> p, string k, int vars)
     {
+        // "Value=0-100[,ms]": the number before a comma is the value.
         if (!p.TryGetValue(k, out string? s)
-            || !double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
+            || !double.TryParse(s.Split(',')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
             return vars;
         return (int)Math.Round(d);
     }
