@@ -181,7 +181,7 @@ public partial class AyarlarWindow
         Secim(p, "oa_dublaj_dili", "oaDublajDili", dublajDilleri.Select(d => Dil.T(d)).ToList(), dublajDilleri,
             () => A.DublajDili, v => A.DublajDili = v);
         var sesler = Selvabex.Konusma.DublajSesi.Hepsi;
-        Secim(p, "oa_dublaj_sesi", "oaDublajSesi", sesler.Select(s => Dil.T(s.dil)).ToList(), sesler.Select(s => s.kod).ToList(),
+        Secim(p, "oa_dublaj_sesi", "oaDublajSesi", sesler.Select(s => Dil.T(s.dil)).ToList(), sesler.Select(s => s.Id).ToList(),
             () => A.DublajSesi, v => A.DublajSesi = v, 360);
         SayiKutusu(p, "oa_kisma", "oaKisma", DublajKismaDbOku, DublajKismaDbYaz, -40, 0, "dB");
         p.Children.Add(Not(Dil.T("oa_dublaj_not")));

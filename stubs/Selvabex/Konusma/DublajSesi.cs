@@ -7,8 +7,6 @@ namespace Selvabex.Konusma;
 /// <summary>Seslendirme sesi: kimliği (Ayarlar.DublajSesi'nde saklanan) ve adının Dil anahtarı.</summary>
 public sealed record DublajSesi(string Id, string dil)
 {
-    public string kod => Id;
-
     public static IReadOnlyList<DublajSesi> Hepsi { get; } =
     [
         new("kadin-1", "oa_ses_kadin_1"),
