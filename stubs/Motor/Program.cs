@@ -47,12 +47,9 @@ async Task OturumAsync(TcpClient istemci)
 string Isle(List<string> p)
 {
     var komut = p[0].ToUpperInvariant();
-    if (komut == "VERSION") return "201 VERSION OK\r\n2.3.0 selvabex Engine stand-in";
     if (komut is "NDI" or "OMT" or "DECKLINK" && p.Count > 1 && p[1].Equals("LIST", StringComparison.OrdinalIgnoreCase))
         return $"200 {komut} LIST OK\r\n";
-    if (komut == "INFO" && p.Count == 1)
-        return "200 INFO OK\r\n" + string.Concat(kanallar.Values.Select(k => $"{k.No} {k.Bicim} PLAYING\r\n"));
-    if (komut is not ("PLAY" or "LOAD" or "LOADBG" or "PAUSE" or "RESUME" or "STOP" or "CLEAR" or "CALL" or "MIXER" or "ADD" or "REMOVE" or "INFO"))
+    if (komut is not ("PLAY" or "LOAD" or "LOADBG" or "PAUSE" or "RESUME" or "CLEAR" or "CALL" or "MIXER" or "ADD" or "REMOVE" or "INFO"))
         return "400 ERROR";
     if (p.Count < 2) return $"402 {komut} FAILED";
     var adres = p[1].Split('-');
@@ -66,8 +63,7 @@ string Isle(List<string> p)
     switch (komut)
     {
         case "INFO":
-            return "201 INFO OK\r\n" + (alt is { } l ? KatmanXml(l, katman ?? new Katman()) : KanalXml(kanal))
-                .ToString(SaveOptions.DisableFormatting);
+            return "201 INFO OK\r\n" + KanalXml(kanal).ToString(SaveOptions.DisableFormatting);
         case "PLAY" when geri.Count == 0:
             if (katman is not { On: not null } && katman?.Arka is null) return "404 PLAY FAILED";
             if (katman!.Arka is { } arka) { (katman.On, katman.Arka) = (arka, null); katman.Cagrilar.Clear(); }
@@ -86,16 +82,13 @@ string Isle(List<string> p)
             if (katman?.On is null) return $"404 {komut} FAILED";
             katman.Duraklatildi = komut == "PAUSE";
             break;
-        case "STOP":
-            if (katman is not null) katman.On = null;
-            break;
         case "CLEAR":
             if (alt is { } c) kanal.Katmanlar.Remove(c); else kanal.Katmanlar.Clear();
             break;
         case "CALL":
             if (katman?.On is null) return "404 CALL FAILED";
             if (geri.Count == 0) return "402 CALL FAILED";
-            katman.Cagrilar[geri[0].ToUpperInvariant()] = string.Join(' ', geri.Skip(1));
+            katman.Cagrilar[geri[0].Split('(')[0].ToUpperInvariant()] = string.Join(' ', geri); // the last call of each function
             break;
         case "MIXER":
             if (geri.Count == 0) return "402 MIXER FAILED";
@@ -103,8 +96,6 @@ string Isle(List<string> p)
             var karisim = alt is null ? kanal.Karisim : KatmanAc().Karisim;
             var degerler = geri.Skip(1).Where(d => !d.Equals("DEFER", StringComparison.OrdinalIgnoreCase)).ToList();
             if (ozellik == "COMMIT") break;
-            if (ozellik == "CLEAR") { karisim.Clear(); break; }
-            if (degerler.Count == 0) return "201 MIXER OK\r\n" + karisim.GetValueOrDefault(ozellik, "");
             karisim[ozellik] = string.Join(' ', degerler);
             break;
         case "ADD":
@@ -130,7 +121,7 @@ XElement KanalXml(Kanal k) => new("channel",
 
 XElement KatmanXml(int no, Katman k) => new($"layer_{no}",
     new XElement("foreground", new XElement("producer", k.On ?? "empty"), new XElement("paused", k.Duraklatildi ? "true" : "false"),
-        k.Cagrilar.Select(x => new XElement(x.Key.ToLowerInvariant(), x.Value))),
+        k.Cagrilar.Values.Select(x => new XElement("call", x))),
     new XElement("background", new XElement("producer", k.Arka ?? "empty")),
     new XElement("mixer", k.Karisim.Select(x => new XElement(x.Key.ToLowerInvariant(), x.Value))));
 

@@ -55,6 +55,7 @@ public class AmcpTests
     public async Task Baglan_MotorKapandiysaHemenVazgecer()
     {
         using var istemci = new AmcpIstemci(1);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => istemci.BaglanAsync(TimeSpan.FromSeconds(30), () => true));
+        var hata = await Assert.ThrowsAsync<InvalidOperationException>(() => istemci.BaglanAsync(TimeSpan.FromSeconds(30), () => true));
+        Assert.Contains("kapandı", hata.Message);
     }
 }

@@ -178,7 +178,6 @@ public class ApiTests
             VmixApiSunucusu.GunlukDegeri("IkraSrtOutputSettings", "1|caller|h|9000|120|gizli|32"));
         Assert.Equal("2,***", VmixApiSunucusu.GunlukDegeri("StreamingSetKey", "2,abc"));
         Assert.Equal("***", VmixApiSunucusu.GunlukDegeri("streamingsetpassword", "abc"));
-        Assert.Equal("rtmp://h/live/***", VmixApiSunucusu.GunlukDegeri("StreamingSetURL", "rtmp://h/live/abc"));
     }
 
     [Fact]

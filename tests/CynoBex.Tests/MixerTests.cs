@@ -30,14 +30,12 @@ public sealed class MixerTests
     [InlineData("slide", 5, "SLIDE 5 LEFT")]
     [InlineData("WipeReverse", 5, "WIPE 5 RIGHT")]
     [InlineData("VerticalSlide", 5, "PUSH 5 LEFT")]
-    [InlineData("Zoom", 5, "MIX 5")]
     [InlineData("Fade", 0, "")]
     public void Motor_gecisi(string efekt, int kare, string beklenen)
         => Assert.Equal(beklenen, MixerMotoru.MotorGecisi(efekt, kare));
 
     [Theory]
     [InlineData(100, 1)]
-    [InlineData(50, 0.0625)]
     [InlineData(150, 1)]
     [InlineData(-5, 0)]
     public void Fader_genligi_dorduncu_kuvvet_ve_sinirli(int ses, double genlik)

@@ -61,7 +61,7 @@ public sealed class MixerVeriTests : IDisposable
     }
 
     [Fact]
-    public async Task RssOgeleriVeAtomBaglantisiOkunur()
+    public async Task AtomOgesiVeHrefBaglantisiOkunur()
     {
         var yol = Dosya("f.atom", """<feed xmlns="http://www.w3.org/2005/Atom"><entry><title>Haber</title><link href="http://127.0.0.1/h"/></entry></feed>""");
         var t = (await VeriKaynaklari.OkuAsync(new VeriKaynagi { Dosya = yol }, default))[0];

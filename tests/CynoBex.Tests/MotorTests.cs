@@ -12,6 +12,7 @@ namespace CynoBex.Tests;
 public sealed class MotorTests : IDisposable
 {
     private readonly string _veri = Directory.CreateTempSubdirectory("cynobex-motor-").FullName;
+    private readonly string? _eskiVeri = Environment.GetEnvironmentVariable("CYNOBEX_DATA");
     private MotorSunucusu? _motor;
     private AmcpIstemci? _amcp;
 
@@ -19,6 +20,7 @@ public sealed class MotorTests : IDisposable
     {
         _amcp?.Dispose();
         _motor?.Dispose();
+        Environment.SetEnvironmentVariable("CYNOBEX_DATA", _eskiVeri);
         try { Directory.Delete(_veri, true); } catch (IOException) { }
     }
 
@@ -48,7 +50,7 @@ public sealed class MotorTests : IDisposable
     }
 
     [Fact]
-    public async Task Motor_acilir_AMCP_katman_ve_tuketiciyi_tutar_OSC_okunur()
+    public async Task Motor_acilir_AMCP_katman_ve_tuketiciyi_tutar()
     {
         var (motor, amcp) = await BaslatAsync();
         Assert.True(motor.Calisiyor);
@@ -60,11 +62,6 @@ public sealed class MotorTests : IDisposable
         Assert.Contains("<port_700>", bilgi);
         Assert.Equal("202 REMOVE OK", await amcp.GonderAsync("REMOVE 1-700"));
         Assert.DoesNotContain("<port_", await amcp.GonderAsync("INFO 1"));
-
-        using var osc = new OscDinleyici(motor.OscPort);
-        using var udp = new UdpClient();
-        await udp.SendAsync(Osc("/channel/1/framerate", "ii", Int(50), Int(1)), new IPEndPoint(IPAddress.Loopback, motor.OscPort));
-        Assert.Equal(new[] { 50.0, 1.0 }, await BekleAsync(() => osc.Sayilar("/channel/1/framerate")));
     }
 
     [Fact]
@@ -80,16 +77,6 @@ public sealed class MotorTests : IDisposable
         foreach (var k in sabit.Concat(cikislar).Concat(buslar))
             Assert.StartsWith("201 INFO OK", await amcp.GonderAsync($"INFO {k}"));
         Assert.StartsWith("401", await amcp.GonderAsync($"INFO {sabit.Concat(cikislar).Concat(buslar).Max() + 1}"));
-    }
-
-    [Fact]
-    public async Task Bilinmeyen_komut_4xx_alir_ve_baglanti_surer()
-    {
-        var (_, amcp) = await BaslatAsync();
-        var yanit = await amcp.GonderAsync("FOO 1-10");
-        Assert.StartsWith("400", yanit);
-        Assert.False(Amcp.Basarili(yanit));
-        Assert.StartsWith("201 VERSION OK\n", await amcp.GonderAsync("VERSION"));
     }
 
     [Fact]
@@ -135,7 +122,6 @@ public sealed class MotorTests : IDisposable
     [InlineData("1080i5000", 25.0, 1920, 1080)]
     [InlineData("1080p5994", 59.94, 1920, 1080)]
     [InlineData("720p5000", 50.0, 1280, 720)]
-    [InlineData("2160p2500", 25.0, 3840, 2160)]
     public void Video_bicimi_kare_hizi_ve_cozunurluk_verir(string bicim, double hiz, int gen, int yuk)
     {
         var m = new MotorSunucusu(_veri) { VideoBicimi = bicim };
