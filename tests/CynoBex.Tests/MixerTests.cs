@@ -41,6 +41,17 @@ public sealed class MixerTests
     public void Fader_genligi_dorduncu_kuvvet_ve_sinirli(int ses, double genlik)
         => Assert.Equal(genlik, MixerMotoru.FaderGenligi(ses), 10);
 
+    [Fact]
+    public void Yerlesik_baslik_sablonlari_listelenir_ve_alanlarini_verir()
+    {
+        Assert.Equal(3, MixerMotoru.Sablonlar().Count(s => s.Ad.Length > 0));
+        Assert.Equal(["Baslik.Text", "Aciklama.Text"], MixerMotoru.AlanlariOku(MixerMotoru.SablonYolu("alt-yazi")!).Select(a => a.Ad));
+        Assert.Equal(["Mesaj.Text"], MixerMotoru.AlanlariOku(MixerMotoru.SablonYolu("kayan-yazi")!).Select(a => a.Ad));
+        // Saat alanı geri sayımın bulduğu biçimde: adı "Time" ile başlar, değeri "{0:" içerir.
+        var saat = Assert.Single(MixerMotoru.AlanlariOku(MixerMotoru.SablonYolu("saat")!));
+        Assert.Equal(("Time.Text", "{0:HH:mm:ss}", false), (saat.Ad, saat.Deger, saat.Gorsel));
+    }
+
     [Theory]
     [InlineData("STUDIO (Cam 1)", "ndi://STUDIO/Cam 1")]
     [InlineData("ndi://A/B", "ndi://A/B")]

@@ -102,6 +102,7 @@ public sealed partial class MixerMotoru
                 k.Yayinda = AramaYayinda(oda);
                 AramaGonder(k, new JsonObject { ["t"] = "merhaba" });
                 AramaDurumGonder(k);
+                Tetikle(AramaGirdisi(oda), "OnCallConnected");
                 break;
             case "kapandi":
                 // A close from an earlier session arrives after the new one opened; it is ignored.
@@ -110,6 +111,7 @@ public sealed partial class MixerMotoru
                 k.Yonetilebilir = false;
                 k.Aygit = null;
                 if (k.Konusuyor) _ = AramaKonusAsync(oda, false);
+                Tetikle(AramaGirdisi(oda), "OnCallDisconnected");
                 break;
             case "aygitlar":
                 // Sharing the device lists is the guest's consent to device control.
