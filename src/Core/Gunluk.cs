@@ -3,7 +3,7 @@ using CynoBex.Core;
 
 namespace CynoBex;
 
-// Program günlüğü: her satır zaman damgasıyla veri klasöründeki gunluk.log dosyasına eklenir.
+// Program günlüğü: her satır zaman damgasıyla veri klasörünün log/gunluk.log dosyasına eklenir.
 public static class Gunluk
 {
     private static readonly object Kilit = new();
@@ -14,8 +14,8 @@ public static class Gunluk
         {
             lock (Kilit)
             {
-                Directory.CreateDirectory(Ayarlar.VeriKoku);
-                File.AppendAllText(Path.Combine(Ayarlar.VeriKoku, "gunluk.log"),
+                var klasor = Directory.CreateDirectory(Path.Combine(Ayarlar.VeriKoku, "log")).FullName;
+                File.AppendAllText(Path.Combine(klasor, "gunluk.log"),
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {metin}{Environment.NewLine}");
             }
         }

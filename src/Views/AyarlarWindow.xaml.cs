@@ -156,6 +156,8 @@ namespace CynoBex.Views
             bul.Click += (_, _) =>
             {
                 bul.Content = Dil.T("ky_midi_bekle");
+                // MIDI kapalıysa dinleyici yakalama için başlatılır.
+                if (!A.MidiEtkin) MainWindow.Midi.Baslat(A.MidiAygiti ?? "");
                 // The callback can run off the UI thread, so every control update is marshalled
                 // through the Dispatcher.
                 _midi.KonumFiltreli(durum => Dispatcher.Invoke(() =>
@@ -164,12 +166,12 @@ namespace CynoBex.Views
                     // case it is ignored so a late reply does not overwrite the form.
                     if (bul.Content as string != Dil.T("ky_midi_bekle")) return;
                     if (durum.Ad is null) { bul.Content = Dil.T("ak_bul"); KoyuMesaj.Goster(this, Dil.T("ak_bul_yok")); return; }
-                    // If the event code has no name, the typed event text is kept.
+                    // If the event code has no name, the typed event text is kept; with no shortcut on
+                    // the control the form's input stays too.
                     olay.Text = CynoBex.Core.Api.Aktivatorler.Ad(durum.Olay) ?? olay.Text;
-                    girdi.Text = durum.Girdi.ToString();
+                    if (durum.Olay.Length > 0) (girdi.Text, girdi.IsEnabled) = (durum.Girdi.ToString(), Aktivatorler.GirdiGerekir(durum.Olay));
                     tur.SelectedItem = durum.Nota ? "Note" : "ControlChange";
                     kanal.Text = durum.Kanal.ToString(); no.Text = durum.No.ToString();
-                    girdi.IsEnabled = Aktivatorler.GirdiGerekir(durum.Olay);
                     // A captured control always gets the full 0 to 127 range; the value reached
                     // during capture is not used.
                     acik.Text = "127"; kapali.Text = "0";

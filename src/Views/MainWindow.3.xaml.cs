@@ -251,6 +251,7 @@ public partial class MainWindow : Window
         m.Items.Add(new Separator());
         // Disabled while full screen is off, as there is nothing to close.
         m.Items.Add(Oge(Dil.T("tam_ekran") + " ✕", async () => await _m.TamEkranAsync(false), etkin: _m.Durum.TamEkran));
+        m.Items.Add(Oge(Dil.T("tam_ekran2"), async () => await _m.TamEkran2Async(), secili: _m.Durum.TamEkran2));
         m.IsOpen = true;
     }
 
@@ -288,6 +289,7 @@ public partial class MainWindow : Window
         else
         {
             DilSecim.SelectedIndex = Array.FindIndex(Dil.Diller, d => d.Item1 == Dil.Kod);
+            KategorileriCiz(); TemelUygula(_model.Temel);
             _model.BuslariYenile();
             _model.KartBoyutunuUygula();
             GecisGorunumuUygula();

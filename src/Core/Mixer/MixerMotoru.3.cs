@@ -398,7 +398,7 @@ public sealed partial class MixerMotoru : IDisposable
 				var zhedef = o.Zoomlu ? TamEkran : OverlayDolgu(o, zg);
 				// The zoom animation lasts at least 300 ms, even when the overlay effect is
 				// shorter.
-				await DurumUygulaAsync(ZL, new KatmanDurumu(zhedef, TamEkran, 1, 0), zg, Kare(Math.Max(o.EfektSureMs, 300)), false, "easeinoutsine");
+				await DurumUygulaAsync(ZL, new KatmanDurumu(zhedef, TamEkran, o.Alfa / 255, 0), zg, Kare(Math.Max(o.EfektSureMs, 300)), false, "easeinoutsine");
 				if (!o.Zoomlu)
 				{
 					await OverlayEkleriAsync(o, ZL);

@@ -143,8 +143,8 @@ public sealed partial class MixerMotoru
         => KB($"PLAY {kanal}-{katman} {Rota(g)} {ek}".TrimEnd(), g.Baslik);
 
     /// <summary>Girdinin görünümünü (konum, kırpma, alfa, döndürme, renk) bir katmana uygular.</summary>
-    private Task KatmanGorunumuAsync(string L, Girdi g, Rect? dolgu = null)
-        => DurumUygulaAsync(L, new KatmanDurumu(dolgu ?? g.Gorunum.Dikdortgen(), TamEkran, 1, 0), g, 0, false, "linear");
+    private Task KatmanGorunumuAsync(string L, Girdi g, Rect? dolgu = null, double opaklik = 1)
+        => DurumUygulaAsync(L, new KatmanDurumu(dolgu ?? g.Gorunum.Dikdortgen(), TamEkran, opaklik, 0), g, 0, false, "linear");
 
     /// <summary>
     /// Katman durumunu gönderir: kesit girdinin kendi kırpmasının içinde, opaklık girdinin alfasıyla,
@@ -208,7 +208,7 @@ public sealed partial class MixerMotoru
             string L = $"1-{KatmanOverlayTaban + o.Numara}";
             if (ReferenceEquals(o.Girdi, g))
             {
-                await KatmanGorunumuAsync(L, g, o.Zoomlu ? TamEkran : OverlayDolgu(o, g));
+                await KatmanGorunumuAsync(L, g, o.Zoomlu ? TamEkran : OverlayDolgu(o, g), o.Alfa / 255);
                 if (!o.Zoomlu) await OverlayEkleriAsync(o, L);
             }
             if (ReferenceEquals(o.OnizlemeGirdi, g)) await KatmanGorunumuAsync($"2-{KatmanOverlayTaban + o.Numara}", g, OverlayDolgu(o, g));
@@ -347,6 +347,9 @@ public sealed partial class MixerMotoru
         _sonArduinoTally.Remove(g.Anahtar);
         DuraklatilanGirdiler.Remove(g);
         Girdiler.Remove(g);
+        // Its engine layer goes to the next input added: inputs that showed it as a layer or key fill drop it.
+        foreach (var u in Girdiler.Where(u => u.Gorunum.KeyFillGirdi == g.Anahtar || u.Katmanlar.Any(k => k.Acik && k.Girdi == g.Anahtar)).ToList())
+            await KatmanlariUygulaAsync(u);
         if (g.Solo) await KulaklikYenileAsync();
         _izgara.Remove(g.Katman);
         if (uzaktan) Gunluk.Yaz($"API: girdi {g.Numara} kaldırıldı ({g.Baslik})");
