@@ -128,7 +128,7 @@ namespace CynoBex.Views
 			{
 				foreach (var (ad, kutu) in aygitKutulari)
 				{
-					string v = kutu.SelectedValue as string ?? "";
+					string v = kutu.Text.Trim();
 					// aygitKutulari holds the key of each box: M = master, H = headphones, A to G = bus.
 					string eski = ad == "M" ? A.MasterAygiti : ad == "H" ? A.KulaklikAygiti : A.BusAygitlari.GetValueOrDefault(ad, "");
 					// A device switch is requested only when the selection differs from the stored

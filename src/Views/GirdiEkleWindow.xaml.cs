@@ -562,7 +562,7 @@ public partial class GirdiEkleWindow : Window
                     var taramali = TaramaliVar.IsChecked == true;
                     bool alfasiz = tur == GirdiTuru.Video && AlfaVar.IsChecked != true;
                     girdi = await _m.GirdiEkleAsync(tur, yol, null, no, null, null, alfasiz,
-                        y => y.Interlaced = taramali);
+                        y => { y.Interlaced = taramali; y.Alfali = tur == GirdiTuru.Video && !alfasiz; });
                     if (girdi != null) SonaEkle(t.Anahtar, yol);
                     break;
                 }

@@ -242,10 +242,10 @@ public partial class MainWindow : Window
             int no = i + 1;
             var dal = new MenuItem { Header = $"{Dil.T("ekran")} {no}  ({ekranlar[i].Bounds.Width}x{ekranlar[i].Bounds.Height})", IsChecked = _ayarlar.TamEkranEkrani == no };
             foreach (var (ad, kaynak) in new[] { ("Output", "output"), ("Preview", "preview"), ("MultiView", "multiview") })
-                dal.Items.Add(Oge(ad, async () => { _ayarlar.TamEkranEkrani = no; await _m.TamEkranKaynagiAsync(kaynak, null, true); await _m.TamEkranAsync(true); }));
+                dal.Items.Add(Oge(ad, async () => { if (_m.Durum.TamEkran && _ayarlar.TamEkranEkrani != no) await _m.TamEkranAsync(false); _ayarlar.TamEkranEkrani = no; await _m.TamEkranKaynagiAsync(kaynak, null, true); await _m.TamEkranAsync(true); }));
             dal.Items.Add(new Separator());
             foreach (var g in _m.Girdiler)
-                dal.Items.Add(Oge($"{g.Numara}  {g.Baslik}", async () => { _ayarlar.TamEkranEkrani = no; await _m.TamEkranKaynagiAsync("input", g, true); await _m.TamEkranAsync(true); }));
+                dal.Items.Add(Oge($"{g.Numara}  {g.Baslik}", async () => { if (_m.Durum.TamEkran && _ayarlar.TamEkranEkrani != no) await _m.TamEkranAsync(false); _ayarlar.TamEkranEkrani = no; await _m.TamEkranKaynagiAsync("input", g, true); await _m.TamEkranAsync(true); }));
             m.Items.Add(dal);
         }
         m.Items.Add(new Separator());

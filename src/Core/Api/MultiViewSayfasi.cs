@@ -34,7 +34,7 @@ public static class MultiViewSayfasi
         + "    const r=await fetch('/api',{cache:'no-store'});const x=new DOMParser().parseFromString(await r.text(),'text/xml');\n"
         + "    const girdiler=[...x.querySelectorAll('inputs > input')];\n"
         + "    const akt=(x.querySelector('vmix > active')||{}).textContent||'';const pvw=(x.querySelector('vmix > preview')||{}).textContent||'';\n"
-        + "    const ov=[...x.querySelectorAll('overlays > overlay')].map(o=>o.textContent.trim()).filter(v=>v);\n"
+        + "    const ov=[...x.querySelectorAll('overlays > overlay')].filter(o=>!o.getAttribute('preview')).map(o=>o.textContent.trim()).filter(v=>v);\n"
         + "    hc.forEach((c,i)=>{\n"
         + "      const n=c.k==='pvw'?pvw:c.k==='pgm'?akt:String((+c.k)+1);\n"
         + "      const g=girdiler.find(e=>e.getAttribute('number')===n);const e=el[i];\n"

@@ -171,6 +171,8 @@ public sealed partial class MixerMotoru : IDisposable
 	/// </summary>
 	public async Task GecisAsync(string efekt, int sureMs, Girdi girdi = null, bool onizlemeyiDegistir = true, bool tetikle = true)
 	{
+		// "StingerN" (Quick Play ya da PlayList efekti) ilgili stinger'ı oynatır.
+		if (efekt.StartsWith("Stinger", StringComparison.OrdinalIgnoreCase) && int.TryParse(efekt.AsSpan(7), out var noS)) { await StingerAsync(noS, girdi); return; }
 		var yeni = girdi ?? Durum.Onizleme;
 		if (yeni == null) return;
 		// Sıra kilidi: animasyonlu geçişte kilidi sönüm bitince geri veren süreç devralır.

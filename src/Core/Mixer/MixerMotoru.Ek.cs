@@ -214,7 +214,7 @@ public sealed partial class MixerMotoru
             if (ReferenceEquals(o.OnizlemeGirdi, g)) await KatmanGorunumuAsync($"2-{KatmanOverlayTaban + o.Numara}", g, OverlayDolgu(o, g));
         }
         await GirdiOnizlemeGorunumuAsync(g);
-        foreach (var u in Girdiler.Where(u => u != g && u.Katmanlar.Any(k => k.Acik && k.Girdi == g.Anahtar)).ToList())
+        foreach (var u in Girdiler.Where(u => u != g && (u.Gorunum.KeyFillGirdi == g.Anahtar || u.Katmanlar.Any(k => k.Acik && k.Girdi == g.Anahtar))).ToList())
             await KatmanlariUygulaAsync(u);
     }
 
@@ -383,6 +383,7 @@ public sealed partial class MixerMotoru
             x.PtzAdres = s.PtzAdres; x.PtzTur = s.PtzTur; x.PtzPreset = s.PtzPreset; x.PtzUst = s.PtzUst;
             x.TallyCom = s.TallyCom; x.TallyNo = s.TallyNo; x.BaslikPresetleri = s.BaslikPresetleri;
             x.MixProgram = s.MixProgram; x.MixOnizleme = s.MixOnizleme; x.Daraltik = s.Daraltik; x.HizCubugu = s.HizCubugu;
+            x.Alfali = s.Alfali;
         });
         if (g is null) return null;
         if (s.Dongu) await DonguAsync(g, true);

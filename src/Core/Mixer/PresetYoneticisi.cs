@@ -463,15 +463,16 @@ public static class PresetYoneticisi
         foreach (var (pg, g) in eklenen.Where(x => x.pg.Katmanlar is { Count: 10 }
                                                     && x.pg.Katmanlar.Any(k => k.Girdi != Guid.Empty)))
         {
-            // Only 10-slot layer arrays that have at least one filled slot are rebuilt. A
+            // Only 10-slot layer arrays that have at least one filled slot are remapped. A
             // reference to an input that was not loaded becomes an empty slot.
             g.Katmanlar = [.. pg.Katmanlar.Select(k => new GirdiKatmani
             {
                 Girdi = eslesme.TryGetValue(k.Girdi, out var eg) ? eg : Guid.Empty,
                 Acik = k.Acik, Gorunum = k.Gorunum
             })];
-            await m.KatmanlariUygulaAsync(g);
         }
+        // Katmanlar, key kaynağı ve kırpılı/maske efektleri görünüm ve yuvalar yerleşince kurulur.
+        foreach (var (_, g) in eklenen) await m.KatmanlariUygulaAsync(g);
         foreach (var (pg, g) in eklenen) // gecikme / sanal girdilerin kaynak girdisi yeni anahtara eşlenir
         {
             if (g.Tur is not (GirdiTuru.VideoDelay or GirdiTuru.Virtual)) continue;
