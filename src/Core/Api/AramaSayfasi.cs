@@ -21,8 +21,8 @@ public static class AramaSayfasi
         // also bounds the length to 6–40 characters.
         if (!p.TryGetValue("oda", out var oda) || !OdaKalibi.IsMatch(oda))
             return (400, "text/plain", "Invalid room");
-        // Geri dönüş kanalı: pgm (mixer PGM çıkışı), pvw (PVW), yok (geri dönüş görüntüsü gönderilmez)
-        var geri = p.TryGetValue("geri", out var gd) && (gd is "pgm" or "pvw" or "yok") ? gd : "pgm";
+        // Geri dönüş kanalı: pgm (mixer PGM çıkışı), pvw (PVW), yok (geri dönüş görüntüsü gönderilmez), none (ses de gönderilmez)
+        var geri = p.TryGetValue("geri", out var gd) && (gd is "pgm" or "pvw" or "yok" or "none") ? gd : "pgm";
         // A null secret is treated as empty. An unknown or closed room still gets 200 with a blank
         // black page, not an error, so the mixer shows black rather than an error text.
         var gizli = odalar.StudyoGizli(oda) ?? "";
@@ -69,7 +69,7 @@ public static class AramaSayfasi
           const bekle = ms => new Promise(r => setTimeout(r, ms));
           let pc = null, oturum = null, son = -1, gelen = null, konukAdi = '', konukDurum = null, sonBaglanti = 0;
           ctx.fillStyle = '#000'; ctx.fillRect(0, 0, tuval.width, tuval.height);
-          const geriAkis = GERI === 'yok' ? null : tuval.captureStream(25);
+          const geriAkis = GERI === 'yok' || GERI === 'none' ? null : tuval.captureStream(25);
           const geriIz = geriAkis ? geriAkis.getVideoTracks()[0] : null;
           // 'detail': kodlayıcı zorlanınca çözünürlüğü düşürmez (program yazıları / altyazılar okunaklı kalsın)
           if (geriIz) geriIz.contentHint = 'detail';
@@ -234,7 +234,7 @@ public static class AramaSayfasi
               pr.encodings[0].maxBitrate = 4000000; pr.encodings[0].maxFramerate = 25; pr.encodings[0].scaleResolutionDownBy = 1;
               pr.degradationPreference = 'maintain-resolution'; s.setParameters(pr).catch(() => {});
             }
-            try { const iz = await geriSesKur(); p.addTrack(iz, new MediaStream([iz])); } catch (e) { console.log('geri ses', e); }
+            if (GERI !== 'none') try { const iz = await geriSesKur(); p.addTrack(iz, new MediaStream([iz])); } catch (e) { console.log('geri ses', e); }
             const yanit = await p.createAnswer();
             await p.setLocalDescription(yanit);
             await iceBekle(p);

@@ -202,7 +202,7 @@ public sealed partial class MixerMotoru
         var (oda, hata) = await Odalar.AcAsync(saat, eski, Girdiler.Select(AramaOdalari.OdaAdi).OfType<string>().ToList());
         if (oda is null) return hata;
         if (eski is not null) await AramaBitirAsync(eski);
-        var geri = Regex.Match(g.Kaynak ?? "", "[?&]geri=(pgm|pvw|yok)").Groups[1].Value;
+        var geri = Regex.Match(g.Kaynak ?? "", "[?&]geri=(pgm|pvw|yok|none)").Groups[1].Value;
         return await KaynakDegistirAsync(g,
             $"http://127.0.0.1:{VmixApiSunucusu.EtkinPort}/arama?oda={oda.Oda}&geri={(geri.Length > 0 ? geri : "pgm")}");
     }

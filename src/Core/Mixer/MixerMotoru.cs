@@ -24,7 +24,7 @@ public sealed partial class MixerMotoru : IDisposable
     {
         var kaynaklar = await WasapiKaynaklariAsync();
         return kaynaklar.Where(x => x.Item2.StartsWith("wasapi://capture",
-            StringComparison.OrdinalIgnoreCase)).ToList();
+            StringComparison.OrdinalIgnoreCase)).Select(x => (Id: x.Kaynak, Ad: x.Etiket)).ToList();
     }
 
     // ── Arama konuğu talkback'i ──
