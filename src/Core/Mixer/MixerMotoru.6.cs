@@ -12,6 +12,8 @@ public sealed partial class MixerMotoru : IDisposable
     public async Task BusAsync(char h, string islem, int? deger = null, int fadeMs = 0)
     {
         h = char.ToUpperInvariant(h);
+        // M (değer verilmeyen API çağrısı) master'dır: sesi açılıp kapatılır.
+        if (h == 'M' && islem is "degis" or "ac" or "kapa") { await MasterAcKapatAsync(islem == "degis" ? null : islem == "ac"); return; }
         var b = Buslar.FirstOrDefault(x => x.Harf == h);
         if (b is null || !BusEtkin(h)) return;
         var kanal = CynoBex.Core.Engine.MotorSunucusu.BusKanali(h);

@@ -274,6 +274,7 @@ public sealed partial class MixerMotoru
             Baslik = string.IsNullOrWhiteSpace(baslik) ? VarsayilanBaslik(tur, kaynak) : baslik.Trim(),
             Buslar = new string("MABCDEFG".Where(Ayarlar.VarsayilanBuslar.Contains).ToArray()),
             SesGecikmeMs = Math.Max(0, Ayarlar.VarsayilanSesGecikmeMs),
+            OtomatikOynat = Ayarlar.OtomatikOynat, OtomatikDuraklat = Ayarlar.OtomatikDuraklat, OtomatikBasaSar = Ayarlar.OtomatikBasaSar,
         };
         if (alanlar != null) g.Alanlar = [.. alanlar];
         try
