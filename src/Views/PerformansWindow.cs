@@ -92,9 +92,11 @@ public sealed class PerformansWindow : Window
 
     private static double Db(double tepe)
     {
-        if (tepe <= 0) return -99;
+        // Negatif değer motorun verdiği dBFS'tir (MixerMotoru.DbdenGenlik gibi), -99'da kesilir.
+        if (tepe < 0) return Math.Max(-99, tepe);
+        if (tepe == 0) return -99;
         // Values above 1.5 are treated as 32-bit integer peaks and scaled to 0–1; results are
-        // capped at 0 dB, and non-positive input gives -99.
+        // capped at 0 dB, and zero gives -99.
         double t = Math.Min(1, tepe > 1.5 ? tepe / 2147483647.0 : tepe);
         return 20 * Math.Log10(t);
     }
