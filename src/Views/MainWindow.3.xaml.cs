@@ -241,11 +241,17 @@ public partial class MainWindow : Window
             // 1-based.
             int no = i + 1;
             var dal = new MenuItem { Header = $"{Dil.T("ekran")} {no}  ({ekranlar[i].Bounds.Width}x{ekranlar[i].Bounds.Height})", IsChecked = _ayarlar.TamEkranEkrani == no };
+            // Açıkken başka ekran seçilirse pencere kapatılıp o ekranda yeniden açılır.
+            async void Ac(string kaynak, Girdi? g)
+            {
+                if (_m.Durum.TamEkran && _ayarlar.TamEkranEkrani != no) await _m.TamEkranAsync(false);
+                _ayarlar.TamEkranEkrani = no; await _m.TamEkranKaynagiAsync(kaynak, g, true); await _m.TamEkranAsync(true);
+            }
             foreach (var (ad, kaynak) in new[] { ("Output", "output"), ("Preview", "preview"), ("MultiView", "multiview") })
-                dal.Items.Add(Oge(ad, async () => { if (_m.Durum.TamEkran && _ayarlar.TamEkranEkrani != no) await _m.TamEkranAsync(false); _ayarlar.TamEkranEkrani = no; await _m.TamEkranKaynagiAsync(kaynak, null, true); await _m.TamEkranAsync(true); }));
+                dal.Items.Add(Oge(ad, () => Ac(kaynak, null)));
             dal.Items.Add(new Separator());
             foreach (var g in _m.Girdiler)
-                dal.Items.Add(Oge($"{g.Numara}  {g.Baslik}", async () => { if (_m.Durum.TamEkran && _ayarlar.TamEkranEkrani != no) await _m.TamEkranAsync(false); _ayarlar.TamEkranEkrani = no; await _m.TamEkranKaynagiAsync("input", g, true); await _m.TamEkranAsync(true); }));
+                dal.Items.Add(Oge($"{g.Numara}  {g.Baslik}", () => Ac("input", g)));
             m.Items.Add(dal);
         }
         m.Items.Add(new Separator());

@@ -171,7 +171,7 @@ public sealed partial class MixerMotoru : IDisposable
 	/// </summary>
 	public async Task GecisAsync(string efekt, int sureMs, Girdi girdi = null, bool onizlemeyiDegistir = true, bool tetikle = true)
 	{
-		// "StingerN" (Quick Play ya da PlayList efekti) ilgili stinger'ı oynatır.
+		// "StingerN" efektleri (geçiş düğmesi, Quick Play, PlayList) ilgili stinger'ı oynatır.
 		if (efekt.StartsWith("Stinger", StringComparison.OrdinalIgnoreCase) && int.TryParse(efekt.AsSpan(7), out var noS)) { await StingerAsync(noS, girdi); return; }
 		var yeni = girdi ?? Durum.Onizleme;
 		if (yeni == null) return;
@@ -260,9 +260,6 @@ public sealed partial class MixerMotoru : IDisposable
 	{
 		var d = Gecisler.FirstOrDefault(x => x.Numara == n);
 		if (d == null) return Task.CompletedTask;
-		// "StingerN" efektleri ilgili stinger'ı oynatır.
-		if (d.Efekt.StartsWith("Stinger", StringComparison.OrdinalIgnoreCase) && int.TryParse(d.Efekt.AsSpan(7), out var noS))
-			return StingerAsync(noS);
 		return GecisAsync(d.Efekt, d.SureMs);
 	}
 

@@ -214,9 +214,12 @@ public sealed partial class MixerMotoru
             if (ReferenceEquals(o.OnizlemeGirdi, g)) await KatmanGorunumuAsync($"2-{KatmanOverlayTaban + o.Numara}", g, OverlayDolgu(o, g));
         }
         await GirdiOnizlemeGorunumuAsync(g);
-        foreach (var u in Girdiler.Where(u => u != g && (u.Gorunum.KeyFillGirdi == g.Anahtar || u.Katmanlar.Any(k => k.Acik && k.Girdi == g.Anahtar))).ToList())
-            await KatmanlariUygulaAsync(u);
+        foreach (var u in KullananGirdiler(g)) await KatmanlariUygulaAsync(u);
     }
+
+    /// <summary>Girdiyi katman ya da key kaynağı olarak kullanan diğer girdiler.</summary>
+    private List<Girdi> KullananGirdiler(Girdi g) =>
+        Girdiler.Where(u => u != g && (u.Gorunum.KeyFillGirdi == g.Anahtar || u.Katmanlar.Any(k => k.Acik && k.Girdi == g.Anahtar))).ToList();
 
     // ── SRC ızgarası ──
     // Kanal 3'te her girdi kendi katmanında durur; SRC önizlemesi onları kare bir ızgarada gösterir
@@ -349,8 +352,7 @@ public sealed partial class MixerMotoru
         DuraklatilanGirdiler.Remove(g);
         Girdiler.Remove(g);
         // Its engine layer goes to the next input added: inputs that showed it as a layer or key fill drop it.
-        foreach (var u in Girdiler.Where(u => u.Gorunum.KeyFillGirdi == g.Anahtar || u.Katmanlar.Any(k => k.Acik && k.Girdi == g.Anahtar)).ToList())
-            await KatmanlariUygulaAsync(u);
+        foreach (var u in KullananGirdiler(g)) await KatmanlariUygulaAsync(u);
         if (g.Solo) await KulaklikYenileAsync();
         _izgara.Remove(g.Katman);
         if (uzaktan) Gunluk.Yaz($"API: girdi {g.Numara} kaldırıldı ({g.Baslik})");
