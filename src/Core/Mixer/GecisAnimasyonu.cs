@@ -40,7 +40,7 @@ public static class GecisAnimasyonu
     /// </summary>
     private static readonly HashSet<string> _gideniEtkiler = new(StringComparer.OrdinalIgnoreCase)
     {
-        "Zoom", "CubeZoom", "CrossZoom", "Cube"
+        "Fly", "CubeZoom", "CrossZoom", "Cube"
     };
 
     public static bool Formullu(string efekt) => _formullu.Contains(efekt);
