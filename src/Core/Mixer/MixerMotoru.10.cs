@@ -66,6 +66,7 @@ namespace CynoBex.Core.Mixer
             {
                 GeciciUretilenAsync(false).ContinueWith(async _ =>
                 {
+                    if (!yeniAc) Uygula();
                     // Paused only if it did not return to program and no overlay still shows it.
                     if (!ReferenceEquals(Durum.Program, eski) &&
                         !Overlayler.Any(o => ReferenceEquals(o.Girdi, eski)))
