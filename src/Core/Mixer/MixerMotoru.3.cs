@@ -207,9 +207,11 @@ public sealed partial class MixerMotoru : IDisposable
 		else
 		{
 			// From here on the lock belongs to AnimasyonluGecisAsync's continuation, and the
-			// finally block below must not release it. A cut (kare == 0) releases it immediately.
+			// finally block below must not release it unless the animation fails before its
+			// continuation is scheduled. A cut (kare == 0) releases it immediately.
 			kilitAnimasyonda = true;
-			await AnimasyonluGecisAsync(efekt, kare, sureMs, yeni, eski);
+			try { await AnimasyonluGecisAsync(efekt, kare, sureMs, yeni, eski); }
+			catch { kilitAnimasyonda = false; throw; }
 		}
 		if (onizlemeyiDegistir && eski != null && eski != yeni)
 		{
