@@ -56,8 +56,12 @@ public sealed partial class MixerMotoru : IDisposable
         var psi = new ProcessStartInfo(Path.Combine(Motor.MotorKlasoru, "ffmpeg.exe"),
             $"-hide_banner -loglevel error -y -f concat -safe 0 -i \"{liste}\" -r {fps.ToString(CultureInfo.InvariantCulture)} -c:v qtrle -pix_fmt argb \"{cikti}\"")
         { UseShellExecute = false, CreateNoWindow = true };
-        Process.Start(psi)?.WaitForExit(120000);
-        return File.Exists(cikti) ? cikti : null;
+        using var p = Process.Start(psi);
+        if (p == null) return null;
+        if (!p.WaitForExit(120000)) { try { p.Kill(true); p.WaitForExit(); } catch { } }
+        else if (p.ExitCode == 0) return File.Exists(cikti) ? cikti : null;
+        try { File.Delete(cikti); } catch { }
+        return null;
     }
 
     // Stinger: n. stinger'ı (1-8) seçili girdinin üstünde oynat, kesim anında yeni kaynağa geç
