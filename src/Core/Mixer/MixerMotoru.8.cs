@@ -245,10 +245,15 @@ public sealed partial class MixerMotoru : IDisposable
         await K($"MIXER {kanal}-11 FILL 0 0 0 0");
         await K($"MIXER {kanal}-10 VOLUME 0");
         string kodlayici = Kodlayici.Coz(Ayarlar.KayitKodlayici);
-        if (await KB($"ADD {kanal}-{CikisKayit} FILE {Amcp.Yol(yol)} " +
+        if (!await KB($"ADD {kanal}-{CikisKayit} FILE {Amcp.Yol(yol)} " +
                 Kodlayici.KayitArgumanlari(kodlayici, Ayarlar.KayitBitrateMbps * 1000, (int)Math.Round(Motor.KareHizi),
                     Ayarlar.KayitCozunurluk) +
-                "-codec:a aac -b:a 192k -ar:a 48000 " + StereoSuzgec, "NDI kayıt")) _ndiKayit[g.Anahtar] = kanal;
+                "-codec:a aac -b:a 192k -ar:a 48000 " + StereoSuzgec, "NDI kayıt"))
+        {
+            await K($"CLEAR {kanal}");
+            return "Could not start recording";
+        }
+        _ndiKayit[g.Anahtar] = kanal;
         return null;
     }
 }
