@@ -150,15 +150,21 @@ public static class PresetYoneticisi
         {
             string medya = Path.Combine(klasor, "Media");
             Directory.CreateDirectory(medya);
+            var kopyalanan = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string MedyayaKopyala(string kaynak)
             {
                 // Sources that are not existing files, such as URLs, devices or colour markers,
                 // are left unchanged in the bundle.
                 if (!File.Exists(kaynak)) return kaynak;
+                string tam = Path.GetFullPath(kaynak);
+                if (kopyalanan.TryGetValue(tam, out var onceki)) return onceki;
                 string hedef = Path.Combine(medya, Path.GetFileName(kaynak));
+                for (int i = 2; kopyalanan.Values.Any(v => v.Equals(hedef, StringComparison.OrdinalIgnoreCase)); i++)
+                    hedef = Path.Combine(medya, Path.GetFileNameWithoutExtension(kaynak) + "_" + i + Path.GetExtension(kaynak));
                 // An existing target is kept and not overwritten. Two different sources with the
-                // same file name in different folders therefore end up sharing one Media file.
+                // same file name in different folders get distinct Media file names.
                 if (!File.Exists(hedef)) File.Copy(kaynak, hedef);
+                kopyalanan[tam] = hedef;
                 return hedef;
             }
             var dosya = Olustur(m);
@@ -369,7 +375,8 @@ public static class PresetYoneticisi
             if (pg.Liste is { Count: > 0 })
                 pg.Liste = pg.Liste.Select(YolCoz).Where(x => x is not null).Select(x => x!).ToList();
             // A duplicate key is cleared when adding, so the mixer assigns a new key. The old key
-            // is not mapped in eslesme, so references to it stay unresolved.
+            // is still mapped in eslesme to the new one.
+            var eskiAnahtar = pg.Anahtar;
             if (ekle && pg.Anahtar != Guid.Empty && m.Girdiler.Any(x => x.Anahtar == pg.Anahtar))
                 pg.Anahtar = Guid.Empty; // ekleme: aynı anahtar yinelenmesin
             var g = await m.GirdiEkleAsync(pg.Tur, pg.Kaynak, pg.Baslik,
@@ -450,7 +457,7 @@ public static class PresetYoneticisi
                 g.EfektYuvalari = pg.EfektYuvalari.Where(e => e.Ad.Length > 0).ToList();
             // Records old key to new key. Layer, delay, PTZ and Mix references are resolved only
             // after every input exists, because an input can refer to one further down the file.
-            if (pg.Anahtar != Guid.Empty) eslesme[pg.Anahtar] = g.Anahtar;
+            if (eskiAnahtar != Guid.Empty) eslesme[eskiAnahtar] = g.Anahtar;
             eklenen.Add((pg, g)); // katman çözümü bütün girdiler eklenince yapılır (ileri-ref)
             if (pg.Dongu) await m.DonguAsync(g, true);
             if (pg.KonumMs > 0) await m.KonumAsync(g, pg.KonumMs);
@@ -527,10 +534,12 @@ public static class PresetYoneticisi
             m.ProjeAyarlariUygulandi();
         }
 
-        // Program and preview are restored by input number last, once every input and setting is
-        // in place.
-        if (p.Program > 0 && m.Bul(p.Program.ToString()) is { } gp) await m.DogrudanKesAsync(gp);
-        if (p.Onizleme > 0 && m.Bul(p.Onizleme.ToString()) is { } go) await m.OnizlemeyeAlAsync(go);
+        // Program and preview are restored by their input's position in the file last, once every
+        // input and setting is in place.
+        if (p.Program > 0 && p.Program <= p.Girdiler.Count
+            && eklenen.FirstOrDefault(x => ReferenceEquals(x.pg, p.Girdiler[p.Program - 1])).g is { } gp) await m.DogrudanKesAsync(gp);
+        if (p.Onizleme > 0 && p.Onizleme <= p.Girdiler.Count
+            && eklenen.FirstOrDefault(x => ReferenceEquals(x.pg, p.Girdiler[p.Onizleme - 1])).g is { } go) await m.OnizlemeyeAlAsync(go);
         m.Ayarlar.SonPreset = Path.GetFullPath(yol);
         SonaEkle(m, m.Ayarlar.SonPreset);
         m.AyarlariKaydet();
