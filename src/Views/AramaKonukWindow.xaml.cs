@@ -459,6 +459,7 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
         DockPanel.SetDock(konusTalkback, Dock.Top);
         duzen.Children.Add(konusTalkback);
         _yonetimYok = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = .7, Margin = new Thickness(0, 0, 0, 8) };
+        DockPanel.SetDock(_yonetimYok, Dock.Top);
         duzen.Children.Add(_yonetimYok);
         duzen.Children.Add(_kaydir);
         Content = duzen;
