@@ -92,7 +92,7 @@ public partial class AyarlarWindow
                             // Each log is stored under its folder name ("log/x.log"), so the five
                             // newest files of each folder keep their origin inside the zip.
                             using var yazici = new global::System.IO.StreamWriter(zip.CreateEntry(
-                                global::System.IO.Path.GetFileName(kok) + "/" + f.Name).Open(), enc);
+                                global::System.IO.Path.GetRelativePath(Ayarlar.VeriKoku, kok).Replace('\\', '/') + "/" + f.Name).Open(), enc);
                             string? satir;
                             // Log aktarılırken gizli adresler maskelenir.
                             while ((satir = okuyucu.ReadLine()) != null) yazici.WriteLine(CikisAyari.GizliAdres(Amcp.Maskele(satir)));
