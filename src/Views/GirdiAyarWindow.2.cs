@@ -40,6 +40,7 @@ public partial class GirdiAyarWindow : Window
         var govde = new Grid { Margin = new Thickness(120, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(124) });
         govde.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         panel.Children.Add(govde);
 
         var baglan = Dugme(Y("Connect"), "ptzBaglan", 110, 28);
