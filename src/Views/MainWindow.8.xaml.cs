@@ -199,6 +199,7 @@ namespace CynoBex.Views
             // Working copies of names and extra colours are edited here and written to settings
             // only when OK is pressed; closing the window any other way discards them.
             var adlar = _ayarlar.KategoriAdlari.ToList();
+            var sira = Enumerable.Range(0, Kategoriler.Temel.Length + ekRenk.Count).ToList();
             void Ciz()
             {
                 liste.Children.Clear();
@@ -225,7 +226,7 @@ namespace CynoBex.Views
                         AutomationProperties.SetAutomationId(sil, "kategoriSil" + deger);
                         // Removing an extra colour also removes its name at the same index, so
                         // later names stay with their colours when the indices shift down.
-                        sil.Click += (_, _) => { ekRenk.RemoveAt(deger - Kategoriler.Temel.Length); adlar.RemoveAt(deger); Ciz(); };
+                        sil.Click += (_, _) => { ekRenk.RemoveAt(deger - Kategoriler.Temel.Length); adlar.RemoveAt(deger); sira.RemoveAt(deger); Ciz(); };
                         DockPanel.SetDock(sil, Dock.Right);
                         satir.Children.Add(sil);
                         var rn = new Button { Content = renk, Width = 90, Height = 24, Margin = new Thickness(6, 0, 0, 0), ToolTip = Dil.T("kategori_renk_sec") };
@@ -249,13 +250,15 @@ namespace CynoBex.Views
             }
             // New colours cycle through the preset list; the eighth extra colour reuses the first
             // preset.
-            yeni.Click += (_, _) => { ekRenk.Add(hazir[ekRenk.Count % hazir.Length]); Ciz(); };
+            yeni.Click += (_, _) => { ekRenk.Add(hazir[ekRenk.Count % hazir.Length]); sira.Add(-1); Ciz(); };
             kapat.Click += (_, _) =>
             {
                 int toplam = Kategoriler.Temel.Length + ekRenk.Count;
-                // Inputs that point at a removed category fall back to 0 before saving, so no
-                // input is left with an index past the end.
-                foreach (var g in _m.Girdiler) if (g.Kategori >= toplam) g.Kategori = 0;
+                // Inputs and the selected category filter move to their category's new index, and
+                // those that point at a removed category fall back to 0 before saving, so no input is
+                // left with an index past the end.
+                foreach (var g in _m.Girdiler) { int yeniK = sira.IndexOf(g.Kategori); if (yeniK != g.Kategori) g.Kategori = Math.Max(0, yeniK); }
+                _m.Durum.Kategori = Math.Max(0, sira.IndexOf(_m.Durum.Kategori));
                 // Slot 0 is always saved with an empty name, and the other names are trimmed.
                 _ayarlar.KategoriAdlari = adlar.Take(toplam).Select((f, i) => i == 0 ? "" : f.Trim()).ToList();
                 _ayarlar.EkKategoriRenkleri = ekRenk;
