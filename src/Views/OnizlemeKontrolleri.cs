@@ -348,6 +348,7 @@ public sealed class GirdiOnizlemePaneli : Border
         if (_acik) return;
         _acik = true;
         var yol = await _m.GirdiOnizlemeAcAsync(_g);
+        if (!_acik) { if (yol is not null) await _m.GirdiOnizlemeKapatAsync(_g); return; }
         // A null path means the engine has no preview for this input; the flag is reset so a later
         // load can try again.
         if (yol is null) { _acik = false; return; }
@@ -362,6 +363,7 @@ public sealed class GirdiOnizlemePaneli : Border
             _sunumKabi.Child = _sunum;
             // In GPU mode the guide lines go into a separate overlay over the presenter, because
             // the canvas under the presenter area would be hidden by it.
+            (_ustCizgi.Parent as Panel)?.Children.Remove(_ustCizgi);
             _ust = new OnizlemeUstKatmani(_sunumKabi, new Grid { ClipToBounds = true, Children = { _ustCizgi } }, false);
         }
         else
@@ -369,6 +371,7 @@ public sealed class GirdiOnizlemePaneli : Border
             _kaynak.BitmapDegisti += () => _resim.Source = _kaynak!.Bitmap;
         }
         Yerlestir();
+        if (_kapsamTur != "None") _kapsamZaman.Start();
     }
 
     async Task KapatAsync()
@@ -382,8 +385,8 @@ public sealed class GirdiOnizlemePaneli : Border
         _kaynak = null;
         if (_ust is not null)
         {
-            // The overlay's content is detached before closing so the shared _ustCizgi canvas can
-            // be parented again on a later open.
+            // The overlay's content is detached before closing; a later open takes the shared
+            // _ustCizgi canvas out of that detached grid before parenting it again.
             _ust.Content = null;
             _ust.Close();
             _ust = null;
