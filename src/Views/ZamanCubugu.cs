@@ -20,13 +20,16 @@ public sealed class ZamanCubugu : Slider
 
     public static readonly DependencyProperty GirisProperty =
         DependencyProperty.Register(nameof(Giris), typeof(double), typeof(ZamanCubugu),
-            new FrameworkPropertyMetadata(-1.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(-1.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault
+                | FrameworkPropertyMetadataOptions.AffectsRender));
     public static readonly DependencyProperty CikisProperty =
         DependencyProperty.Register(nameof(Cikis), typeof(double), typeof(ZamanCubugu),
-            new FrameworkPropertyMetadata(-1.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(-1.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault
+                | FrameworkPropertyMetadataOptions.AffectsRender));
     public static readonly DependencyProperty UyariProperty =
         DependencyProperty.Register(nameof(Uyari), typeof(bool), typeof(ZamanCubugu),
-            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault
+                | FrameworkPropertyMetadataOptions.AffectsRender));
 
     // ── Fırça/kalem önbelleği: sabitler tek sefer oluşturulup donduruluyor ──
     private static readonly Brush Iz = Dondur(new SolidColorBrush(Color.FromRgb(42, 48, 54)));
@@ -52,7 +55,8 @@ public sealed class ZamanCubugu : Slider
             new FrameworkPropertyMetadata(typeof(ZamanCubugu)));
         // ── Value varsayılan olarak iki yönlü bağlanır ──
         ValueProperty.OverrideMetadata(typeof(ZamanCubugu),
-            new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault
+                | FrameworkPropertyMetadataOptions.AffectsRender));
     }
 
     public ZamanCubugu()
