@@ -254,9 +254,10 @@ public sealed partial class MixerMotoru : IDisposable
             await K($"MIXER {kanal}-11 FILL 0 0 0 0");
             await K($"MIXER {kanal}-10 VOLUME 0");
             // Only inputs whose record command succeeded are remembered, so stopping removes only
-            // those; the state is on if any one started.
+            // those, and a failed channel is cleared at once; the state is on if any one started.
             if (await KB(komut, "MultiCorder " + g.Baslik))
                 _multiCorderKanal[g.Anahtar] = kanal;
+            else await K($"CLEAR {kanal}");
             kanal++;
         }
         Durum.MultiCorder = _multiCorderKanal.Count > 0;
