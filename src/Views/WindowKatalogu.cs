@@ -134,14 +134,17 @@ public sealed class MixWindow : KoyuAracPenceresi
             Dugme(Ceviri.Y("Cut"), "mixKes", async (_, _) => { await m.MixGecisAsync(mix, null, "Cut"); Yaz(); }),
             Dugme(Ceviri.Y("Fade"), "mixGecis", async (_, _) => { await m.MixGecisAsync(mix, null); Yaz(); })));
         Content = p;
+        var kapandi = false;
         Loaded += async (_, _) =>
         {
             if (await m.GirdiOnizlemeAcAsync(mix) is not { } ad) return;
+            if (kapandi) { await m.GirdiOnizlemeKapatAsync(mix); return; }
             _kaynak = new OnizlemeKaynagi(ad);
             _kaynak.BitmapDegisti += () => _resim.Source = _kaynak.Bitmap;
         };
         Closed += async (_, _) =>
         {
+            kapandi = true;
             _kaynak?.Dispose();
             await m.GirdiOnizlemeKapatAsync(mix);
         };
