@@ -27,6 +27,9 @@ public partial class MainWindow : Window
         // Edited on a copy; settings change only when OK is pressed, so Cancel discards every
         // change.
         var ekRenk = Enumerable.Repeat("", Kategoriler.Temel.Length).Concat(_ayarlar.EkKategoriRenkleri.Select(x => x ?? "")).ToList();   // #RRGGBB, boş = yerleşik renk
+        // Each row's category index when the window opened (-1 for added rows), so inputs follow
+        // their category when an earlier one is deleted.
+        var sira = Enumerable.Range(0, adlar.Count).ToList();
         var hazir = new[] { "#E53935", "#F4511E", "#FDD835", "#7CB342", "#00897B", "#039BE5",
             "#3949AB", "#8E24AA", "#D81B60", "#6D4C41", "#757575", "#ECEFF1" };
 
@@ -100,7 +103,10 @@ public partial class MainWindow : Window
                     // Names and colours are removed at the same index so later rows keep their
                     // colours after the shift.
                     if (n < adlar.Count)
+                    {
                         adlar.RemoveAt(n);
+                        sira.RemoveAt(n);
+                    }
                     if (n < ekRenk.Count)
                         ekRenk.RemoveAt(n);
                     Yenile();
@@ -126,7 +132,7 @@ public partial class MainWindow : Window
         AutomationProperties.SetAutomationId(ekle, "kategoriEkle");
         // Padding the colour list here keeps it at least as long as the names, so a new row starts
         // on its built-in colour.
-        ekle.Click += (_, _) => { adlar.Add($"{Dil.T("izgara")} {adlar.Count + 1}"); while (ekRenk.Count < adlar.Count) ekRenk.Add(""); Yenile(); };
+        ekle.Click += (_, _) => { adlar.Add($"{Dil.T("izgara")} {adlar.Count + 1}"); sira.Add(-1); while (ekRenk.Count < adlar.Count) ekRenk.Add(""); Yenile(); };
         alt.Children.Add(ekle);
         var tamam = new Button { Content = Dil.T("tamam"), Width = 100, Height = 30, IsDefault = true, Margin = new Thickness(8, 0, 0, 0) };
         var iptal = new Button { Content = Dil.T("iptal"), Width = 100, Height = 30, Margin = new Thickness(8, 0, 0, 0), IsCancel = true };
@@ -164,6 +170,10 @@ public partial class MainWindow : Window
             _ayarlar.KategoriAdlari.AddRange(temiz);
             _ayarlar.EkKategoriRenkleri.Clear();
             _ayarlar.EkKategoriRenkleri.AddRange(ekRenk.Skip(Kategoriler.Temel.Length).Select((h, j) => h.Length > 0 ? h : Kategoriler.Renkler[(j + Kategoriler.Temel.Length) % Kategoriler.Renkler.Length]));
+            // Inputs and the category filter move to their category's new index; a deleted
+            // category falls back to 0.
+            foreach (var g in _m.Girdiler) g.Kategori = Math.Max(0, sira.IndexOf(g.Kategori));
+            _m.Durum.Kategori = Math.Max(0, sira.IndexOf(_m.Durum.Kategori));
             _ayarlar.Kaydet();
             // Any open settings window is closed first so it does not keep showing the old
             // category names.
