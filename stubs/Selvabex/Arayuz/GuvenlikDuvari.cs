@@ -1,5 +1,5 @@
 // Stand-in for the maker's firewall helper GuvenlikDuvari (Selvabex.Guvenlik, not served; placed in Selvabex.Arayuz,
-// the one Selvabex namespace its caller MainWindow.5.xaml.cs imports). Called for MixerMotoru.GuvenlikDuvariGerekli
+// the one Selvabex namespace its caller MainWindow.Kartlar.cs imports). Called for MixerMotoru.GuvenlikDuvariGerekli
 // (job needing the permission, engine executable): reads the Windows Firewall rules through the HNetCfg.FwPolicy2
 // COM object and repairs them with an elevated netsh.
 using System.ComponentModel;

@@ -1,5 +1,5 @@
 // Stand-in for Selvabex.Arayuz.UyariPenceresi (the maker's shared UI library, not served): a yes/no question
-// under a coloured warning band, as MainWindow.5.xaml.cs asks before repairing the firewall.
+// under a coloured warning band, as MainWindow.Kartlar.cs asks before repairing the firewall.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

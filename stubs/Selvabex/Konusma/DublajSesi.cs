@@ -1,5 +1,5 @@
 // Stand-in for Selvabex.Konusma.DublajSesi, KonusmaMetni and DublajTonu (the maker's speech library, not served),
-// written from Core/Mixer/Mixer.Medya.cs, MixerMotoru.9.cs and Views/AyarlarWindow.Ek.cs.
+// written from Core/Mixer/Mixer.Medya.cs, MixerMotoru.Mix.cs and Views/AyarlarWindow.Paneller.cs.
 using System.Text;
 
 namespace Selvabex.Konusma;

@@ -1,5 +1,5 @@
 // Stand-in for Selvabex.Konusma.KonusmaIstemcisi and KonusmaSatiri (the maker's speech library, not served), written
-// from Core/Mixer/Mixer.Medya.cs and MixerMotoru.9.cs. The local speech service is spoken to over plain HTTP/JSON on
+// from Core/Mixer/Mixer.Medya.cs and MixerMotoru.Mix.cs. The local speech service is spoken to over plain HTTP/JSON on
 // 127.0.0.1:<port>: GET /saglik; POST /oturum/ac {oturum, sesPortu, kaynakDil, hedefDiller, yedekDil};
 // POST /oturum/kapat {oturum}; GET /oturum/oku?oturum=&son= → {son, satirlar:[{metin, dil, ceviriler}], sessizMs,
 // taslak}; POST /seslendir {metin, dil, ses} → {dosya, sure}; POST /isit. A non-2xx answer carries {hata}.

@@ -1,5 +1,5 @@
 // Stand-in for Selvabex.Lisanslama.LisansMotoru, the maker's licence engine (not served), written from
-// Core/Lisans.cs, Views/LisansWindow.cs and Views/MainWindow.6.xaml.cs.
+// Core/Lisans.cs, Views/LisansWindow.cs and Views/MainWindow.AracCubugu.cs.
 // State per machine: one JSON record in HKCU\<KayitYolu> (Windows) and in files under VeriKoku and
 // LocalAppData\<YerelKlasor>; the earliest trial start and the latest time seen count across all of them.
 // Server: POST <Adres> with a JSON request {islem, urun, surum, makine, bilgisayar, n, saat, …}; the answer

@@ -11,7 +11,7 @@ namespace CynoBex.Views;
 /// <summary>Ayarlar penceresi: sekmelerin ortak alanları, kısayol/betik listeleri ve ek harici çıkışlar.</summary>
 public partial class AyarlarWindow
 {
-    // P2Kur'un kurduğu paneller ve kutular; AW.7'deki okuma/yazma yardımcıları bunlarla çalışır.
+    // P2Kur'un kurduğu paneller ve kutular; AyarlarWindow.Alanlar.cs'deki okuma/yazma yardımcıları bunlarla çalışır.
     private StackPanel sc = null!, hr = null!, web = null!;
     private TextBox kut = null!;
     private PasswordBox par = null!;
