@@ -182,7 +182,7 @@ public partial class MainWindow : Window
 							await _m.FtbAsync();
 							break;
 						case "AUT":
-							await _m.ODedeGeciseBaslatAsync();
+							await _m.OtomatikGeciseBaslatAsync();
 							break;
 						default:
 						{

@@ -251,11 +251,11 @@ public sealed partial class MixerMotoru
         {
             case "in":
                 g.IsaretGiris = g.KonumMs;
-                await K($"CALL {L} IN {bgp(g.KonumMs)}");
+                await K($"CALL {L} IN {MsdenKare(g.KonumMs)}");
                 break;
             case "out":
                 g.IsaretCikis = g.KonumMs;
-                await K($"CALL {L} OUT {bgp(g.KonumMs)}");
+                await K($"CALL {L} OUT {MsdenKare(g.KonumMs)}");
                 break;
             case "resetin":
                 g.IsaretGiris = -1;
@@ -288,12 +288,12 @@ public sealed partial class MixerMotoru
         g.IsaretCikis = cikis;
         if (giris >= 0)
         {
-            await K($"CALL {SrcL(g)} IN {bgp(giris)}");
+            await K($"CALL {SrcL(g)} IN {MsdenKare(giris)}");
         }
 
         if (cikis >= 0)
         {
-            await K($"CALL {SrcL(g)} OUT {bgp(cikis)}");
+            await K($"CALL {SrcL(g)} OUT {MsdenKare(cikis)}");
         }
     }
 

@@ -447,13 +447,13 @@ public sealed partial class MixerMotoru : IDisposable
         switch (islem)
         {
             case "set":
-                s.Sure = bgl(deger);
+                s.Sure = GeriSayimSuresi(deger);
                 // Set changes only the duration while running; when stopped, the shown remaining
                 // time also resets. It returns before the field is rewritten.
                 if (!s.Calisiyor) s.Kalan = s.Sure;
                 return null;
             case "change":
-                s.Sure = bgl(deger);
+                s.Sure = GeriSayimSuresi(deger);
                 s.Kalan = s.Sure;                       //kalanı yeni süreye döndür
                 s.Kullanildi = true;
                 break;

@@ -79,13 +79,13 @@ public sealed partial class MixerMotoru : IDisposable
 			var bR = yeni.Gorunum.Dikdortgen();
 			var aR = eski?.Gorunum.Dikdortgen() ?? TamEkran;
 			await DurumUygulaAsync(B, bSon, yeni, 0, false, "easeinoutsine");
-			await K($"MIXER {B} IKRAGECIS {efekt} B @0 {bgi(bR)}");
+			await K($"MIXER {B} IKRAGECIS {efekt} B @0 {DikdortgenMetni(bR)}");
 			// The incoming layer is kept silent. Audio for sources is handled on separate audio
 			// layers (see SesKatmani).
 			await K($"MIXER {B} VOLUME 0");
 			await RouteYukleAsync(1, 11, yeni);
-			await K($"MIXER {B} IKRAGECIS {efekt} B {kare} {bgi(bR)} DEFER");
-			if (GecisAnimasyonu.GideniEtkiler(efekt)) await K($"MIXER {A} IKRAGECIS {efekt} A {kare} {bgi(aR)} DEFER");
+			await K($"MIXER {B} IKRAGECIS {efekt} B {kare} {DikdortgenMetni(bR)} DEFER");
+			if (GecisAnimasyonu.GideniEtkiler(efekt)) await K($"MIXER {A} IKRAGECIS {efekt} A {kare} {DikdortgenMetni(aR)} DEFER");
 			// The DEFER commands take effect together on COMMIT, so the incoming and outgoing
 			// animations start on the same frame.
 			await K("MIXER 1 COMMIT");

@@ -46,12 +46,12 @@ public sealed partial class MixerMotoru
     /// <summary>Girdinin listedeki numarası (1'den); listede yoksa 0.</summary>
     private static Rect TamEkran => new(0, 0, 1, 1);
     private static string S(double d) => Engine.Amcp.Sayi(d);
-    private static string bgi(Rect r) => $"{S(r.X)} {S(r.Y)} {S(r.Width)} {S(r.Height)}";
+    private static string DikdortgenMetni(Rect r) => $"{S(r.X)} {S(r.Y)} {S(r.Width)} {S(r.Height)}";
     /// <summary>Milisaniye → motor karesi (CALL IN/OUT).</summary>
-    private int bgp(double ms) => (int)Math.Round(Math.Max(0, ms) / 1000 * Motor.KareHizi);
+    private int MsdenKare(double ms) => (int)Math.Round(Math.Max(0, ms) / 1000 * Motor.KareHizi);
 
     /// <summary>Geri sayım süresi: "hh:mm:ss" ya da saniye; okunamayan değer sıfır.</summary>
-    private static TimeSpan bgl(string? deger)
+    private static TimeSpan GeriSayimSuresi(string? deger)
     {
         var s = (deger ?? "").Trim();
         if (s.Contains(':') && TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out var t)) return t > TimeSpan.Zero ? t : TimeSpan.Zero;
@@ -237,7 +237,7 @@ public sealed partial class MixerMotoru
             g.Hucre = h;
             if (_izgara.TryGetValue(g.Katman, out var eski) && eski == h) continue;
             _izgara[g.Katman] = h;
-            await K($"MIXER 3-{g.Katman} FILL {bgi(h)}");
+            await K($"MIXER 3-{g.Katman} FILL {DikdortgenMetni(h)}");
         }
     }
 
@@ -440,7 +440,7 @@ public sealed partial class MixerMotoru
     public Task PvwGeciseBaslatAsync() => Durum.Onizleme is { } g ? GoAsync(g) : Task.CompletedTask;
 
     /// <summary>Otomatik geçiş: 1. geçiş düğmesi.</summary>
-    public Task ODedeGeciseBaslatAsync() => GecisDugmesiAsync(1);
+    public Task OtomatikGeciseBaslatAsync() => GecisDugmesiAsync(1);
 
     // ── Çıkışlar ve ses aygıtları ──
 
