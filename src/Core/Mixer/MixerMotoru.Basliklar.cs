@@ -33,7 +33,7 @@ public sealed partial class MixerMotoru : IDisposable
         // affect the solo feed.
         if (islem == "solo" || islem == "solodegis" || SoloVar) await KulaklikYenileAsync(zorla: false);
         // Master'a kopya aç/kapa: bus kanalı 1. kanaldaki bus katmanına yönlendirilir.
-        var busCikis = $"{1}-{CikisKayit + (h - 'A')}";
+        var busCikis = $"{1}-{700 + (h - 'A')}";
         if (b.MasteraGonder)
         {
             // The route layer is created only once per bus; later calls just update its volume.

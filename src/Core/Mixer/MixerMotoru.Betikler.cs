@@ -88,7 +88,7 @@ public sealed partial class MixerMotoru : IDisposable
         {
             await GecisAsync("Cut", 0, yeni, true, true);
             // Stinger kapanış animasyonunu bitirir, sonra katman kaldırılır.
-            await Task.Delay((int)Math.Max(300, (st.SureMs > 0 ? st.SureMs : kes * 2) - kes) + KatmanMultiViewBindirme);
+            await Task.Delay((int)Math.Max(300, (st.SureMs > 0 ? st.SureMs : kes * 2) - kes) + 100);
             await K("CLEAR " + L);
             await DuraklatAsync(st); // takılı stinger arka planda sonsuza kadar dönmesin
         }, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();

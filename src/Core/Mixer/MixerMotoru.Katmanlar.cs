@@ -107,8 +107,8 @@ public sealed partial class MixerMotoru : IDisposable
         // The watchdogs are spread over poll counts so they do not all run on the same tick. Each
         // async call is started and not awaited.
         if (++_bekciSayac % 50 == 0) CikisBekcisiAsync();
-        if (_bekciSayac % KatmanOverlayTaban == 0) SrtBekcisiAsync();
-        if (_bekciSayac % 50 == GeriFps) KonusmaBekcisiAsync();
+        if (_bekciSayac % 20 == 0) SrtBekcisiAsync();
+        if (_bekciSayac % 50 == 25) KonusmaBekcisiAsync();
         ArduinoTallyYokla();
         ListeYokla();
         SayacYokla();
@@ -567,7 +567,7 @@ public sealed partial class MixerMotoru : IDisposable
         bus = char.ToUpperInvariant(bus);
         // At or above the threshold the entry is removed and not stored, so full send is the
         // default value.
-        if (duzey >= KatmanMultiViewBindirme) g.BusMikser.Remove(bus);
+        if (duzey >= 100) g.BusMikser.Remove(bus);
         else g.BusMikser[bus] = duzey;
         await SesleriUygulaAsync(g);
     }
