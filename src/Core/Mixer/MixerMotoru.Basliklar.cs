@@ -229,7 +229,7 @@ public sealed partial class MixerMotoru : IDisposable
             Durum.MultiCorder = false;
             return;
         }
-        // At most eight inputs are recorded, one engine channel each, starting at GeriFps.
+        // At most eight inputs are recorded, one engine channel each, starting at AynaKanalTaban.
         var gercek = Girdiler.Where(x => x.MultiCorder).Take(8).ToList();
         if (gercek.Count == 0) { Hata?.Invoke(Dil.T("m_multicorder_yok")); return; }
         var klasor = string.IsNullOrWhiteSpace(Ayarlar.McKlasor) ? Ayarlar.KayitKlasoru : Ayarlar.McKlasor;
@@ -238,12 +238,12 @@ public sealed partial class MixerMotoru : IDisposable
         var cozunurluk = string.IsNullOrWhiteSpace(Ayarlar.McCozunurluk) ? Ayarlar.KayitCozunurluk : Ayarlar.McCozunurluk;
         var mbps = Ayarlar.McBitrateMbps > 0 ? Ayarlar.McBitrateMbps : Ayarlar.KayitBitrateMbps;
         var sesKbps = Ayarlar.McSesKbps > 0 ? Ayarlar.McSesKbps : 192;
-        var kanal = GeriFps;
+        var kanal = AynaKanalTaban;
         var aynalar = MixMinusKanallari().ToHashSet();
         foreach (var g in gercek)
         {
             while (aynalar.Contains(kanal)) kanal++;                                     // mix-minus aynası olan kanalları atla
-            if (kanal >= GeriFps + 8) { Gunluk.Yaz("MultiCorder: boş motor kanalı kalmadı, " + g.Baslik + " kaydedilmedi"); break; }
+            if (kanal >= AynaKanalTaban + 8) { Gunluk.Yaz("MultiCorder: boş motor kanalı kalmadı, " + g.Baslik + " kaydedilmedi"); break; }
             var dosya = $"{g.Baslik} - {DateTime.Now:dd MMMM yyyy - HH-mm-ss}";
             // The title and timestamp go into a file name, so characters invalid in file names
             // become "-".

@@ -23,8 +23,8 @@ public sealed partial class MixerMotoru
         CikisTamEkran = 730, CikisTamEkran2 = 731, OnizlemeCikis = 750, OnizlemeCpuCikis = 751,
         CikisGirdiOnizleme = 752, CikisGirdiPiksel = 753, PortNdi = 760, PortOmt = 761, PortSrt = 762,
         PortBusSes = 770, PortKulaklikSes = 771, PortMasterSes = 772, CikisKonusma = 780;
-    /// <summary>Geri akış kare hızı; ayna/kayıt kanalları 25-32 de buradan başlar.</summary>
-    private const int GeriFps = 25;
+    /// <summary>Ayna, kayıt ve girdi önizleme kanalları (25-32) buradan başlar.</summary>
+    private const int AynaKanalTaban = 25;
     private const string MasterSesAdresi = "/channel/1/mixer/audio/volume";
     private static readonly Dictionary<char, string> BusSesAdresleri =
         "ABCDEFG".ToDictionary(h => h, h => $"/channel/{MotorSunucusu.BusKanali(h)}/mixer/audio/volume");

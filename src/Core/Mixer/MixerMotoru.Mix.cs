@@ -413,9 +413,9 @@ public sealed partial class MixerMotoru : IDisposable
 
         var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
             .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).Append(_konusmaAyna).ToHashSet();
-        // Tries eight channels from GeriFps upward, highest first; 0 from FirstOrDefault is taken
+        // Tries eight channels from AynaKanalTaban upward, highest first; 0 from FirstOrDefault is taken
         // to mean none is free.
-        int k = Enumerable.Range(GeriFps, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
+        int k = Enumerable.Range(AynaKanalTaban, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
         if (k == 0) return null;
         var ad = $"mx{Motor.AmcpPort}-g{k}-{++_onizlemeSayac}";
         await K($"PLAY {k}-10 {Rota(g)}");

@@ -230,9 +230,9 @@ public sealed partial class MixerMotoru : IDisposable
         if (_ndiKayit.ContainsKey(g.Anahtar)) return null;
         var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
             .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).Append(_konusmaAyna).ToHashSet();
-        // Searches the eight channels from GeriFps upwards, highest first; 0 means none is free,
-        // so this relies on GeriFps being above 0.
-        int kanal = Enumerable.Range(GeriFps, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
+        // Searches the eight channels from AynaKanalTaban upwards, highest first; 0 means none is free,
+        // so this relies on AynaKanalTaban being above 0.
+        int kanal = Enumerable.Range(AynaKanalTaban, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
         if (kanal == 0) return "No free recorder";
         Directory.CreateDirectory(Ayarlar.KayitKlasoru);
         // Characters not allowed in Windows file names are replaced with "-".
