@@ -594,7 +594,7 @@ public sealed partial class MixerMotoru
             // Boş kanal seç: kayıt, NDI, girdi önizleme ve mix-minus kanalları dolu sayılır.
             var dolu = _multiCorderKanal.Values
                 .Concat(_ndiKayit.Values)
-                .Concat(_girdiOnizleme.Values.Select(x => x.Item1))
+                .Concat(_girdiOnizleme.Values.Select(x => x.Kanal))
                 .Concat(MixMinusKanallari())
                 .ToHashSet();
             // Candidates are channels 25 to 32, tried from 32 downwards so the highest free one is

@@ -189,8 +189,8 @@ public sealed partial class MixerMotoru
         lock (_aramaDurum)
         {
             var onceki = _aramaDurum.TryGetValue(oda, out var d);
-            yaz = !onceki || simdi - d.Item1 >= 60000 || durum.StartsWith("KONUK ", StringComparison.Ordinal);
-            _aramaDurum[oda] = (yaz ? simdi : d.Item1, durum);
+            yaz = !onceki || simdi - d.SonYazim >= 60000 || durum.StartsWith("KONUK ", StringComparison.Ordinal);
+            _aramaDurum[oda] = (yaz ? simdi : d.SonYazim, durum);
         }
         if (yaz) Gunluk.Yaz($"ARAMA {oda} {durum}");
     }
@@ -354,7 +354,7 @@ public sealed partial class MixerMotoru
         lock (_sesAynaKilit)
         {
             var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
-                .Concat(_girdiOnizleme.Values.Select(x => x.Item1))
+                .Concat(_girdiOnizleme.Values.Select(x => x.Kanal))
                 .Concat(_mixMinus.Select(x => x.Kanal)).Append(KonusmaAynaKanali).ToHashSet();
             // Like the speech mirror, channels 25 to 32 are tried from the top.
             int k = Enumerable.Range(25, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));

@@ -456,7 +456,7 @@ public sealed partial class MixerMotoru : IDisposable
 		{
 			// Closing animates the overlay back to the effect's start state, which reverses the
 			// opening.
-			var d = GecisAnimasyonu.Hesapla(o.Efekt, OverlayDolgu(o, g), TamEkran).Item1;
+			var d = GecisAnimasyonu.Hesapla(o.Efekt, OverlayDolgu(o, g), TamEkran).BasS;
 			await DurumUygulaAsync(L, d, g, kare, false, o.Efekt is "Fade" or "Merge" ? "linear" : "easeinoutsine");
 			_ = Task.Delay(o.EfektSureMs + 80).ContinueWith(async _ => { if (o.Girdi == null) await K($"CLEAR {L}"); }, TaskScheduler.FromCurrentSynchronizationContext());
         }
@@ -543,7 +543,7 @@ public sealed partial class MixerMotoru : IDisposable
 		// Position is reported only at normal speed. At other speeds the seconds from the engine
 		// are not used.
 		if (Osc == null || Math.Abs(g.Hiz - 1) > 0.001) return null;
-		var sayilar = Osc.Sayilar(OscAdresleri(g.Katman).Item1);
+		var sayilar = Osc.Sayilar(OscAdresleri(g.Katman).Zaman);
 		return sayilar is { Length: >= 1 } ? sayilar[0] * 1000 : null;
 	}
 	/// <summary><c>CALL katman SEEK kare</c> — videoyu verilen konuma sarar.</summary>

@@ -20,7 +20,7 @@ public sealed partial class MixerMotoru : IDisposable
         {
             if (!g.OynatilabilirVideo || g.Tur == GirdiTuru.Photos) continue;
 
-            (string zaman, string oynatim, string _) = OscAdresleri(g.Katman);
+            (string zaman, string duraklatildi, string _) = OscAdresleri(g.Katman);
             // The position before this poll is kept so SurekliTetikler can tell which trigger
             // points were crossed since the last poll.
             double eski = g.KonumMs;
@@ -35,7 +35,7 @@ public sealed partial class MixerMotoru : IDisposable
                 if (t[1] > 0) g.SureMs = t[1] * 1000;
             }
 
-            object? o = Osc.Ilk(oynatim);
+            object? o = Osc.Ilk(duraklatildi);
             // The server reports a paused flag, so playing is its negation; any other reply type
             // leaves Oynuyor unchanged.
             if (o is bool duraklat) g.Oynuyor = !duraklat;   // true = duraklamış
@@ -64,7 +64,7 @@ public sealed partial class MixerMotoru : IDisposable
 
         foreach (Girdi g in Girdiler)
         {
-            double[]? mse = Osc.Taze(OscAdresleri(g.Katman).Item3, 400);
+            double[]? mse = Osc.Taze(OscAdresleri(g.Katman).SesSeviyesi, 400);
             // With pre-fader metering only gain is applied. Gain in dB turns into amplitude by
             // 10^(dB/20), so +6 dB gives about 2.0.
             double fd = (Ayarlar.MetreFaderOncesi ? 1.0 : FaderGenligi(g.Ses)) * Math.Pow(10, g.KazancDb / 20);

@@ -400,7 +400,7 @@ public sealed partial class MixerMotoru : IDisposable
 
     #region Osc
 
-    private (string zaman, string durdurma, string sesDurdur) OscAdresleri(int katman)
+    private (string Zaman, string Duraklatildi, string SesSeviyesi) OscAdresleri(int katman)
     {
         // Adresler katman başına bir kez üretilip saklanır.
         if (!_oscAdres.TryGetValue(katman, out var adres))

@@ -28,9 +28,9 @@ public sealed partial class MixerMotoru : IDisposable
     private int _kayitAktifKanal = 1, _hariciAktifKanal = 1;
     private readonly Dictionary<int, int> _yayinAktifKanal = new();  // hedef → aktif kanal (1 veya 2)
     private readonly Dictionary<int, int> _yayinDeneme = new();
-    private readonly List<(int Sayi, int Yedek)> _ekHariciler = [];
+    private readonly List<(int Kanal, int Port)> _ekHariciler = [];
     public ObservableCollection<string> YayinGunlugu { get; } = [];
-    private readonly Dictionary<int, (string Adres, string? Komut, string Gelen)> _oscAdres = new();
+    private readonly Dictionary<int, (string Zaman, string? Duraklatildi, string SesSeviyesi)> _oscAdres = new();
     private readonly Dictionary<string, string> _kompozitIcerik = new();
     private readonly HashSet<int> _kompozitTuketici = [];
     public List<BusDurumu> Buslar { get; } = "ABCDEFG".Select(h => new BusDurumu { Harf = h }).ToList();
@@ -65,7 +65,7 @@ public sealed partial class MixerMotoru : IDisposable
     private readonly List<MixMinus> _mixMinus = [];
     private readonly object _sesAynaKilit = new();
     private readonly Dictionary<string, string> _pgmSesKomutlari = new();
-    private readonly Dictionary<string, (long, string)> _aramaDurum = new();
+    private readonly Dictionary<string, (long SonYazim, string Durum)> _aramaDurum = new();
     private readonly Dictionary<string, AramaKonuk> _aramaKonuklar = new(StringComparer.Ordinal);
     private readonly HashSet<int> _talkbackYuklu = [];
     private readonly Dictionary<int, char> _sesKarisimlari = new();
@@ -145,7 +145,7 @@ public sealed partial class MixerMotoru : IDisposable
         {
             // Each cell is encoded as "x,y,w,h,key", and cells are joined with ';' so the HTML
             // page can place labels over the same grid.
-            var harita = string.Join(";", MultiViewHucreleri().Select(c => $"{S(c.Item1)},{S(c.Item2)},{S(c.Item3)},{S(c.Item4)},{c.Item5}"));
+            var harita = string.Join(";", MultiViewHucreleri().Select(c => $"{S(c.X)},{S(c.Y)},{S(c.W)},{S(c.H)},{c.Etiket}"));
             await K($"PLAY {v}-{KatmanMultiViewBindirme} [HTML] {CynoBex.Core.Engine.Amcp.Tirnak($"http://127.0.0.1:{VmixApiSunucusu.EtkinPort}/multiview?h={Uri.EscapeDataString(harita)}")}");
         }
         _multiViewKuruldu = true;
@@ -390,7 +390,7 @@ public sealed partial class MixerMotoru : IDisposable
         while (dolu.Contains(yuva)) yuva++;
         return yuva;
     }
-    private readonly Dictionary<Guid, (int Pgm, int Pvw, string Sunucu)> _girdiOnizleme = [];
+    private readonly Dictionary<Guid, (int Kanal, int AcmaSayisi, string Ad)> _girdiOnizleme = [];
     private readonly Dictionary<Girdi, (double X, double Y, double Z)> _sanalPtz = [];
     private readonly Dictionary<string, System.IO.Ports.SerialPort> _tallyPortlari = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<Guid, int> _sonArduinoTally = [];

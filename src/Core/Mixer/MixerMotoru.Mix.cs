@@ -407,12 +407,12 @@ public sealed partial class MixerMotoru : IDisposable
         // An open preview is shared, and each extra open raises its count.
         if (_girdiOnizleme.TryGetValue(g.Anahtar, out var canli))
         {
-            _girdiOnizleme[g.Anahtar] = (canli.Pgm, canli.Pvw + 1, canli.Sunucu);
-            return canli.Sunucu;
+            _girdiOnizleme[g.Anahtar] = (canli.Kanal, canli.AcmaSayisi + 1, canli.Ad);
+            return canli.Ad;
         }
 
         var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
-            .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).Append(_konusmaAyna).ToHashSet();
+            .Concat(_girdiOnizleme.Values.Select(x => x.Kanal)).Concat(MixMinusKanallari()).Append(_konusmaAyna).ToHashSet();
         // Tries eight channels from AynaKanalTaban upward, highest first; 0 from FirstOrDefault is taken
         // to mean none is free.
         int k = Enumerable.Range(AynaKanalTaban, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
@@ -440,28 +440,28 @@ public sealed partial class MixerMotoru : IDisposable
     private async Task GirdiOnizlemeGorunumuAsync(Girdi g)
     {
         if (_girdiOnizleme.TryGetValue(g.Anahtar, out var c))
-            await KatmanGorunumuAsync($"{c.Pgm}-10", g);
+            await KatmanGorunumuAsync($"{c.Kanal}-10", g);
     }
 
-    public string? GirdiOnizlemeAdi(Girdi g) => _girdiOnizleme.TryGetValue(g.Anahtar, out var c) ? c.Sunucu : null;
+    public string? GirdiOnizlemeAdi(Girdi g) => _girdiOnizleme.TryGetValue(g.Anahtar, out var c) ? c.Ad : null;
 
     public async Task GirdiOnizlemeKapatAsync(Girdi g)
     {
         if (!_girdiOnizleme.TryGetValue(g.Anahtar, out var c)) return;
         // The channel is torn down only when the last opener closes.
-        if (c.Pvw > 1) { _girdiOnizleme[g.Anahtar] = (c.Pgm, c.Pvw - 1, c.Sunucu); return; }
+        if (c.AcmaSayisi > 1) { _girdiOnizleme[g.Anahtar] = (c.Kanal, c.AcmaSayisi - 1, c.Ad); return; }
         _girdiOnizleme.Remove(g.Anahtar);
-        await K($"REMOVE {c.Pgm}-{CikisGirdiOnizleme}");
-        await K($"REMOVE {c.Pgm}-{CikisGirdiPiksel}");
-        await K($"CLEAR {c.Pgm}");
+        await K($"REMOVE {c.Kanal}-{CikisGirdiOnizleme}");
+        await K($"REMOVE {c.Kanal}-{CikisGirdiPiksel}");
+        await K($"CLEAR {c.Kanal}");
     }
 
     public async Task GirdiOnizlemeYenileAsync(Girdi g)
     {
         if (_girdiOnizleme.TryGetValue(g.Anahtar, out var c))
         {
-            await K($"PLAY {c.Pgm}-10 {Rota(g)}");
-            await KatmanGorunumuAsync($"{c.Pgm}-10", g);
+            await K($"PLAY {c.Kanal}-10 {Rota(g)}");
+            await KatmanGorunumuAsync($"{c.Kanal}-10", g);
         }
     }
 

@@ -40,7 +40,7 @@ public sealed partial class MixerMotoru : IDisposable
             var yuklenen = await GirdiOnizlemeAcAsync(g);
             onizlemeAcildi = yuklenen is not null && _girdiOnizleme.ContainsKey(g.Anahtar);
             // If the preview channel did not open, the frame is taken from channel 2 instead.
-            kanal = onizlemeAcildi ? _girdiOnizleme[g.Anahtar].Item1 : 2;
+            kanal = onizlemeAcildi ? _girdiOnizleme[g.Anahtar].Kanal : 2;
             if (onizlemeAcildi)
                 await Task.Delay(200);
         }

@@ -229,7 +229,7 @@ public sealed partial class MixerMotoru : IDisposable
         }
         if (_ndiKayit.ContainsKey(g.Anahtar)) return null;
         var dolu = _multiCorderKanal.Values.Concat(_ndiKayit.Values)
-            .Concat(_girdiOnizleme.Values.Select(x => x.Pgm)).Concat(MixMinusKanallari()).Append(_konusmaAyna).ToHashSet();
+            .Concat(_girdiOnizleme.Values.Select(x => x.Kanal)).Concat(MixMinusKanallari()).Append(_konusmaAyna).ToHashSet();
         // Searches the eight channels from AynaKanalTaban upwards, highest first; 0 means none is free,
         // so this relies on AynaKanalTaban being above 0.
         int kanal = Enumerable.Range(AynaKanalTaban, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));

@@ -23,7 +23,7 @@ public sealed partial class MixerMotoru : IDisposable
         TalkbackMikrofonlariAsync()
     {
         var kaynaklar = await WasapiKaynaklariAsync();
-        return kaynaklar.Where(x => x.Item2.StartsWith("wasapi://capture",
+        return kaynaklar.Where(x => x.Kaynak.StartsWith("wasapi://capture",
             StringComparison.OrdinalIgnoreCase)).Select(x => (Id: x.Kaynak, Ad: x.Etiket)).ToList();
     }
 
