@@ -83,10 +83,10 @@ public sealed partial class MixerMotoru
     }
 
     /// <summary>Konuğun veri kanalından arama sayfasının ilettiği ileti (JSON, alan "t").</summary>
-    public void AramaKonuktan(string oda, string ipucu)
+    public void AramaKonuktan(string oda, string ileti)
     {
         JsonObject? m;
-        try { m = JsonNode.Parse(ipucu) as JsonObject; }
+        try { m = JsonNode.Parse(ileti) as JsonObject; }
         catch (JsonException) { return; }
         // Messages of a closed or replaced room are dropped, so its guest is not brought back.
         if (m is null || Odalar.Bul(oda) is null) return;
