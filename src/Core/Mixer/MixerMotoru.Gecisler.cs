@@ -18,17 +18,17 @@ public sealed partial class MixerMotoru : IDisposable
 	{
 		// The border layer for overlay channel n is 11 + n on channel 1. It is cleared whenever
 		// PiP is off or there is no border to draw.
-		var K2 = $"1-{11 + o.Numara}";
+		var kenarKatmani = $"1-{11 + o.Numara}";
 		if (!o.Pip)
 		{
-			await K($"CLEAR {K2}");
+			await K($"CLEAR {kenarKatmani}");
 			return;
 		}
 		if (o.KirpVar) await K($"MIXER {L} CROP {S(o.KirpX1)} {S(o.KirpY1)} {S(o.KirpX2)} {S(o.KirpY2)}");
 		if (Math.Abs(o.Donme) > 0.01) await K($"MIXER {L} ROTATION {S(o.Donme)}");
 		if (!o.Kenarlik || o.KenarKalinlik <= 0)
 		{
-			await K($"CLEAR {K2}");
+			await K($"CLEAR {kenarKatmani}");
 			return;
 		}
 		var zoomX = o.PipZoomX > 0 ? o.PipZoomX : o.PipZoom;
@@ -49,11 +49,11 @@ public sealed partial class MixerMotoru : IDisposable
 		var renk = (o.KenarRengi ?? "#FFFFFF").Trim().TrimStart('#');
 		if (renk.Length == 6) renk = "FF" + renk;
 		if (!Regex.IsMatch(renk, "^[0-9A-Fa-f]{8}$")) renk = "FFFFFFFF";
-		await K($"PLAY {K2} #{renk}");
+		await K($"PLAY {kenarKatmani} #{renk}");
 		// The border fill is the PiP area grown by one thickness on every side. It sits on a lower
 		// layer, so only the rim shows around the overlay.
-		await K($"MIXER {K2} FILL {S(x - kx)} {S(y - ky)} {S(w + 2 * kx)} {S(h + 2 * ky)}");
-		if (Math.Abs(o.Donme) > 0.01) await K($"MIXER {K2} ROTATION {S(o.Donme)}");
+		await K($"MIXER {kenarKatmani} FILL {S(x - kx)} {S(y - ky)} {S(w + 2 * kx)} {S(h + 2 * ky)}");
+		if (Math.Abs(o.Donme) > 0.01) await K($"MIXER {kenarKatmani} ROTATION {S(o.Donme)}");
 	}
 
 	// ------------------------------------------------------------------
@@ -172,7 +172,7 @@ public sealed partial class MixerMotoru : IDisposable
 	public async Task GecisAsync(string efekt, int sureMs, Girdi girdi = null, bool onizlemeyiDegistir = true, bool tetikle = true)
 	{
 		// "StingerN" efektleri (geçiş düğmesi, Quick Play, PlayList) ilgili stinger'ı oynatır.
-		if (efekt.StartsWith("Stinger", StringComparison.OrdinalIgnoreCase) && int.TryParse(efekt.AsSpan(7), out var noS)) { await StingerAsync(noS, girdi); return; }
+		if (efekt.StartsWith("Stinger", StringComparison.OrdinalIgnoreCase) && int.TryParse(efekt.AsSpan(7), out var stingerNo)) { await StingerAsync(stingerNo, girdi); return; }
 		var yeni = girdi ?? Durum.Onizleme;
 		if (yeni == null) return;
 		// Sıra kilidi: animasyonlu geçişte kilidi sönüm bitince geri veren süreç devralır.
@@ -346,10 +346,10 @@ public sealed partial class MixerMotoru : IDisposable
 		{
 			await K(($"PLAY {L} #00000000 {MotorGecisi("Fade", kare)}".TrimEnd()));
 			await MasterUygulaAsync(kare);
-			var kayna = _ftbIptal = new CancellationTokenSource();
+			var iptal = _ftbIptal = new CancellationTokenSource();
 			// The black layer is cleared only after the fade plus 100 ms, and only if FTB has not
 			// been switched on again in the meantime.
-			_ = Task.Delay(Ayarlar.FtbSureMs + 100, kayna.Token)
+			_ = Task.Delay(Ayarlar.FtbSureMs + 100, iptal.Token)
 				.ContinueWith(async t => { if (!t.IsCanceled && !Durum.FadeToBlack) await K($"CLEAR {L}"); },
 					TaskScheduler.FromCurrentSynchronizationContext());
 		}
@@ -393,27 +393,27 @@ public sealed partial class MixerMotoru : IDisposable
 				var zg = o.Girdi;
 				if (zg == null) return;
 				o.Zoomlu = !o.Zoomlu;
-				var ZL = $"1-{KatmanOverlayTaban + n}";
+				var zoomKatmani = $"1-{KatmanOverlayTaban + n}";
 				// Tam ekrana büyürken kenarlık katmanı kaldırılır.
 				if (o.Zoomlu) await K($"CLEAR 1-{11 + n}");
 				var zhedef = o.Zoomlu ? TamEkran : OverlayDolgu(o, zg);
 				// The zoom animation lasts at least 300 ms, even when the overlay effect is
 				// shorter.
-				await DurumUygulaAsync(ZL, new KatmanDurumu(zhedef, TamEkran, o.Alfa / 255, 0), zg, Kare(Math.Max(o.EfektSureMs, 300)), false, "easeinoutsine");
+				await DurumUygulaAsync(zoomKatmani, new KatmanDurumu(zhedef, TamEkran, o.Alfa / 255, 0), zg, Kare(Math.Max(o.EfektSureMs, 300)), false, "easeinoutsine");
 				if (!o.Zoomlu)
 				{
-					await OverlayEkleriAsync(o, ZL);
+					await OverlayEkleriAsync(o, zoomKatmani);
 				}
 				break;
 			case "preview":
 				// Overlay, Preview çıkışında kendi alanında gösterilir ya da kaldırılır.
 				g ??= Durum.Onizleme; if (g == null) return;
-				var a1 = $"2-{KatmanOverlayTaban + n}";
-				if (o.OnizlemeGirdi == g) { await K($"CLEAR {a1}"); o.OnizlemeGirdi = null; }
+				var onizlemeKatmani = $"2-{KatmanOverlayTaban + n}";
+				if (o.OnizlemeGirdi == g) { await K($"CLEAR {onizlemeKatmani}"); o.OnizlemeGirdi = null; }
 				else
 				{
 					o.OnizlemeGirdi = g;
-					await KatmanGorunumuAsync(a1, g, OverlayDolgu(o, g));
+					await KatmanGorunumuAsync(onizlemeKatmani, g, OverlayDolgu(o, g));
 					await RouteYukleAsync(2, KatmanOverlayTaban + n, g);
 				}
 				break;

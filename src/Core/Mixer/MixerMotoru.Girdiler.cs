@@ -334,12 +334,12 @@ public sealed partial class MixerMotoru
         while (_girdiOnizleme.ContainsKey(g.Anahtar)) await GirdiOnizlemeKapatAsync(g);
         await NdiKayitAsync(g, false);
         await K($"CLEAR {SrcL(g)}");
-        int sk = SesKatmani(g);
-        if (g.SesVar) await K($"CLEAR 1-{sk}");
-        foreach (var B in _busKatmanlari.Where(b => b.EndsWith("-" + sk)).ToList())
+        int sesKatmani = SesKatmani(g);
+        if (g.SesVar) await K($"CLEAR 1-{sesKatmani}");
+        foreach (var busKatmani in _busKatmanlari.Where(b => b.EndsWith("-" + sesKatmani)).ToList())
         {
-            _busKatmanlari.Remove(B);
-            await K($"CLEAR {B}");
+            _busKatmanlari.Remove(busKatmani);
+            await K($"CLEAR {busKatmani}");
         }
         if (_kulaklikKatmanlari.Remove(g.Katman)) await K($"CLEAR 35-{g.Katman}");
         foreach (int kanal in new[] { g.KompozitKanal, g.MixKanal }.Where(k => k > 0))

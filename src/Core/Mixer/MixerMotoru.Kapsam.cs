@@ -89,8 +89,8 @@ public sealed partial class MixerMotoru
                 return await KB($"PLAY {l} OMT {Amcp.Tirnak(k)}", ad);
             case GirdiTuru.Stream:
             {
-                var kk = await AkisAdresiTazeleAsync(g, k);
-                return await KB($"PLAY {l} {Amcp.Tirnak(GirisAdresi(g, kk))}" + Suzgecler(g), ad);
+                var adres = await AkisAdresiTazeleAsync(g, k);
+                return await KB($"PLAY {l} {Amcp.Tirnak(GirisAdresi(g, adres))}" + Suzgecler(g), ad);
             }
             case GirdiTuru.Browser:
                 return await TarayiciYukleAsync(g, l, k, ad);
@@ -100,10 +100,10 @@ public sealed partial class MixerMotoru
             {
                 // A Virtual input shows the input whose key is its source, unless that one is itself
                 // virtual. If there is none, it shows transparent black.
-                var onceki = Guid.TryParse(g.Kaynak.Split('|')[0], out var ka) ? Girdiler.FirstOrDefault(x => x != g && x.Anahtar == ka && x.Tur != GirdiTuru.Virtual) : null;
-                return onceki == null
+                var kaynakGirdi = Guid.TryParse(g.Kaynak.Split('|')[0], out var anahtar) ? Girdiler.FirstOrDefault(x => x != g && x.Anahtar == anahtar && x.Tur != GirdiTuru.Virtual) : null;
+                return kaynakGirdi == null
                     ? await KB($"PLAY {l} #00000000", ad)
-                    : await KB($"PLAY {l} route://3-{onceki.Katman}", ad);
+                    : await KB($"PLAY {l} route://3-{kaynakGirdi.Katman}", ad);
             }
             case GirdiTuru.Preview:
                 return await KB($"PLAY {l} route://2", ad);
@@ -232,10 +232,10 @@ public sealed partial class MixerMotoru
     {
         // A path that does not exist is ignored. A folder adds its matching files.
         if (!File.Exists(dosya) && !Directory.Exists(dosya)) return;
-        var ilkEleman = g.Liste.Count == 0;
+        var bostu = g.Liste.Count == 0;
         g.Liste.AddRange(Directory.Exists(dosya) ? ListeDosyalari(g.Tur, dosya) : [dosya]);
         // Only a list that was empty before this call loads its first item automatically.
-        if (ilkEleman && g.Liste.Count > 0) await ListeOgesiAsync(g, 0);
+        if (bostu && g.Liste.Count > 0) await ListeOgesiAsync(g, 0);
     }
 
     public async Task ListeKaldirAsync(Girdi g, int birTabanli)

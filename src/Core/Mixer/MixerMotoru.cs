@@ -35,8 +35,8 @@ public sealed partial class MixerMotoru : IDisposable
     {
         // A null setting counts as empty, which fails the capture check when opening. Closing
         // needs no microphone.
-        var c = Ayarlar.AramaTalkbackMikrofon ?? "";
-        if (ac && !c.StartsWith("wasapi://capture", StringComparison.OrdinalIgnoreCase))
+        var mikrofon = Ayarlar.AramaTalkbackMikrofon ?? "";
+        if (ac && !mikrofon.StartsWith("wasapi://capture", StringComparison.OrdinalIgnoreCase))
         {
             return Dil.T("arama_talkback_mik_yok");
         }
@@ -63,13 +63,13 @@ public sealed partial class MixerMotoru : IDisposable
                 // HashSet.Add returns true only the first time a channel is seen. The device is
                 // also reloaded when the selected microphone changed since the last load.
                 // Otherwise only the level changes.
-                lock (_talkbackYuklu) yuklemek = _talkbackYuklu.Add(mm.Kanal) || mm.TalkbackAygit != c;
+                lock (_talkbackYuklu) yuklemek = _talkbackYuklu.Add(mm.Kanal) || mm.TalkbackAygit != mikrofon;
                 if (yuklemek)
                 {
                     // The device is recorded before PLAY. On failure the channel leaves the loaded
                     // set, so the next open loads again.
-                    mm.TalkbackAygit = c;
-                    if (!await KB("PLAY " + katman + " " + Amcp.Tirnak(c), "Talkback"))
+                    mm.TalkbackAygit = mikrofon;
+                    if (!await KB("PLAY " + katman + " " + Amcp.Tirnak(mikrofon), "Talkback"))
                     {
                         lock (_talkbackYuklu) _talkbackYuklu.Remove(mm.Kanal);
                         return Dil.T("arama_talkback_acilamadi");
@@ -169,14 +169,14 @@ public sealed partial class MixerMotoru : IDisposable
         // channel's layer 2.
         if (SesBusu(ses) is not { } bus) { _sesKarisimlari.Remove(karisimKanali); return; }
         // Katman 1 = kaynak çıkışın görüntüsü (ses kapalı), katman 2 = bus'ın sesi (FILL 0).
-        var ses1 = karisimKanali + "-1";
+        var goruntuKatmani = karisimKanali + "-1";
         // Layer 1 carries the picture muted. Layer 2 is filled to zero size, so only its audio
         // reaches the mix channel.
-        var ses2 = karisimKanali + "-2";
-        await K($"PLAY {ses1} route://{MotorSunucusu.CikisKanali(Math.Clamp(kaynak, 1, 4))}");
-        await K($"MIXER {ses1} VOLUME 0");
-        await K($"MIXER {ses2} FILL 0 0 0 0");
-        await K($"PLAY {ses2} route://{MotorSunucusu.BusKanali(bus)}");
+        var busKatmani = karisimKanali + "-2";
+        await K($"PLAY {goruntuKatmani} route://{MotorSunucusu.CikisKanali(Math.Clamp(kaynak, 1, 4))}");
+        await K($"MIXER {goruntuKatmani} VOLUME 0");
+        await K($"MIXER {busKatmani} FILL 0 0 0 0");
+        await K($"PLAY {busKatmani} route://{MotorSunucusu.BusKanali(bus)}");
         _sesKarisimlari[karisimKanali] = bus;
         await KarisimSesleriAsync(bus); // karma giriş sonradan üretildiyse de doğru bus seviyesi gelsin
     }
@@ -188,9 +188,9 @@ public sealed partial class MixerMotoru : IDisposable
         var v = b is { Acik: true } ? FaderGenligi(b.Ses) : 0.0;
         // The loop awaits engine commands, so it iterates over a copy in case the dictionary
         // changes meanwhile.
-        foreach (var (k, red) in _sesKarisimlari.ToList())
+        foreach (var (kanal, kanalBusu) in _sesKarisimlari.ToList())
         {
-            if (red == bus) await K($"MIXER {k}-2 VOLUME {S(v)}");
+            if (kanalBusu == bus) await K($"MIXER {kanal}-2 VOLUME {S(v)}");
         }
     }
 
@@ -395,10 +395,10 @@ public sealed partial class MixerMotoru : IDisposable
             return Uyari("ftb", Dil.T("al_ftb_acik"));
         // 3) Program varken master seviyesi eşiğin altında — sıfır ölçüm -120 dB sayılır.
         var program = Durum.Program;
-        var db = Math.Max(Durum.MasterSeviyeSol, Durum.MasterSeviyeSag);
+        var tepe = Math.Max(Durum.MasterSeviyeSol, Durum.MasterSeviyeSag);
         // Levels are linear amplitude. 0.5 gives about -6.02 dB, and anything at or below 1e-6
         // counts as -120 dB instead of approaching -infinity.
-        var dbDeger = db <= 1e-6 ? -120.0 : 20 * Math.Log10(db);
+        var dbDeger = tepe <= 1e-6 ? -120.0 : 20 * Math.Log10(tepe);
         if (program != null && dbDeger < Ayarlar.UyariSesDb)
         {
             if (_sesDusukBas == DateTime.MinValue) _sesDusukBas = simdi;
@@ -408,15 +408,15 @@ public sealed partial class MixerMotoru : IDisposable
             && (simdi - _sesDusukBas).TotalSeconds >= Math.Max(1, Ayarlar.UyariSesSn))
             return Uyari("ses", Dil.T("al_ses_dusuk", Ayarlar.UyariSesDb.ToString("0"), Ayarlar.UyariSesSn));
         // 4) Performans: kanal 1'in kare hızı hedefin %90'ının altında 5 sn sürerse.
-        var pf = (Osc?.Sayilar("/channel/1/framerate"));
+        var fpsOlcumu = (Osc?.Sayilar("/channel/1/framerate"));
         // Frame rate arrives as numerator and denominator. For example, 30000/1001 ≈ 29.97, and
         // against a 30 fps target the limit is 27.
-        var od = pf is { Length: >= 2 } && pf[1] > 0 ? pf[0] / pf[1] : 0;
-        if (pf is { Length: >= 2 } && pf[1] > 0 && od < Motor.KareHizi * 0.9) { if (_perfDusukBas == DateTime.MinValue) _perfDusukBas = simdi; }
+        var olculenFps = fpsOlcumu is { Length: >= 2 } && fpsOlcumu[1] > 0 ? fpsOlcumu[0] / fpsOlcumu[1] : 0;
+        if (fpsOlcumu is { Length: >= 2 } && fpsOlcumu[1] > 0 && olculenFps < Motor.KareHizi * 0.9) { if (_perfDusukBas == DateTime.MinValue) _perfDusukBas = simdi; }
         else _perfDusukBas = DateTime.MinValue;
         if (Ayarlar.PerformansUyarisi && _perfDusukBas != DateTime.MinValue && (simdi - _perfDusukBas).TotalSeconds >= 5)
             return Uyari("perf", Dil.T("al_performans",
-                (od).ToString("0.#"), Motor.KareHizi.ToString("0.##")));
+                (olculenFps).ToString("0.#"), Motor.KareHizi.ToString("0.##")));
         return null;
     }
 
