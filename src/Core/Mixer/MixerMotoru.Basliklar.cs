@@ -230,8 +230,8 @@ public sealed partial class MixerMotoru : IDisposable
             return;
         }
         // At most eight inputs are recorded, one engine channel each, starting at AynaKanalTaban.
-        var gercek = Girdiler.Where(x => x.MultiCorder).Take(8).ToList();
-        if (gercek.Count == 0) { Hata?.Invoke(Dil.T("m_multicorder_yok")); return; }
+        var secilenler = Girdiler.Where(x => x.MultiCorder).Take(8).ToList();
+        if (secilenler.Count == 0) { Hata?.Invoke(Dil.T("m_multicorder_yok")); return; }
         var klasor = string.IsNullOrWhiteSpace(Ayarlar.McKlasor) ? Ayarlar.KayitKlasoru : Ayarlar.McKlasor;
         Directory.CreateDirectory(klasor);
         var kodlayici = string.IsNullOrWhiteSpace(Ayarlar.McKodlayici) ? Ayarlar.KayitKodlayici : Ayarlar.McKodlayici;
@@ -240,7 +240,7 @@ public sealed partial class MixerMotoru : IDisposable
         var sesKbps = Ayarlar.McSesKbps > 0 ? Ayarlar.McSesKbps : 192;
         var kanal = AynaKanalTaban;
         var aynalar = MixMinusKanallari().ToHashSet();
-        foreach (var g in gercek)
+        foreach (var g in secilenler)
         {
             while (aynalar.Contains(kanal)) kanal++;                                     // mix-minus aynası olan kanalları atla
             if (kanal >= AynaKanalTaban + 8) { Gunluk.Yaz("MultiCorder: boş motor kanalı kalmadı, " + g.Baslik + " kaydedilmedi"); break; }

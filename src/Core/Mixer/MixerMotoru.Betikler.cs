@@ -151,9 +151,9 @@ public sealed partial class MixerMotoru : IDisposable
         {
             for (int i = 0; i < satirlar.Count && !iptal.IsCancellationRequested; i++)
             {
-                var raw = satirlar[i];
-                if (raw.Equals("Do", StringComparison.OrdinalIgnoreCase)) continue;
-                if (Regex.IsMatch(raw, @"^Loop\b", RegexOptions.IgnoreCase))
+                var satir = satirlar[i];
+                if (satir.Equals("Do", StringComparison.OrdinalIgnoreCase)) continue;
+                if (Regex.IsMatch(satir, @"^Loop\b", RegexOptions.IgnoreCase))
                 {
                     // Loop jumps back to the first Do line, and the loop's i++ then moves to the
                     // line after it; without a Do, Loop only pauses and execution falls through.
@@ -162,12 +162,12 @@ public sealed partial class MixerMotoru : IDisposable
                     await Task.Delay(1, iptal);
                     continue;
                 }
-                var slp = Regex.Match(raw, @"^Sleep\s*\(?\s*(\d+)\s*\)?\s*$", RegexOptions.IgnoreCase);
+                var bekle = Regex.Match(satir, @"^Sleep\s*\(?\s*(\d+)\s*\)?\s*$", RegexOptions.IgnoreCase);
                 // Sleep accepts both "Sleep 500" and "Sleep(500)"; a value too large for int
                 // throws from int.Parse and ends the script.
-                if (slp.Success) { await Task.Delay(int.Parse(slp.Groups[1].Value), iptal); continue; }
-                var (fn, parametre) = BetikSatiri(raw);
-                if (fn == null) { Gunluk.Yaz("Betik " + ad + ": anlaşılmayan satır: " + raw); continue; }
+                if (bekle.Success) { await Task.Delay(int.Parse(bekle.Groups[1].Value), iptal); continue; }
+                var (fn, parametre) = BetikSatiri(satir);
+                if (fn == null) { Gunluk.Yaz("Betik " + ad + ": anlaşılmayan satır: " + satir); continue; }
                 if (fn.Equals("WaitForCompletion", StringComparison.OrdinalIgnoreCase))
                 {
                     await BitisBekleAsync(parametre, iptal);
@@ -205,11 +205,11 @@ public sealed partial class MixerMotoru : IDisposable
         }
         // In the "Cut Input=x" form quoted values cannot contain quotes, and any other text after
         // the name fails the whole line.
-        var g = Regex.Match(s, @"^(\w+)((?:\s+\w+=(?:""[^""]*""|\S+))*)\s*$");
-        if (!g.Success) return (null, prm);
-        foreach (Match p in Regex.Matches(g.Groups[2].Value, @"(\w+)=(""([^""]*)""|\S+)"))
+        var kisaBicim = Regex.Match(s, @"^(\w+)((?:\s+\w+=(?:""[^""]*""|\S+))*)\s*$");
+        if (!kisaBicim.Success) return (null, prm);
+        foreach (Match p in Regex.Matches(kisaBicim.Groups[2].Value, @"(\w+)=(""([^""]*)""|\S+)"))
             prm[p.Groups[1].Value] = p.Groups[3].Success && p.Groups[2].Value.StartsWith("\"") ? p.Groups[3].Value : p.Groups[2].Value;
-        return (g.Groups[1].Value, prm);
+        return (kisaBicim.Groups[1].Value, prm);
     }
 
     // Tuş: tanımlı kısayolların fonksiyonlarını sırayla çalıştırır.
@@ -503,7 +503,7 @@ public sealed partial class MixerMotoru : IDisposable
     public void VeriTanimlariniUygula(List<VeriKaynagi> yeni)
     {
         // Otomatik ilerlemesi kapatılan kaynakların çalışan döngüleri durdurulur.
-        var otoyuCik = Ayarlar.VeriKaynaklari.Where(x => x.OtoIlerle).Select(x => x.Ad).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var otoIlerleyenler = Ayarlar.VeriKaynaklari.Where(x => x.OtoIlerle).Select(x => x.Ad).ToHashSet(StringComparer.OrdinalIgnoreCase);
         Ayarlar.VeriKaynaklari = yeni;
         foreach (var ad in _veri.Keys.ToList())
         {
@@ -513,7 +513,7 @@ public sealed partial class MixerMotoru : IDisposable
             // fresh on next use.
             if (hedef == null || VeriKaynaklari.OkumaImzasi(hedef) != VeriKaynaklari.OkumaImzasi(eski.Tanim))
                 VeriKaynagiSifirla(ad);
-            else if (!hedef.OtoIlerle && otoyuCik.Contains(ad))
+            else if (!hedef.OtoIlerle && otoIlerleyenler.Contains(ad))
                 foreach (var tablo in eski.Oto.Keys.ToList()) VeriOtoDurdur(eski, tablo);
         }
         VeriKaynaklariBaslat();

@@ -55,39 +55,39 @@ public sealed partial class MixerMotoru : IDisposable
 
         // A reading older than 400 ms, or one with fewer than two channels, counts as silence, and
         // the meter decays through Dusur.
-        double[]? fv = Osc.Taze(MasterSesAdresi, 400);
-        Durum.MasterSeviyeSol = Dusur(Durum.MasterSeviyeSol, fv is { Length: >= 2 } ? DbdenGenlik(fv[0]) : 0);
-        Durum.MasterSeviyeSag = Dusur(Durum.MasterSeviyeSag, fv is { Length: >= 2 } ? DbdenGenlik(fv[1]) : 0);
+        double[]? master = Osc.Taze(MasterSesAdresi, 400);
+        Durum.MasterSeviyeSol = Dusur(Durum.MasterSeviyeSol, master is { Length: >= 2 } ? DbdenGenlik(master[0]) : 0);
+        Durum.MasterSeviyeSag = Dusur(Durum.MasterSeviyeSag, master is { Length: >= 2 } ? DbdenGenlik(master[1]) : 0);
         // The record meters mirror master only while recording, and read zero otherwise.
         Durum.KayitSeviyeSol = Durum.Kayit ? Durum.MasterSeviyeSol : 0;
         Durum.KayitSeviyeSag = Durum.Kayit ? Durum.MasterSeviyeSag : 0;
 
         foreach (Girdi g in Girdiler)
         {
-            double[]? mse = Osc.Taze(OscAdresleri(g.Katman).SesSeviyesi, 400);
+            double[]? seviye = Osc.Taze(OscAdresleri(g.Katman).SesSeviyesi, 400);
             // With pre-fader metering only gain is applied. Gain in dB turns into amplitude by
             // 10^(dB/20), so +6 dB gives about 2.0.
-            double fd = (Ayarlar.MetreFaderOncesi ? 1.0 : FaderGenligi(g.Ses)) * Math.Pow(10, g.KazancDb / 20);
+            double kazanc = (Ayarlar.MetreFaderOncesi ? 1.0 : FaderGenligi(g.Ses)) * Math.Pow(10, g.KazancDb / 20);
             // Denge metreye de yansır: −1 yalnız sol, +1 yalnız sağ.
             double dengeD = Math.Clamp(g.Denge, -1, 1);
             // Balance attenuates only the opposite side. At 0.5 the left stays at 1 and the right
             // drops to 0.5.
-            double baD = dengeD > 0 ? 1 - dengeD : 1.0, saD = dengeD < 0 ? 1 + dengeD : 1.0;
+            double solCarpan = dengeD > 0 ? 1 - dengeD : 1.0, sagCarpan = dengeD < 0 ? 1 + dengeD : 1.0;
             // Kanal faderleri de metreye yansır.
             if (g.KanalSes.Count > 0)
             {
-                baD *= KanalGenligi(g, 1);
-                saD *= KanalGenligi(g, 2);
+                solCarpan *= KanalGenligi(g, 1);
+                sagCarpan *= KanalGenligi(g, 2);
             }
-            g.SeviyeSol = Dusur(g.SeviyeSol, mse is { Length: >= 2 } ? DbdenGenlik(mse[0]) * fd * baD : 0);
-            g.SeviyeSag = Dusur(g.SeviyeSag, mse is { Length: >= 2 } ? DbdenGenlik(mse[1]) * fd * saD : 0);
+            g.SeviyeSol = Dusur(g.SeviyeSol, seviye is { Length: >= 2 } ? DbdenGenlik(seviye[0]) * kazanc * solCarpan : 0);
+            g.SeviyeSag = Dusur(g.SeviyeSag, seviye is { Length: >= 2 } ? DbdenGenlik(seviye[1]) * kazanc * sagCarpan : 0);
 
             // Ön dinleme VU'su yalnız kazancı uygular: denge/faderlerden bağımsız.
             if (g.OnSeviyeIzleyen > 0)
             {
-                double ed = Math.Pow(10, g.KazancDb / 20);
-                g.OnSeviyeSol = Dusur(g.OnSeviyeSol, mse is { Length: >= 2 } ? DbdenGenlik(mse[0]) * ed : 0);
-                g.OnSeviyeSag = Dusur(g.OnSeviyeSag, mse is { Length: >= 2 } ? DbdenGenlik(mse[1]) * ed : 0);
+                double onKazanc = Math.Pow(10, g.KazancDb / 20);
+                g.OnSeviyeSol = Dusur(g.OnSeviyeSol, seviye is { Length: >= 2 } ? DbdenGenlik(seviye[0]) * onKazanc : 0);
+                g.OnSeviyeSag = Dusur(g.OnSeviyeSag, seviye is { Length: >= 2 } ? DbdenGenlik(seviye[1]) * onKazanc : 0);
             }
         }
 
@@ -95,10 +95,10 @@ public sealed partial class MixerMotoru : IDisposable
         {
             // A disabled bus is zeroed at once rather than decayed, and is not polled.
             if (!BusEtkin(b.Harf)) { b.SeviyeSol = b.SeviyeSag = 0; continue; }
-            double[]? bv = Osc.Taze(BusSesAdresleri.TryGetValue(b.Harf, out string? ba) ? ba
+            double[]? busSeviye = Osc.Taze(BusSesAdresleri.TryGetValue(b.Harf, out string? adres) ? adres
                 : $"/channel/{MotorSunucusu.BusKanali(b.Harf)}/mixer/audio/volume", 400);
-            b.SeviyeSol = Dusur(b.SeviyeSol, bv is { Length: >= 2 } ? DbdenGenlik(bv[0]) : 0);
-            b.SeviyeSag = Dusur(b.SeviyeSag, bv is { Length: >= 2 } ? DbdenGenlik(bv[1]) : 0);
+            b.SeviyeSol = Dusur(b.SeviyeSol, busSeviye is { Length: >= 2 } ? DbdenGenlik(busSeviye[0]) : 0);
+            b.SeviyeSag = Dusur(b.SeviyeSag, busSeviye is { Length: >= 2 } ? DbdenGenlik(busSeviye[1]) : 0);
         }
 
         Durum.KayitSuresi = Durum.KayitBaslangic is { } kb ? DateTime.Now - kb : TimeSpan.Zero;
@@ -255,27 +255,27 @@ public sealed partial class MixerMotoru : IDisposable
                 _kompozitTuketici.Add(k);
             }
         }
-        int kk = g.KompozitKanal;
-        string ben = $"route://3-{g.Katman}";
-        EfektYuvasi? ky = keyEfekt();
-        Girdi? kyG = g.Gorunum.KeyFillGirdi == Guid.Empty ? null
+        int kanal = g.KompozitKanal;
+        string kendiRotasi = $"route://3-{g.Katman}";
+        EfektYuvasi? maskeEfekti = keyEfekt();
+        Girdi? keyGirdisi = g.Gorunum.KeyFillGirdi == Guid.Empty ? null
             : Girdiler.FirstOrDefault(x => x.Anahtar == g.Gorunum.KeyFillGirdi && !ReferenceEquals(x, g));
         // A file mask takes precedence over a key-fill input.
-        string? kyYol = ky != null ? Engine.Amcp.Yol(ky.Dosya) : kyG != null ? $"route://3-{kyG.Katman}" : null;
+        string? keyKaynagi = maskeEfekti != null ? Engine.Amcp.Yol(maskeEfekti.Dosya) : keyGirdisi != null ? $"route://3-{keyGirdisi.Katman}" : null;
         // key maskesi 1. katmanda, girdinin kendisi 2. katmanda
-        if (kyYol != null)
+        if (keyKaynagi != null)
         {
-            await KompozitOynatAsync($"{kk}-1", kyYol);
-            await K($"MIXER {kk}-1 KEYER 1");
+            await KompozitOynatAsync($"{kanal}-1", keyKaynagi);
+            await K($"MIXER {kanal}-1 KEYER 1");
         }
-        else await KompozitTemizleAsync($"{kk}-1");
-        await KompozitOynatAsync($"{kk}-2", ben);
+        else await KompozitTemizleAsync($"{kanal}-1");
+        await KompozitOynatAsync($"{kanal}-2", kendiRotasi);
 
         // en çok 7 açık kırpılı efekt, her biri kendi katmanında girdinin bir kopyasına uygulanır
         var kirpili = g.EfektYuvalari.Where(y => y.Acik && y.Kirpili && y.NormalAd != "AlphaMask").Take(7).ToList();
         for (int i = 0; i < 7; i++)
         {
-            string L = $"{kk}-{3 + i}";
+            string L = $"{kanal}-{3 + i}";
             if (i >= kirpili.Count) await KompozitTemizleAsync(L);
             else
             {
@@ -286,7 +286,7 @@ public sealed partial class MixerMotoru : IDisposable
                 // NONE is sent when there is no LUT, so a LUT left from an earlier effect in this
                 // slot is not kept.
                 await K($"MIXER {L} LUT {(lut.Length == 0 ? "NONE" : Engine.Amcp.Yol(lut))}");
-                await KompozitOynatAsync(L, ben);
+                await KompozitOynatAsync(L, kendiRotasi);
             }
         }
 
@@ -294,51 +294,51 @@ public sealed partial class MixerMotoru : IDisposable
         for (int i = 0; i < g.Katmanlar.Count; i++)
         {
             GirdiKatmani kat = g.Katmanlar[i];
-            string Lm = $"{kk}-{20 + 3 * i}";
-            string L = $"{kk}-{21 + 3 * i}";
-            string A = $"{kk}-{IcerikKatmani(i)}";
+            string kenarKatmani = $"{kanal}-{20 + 3 * i}";
+            string koseKatmani = $"{kanal}-{21 + 3 * i}";
+            string icerikKatmani = $"{kanal}-{IcerikKatmani(i)}";
             Girdi? alt = kat.Girdi == Guid.Empty ? null : Girdiler.FirstOrDefault(x => x.Anahtar == kat.Girdi);
             // Empty, switched-off or self-referencing layers free all three of their server
             // layers.
             if (alt == null || !kat.Acik || ReferenceEquals(alt, g))
             {
-                await KompozitTemizleAsync(Lm);
-                await KompozitTemizleAsync(L);
-                await KompozitTemizleAsync(A);
+                await KompozitTemizleAsync(kenarKatmani);
+                await KompozitTemizleAsync(koseKatmani);
+                await KompozitTemizleAsync(icerikKatmani);
                 continue;
             }
             Gorunum o = kat.Gorunum;
             Rect d = o.Dikdortgen();
             // The border and corner mask follow the visible, cropped area inside the fill
             // rectangle, not the whole rectangle.
-            Rect kb = new(d.X + d.Width * (o.KirpAcik ? o.KirpX1 : 0), d.Y + d.Height * (o.KirpAcik ? o.KirpY1 : 0),
+            Rect gorunenAlan = new(d.X + d.Width * (o.KirpAcik ? o.KirpX1 : 0), d.Y + d.Height * (o.KirpAcik ? o.KirpY1 : 0),
                 d.Width * (o.KirpAcik ? o.KirpX2 - o.KirpX1 : 1), d.Height * (o.KirpAcik ? o.KirpY2 - o.KirpY1 : 1));
             if (o.Kenarlik && o.KenarlikKalinlik > 0)
             {
-                string mdosya = MaskeUretici.Dikdortgen(kb, o.KenarlikYaricap, o.KenarlikKalinlik, o.KenarlikRengi);
-                await KompozitOynatAsync(Lm, Engine.Amcp.Yol(mdosya));
+                string maske = MaskeUretici.Dikdortgen(gorunenAlan, o.KenarlikYaricap, o.KenarlikKalinlik, o.KenarlikRengi);
+                await KompozitOynatAsync(kenarKatmani, Engine.Amcp.Yol(maske));
             }
-            else await KompozitTemizleAsync(Lm);
+            else await KompozitTemizleAsync(kenarKatmani);
             if (o.KenarlikYaricap > 0)
             {
                 // köşe yuvarlatma: aynı dikdörtgen beyaz şekil maskesi olarak kullanılır
-                string mdosya = MaskeUretici.Dikdortgen(kb, o.KenarlikYaricap, 0, "#FFFFFF");
-                await KompozitOynatAsync(L, Engine.Amcp.Yol(mdosya));
-                await K($"MIXER {L} KEYER 1");
+                string maske = MaskeUretici.Dikdortgen(gorunenAlan, o.KenarlikYaricap, 0, "#FFFFFF");
+                await KompozitOynatAsync(koseKatmani, Engine.Amcp.Yol(maske));
+                await K($"MIXER {koseKatmani} KEYER 1");
             }
-            else await KompozitTemizleAsync(L);
-            await K($"MIXER {A} FILL {S(d.X)} {S(d.Y)} {S(d.Width)} {S(d.Height)}");
+            else await KompozitTemizleAsync(koseKatmani);
+            await K($"MIXER {icerikKatmani} FILL {S(d.X)} {S(d.Y)} {S(d.Width)} {S(d.Height)}");
             // yeniden kurulumda önceki kırpma ve döndürme sızmasın — varsayılan aynı yazılır
             await K(o.KirpAcik
-                ? $"MIXER {A} CROP {S(o.KirpX1)} {S(o.KirpY1)} {S(o.KirpX2)} {S(o.KirpY2)}"
-                : $"MIXER {A} CROP 0 0 1 1");
-            await K($"MIXER {A} ROTATION {S(o.Dondurme)}");
-            var per = o.Perspektif();
+                ? $"MIXER {icerikKatmani} CROP {S(o.KirpX1)} {S(o.KirpY1)} {S(o.KirpX2)} {S(o.KirpY2)}"
+                : $"MIXER {icerikKatmani} CROP 0 0 1 1");
+            await K($"MIXER {icerikKatmani} ROTATION {S(o.Dondurme)}");
+            var perspektif = o.Perspektif();
             // The identity corner order (0 0, 1 0, 1 1, 0 1) resets the perspective when none is
             // set.
-            await K($"MIXER {A} PERSPECTIVE {(per == null ? "0 0 1 0 1 1 0 1" : string.Join(" ", per.Select(S)))}");
-            await RenkUygulaAsync(A, alt, false);
-            await KompozitOynatAsync(A, $"route://3-{alt.Katman}");
+            await K($"MIXER {icerikKatmani} PERSPECTIVE {(perspektif == null ? "0 0 1 0 1 1 0 1" : string.Join(" ", perspektif.Select(S)))}");
+            await RenkUygulaAsync(icerikKatmani, alt, false);
+            await KompozitOynatAsync(icerikKatmani, $"route://3-{alt.Katman}");
         }
 
         // Consumers switch to the composite route only after it is fully built, and only the first
@@ -400,18 +400,18 @@ public sealed partial class MixerMotoru : IDisposable
         double v, sayi = double.TryParse(deger, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
         // Pixel values from the API are given in a 1920x1080 frame and stored as fractions of it,
         // so x=960 gives 0.5.
-        double tw = 1920, th = 1080;
-        Rect cur = o.Dikdortgen();
-        void Dikdortgen(double x, double y, double w, double h) => o.DikdortgenAyarla(new Rect(x / tw, y / th, w / tw, h / th));
+        double genislik = 1920, yukseklik = 1080;
+        Rect simdiki = o.Dikdortgen();
+        void Dikdortgen(double x, double y, double w, double h) => o.DikdortgenAyarla(new Rect(x / genislik, y / yukseklik, w / genislik, h / yukseklik));
         switch (alan.ToLowerInvariant())
         {
             case "zoom": o.Zoom = sayi; break;
             case "panx": o.PanX = sayi; break;
             case "pany": o.PanY = sayi; break;
-            case "x": Dikdortgen(sayi, cur.Y * th, cur.Width * tw, cur.Height * th); break;
-            case "y": Dikdortgen(cur.X * tw, sayi, cur.Width * tw, cur.Height * th); break;
-            case "width": Dikdortgen(cur.X * tw, cur.Y * th, sayi, cur.Height * th); break;
-            case "height": Dikdortgen(cur.X * tw, cur.Y * th, cur.Width * tw, sayi); break;
+            case "x": Dikdortgen(sayi, simdiki.Y * yukseklik, simdiki.Width * genislik, simdiki.Height * yukseklik); break;
+            case "y": Dikdortgen(simdiki.X * genislik, sayi, simdiki.Width * genislik, simdiki.Height * yukseklik); break;
+            case "width": Dikdortgen(simdiki.X * genislik, simdiki.Y * yukseklik, sayi, simdiki.Height * yukseklik); break;
+            case "height": Dikdortgen(simdiki.X * genislik, simdiki.Y * yukseklik, simdiki.Width * genislik, sayi); break;
             case "rectangle":
                 double[] d = (deger ?? "").Split(',').Select(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ? x : double.NaN).ToArray();
                 if (d.Length != 4 || d.Any(double.IsNaN)) return "Invalid";

@@ -363,9 +363,9 @@ public sealed partial class MixerMotoru : IDisposable
             var m = System.Text.RegularExpressions.Regex.Match(satır,
                 @"^(\d+) ""([^""]*)"" ""([^""]*)"" (\w+) KEY=(\d),(\d) SUB=(\d+)/(\d+) ID=(-?\d+)");
             if (!m.Success) continue;
-            var ogeler = m.Groups[4].Value;
+            var yon = m.Groups[4].Value;
             liste.Add(new DeckLinkAygiti(int.Parse(m.Groups[1].Value), m.Groups[2].Value, m.Groups[3].Value,
-                ogeler == "IN" || ogeler == "INOUT", ogeler == "OUT" || ogeler == "INOUT",
+                yon == "IN" || yon == "INOUT", yon == "OUT" || yon == "INOUT",
                 m.Groups[5].Value == "1", m.Groups[6].Value == "1",
                 int.Parse(m.Groups[7].Value), int.Parse(m.Groups[8].Value), long.Parse(m.Groups[9].Value)));
         }
