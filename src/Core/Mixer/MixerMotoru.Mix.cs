@@ -527,7 +527,7 @@ public sealed partial class MixerMotoru : IDisposable
         try
         {
             // Iterates a copy so entries for removed inputs can be dropped in the loop.
-            foreach (var (g, (hx, hy, hz)) in _sanalPtz.ToList())
+            foreach (var (g, (panXHizi, panYHizi, zoomHizi)) in _sanalPtz.ToList())
             {
                 if (!Girdiler.Contains(g))
                 {
@@ -535,14 +535,14 @@ public sealed partial class MixerMotoru : IDisposable
                     continue;
                 }
                 Gorunum go = g.Gorunum;
-                // Zoom scales by (1 + hz) each tick and stays within 1–5.
-                double zoom = Math.Clamp(go.ZoomX * (1 + hz), 1, 5);
+                // Zoom scales by (1 + zoomHizi) each tick and stays within 1–5.
+                double zoom = Math.Clamp(go.ZoomX * (1 + zoomHizi), 1, 5);
                 go.ZoomX = go.ZoomY = zoom;
                 // Pan is limited to zoom − 1: at zoom 3 the pan stays within ±2, and at zoom 1 it
                 // is held at 0.
                 double sinir = zoom - 1;
-                go.PanX = Math.Clamp(go.PanX + hx * 2, -sinir, sinir);
-                go.PanY = Math.Clamp(go.PanY + hy * 2, -sinir, sinir);
+                go.PanX = Math.Clamp(go.PanX + panXHizi * 2, -sinir, sinir);
+                go.PanY = Math.Clamp(go.PanY + panYHizi * 2, -sinir, sinir);
                 await GorunumYenileAsync(g);
             }
         }

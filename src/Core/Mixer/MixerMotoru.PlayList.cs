@@ -80,10 +80,10 @@ public sealed partial class MixerMotoru : IDisposable
                 {
                     using var kaynak = File.OpenRead(gecici);
                     var ana = BitmapFrame.Create(kaynak, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                    BitmapEncoder kod = uzanti == ".bmp" ? new BmpBitmapEncoder() : new JpegBitmapEncoder { QualityLevel = 92 };
-                    kod.Frames.Add(ana);
-                    using var sakla = File.Create(hedefYol);
-                    kod.Save(sakla);
+                    BitmapEncoder kodlayici = uzanti == ".bmp" ? new BmpBitmapEncoder() : new JpegBitmapEncoder { QualityLevel = 92 };
+                    kodlayici.Frames.Add(ana);
+                    using var cikti = File.Create(hedefYol);
+                    kodlayici.Save(cikti);
                 }
                 // A failed delete of the engine copy is ignored, as the snapshot is already saved.
                 try { File.Delete(gecici); } catch { }
@@ -170,21 +170,21 @@ public sealed partial class MixerMotoru : IDisposable
         // Speed is clamped to 0..1, giving a per-tick change from 0.004 to 0.030; at 0.5 that is
         // 0.017.
         var adim = 0.004 + Math.Clamp(hiz, 0, 1) * 0.026; // kare başına değişim (zoom/pan)
-        _sanalPtz.TryGetValue(g, out var hiz0);            // (panX, panY, zoomSurat)
+        _sanalPtz.TryGetValue(g, out var hareket);            // (panX, panY, zoomSurat)
         switch (komut)
         {
-            case "up": hiz0 = (0, -adim, hiz0.Z); break;
-            case "down": hiz0 = (0, adim, hiz0.Z); break;
-            case "left": hiz0 = (adim, 0, hiz0.Z); break;
-            case "right": hiz0 = (-adim, 0, hiz0.Z); break;
-            case "upleft": hiz0 = (adim, -adim, hiz0.Z); break;
-            case "upright": hiz0 = (-adim, -adim, hiz0.Z); break;
-            case "downleft": hiz0 = (adim, adim, hiz0.Z); break;
-            case "downright": hiz0 = (-adim, adim, hiz0.Z); break;
-            case "stop": hiz0 = (0, 0, hiz0.Z); break;
-            case "zoomin": hiz0 = (hiz0.X, hiz0.Y, adim); break;
-            case "zoomout": hiz0 = (hiz0.X, hiz0.Y, -adim); break;
-            case "zoomstop": hiz0 = (hiz0.X, hiz0.Y, 0); break;
+            case "up": hareket = (0, -adim, hareket.Z); break;
+            case "down": hareket = (0, adim, hareket.Z); break;
+            case "left": hareket = (adim, 0, hareket.Z); break;
+            case "right": hareket = (-adim, 0, hareket.Z); break;
+            case "upleft": hareket = (adim, -adim, hareket.Z); break;
+            case "upright": hareket = (-adim, -adim, hareket.Z); break;
+            case "downleft": hareket = (adim, adim, hareket.Z); break;
+            case "downright": hareket = (-adim, adim, hareket.Z); break;
+            case "stop": hareket = (0, 0, hareket.Z); break;
+            case "zoomin": hareket = (hareket.X, hareket.Y, adim); break;
+            case "zoomout": hareket = (hareket.X, hareket.Y, -adim); break;
+            case "zoomstop": hareket = (hareket.X, hareket.Y, 0); break;
             case "home":
                 _sanalPtz.Remove(g);
                 g.Gorunum.ZoomX = g.Gorunum.ZoomY = 1; g.Gorunum.PanX = g.Gorunum.PanY = 0;
@@ -202,7 +202,7 @@ public sealed partial class MixerMotoru : IDisposable
             return "Invalid PTZ command";
         // The entry is dropped when all motion is zero, so the timer only sees inputs still
         // moving.
-        if (hiz0 == (0, 0, 0)) _sanalPtz.Remove(g); else _sanalPtz[g] = hiz0;
+        if (hareket == (0, 0, 0)) _sanalPtz.Remove(g); else _sanalPtz[g] = hareket;
         // A single 40 ms timer (about 25 ticks per second) serves all moving inputs and is created
         // only when none exists.
         if (_sanalPtz.Count > 0 && _sanalPtzZamanlayici is null)

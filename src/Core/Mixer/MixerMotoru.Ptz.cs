@@ -96,10 +96,10 @@ public sealed partial class MixerMotoru : IDisposable
         };
         // Preset commands are matched after the switch and override its result; numbers above 127
         // are clamped to 127, so distinct presets past that point share one camera slot.
-        var pm = Regex.Match(komut, @"^preset(set|recall)(\d+)$");
-        if (pm.Success)
-            cmd = [0x81, 0x01, 0x04, 0x3F, (byte)(pm.Groups[1].Value == "set" ? 1 : 2),
-                (byte)Math.Clamp(int.Parse(pm.Groups[2].Value), 0, 127), 0xFF];
+        var preset = Regex.Match(komut, @"^preset(set|recall)(\d+)$");
+        if (preset.Success)
+            cmd = [0x81, 0x01, 0x04, 0x3F, (byte)(preset.Groups[1].Value == "set" ? 1 : 2),
+                (byte)Math.Clamp(int.Parse(preset.Groups[2].Value), 0, 127), 0xFF];
         if (cmd == null) return "Invalid PTZ command";
         // VISCA over IP paketi: tip(2)+uzunluk(2)+sıra(4)+komut
         var paket = new byte[8 + cmd.Length];
@@ -130,14 +130,14 @@ public sealed partial class MixerMotoru : IDisposable
         string suzgec = "";
         if (Math.Abs(hiz - 1.0) > 0.001)
         {
-            var atefler = new List<string>();
+            var tempoSuzgecleri = new List<string>();
             double kalan = hiz;
             // atempo is applied as a chain whose factors multiply to the target: 3.0 becomes
             // atempo=2 then atempo=1.5, 0.3 becomes atempo=0.5 then atempo=0.6.
-            while (kalan > 2.0) { atefler.Add("atempo=2"); kalan /= 2; }
-            while (kalan < 0.5) { atefler.Add("atempo=0.5"); kalan /= 0.5; }
-            atefler.Add("atempo=" + S(kalan));
-            suzgec = Suzgecler(g, "setpts=STARTPTS+(PTS-STARTPTS)/" + S(hiz), [.. atefler]);
+            while (kalan > 2.0) { tempoSuzgecleri.Add("atempo=2"); kalan /= 2; }
+            while (kalan < 0.5) { tempoSuzgecleri.Add("atempo=0.5"); kalan /= 0.5; }
+            tempoSuzgecleri.Add("atempo=" + S(kalan));
+            suzgec = Suzgecler(g, "setpts=STARTPTS+(PTS-STARTPTS)/" + S(hiz), [.. tempoSuzgecleri]);
         }
         else suzgec = Suzgecler(g);
         bool oynuyor = g.Oynuyor;
@@ -163,7 +163,7 @@ public sealed partial class MixerMotoru : IDisposable
         if (mevcut.Count > 0) return mevcut;
 
         var tcs = new TaskCompletionSource<List<string>>();
-        var is_parcacigi = new Thread(() =>
+        var isParcacigi = new Thread(() =>
         {
             try
             {
@@ -203,9 +203,9 @@ public sealed partial class MixerMotoru : IDisposable
         });
         // The COM automation runs on its own STA thread; a background thread does not keep the
         // process alive.
-        is_parcacigi.SetApartmentState(ApartmentState.STA);
-        is_parcacigi.IsBackground = true;
-        is_parcacigi.Start();
+        isParcacigi.SetApartmentState(ApartmentState.STA);
+        isParcacigi.IsBackground = true;
+        isParcacigi.Start();
         return await tcs.Task;
     }
 
@@ -220,10 +220,10 @@ public sealed partial class MixerMotoru : IDisposable
     {
         if (!ac)
         {
-            if (_ndiKayit.Remove(g.Anahtar, out int kan))
+            if (_ndiKayit.Remove(g.Anahtar, out int kayitKanali))
             {
-                await K($"REMOVE {kan}-{CikisKayit}");
-                await K($"CLEAR {kan}");
+                await K($"REMOVE {kayitKanali}-{CikisKayit}");
+                await K($"CLEAR {kayitKanali}");
             }
             return null;
         }

@@ -52,16 +52,16 @@ public sealed partial class MixerMotoru
             var satir = (await cikti).Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             string? baslik = satir.Length >= 1 ? satir[0] : null;
             // %(manifest_url)s bildirilmezse  %(url)s HLS linki döndürebilir; her iki durumda da oynat.
-            string? m3u8 = satir.Skip(1).FirstOrDefault(s => s.StartsWith("http", StringComparison.OrdinalIgnoreCase));
-            if (m3u8 == null)
+            string? akisAdresi = satir.Skip(1).FirstOrDefault(s => s.StartsWith("http", StringComparison.OrdinalIgnoreCase));
+            if (akisAdresi == null)
             {
-                var err = await hata;
+                var hataCiktisi = await hata;
                 // The last stderr line containing ERROR is shown; if there is none, a generic
                 // message is used.
-                var ilk = err.Split('\n').LastOrDefault(s => s.Contains("ERROR")) ?? Dil.T("m_adres_cozulemedi");
-                return (null, null, ilk.Trim());
+                var hataSatiri = hataCiktisi.Split('\n').LastOrDefault(s => s.Contains("ERROR")) ?? Dil.T("m_adres_cozulemedi");
+                return (null, null, hataSatiri.Trim());
             }
-            return (m3u8, baslik, null);
+            return (akisAdresi, baslik, null);
         }
         catch (Exception e) { return (null, null, e.Message); }
     }
@@ -80,30 +80,30 @@ public sealed partial class MixerMotoru
             // PROBE turns on media detection in the browser source and PROBE 0 below turns it off,
             // whether or not anything was found.
             await K("CALL " + src + " PROBE");
-            string? m3u8 = null;
+            string? medyaAdresi = null;
             // Polls up to 16 times at 500 ms, about 8 seconds, and stops at the first match.
-            for (int d = 0; d < 16 && m3u8 == null; d++)
+            for (int d = 0; d < 16 && medyaAdresi == null; d++)
             {
                 await Task.Delay(500);
-                var kak = await K("CALL " + src + " MEDIA");
+                var medyaYaniti = await K("CALL " + src + " MEDIA");
                 // An .m3u8 address is preferred; other media extensions are tried only when no
                 // playlist is present. Ad addresses are skipped in both passes.
-                m3u8 = kak.Split(new[] { '|', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                medyaAdresi = medyaYaniti.Split(new[] { '|', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .Where(s => (s.StartsWith("http", StringComparison.OrdinalIgnoreCase) || s.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) && !ReklamAdresi(s))
                     .FirstOrDefault(s => System.Text.RegularExpressions.Regex.IsMatch(s, @"\.m3u8(\?|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
-                    ?? kak.Split(new[] { '|', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    ?? medyaYaniti.Split(new[] { '|', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .Where(s => (s.StartsWith("http", StringComparison.OrdinalIgnoreCase) || s.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) && !ReklamAdresi(s))
                     .FirstOrDefault(s => System.Text.RegularExpressions.Regex.IsMatch(s, @"\.(mpd|mp4|webm|mov|m4v|ts)(\?|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
             }
             await K("CALL " + src + " PROBE 0");
-            if (m3u8 == null)
+            if (medyaAdresi == null)
                 return (null, Dil.T("tarayici_medya_yok"));
             // A file: URI becomes a local path, so the File.Exists check below can pick the file
             // input type.
-            if (m3u8.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) m3u8 = new Uri(m3u8).LocalPath;   // dosya akışı konumu
+            if (medyaAdresi.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) medyaAdresi = new Uri(medyaAdresi).LocalPath;   // dosya akışı konumu
             var ad = (string.IsNullOrWhiteSpace(tarayici.Baslik) ? TarayiciBasligi(sayfa) : tarayici.Baslik) + " (stream)";
-            bool hls = System.Text.RegularExpressions.Regex.IsMatch(m3u8, @"\.m3u8(\?|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            var g = await GirdiEkleAsync(System.IO.File.Exists(m3u8) ? GirdiTuru.Video : GirdiTuru.Stream, m3u8, ad,
+            bool hls = System.Text.RegularExpressions.Regex.IsMatch(medyaAdresi, @"\.m3u8(\?|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var g = await GirdiEkleAsync(System.IO.File.Exists(medyaAdresi) ? GirdiTuru.Video : GirdiTuru.Stream, medyaAdresi, ad,
                 ekle: hls ? g => SecenekYaz(g, "selvabex_hls", "1") : null);
             return (g, g == null ? "Could not add input" : null);
         }
