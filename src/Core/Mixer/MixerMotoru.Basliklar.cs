@@ -478,7 +478,7 @@ public sealed partial class MixerMotoru : IDisposable
                 break;
             case "adjust":                              //±n saniye; alt sınır 0, süreyi geçmez
                 // An unparseable step counts as zero, so the field is only rewritten.
-                double n; var adim = double.TryParse(deger, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out n) ? n : 0;
+                var adim = double.TryParse(deger, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double n) ? n : 0;
                 var hedef = s.Kalan + TimeSpan.FromSeconds(adim);
                 // Result is clamped to zero and, when a duration is set, to the duration: 10 s
                 // left on a 30 s timer adjusted by +25 gives 30 s.

@@ -334,9 +334,8 @@ public sealed partial class MixerMotoru : IDisposable
         {
             var yol = VeriKaynaklari.YerelYol(d.Tanim);
             var zaman = yol != null && File.Exists(yol) ? File.GetLastWriteTimeUtc(yol) : default;
-            var tanim = d.Tanim;
             // Reading runs on the thread pool; a reload after the source was closed is discarded.
-            var tablolar = await Task.Run(() => VeriKaynaklari.OkuAsync(tanim, d.Kapat.Token));
+            var tablolar = await Task.Run(() => VeriKaynaklari.OkuAsync(d.Tanim, d.Kapat.Token));
             if (d.Kapat.IsCancellationRequested) return false;
             d.DosyaZamani = zaman;
             d.Hata = null;

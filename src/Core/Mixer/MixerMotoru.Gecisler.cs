@@ -438,7 +438,7 @@ public sealed partial class MixerMotoru : IDisposable
 			await OverlayEkleriAsync(o, L);
 			// The auto-close applies only while the same input is still on this overlay. If it was
 			// replaced or closed, the timer does nothing.
-			if (o.SureMs > 0) { var bu = g; _ = Task.Delay(o.SureMs).ContinueWith(async _ => { if (o.Girdi == bu) await OverlayKapatAsync(o.Numara, false); }, TaskScheduler.FromCurrentSynchronizationContext()); }
+			if (o.SureMs > 0) { _ = Task.Delay(o.SureMs).ContinueWith(async _ => { if (o.Girdi == g) await OverlayKapatAsync(o.Numara, false); }, TaskScheduler.FromCurrentSynchronizationContext()); }
     }
 	/// <param name="kes"><c>true</c> — sönümsüz, ANINDA kapatır (Off).</param>
 	public async Task OverlayKapatAsync(int n, bool kes)

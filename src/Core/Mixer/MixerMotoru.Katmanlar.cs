@@ -35,10 +35,9 @@ public sealed partial class MixerMotoru : IDisposable
                 if (t[1] > 0) g.SureMs = t[1] * 1000;
             }
 
-            object? o = Osc.Ilk(duraklatildi);
             // The server reports a paused flag, so playing is its negation; any other reply type
             // leaves Oynuyor unchanged.
-            if (o is bool duraklat) g.Oynuyor = !duraklat;   // true = duraklamış
+            if (Osc.Ilk(duraklatildi) is bool duraklat) g.Oynuyor = !duraklat;   // true = duraklamış
 
             // Bitiş, sürenin son 2 karesine girildiğinde sayılır.
             bool bitti = !g.Dongu && g.SureMs > 0 && g.KonumMs >= g.SureMs - 2000.0 / Motor.KareHizi;
@@ -397,7 +396,7 @@ public sealed partial class MixerMotoru : IDisposable
         if (i is < 1 or > 10) return "Invalid";
         Gorunum o = g.Katmanlar[i - 1].Gorunum;
         // Text that cannot be parsed reads as 0 and is then applied, not rejected.
-        double v, sayi = double.TryParse(deger, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
+        double sayi = double.TryParse(deger, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
         // Pixel values from the API are given in a 1920x1080 frame and stored as fractions of it,
         // so x=960 gives 0.5.
         double genislik = 1920, yukseklik = 1080;

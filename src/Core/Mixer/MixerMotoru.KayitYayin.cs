@@ -236,8 +236,7 @@ public sealed partial class MixerMotoru : IDisposable
                 YayinGunlugeYaz($"Stream {h.Numara}: " + Dil.T("yd_baslatilamadi", gizli));
                 continue;
             }
-            var komut = YayinKomutu(h);
-            if (await KB(komut, $"Stream {h.Numara}"))
+            if (await KB(YayinKomutu(h), $"Stream {h.Numara}"))
             {
                 Durum.YayinAcik.Add(h.Numara);
                 YayinGunlugeYaz($"Stream {h.Numara}: " + Dil.T("yd_baslatildi", gizli, h.BitrateKbps, h.Cozunurluk));
@@ -263,8 +262,7 @@ public sealed partial class MixerMotoru : IDisposable
     /// <summary>Arayüz ekran değiştirince tam ekran pencerelerinin üstte tutulmasını yeniden ayarlar.</summary>
     public async Task ArayuzTasindiAsync()
     {
-        var ayuzEkr = ArayuzEkrani?.Invoke();
-        if (ayuzEkr is not { } ekran || Motor.Surec is null) return;
+        if (ArayuzEkrani?.Invoke() is not { } ekran || Motor.Surec is null) return;
         if (Durum.TamEkran)
             await EkranPenceresi.UsteAlAsync(Motor.Surec.Id, _tamEkranKanal,
                 Ayarlar.TamEkranUstte && !ekran.Equals(_tamEkranSinir));

@@ -209,7 +209,7 @@ public sealed partial class MixerMotoru : IDisposable
     {
         Ayarlar = ayarlar;
         _ui = Dispatcher.CurrentDispatcher;
-        Motor = new MotorSunucusu(Path.Combine(CynoBex.Core.Ayarlar.VeriKoku))
+        Motor = new MotorSunucusu(CynoBex.Core.Ayarlar.VeriKoku)
         {
             VideoBicimi = ayarlar.VideoBicimi,
             SistemSesi = ayarlar.SistemSesi,

@@ -420,8 +420,7 @@ public sealed partial class MixerMotoru : IDisposable
         var ad = $"mx{Motor.AmcpPort}-g{k}-{++_onizlemeSayac}";
         await K($"PLAY {k}-10 {Rota(g)}");
         (int en, int boy) = Motor.Cozunurluk;
-        bool gpu = GpuOnizlemeEtkin;
-        bool sonuc = gpu
+        bool sonuc = GpuOnizlemeEtkin
             ? await KB($"ADD {k}-{CikisGirdiOnizleme} SELVABEX_PREVIEW {ad} GPU 1", "Önizleme")
               && await KB($"ADD {k}-{CikisGirdiPiksel} SELVABEX_PREVIEW {ad} WIDTH 480 HEIGHT 270 FPS 5", "Önizleme")
             : await KB($"ADD {k}-{CikisGirdiOnizleme} SELVABEX_PREVIEW {ad} WIDTH {en} HEIGHT {boy}", "Önizleme");

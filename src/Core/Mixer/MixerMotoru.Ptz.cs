@@ -127,7 +127,7 @@ public sealed partial class MixerMotoru : IDisposable
         // Position in milliseconds is turned into a frame number: 2500 ms at 50 fps seeks to frame
         // 125.
         int baslangic = (int)Math.Round(konum / 1000.0 * Motor.KareHizi);
-        string suzgec = "";
+        string suzgec;
         if (Math.Abs(hiz - 1.0) > 0.001)
         {
             var tempoSuzgecleri = new List<string>();
@@ -140,8 +140,7 @@ public sealed partial class MixerMotoru : IDisposable
             suzgec = Suzgecler(g, "setpts=STARTPTS+(PTS-STARTPTS)/" + S(hiz), [.. tempoSuzgecleri]);
         }
         else suzgec = Suzgecler(g);
-        bool oynuyor = g.Oynuyor;
-        string komut = $"{(oynuyor ? "PLAY" : "LOAD")} {SrcL(g)} {Amcp.Yol(dosya)} IN 0 SEEK {baslangic}" +
+        string komut = $"{(g.Oynuyor ? "PLAY" : "LOAD")} {SrcL(g)} {Amcp.Yol(dosya)} IN 0 SEEK {baslangic}" +
             (g.Dongu ? " LOOP" : "") + suzgec;
         if (!await KB(komut, g.Baslik)) return "Could not change rate";
         // The rate and its starting position are stored only after the command succeeds, so a
