@@ -600,7 +600,7 @@ public sealed partial class MixerMotoru
             // Candidates are channels 25 to 32, tried from 32 downwards so the highest free one is
             // used. FirstOrDefault yields 0 when all eight are taken, which is why 0 is checked
             // next as "no channel".
-            kanal = Enumerable.Range(25, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
+            kanal = Enumerable.Range(AynaKanalTaban, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
             if (kanal == 0)
             {
                 return Dil.T("oa_kanal_yok");

@@ -268,7 +268,7 @@ public sealed partial class MixerMotoru
     {
         if (g.OynatilabilirVideo || g.Tur == GirdiTuru.Browser) { await OynatDuraklatAsync(g); return; }
         var dur = !g.CanliDuraklatildi;
-        if (await KB($"{(dur ? "PAUSE" : "RESUME")} 3-{g.Katman}", g.Baslik)) g.CanliDuraklatildi = dur;
+        if (await KB($"{(dur ? "PAUSE" : "RESUME")} {SrcL(g)}", g.Baslik)) g.CanliDuraklatildi = dur;
     }
 
     // ── Geri dönüş görüntüsü ──
@@ -357,7 +357,7 @@ public sealed partial class MixerMotoru
                 .Concat(_girdiOnizleme.Values.Select(x => x.Kanal))
                 .Concat(_mixMinus.Select(x => x.Kanal)).Append(KonusmaAynaKanali).ToHashSet();
             // Like the speech mirror, channels 25 to 32 are tried from the top.
-            int k = Enumerable.Range(25, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
+            int k = Enumerable.Range(AynaKanalTaban, 8).Reverse().FirstOrDefault(x => !dolu.Contains(x));
             if (k == 0)
             {
                 Hata?.Invoke(Dil.T("oa_kanal_yok"));

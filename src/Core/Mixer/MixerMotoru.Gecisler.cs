@@ -187,7 +187,7 @@ public sealed partial class MixerMotoru : IDisposable
 		var kare = efekt.Equals("Cut", StringComparison.OrdinalIgnoreCase) ? 0 : Kare(sureMs);
 		if (yeni.OynatilabilirVideo)
 		{
-			if (yeni.OtomatikBasaSar) await K($"CALL 3-{yeni.Katman} SEEK 0");
+			if (yeni.OtomatikBasaSar) await K($"CALL {SrcL(yeni)} SEEK 0");
 			if (yeni.OtomatikOynat && (!yeni.Oynuyor || yeni.Bitti)) await OynatAsync(yeni);
 		}
 		Durum.Program = yeni;
@@ -502,8 +502,8 @@ public sealed partial class MixerMotoru : IDisposable
 		}
 		// A video that has finished is rewound to frame 0 before resuming. State only changes if
 		// the engine accepts the RESUME.
-		if (g.Bitti) { await K($"CALL 3-{g.Katman} SEEK 0"); g.KonumMs = 0; g.Bitti = false; }
-		if (await KB($"RESUME 3-{g.Katman}", g.Baslik)) g.Oynuyor = true;
+		if (g.Bitti) { await K($"CALL {SrcL(g)} SEEK 0"); g.KonumMs = 0; g.Bitti = false; }
+		if (await KB($"RESUME {SrcL(g)}", g.Baslik)) g.Oynuyor = true;
 	}
 
 	/// <summary>Videoyu duraklatır; motor komutu reddederse durum değişmez (bkz. KB).</summary>
@@ -516,7 +516,7 @@ public sealed partial class MixerMotoru : IDisposable
 			g.Oynuyor = false;
 			return;
 		}
-		if (await KB($"PAUSE 3-{g.Katman}", g.Baslik)) g.Oynuyor = false;
+		if (await KB($"PAUSE {SrcL(g)}", g.Baslik)) g.Oynuyor = false;
 	}
 
 	/// <summary>Oynuyorsa duraklatır, değilse oynatır.</summary>
@@ -525,7 +525,7 @@ public sealed partial class MixerMotoru : IDisposable
 	public async Task BasaSarAsync(Girdi g)
 	{
 		if (!g.OynatilabilirVideo) return;
-		await K($"CALL 3-{g.Katman} SEEK 0");
+		await K($"CALL {SrcL(g)} SEEK 0");
 		g.KonumMs = 0;
 	}
 
@@ -533,7 +533,7 @@ public sealed partial class MixerMotoru : IDisposable
 	public async Task DonguAsync(Girdi g, bool? ac = null)
 	{
 		var yeni = ac ?? !g.Dongu;
-		if (await KB($"CALL 3-{g.Katman} LOOP {(yeni ? 1 : 0)}", g.Baslik)) g.Dongu = yeni;
+		if (await KB($"CALL {SrcL(g)} LOOP {(yeni ? 1 : 0)}", g.Baslik)) g.Dongu = yeni;
     }
 
 	/// <summary>Motorun bildirdiği oynatma konumu (ms).</summary>
@@ -555,8 +555,8 @@ public sealed partial class MixerMotoru : IDisposable
 		if (Math.Abs(g.Hiz - 1) > 0.001) { g.KonumMs = ms; await HizAsync(g, g.Hiz); return; }
 		// Milliseconds are converted to frames at the engine frame rate and clamped at 0. For
 		// example, 2500 ms at 25 fps is frame 63 after rounding 62.5 to even gives 62.
-		var kare = (int)Math.Round(Math.Max(0, ms) / 1000 * Motor.KareHizi);
-		if (await KB($"CALL 3-{g.Katman} SEEK {kare}", g.Baslik)) g.KonumMs = ms;
+		var kare = MsdenKare(ms);
+		if (await KB($"CALL {SrcL(g)} SEEK {kare}", g.Baslik)) g.KonumMs = ms;
     }
 
 	// ------------------------------------------------------------------

@@ -237,7 +237,7 @@ public sealed partial class MixerMotoru
             g.Hucre = h;
             if (_izgara.TryGetValue(g.Katman, out var eski) && eski == h) continue;
             _izgara[g.Katman] = h;
-            await K($"MIXER 3-{g.Katman} FILL {DikdortgenMetni(h)}");
+            await K($"MIXER {SrcL(g)} FILL {DikdortgenMetni(h)}");
         }
     }
 

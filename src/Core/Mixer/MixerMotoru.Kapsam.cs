@@ -70,7 +70,7 @@ public sealed partial class MixerMotoru
                 // Converts the delay in milliseconds to frames at the engine rate, with a minimum
                 // of one frame. For example, 1000 ms at 25 fps gives 25 frames, and 10 ms at 25
                 // fps rounds to 0, which is raised to 1.
-                var kare = Math.Max(1, (int)Math.Round(ms / 1000.0 * Motor.KareHizi));
+                var kare = Math.Max(1, Kare(ms));
                 return await KB($"PLAY {l} route://3-{src.Katman} DELAY {kare}", ad);
             }
             case GirdiTuru.Image:

@@ -329,7 +329,7 @@ public sealed partial class MixerMotoru : IDisposable
         await OnizlemeTuketicileriAsync(true);
         // Layers 10, 11 and 21..28 on channel 1 start muted; the audio settings applied next
         // decide what is heard.
-        foreach (int katman in new[] { 10, 11 }.Concat(Enumerable.Range(21, 8)))
+        foreach (int katman in new[] { 10, 11 }.Concat(Enumerable.Range(KatmanOverlayTaban + 1, 8)))
             await K($"MIXER 1-{katman} VOLUME 0");
         await SesleriUygulaAsync(null);
         await BusAygitlariniUygulaAsync();

@@ -310,7 +310,7 @@ public sealed partial class MixerMotoru : IDisposable
         await K($"PLAY {g.MixKanal}-1 #FF000000");
         var program = Girdiler.FirstOrDefault(x => x.Anahtar == g.MixProgram);
         if (program is not null) await K($"PLAY {g.MixKanal}-10 {Rota(program)}");
-        return await KB($"PLAY {3}-{g.Katman} route://{g.MixKanal}", g.Baslik);
+        return await KB($"PLAY {SrcL(g)} route://{g.MixKanal}", g.Baslik);
     }
 
     private async Task MixBirakAsync(Girdi g)
@@ -379,7 +379,7 @@ public sealed partial class MixerMotoru : IDisposable
     public async Task CizimGuncelleAsync(Girdi g, string? png)
     {
         if (g.Tur != GirdiTuru.Telestrator) return;
-        await K(png is null ? $"PLAY {3}-{g.Katman} #00000000" : $"PLAY {3}-{g.Katman} {Amcp.Yol(png)}");
+        await K(png is null ? $"PLAY {SrcL(g)} #00000000" : $"PLAY {SrcL(g)} {Amcp.Yol(png)}");
     }
 
     public string MixXml()

@@ -126,7 +126,7 @@ public sealed partial class MixerMotoru : IDisposable
         double konum = Math.Max(0, g.KonumMs);
         // Position in milliseconds is turned into a frame number: 2500 ms at 50 fps seeks to frame
         // 125.
-        int baslangic = (int)Math.Round(konum / 1000.0 * Motor.KareHizi);
+        int baslangic = MsdenKare(konum);
         string suzgec;
         if (Math.Abs(hiz - 1.0) > 0.001)
         {
@@ -211,7 +211,7 @@ public sealed partial class MixerMotoru : IDisposable
     public async Task NdiKomutAsync(Girdi g, string xml)
     {
         if (g.Tur != GirdiTuru.NDI || string.IsNullOrWhiteSpace(xml)) return;
-        string yanit = await K($"CALL 3-{g.Katman} METADATA {Amcp.Tirnak(xml)}");
+        string yanit = await K($"CALL {SrcL(g)} METADATA {Amcp.Tirnak(xml)}");
         if (!Amcp.Basarili(yanit)) Gunluk.Yaz("NDICommand " + g.Baslik + ": " + yanit.Split('\n')[0]);
     }
 
