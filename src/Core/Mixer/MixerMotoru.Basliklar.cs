@@ -33,7 +33,7 @@ public sealed partial class MixerMotoru : IDisposable
         // affect the solo feed.
         if (islem == "solo" || islem == "solodegis" || SoloVar) await KulaklikYenileAsync(zorla: false);
         // Master'a kopya aç/kapa: bus kanalı 1. kanaldaki bus katmanına yönlendirilir.
-        var busCikis = $"{1}-{700 + (h - 'A')}";
+        var busCikis = $"1-{700 + (h - 'A')}";
         if (b.MasteraGonder)
         {
             // The route layer is created only once per bus; later calls just update its volume.
@@ -250,7 +250,7 @@ public sealed partial class MixerMotoru : IDisposable
             foreach (var c in Path.GetInvalidFileNameChars()) dosya = dosya.Replace(c, '-');
             var (komut, _) = KayitKomutu($"{kanal}-{CikisKayit}", dosya, Ayarlar.McBicim, kodlayici, mbps, klasor, Ayarlar.McBolDakika, Ayarlar.McKareHizi, cozunurluk, sesKbps, 0, Ayarlar.McParcali);
             await K($"PLAY {kanal}-10 {Rota(g)}");
-            await K($"PLAY {kanal}-11 route://{3}-{g.Katman}");
+            await K($"PLAY {kanal}-11 route://3-{g.Katman}");
             await K($"MIXER {kanal}-11 FILL 0 0 0 0");
             await K($"MIXER {kanal}-10 VOLUME 0");
             // Only inputs whose record command succeeded are remembered, so stopping removes only

@@ -307,7 +307,7 @@ public sealed partial class MixerMotoru : IDisposable
         if (hedef == Durum.Harici) return;
         if (!hedef)
         {
-            await K($"REMOVE {_hariciAktifKanal}-{900}");
+            await K($"REMOVE {_hariciAktifKanal}-900");
             foreach (var (kanal, port) in _ekHariciler)
                 await K($"REMOVE {kanal}-{port}");
             _ekHariciler.Clear();
@@ -326,7 +326,7 @@ public sealed partial class MixerMotoru : IDisposable
         {
             await CikisKanaliHazirlaAsync(Ayarlar.HariciKaynagi, Ayarlar.HariciSesi, 38);
             _hariciAktifKanal = HariciKanali;
-            acik = await KB($"ADD {_hariciAktifKanal}-{900} DECKLINK {Ayarlar.HariciDeckLink}{HariciParametreleri()}", "External");
+            acik = await KB($"ADD {_hariciAktifKanal}-900 DECKLINK {Ayarlar.HariciDeckLink}{HariciParametreleri()}", "External");
         }
 
         // Ana çıkışla aynı aygıt atlanır; her ek aygıt kendi kaynağının çıkış kanalında ayrı port alır.
@@ -402,9 +402,9 @@ public sealed partial class MixerMotoru : IDisposable
     {
         // Adresler katman başına bir kez üretilip saklanır.
         if (!_oscAdres.TryGetValue(katman, out var adres))
-            _oscAdres[katman] = adres = ($"/channel/{3}/stage/layer/{katman}/foreground/file/time",
-                                         $"/channel/{3}/stage/layer/{katman}/foreground/paused",
-                                         $"/channel/{3}/mixer/audio/layer/{katman}/volume");
+            _oscAdres[katman] = adres = ($"/channel/3/stage/layer/{katman}/foreground/file/time",
+                                         $"/channel/3/stage/layer/{katman}/foreground/paused",
+                                         $"/channel/3/mixer/audio/layer/{katman}/volume");
         return adres;
     }
 

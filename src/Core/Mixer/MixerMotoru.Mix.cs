@@ -27,7 +27,7 @@ public sealed partial class MixerMotoru : IDisposable
         // Base64 keeps quotes, apostrophes and newlines in the text from breaking the quoted CALL
         // argument.
         string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
-        _ = K($"CALL {1}-{KatmanAltyazi} \"selvabexAltyazi('{payload}')\"");
+        _ = K($"CALL 1-{KatmanAltyazi} \"selvabexAltyazi('{payload}')\"");
     }
 
     /// <summary>Metni seslendirir ve oluşan klibi dublaj kuyruğuna ekler.</summary>
@@ -56,7 +56,7 @@ public sealed partial class MixerMotoru : IDisposable
         if (konusma) _sonKonusma = simdi;
         double sessiz = (simdi - _sonKonusma).TotalSeconds;
         bool anons = simdi < _dublajBitis;
-        string L = $"{1}-{KatmanDublaj}";
+        string L = $"1-{KatmanDublaj}";
 
         // Kuyrukta en fazla iki klip bırakılır, sıradaki çalınır.
         if (!anons && _dublajKuyrugu.Count > 0)
@@ -167,7 +167,7 @@ public sealed partial class MixerMotoru : IDisposable
         // While anything is soloed the master level is left out, so soloed sources are heard even
         // with the master fader down.
         double masterKazanc = SoloVar ? kulaklikKazanc : MasterGenligi() * kulaklikKazanc;
-        await K($"MIXER {35} MASTERVOLUME {S(masterKazanc)} {kare}".TrimEnd());
+        await K($"MIXER 35 MASTERVOLUME {S(masterKazanc)} {kare}".TrimEnd());
     }
 
     public async Task KulaklikYenileAsync(bool zorla = false)
@@ -183,8 +183,8 @@ public sealed partial class MixerMotoru : IDisposable
                 await K($"CLEAR {k}");
                 _kulaklikKatmanlari.Clear();
                 // A zero fill hides the video, so the layer contributes only its audio.
-                await K($"MIXER {k}-{1} FILL 0 0 0 0");
-                await K($"PLAY {k}-{1} route://{1}");
+                await K($"MIXER {k}-1 FILL 0 0 0 0");
+                await K($"PLAY {k}-1 route://1");
                 _kulaklikKip = "master";
             }
             await KulaklikSesiUygulaAsync(0);
@@ -247,10 +247,10 @@ public sealed partial class MixerMotoru : IDisposable
         string kulak = Motor.SistemSesi ? (Ayarlar.KulaklikAygiti ?? "").Trim() : "\0kapali";
         if (kulak != _kulaklikAygitiUygulanan)
         {
-            await K($"REMOVE {35}-{PortKulaklikSes}");
+            await K($"REMOVE 35-{PortKulaklikSes}");
             // "None" in any case leaves the headphone output removed.
             if (kulak != "\0kapali" && !kulak.Equals("None", StringComparison.OrdinalIgnoreCase))
-                await KB($"ADD {35}-{PortKulaklikSes} AUDIO{(kulak.Length == 0 ? "" : " DEVICE_NAME " + Amcp.Tirnak(kulak))}",
+                await KB($"ADD 35-{PortKulaklikSes} AUDIO{(kulak.Length == 0 ? "" : " DEVICE_NAME " + Amcp.Tirnak(kulak))}",
                     "Headphones" + (kulak.Length > 0 ? " → " + kulak : ""));
             _kulaklikAygitiUygulanan = kulak;
         }
@@ -263,9 +263,9 @@ public sealed partial class MixerMotoru : IDisposable
         string hedef = ayri ? master : "";
         if (hedef != _masterAygitiUygulanan)
         {
-            await K($"REMOVE {1}-{PortMasterSes}");
+            await K($"REMOVE 1-{PortMasterSes}");
             if (ayri)
-                await KB($"ADD {1}-{PortMasterSes} AUDIO DEVICE_NAME {Amcp.Tirnak(master)}", "Master → " + master);
+                await KB($"ADD 1-{PortMasterSes} AUDIO DEVICE_NAME {Amcp.Tirnak(master)}", "Master → " + master);
             _masterAygitiUygulanan = hedef;
         }
     }
@@ -328,7 +328,7 @@ public sealed partial class MixerMotoru : IDisposable
             if (mix.MixProgram == g.Anahtar)
             {
                 mix.MixProgram = Guid.Empty;
-                if (mix.MixKanal > 0) await K($"CLEAR {mix.MixKanal}-{10}");
+                if (mix.MixKanal > 0) await K($"CLEAR {mix.MixKanal}-10");
             }
             if (mix.MixOnizleme == g.Anahtar) mix.MixOnizleme = Guid.Empty;
             mix.MixDegisti();
@@ -368,7 +368,7 @@ public sealed partial class MixerMotoru : IDisposable
             _ => kare > 0 ? $" MIX {kare} LINEAR" : ""
         };
         Guid eski = mix.MixProgram;
-        await K($"PLAY {mix.MixKanal}-{10} {Rota(hedef)}{gecis}");
+        await K($"PLAY {mix.MixKanal}-10 {Rota(hedef)}{gecis}");
         mix.MixProgram = hedef.Anahtar;
         // The old program is read before PLAY so it can be swapped into the preview afterwards.
         if (onizlemedenAl) mix.MixOnizleme = eski;

@@ -330,8 +330,8 @@ public sealed partial class MixerMotoru : IDisposable
         // Asking for a device name that does not exist makes the engine write its OpenAL device
         // list to its log. Bus G's channel, layer 959, is only borrowed here and is removed on the
         // next line.
-        await K($"ADD {MotorSunucusu.BusKanali('G')}-{959} AUDIO DEVICE_NAME \"selvabex-aygit-listesi\"");
-        await K($"REMOVE {MotorSunucusu.BusKanali('G')}-{959}");
+        await K($"ADD {MotorSunucusu.BusKanali('G')}-959 AUDIO DEVICE_NAME \"selvabex-aygit-listesi\"");
+        await K($"REMOVE {MotorSunucusu.BusKanali('G')}-959");
         // The engine writes the log on its own schedule. Without this wait the newest log may not
         // yet hold the list.
         await Task.Delay(400); // motor günlüğe yazsın
