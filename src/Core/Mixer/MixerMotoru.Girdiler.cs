@@ -43,7 +43,6 @@ public sealed partial class MixerMotoru
     public Girdi? SonKapatilan { get; private set; }
     public int GirdiSayisi => Girdiler.Count;
     public Girdi ListedekiGirdi(int i) => Girdiler[i];
-    /// <summary>Girdinin listedeki numarası (1'den); listede yoksa 0.</summary>
     private static Rect TamEkran => new(0, 0, 1, 1);
     private static string S(double d) => Engine.Amcp.Sayi(d);
     private static string DikdortgenMetni(Rect r) => $"{S(r.X)} {S(r.Y)} {S(r.Width)} {S(r.Height)}";
