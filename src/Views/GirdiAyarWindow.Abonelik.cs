@@ -15,7 +15,7 @@ public partial class GirdiAyarWindow : Window
     EventHandler AbonelikBirak(NotifyCollectionChangedEventHandler silindi) =>
         (_, _) => _m.Girdiler.CollectionChanged -= silindi;
 
-    RoutedEventHandler ColorButton_Click(Button b, int k) => (_, _) =>
+    RoutedEventHandler KategoriTiklandi(Button b, int k) => (_, _) =>
     {
         _g.Kategori = k;
         // Only the clicked button gets a 2-wide border; every other button in the palette is reset

@@ -31,13 +31,13 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
         // Saturation can go up to +3 (300%), while the channel gains stop at ±1.
         Renk(sol, Y("Saturation"), -1, 3, 0, Firca("#D08AF0"), "caDoygunluk", () => R.AyarDoygunluk, x => R.AyarDoygunluk = x, toYuz, fromYuz);
         var wb = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(125, 10, 0, 0) };
-        var b1 = Dugme(Y("Auto White Balance"), "caOtoBeyaz", 0, 27); b1.MinWidth = 140;
+        var bOtoBeyaz = Dugme(Y("Auto White Balance"), "caOtoBeyaz", 0, 27); bOtoBeyaz.MinWidth = 140;
         var bReset = Dugme(Y("Reset"), "caReset", 80, 27); bReset.Margin = new Thickness(12, 0, 0, 0);
-        b1.Click += async (_, __) => await OtomatikBeyazDengesiAsync();
+        bOtoBeyaz.Click += async (_, __) => await OtomatikBeyazDengesiAsync();
         // Reset returns only the gains and saturation to 0. Stretch, alpha and the checkboxes are
         // left as they are.
         bReset.Click += async (_, __) => { R.AyarR = R.AyarG = R.AyarB = R.AyarDoygunluk = 0; RenkDoldur(); await UygulaAsync(false); };
-        wb.Children.Add(b1); wb.Children.Add(bReset);
+        wb.Children.Add(bOtoBeyaz); wb.Children.Add(bReset);
         sol.Children.Add(wb);
 
         // sağ: gerdirme / alfa
@@ -69,14 +69,14 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
     }
     private async System.Threading.Tasks.Task OtomatikBeyazDengesiAsync()
     {
-        List<(double r, double g, double b)>? ornekAll = _onizleme?.KareOrnekleri(4000);
-        if (ornekAll == null || ornekAll.Count == 0)
+        List<(double r, double g, double b)>? tumOrnekler = _onizleme?.KareOrnekleri(4000);
+        if (tumOrnekler == null || tumOrnekler.Count == 0)
         {
             _m.HataBildir(Dil.T("ga_kare_yok")); return;
         }
         // parlak piksellerin (beyaza yakın) ortalamasına göre gri denge
-        var ornek = ornekAll.Where(c => (c.r + c.g + c.b) / 3.0 > 0.35).ToList();
-        if (ornek.Count < 20) ornek = ornekAll;
+        var ornek = tumOrnekler.Where(c => (c.r + c.g + c.b) / 3.0 > 0.35).ToList();
+        if (ornek.Count < 20) ornek = tumOrnekler;
         double r = ornek.Average(c => c.r), g = ornek.Average(c => c.g), b = ornek.Average(c => c.b);
         // Each channel gain pulls that channel's mean toward the grey mean. For example, averages
         // r=0.6, g=0.5, b=0.4 give a target of 0.5 and gains of -0.1, 0, +0.1, each clamped to the

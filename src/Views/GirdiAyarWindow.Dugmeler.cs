@@ -23,7 +23,7 @@ public partial class GirdiAyarWindow : System.Windows.Window
 
     private static readonly System.Windows.Media.SolidColorBrush Koyu =
         new(System.Windows.Media.Color.FromRgb(27, 30, 33));
-    private static readonly System.Windows.Media.SolidColorBrush Koyu2 =
+    private static readonly System.Windows.Media.SolidColorBrush KoyuListeZemini =
         new(System.Windows.Media.Color.FromRgb(11, 14, 16));
 
     private sealed record Sekme(string DilAnahtari, string? Faz)
@@ -102,13 +102,13 @@ public partial class GirdiAyarWindow : System.Windows.Window
         // Disabled item used as the menu's title line.
         menu.Items.Add(new System.Windows.Controls.MenuItem { Header = Y("Safe Area"), IsEnabled = false });
         menu.Items.Add(new System.Windows.Controls.Separator());
-        foreach (string gazi in GirdiOnizlemePaneli.GuvenliAlanlar)
+        foreach (string alan in GirdiOnizlemePaneli.GuvenliAlanlar)
         {
-            System.Windows.Controls.MenuItem oge = new() { Header = Y(gazi), IsCheckable = true,
-                IsChecked = _onizleme.GuvenliAlan == gazi };
+            System.Windows.Controls.MenuItem oge = new() { Header = Y(alan), IsCheckable = true,
+                IsChecked = _onizleme.GuvenliAlan == alan };
             // Automation ids are built from the overlay name, one per choice.
-            System.Windows.Automation.AutomationProperties.SetAutomationId(oge, "guvenli-" + gazi);
-            oge.Click += (_, _) => _onizleme.GuvenliAlan = gazi;
+            System.Windows.Automation.AutomationProperties.SetAutomationId(oge, "guvenli-" + alan);
+            oge.Click += (_, _) => _onizleme.GuvenliAlan = alan;
             menu.Items.Add(oge);
         }
         menu.IsOpen = true;
@@ -126,23 +126,23 @@ public partial class GirdiAyarWindow : System.Windows.Window
         };
         menu.Items.Add(new System.Windows.Controls.MenuItem { Header = Y("Waveform Monitor"), IsEnabled = false });
         menu.Items.Add(new System.Windows.Controls.Separator());
-        foreach (string gazi in GirdiOnizlemePaneli.Kapsamlar)
+        foreach (string kapsam in GirdiOnizlemePaneli.Kapsamlar)
         {
-            System.Windows.Controls.MenuItem oge = new() { Header = Y(gazi), IsCheckable = true,
-                IsChecked = _onizleme.Kapsam == gazi };
-            System.Windows.Automation.AutomationProperties.SetAutomationId(oge, "kapsam-" + gazi);
-            oge.Click += (_, _) => _onizleme.Kapsam = gazi;
+            System.Windows.Controls.MenuItem oge = new() { Header = Y(kapsam), IsCheckable = true,
+                IsChecked = _onizleme.Kapsam == kapsam };
+            System.Windows.Automation.AutomationProperties.SetAutomationId(oge, "kapsam-" + kapsam);
+            oge.Click += (_, _) => _onizleme.Kapsam = kapsam;
             menu.Items.Add(oge);
         }
         menu.Items.Add(new System.Windows.Controls.Separator());
-        System.Windows.Controls.MenuItem vek = new()
+        System.Windows.Controls.MenuItem vektorZum = new()
         {
             Header = Y("Vectorscope 2X Zoom"), IsCheckable = true, IsChecked = _onizleme.VektorYakin,
         };
-        System.Windows.Automation.AutomationProperties.SetAutomationId(vek, "kapsam-zoom");
+        System.Windows.Automation.AutomationProperties.SetAutomationId(vektorZum, "kapsam-zoom");
         // Toggles from the preview's current value rather than the item's own check state.
-        vek.Click += (_, _) => _onizleme.VektorYakin = !_onizleme.VektorYakin;
-        menu.Items.Add(vek);
+        vektorZum.Click += (_, _) => _onizleme.VektorYakin = !_onizleme.VektorYakin;
+        menu.Items.Add(vektorZum);
         menu.IsOpen = true;
     }
 

@@ -63,18 +63,18 @@ public partial class GirdiAyarWindow : Window
 
             // Tekerlek + parlaklık çubuğu
             var kap = new Grid { Height = 140 };
-            a.tg = new StackPanel { Orientation = Orientation.Horizontal };
+            a.tekerlekGrubu = new StackPanel { Orientation = Orientation.Horizontal };
             a.tek = new RenkTekerlegi();
             AutomationProperties.SetAutomationId(a.tek, "cc" + ad + "Tekerlek");
             // The bar covers one unit on either side of the neutral value. That is -1..1 for Lift
             // and Gamma and 0..2 for Gain. The R/G/B bars below use the same range.
             a.parlak = new DikeyCubuk { Width = 20, Min = a.notr - 1, Max = a.notr + 1, Margin = new Thickness(8, 1, 0, 1) };
             AutomationProperties.SetAutomationId(a.parlak, "cc" + ad + "Y");
-            a.tg.Children.Add(a.tek);
-            a.tg.Children.Add(a.parlak);
+            a.tekerlekGrubu.Children.Add(a.tek);
+            a.tekerlekGrubu.Children.Add(a.parlak);
 
             // R/G/B çubukları: başta gizli
-            a.cg = new StackPanel { Orientation = Orientation.Horizontal, Visibility = Visibility.Collapsed };
+            a.cubukGrubu = new StackPanel { Orientation = Orientation.Horizontal, Visibility = Visibility.Collapsed };
             a.cubuklar = new DikeyCubuk[3];
             a.kutu = new TextBox[3];
             Color[] renk = { Color.FromRgb(224, 32, 32), Color.FromRgb(16, 176, 16), Color.FromRgb(32, 64, 240) };
@@ -86,10 +86,10 @@ public partial class GirdiAyarWindow : Window
                 a.cubuklar[k] = new DikeyCubuk { Width = 40, Min = a.notr - 1, Max = a.notr + 1, Renk = renk[k], Margin = new Thickness(k == 0 ? 0 : 10, 1, 0, 1) };
                 AutomationProperties.SetAutomationId(a.cubuklar[k], $"cc{ad}Cubuk{k}");
                 a.cubuklar[k].Degisti += v => a.Cubuktan(k, v);
-                a.cg.Children.Add(a.cubuklar[k]);
+                a.cubukGrubu.Children.Add(a.cubuklar[k]);
             }
-            kap.Children.Add(a.tg);
-            kap.Children.Add(a.cg);
+            kap.Children.Add(a.tekerlekGrubu);
+            kap.Children.Add(a.cubukGrubu);
             alan.Children.Add(kap);
 
             // R/G/B kutuları
@@ -118,13 +118,13 @@ public partial class GirdiAyarWindow : Window
             // This fills the controls from the current values whenever the colour state is
             // reloaded.
             _renkDoldurucular.Add(a.Doldur);
-            tekerlekler.Add(a.ImleciEsitle);
+            tekerlekler.Add(a.GorunumGuncelle);
         }
 
         // Hue / Sat + Basic Auto Correct
         var alt = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(20, 14, 0, 0) };
-        Kaydirici(alt, "Hue", () => R.CcHue, v => R.CcHue = v);
-        Kaydirici(alt, "Sat", () => R.CcSaturation, v => R.CcSaturation = v);
+        HueSatSatiri(alt, "Hue", () => R.CcHue, v => R.CcHue = v);
+        HueSatSatiri(alt, "Sat", () => R.CcSaturation, v => R.CcSaturation = v);
         var oto = Dugme(Y("Basic Auto Correct"), "ccOto", 0, 26);
         oto.MinWidth = 134;
         oto.Margin = new Thickness(8, 0, 0, 0);
@@ -156,7 +156,7 @@ public partial class GirdiAyarWindow : Window
         var ornek = _onizleme?.KareOrnekleri(4000);
         // Without a frame there is nothing to measure, so the user is told and nothing is changed.
         if (ornek == null || ornek.Count == 0) { _m.HataBildir(Dil.T("ga_kare_yok")); return; }
-        var dilimler = new Func<(double, double, double), double>[]
+        var kanallar = new Func<(double, double, double), double>[]
         {
             c => c.Item1, c => c.Item2, c => c.Item3
         };
@@ -166,7 +166,7 @@ public partial class GirdiAyarWindow : Window
         R.CcAcik = true;
         for (int k = 0; k < 3; k++)
         {
-            var v = ornek.Select(dilimler[k]).OrderBy(x => x).ToList();
+            var v = ornek.Select(kanallar[k]).OrderBy(x => x).ToList();
             // The 1% and 99% values are picked by index from the sorted channel. With 4000 samples
             // these are v[40] and v[3960]. The high point is kept at least 0.1 above the low one,
             // so 1/b0 never divides by a value near zero or by one below a0.
@@ -200,7 +200,7 @@ public partial class GirdiAyarWindow : Window
         izgara.RowDefinitions.Add(new RowDefinition { Height = new GridLength(180) });
         izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        _efektListe = new ListBox { Background = Koyu2, BorderThickness = new Thickness(0), Foreground = Brushes.White };
+        _efektListe = new ListBox { Background = KoyuListeZemini, BorderThickness = new Thickness(0), Foreground = Brushes.White };
         AutomationProperties.SetAutomationId(_efektListe, "efListe");
         _efektListe.ItemContainerStyle = EfektSatirStili();
         // Changing the selection refreshes both the properties tab and the crop tab, so neither

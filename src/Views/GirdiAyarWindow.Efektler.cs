@@ -154,7 +154,7 @@ namespace CynoBex.Views
                 {
                     Text = string.IsNullOrEmpty(y.Dosya) ? Y("None") : System.IO.Path.GetFileName(y.Dosya),
                     Width = 214,
-                    Background = Koyu2,
+                    Background = KoyuListeZemini,
                     Foreground = Brushes.White,
                     VerticalAlignment = VerticalAlignment.Center,
                     Padding = new Thickness(2),

@@ -14,7 +14,7 @@ namespace CynoBex.Views;
 
 public partial class GirdiAyarWindow : Window
 {
-    void LaneEkleClick(object s, RoutedEventArgs e)
+    void DuzenEkleClick(object s, RoutedEventArgs e)
     {
         // The preset keeps every layer up to the last one that has a source, and always at least
         // one. With sources at indexes 0 and 2, son is 2 and n is 3. With no sources, son is -1
@@ -24,11 +24,11 @@ public partial class GirdiAyarWindow : Window
         var d = new KatmanDuzeni { Ad = $"selvabex {_m.Ayarlar.KatmanDuzenleri.Count+1}", Konumlar = _g.Katmanlar.Take(n).Select(k=>k.Gorunum.Kopya()).ToList() };
         _m.Ayarlar.KatmanDuzenleri.Add(d); _m.AyarlariKaydet(); GaleriDoldur();
     }
-    void LaneSilClick(object s, RoutedEventArgs e)
+    void DuzenSilClick(object s, RoutedEventArgs e)
     { if (_seciliDuzen==null || !_m.Ayarlar.KatmanDuzenleri.Remove(_seciliDuzen)) return; _seciliDuzen=null; _m.AyarlariKaydet(); GaleriDoldur(); }
-    void LaneDisaAktarClick(object s, RoutedEventArgs e)
+    void DuzenDisaAktarClick(object s, RoutedEventArgs e)
     { var dlg=new Microsoft.Win32.SaveFileDialog{Filter="selvabex Layers (*.ikralayers)|*.ikralayers",FileName="katmanlar.ikralayers"}; if(dlg.ShowDialog(this)==true) File.WriteAllText(dlg.FileName, System.Text.Json.JsonSerializer.Serialize(_m.Ayarlar.KatmanDuzenleri, new System.Text.Json.JsonSerializerOptions{WriteIndented=true})); }
-    void LaneIceAktarClick(object s, RoutedEventArgs e)
+    void DuzenIceAktarClick(object s, RoutedEventArgs e)
     { var dlg=new Microsoft.Win32.OpenFileDialog{Filter="selvabex Layers (*.ikralayers)|*.ikralayers|*.*|*.*"}; if(dlg.ShowDialog(this)!=true) return;
         // Imported presets are appended with no duplicate check. A JSON null gives an empty list.
         // Read or parse errors are reported, not thrown.

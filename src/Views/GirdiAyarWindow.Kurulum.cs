@@ -25,7 +25,7 @@ public partial class GirdiAyarWindow : Window
 
     /// <summary>Doldurma sürerken denetim olayları modele yazılmaz ve uygulanmaz.</summary>
     private bool _yukleniyor, _konumYukleniyor;
-    private bool _bayrak, _katmanUygulaniyor, _katmanBekliyor, _ptzBagli;
+    private bool _zoomKoluSifirlaniyor, _katmanUygulaniyor, _katmanBekliyor, _ptzBagli;
 
     private FrameworkElement? _pKonum, _pKatman, _pGelismis;
     private int _konumKatman;
@@ -56,7 +56,7 @@ public partial class GirdiAyarWindow : Window
             var b = new Button { Width = 22, Height = 22, Margin = new Thickness(0, 0, 4, 0), Background = Firca(Kategoriler.Renkler[k]),
                 BorderBrush = Brushes.White, BorderThickness = new Thickness(k == g.Kategori ? 2 : 0) };
             AutomationProperties.SetAutomationId(b, "kategori" + k);
-            b.Click += ColorButton_Click(b, k);
+            b.Click += KategoriTiklandi(b, k);
             KategoriRenkleri.Children.Add(b);
         }
         KaynakBilgi.Text = g.Kaynak;
@@ -92,8 +92,8 @@ public partial class GirdiAyarWindow : Window
         {
             case "ga_general": break;
             case "ga_position" or "ga_layers": KonumPanelleriniKur(); break;
-            case "ga_triggers": F3PanelleriniKur(); break;
-            case "ga_tally" or "ga_ptz" or "ga_advanced": F567PanelleriniKur(); break;
+            case "ga_triggers": TetikPanelleriniKur(); break;
+            case "ga_tally" or "ga_ptz" or "ga_advanced": TallyPtzGelismisPanelleriniKur(); break;
             default: RenkPanelleriniKur(); break;
         }
         FrameworkElement? panel = s.DilAnahtari switch
@@ -129,9 +129,9 @@ public partial class GirdiAyarWindow : Window
     }
 
     /// <summary>Kutucuk kullanıcı tarafından değiştirilince işi çalıştırır; doldurma sırasındaki değişimler atlanır.</summary>
-    private void Degisince(ToggleButton kutu, Func<Task> is_)
+    private void Degisince(ToggleButton kutu, Func<Task> islem)
     {
-        RoutedEventHandler h = async (_, _) => { if (!_yukleniyor && !_konumYukleniyor) await is_(); };
+        RoutedEventHandler h = async (_, _) => { if (!_yukleniyor && !_konumYukleniyor) await islem(); };
         kutu.Checked += h;
         kutu.Unchecked += h;
     }
@@ -163,7 +163,7 @@ public partial class GirdiAyarWindow : Window
     }
 
     /// <summary>Konum sekmesinin kırpma kaydırıcısı: 0..1 oran, 1920×1080 karenin pikseli olarak gösterilir.</summary>
-    private void Kucuk(StackPanel p, string ad, string id, double vars, bool yatay, Func<double> al, Action<double> ver)
+    private void KirpmaKaydiricisi(StackPanel p, string ad, string id, double vars, bool yatay, Func<double> al, Action<double> ver)
     {
         double boy = yatay ? 1920 : 1080;
         var k = new VKaydirici(ad, 0, 1, vars, "0", false, (Brush)Application.Current.Resources["Text1"], false, 76, 170, id,
@@ -176,7 +176,7 @@ public partial class GirdiAyarWindow : Window
     // ---- Renk düzeltme: Hue/Sat satırı, tekerlek alanı, hazır ayarlar ----
 
     /// <summary>−1..1 yatay çubuk + değer kutusu + sıfırlama (Hue, Sat).</summary>
-    private void Kaydirici(Panel alt, string ad, Func<double> al, Action<double> ver)
+    private void HueSatSatiri(Panel alt, string ad, Func<double> al, Action<double> ver)
     {
         alt.Children.Add(new TextBlock { Text = Y(ad), Foreground = Brushes.White, FontWeight = FontWeights.Bold, Width = 36,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) });
@@ -259,7 +259,7 @@ public partial class GirdiAyarWindow : Window
         private readonly Func<double[]> dizi;
         private readonly double olcek;
         public readonly double notr;
-        public StackPanel tg = null!, cg = null!;
+        public StackPanel tekerlekGrubu = null!, cubukGrubu = null!;
         public RenkTekerlegi tek = null!;
         public DikeyCubuk parlak = null!;
         public DikeyCubuk[] cubuklar = null!;
@@ -285,10 +285,10 @@ public partial class GirdiAyarWindow : Window
         }
 
         /// <summary>Çubuk görünümü seçiliyse tekerlek gizlenir, değilse R/G/B çubukları.</summary>
-        public void ImleciEsitle()
+        public void GorunumGuncelle()
         {
-            tg.Visibility = w.R.CcCubuk ? Visibility.Collapsed : Visibility.Visible;
-            cg.Visibility = w.R.CcCubuk ? Visibility.Visible : Visibility.Collapsed;
+            tekerlekGrubu.Visibility = w.R.CcCubuk ? Visibility.Collapsed : Visibility.Visible;
+            cubukGrubu.Visibility = w.R.CcCubuk ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>Tekerlek kayması parlaklığa eklenir; kanallar nötr ±1'de tutulur, 4. eleman parlaklığın kendisidir.</summary>

@@ -17,10 +17,10 @@ public partial class GirdiAyarWindow : Window
 {
     void PtzPaneli()
     {
-        var gövde = PanelEkle(new Grid { Margin = new Thickness(20, 12, 20, 6) });
-        _pPtz = gövde;
+        var kok = PanelEkle(new Grid { Margin = new Thickness(20, 12, 20, 6) });
+        _pPtz = kok;
         var panel = new StackPanel();
-        gövde.Children.Add(panel);
+        kok.Children.Add(panel);
 
         var tipSatır = new StackPanel { Orientation = Orientation.Horizontal };
         tipSatır.Children.Add(new TextBlock { Text = Y("Device Type"), Width = 110, TextAlignment = TextAlignment.Right, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
@@ -37,11 +37,11 @@ public partial class GirdiAyarWindow : Window
         AutomationProperties.SetAutomationId(adr, "ptz-adres");
         panel.Children.Add(adrSat);
 
-        var govde = new Grid { Margin = new Thickness(120, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(124) });
-        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        govde.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        panel.Children.Add(govde);
+        var kontrolIzgarasi = new Grid { Margin = new Thickness(120, 12, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        kontrolIzgarasi.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(124) });
+        kontrolIzgarasi.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        kontrolIzgarasi.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        panel.Children.Add(kontrolIzgarasi);
 
         var baglan = Dugme(Y("Connect"), "ptzBaglan", 110, 28);
         var bagDurum = new TextBlock { Foreground = Brushes.Gray, Margin = new Thickness(0, 2, 0, 4), FontSize = 11 };
@@ -85,7 +85,7 @@ public partial class GirdiAyarWindow : Window
         solSütun.Children.Add(baglan);
         solSütun.Children.Add(bagDurum);
         solSütun.Children.Add(tus);
-        govde.Children.Add(solSütun);
+        kontrolIzgarasi.Children.Add(solSütun);
 
         // Zoom: yakınlaştır/uzaklaştır düğmeleri ve kol.
         var zoomSütun = new StackPanel { Margin = new Thickness(14, 36, 8, 0), MinWidth = 56 };
@@ -105,7 +105,7 @@ public partial class GirdiAyarWindow : Window
             zoomSütun.Children.Add(düğme);
         }
         Grid.SetColumn(zoomSütun, 1);
-        govde.Children.Add(zoomSütun);
+        kontrolIzgarasi.Children.Add(zoomSütun);
 
         var kol = new Slider { Orientation = Orientation.Vertical, Minimum = -1, Maximum = 1, Value = 0, Height = 96,
                            Margin = new Thickness(0, 30, 0, 0), TickPlacement = System.Windows.Controls.Primitives.TickPlacement.BottomRight,
@@ -113,7 +113,7 @@ public partial class GirdiAyarWindow : Window
         AutomationProperties.SetAutomationId(kol, "ptz-zoomkol");
         kol.ValueChanged += async (_, _) =>
         {
-            if (_bayrak) return;
+            if (_zoomKoluSifirlaniyor) return;
             double v = kol.Value;
             // The slider's sign picks the direction and its magnitude the speed, e.g. -0.4 becomes
             // zoomout at 0.4 and 0.6 becomes zoomin at 0.6; 0 is sent as zoomin at 0.
@@ -125,22 +125,22 @@ public partial class GirdiAyarWindow : Window
         {
             // The timer is declared first so the Tick handler can stop its own instance; it fires
             // once, 160 ms after release, then stops.
-            DispatcherTimer? z = null;
-            z = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(160) };
-            z.Tick += async (_, _) =>
+            DispatcherTimer? birakmaZamanlayicisi = null;
+            birakmaZamanlayicisi = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(160) };
+            birakmaZamanlayicisi.Tick += async (_, _) =>
             {
-                z!.Stop();
+                birakmaZamanlayicisi!.Stop();
                 await _m.PtzAsync(_g, "zoomstop", 0);
                 // The flag keeps the snap back to 0 from raising ValueChanged into a new zoom
                 // command.
-                _bayrak = true;
+                _zoomKoluSifirlaniyor = true;
                 kol.Value = 0;
-                _bayrak = false;
+                _zoomKoluSifirlaniyor = false;
             };
-            z.Start();
+            birakmaZamanlayicisi.Start();
         };
         Grid.SetColumn(kol, 2);
-        govde.Children.Add(kol);
+        kontrolIzgarasi.Children.Add(kol);
 
         var hizSat = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(80, 6, 0, 0) };
         hizSat.Children.Add(new TextBlock { Text = Y("Speed"), Foreground = Brushes.Gray, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
@@ -173,7 +173,7 @@ public partial class GirdiAyarWindow : Window
         sağ.Children.Add(kucuk);
         if (_g.PtzPreset >= 0)
             sağ.Children.Add(GYazi(Dil.T("ptz_sanal_bilgi", _g.PtzPreset + 1)));
-        gövde.Children.Add(sağ);
+        kok.Children.Add(sağ);
 
         tip.SelectedIndex = MixerMotoru.SanalPtzMi(_g) ? 2 : _g.PtzTur == PtzTuru.ViscaIp ? 1 : 0;
         tip.SelectionChanged += (_, _) =>
@@ -191,14 +191,14 @@ public partial class GirdiAyarWindow : Window
         adr.LostFocus += (_, _) => { _g.PtzAdres = adr.Text.Trim(); RenkDoldur(); };
         Degisince(tally, async () =>
         {
-            if (_bayrak) return;
+            if (_zoomKoluSifirlaniyor) return;
             _g.PtzTally = tally.IsChecked == true;
             string? hata = await _m.PtzAsync(_g, _g.PtzTally ? "tallyon" : "tallyoff", 0);
             if (hata != null && hata != "atla") _m.HataBildir("PTZ: " + hata);
         });
         Degisince(kucuk, async () =>
         {
-            if (_bayrak) return;
+            if (_zoomKoluSifirlaniyor) return;
             // Returns early when the value has not changed, so no save and no PTZ command is sent.
             bool yeni = kucuk.IsChecked == true; if (_g.PtzKucukResim == yeni) return;
             _g.PtzKucukResim = yeni; _m.AyarlariKaydet();
@@ -242,7 +242,7 @@ public partial class GirdiAyarWindow : Window
                     if (ch is Panel ic) Kilit(ic);
                     else if (ch is Control k && ReferenceEquals(k, baglan) == false) k.IsEnabled = ok || MixerMotoru.SanalPtzMi(_g);
             }
-            Kilit(govde);
+            Kilit(kontrolIzgarasi);
             // Re-enabled after the lock pass in case it was left disabled.
             baglan.IsEnabled = true;
         });

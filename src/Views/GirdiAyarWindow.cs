@@ -17,7 +17,7 @@ namespace CynoBex.Views
         bool _baslikKuruldu;
 
         // ----- 3.f: Tetikler paneli -----
-        void F3PanelleriniKur()
+        void TetikPanelleriniKur()
         {
             // The panel is built only once; later calls do nothing.
             if (_pTetik != null) return;
@@ -26,12 +26,12 @@ namespace CynoBex.Views
 
         void TetikPaneli()
         {
-            TextBox Kutu(string id, double w, string y, Panel z)
+            TextBox Kutu(string id, double w, string metin, Panel panel)
             {
-                TextBox ad = new TextBox { Width = w, Height = 21, Text = y, Margin = new Thickness(0, 0, 6, 0) };
-                System.Windows.Automation.AutomationProperties.SetAutomationId(ad, id);
-                z.Children.Add(ad);
-                return ad;
+                TextBox kutu = new TextBox { Width = w, Height = 21, Text = metin, Margin = new Thickness(0, 0, 6, 0) };
+                System.Windows.Automation.AutomationProperties.SetAutomationId(kutu, id);
+                panel.Children.Add(kutu);
+                return kutu;
             }
 
             Grid g = PanelEkle(new Grid { Margin = new Thickness(4) });
@@ -59,10 +59,10 @@ namespace CynoBex.Views
 
             StackPanel dugmeler = new StackPanel { VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(8, 0, 0, 0) };
-            Button yu = SimgeDugme("\uE70E", "tgYukari"), asa = SimgeDugme("\uE70D", "tgAsagi");
-            asa.Margin = new Thickness(0, 8, 0, 0);
-            yu.Width = asa.Width = 28; yu.Height = asa.Height = 26;
-            dugmeler.Children.Add(yu); dugmeler.Children.Add(asa);
+            Button yukari = SimgeDugme("\uE70E", "tgYukari"), asagi = SimgeDugme("\uE70D", "tgAsagi");
+            asagi.Margin = new Thickness(0, 8, 0, 0);
+            yukari.Width = asagi.Width = 28; yukari.Height = asagi.Height = 26;
+            dugmeler.Children.Add(yukari); dugmeler.Children.Add(asagi);
             Grid.SetColumn(dugmeler, 1);
             g.Children.Add(dugmeler);
 
@@ -99,10 +99,10 @@ namespace CynoBex.Views
             // up. The index is saved and restored because resetting ItemsSource clears the
             // selection.
             gir.DropDownOpened += (_, _) => { int k = gir.SelectedIndex; gir.ItemsSource = null;
-                List<string> g2 = new List<string>(girdiler);
-                foreach (INamedInput x in _m.Ozel) g2.Add(x.ID);
-                foreach (INamedInput x in _m.Girdiler) g2.Add(x.ID + " [" + _m.GirdiIsmi(x) + "]");
-                gir.ItemsSource = g2; gir.SelectedIndex = k; };
+                List<string> liste = new List<string>(girdiler);
+                foreach (INamedInput x in _m.Ozel) liste.Add(x.ID);
+                foreach (INamedInput x in _m.Girdiler) liste.Add(x.ID + " [" + _m.GirdiIsmi(x) + "]");
+                gir.ItemsSource = liste; gir.SelectedIndex = k; };
             TextBox sure = Kutu("tgSure", 58, "500", s1);
             TextBox gec = Kutu("tgGecikme", 54, "0", s1);
             e1.Children.Add(s1);
@@ -147,14 +147,14 @@ namespace CynoBex.Views
                     : new Tetikleyici();
                 t.Olay = olay.SelectedItem!.ToString()!;
                 // Lokalize Preview/Output → iç ad 'Preview'/'Output'
-                string g0 = gir.Text;
+                string girdiMetni = gir.Text;
                 // Localized special names ("Preview", "Output", "None") map back to their internal
                 // names here. Any other text is treated as an input ID with its display suffix
                 // stripped.
-                int gi = System.Array.FindIndex(ozel, o => Y(o) == g0);
+                int gi = System.Array.FindIndex(ozel, o => Y(o) == girdiMetni);
                 t.Fonksiyon = fonk.Text;
                 t.Girdi = gi >= 0 ? ozel[gi]
-                    : g0.Split(' ')[0];   // kişisel ad eki ("cam1 [Cam 1]")
+                    : girdiMetni.Split(' ')[0];   // kişisel ad eki ("cam1 [Cam 1]")
                 // An empty or non-numeric duration field parses to 0 rather than failing, so the
                 // trigger is saved with a zero duration.
                 int.TryParse(sure.Text.Trim(), out int sn);
@@ -189,8 +189,8 @@ namespace CynoBex.Views
                 _tetikListe.SelectedIndex = -1;
                 TetikYenile();
             };
-            yu.Click += (_, _) => TetikTasi(-1);
-            asa.Click += (_, _) => TetikTasi(+1);
+            yukari.Click += (_, _) => TetikTasi(-1);
+            asagi.Click += (_, _) => TetikTasi(+1);
             _tetikListe.SelectionChanged += (_, _) =>
             {
                 // Guards against the list being out of step with Tetikleyiciler, for example right
@@ -225,8 +225,8 @@ namespace CynoBex.Views
                 // A nonzero time is added to the event text, for example "X (1.5 s)".
                 string olay = t.Olay + (t.ZamanSn > 0 ? $" ({t.ZamanSn:0.#} s)" : "");
                 string fn = t.Fonksiyon;
-                string gz = t.Girdi == "Preview" || t.Girdi == "Output" ? Y(t.Girdi) : t.Girdi;
-                return new TetikSatiri(olay, fn, gz, t.SureMs, t.GecikmeMs, t.Deger, t.Mix, t);
+                string girdi = t.Girdi == "Preview" || t.Girdi == "Output" ? Y(t.Girdi) : t.Girdi;
+                return new TetikSatiri(olay, fn, girdi, t.SureMs, t.GecikmeMs, t.Deger, t.Mix, t);
             }).ToList();
         }
 
@@ -258,10 +258,10 @@ namespace CynoBex.Views
             ComboBox liste = new ComboBox { Width = 120, Height = 24, IsEditable = true };
             System.Windows.Automation.AutomationProperties.SetAutomationId(liste, "baslikPresetleri");
             ps.Children.Add(liste);
-            Button Pd(string t, string id) { Button d = Dugme(t, null, 0, 22); System.Windows.Automation.AutomationProperties.SetAutomationId(d, id); ps.Children.Add(d); return d; }
-            Button kaydet = Pd(Dil.T("baslik_preset_kaydet"), "baslikPresetKaydet");
-            Button pOnceki = Pd("◀", "baslikPresetOnceki");
-            Button pSonraki = Pd("▶", "baslikPresetSonraki");
+            Button PresetDugmesi(string t, string id) { Button d = Dugme(t, null, 0, 22); System.Windows.Automation.AutomationProperties.SetAutomationId(d, id); ps.Children.Add(d); return d; }
+            Button kaydet = PresetDugmesi(Dil.T("baslik_preset_kaydet"), "baslikPresetKaydet");
+            Button pOnceki = PresetDugmesi("◀", "baslikPresetOnceki");
+            Button pSonraki = PresetDugmesi("▶", "baslikPresetSonraki");
             void Yukle()
             {
                 // Keeps the current preset selected across a reload if it still exists; otherwise
@@ -339,7 +339,7 @@ namespace CynoBex.Views
 
         FrameworkElement _pDuzeltme, _pEfekt;
 
-        void F567PanelleriniKur()
+        void TallyPtzGelismisPanelleriniKur()
         {
             // The tally, PTZ and advanced panels are built together and only once.
             if (_pTally != null) return;

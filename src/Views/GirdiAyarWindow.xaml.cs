@@ -118,17 +118,17 @@ public partial class GirdiAyarWindow : Window
         var kirp = new StackPanel();
         // Each edge stays at least 0.001 inside its opposite edge, so left stays below right and
         // top below bottom.
-        Kucuk(kirp, Y("Crop X1:"), "kmKirpX1", 0, true, () => KonumHedefi.KirpX1, v => KonumHedefi.KirpX1 = Math.Min(v, KonumHedefi.KirpX2 - 0.001));
-        Kucuk(kirp, Y("Crop Y1:"), "kmKirpY1", 0, false, () => KonumHedefi.KirpY1, v => KonumHedefi.KirpY1 = Math.Min(v, KonumHedefi.KirpY2 - 0.001));
-        Kucuk(kirp, Y("Crop X2:"), "kmKirpX2", 1, true, () => KonumHedefi.KirpX2, v => KonumHedefi.KirpX2 = Math.Max(v, KonumHedefi.KirpX1 + 0.001));
-        Kucuk(kirp, Y("Crop Y2:"), "kmKirpY2", 1, false, () => KonumHedefi.KirpY2, v => KonumHedefi.KirpY2 = Math.Max(v, KonumHedefi.KirpY1 + 0.001));
-        var kisaltmali = new Grid();
-        kisaltmali.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
-        kisaltmali.ColumnDefinitions.Add(new ColumnDefinition());
-        kisaltmali.Children.Add(kirpAcik);
+        KirpmaKaydiricisi(kirp, Y("Crop X1:"), "kmKirpX1", 0, true, () => KonumHedefi.KirpX1, v => KonumHedefi.KirpX1 = Math.Min(v, KonumHedefi.KirpX2 - 0.001));
+        KirpmaKaydiricisi(kirp, Y("Crop Y1:"), "kmKirpY1", 0, false, () => KonumHedefi.KirpY1, v => KonumHedefi.KirpY1 = Math.Min(v, KonumHedefi.KirpY2 - 0.001));
+        KirpmaKaydiricisi(kirp, Y("Crop X2:"), "kmKirpX2", 1, true, () => KonumHedefi.KirpX2, v => KonumHedefi.KirpX2 = Math.Max(v, KonumHedefi.KirpX1 + 0.001));
+        KirpmaKaydiricisi(kirp, Y("Crop Y2:"), "kmKirpY2", 1, false, () => KonumHedefi.KirpY2, v => KonumHedefi.KirpY2 = Math.Max(v, KonumHedefi.KirpY1 + 0.001));
+        var kirpSatiri = new Grid();
+        kirpSatiri.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
+        kirpSatiri.ColumnDefinitions.Add(new ColumnDefinition());
+        kirpSatiri.Children.Add(kirpAcik);
         Grid.SetColumn(kirp, 1);
-        kisaltmali.Children.Add(kirp);
-        sag.Children.Add(kisaltmali);
+        kirpSatiri.Children.Add(kirp);
+        sag.Children.Add(kirpSatiri);
 
         static TextBox Sayi(string id)
         {
@@ -165,7 +165,7 @@ public partial class GirdiAyarWindow : Window
         // Writes the border controls to the target; thickness and radius are free numbers 0–200,
         // text that does not parse leaves its value unchanged. Turning the border on with no
         // width sets it to 4, so the border can be seen.
-        async Task PKenarYazAsync()
+        async Task KenarYazAsync()
         {
             KonumHedefi.Kenarlik = kAcik.IsChecked == true;
             if (double.TryParse(kalin.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var k))
@@ -176,18 +176,18 @@ public partial class GirdiAyarWindow : Window
             await KonumUygulaAsync();
         }
         // The border write is awaited before the redraw, so the redraw sees the new border.
-        Degisince(kAcik, async () => { await PKenarYazAsync(); KonumDoldur(); });
+        Degisince(kAcik, async () => { await KenarYazAsync(); KonumDoldur(); });
         // Thickness and radius are committed on Enter or when focus leaves the box.
-        kalin.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = PKenarYazAsync(); };
-        kalin.LostKeyboardFocus += (_, _) => _ = PKenarYazAsync();
-        yari.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = PKenarYazAsync(); };
-        yari.LostKeyboardFocus += (_, _) => _ = PKenarYazAsync();
+        kalin.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = KenarYazAsync(); };
+        kalin.LostKeyboardFocus += (_, _) => _ = KenarYazAsync();
+        yari.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = KenarYazAsync(); };
+        yari.LostKeyboardFocus += (_, _) => _ = KenarYazAsync();
 
         renk.MouseLeftButtonUp += async (_, _) =>
         {
             if (RenkSeciciWindow.Sec(this, KonumHedefi.KenarlikRengi) is not { } yeni) return;
             KonumHedefi.KenarlikRengi = yeni;
-            await PKenarYazAsync(); KonumDoldur();
+            await KenarYazAsync(); KonumDoldur();
         };
         // The main position (layer 0) has no crop switch, its crop always applies, and it has no
         // border; layers show both.
@@ -333,16 +333,16 @@ public partial class GirdiAyarWindow : Window
             b.SetValue(AutomationProperties.AutomationIdProperty, id);
             DockPanel.SetDock(b, d); butonlar.Children.Add(b); return b;
         }
-        var imp = Btn(Y("Import"), "ktImport", Dock.Left);
-        var exp = Btn(Y("Export"), "ktExport", Dock.Left);
-        var rem = Btn(Y("Remove"), "ktRemove", Dock.Right); rem.Width = 125;
-        var add = Btn(Y("Add"), "ktAdd", Dock.Right); add.Width = 125;
+        var iceAktar = Btn(Y("Import"), "ktImport", Dock.Left);
+        var disaAktar = Btn(Y("Export"), "ktExport", Dock.Left);
+        var sil = Btn(Y("Remove"), "ktRemove", Dock.Right); sil.Width = 125;
+        var ekle = Btn(Y("Add"), "ktAdd", Dock.Right); ekle.Width = 125;
         // Add saves the current layer positions as a new layout; Remove deletes the selected
         // saved layout; Import/Export read and write the saved layouts.
-        add.Click += LaneEkleClick;
-        rem.Click += LaneSilClick;
-        exp.Click += LaneDisaAktarClick;
-        imp.Click += LaneIceAktarClick;
+        ekle.Click += DuzenEkleClick;
+        sil.Click += DuzenSilClick;
+        disaAktar.Click += DuzenDisaAktarClick;
+        iceAktar.Click += DuzenIceAktarClick;
         _katmanDoldurucular.Add(GaleriDoldur);
     }
 
@@ -368,10 +368,10 @@ public partial class GirdiAyarWindow : Window
                 // Köşeler Perspektif()'ten (TL, TR, BR, BL).
                 double[] p = s.Perspektif() ?? new[] { 0.0, 0, 1, 0, 1, 1, 0, 1 };
                 // Düzen koordinatından önizleme kanvasına çevrilmiş nokta
-                Point N(double a, double b) => new((dik.X + a * dik.Width) * 160, (dik.Y + b * dik.Height) * 90);
+                Point Nokta(double a, double b) => new((dik.X + a * dik.Width) * 160, (dik.Y + b * dik.Height) * 90);
                 // Colours repeat once there are more layers than KatmanRenkleri entries.
-                var kose = new Polygon { Points = { N(p[0], p[1]), N(p[2], p[3]), N(p[4], p[5]), N(p[6], p[7]) }, Fill = new SolidColorBrush(KatmanRenkleri[i % KatmanRenkleri.Length]) };
-                onizleme.Children.Add(kose);
+                var katmanSekli = new Polygon { Points = { Nokta(p[0], p[1]), Nokta(p[2], p[3]), Nokta(p[4], p[5]), Nokta(p[6], p[7]) }, Fill = new SolidColorBrush(KatmanRenkleri[i % KatmanRenkleri.Length]) };
+                onizleme.Children.Add(katmanSekli);
                 var no = new TextBlock
                 {
                     Text = (i + 1).ToString(),
