@@ -205,8 +205,7 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
                 kfK.Items.Add(g.Baslik); secenek.Add(g);
             }
             // When no input matches, FindIndex gives -1, which selects "None" at index 0.
-            int idx = secenek.FindIndex(g => g.Anahtar == R.KeyFillGirdi);
-            kfK.SelectedIndex = idx + 1;
+            kfK.SelectedIndex = secenek.FindIndex(g => g.Anahtar == R.KeyFillGirdi) + 1;
         };
         kfK.SelectionChanged += async (_, __) =>
         {
@@ -218,7 +217,7 @@ public partial class GirdiAyarWindow : System.Windows.Window, System.Windows.Mar
             await UygulaAsync();
         };
         // secenek is empty until the list is first opened, so on a refill this selects "None".
-        _renkDoldurucular.Add(() => { int idx = secenek.FindIndex(g => g.Anahtar == R.KeyFillGirdi); kfK.SelectedIndex = idx + 1; });
+        _renkDoldurucular.Add(() => kfK.SelectedIndex = secenek.FindIndex(g => g.Anahtar == R.KeyFillGirdi) + 1);
         kfSatir.Children.Add(kfK);
         luIc.Children.Add(kfSatir);
         p.Children.Add(luGrup);

@@ -63,13 +63,12 @@ public partial class GirdiAyarWindow : System.Windows.Window
             System.Windows.Controls.MenuItem oge = new() { Header = $"{kaynak.Numara}  {kaynak.Baslik}" };
             // The copy is awaited before the colour and position panels are refilled, so they show
             // the copied settings rather than the old ones.
-            System.Windows.RoutedEventHandler tik = async (_, _) =>
+            oge.Click += async (_, _) =>
             {
                 await _m.AyarKopyalaAsync(_g, kaynak);
                 RenkDoldur();
                 KonumDoldur();
             };
-            oge.Click += tik;
             menu.Items.Add(oge);
         }
         menu.IsOpen = true;
@@ -192,7 +191,7 @@ public partial class GirdiAyarWindow : System.Windows.Window
         // Girdi listeden çıkarıldıysa pencere kapanır; BeginInvoke, koleksiyon değişirken kapatmayı erteler
         if (!_m.Girdiler.Contains(_g))
         {
-            Dispatcher.BeginInvoke(new System.Action(Close));
+            Dispatcher.BeginInvoke(Close);
         }
     }
 

@@ -333,7 +333,7 @@ public partial class GirdiAyarWindow : Window
         // are rebuilt, so the old ListBoxItem itself is gone. If there was no selection or its
         // slot was removed, IndexOf gives -1 and the last slot is selected. With an empty list
         // that is Count - 1 = -1, which leaves nothing selected.
-        _efektListe.SelectedIndex = _g.EfektYuvalari.IndexOf(r as ListBoxItem is var li && li != null ? li.Tag as EfektYuvasi : null) is var d && d >= 0 ? d : _g.EfektYuvalari.Count - 1;
+        _efektListe.SelectedIndex = _g.EfektYuvalari.IndexOf((r as ListBoxItem)?.Tag as EfektYuvasi) is var d && d >= 0 ? d : _g.EfektYuvalari.Count - 1;
         EfektOzellikDoldur();
     }
 }

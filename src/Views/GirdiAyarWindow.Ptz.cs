@@ -93,14 +93,12 @@ public partial class GirdiAyarWindow : Window
                                                FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center });
         foreach (var (ikon, ad, kimlik) in new[] { ("\uE710", "zoomin", "ptz-zoomin"), ("\uE738", "zoomout", "ptz-zoomout") })
         {
-            // Copied into a local for the handlers to capture.
-            string a = ad;
             var düğme = new Button { Content = new TextBlock { Text = ikon, FontFamily = (FontFamily)FindResource("Simge"),
                                                                FontSize = 14, Foreground = Brushes.White },
                                      Width = 32, Height = 32, Margin = new Thickness(0, 4, 0, 0), Padding = new Thickness(0),
                                      Background = new SolidColorBrush(Color.FromRgb(58, 70, 82)) };
             AutomationProperties.SetAutomationId(düğme, kimlik);
-            düğme.PreviewMouseLeftButtonDown += (_, _) => _ = Ptz(a, hiz.Value);
+            düğme.PreviewMouseLeftButtonDown += (_, _) => _ = Ptz(ad, hiz.Value);
             düğme.PreviewMouseLeftButtonUp += (_, _) => _ = Ptz("zoomstop", 0);
             zoomSütun.Children.Add(düğme);
         }

@@ -224,9 +224,8 @@ namespace CynoBex.Views
             {
                 // A nonzero time is added to the event text, for example "X (1.5 s)".
                 string olay = t.Olay + (t.ZamanSn > 0 ? $" ({t.ZamanSn:0.#} s)" : "");
-                string fn = t.Fonksiyon;
                 string girdi = t.Girdi == "Preview" || t.Girdi == "Output" ? Y(t.Girdi) : t.Girdi;
-                return new TetikSatiri(olay, fn, girdi, t.SureMs, t.GecikmeMs, t.Deger, t.Mix, t);
+                return new TetikSatiri(olay, t.Fonksiyon, girdi, t.SureMs, t.GecikmeMs, t.Deger, t.Mix, t);
             }).ToList();
         }
 
@@ -246,10 +245,9 @@ namespace CynoBex.Views
                 System.Windows.Automation.AutomationProperties.SetAutomationId(t, "alan-" + a.Ad);
                 // Each value is saved back to its own field on focus loss. Pressing Return only
                 // refreshes and does not store the text first.
-                BaslikAlani h = a;
-                t.LostFocus += (_, _) => { h.Deger = t.Text; BaslikGuncelle(); };
+                t.LostFocus += (_, _) => { a.Deger = t.Text; BaslikGuncelle(); };
                 t.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Return) BaslikGuncelle(); };
-                kutular.Add((h, t));
+                kutular.Add((a, t));
                 panel.Children.Add(t);
             }
             // Presetler — alan-seçici çubuğu
@@ -401,9 +399,8 @@ namespace CynoBex.Views
                 // Tally number 1..64 maps to a 0-based index and is clamped, so out-of-range
                 // stored values still select a valid item.
                 no.SelectedIndex = Math.Min(Math.Max(_g.TallyNo - 1, 0), no.Items.Count - 1);
-                int durumu = _g.Programda ? 2 : _g.Onizlemede ? 1 : 0;
-                // Status 1 shows preview, 2 shows program, and any other value shows off.
-                durum.Text = durumu == 1 ? Dil.T("tally_preview") : durumu == 2 ? Dil.T("tally_program") : Dil.T("tally_off");
+                // Program wins over preview; an input in neither shows off.
+                durum.Text = _g.Programda ? Dil.T("tally_program") : _g.Onizlemede ? Dil.T("tally_preview") : Dil.T("tally_off");
             });
 
             p.Children.Add(new Border { Height = 16 });

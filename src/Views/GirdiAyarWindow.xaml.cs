@@ -17,9 +17,8 @@ public partial class GirdiAyarWindow : Window
 {
     private void KonumPaneli()
     {
-        FrameworkElement p = PanelEkle(new Grid { Margin = new Thickness(6, 4, 10, 6) });
-        _pKonum = p;
-        var g = (Grid)p;
+        var g = PanelEkle(new Grid { Margin = new Thickness(6, 4, 10, 6) });
+        _pKonum = g;
         g.ColumnDefinitions.Add(new() { Width = new GridLength(470) });
         g.ColumnDefinitions.Add(new());
         var sol = new StackPanel(); var sag = new StackPanel { Margin = new Thickness(10, 30, 0, 0) };
@@ -53,10 +52,10 @@ public partial class GirdiAyarWindow : Window
             ck.Degisti += v => { if (!_konumYukleniyor) { yaz(v); _ = KonumUygulaAsync(); } };
             _konumDoldurucular.Add(() =>
             {
-                // The cast assumes the slider is a Panel whose first child is its label TextBlock.
+                // The cast assumes the slider's first child is its label TextBlock.
                 // The label weight follows the kalinla flag.
                 ck.Deger = al();
-                ((TextBlock)((Panel)ck).Children[0]).FontWeight = kalinla ? FontWeights.Bold : FontWeights.Normal;
+                ((TextBlock)ck.Children[0]).FontWeight = kalinla ? FontWeights.Bold : FontWeights.Normal;
             });
             sol.Children.Add(ck);
         }
@@ -73,7 +72,7 @@ public partial class GirdiAyarWindow : Window
             (Brush)Application.Current.Resources["Text1"], true, 100, 240, "kmDonme", null, null);
         _donmeK.Degisti += v => { if (!_konumYukleniyor) { DonmeYaz(v); _ = KonumUygulaAsync(); } };
         _konumDoldurucular.Add(() => _donmeK.Deger = DonmeOku());
-        ((TextBlock)((Panel)_donmeK).Children[0]).Margin = new Thickness(0, 0, 46, 4);
+        ((TextBlock)_donmeK.Children[0]).Margin = new Thickness(0, 0, 46, 4);
         _eksenDugme = Dugme(Y("Z"), "kmEksen", 31, 29);
         _eksenDugme.HorizontalAlignment = HorizontalAlignment.Left;
         _eksenDugme.Margin = new Thickness(62, 0, 0, 4);
@@ -257,11 +256,10 @@ public partial class GirdiAyarWindow : Window
 
     private void KatmanPaneli()
     {
-        FrameworkElement p = PanelEkle(new Grid
+        var g = PanelEkle(new Grid
         {
             Background = Koyu
-        }); _pKatman = p;
-        var g = (Grid)p;
+        }); _pKatman = g;
         g.ColumnDefinitions.Add(new() { Width = new GridLength(400) });
         g.ColumnDefinitions.Add(new());
         var sol = new StackPanel { Margin = new Thickness(6, 4, 0, 0) };
@@ -394,10 +392,9 @@ public partial class GirdiAyarWindow : Window
             };
             kart.SetValue(AutomationProperties.AutomationIdProperty, "ktDuzen-" + d.Ad);
             kart.SetValue(AutomationProperties.NameProperty, d.Ad);
-            var d2 = d;
             // Applies at most the first ten positions of the layout. The gallery is then rebuilt
             // so the highlight moves to the clicked card.
-            kart.Click += async (_, _) => { _seciliDuzen = d2; for (int i = 0; i < d2.Konumlar.Count && i < 10; i++) _g.Katmanlar[i].Gorunum.KonumAl(d2.Konumlar[i]); GaleriDoldur(); await KatmanUygulaAsync(); };
+            kart.Click += async (_, _) => { _seciliDuzen = d; for (int i = 0; i < d.Konumlar.Count && i < 10; i++) _g.Katmanlar[i].Gorunum.KonumAl(d.Konumlar[i]); GaleriDoldur(); await KatmanUygulaAsync(); };
             _galeri.Children.Add(kart);
         }
     }
