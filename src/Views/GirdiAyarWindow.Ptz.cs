@@ -25,7 +25,7 @@ public partial class GirdiAyarWindow : Window
         var tipSatır = new StackPanel { Orientation = Orientation.Horizontal };
         tipSatır.Children.Add(new TextBlock { Text = Y("Device Type"), Width = 110, TextAlignment = TextAlignment.Right, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
         ComboBox tip;
-        tipSatır.Children.Add(tip = new ComboBox { Width = 240, Height = 22, ItemsSource = new[] { Y("None"), "VISCA over IP", "Virtual PTZ" } });
+        tipSatır.Children.Add(tip = new ComboBox { Width = 240, Height = 22, ItemsSource = new[] { Y("None"), PtzTuru.ViscaIp, "Virtual PTZ" } });
         AutomationProperties.SetAutomationId(tip, "ptzTur");
         panel.Children.Add(tipSatır);
 
@@ -179,7 +179,7 @@ public partial class GirdiAyarWindow : Window
             string secim = tip.SelectedItem as string ?? "";
             // Any selection other than the two protocol names, including none, maps to no PTZ.
             // Choosing a protocol with a blank address fills in the default address.
-            _g.PtzTur = secim == "VISCA over IP" ? PtzTuru.ViscaIp : secim == "Virtual PTZ" ? PtzTuru.Sanal : PtzTuru.Yok;
+            _g.PtzTur = secim == PtzTuru.ViscaIp ? PtzTuru.ViscaIp : secim == "Virtual PTZ" ? PtzTuru.Sanal : PtzTuru.Yok;
             if (_g.PtzTur != PtzTuru.Yok && string.IsNullOrWhiteSpace(_g.PtzAdres))
                 _g.PtzAdres = VarsayilanPtzAdresi();
             adr.Text = _g.PtzAdres;
