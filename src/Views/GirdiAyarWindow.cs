@@ -9,14 +9,14 @@ using CynoBex.Core.Mixer;
 
 namespace CynoBex.Views
 {
-    // Girdi ayar penceresi — bölüm 3.f: Tetik sistemi.
+    // Girdi ayar penceresi — Tetik sistemi.
     public partial class GirdiAyarWindow
     {
         FrameworkElement _pTetik, _pTally, _pPtz;
         ListView _tetikListe;
         bool _baslikKuruldu;
 
-        // ----- 3.f: Tetikler paneli -----
+        // ----- Tetikler paneli -----
         void TetikPanelleriniKur()
         {
             // The panel is built only once; later calls do nothing.
@@ -110,7 +110,7 @@ namespace CynoBex.Views
             StackPanel s2 = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Margin = new Thickness(0, 10, 0, 0) };
             s2.Children.Add(Yazi(Y("Value"), 50));
-            TextBox deger = Kutu("tgDeger", 150, "", s2);   // bölüm 5.i: sınırsız değer
+            TextBox deger = Kutu("tgDeger", 150, "", s2);   // sınırsız değer
             // Fade'e zaman (sn; 0=anında)
             s2.Children.Add(Yazi(Dil.T("tg_zaman"), 80));
             TextBox zaman = Kutu("tgZaman", 60, "0", s2);
@@ -118,7 +118,7 @@ namespace CynoBex.Views
             e1.Children.Add(s2);
             StackPanel s3 = new StackPanel {
                 Margin = new Thickness(364, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
-            // bölüm 6.g: Mix
+            // Mix
             s3.Children.Add(Yazi(Y("Mix"), 60));
             ComboBox mix = new ComboBox { Width = 174, Height = 22, ItemsSource = Enumerable.Range(1, 16).ToList() };
             mix.SelectedIndex = 0;
@@ -229,7 +229,7 @@ namespace CynoBex.Views
             }).ToList();
         }
 
-        // ----- Kaynak Ayarları / Sanal Giriş (bölüm 4.e, canlı ayar) -----
+        // ----- Kaynak Ayarları / Sanal Giriş (canlı ayar) -----
         void BaslikAlanlariKur()
         {
             // Text fields are built only once, and only for Title inputs.
@@ -346,7 +346,7 @@ namespace CynoBex.Views
             GelismisPaneli();
         }
 
-        // ----- tally paneli (bölüm 4.a.11) -----
+        // ----- tally paneli -----
         void TallyPaneli()
         {
             StackPanel p = PanelEkle(new StackPanel { Margin = new Thickness(20, 12, 20, 10) });
