@@ -28,7 +28,7 @@ public sealed class CikisAyarWindow : KoyuAracPenceresi
         var secenek = new List<(string Ad, string Deger)>
             { (n == 1 ? Dil.T("cikis1_program") : "Output", "Output"), ("Preview", "Preview"), ("MultiView", "MultiView") };
         secenek.AddRange(m.Girdiler.Select(x => ($"Input {x.Numara} - {x.Baslik}", "Input:" + x.Anahtar)));
-        var kaynak = MultiCorderWindow.Bdv("cikisKaynak", secenek.Select(x => x.Ad), secenek.FindIndex(x => x.Deger == c.Kaynak), 300);
+        var kaynak = MultiCorderWindow.SecimKutusu("cikisKaynak", secenek.Select(x => x.Ad), secenek.FindIndex(x => x.Deger == c.Kaynak), 300);
         kaynak.IsEnabled = n > 1;
         if (n == 1) kaynak.ToolTip = Dil.T("cikis1_sabit");
         p.Children.Add(EtiketliSatir(Ceviri.Y("Source"), kaynak));
@@ -38,7 +38,7 @@ public sealed class CikisAyarWindow : KoyuAracPenceresi
         p.Children.Add(EtiketliSatir(Ceviri.Y("Send"), new StackPanel { Orientation = Orientation.Horizontal, Children = { ndi, omt, srt } }));
 
         p.Children.Add(Bolum("SRT"));
-        var mod = MultiCorderWindow.Bdv("cikisSrtMod", Modlar, Array.FindIndex(Modlar, x => x.Equals(a.SrtMod, StringComparison.OrdinalIgnoreCase)), 160);
+        var mod = MultiCorderWindow.SecimKutusu("cikisSrtMod", Modlar, Array.FindIndex(Modlar, x => x.Equals(a.SrtMod, StringComparison.OrdinalIgnoreCase)), 160);
         p.Children.Add(EtiketliSatir(Ceviri.Y("Mode"), mod));
         var host = Kutu(a.SrtHost, "cikisSrtHost");
         host.ToolTip = "Caller: 127.0.0.1 · Listener: 0.0.0.0";
@@ -53,7 +53,7 @@ public sealed class CikisAyarWindow : KoyuAracPenceresi
         var parola = new PasswordBox { Password = eskiParola, Height = 26, VerticalContentAlignment = VerticalAlignment.Center };
         AutomationProperties.SetAutomationId(parola, "cikisSrtParola");
         p.Children.Add(EtiketliSatir(Ceviri.Y("Passphrase"), parola));
-        var anahtar = MultiCorderWindow.Bdv("cikisSrtAnahtar", AnahtarUzunluklari.Select(x => x == 0 ? "-" : x.ToString()),
+        var anahtar = MultiCorderWindow.SecimKutusu("cikisSrtAnahtar", AnahtarUzunluklari.Select(x => x == 0 ? "-" : x.ToString()),
             Array.IndexOf(AnahtarUzunluklari, a.SrtAnahtarUzunluk), 100);
         p.Children.Add(EtiketliSatir(Ceviri.Y("Key Length"), anahtar));
         var akisId = Kutu(a.SrtStreamId, "cikisSrtStreamId");

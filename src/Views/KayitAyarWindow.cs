@@ -33,19 +33,19 @@ public sealed class KayitAyarWindow : KoyuAracPenceresi
         }, 80);
         DockPanel.SetDock(gozat, Dock.Right);
         p.Children.Add(EtiketliSatir(Dil.T("kayit_klasoru"), new DockPanel { Children = { gozat, klasor } }));
-        var bicim = MultiCorderWindow.Bdv("kayitBicim", Bicimleri, Sira(Bicimleri, (a.KayitBicimi ?? "MP4").ToUpperInvariant()), 120);
+        var bicim = MultiCorderWindow.SecimKutusu("kayitBicim", Bicimleri, Sira(Bicimleri, (a.KayitBicimi ?? "MP4").ToUpperInvariant()), 120);
         p.Children.Add(EtiketliSatir(Dil.T("bicim"), bicim));
-        var kod = MultiCorderWindow.Bdv("kayitKodlayici", kodlar, Sira(kodlar, a.KayitKodlayici), 220);
+        var kod = MultiCorderWindow.SecimKutusu("kayitKodlayici", kodlar, Sira(kodlar, a.KayitKodlayici), 220);
         p.Children.Add(EtiketliSatir(Dil.T("kodlayici"), kod));
-        var coz = MultiCorderWindow.Bdv("kayitCozunurluk", YayinAyarWindow.Cozunurlukler, Sira(YayinAyarWindow.Cozunurlukler, a.KayitCozunurluk), 160);
+        var coz = MultiCorderWindow.SecimKutusu("kayitCozunurluk", YayinAyarWindow.Cozunurlukler, Sira(YayinAyarWindow.Cozunurlukler, a.KayitCozunurluk), 160);
         p.Children.Add(EtiketliSatir(Dil.T("cozunurluk"), coz));
         // 0 = the channel's own frame rate.
-        var fps = MultiCorderWindow.Bdv("kayitKareHizi", KareHizlari.Select(f => f == 0 ? Dil.T("mc_kanal", Math.Round(m.Motor.KareHizi, 2)) : f.ToString()),
+        var fps = MultiCorderWindow.SecimKutusu("kayitKareHizi", KareHizlari.Select(f => f == 0 ? Dil.T("mc_kanal", Math.Round(m.Motor.KareHizi, 2)) : f.ToString()),
             Sira(KareHizlari, a.KayitKareHizi), 160);
         p.Children.Add(EtiketliSatir(Dil.T("kare_hizi"), fps));
         var mbps = Kutu(a.KayitBitrateMbps.ToString(), "kayitMbps", 80);
         p.Children.Add(EtiketliSatir(Dil.T("bitrate") + " (Mbps)", mbps));
-        var ses = MultiCorderWindow.Bdv("kayitSesKbps", SesHizlari.Select(s => s + " kbps"), Sira(SesHizlari, a.KayitSesKbps), 120);
+        var ses = MultiCorderWindow.SecimKutusu("kayitSesKbps", SesHizlari.Select(s => s + " kbps"), Sira(SesHizlari, a.KayitSesKbps), 120);
         p.Children.Add(EtiketliSatir(Dil.T("ses_bitrate"), ses));
         var bol = Kutu(a.KayitBolDakika.ToString(), "kayitBol", 80);
         bol.ToolTip = Dil.T("dakika_0_kapali");
@@ -59,10 +59,10 @@ public sealed class KayitAyarWindow : KoyuAracPenceresi
         p.Children.Add(Bolum(Ceviri.Y("Second Recording")));
         var iki = Onay(Ceviri.Y("On"), "kayit2", a.Kayit2Etkin);
         p.Children.Add(iki);
-        var bicim2 = MultiCorderWindow.Bdv("kayit2Bicim", Bicimleri, Sira(Bicimleri, (a.Kayit2Bicimi ?? "MOV").ToUpperInvariant()), 120);
+        var bicim2 = MultiCorderWindow.SecimKutusu("kayit2Bicim", Bicimleri, Sira(Bicimleri, (a.Kayit2Bicimi ?? "MOV").ToUpperInvariant()), 120);
         p.Children.Add(EtiketliSatir(Dil.T("bicim"), bicim2));
         var kodlar2 = kodlar.Append(a.Kayit2Kodlayici).Distinct().ToArray();
-        var kod2 = MultiCorderWindow.Bdv("kayit2Kodlayici", kodlar2, Sira(kodlar2, a.Kayit2Kodlayici), 220);
+        var kod2 = MultiCorderWindow.SecimKutusu("kayit2Kodlayici", kodlar2, Sira(kodlar2, a.Kayit2Kodlayici), 220);
         p.Children.Add(EtiketliSatir(Dil.T("kodlayici"), kod2));
         var mbps2 = Kutu(a.Kayit2BitrateMbps.ToString(), "kayit2Mbps", 80);
         p.Children.Add(EtiketliSatir(Dil.T("bitrate") + " (Mbps)", mbps2));

@@ -89,14 +89,14 @@ namespace CynoBex.Views
             var sol = new DockPanel();
             var ust = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
             DockPanel.SetDock(ust, Dock.Top);
-            var tumu = new Button { Content = Dil.T("mc_hicbiri"), Padding = new Thickness(10, 0, 10, 0), Height = 26, Margin = new Thickness(6, 0, 0, 0) };
-            var hicbiri = new Button { Content = Dil.T("mc_hepsi"), Padding = new Thickness(10, 0, 10, 0), Height = 26 };
-            AutomationProperties.SetAutomationId(hicbiri, "mcHepsi");
-            AutomationProperties.SetAutomationId(tumu, "mcHicbiri");
-            DockPanel.SetDock(tumu, Dock.Right);
-            DockPanel.SetDock(hicbiri, Dock.Right);
-            ust.Children.Add(tumu);
-            ust.Children.Add(hicbiri);
+            var hicbiriDugmesi = new Button { Content = Dil.T("mc_hicbiri"), Padding = new Thickness(10, 0, 10, 0), Height = 26, Margin = new Thickness(6, 0, 0, 0) };
+            var hepsiDugmesi = new Button { Content = Dil.T("mc_hepsi"), Padding = new Thickness(10, 0, 10, 0), Height = 26 };
+            AutomationProperties.SetAutomationId(hepsiDugmesi, "mcHepsi");
+            AutomationProperties.SetAutomationId(hicbiriDugmesi, "mcHicbiri");
+            DockPanel.SetDock(hicbiriDugmesi, Dock.Right);
+            DockPanel.SetDock(hepsiDugmesi, Dock.Right);
+            ust.Children.Add(hicbiriDugmesi);
+            ust.Children.Add(hepsiDugmesi);
             ust.Children.Add(new TextBlock { Text = Dil.T("mc_girdiler"), FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
             sol.Children.Add(ust);
 
@@ -150,10 +150,10 @@ namespace CynoBex.Views
             }
             // This ticks only the first eight inputs in list order and leaves later ones as they
             // are. Each tick raises Checked, which updates g.MultiCorder and the counter.
-            hicbiri.Click += (_, _) => { foreach (var (_, cb) in _secimler.Take(8)) cb.IsChecked = true; };
+            hepsiDugmesi.Click += (_, _) => { foreach (var (_, cb) in _secimler.Take(8)) cb.IsChecked = true; };
             // Each untick raises Unchecked, so the model flags and the counter stay in step with
             // the boxes.
-            tumu.Click += (_, _) => { foreach (var (_, cb) in _secimler) cb.IsChecked = false; };
+            hicbiriDugmesi.Click += (_, _) => { foreach (var (_, cb) in _secimler) cb.IsChecked = false; };
             sol.Children.Add(new Border
             {
                 Background = Kaynak("Alan"), BorderBrush = Kaynak("AlanKenar"), BorderThickness = new Thickness(1),
@@ -168,13 +168,13 @@ namespace CynoBex.Views
             _ayar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
             _ayar.ColumnDefinitions.Add(new ColumnDefinition());
             int satirNo = 0;
-            var bas2 = new TextBlock
+            var ayarBasligi = new TextBlock
             {
                 Text = Dil.T("mc_ayarlar"), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8)
             };
             _ayar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Grid.SetColumnSpan(bas2, 2);
-            _ayar.Children.Add(bas2);
+            Grid.SetColumnSpan(ayarBasligi, 2);
+            _ayar.Children.Add(ayarBasligi);
             satirNo++;
             // Each call appends one 38-pixel row with the label in column 0 and the control in
             // column 1. Row 0 is already taken by the heading, so satirNo starts at 1 here.
@@ -209,8 +209,8 @@ namespace CynoBex.Views
             // Biçimler kayıt ayarındakilerle aynı listeden seçilir; boş = kayıt ayarıyla aynı.
             var bicimler = KayitAyarWindow.Bicimleri;
             // A missing format defaults to MP4, and the comparison ignores case. A format not in
-            // the list gives -1, which Bdv turns into the first entry.
-            _bicim = Bdv("mcBicim", bicimler, Array.IndexOf(bicimler, (a.McBicim ?? "MP4").ToUpperInvariant()), 120);
+            // the list gives -1, which SecimKutusu turns into the first entry.
+            _bicim = SecimKutusu("mcBicim", bicimler, Array.IndexOf(bicimler, (a.McBicim ?? "MP4").ToUpperInvariant()), 120);
             Satir(Dil.T("bicim"), _bicim);
             var kodl = new List<string> { Dil.T("mc_kayit_gibi") + " (" + a.KayitKodlayici + ")" };
             kodl.AddRange(Core.Engine.Kodlayici.KayitKodlayicilari);
@@ -218,19 +218,19 @@ namespace CynoBex.Views
             // in KayitKodlayicilari. For example, an encoder at index 2 there is shown at index 3
             // here. An unknown stored name gives IndexOf -1, plus 1 is 0, so it falls back to
             // "same as recording".
-            _kodlayici = Bdv("mcKodlayici", kodl, string.IsNullOrWhiteSpace(a.McKodlayici) ? 0 : Array.IndexOf(Core.Engine.Kodlayici.KayitKodlayicilari, a.McKodlayici) + 1, 220);
+            _kodlayici = SecimKutusu("mcKodlayici", kodl, string.IsNullOrWhiteSpace(a.McKodlayici) ? 0 : Array.IndexOf(Core.Engine.Kodlayici.KayitKodlayicilari, a.McKodlayici) + 1, 220);
             Satir(Dil.T("kodlayici"), _kodlayici);
             var cozler = new List<string> { Dil.T("mc_kayit_gibi") + " (" + a.KayitCozunurluk + ")" };
             cozler.AddRange(YayinAyarWindow.Cozunurlukler);
             // This uses the same +1 offset as the encoder list. An empty or unknown resolution
             // selects item 0.
-            _coz = Bdv("mcCozunurluk", cozler, string.IsNullOrWhiteSpace(a.McCozunurluk) ? 0 : Array.IndexOf(YayinAyarWindow.Cozunurlukler, a.McCozunurluk) + 1, 220);
+            _coz = SecimKutusu("mcCozunurluk", cozler, string.IsNullOrWhiteSpace(a.McCozunurluk) ? 0 : Array.IndexOf(YayinAyarWindow.Cozunurlukler, a.McCozunurluk) + 1, 220);
             Satir(Dil.T("cozunurluk"), _coz);
             // 0 = kanalın kare hızı.
             var khz = KareHizlari.Select(f => f == 0 ? Dil.T("mc_kanal", Math.Round(m.Motor.KareHizi, 2)) : f.ToString()).ToList();
             // The stored frame rate is matched against KareHizlari. A value not in the array gives
-            // -1, and Bdv turns that into 0, the channel-rate entry.
-            _fps = Bdv("mcKareHizi", khz, Array.IndexOf(KareHizlari, a.McKareHizi), 140);
+            // -1, and SecimKutusu turns that into 0, the channel-rate entry.
+            _fps = SecimKutusu("mcKareHizi", khz, Array.IndexOf(KareHizlari, a.McKareHizi), 140);
             Satir(Dil.T("kare_hizi"), _fps);
             var mb = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             // A bitrate of 0 or less means none has been set for this window, so the recording
@@ -242,8 +242,8 @@ namespace CynoBex.Views
             Satir(Dil.T("bitrate"), mb);
             _sesler = new[] { 128, 192, 256, 320, 384 };
             // An unset audio bitrate (0 or less) defaults to 192. A stored value that is not in
-            // the list falls to the first entry, 128, through Bdv's clamp.
-            _ses = Bdv("mcSesKbps", _sesler.Select(s => s + " kbps"), Array.IndexOf(_sesler, a.McSesKbps > 0 ? a.McSesKbps : 192), 140);
+            // the list falls to the first entry, 128, through SecimKutusu's clamp.
+            _ses = SecimKutusu("mcSesKbps", _sesler.Select(s => s + " kbps"), Array.IndexOf(_sesler, a.McSesKbps > 0 ? a.McSesKbps : 192), 140);
             Satir(Dil.T("ses_bitrate"), _ses);
             var bol = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             _bol = new TextBox { Width = 70, Text = a.McBolDakika.ToString() };
@@ -328,7 +328,7 @@ namespace CynoBex.Views
         /// IndexOf, becomes 0, so the box always opens with an item chosen when the list is not
         /// empty.
         /// </summary>
-        internal static ComboBox Bdv(string id, IEnumerable<string> ogeler, int secili, double genislik = 220)
+        internal static ComboBox SecimKutusu(string id, IEnumerable<string> ogeler, int secili, double genislik = 220)
         {
             var c = new ComboBox
             {

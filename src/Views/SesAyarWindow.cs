@@ -48,7 +48,7 @@ public sealed class SesAyarWindow : KoyuAracPenceresi
             dugmeler.Children.Add(Onay("Bus " + h, "sesBus" + h, g.Buslar.Contains(h), async v => await m.GirdiBusuAsync(g, h.ToString(), v)));
         p.Children.Add(dugmeler);
 
-        var kanal = MultiCorderWindow.Bdv("sesKanal", new[] { Dil.T("stereo"), Dil.T("sol_mono"), Dil.T("sag_mono") }, Array.IndexOf(Kanallar, g.SesKanali ?? ""), 160);
+        var kanal = MultiCorderWindow.SecimKutusu("sesKanal", new[] { Dil.T("stereo"), Dil.T("sol_mono"), Dil.T("sag_mono") }, Array.IndexOf(Kanallar, g.SesKanali ?? ""), 160);
         kanal.SelectionChanged += (_, _) => { g.SesKanali = Kanallar[Math.Max(0, kanal.SelectedIndex)]; Planla(); };
         p.Children.Add(EtiketliSatir(Ceviri.Y("Channel"), kanal));
         p.Children.Add(Surgu("Delay (ms)", "sesGecikme", 0, 1000, 0, "0", g.SesGecikmeMs, v => { g.SesGecikmeMs = (int)Math.Round(v); Planla(); }));
