@@ -110,11 +110,11 @@ public sealed class GpuOnizlemeHost : HwndHost
                 }
 
                 long seq = gorunum.ReadInt64(32);
-                int n = gorunum.ReadInt32(24);
-                if (gorunum.ReadInt64(32) != seq || seq == sayaci || n < 0 || n > 2 || dokular[n] == 0)
+                int dokuSirasi = gorunum.ReadInt32(24);
+                if (gorunum.ReadInt64(32) != seq || seq == sayaci || dokuSirasi < 0 || dokuSirasi > 2 || dokular[dokuSirasi] == 0)
                 { Thread.Sleep(2); continue; }
                 sayaci = seq;
-                Cagir<CopyResourceF>(baglam, 47)(baglam, arka, dokular[n]);
+                Cagir<CopyResourceF>(baglam, 47)(baglam, arka, dokular[dokuSirasi]);
                 Cagir<FlushF>(baglam, 111)(baglam);
                 if (Cagir<PresentF>(zincir, 8)(zincir, 1, 0) < 0)
                 { Birak(); kimlik = ulong.MaxValue; Thread.Sleep(200); continue; }
@@ -152,12 +152,12 @@ public sealed class GpuOnizlemeHost : HwndHost
                 Width = (uint)g, Height = (uint)y, Format = 87u, SampleCount = 1,
                 BufferUsage = 0x20, BufferCount = 2, Scaling = 0, SwapEffect = 3, AlphaMode = 3
             };
-            var ic = IID_DcompDevice;
+            var dcompIid = IID_DcompDevice;
             var iidT = IID_Texture2D;
             if (Cagir<GetAdapterF>(dxgiAygit, 7)(dxgiAygit, out adapter) < 0 ||
                 Cagir<GetParentF>(adapter, 6)(adapter, &fiid, out factory) < 0 ||
                 Cagir<CreateSwapChainForCompositionF>(factory, 24)(factory, aygit, &desc, 0, out zincir) < 0 ||
-                DCompositionCreateDevice(dxgiAygit, &ic, out dcAygit) < 0 ||
+                DCompositionCreateDevice(dxgiAygit, &dcompIid, out dcAygit) < 0 ||
                 Cagir<CreateTargetForHwndF>(dcAygit, 6)(dcAygit, _hwnd, 1, out hedef) < 0 ||
                 Cagir<CreateVisualF>(dcAygit, 7)(dcAygit, out kok) < 0 ||
                 Cagir<GetBufferF>(zincir, 9)(zincir, 0, &iidT, out arka) < 0)

@@ -43,14 +43,14 @@ public sealed class KapsamCizici
     /// waveform are requested, and flags for those two cases. "None" or a null bitmap yields
     /// nothing.
     /// </summary>
-    public (ImageSource? ust, ImageSource? alt, bool vektor, bool kendi) Ciz(WriteableBitmap? b, string _kapsamTur, bool _vektorYakin)
+    public (ImageSource? ust, ImageSource? alt, bool vektor, bool ikisi) Ciz(WriteableBitmap? b, string kapsamTur, bool vektorYakin)
     {
-        if (b is null || _kapsamTur == "None") return (null, null, false, false);
-        bool vektor = _kapsamTur.StartsWith("Vectorscope");
+        if (b is null || kapsamTur == "None") return (null, null, false, false);
+        bool vektor = kapsamTur.StartsWith("Vectorscope");
         // Every non-vectorscope mode draws a waveform; a vectorscope mode draws one only when its
         // name also contains "Waveform".
-        bool dalga = !_kapsamTur.StartsWith("Vectorscope") || _kapsamTur.Contains("Waveform");
-        bool parad = _kapsamTur.StartsWith("Parade"), luma = _kapsamTur.Contains("Waveform Y");
+        bool dalga = !kapsamTur.StartsWith("Vectorscope") || kapsamTur.Contains("Waveform");
+        bool parad = kapsamTur.StartsWith("Parade"), luma = kapsamTur.Contains("Waveform Y");
         _wr ??= new int[W * H]; _wg ??= new int[W * H]; _wb ??= new int[W * H]; _vsSayac ??= new int[H * H];
         if (dalga) { Array.Clear(_wr); Array.Clear(_wg); Array.Clear(_wb); }
         if (vektor) Array.Clear(_vsSayac);
@@ -59,8 +59,8 @@ public sealed class KapsamCizici
         {
             // Samples about 135 rows whatever the source height, e.g. 1080 rows give a step of 8;
             // at least every row for short frames.
-            int sd = Math.Max(1, b.PixelHeight / 135);
-            for (int y = 0; y < b.PixelHeight; y += sd)
+            int satirAdimi = Math.Max(1, b.PixelHeight / 135);
+            for (int y = 0; y < b.PixelHeight; y += satirAdimi)
                 for (int x = 0; x < W; x++)
                 {
                     // Maps each of the 480 scope columns to a source column, so narrower sources
@@ -109,7 +109,7 @@ public sealed class KapsamCizici
                             // Rec. 709 chroma scaling; with zoom 2 strong colours can land outside
                             // the square and are dropped.
                             double cb = (B - yli) / 1.8556, cr = (R - yli) / 1.5748;
-                            double sc = _vektorYakin ? 2 : 1;
+                            double sc = vektorYakin ? 2 : 1;
                             int px = (int)(H / 2.0 + cb * sc), py = (int)(H / 2.0 - cr * sc);
                             if (px >= 0 && px < H && py < H && py >= 0) _vsSayac[py * H + px]++;
                         }
@@ -152,7 +152,7 @@ public sealed class KapsamCizici
             }
             _vs.WritePixels(new Int32Rect(0, 0, H, H), o, H * 4, 0);
         }
-        bool kendi = vektor && dalga;
-        return (vektor ? _vs : _wf, kendi ? _wf : null, vektor, kendi);
+        bool ikisi = vektor && dalga;
+        return (vektor ? _vs : _wf, ikisi ? _wf : null, vektor, ikisi);
     }
 }

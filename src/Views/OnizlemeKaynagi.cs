@@ -62,10 +62,10 @@ public sealed unsafe class OnizlemeKaynagi : IDisposable
         long kare = acc.ReadInt64(40);
         if (kare == _sonKare) return;
         int gen = acc.ReadInt32(8), yuk = acc.ReadInt32(12), satirBayt = acc.ReadInt32(16);
-        int ofs = acc.ReadInt32(24), doln = acc.ReadInt32(28), yen = acc.ReadInt32(32);
+        int tamponOfseti = acc.ReadInt32(24), tamponBoyu = acc.ReadInt32(28), tamponNo = acc.ReadInt32(32);
         // The same bounds as KareJpeg, plus the view size, are checked before any pointer is read.
-        if (gen <= 0 || yuk <= 0 || gen > 4096 || yuk > 4096 || yen < 0 || yen > 2 || satirBayt < gen * 4
-            || (long)satirBayt * yuk > doln || ofs < 0 || ofs + (yen + 1L) * doln > acc.Capacity) return;
+        if (gen <= 0 || yuk <= 0 || gen > 4096 || yuk > 4096 || tamponNo < 0 || tamponNo > 2 || satirBayt < gen * 4
+            || (long)satirBayt * yuk > tamponBoyu || tamponOfseti < 0 || tamponOfseti + (tamponNo + 1L) * tamponBoyu > acc.Capacity) return;
         _sonKare = kare;
         bool yeni = Bitmap == null || Bitmap.PixelWidth != gen || Bitmap.PixelHeight != yuk;
         // Kare ön-çarpımlı alfa taşır (GirdiOnizlemePaneli.Piksel bunu geri açar).
@@ -74,7 +74,7 @@ public sealed unsafe class OnizlemeKaynagi : IDisposable
         acc.SafeMemoryMappedViewHandle.AcquirePointer(ref f);
         try
         {
-            var kaynak = f + acc.PointerOffset + ofs + (long)yen * doln;
+            var kaynak = f + acc.PointerOffset + tamponOfseti + (long)tamponNo * tamponBoyu;
             Bitmap!.WritePixels(new Int32Rect(0, 0, gen, yuk), (nint)kaynak, satirBayt * yuk, satirBayt);
         }
         finally { acc.SafeMemoryMappedViewHandle.ReleasePointer(); }

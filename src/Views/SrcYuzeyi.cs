@@ -54,7 +54,7 @@ public sealed class SrcYuzeyi : System.IDisposable
         nint aygit = 0, baglam = 0;
         nint zincir = 0, arka = 0, dcAygit = 0, hedef = 0, kok = 0;
         var dokular = new nint[3];
-        var gorseller = new List<(nint Kok, nint DiK)>();
+        var gorseller = new List<(nint Kirpma, nint Icerik)>();
         MemoryMappedFile? harita = null;
         MemoryMappedViewAccessor? gorunum = null;
         ulong kimlik = ulong.MaxValue;
@@ -66,10 +66,10 @@ public sealed class SrcYuzeyi : System.IDisposable
         // layout is reapplied to fresh visuals.
         void Birak()
         {
-            foreach (var (visual, gorsel) in gorseller)
+            foreach (var (kirpmaGorseli, icerikGorseli) in gorseller)
             {
-                var v = visual;
-                var d = gorsel;
+                var v = kirpmaGorseli;
+                var d = icerikGorseli;
                 GpuOnizlemeHost.Serbest(ref d);
                 GpuOnizlemeHost.Serbest(ref v);
             }
@@ -142,16 +142,16 @@ public sealed class SrcYuzeyi : System.IDisposable
                 // The sequence is read before and after the slot index; a mismatch means the
                 // writer moved on mid-read, so the frame is skipped and retried about 2 ms later.
                 long seq = gorunum.ReadInt64(32);
-                int ekosistem = gorunum.ReadInt32(24);
+                int dokuSirasi = gorunum.ReadInt32(24);
                 // A slot outside 0..2 or one whose texture did not open is never copied.
                 if (gorunum.ReadInt64(32) != seq || seq == sayaci
-                    || ekosistem < 0 || ekosistem > 2 || dokular[ekosistem] == 0)
+                    || dokuSirasi < 0 || dokuSirasi > 2 || dokular[dokuSirasi] == 0)
                 { Thread.Sleep(2); continue; }
                 sayaci = seq;
 
                 // The copy stays on the GPU: the chosen ring texture goes straight into the swap
                 // chain's back buffer.
-                GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CopyResourceF>(baglam, 47)(baglam, arka, dokular[ekosistem]);
+                GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CopyResourceF>(baglam, 47)(baglam, arka, dokular[dokuSirasi]);
                 GpuOnizlemeHost.Cagir<GpuOnizlemeHost.FlushF>(baglam, 111)(baglam);
                 // A negative Present result drops every device object and forces a full rebuild on
                 // the next turn by resetting the identity.
@@ -199,10 +199,10 @@ public sealed class SrcYuzeyi : System.IDisposable
                 BufferUsage = 0x20, BufferCount = 2, Scaling = 0,
                 SwapEffect = 3, AlphaMode = 3
             };
-            var ic = GpuOnizlemeHost.IID_DcompDevice;
+            var dcompIid = GpuOnizlemeHost.IID_DcompDevice;
             // topmost=1: yüzey pencere içeriğinin üstünde birleştirilir.
             if (GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CreateSwapChainForCompositionF>(factory, 24)(factory, aygit, &desc, 0, out zincir) < 0 ||
-                GpuOnizlemeHost.DCompositionCreateDevice(dxgiAygit, &ic, out dcAygit) < 0 ||
+                GpuOnizlemeHost.DCompositionCreateDevice(dxgiAygit, &dcompIid, out dcAygit) < 0 ||
                 GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CreateTargetForHwndF>(dcAygit, 6)(dcAygit, _hwnd, 1, out hedef) < 0 ||
                 GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CreateVisualF>(dcAygit, 7)(dcAygit, out kok) < 0)
             { Gunluk.Yaz("SRC yüzeyi: DirectComposition kurulamadı"); return false; }
@@ -241,47 +241,47 @@ public sealed class SrcYuzeyi : System.IDisposable
     /// fazlaları kaldırır, eksikleri oluşturur, ardından her kartın kırpma
     /// dikdörtgenini ve içeriğin ölçek/öteleme dönüşümünü ayarlayıp onaylar.</summary>
     private static unsafe void YerlesimUygula(Yerlesim yer, nint dc, nint kok, nint zincir,
-        int g, int y, List<(nint Kok, nint DiK)> gorseller)
+        int g, int y, List<(nint Kirpma, nint Icerik)> gorseller)
     {
         // Extra visual pairs are removed from the tail, detached from the root and released.
         while (gorseller.Count > yer.Kartlar.Length)
         {
-            var (visual, gorsel) = gorseller[^1];
+            var (kirpmaGorseli, icerikGorseli) = gorseller[^1];
             gorseller.RemoveAt(gorseller.Count - 1);
-            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(kok, 17)(kok, visual);
-            GpuOnizlemeHost.Serbest(ref gorsel);
-            GpuOnizlemeHost.Serbest(ref visual);
+            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(kok, 17)(kok, kirpmaGorseli);
+            GpuOnizlemeHost.Serbest(ref icerikGorseli);
+            GpuOnizlemeHost.Serbest(ref kirpmaGorseli);
         }
         while (gorseller.Count < yer.Kartlar.Length)
         {
             // If creation fails, the loop stops and fewer visuals than cards remain; the later
             // loop only walks existing visuals.
-            if (GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CreateVisualF>(dc, 7)(dc, out nint visual) < 0) break;
-            if (GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CreateVisualF>(dc, 7)(dc, out nint gorsel) < 0) { GpuOnizlemeHost.Serbest(ref visual); break; }
-            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetIntF>(gorsel, 11)(gorsel, 1);
-            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(gorsel, 15)(gorsel, zincir);
-            GpuOnizlemeHost.Cagir<AddVisualF>(visual, 16)(visual, gorsel, 0, 0);
-            GpuOnizlemeHost.Cagir<AddVisualF>(kok, 16)(kok, visual, 0, 0);
-            gorseller.Add((visual, gorsel));
+            if (GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CreateVisualF>(dc, 7)(dc, out nint kirpmaGorseli) < 0) break;
+            if (GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CreateVisualF>(dc, 7)(dc, out nint icerikGorseli) < 0) { GpuOnizlemeHost.Serbest(ref kirpmaGorseli); break; }
+            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetIntF>(icerikGorseli, 11)(icerikGorseli, 1);
+            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(icerikGorseli, 15)(icerikGorseli, zincir);
+            GpuOnizlemeHost.Cagir<AddVisualF>(kirpmaGorseli, 16)(kirpmaGorseli, icerikGorseli, 0, 0);
+            GpuOnizlemeHost.Cagir<AddVisualF>(kok, 16)(kok, kirpmaGorseli, 0, 0);
+            gorseller.Add((kirpmaGorseli, icerikGorseli));
         }
-        float* hucre = stackalloc float[4];
+        float* kirpma = stackalloc float[4];
         float* affine = stackalloc float[6];
         for (int i = 0; i < gorseller.Count; i++)
         {
-            var (hucre_d, tam, kirp) = yer.Kartlar[i];
-            var (visual, gorsel) = gorseller[i];
+            var (hucre, tam, kirp) = yer.Kartlar[i];
+            var (kirpmaGorseli, icerikGorseli) = gorseller[i];
             // left, top, right, bottom
-            *hucre = (float)kirp.Left; hucre[1] = (float)kirp.Top; hucre[2] = (float)kirp.Right; hucre[3] = (float)kirp.Bottom;
-            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(visual, 14)(visual, (nint)hucre);
+            *kirpma = (float)kirp.Left; kirpma[1] = (float)kirp.Top; kirpma[2] = (float)kirp.Right; kirpma[3] = (float)kirp.Bottom;
+            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(kirpmaGorseli, 14)(kirpmaGorseli, (nint)kirpma);
             // Scale maps the cell, a fraction of the frame, to the full rect: a 0.5-wide cell of a
             // 1920-pixel frame shown 480 wide gives 480/960 = 0.5.
-            double sx = hucre_d.Width > 0 ? tam.Width / (hucre_d.Width * g) : 1;
-            double sy = hucre_d.Height > 0 ? tam.Height / (hucre_d.Height * y) : 1;
+            double sx = hucre.Width > 0 ? tam.Width / (hucre.Width * g) : 1;
+            double sy = hucre.Height > 0 ? tam.Height / (hucre.Height * y) : 1;
             *affine = (float)sx; affine[1] = 0; affine[2] = 0; affine[3] = (float)sy;
             // The offset moves the cell's top-left corner, after scaling, onto the full rect's
             // corner.
-            affine[4] = (float)(tam.X - hucre_d.X * g * sx); affine[5] = (float)(tam.Y - hucre_d.Y * y * sy);
-            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(gorsel, 8)(gorsel, (nint)affine);
+            affine[4] = (float)(tam.X - hucre.X * g * sx); affine[5] = (float)(tam.Y - hucre.Y * y * sy);
+            GpuOnizlemeHost.Cagir<GpuOnizlemeHost.SetPtrF>(icerikGorseli, 8)(icerikGorseli, (nint)affine);
         }
         GpuOnizlemeHost.Cagir<GpuOnizlemeHost.CommitF>(dc, 3)(dc);
     }
