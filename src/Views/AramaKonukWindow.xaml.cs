@@ -416,7 +416,7 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
         _konus = (Button)konusSatir.Children[0];
         _konus.PreviewMouseLeftButtonDown += KonusBasildi;
         _konus.PreviewMouseLeftButtonUp += KonusBirakildi;
-        Altyapi.KontrolEt(_konus,
+        Altyapi.BasiliTutmaKur(_konus,
             basinca: new RoutedEventHandler(KonusBasla),
             birakinca: new RoutedEventHandler(KonusBitir),
             klavye: new RoutedEventHandler((_, _) => { }));

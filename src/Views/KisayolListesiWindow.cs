@@ -50,9 +50,9 @@ public sealed class KisayolListesiWindow : KoyuAracPenceresi
     private void Yenile()
     {
         var ara = _ara.Text.Trim();
-        bool Uyar(string? s) => (s ?? "").Contains(ara, StringComparison.CurrentCultureIgnoreCase);
+        bool Eslesir(string? s) => (s ?? "").Contains(ara, StringComparison.CurrentCultureIgnoreCase);
         _liste.ItemsSource = _m.Ayarlar.Kisayollar
-            .Where(k => ara.Length == 0 || Uyar(k.Tus) || Uyar(k.Fonksiyon) || Uyar(k.Girdi) || Uyar(k.Deger))
+            .Where(k => ara.Length == 0 || Eslesir(k.Tus) || Eslesir(k.Fonksiyon) || Eslesir(k.Girdi) || Eslesir(k.Deger))
             .Select(k => new KisayolSatiri(k.Tus, k.Fonksiyon, k.Girdi, k.Deger, k.SureMs > 0 ? k.SureMs.ToString() : "", k.Genel ? "✓" : ""))
             .ToList();
     }

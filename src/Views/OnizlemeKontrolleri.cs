@@ -257,16 +257,16 @@ public sealed class GirdiOnizlemePaneli : Border
     {
         c.Children.Clear();
         if (tur == "None") return;
-        var kalem = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255));
+        var firca = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255));
         void Dortgen(double x0, double y0, double x1, double y1)
         {
-            var r = new Rectangle { Width = (x1 - x0) * w, Height = (y1 - y0) * h, Stroke = kalem, StrokeThickness = 1 };
+            var r = new Rectangle { Width = (x1 - x0) * w, Height = (y1 - y0) * h, Stroke = firca, StrokeThickness = 1 };
             Canvas.SetLeft(r, x0 * w); Canvas.SetTop(r, y0 * h);
             c.Children.Add(r);
         }
         void Cizgi(double x0, double y0, double x1, double y1)
         {
-            c.Children.Add(new Line { X1 = x0 * w, Y1 = y0 * h, X2 = x1 * w, Y2 = y1 * h, Stroke = kalem, StrokeThickness = 1 });
+            c.Children.Add(new Line { X1 = x0 * w, Y1 = y0 * h, X2 = x1 * w, Y2 = y1 * h, Stroke = firca, StrokeThickness = 1 });
         }
         void SmpteIsaret() // merkez artı işareti; dikey kol 16:9 oranına göre düzeltilir
         {
@@ -275,12 +275,12 @@ public sealed class GirdiOnizlemePaneli : Border
             // same pixels as the 0.02-of-width horizontal arm.
             Cizgi(0.5, 0.5 - 0.02 * 16 / 9, 0.5, 0.5 + 0.02 * 16 / 9);
         }
-        void Kare(double oran) // ortada, kenarları verilen oran kadar küçültülmüş dikdörtgen
+        void OrtaDortgen(double oran) // ortada, kenarları verilen oran kadar küçültülmüş dikdörtgen
         {
             double y = (1 - oran) / 2;
             Dortgen(y, y, 1 - y, 1 - y);
         }
-        void GenislikteKare(double oran) // 4:3 alan içinde verilen oran kadarlık dikdörtgen
+        void DortUcteDortgen(double oran) // 4:3 alan içinde verilen oran kadarlık dikdörtgen
         {
             // The 4:3 area is 0.75 of the 16:9 width (12/16); e.g. ratio 0.90 gives a box 0.675
             // wide, starting at x = 0.1625.
@@ -297,23 +297,23 @@ public sealed class GirdiOnizlemePaneli : Border
         switch (tur)
         {
             case "SMPTE/EBU":
-                Kare(0.93); Kare(0.90); SmpteIsaret(); break;
+                OrtaDortgen(0.93); OrtaDortgen(0.90); SmpteIsaret(); break;
             case "SMPTE/EBU with 4:3":
-                Kare(0.93); Kare(0.90);
+                OrtaDortgen(0.93); OrtaDortgen(0.90);
                 // 0.125 and 0.875 are the side edges of a centred 4:3 area: (1 − 0.75) / 2 =
                 // 0.125.
                 Cizgi(0.125, 0, 0.125, 1); // 4:3 alanın kenarları
                 Cizgi(0.875, 0, 0.875, 1);
-                GenislikteKare(0.93); GenislikteKare(0.90);
+                DortUcteDortgen(0.93); DortUcteDortgen(0.90);
                 SmpteIsaret();
                 break;
             case "90% / 80%":
-                Kare(0.90); Kare(0.80); SmpteIsaret(); break;
+                OrtaDortgen(0.90); OrtaDortgen(0.80); SmpteIsaret(); break;
             case "90% / 80% with 4:3":
-                Kare(0.90); Kare(0.80);
+                OrtaDortgen(0.90); OrtaDortgen(0.80);
                 Cizgi(0.125, 0, 0.125, 1);
                 Cizgi(0.875, 0, 0.875, 1);
-                GenislikteKare(0.90); GenislikteKare(0.80);
+                DortUcteDortgen(0.90); DortUcteDortgen(0.80);
                 SmpteIsaret();
                 break;
             case "GRID 3": Izgara(3, 3); break;

@@ -104,14 +104,14 @@ public sealed class OnizlemeUstKatmani : Window
         // Without a presentation source PointToScreen throws, so positioning waits until the
         // target is connected.
         if (PresentationSource.FromVisual(_hedef) == null) return;     // henüz hazır değil
-        var sol = _hedef.PointToScreen(new Point(0, 0));
-        var sag = _hedef.PointToScreen(new Point(_hedef.ActualWidth, _hedef.ActualHeight));
+        var ustSol = _hedef.PointToScreen(new Point(0, 0));
+        var altSag = _hedef.PointToScreen(new Point(_hedef.ActualWidth, _hedef.ActualHeight));
         var kaynak = PresentationSource.FromVisual(this) ?? PresentationSource.FromVisual(_hedef);
         // PointToScreen returns device pixels while Left, Top, Width and Height are
         // device-independent units; at 150 % scaling a 300 px corner becomes 200.
         var m = kaynak?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
-        var a = m.Transform(sol);
-        var b = m.Transform(sag);
+        var a = m.Transform(ustSol);
+        var b = m.Transform(altSag);
         var r = new Rect(a, b);
         // LayoutUpdated fires often; skipping an unchanged rectangle keeps the window's own
         // property changes from looping.

@@ -120,9 +120,9 @@ public sealed class RenkTekerlegi : FrameworkElement
     {
         // Subtracting a quarter turn makes straight up give the red axis, matching the ring
         // colours.
-        double derece = Math.Atan2(n.Y, n.X) - Math.PI / 2;
+        double aci = Math.Atan2(n.Y, n.X) - Math.PI / 2;
         double mag = Math.Sqrt(n.X * n.X + n.Y * n.Y) * olcek;
-        double ex = mag * Math.Cos(derece), ey = mag * Math.Sin(derece);
+        double ex = mag * Math.Cos(aci), ey = mag * Math.Sin(aci);
         // Toplamı sıfır olan R, G, B ofsetleri
         return [2 * ex / 3, -ex / 3 + ey / Math.Sqrt(3), -ex / 3 - ey / Math.Sqrt(3)];
     }
@@ -136,9 +136,9 @@ public sealed class RenkTekerlegi : FrameworkElement
         double ex = r - (g + b) / 2, ey = (g - b) * Math.Sqrt(3) / 2;
         // Divides by olcek, so olcek must be non-zero.
         double mag = Math.Sqrt(ex * ex + ey * ey) / olcek;
-        double derece = Math.Atan2(ey, ex) + Math.PI / 2;
+        double aci = Math.Atan2(ey, ex) + Math.PI / 2;
         // The result is kept within the unit circle, like points set by dragging.
         mag = Math.Min(1, mag);
-        return new Point(mag * Math.Cos(derece), mag * Math.Sin(derece));
+        return new Point(mag * Math.Cos(aci), mag * Math.Sin(aci));
     }
 }

@@ -88,10 +88,10 @@ public sealed class UyariAlani : StackPanel
             Text = ham, TextWrapping = TextWrapping.Wrap,
             Foreground = Brushes.White, FontSize = 13, VerticalAlignment = VerticalAlignment.Center,
         };
-        var dizi = new DockPanel();
+        var icerik = new DockPanel();
         DockPanel.SetDock(ikon, Dock.Left);
-        dizi.Children.Add(ikon);
-        dizi.Children.Add(yazi);
+        icerik.Children.Add(ikon);
+        icerik.Children.Add(yazi);
 
         var kart = new Border
         {
@@ -99,7 +99,7 @@ public sealed class UyariAlani : StackPanel
             Padding = new Thickness(12, 9, 14, 9), CornerRadius = new CornerRadius(4),
             Background = new SolidColorBrush(Color.FromArgb(242, 27, 31, 36)), // ≈ #F21B1F24
             BorderBrush = vurgu, BorderThickness = new Thickness(3, 0, 0, 0),  // kenarlık uyarı tonunda
-            Child = dizi, Cursor = Cursors.Hand, Opacity = 0,
+            Child = icerik, Cursor = Cursors.Hand, Opacity = 0,
             ToolTip = ham,   // sığmayan metnin tamamı hover'da okunur
             Effect = new DropShadowEffect { BlurRadius = 12, ShadowDepth = 2, Opacity = 0.5 },
         };
@@ -114,14 +114,14 @@ public sealed class UyariAlani : StackPanel
             new DoubleAnimation(1, TimeSpan.FromMilliseconds(160)));
 
         // Hata balonu 7 sn, öteki 4 sn sonra söner; fare üzerindeyken beklenir.
-        DispatcherTimer? sure = null;
-        sure = new DispatcherTimer { Interval = TimeSpan.FromSeconds(hata ? 7 : 4) };
-        sure.Tick += (_, _) =>
+        DispatcherTimer? sonmeZamanlayicisi = null;
+        sonmeZamanlayicisi = new DispatcherTimer { Interval = TimeSpan.FromSeconds(hata ? 7 : 4) };
+        sonmeZamanlayicisi.Tick += (_, _) =>
         {
             // While the mouse is over the balloon, each tick is skipped and the fade waits for a
             // later tick.
             if (kart.IsMouseOver) return;
-            sure.Stop();
+            sonmeZamanlayicisi.Stop();
             var sön = new DoubleAnimation(0, TimeSpan.FromMilliseconds(400));
             sön.Completed += (_, _) => Children.Remove(kart);
             kart.BeginAnimation(OpacityProperty, sön);
@@ -129,11 +129,11 @@ public sealed class UyariAlani : StackPanel
         // Tıklanan balon hemen söner.
         kart.MouseLeftButtonUp += (_, _) =>
         {
-            sure.Stop();
+            sonmeZamanlayicisi.Stop();
             var sön = new DoubleAnimation(0, TimeSpan.FromMilliseconds(400));
             sön.Completed += (_, _) => Children.Remove(kart);
             kart.BeginAnimation(OpacityProperty, sön);
         };
-        sure.Start();
+        sonmeZamanlayicisi.Start();
     }
 }

@@ -51,7 +51,7 @@ public static class Altyapi
     /// düğme fareye ve odağa açılır; Boşluk/Enter basılınca <paramref name="basinca"/> ve
     /// <paramref name="klavye"/>, bırakılınca ya da basılıyken odak kaybolunca <paramref name="birakinca"/> çalışır.
     /// </summary>
-    public static void KontrolEt(Button b, RoutedEventHandler? basinca = null, RoutedEventHandler? birakinca = null, RoutedEventHandler? klavye = null)
+    public static void BasiliTutmaKur(Button b, RoutedEventHandler? basinca = null, RoutedEventHandler? birakinca = null, RoutedEventHandler? klavye = null)
     {
         if (b.Parent is Panel p)
             foreach (UIElement k in p.Children)
