@@ -72,11 +72,11 @@ public sealed class BuyukOnizlemeWindow : Window
         _ekYuk = Math.Max(0, ActualHeight - panel.ActualHeight);
         Width = 960 + _ekGen;
         Height = 540 + _ekYuk;
-        hs.AddHook(BoyutlandirmaCzk);
+        hs.AddHook(BoyutlandirmaKancasi);
 
         // wParam = sürüklenen kenar (1=sol 2=sağ 3=üst 4=sol üst 5=sağ üst 6=alt 7=sol alt 8=sağ alt),
         // lParam = pencere dikdörtgeni (fiziksel piksel).
-        nint BoyutlandirmaCzk(nint h, int msg, nint w, nint l, ref bool islendi)
+        nint BoyutlandirmaKancasi(nint h, int msg, nint w, nint l, ref bool islendi)
         {
             // 0x0214 is WM_SIZING; every other message passes through untouched.
             if (msg != 0x0214) return 0;
@@ -123,7 +123,7 @@ public sealed class BuyukOnizlemeWindow : Window
             // Moves are throttled to at most one every 30 ms so the page is not flooded.
             if ((DateTime.UtcNow - sonHareket).TotalMilliseconds < 30 || !Koordinat(e, out int x, out int y)) return;
             sonHareket = DateTime.UtcNow;
-            m.TarayiciOlayAsync(g, $"MOUSE MOVE {x} {y} 0 0 {Tusta(e)}");
+            m.TarayiciOlayAsync(g, $"MOUSE MOVE {x} {y} 0 0 {DegistiriciBayraklari(e)}");
         };
         panel.PreviewMouseDown += (_, e) =>
         {
@@ -132,14 +132,14 @@ public sealed class BuyukOnizlemeWindow : Window
             // page.
             if (e.ChangedButton == MouseButton.Right) return;
             if (!Koordinat(e, out int x, out int y)) return;
-            m.TarayiciOlayAsync(g, $"MOUSE DOWN {x} {y} {Dugme(e.ChangedButton)} {Math.Max(1, e.ClickCount)} {Tusta(e)}");
+            m.TarayiciOlayAsync(g, $"MOUSE DOWN {x} {y} {Dugme(e.ChangedButton)} {Math.Max(1, e.ClickCount)} {DegistiriciBayraklari(e)}");
             e.Handled = true;
         };
         panel.PreviewMouseUp += (_, e) =>
         {
             if (e.ChangedButton == MouseButton.Right) return;
             if (!Koordinat(e, out int x, out int y)) return;
-            m.TarayiciOlayAsync(g, $"MOUSE UP {x} {y} {Dugme(e.ChangedButton)} 1 {Tusta(e)}");
+            m.TarayiciOlayAsync(g, $"MOUSE UP {x} {y} {Dugme(e.ChangedButton)} 1 {DegistiriciBayraklari(e)}");
             // Called after each release so page changes triggered by the click are picked up.
             m.TarayiciCssPlanla(g);
             e.Handled = true;
@@ -147,7 +147,7 @@ public sealed class BuyukOnizlemeWindow : Window
         panel.PreviewMouseWheel += (_, e) =>
         {
             if (!Koordinat(e, out int x, out int y)) return;
-            m.TarayiciOlayAsync(g, $"WHEEL {x} {y} 0 {e.Delta} {Tusta(null)}");
+            m.TarayiciOlayAsync(g, $"WHEEL {x} {y} 0 {e.Delta} {DegistiriciBayraklari(null)}");
             e.Handled = true;
         };
         // Sent whenever the panel is left, even if no coordinates were forwarded.
@@ -160,7 +160,7 @@ public sealed class BuyukOnizlemeWindow : Window
             // With Alt held WPF reports Key.System; the real key is in SystemKey.
             var k = e.Key == Key.System ? e.SystemKey : e.Key;
             if (k == Key.Apps || (k == Key.F10 && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))) { GirdiMenusu?.Invoke(g, panel); e.Handled = true; return; }
-            m.TarayiciOlayAsync(g, $"KEY DOWN {KeyInterop.VirtualKeyFromKey(k)} 0 {Tusta(null)}");
+            m.TarayiciOlayAsync(g, $"KEY DOWN {KeyInterop.VirtualKeyFromKey(k)} 0 {DegistiriciBayraklari(null)}");
             // Only Tab, arrows/navigation and function keys are swallowed so WPF focus and menu
             // handling do not act on them; other keys still reach text input.
             e.Handled = k == Key.Tab || (k >= Key.PageUp && k <= Key.Down) || (k >= Key.F1 && k <= Key.F12);
@@ -171,7 +171,7 @@ public sealed class BuyukOnizlemeWindow : Window
             var k = e.Key == Key.System ? e.SystemKey : e.Key;
             // Release of the menu keys is swallowed to match the press.
             if (k == Key.Apps || (k == Key.F10 && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))) { e.Handled = true; return; }
-            m.TarayiciOlayAsync(g, $"KEY UP {KeyInterop.VirtualKeyFromKey(k)} 0 {Tusta(null)}");
+            m.TarayiciOlayAsync(g, $"KEY UP {KeyInterop.VirtualKeyFromKey(k)} 0 {DegistiriciBayraklari(null)}");
             e.Handled = true;
         };
         TextCompositionManager.AddPreviewTextInputHandler(this, (_, e) =>
@@ -183,7 +183,7 @@ public sealed class BuyukOnizlemeWindow : Window
                 char ch = s[i];
                 // Each UTF-16 unit is sent separately, so characters outside the BMP arrive as two
                 // surrogate codes.
-                m.TarayiciOlayAsync(g, $"KEY CHAR {(int)ch} 0 {Tusta(null)}");
+                m.TarayiciOlayAsync(g, $"KEY CHAR {(int)ch} 0 {DegistiriciBayraklari(null)}");
             }
             e.Handled = true;
         });
@@ -191,7 +191,7 @@ public sealed class BuyukOnizlemeWindow : Window
     }
 
     /// <summary>Değiştirici bayrakları (2=Shift 4=Ctrl 8=Alt) + basılı düğme bayrakları (16=sol 32=orta 64=sağ).</summary>
-    static int Tusta(MouseEventArgs? e = null)
+    static int DegistiriciBayraklari(MouseEventArgs? e = null)
     {
         int s = 0;
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) s |= 2;

@@ -27,7 +27,7 @@ public partial class OverlayAyarWindow : Window
         Numara.SelectedItem = n;
     }
 
-    private static string D(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+    private static string Bicimle(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
     private static double Oku(string s, double vars = 0)
     {
         // A comma is taken as the decimal mark, so "0,25" and "0.25" both read as 0.25; unparsable
@@ -57,11 +57,11 @@ public partial class OverlayAyarWindow : Window
         PanX.Value = _o.PipX;
         PanY.Value = _o.PipY;
         Donme.Value = _o.Donme;
-        KirpX1.Text = D(_o.KirpX1); KirpY1.Text = D(_o.KirpY1);
-        KirpX2.Text = D(_o.KirpX2); KirpY2.Text = D(_o.KirpY2);
+        KirpX1.Text = Bicimle(_o.KirpX1); KirpY1.Text = Bicimle(_o.KirpY1);
+        KirpX2.Text = Bicimle(_o.KirpX2); KirpY2.Text = Bicimle(_o.KirpY2);
         Kenarlik.IsChecked = _o.Kenarlik;
         KenarRengi.Text = _o.KenarRengi;
-        KenarKalinlik.Text = D(_o.KenarKalinlik);
+        KenarKalinlik.Text = Bicimle(_o.KenarKalinlik);
         _yukleniyor = false;
         KutuCiz();
     }
@@ -74,8 +74,8 @@ public partial class OverlayAyarWindow : Window
         _o.Efekt = Efekt.SelectedItem as string ?? "Fade";
         // Unparsable durations leave the stored value unchanged; parsed ones are clamped, at most
         // 60 s for the effect and one hour overall.
-        if (int.TryParse(EfektSure.Text, out int n1)) _o.EfektSureMs = Math.Clamp(n1, 0, 60000);
-        if (int.TryParse(Sure.Text, out int n2)) _o.SureMs = Math.Clamp(n2, 0, 3_600_000);
+        if (int.TryParse(EfektSure.Text, out int efektMs)) _o.EfektSureMs = Math.Clamp(efektMs, 0, 60000);
+        if (int.TryParse(Sure.Text, out int sureMs)) _o.SureMs = Math.Clamp(sureMs, 0, 3_600_000);
         _o.Alfa = Alfa.Value;
         _o.PipZoom = Zoom.Value;
         _o.PipZoomX = ZoomX.Value;

@@ -18,9 +18,9 @@ public sealed class PerformansWindow : Window
 {
     private readonly MixerMotoru _m;
     private readonly TextBlock _yazi;
-    private readonly DispatcherTimer _z;
-    private TimeSpan _sonU, _sonM;
-    private DateTime _sonZ = DateTime.MinValue;
+    private readonly DispatcherTimer _zamanlayici;
+    private TimeSpan _sonUygulamaCpu, _sonMotorCpu;
+    private DateTime _sonOlcum = DateTime.MinValue;
 
     public PerformansWindow(MixerMotoru m)
     {
@@ -36,10 +36,10 @@ public sealed class PerformansWindow : Window
         AutomationProperties.SetAutomationId(_yazi, "performansMetni");
 
         // Background priority lets refreshes yield to input and rendering.
-        _z = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => Yaz(), Dispatcher);
-        _z.Start();
+        _zamanlayici = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => Yaz(), Dispatcher);
+        _zamanlayici.Start();
         // Stopping the timer on close ends the refreshes for this window.
-        Closed += (_, _) => _z.Stop();
+        Closed += (_, _) => _zamanlayici.Stop();
         Yaz();
     }
 
@@ -54,15 +54,15 @@ public sealed class PerformansWindow : Window
         {
             var (motorCpu, motorBellek, motorDurum) = _m.Motor.MotorSurecleri();
             // CPU needs two samples, so the first refresh shows no CPU lines.
-            if (_sonZ != DateTime.MinValue)
+            if (_sonOlcum != DateTime.MinValue)
             {
                 // Elapsed time is multiplied by core count so 100 % means every core busy; 2 s of
                 // CPU over 1 s on 4 cores gives 50 %.
-                double sn = (DateTime.UtcNow - _sonZ).TotalSeconds * Environment.ProcessorCount;
-                s.AppendLine($"CPU  cynoBex : {(surec.TotalProcessorTime - _sonU).TotalSeconds / sn * 100,5:0.0} %   RAM {surec.WorkingSet64 / 1048576,6} MB");
-                s.AppendLine(Dil.T("pf_surec", $"{(motorCpu - _sonM).TotalSeconds / sn * 100,5:0.0}", $"{motorBellek / 1048576,6}", motorDurum));
+                double sn = (DateTime.UtcNow - _sonOlcum).TotalSeconds * Environment.ProcessorCount;
+                s.AppendLine($"CPU  cynoBex : {(surec.TotalProcessorTime - _sonUygulamaCpu).TotalSeconds / sn * 100,5:0.0} %   RAM {surec.WorkingSet64 / 1048576,6} MB");
+                s.AppendLine(Dil.T("pf_surec", $"{(motorCpu - _sonMotorCpu).TotalSeconds / sn * 100,5:0.0}", $"{motorBellek / 1048576,6}", motorDurum));
             }
-            _sonU = surec.TotalProcessorTime; _sonM = motorCpu; _sonZ = DateTime.UtcNow;
+            _sonUygulamaCpu = surec.TotalProcessorTime; _sonMotorCpu = motorCpu; _sonOlcum = DateTime.UtcNow;
 
             s.AppendLine();
             s.AppendLine(Dil.T("pf_baslik"));

@@ -45,14 +45,14 @@ public partial class YayinAyarWindow : Window
         Goster(1);
     }
 
-    private YayinHedefi H(int n) => _m.Ayarlar.YayinHedefleri.First(h => h.Numara == n);
+    private YayinHedefi HedefAl(int n) => _m.Ayarlar.YayinHedefleri.First(h => h.Numara == n);
 
     private void Goster(int n)
     {
         _secili = n;
         foreach (ToggleButton d in Hedefler.Children)
             d.IsChecked = d.Tag?.ToString() == n.ToString();
-        var h = H(n);
+        var h = HedefAl(n);
         // Target 1 with no URL yet is shown as enabled, so a fresh setup starts ticked.
         Etkin.IsChecked = h.Etkin || (n == 1 && string.IsNullOrEmpty(h.Url));
         HedefTuru.SelectedIndex = h.Hedef.StartsWith("SRT") ? 1 : h.Hedef.StartsWith("UDP") ? 2 : 0;
@@ -77,7 +77,7 @@ public partial class YayinAyarWindow : Window
 
     private void Sakla()
     {
-        var h = H(_secili);
+        var h = HedefAl(_secili);
         h.Etkin = Etkin.IsChecked == true;
         h.Hedef = (HedefTuru.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? h.Hedef;
         h.Url = Url.Text.Trim();
@@ -100,7 +100,7 @@ public partial class YayinAyarWindow : Window
         h.Kullanici = Kullanici.Text.Trim();
         h.Parola = Parola.Password;
         // Hedef 1 kalite profili, onu izleyen hedeflere uygulansın.
-        var kalite = H(1);
+        var kalite = HedefAl(1);
         // Copy target 1's quality into every following target that has the flag set, on each save,
         // so later edits to target 1 spread; target 1 itself is never a follower.
         foreach (var t in _m.Ayarlar.YayinHedefleri.Where(x => x.Numara > 1 && x.Yayin1Kalitesi))

@@ -70,9 +70,9 @@ public sealed class ZamanCubugu : Slider
         // tıklamayı alır, çizim OnRender'da yapılır.
         Background = Brushes.Transparent;
         // This template replaces the standard slider parts, so there is no thumb or track element.
-        FrameworkElementFactory budaf = new(typeof(Border));
-        budaf.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-        Template = new ControlTemplate(typeof(ZamanCubugu)) { VisualTree = budaf };
+        FrameworkElementFactory zemin = new(typeof(Border));
+        zemin.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+        Template = new ControlTemplate(typeof(ZamanCubugu)) { VisualTree = zemin };
         MinHeight = 26;
     }
 
