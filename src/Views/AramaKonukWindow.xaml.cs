@@ -417,9 +417,9 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
         _konus.PreviewMouseLeftButtonDown += KonusBasildi;
         _konus.PreviewMouseLeftButtonUp += KonusBirakildi;
         Altyapi.BasiliTutmaKur(_konus,
-            basinca: new RoutedEventHandler(KonusBasla),
-            birakinca: new RoutedEventHandler(KonusBitir),
-            klavye: new RoutedEventHandler((_, _) => { }));
+            basinca: KonusBasla,
+            birakinca: KonusBitir,
+            klavye: (_, _) => { });
         _surekli = new CheckBox
         {
             Content = Dil.T("arama_konus_surekli"),

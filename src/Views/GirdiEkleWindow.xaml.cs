@@ -155,9 +155,8 @@ public partial class GirdiEkleWindow : Window
         // entry.
         AramaSure.SelectedIndex = Math.Max(0, Array.IndexOf(AramaOdalari.Sureler, m.Ayarlar.AramaSuresiSaat));
 
-        var baslangicIndex = Array.FindIndex(TumTurler, t => t.Anahtar == baslangic);
         // An unknown or null starting type selects the first type in the list.
-        Turler.SelectedIndex = Math.Max(0, baslangicIndex);
+        Turler.SelectedIndex = Math.Max(0, Array.FindIndex(TumTurler, t => t.Anahtar == baslangic));
     }
 
     private TurOgesi? Secili => Turler.SelectedItem as TurOgesi;
@@ -623,10 +622,9 @@ public partial class GirdiEkleWindow : Window
             case "audioinput":
                 if (Aygit.Text.Trim().Length <= 0) break;
                 {
-                    int plan = SesKanaliKutu.SelectedIndex;
-                    // Plan 1 gives the left channel and plan 2 the right. Stereo is an empty
+                    // Index 1 gives the left channel and index 2 the right. Stereo is an empty
                     // string. The channel is applied only to DirectShow devices.
-                    string kanal = plan switch { 1 => "L", 2 => "R", _ => "" };
+                    string kanal = SesKanaliKutu.SelectedIndex switch { 1 => "L", 2 => "R", _ => "" };
                     var sec = Aygit.Text.Trim();
                     if (_wasapi.TryGetValue(sec, out var s))        // WASAPI aygıt listesi
                         girdi = await _m.GirdiEkleAsync(GirdiTuru.AudioInput, s, sec, no);
@@ -946,7 +944,7 @@ public partial class GirdiEkleWindow : Window
         { VisualTree = new FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter)) };
         // The automation id uses the screen index for screens. For other kinds it uses how many
         // boxes of that kind already exist, so the first NDI box is "ag_NDI_0".
-        AutomationProperties.SetAutomationId(dugme, $"ag_{tur}_{(tur == "EKRAN" ? (object)ekran : _agOgeler.Count(x => x.Tur == tur))}");
+        AutomationProperties.SetAutomationId(dugme, $"ag_{tur}_{(tur == "EKRAN" ? ekran : _agOgeler.Count(x => x.Tur == tur))}");
         AutomationProperties.SetName(dugme, tur + " " + ad);
         dugme.Click += (_, _) => AgSec(o);
         // Double-click selects the box first so Tamam_Click adds this source.

@@ -36,7 +36,7 @@ public static class KaydiriciSurukleme
     private static void Bas(object o, MouseButtonEventArgs e)
     {
         // Only sliders that opt in with IsMoveToPointEnabled get jump-to-point behaviour.
-        if ((o as Slider) is not { IsMoveToPointEnabled: true, IsEnabled: true } s) return;
+        if (o is not Slider { IsMoveToPointEnabled: true, IsEnabled: true } s) return;
         // Capture keeps move and up events coming even when the pointer leaves the slider.
         _aktif = s; s.Focus(); s.CaptureMouse();
         Ata(s, e);

@@ -39,7 +39,7 @@ internal static class PencereGizleme
             // With no native handle there is nothing to hide.
             if (h == IntPtr.Zero) return;
 
-            ((FrameworkElement)w).ToolTip = null;                       // açık ipucu kalmasın
+            w.ToolTip = null;                                           // açık ipucu kalmasın
             int gzl = 1; DwmSetWindowAttribute(h, 3, ref gzl, 4);   // DWMWA_TRANSITIONS_FORCEDISABLED: kapanış animasyonu olmasın
             // The owner is activated before hiding so focus does not jump to another application.
             if (w.IsActive) w.Owner?.Activate();                         // odak sahibe dönsün

@@ -31,8 +31,7 @@ public sealed class PerformansWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
         _yazi = new TextBlock { FontFamily = new FontFamily("Consolas"), FontSize = 13, Margin = new Thickness(14) };
-        var kk = new ScrollViewer { Content = _yazi };
-        Content = kk;
+        Content = new ScrollViewer { Content = _yazi };
         AutomationProperties.SetAutomationId(_yazi, "performansMetni");
 
         // Background priority lets refreshes yield to input and rendering.

@@ -137,7 +137,7 @@ public sealed class PlayListWindow : Window
     /// The order-changed event may come from a thread other than the UI thread. It is marshalled to
     /// the dispatcher before the rows are redrawn.
     /// </summary>
-    private void SiraDegisti() => Dispatcher.BeginInvoke(new Action(OgeleriCiz));
+    private void SiraDegisti() => Dispatcher.BeginInvoke(OgeleriCiz);
 
     private void Doldur()
     {

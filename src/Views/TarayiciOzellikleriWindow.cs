@@ -119,7 +119,7 @@ public sealed class DurumRengi : System.Windows.Data.IValueConverter
         // resource, and anything else "Program". When inactive or not a bool, the button
         // background is returned.
         if (v is bool b && b)
-            return p as string == "sari" ? (object)SariFirca
+            return p as string == "sari" ? SariFirca
                 : Application.Current.FindResource(p as string == "kirmizi" ? "Canli" : "Program");
         return Application.Current.FindResource("DugmeZemin");
     }

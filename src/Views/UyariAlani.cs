@@ -48,7 +48,7 @@ public sealed class UyariAlani : StackPanel
             // text before it runs.
             bool ilk = _bekleyen == null;
             _bekleyen = value;   // art arda gelenlerden sonuncusu gösterilir
-            if (ilk) Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)Goster);
+            if (ilk) Dispatcher.BeginInvoke(DispatcherPriority.Background, Goster);
         }
     }
 

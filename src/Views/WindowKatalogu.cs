@@ -17,8 +17,7 @@ public sealed class SesMotoruWindow : KoyuAracPenceresi
     {
         _m = m;
         System.Windows.Automation.AutomationProperties.SetAutomationId(_t, "sesMotoruMetni");
-        var dk = new ScrollViewer { Content = _t, Margin = new Thickness(14) };
-        Content = dk;
+        Content = new ScrollViewer { Content = _t, Margin = new Thickness(14) };
         // The readout is rebuilt every 500 ms from current state rather than tracking changes.
         Zamanla(500, Yaz);
     }
