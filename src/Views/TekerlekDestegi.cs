@@ -33,7 +33,7 @@ public static class TekerlekDestegi
         double adim = Math.Max(s.SmallChange, (s.Maximum - s.Minimum) / 50.0);
         // One notch is 120 units; smaller high-resolution deltas still count as one step in their
         // direction.
-        int tik = Math.Sign(e.Delta) * Math.Max(1, Math.Abs(e.Delta) / 120);
+        int tik = Math.Sign(e.Delta) * Math.Max(1, Math.Abs(e.Delta) / Mouse.MouseWheelDeltaForOneLine);
         // Dikey ve ters yönlü kaydırıcıda tekerlek yönü çevrilir.
         if (s.Orientation == Orientation.Vertical && s.IsDirectionReversed) tik = -tik;
         s.Value = Math.Clamp(s.Value + tik * adim, s.Minimum, s.Maximum);

@@ -82,10 +82,10 @@ public sealed class ZamanCubugu : Slider
 
         // The usable track width is the control width minus 6 px on each side, at least 1, so a
         // very narrow control still maps 0–1 without a zero or negative width.
-        double w = Math.Max(1, ActualWidth - 2 * 6);
+        double w = Math.Max(1, ActualWidth - 2 * Kenar);
         // Positions outside 0–1 are pinned to the track ends; for example, with a width of 212 the
         // track is 200 px and 0.25 maps to x = 56.
-        double X(double v) => 6 + Math.Clamp(v, 0, 1) * w;
+        double X(double v) => Kenar + Math.Clamp(v, 0, 1) * w;
         // The track centre sits 2 px below the middle of the control, which leaves room above it
         // for the flags.
         double satirM = Math.Round(ActualHeight / 2) + 2;
@@ -99,14 +99,14 @@ public sealed class ZamanCubugu : Slider
                 1, i % 5 == 0 ? 5 : 3));
         }
 
-        dc.DrawRoundedRectangle(Iz, null, new Rect(6, satirM - 4, w, 8), 4, 4);
+        dc.DrawRoundedRectangle(Iz, null, new Rect(Kenar, satirM - 4, w, 8), 4, 4);
         double v = Math.Clamp(Value, 0, 1);
         // The filled part is skipped at 0. Above 0 it is at least 8 px wide so its rounded ends
         // still form a pill shape.
         if (v > 0)
         {
             dc.DrawRoundedRectangle(Uyari ? DoluUyari : Dolu, null,
-                new Rect(6, satirM - 4, Math.Max(8, X(v) - 6), 8), 4, 4);
+                new Rect(Kenar, satirM - 4, Math.Max(8, X(v) - Kenar), 8), 4, 4);
         }
 
         double gx = Giris, cx = Cikis;
