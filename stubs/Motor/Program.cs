@@ -54,59 +54,59 @@ string Isle(List<string> p)
     if (p.Count < 2) return $"402 {komut} FAILED";
     var adres = p[1].Split('-');
     if (!int.TryParse(adres[0], out int no) || !kanallar.TryGetValue(no, out var kanal)) return $"401 {komut} ERROR";
-    int? alt = adres.Length > 1 && int.TryParse(adres[1], out int a) ? a : null;
-    if (adres.Length > 1 && alt is null) return $"403 {komut} ERROR";
-    var geri = p.Skip(2).ToList();
-    var katman = kanal.Katmanlar.TryGetValue(alt ?? 0, out var k) ? k : null;
-    Katman KatmanAc() => katman ??= kanal.Katmanlar[alt ?? 0] = new Katman();
+    int? katmanNo = adres.Length > 1 && int.TryParse(adres[1], out int a) ? a : null;
+    if (adres.Length > 1 && katmanNo is null) return $"403 {komut} ERROR";
+    var kalanlar = p.Skip(2).ToList();
+    var katman = kanal.Katmanlar.TryGetValue(katmanNo ?? 0, out var k) ? k : null;
+    Katman KatmanAc() => katman ??= kanal.Katmanlar[katmanNo ?? 0] = new Katman();
 
     switch (komut)
     {
         case "INFO":
             return "201 INFO OK\r\n" + KanalXml(kanal).ToString(SaveOptions.DisableFormatting);
-        case "PLAY" when geri.Count == 0:
+        case "PLAY" when kalanlar.Count == 0:
             if (katman is not { On: not null } && katman?.Arka is null) return "404 PLAY FAILED";
             if (katman!.Arka is { } arka) { (katman.On, katman.Arka) = (arka, null); katman.Cagrilar.Clear(); }
             katman.Duraklatildi = false;
             break;
         case "PLAY" or "LOAD":
             var yeni = KatmanAc();
-            (yeni.On, yeni.Arka, yeni.Duraklatildi) = (string.Join(' ', geri), null, komut == "LOAD");
+            (yeni.On, yeni.Arka, yeni.Duraklatildi) = (string.Join(' ', kalanlar), null, komut == "LOAD");
             yeni.Cagrilar.Clear();
             break;
         case "LOADBG":
-            if (geri.Count == 0) return "402 LOADBG FAILED";
-            KatmanAc().Arka = string.Join(' ', geri);
+            if (kalanlar.Count == 0) return "402 LOADBG FAILED";
+            KatmanAc().Arka = string.Join(' ', kalanlar);
             break;
         case "PAUSE" or "RESUME":
             if (katman?.On is null) return $"404 {komut} FAILED";
             katman.Duraklatildi = komut == "PAUSE";
             break;
         case "CLEAR":
-            if (alt is { } c) kanal.Katmanlar.Remove(c); else kanal.Katmanlar.Clear();
+            if (katmanNo is { } c) kanal.Katmanlar.Remove(c); else kanal.Katmanlar.Clear();
             break;
         case "CALL":
             if (katman?.On is null) return "404 CALL FAILED";
-            if (geri.Count == 0) return "402 CALL FAILED";
-            katman.Cagrilar[geri[0].Split('(')[0].ToUpperInvariant()] = string.Join(' ', geri); // the last call of each function
+            if (kalanlar.Count == 0) return "402 CALL FAILED";
+            katman.Cagrilar[kalanlar[0].Split('(')[0].ToUpperInvariant()] = string.Join(' ', kalanlar); // the last call of each function
             break;
         case "MIXER":
-            if (geri.Count == 0) return "402 MIXER FAILED";
-            var ozellik = geri[0].ToUpperInvariant();
-            var karisim = alt is null ? kanal.Karisim : KatmanAc().Karisim;
-            var degerler = geri.Skip(1).Where(d => !d.Equals("DEFER", StringComparison.OrdinalIgnoreCase)).ToList();
+            if (kalanlar.Count == 0) return "402 MIXER FAILED";
+            var ozellik = kalanlar[0].ToUpperInvariant();
+            var karisim = katmanNo is null ? kanal.Karisim : KatmanAc().Karisim;
+            var degerler = kalanlar.Skip(1).Where(d => !d.Equals("DEFER", StringComparison.OrdinalIgnoreCase)).ToList();
             if (ozellik == "COMMIT") break;
             karisim[ozellik] = string.Join(' ', degerler);
             break;
         case "ADD":
-            if (geri.Count == 0) return "402 ADD FAILED";
+            if (kalanlar.Count == 0) return "402 ADD FAILED";
             // IMAGE writes a frame to the media folder; with nothing rendered there is none to write.
-            if (!tuketiciler.Contains(geri[0].ToUpperInvariant())) return "403 ADD FAILED";
-            kanal.Tuketiciler[alt ?? (kanal.Tuketiciler.Count == 0 ? 1 : kanal.Tuketiciler.Keys.Max() + 1)] = string.Join(' ', geri);
+            if (!tuketiciler.Contains(kalanlar[0].ToUpperInvariant())) return "403 ADD FAILED";
+            kanal.Tuketiciler[katmanNo ?? (kanal.Tuketiciler.Count == 0 ? 1 : kanal.Tuketiciler.Keys.Max() + 1)] = string.Join(' ', kalanlar);
             break;
         case "REMOVE":
-            if (alt is null) return "402 REMOVE FAILED";
-            kanal.Tuketiciler.Remove(alt.Value);
+            if (katmanNo is null) return "402 REMOVE FAILED";
+            kanal.Tuketiciler.Remove(katmanNo.Value);
             break;
     }
     return $"202 {komut} OK";
