@@ -26,7 +26,7 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
     private readonly TextBlock _yonetimYok;
     private readonly ComboBox _kam, _mik, _hop, _ses;
     private readonly ComboBox _tbMik;
-    private readonly Button _mikD, _kamD, _cevir, _odak, _fener, _yenile;
+    private readonly Button _mikDugme, _kamDugme, _cevir, _odak, _fener, _yenile;
     private readonly Button _konus;
     private readonly CheckBox _surekli;
     private readonly Slider _zoom;
@@ -166,8 +166,8 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
             _kamSatir.Visibility = G(_kam.Items.Count > 0);
             _mikSatir.Visibility = G(_mik.Items.Count > 0);
             _hopSatir.Visibility = G(_hop.Items.Count > 0);
-            _mikD.Content = Dil.T(Acik("mikAcik") ? "arama_mik_kapat" : "arama_mik_ac");
-            _kamD.Content = Dil.T(Acik("kamAcik") ? "arama_kam_kapat" : "arama_kam_ac");
+            _mikDugme.Content = Dil.T(Acik("mikAcik") ? "arama_mik_kapat" : "arama_mik_ac");
+            _kamDugme.Content = Dil.T(Acik("kamAcik") ? "arama_kam_kapat" : "arama_kam_ac");
             // Index 1 is "muzik" and index 0 "konusma", matching the order of the items set in the
             // constructor and SesSecildi.
             _ses.SelectedIndex = a["sesKipi"]?.ToString() == "muzik" ? 1 : 0;
@@ -178,7 +178,7 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
             _odak.Visibility = G(Acik("odak"));
             _fener.Visibility = G(Acik("fener"));
             _zoomSatir.Visibility = G(a["zoom"] is System.Text.Json.Nodes.JsonObject);
-            static double Num(System.Text.Json.Nodes.JsonObject o, string n) =>
+            static double Sayi(System.Text.Json.Nodes.JsonObject o, string n) =>
                 o[n] is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<double>(out var d) ? d : 1d;
             // The zoom range is only rewritten when the user is not dragging the slider and no
             // debounced value is still waiting to be sent, otherwise the guest's older value would
@@ -188,8 +188,8 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
             {
                 // Değeri sürmenin içinde olan birine dokunma: imlecin altındaki denetim
                 // kullanıcı çekerken kendiliğinden yeniden değer alırsa çalışmaz.
-                _zoom.Minimum = Num(z, "en"); _zoom.Maximum = Num(z, "cok");
-                _zoom.SmallChange = Num(z, "adim"); _zoom.Value = Num(z, "deger");
+                _zoom.Minimum = Sayi(z, "en"); _zoom.Maximum = Sayi(z, "cok");
+                _zoom.SmallChange = Sayi(z, "adim"); _zoom.Value = Sayi(z, "deger");
             }
         }
 
@@ -268,8 +268,8 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
 
     private void MetinTus(object sender, KeyEventArgs e) { if (e.Key == Key.Return) Gonder(); }
     private void GonderTik(object sender, RoutedEventArgs e) => Gonder();
-    private void MikDTik(object sender, RoutedEventArgs e) => Komut(Acik("mikAcik") ? "mikKapat" : "mikAc");
-    private void KamDTik(object sender, RoutedEventArgs e) => Komut(Acik("kamAcik") ? "kamKapat" : "kamAc");
+    private void MikDugmeTik(object sender, RoutedEventArgs e) => Komut(Acik("mikAcik") ? "mikKapat" : "mikAc");
+    private void KamDugmeTik(object sender, RoutedEventArgs e) => Komut(Acik("kamAcik") ? "kamKapat" : "kamAc");
     private void CevirTik(object sender, RoutedEventArgs e) => Komut("cevir");
     private void OdakTik(object sender, RoutedEventArgs e) => Komut("odak");
     /// <summary>
@@ -360,10 +360,10 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
         var gonder = new Button { Content = Dil.T("arama_konuk_gonder"), Width = 64, Height = 30 };
         gonder.Click += GonderTik;
 
-        _mikD = new Button { Content = Dil.T("arama_mik_kapat"), MinWidth = 92, Height = 28, Margin = new Thickness(0, 0, 6, 4) };
-            _mikD.Click += MikDTik;
-        _kamD = new Button { Content = Dil.T("arama_kam_kapat"), MinWidth = 92, Height = 28, Margin = new Thickness(0, 0, 6, 4) };
-            _kamD.Click += KamDTik;
+        _mikDugme = new Button { Content = Dil.T("arama_mik_kapat"), MinWidth = 92, Height = 28, Margin = new Thickness(0, 0, 6, 4) };
+            _mikDugme.Click += MikDugmeTik;
+        _kamDugme = new Button { Content = Dil.T("arama_kam_kapat"), MinWidth = 92, Height = 28, Margin = new Thickness(0, 0, 6, 4) };
+            _kamDugme.Click += KamDugmeTik;
         _cevir = new Button { Content = Dil.T("arama_cevir"), MinWidth = 92, Height = 28, Margin = new Thickness(0, 0, 6, 4) };
             _cevir.Click += CevirTik;
         _odak = new Button { Content = Dil.T("arama_odak_dokun"), MinWidth = 92, Height = 28, Margin = new Thickness(0, 0, 6, 4) };
@@ -397,7 +397,7 @@ public sealed class AramaKonukWindow : KoyuAracPenceresi
         _aygitlar.Children.Add(Satir(Dil.T("arama_ses_kipi"), _ses));
         _aygitlar.Children.Add(_zoomSatir);
         var butonlar = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
-        foreach (var b in new[] { _mikD, _kamD, _cevir, _odak, _fener, _yenile }) butonlar.Children.Add(b);
+        foreach (var b in new[] { _mikDugme, _kamDugme, _cevir, _odak, _fener, _yenile }) butonlar.Children.Add(b);
         _aygitlar.Children.Add(butonlar);
 
         var konusSatir = new Grid

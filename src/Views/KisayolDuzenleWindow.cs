@@ -97,8 +97,8 @@ public sealed class KisayolDuzenleWindow : Window
         for (int s = 0; s < 7; s++) kok.RowDefinitions.Add(new RowDefinition { Height = s == 2 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
         kok.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
         kok.ColumnDefinitions.Add(new ColumnDefinition());
-        // Yay places an element in the root grid at the given cell and column span.
-        void Yay(UIElement e, int satir, int sutun, int yayil = 1)
+        // Yerlestir places an element in the root grid at the given cell and column span.
+        void Yerlestir(UIElement e, int satir, int sutun, int yayil = 1)
         {
             Grid.SetRow(e, satir); Grid.SetColumn(e, sutun); Grid.SetColumnSpan(e, yayil);
             kok.Children.Add(e);
@@ -131,7 +131,7 @@ public sealed class KisayolDuzenleWindow : Window
         };
         midi.Click += (_, _) =>
         {
-            // A second click while learning would add another Onay handler, and both would write
+            // A second click while learning would add another mesajGeldi handler, and both would write
             // the next message.
             if (_midiBekliyor) return;     // iki abonelik kayıtlara çift yazardı
             _midiBekliyor = true;
@@ -139,10 +139,10 @@ public sealed class KisayolDuzenleWindow : Window
             // MIDI kapalıysa dinleyici öğrenme için başlatılır.
             if (!_m.Ayarlar.MidiEtkin)
                 MW.Midi.Baslat(_m.Ayarlar.MidiAygiti ?? "");
-            // Onay is declared first and assigned afterwards so the lambda can refer to itself
+            // mesajGeldi is declared first and assigned afterwards so the lambda can refer to itself
             // when it unsubscribes after the first message.
-            Action<string, int>? Onay = null;
-            Onay = (ad, deger) =>
+            Action<string, int>? mesajGeldi = null;
+            mesajGeldi = (ad, deger) =>
             {
                 // Mesaj may be raised off the UI thread, so changes to controls and to
                 // _midiBekliyor are marshalled to the dispatcher. The handler unsubscribes right
@@ -153,19 +153,19 @@ public sealed class KisayolDuzenleWindow : Window
                     midi.Content = Dil.T("ky_midi_ogren");
                     _midiBekliyor = false;
                 });
-                MW.Midi.Mesaj -= Onay;
+                MW.Midi.Mesaj -= mesajGeldi;
             };
-            MW.Midi.Mesaj += Onay;
-            Closed += (_, _) => MW.Midi.Mesaj -= Onay;
+            MW.Midi.Mesaj += mesajGeldi;
+            Closed += (_, _) => MW.Midi.Mesaj -= mesajGeldi;
         };
-        Yay(Etiket(Dil.T("ky_tus")), 0, 0);
+        Yerlestir(Etiket(Dil.T("ky_tus")), 0, 0);
         var tusSatiri = new StackPanel();
         tusSatiri.Children.Add(tusGiris);
         tusSatiri.Children.Add(new TextBlock { Text = Dil.T("ky_tus_bas_ipucu"), FontSize = 12, Foreground = (Brush)Application.Current.FindResource("Text2"), Margin = new Thickness(0, 3, 0, 10), TextWrapping = TextWrapping.Wrap });
-        Yay(tusSatiri, 0, 1);
+        Yerlestir(tusSatiri, 0, 1);
 
         // Fonksiyon listesi
-        Yay(Etiket(Dil.T("ky_fonksiyon")), 1, 0);
+        Yerlestir(Etiket(Dil.T("ky_fonksiyon")), 1, 0);
         _ara.ToolTip = Dil.T("ky_ara");
         var arama = new Grid();
         var araIpucu = new TextBlock
@@ -176,7 +176,7 @@ public sealed class KisayolDuzenleWindow : Window
         arama.Children.Add(_ara);
         arama.Children.Add(araIpucu);
         _ara.TextChanged += (_, _) => { araIpucu.Visibility = _ara.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed; ListeyiDoldur(); };
-        Yay(arama, 1, 1);
+        Yerlestir(arama, 1, 1);
 
         var liste = new Grid { Margin = new Thickness(0, 8, 0, 0) };
         liste.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -196,9 +196,9 @@ public sealed class KisayolDuzenleWindow : Window
         };
         // Double-clicking a function runs the same validation as the OK button.
         _fonksiyon.MouseDoubleClick += (_, _) => { if (_fonksiyon.SelectedItem is FonksiyonSatiri) Tamam(); };
-        Yay(liste, 2, 0, 2);
+        Yerlestir(liste, 2, 0, 2);
 
-        Yay(_parametre, 3, 1);
+        Yerlestir(_parametre, 3, 1);
 
         // Alanlar
         var alanlar = new Grid { Margin = new Thickness(0, 10, 0, 0) };
@@ -227,7 +227,7 @@ public sealed class KisayolDuzenleWindow : Window
         _genel.ToolTip = Dil.T("ky_genel_ipucu");
         Grid.SetRow(_genel, 3); Grid.SetColumn(_genel, 1);
         alanlar.Children.Add(_genel);
-        Yay(alanlar, 4, 0, 2);
+        Yerlestir(alanlar, 4, 0, 2);
 
         _hata.Foreground = (Brush)Application.Current.FindResource("HataYazi");
         var cubuk = new DockPanel { Margin = new Thickness(0, 12, 0, 0), LastChildFill = true };
@@ -241,7 +241,7 @@ public sealed class KisayolDuzenleWindow : Window
         cubuk.Children.Add(alt);
         cubuk.Children.Add(_hata);
         tamam.Click += (_, _) => Tamam();
-        Yay(cubuk, 6, 0, 2);
+        Yerlestir(cubuk, 6, 0, 2);
 
         Content = kok;
 
@@ -286,8 +286,8 @@ public sealed class KisayolDuzenleWindow : Window
 
         // After filtering, the current function is selected again if it is still visible. If the
         // filter hides it, _seciliFonksiyon keeps its value and can still be saved.
-        var se = satirlar.FirstOrDefault(s => s.Ad.Equals(_seciliFonksiyon, StringComparison.OrdinalIgnoreCase));
-        if (se != null) { _fonksiyon.SelectedItem = se; _fonksiyon.ScrollIntoView(se); }
+        var secili = satirlar.FirstOrDefault(s => s.Ad.Equals(_seciliFonksiyon, StringComparison.OrdinalIgnoreCase));
+        if (secili != null) { _fonksiyon.SelectedItem = secili; _fonksiyon.ScrollIntoView(secili); }
     }
 
     /// <summary>Fonksiyon listesinin satır şablonu: ad solda, kategori ve parametre sağda.</summary>

@@ -13,11 +13,11 @@ namespace CynoBex.Views;
 internal static class PencereGizleme
 {
     [DllImport("dwmapi.dll")]
-    private static extern int DwmSetWindowAttribute(IntPtr hwnd, int pvcAboveCap, ref int pvcValue, int cbAttribute);
+    private static extern int DwmSetWindowAttribute(IntPtr hwnd, int dwAttribute, ref int pvAttribute, int cbAttribute);
 
     // ShowWindow(SW_HIDE = 0)
     [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hwnd, int SW_komut);
+    private static extern bool ShowWindow(IntPtr hwnd, int nCmdShow);
 
     /// <summary>
     /// The weak table marks hooked windows without keeping closed windows alive, so each window is
@@ -40,7 +40,7 @@ internal static class PencereGizleme
             if (h == IntPtr.Zero) return;
 
             w.ToolTip = null;                                           // açık ipucu kalmasın
-            int gzl = 1; DwmSetWindowAttribute(h, 3, ref gzl, 4);   // DWMWA_TRANSITIONS_FORCEDISABLED: kapanış animasyonu olmasın
+            int devreDisi = 1; DwmSetWindowAttribute(h, 3, ref devreDisi, 4);   // DWMWA_TRANSITIONS_FORCEDISABLED: kapanış animasyonu olmasın
             // The owner is activated before hiding so focus does not jump to another application.
             if (w.IsActive) w.Owner?.Activate();                         // odak sahibe dönsün
             ShowWindow(h, 0);                                          // SW_HIDE: pencereyi hemen gizle
