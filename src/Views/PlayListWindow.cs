@@ -66,7 +66,7 @@ public sealed class PlayListWindow : Window
             OgeleriCiz();
         };
         ust.Children.Add(ekle);
-        Sec(_dongu, "dongu", "plDongu"); Sec(_elle, "pl_elle", "plElle"); Sec(_temizle, "pl_overlay_temizle", "plOverlayTemizle");
+        SecenekEkle(_dongu, "dongu", "plDongu"); SecenekEkle(_elle, "pl_elle", "plElle"); SecenekEkle(_temizle, "pl_overlay_temizle", "plOverlayTemizle");
         DockPanel.SetDock(ust, Dock.Top);
         kok.Children.Add(ust);
 
@@ -83,16 +83,16 @@ public sealed class PlayListWindow : Window
         once.Click += async (_, _) => { await m.PlayListBaslatAsync("previous"); Yenile(); };
         var sonra = Dugme(Dil.T("pl_sonraki") + " ⏭", "plSonraki", 110);
         sonra.Click += async (_, _) => { await m.PlayListBaslatAsync("next"); Yenile(); };
-        var secil = Dugme(Dil.T("pl_seciliden"), "plSeciliden", 150);
+        var seciliden = Dugme(Dil.T("pl_seciliden"), "plSeciliden", 150);
         // A running playlist is stopped before starting again from the clicked row. With no row
         // picked, _seciliSira is -1, and Math.Max turns that into 0, so playback starts from the
         // first item.
-        secil.Click += async (_, _) => { Sakla(); if (m.Durum.PlayList) await m.PlayListBaslatAsync("stop"); await m.PlayListBaslatAsync("start", Math.Max(0, _seciliSira)); Yenile(); };
+        seciliden.Click += async (_, _) => { Sakla(); if (m.Durum.PlayList) await m.PlayListBaslatAsync("stop"); await m.PlayListBaslatAsync("start", Math.Max(0, _seciliSira)); Yenile(); };
         AutomationProperties.SetAutomationId(_basla, "plBaslat");
         _basla.Click += async (_, _) => { Sakla(); await m.PlayListBaslatAsync(m.Durum.PlayList ? "stop" : "start"); Yenile(); };
         var kaydet = Dugme(Dil.T("kaydet_kapat"), "plKaydet", 150);
         kaydet.Click += (_, _) => { Sakla(); m.Ayarlar.Kaydet(); Close(); };
-        foreach (UIElement e in new UIElement[] { once, sonra, secil, _basla, kaydet })
+        foreach (UIElement e in new UIElement[] { once, sonra, seciliden, _basla, kaydet })
             alt.Children.Add(e);
         _basla.Margin = new Thickness(8, 0, 0, 0);
         DockPanel.SetDock(alt, Dock.Bottom);
@@ -115,7 +115,7 @@ public sealed class PlayListWindow : Window
         Closed += (_, _) => { m.PlayListSiraDegisti -= SiraDegisti; Sakla(); };
         Doldur();
 
-        void Sec(CheckBox c, string dil, string id)
+        void SecenekEkle(CheckBox c, string dil, string id)
         {
             c.Content = Dil.T(dil);
             c.Margin = new Thickness(16, 4, 0, 0);
@@ -216,18 +216,18 @@ public sealed class PlayListWindow : Window
             // The effect length is limited to 0 through 60000 ms and cut to a whole number, so
             // 1234.9 is stored as 1234.
             var efs = Kutu(o.EfektMs, 70, $"plEfektSure{i + 1}", d => o.EfektMs = (int)Math.Clamp(d, 0, 60000));
-            var yk = new Button { Content = "▲", Width = 26, Height = 22, Margin = new Thickness(14, 0, 0, 0), IsEnabled = i > 0 };
-            var aa = new Button { Content = "▼", Width = 26, Height = 22, Margin = new Thickness(2, 0, 0, 0), IsEnabled = i < t.Ogeler.Count - 1 };
+            var yukari = new Button { Content = "▲", Width = 26, Height = 22, Margin = new Thickness(14, 0, 0, 0), IsEnabled = i > 0 };
+            var asagi = new Button { Content = "▼", Width = 26, Height = 22, Margin = new Thickness(2, 0, 0, 0), IsEnabled = i < t.Ogeler.Count - 1 };
             // The up and down buttons are disabled on the first and last rows, so sira - 1 and
             // sira + 1 always stay inside the list. The selection follows the item that was moved.
-            yk.Click += (_, _) => { (t.Ogeler[sira - 1], t.Ogeler[sira]) = (t.Ogeler[sira], t.Ogeler[sira - 1]); _seciliSira = sira - 1; OgeleriCiz(); };
-            aa.Click += (_, _) => { (t.Ogeler[sira + 1], t.Ogeler[sira]) = (t.Ogeler[sira], t.Ogeler[sira + 1]); _seciliSira = sira + 1; OgeleriCiz(); };
-            var sl = new Button { Content = "✕", Width = 26, Height = 22, Margin = new Thickness(8, 0, 0, 0) };
+            yukari.Click += (_, _) => { (t.Ogeler[sira - 1], t.Ogeler[sira]) = (t.Ogeler[sira], t.Ogeler[sira - 1]); _seciliSira = sira - 1; OgeleriCiz(); };
+            asagi.Click += (_, _) => { (t.Ogeler[sira + 1], t.Ogeler[sira]) = (t.Ogeler[sira], t.Ogeler[sira + 1]); _seciliSira = sira + 1; OgeleriCiz(); };
+            var sil = new Button { Content = "✕", Width = 26, Height = 22, Margin = new Thickness(8, 0, 0, 0) };
             // Removing an item redraws every row so each row's captured index matches the item's
             // new position.
-            sl.Click += (_, _) => { t.Ogeler.RemoveAt(sira); OgeleriCiz(); };
+            sil.Click += (_, _) => { t.Ogeler.RemoveAt(sira); OgeleriCiz(); };
             p.Children.Add(new TextBlock { Text = oynuyor ? "▶" : $"{i + 1}", Width = 24, VerticalAlignment = VerticalAlignment.Center });
-            foreach (UIElement e in new UIElement[] { gir, sure, bas, ef, efs, yk, aa, sl })
+            foreach (UIElement e in new UIElement[] { gir, sure, bas, ef, efs, yukari, asagi, sil })
                 p.Children.Add(e);
             satir.Child = p;
             _ogeler.Children.Add(satir);

@@ -29,33 +29,33 @@ public sealed class TarayiciOzellikleriWindow : KoyuAracPenceresi
             // CSS that is empty or only whitespace is stored as null; otherwise the untrimmed text
             // is kept as entered.
             MixerMotoru.TarayiciCssYaz(g, css.Text.Trim().Length == 0 ? null : css.Text);
-            var e = adres.Text.Trim();
+            var yeniAdres = adres.Text.Trim();
             // A navigation happens only for a non-empty address that differs from the current
             // source; otherwise only the CSS is rescheduled, so an unchanged address never
             // triggers a navigate.
-            if (e.Length > 0 && e != g.Kaynak)
+            if (yeniAdres.Length > 0 && yeniAdres != g.Kaynak)
             {
-                if (!e.Contains("://") && !e.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
-                    e = "https://" + e;
-                var r = await m.TarayiciAsync(g, "navigate", e);
+                if (!yeniAdres.Contains("://") && !yeniAdres.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                    yeniAdres = "https://" + yeniAdres;
+                var hata = await m.TarayiciAsync(g, "navigate", yeniAdres);
                 // A non-null result from the navigate call is written to the log.
-                if (r != null) Gunluk.Yaz("Browser: " + r);
+                if (hata != null) Gunluk.Yaz("Browser: " + hata);
             }
             else m.TarayiciCssPlanla(g);
         }, 110));
         alt.Children.Add(Dugme(Dil.T("kapat"), "tarayiciKapat", (_, _) => Close(), 110));
-        var sag = new DockPanel();
+        var kok = new DockPanel();
         DockPanel.SetDock(adres, Dock.Top);
         DockPanel.SetDock(alt, Dock.Bottom);
-        sag.Children.Add(adres);
-        sag.Children.Add(alt);
+        kok.Children.Add(adres);
+        kok.Children.Add(alt);
         var cssEt = new TextBlock { Text = "CSS", Margin = new Thickness(16, 0, 16, 0) };
         DockPanel.SetDock(cssEt, Dock.Top);
         // The CSS label goes at index 1, right after the address and before the bottom button row.
         // The last child added (the CSS box) fills the space DockPanel leaves over.
-        sag.Children.Insert(1, cssEt);
-        sag.Children.Add(css);
-        Content = sag;
+        kok.Children.Insert(1, cssEt);
+        kok.Children.Add(css);
+        Content = kok;
     }
 }
 
