@@ -69,26 +69,26 @@ public sealed class MasterSesWindow : KoyuAracPenceresi
         // Headphone level is only written into Durum here, with no engine call and no settings
         // save.
         p.Children.Add(Surgu("Headphones", "masterKulaklik", 0, 100, m.Durum.KulaklikSes,
-            _ => m.Durum.KulaklikSes = (int)Math.Round(_)));
+            v => m.Durum.KulaklikSes = (int)Math.Round(v)));
         // The box is ticked when the master is NOT open, so Checked calls
         // MasterAcKapatAsync(false) and Unchecked calls it with true.
-        var s = new System.Windows.Controls.CheckBox { Content = Dil.T("ms_sessiz"), IsChecked = !m.Durum.MasterSesAcik, Margin = new Thickness(0, 8, 0, 0) };
-        System.Windows.Automation.AutomationProperties.SetAutomationId(s, "masterSessiz");
-        s.Checked += async (_, _) => await m.MasterAcKapatAsync(false);
-        s.Unchecked += async (_, _) => await m.MasterAcKapatAsync(true);
-        p.Children.Add(s);
-        var fs = new System.Windows.Controls.CheckBox { Content = Dil.T("ftb_ses"), IsChecked = m.Ayarlar.FtbSesDahil, Margin = new Thickness(0, 6, 0, 0) };
-        System.Windows.Automation.AutomationProperties.SetAutomationId(fs, "masterFtbSes");
+        var sessiz = new System.Windows.Controls.CheckBox { Content = Dil.T("ms_sessiz"), IsChecked = !m.Durum.MasterSesAcik, Margin = new Thickness(0, 8, 0, 0) };
+        System.Windows.Automation.AutomationProperties.SetAutomationId(sessiz, "masterSessiz");
+        sessiz.Checked += async (_, _) => await m.MasterAcKapatAsync(false);
+        sessiz.Unchecked += async (_, _) => await m.MasterAcKapatAsync(true);
+        p.Children.Add(sessiz);
+        var ftbSes = new System.Windows.Controls.CheckBox { Content = Dil.T("ftb_ses"), IsChecked = m.Ayarlar.FtbSesDahil, Margin = new Thickness(0, 6, 0, 0) };
+        System.Windows.Automation.AutomationProperties.SetAutomationId(ftbSes, "masterFtbSes");
         // Each toggle persists right away through AyarlariKaydet, so closing the window needs no
         // extra save step.
-        fs.Checked += (_, _) => { m.Ayarlar.FtbSesDahil = true; m.AyarlariKaydet(); };
-        fs.Unchecked += (_, _) => { m.Ayarlar.FtbSesDahil = false; m.AyarlariKaydet(); };
-        p.Children.Add(fs);
-        var sn = new System.Windows.Controls.CheckBox { Content = Dil.T("ms_sinirlayici"), IsChecked = m.Ayarlar.MasterSinirlayici, Margin = new Thickness(0, 6, 0, 0), ToolTip = Dil.T("ms_sinirlayici_ipucu") };
-        System.Windows.Automation.AutomationProperties.SetAutomationId(sn, "masterSinirlayici");
-        sn.Checked += (_, _) => { m.Ayarlar.MasterSinirlayici = true; m.AyarlariKaydet(); };
-        sn.Unchecked += (_, _) => { m.Ayarlar.MasterSinirlayici = false; m.AyarlariKaydet(); };
-        p.Children.Add(sn);
+        ftbSes.Checked += (_, _) => { m.Ayarlar.FtbSesDahil = true; m.AyarlariKaydet(); };
+        ftbSes.Unchecked += (_, _) => { m.Ayarlar.FtbSesDahil = false; m.AyarlariKaydet(); };
+        p.Children.Add(ftbSes);
+        var sinirlayici = new System.Windows.Controls.CheckBox { Content = Dil.T("ms_sinirlayici"), IsChecked = m.Ayarlar.MasterSinirlayici, Margin = new Thickness(0, 6, 0, 0), ToolTip = Dil.T("ms_sinirlayici_ipucu") };
+        System.Windows.Automation.AutomationProperties.SetAutomationId(sinirlayici, "masterSinirlayici");
+        sinirlayici.Checked += (_, _) => { m.Ayarlar.MasterSinirlayici = true; m.AyarlariKaydet(); };
+        sinirlayici.Unchecked += (_, _) => { m.Ayarlar.MasterSinirlayici = false; m.AyarlariKaydet(); };
+        p.Children.Add(sinirlayici);
         p.Children.Add(new TextBlock
         {
             Text = Dil.T("ms_aciklama"),
@@ -99,9 +99,9 @@ public sealed class MasterSesWindow : KoyuAracPenceresi
         Content = p;
     }
 
-    internal static VKaydirici Surgu(string dil, string kimlik, double min, double max, double deger, Action<double> degis)
+    internal static VKaydirici Surgu(string etiket, string kimlik, double min, double max, double deger, Action<double> degis)
     {
-        var k = new VKaydirici(Ceviri.Y(dil), min, max, 100, "0", true, kaydiriciGenislik: 110, id: kimlik) { Margin = new Thickness(0, 4, 0, 4), Deger = deger };
+        var k = new VKaydirici(Ceviri.Y(etiket), min, max, 100, "0", true, kaydiriciGenislik: 110, id: kimlik) { Margin = new Thickness(0, 4, 0, 4), Deger = deger };
         k.Degisti += degis;
         return k;
     }
