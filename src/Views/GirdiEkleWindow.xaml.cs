@@ -271,7 +271,7 @@ public partial class GirdiEkleWindow : Window
         AkisTuru.SelectedIndex == 2 ? "" : SrtHost.Text,
         Sayi(SrtPortu.Text, 0), Sayi(SrtGecikme.Text, 0),
         SrtParola.Password,
-        int.TryParse((SrtAnahtar.SelectedItem as ComboBoxItem)?.Content as string, out int ag) ? ag : 0,
+        int.TryParse((SrtAnahtar.SelectedItem as ComboBoxItem)?.Content as string, out int uzunluk) ? uzunluk : 0,
         SrtStreamId.Text);
 
     private async Task AygitlariDoldurAsync()
@@ -488,8 +488,8 @@ public partial class GirdiEkleWindow : Window
             2 => (Color.FromRgb(217, 222, 228), Color.FromRgb(140, 150, 162), Color.FromRgb(184, 192, 202)),
             _ => (Color.FromRgb(42, 46, 52), Color.FromRgb(8, 9, 11), Color.FromRgb(28, 32, 38))
         };
-        var vz = new DrawingVisual();
-        using (var dc = vz.RenderOpen())
+        var sahne = new DrawingVisual();
+        using (var dc = sahne.RenderOpen())
         {
             dc.DrawRectangle(new LinearGradientBrush(ust, alt, 90), null, new Rect(0, 0, 1920, 1080));
             // There are nine translucent panels, 200 px apart: the first starts at x=80 and the
@@ -507,7 +507,7 @@ public partial class GirdiEkleWindow : Window
         // At 96 DPI, 1920x1080 device-independent units give a bitmap of exactly 1920x1080 pixels.
         var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(1920, 1080, 96, 96,
             PixelFormats.Pbgra32);
-        rtb.Render(vz);
+        rtb.Render(sahne);
         var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
         using (var fs = File.Create(yol)) enc.Save(fs);
@@ -601,8 +601,8 @@ public partial class GirdiEkleWindow : Window
                         KameraSes.SelectedItem as string ?? "";
                     bool taramali = KameraTaramali.IsChecked == true;
                     // DeckLink kartı
-                    if (_decklink.TryGetValue(Aygit.Text.Trim(), out int dc))
-                        girdi = await _m.GirdiEkleAsync(GirdiTuru.Camera, "decklink:" + dc, Aygit.Text.Trim(), no,
+                    if (_decklink.TryGetValue(Aygit.Text.Trim(), out int kartNo))
+                        girdi = await _m.GirdiEkleAsync(GirdiTuru.Camera, "decklink:" + kartNo, Aygit.Text.Trim(), no,
                             ekle: y =>
                             {
                                 // An empty format string (automatic) writes no format option.
@@ -655,9 +655,9 @@ public partial class GirdiEkleWindow : Window
                             baslik = $"{Dil.T("ekran")} {MasaustuEkran.SelectedIndex + 1}";
                         }
                     }
-                    string gsecenek = string.Join("&", parcalar);
+                    string secenekler = string.Join("&", parcalar);
                     girdi = await _m.GirdiEkleAsync(GirdiTuru.Desktop, s, baslik, no,
-                        ekle: y => y.GirisSecenekleri = gsecenek);
+                        ekle: y => y.GirisSecenekleri = secenekler);
                     break;
                 }
             case "videodelay":
@@ -772,9 +772,9 @@ public partial class GirdiEkleWindow : Window
                     // The chosen duration is saved to the settings, so the next dialog preselects
                     // it.
                     _m.Ayarlar.AramaSuresiSaat = AramaSaat;
-                    var (oda, de) = await _m.Odalar.AcAsync(AramaSaat, null,
+                    var (oda, hata) = await _m.Odalar.AcAsync(AramaSaat, null,
                         _m.Girdiler.Select(AramaOdalari.OdaAdi).ToList());
-                    if (oda is null) { _m.HataBildir(Dil.T("gt_videocall") + ": " + de); return; }
+                    if (oda is null) { _m.HataBildir(Dil.T("gt_videocall") + ": " + hata); return; }
                     var adres = $"http://127.0.0.1:{Core.Api.VmixApiSunucusu.EtkinPort}/arama?oda={oda.Oda}&geri={AramaGeriKaynagi}";
                     girdi = await _m.GirdiEkleAsync(GirdiTuru.Browser, adres, $"{Dil.T("gt_videocall")} {oda.Yuva}", no);
                     // The room is closed again if no input could be created for it, so no room is
@@ -852,11 +852,11 @@ public partial class GirdiEkleWindow : Window
             // İsimler: NDI bulucudan, OMT ağdan; ekranlar yerelden
             var ndi = await _m.NdiKaynaklariAsync();
             var omt = await _m.OmtKaynaklariAsync();
-            var ekr = Core.Engine.EkranPenceresi.Ekranlar();
+            var ekranlar = Core.Engine.EkranPenceresi.Ekranlar();
             var istenen = new List<(string tur, string ad, int ekran)>();
             istenen.AddRange(ndi.Select(x => ("NDI", x, -1)));
             istenen.AddRange(omt.Select(x => ("OMT", x, -1)));
-            istenen.AddRange(ekr.Select((e, i) => ("EKRAN", $"{Dil.T("ekran")} {i + 1}  ({e.Bounds.Width}x{e.Bounds.Height})", i)));
+            istenen.AddRange(ekranlar.Select((e, i) => ("EKRAN", $"{Dil.T("ekran")} {i + 1}  ({e.Bounds.Width}x{e.Bounds.Height})", i)));
             // Gidenler (artık listede yok)
             foreach (var o in _agOgeler.Where(o => !istenen.Any(x => x.tur + "|" + x.ad == o.Anahtar)).ToList())
             {
@@ -887,7 +887,7 @@ public partial class GirdiEkleWindow : Window
                 {
                     "NDI" => ag.NdiKare(o.Ad),
                     "OMT" => ag.OmtKare(o.Ad),
-                    "EKRAN" => o.Ekran < ekr.Length ? Core.Engine.AgKaynakOnizleyici.EkranKare(ekr[o.Ekran].Bounds) : null,
+                    "EKRAN" => o.Ekran < ekranlar.Length ? Core.Engine.AgKaynakOnizleyici.EkranKare(ekranlar[o.Ekran].Bounds) : null,
                     _ => null,
                 };
                 return (o, kare);
@@ -1005,8 +1005,8 @@ public partial class GirdiEkleWindow : Window
                         parcalar.Add($"video_size={r.Width}x{r.Height}");
                         baslik = $"{Dil.T("ekran")} {o.Ekran + 1}";
                     }
-                    string gsecenek = string.Join("&", parcalar);
-                    return await _m.GirdiEkleAsync(GirdiTuru.Desktop, s, baslik, no, ekle: y => y.GirisSecenekleri = gsecenek);
+                    string secenekler = string.Join("&", parcalar);
+                    return await _m.GirdiEkleAsync(GirdiTuru.Desktop, s, baslik, no, ekle: y => y.GirisSecenekleri = secenekler);
                 }
         }
     }
