@@ -166,9 +166,9 @@ public partial class AyarlarWindow : Window
         satir.Children.Add(kutu);
         web.Children.Add(satir);
         // The box reads its value each time the load list runs, not only once at creation.
-        _p2Yukle.Add(() => kutu.Text = al());
+        _alanYukleyiciler.Add(() => kutu.Text = al());
         // The value is trimmed when saved.
-        _p2Kaydet.Add(() => yaz(kutu.Text.Trim()));
+        _alanKaydediciler.Add(() => yaz(kutu.Text.Trim()));
     }
 
     private string ApiIzinliAdreslerOku() => A.ApiIzinliAdresler;

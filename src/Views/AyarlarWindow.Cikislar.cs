@@ -209,7 +209,7 @@ public partial class AyarlarWindow : Window
             if (kod != Dil.Kod) Dil.Uygula(kod);
             A.Dil = kod;
         }
-        P2Kaydet();
+        SekmeAlanlariniKaydet();
         EkKaydet();
         KonusmaKaydet();
         A.GuncellemeDenetle = GuncellemeDenetle.IsChecked == true;

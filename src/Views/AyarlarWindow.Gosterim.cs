@@ -16,7 +16,7 @@ namespace CynoBex.Views
     public partial class AyarlarWindow
     {
 		/// <summary>Output/Preview/MultiView ekranı + çıktı kaynakları + seçenekler + harici + web sekmeleri.</summary>
-		private void P2Kur()
+		private void SekmeAlanlariniKur()
 		{
 			var ekr = EkranPenceresi.Ekranlar();
 			var ekranSecenek = new List<string> { Dil.T("ki_kapali") };
@@ -123,8 +123,8 @@ namespace CynoBex.Views
 			System.Windows.Automation.AutomationProperties.SetAutomationId(yenile, "aygitlariYenile");
 			yenile.Click += SesAygitlariniYenile;
 			aygit.Children.Add(yenile);
-			_p2Yukle.Add(() => _ = SesAygitlariYuku());
-			_p2Kaydet.Add(() =>
+			_alanYukleyiciler.Add(() => _ = SesAygitlariYuku());
+			_alanKaydediciler.Add(() =>
 			{
 				foreach (var (ad, kutu) in aygitKutulari)
 				{
@@ -174,8 +174,8 @@ namespace CynoBex.Views
 			pRow.Children.Add(par); web.Children.Add(pRow);
 			// The API user name and password are loaded from A into the boxes and written back
 			// only by the saver below. Changes are not applied as the user types.
-			_p2Yukle.Add(ApiGirisiniGoster);
-			_p2Kaydet.Add(ApiGirisiniAl);
+			_alanYukleyiciler.Add(ApiGirisiniGoster);
+			_alanKaydediciler.Add(ApiGirisiniAl);
 			web.Children.Add(Not(Dil.T("web_guvenlik_not")));
 			// HTTP/TCP/JSON API'ye hangi istemciler (ağ adresi / tarayıcı kökeni) erişebilir?
 			web.Children.Add(Baslik("api_ag_guvenligi"));
@@ -208,18 +208,18 @@ namespace CynoBex.Views
 			// The captions page is built once, after the other pages.
 			AltyaziKur();
 		}
-		/// <summary>P2: çıkış ekran/etiket ayarlarını ve gösterime bağlı Output kaynaklarını uygular.</summary>
-		private void P2Kaydet()
+		/// <summary>Çıkış ekran/etiket ayarlarını ve gösterime bağlı Output kaynaklarını uygular.</summary>
+		private void SekmeAlanlariniKaydet()
 		{
-			// Nothing is saved until P2Kur has built the page, which keeps the loaders and savers
+			// Nothing is saved until SekmeAlanlariniKur has built the page, which keeps the loaders and savers
 			// from running against controls that do not exist yet.
-			if (!_p2Kuruldu) return;
+			if (!_sekmeAlanlariKuruldu) return;
 			string eskiDuzen = A.MultiViewDuzeni;
 			bool eskiEtiket = A.MultiViewEtiketleri;
 			// A copy is taken before the savers run so the loop below can compare old and new
 			// overlay flags per output.
 			var eskiOvr = A.CikisOverlay.ToList();
-			foreach (var k in _p2Kaydet) k();
+			foreach (var k in _alanKaydediciler) k();
 			// The MultiView is rebuilt only when its layout or label setting actually changed.
 			if (eskiDuzen != A.MultiViewDuzeni || eskiEtiket != A.MultiViewEtiketleri)
                 _m.MultiViewKurAsync(true);

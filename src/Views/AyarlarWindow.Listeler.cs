@@ -11,7 +11,7 @@ namespace CynoBex.Views;
 /// <summary>Ayarlar penceresi: sekmelerin ortak alanları, kısayol/betik listeleri ve ek harici çıkışlar.</summary>
 public partial class AyarlarWindow
 {
-    // P2Kur'un kurduğu paneller ve kutular; AyarlarWindow.Alanlar.cs'deki okuma/yazma yardımcıları bunlarla çalışır.
+    // SekmeAlanlariniKur'un kurduğu paneller ve kutular; AyarlarWindow.Alanlar.cs'deki okuma/yazma yardımcıları bunlarla çalışır.
     private StackPanel sc = null!, hr = null!, web = null!;
     private TextBox kut = null!;
     private PasswordBox par = null!;
@@ -209,8 +209,8 @@ public partial class AyarlarWindow
             foreach (UIElement x in new UIElement[] { etkin, aygit, kaynak, alfa, dusuk }) s.Children.Add(x);
             p.Children.Add(s);
             kutular.Add(aygit);
-            _p2Yukle.Add(() => EkHariciCikisGoster(n, etkin, aygit, kaynak, alfa, dusuk));
-            _p2Kaydet.Add(() => EkHariciCikisKaydet(n, etkin, aygit, kaynak, alfa, dusuk));
+            _alanYukleyiciler.Add(() => EkHariciCikisGoster(n, etkin, aygit, kaynak, alfa, dusuk));
+            _alanKaydediciler.Add(() => EkHariciCikisKaydet(n, etkin, aygit, kaynak, alfa, dusuk));
         }
         var durum = Yazi("");
         var tara = Dugme(Dil.T("decklink_tara"), "decklinkTara");

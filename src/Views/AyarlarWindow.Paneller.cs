@@ -15,7 +15,7 @@ namespace CynoBex.Views;
 
 public partial class AyarlarWindow
 {
-    private void Kur2()
+    private void KalanPanelIcerikleriniKur()
     {
         _perfUyari = new CheckBox { Content = Dil.T("pf_uyari"), IsChecked = A.PerformansUyarisi, Margin = new Thickness(0, 10, 0, 4) };
         System.Windows.Automation.AutomationProperties.SetAutomationId(_perfUyari, "perf-uyari");
@@ -207,15 +207,15 @@ public partial class AyarlarWindow
     { Text = metin.Replace("\\n", "\n"), Foreground = (System.Windows.Media.Brush)Application.Current.FindResource("Text2"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 4) };
 
     /// <summary>
-    /// The checkbox only registers load and save actions; its value is filled when P2Doldur runs
+    /// The checkbox only registers load and save actions; its value is filled when SekmeAlanlariniDoldur runs
     /// the load list.
     /// </summary>
     private CheckBox Onay(Panel p, string dil, string id, Func<bool> al, Action<bool> yaz)
     {
         var cb = new CheckBox { Content = Dil.T(dil), Margin = new Thickness(0, 3, 16, 3) };
         System.Windows.Automation.AutomationProperties.SetAutomationId(cb, id);
-        _p2Yukle.Add(() => cb.IsChecked = al());
-        _p2Kaydet.Add(() => yaz(cb.IsChecked == true));
+        _alanYukleyiciler.Add(() => cb.IsChecked = al());
+        _alanKaydediciler.Add(() => yaz(cb.IsChecked == true));
         p.Children.Add(cb);
         return cb;
     }
@@ -230,8 +230,8 @@ public partial class AyarlarWindow
         if (birim.Length > 0) satir.Children.Add(new TextBlock { Text = " " + birim, VerticalAlignment = VerticalAlignment.Center });
         // Shown in the current culture, but read back with a comma turned into a dot and parsed as
         // invariant, so "1,5" and "1.5" both save as 1.5.
-        _p2Yukle.Add(() => tb.Text = al().ToString(System.Globalization.CultureInfo.CurrentCulture));
-        _p2Kaydet.Add(() =>
+        _alanYukleyiciler.Add(() => tb.Text = al().ToString(System.Globalization.CultureInfo.CurrentCulture));
+        _alanKaydediciler.Add(() =>
         {
             if (double.TryParse(tb.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var d))
@@ -251,18 +251,18 @@ public partial class AyarlarWindow
         satir.Children.Add(cb);
         // A stored value not found in the list selects the first item instead of leaving the box
         // empty.
-        _p2Yukle.Add(() => cb.SelectedIndex = Math.Max(0, degerler.IndexOf(al())));
+        _alanYukleyiciler.Add(() => cb.SelectedIndex = Math.Max(0, degerler.IndexOf(al())));
         // The bounds check skips saving when nothing is selected.
-        _p2Kaydet.Add(() => { if (cb.SelectedIndex >= 0 && cb.SelectedIndex < degerler.Count) yaz(degerler[cb.SelectedIndex]); });
+        _alanKaydediciler.Add(() => { if (cb.SelectedIndex >= 0 && cb.SelectedIndex < degerler.Count) yaz(degerler[cb.SelectedIndex]); });
         p.Children.Add(satir);
         return cb;
     }
 
-    private void P2Doldur()
+    private void SekmeAlanlariniDoldur()
     {
         // The lazy pages are built only once; every later call just reloads values through the
         // load list.
-        if (!_p2Kuruldu) { P2Kur(); _p2Kuruldu = true; }
-        foreach (var y in _p2Yukle) y();
+        if (!_sekmeAlanlariKuruldu) { SekmeAlanlariniKur(); _sekmeAlanlariKuruldu = true; }
+        foreach (var y in _alanYukleyiciler) y();
     }
 }

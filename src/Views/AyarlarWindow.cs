@@ -29,8 +29,8 @@ public partial class AyarlarWindow
     private readonly List<BetikTanimi> _betikler = new(); // 17: Otomasyon — düzenlenebilir kopya
     private readonly List<VeriKaynagi> _veriler = new(); // Yerleşimler — düzenlenebilir kopya
     private string _ilkKonusmaImzasi = ""; // 15.F: yalnız Konuşma ayarları değiştiyse karşılama çalsın
-    private readonly List<Action> _p2Yukle = new();
-    private readonly List<Action> _p2Kaydet = new();
+    private readonly List<Action> _alanYukleyiciler = new();
+    private readonly List<Action> _alanKaydediciler = new();
     private readonly List<(int, bool, bool, bool, string)> _cikisBaslangic = new();
 
     public bool YenidenBaslatGerekli { get; private set; }
@@ -114,8 +114,8 @@ public partial class AyarlarWindow
         p.Children.Add(liste);
         // The selection is restored after the list is built. A saved layout that is not in
         // MultiViewDuzenleri gives IndexOf -1, which is clamped to the first layout.
-        _p2Yukle.Add(() => liste.SelectedIndex = Math.Max(0, Array.IndexOf(MixerMotoru.MultiViewDuzenleri, A.MultiViewDuzeni)));
-        _p2Kaydet.Add(() =>
+        _alanYukleyiciler.Add(() => liste.SelectedIndex = Math.Max(0, Array.IndexOf(MixerMotoru.MultiViewDuzenleri, A.MultiViewDuzeni)));
+        _alanKaydediciler.Add(() =>
         {
             // The value is only written when an item is selected, so clearing the selection leaves
             // the saved layout as it was.
@@ -187,7 +187,7 @@ public partial class AyarlarWindow
         GuncellemeDurumu.Text = Guncelleme.Kurulu
             ? Dil.T("gn_surum", Guncelleme.SimdikiSurum, Guncelleme.Adres) : Dil.T("gn_kurulu_degil");
         // The extra settings load last, after the base controls have been filled.
-        P2Doldur();
+        SekmeAlanlariniDoldur();
         EkPanelleriYenidenKur();
     }
 }

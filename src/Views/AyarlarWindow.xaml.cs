@@ -23,7 +23,7 @@ namespace CynoBex.Views
         private System.Windows.Controls.TextBox? _uyariDb, _uyariSn;
         private System.Windows.Controls.ComboBox? _deinterlace, _midiAygit;
         private System.Windows.Controls.StackPanel? _pAltyazi;
-        private bool _p2Kuruldu;
+        private bool _sekmeAlanlariKuruldu;
 
         private static string AktMetin(CynoBex.Core.AktivatorEslemesi e) =>
             $"{e.Olay,-18} {(CynoBex.Core.Api.Aktivatorler.GirdiGerekir(e.Olay) ? "Input=" + e.Girdi : ""),-14} {e.Tur,-13} ch{e.Kanal}  #{e.Numara}  {e.KapaliDeger}-{e.AcikDeger}";
@@ -283,7 +283,7 @@ namespace CynoBex.Views
             _pPerformans.Children.Add(Yazi(Dil.T("pf_bilgi", _m.Motor.KareHizi.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture), MainWindow.BicimAdi(A.VideoBicimi), gpu, _m.Motor.AmcpPort)));
             _pKodCozucu!.Children.Add(Yazi(Dil.T("dc_bilgi")));
             // The second stage runs last, after every panel field is set.
-            Kur2();
+            KalanPanelIcerikleriniKur();
         }
 
         /// <summary>İçe aktarma ya da varsayılanlardan sonra tembel kurulan sekmeler A'nın yeni değerleriyle yeniden kurulur.</summary>
@@ -293,7 +293,7 @@ namespace CynoBex.Views
             var kap = (System.Windows.Controls.Grid)P_display.Parent;
             foreach (var p in new[] { _pTally, _pKisayol, _pAktivator, _pBetik, _pVeri, _pUyari, _pPerformans, _pKodCozucu }) kap.Children.Remove(p);
             P_web.Children.Remove(_tcpEtkin); P_web.Children.Remove((UIElement)_tcpPort!.Parent);
-            P_about.Children.RemoveRange(P_about.Children.Count - 2, 2); // Kur2: lisans metni + destek raporu
+            P_about.Children.RemoveRange(P_about.Children.Count - 2, 2); // KalanPanelIcerikleriniKur: lisans metni + destek raporu
             _kisayollar.Clear(); _betikler.Clear(); _veriler.Clear(); _aktEslemeler.Clear();
             _pTally = null; Kur();
             Sekmeler_SelectionChanged(Sekmeler, null!);
