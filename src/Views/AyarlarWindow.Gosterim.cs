@@ -24,12 +24,12 @@ namespace CynoBex.Views
 			// Options and values line up one to one, so there are length+1 of each.
 			ekranSecenek.AddRange(Enumerable.Range(1, ekr.Length).Select(n => n + " — " + ekr[n - 1].Bounds.Width + "×" + ekr[n - 1].Bounds.Height));
 			var ekranDeger = Enumerable.Range(0, ekr.Length + 1).Select(n => n.ToString()).ToList();
-			var f = new fg { pencere = this };
+			var alanlar = new GosterimAlanlari { pencere = this };
 
 			// ── Gösterim: çıktı (tam ekran / kayıt·yayın) ──
 			var disp = new StackPanel(); Grid.SetRow(disp, 5); Grid.SetColumnSpan(disp, 3); P_display.Children.Add(disp);
 			disp.Children.Add(Baslik("tam_ekran2"));
-			Secim(disp, "tam_ekran2_ekrani", "tamEkran2Ekrani", ekranSecenek, ekranDeger, f.TamEkran2EkraniAl, f.TamEkran2EkraniAyarla);
+			Secim(disp, "tam_ekran2_ekrani", "tamEkran2Ekrani", ekranSecenek, ekranDeger, alanlar.TamEkran2EkraniAl, alanlar.TamEkran2EkraniAyarla);
 			Secim(disp, "tam_ekran2_kaynak", "tamEkran2Kaynak",
 				["Output", "Preview", "MultiView"], ["output", "preview", "multiview"],
 				() => A.TamEkran2Kaynak, v => A.TamEkran2Kaynak = v);
@@ -49,8 +49,8 @@ namespace CynoBex.Views
 			outs.Children.Add(Baslik("cikis_kaynaklari"));
 			// The stored source is the output number as a string, "1" to "4".
 			var oVal = new[] { "1", "2", "3", "4" };
-			Secim(outs, "kayit_kaynagi", "kayitKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, f.KayitKaynagiAl, f.KayitKaynagiAyarla, 140);
-			Secim(outs, "yayin_kaynagi", "yayinKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, f.YayinKaynagiAl, YayinKaynagiYaz, 140);
+			Secim(outs, "kayit_kaynagi", "kayitKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, alanlar.KayitKaynagiAl, alanlar.KayitKaynagiAyarla, 140);
+			Secim(outs, "yayin_kaynagi", "yayinKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, alanlar.YayinKaynagiAl, YayinKaynagiYaz, 140);
 			Secim(outs, "harici_kaynagi", "hariciKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, HariciKaynagiOku, HariciKaynagiYaz, 140);
 			// Kaydın / yayının / harici çıkışın gideceği ses yolu ("Output ses gitmesi")
 			var sesSeg = new[] { "Master" }.Concat("ABCDEFG".Select(c => "Bus " + c)).ToArray();

@@ -145,18 +145,18 @@ public partial class AyarlarWindow
     }
 
     // ---- Betikler ----
-    private sealed partial class es
+    private sealed partial class BetikDugmeleri
     {
-        internal AyarlarWindow bwz = null!;
+        internal AyarlarWindow pencere = null!;
         internal ListBox liste = null!;
-        private void bxa() => bwz.betikListele();
+        private void ListeyiYenile() => pencere.BetikListele();
     }
 
     /// <summary>Liste _betikler sırasını izler; çalışan betikler ▶ ile işaretlenir.</summary>
-    private void betikListele() => Liste.Doldur(_betikListe,
+    private void BetikListele() => Liste.Doldur(_betikListe,
         _betikler.Select(b => (_m.CalisanBetikler.Contains(b.Ad) ? "▶ " : "") + b.Ad), _betikListe.SelectedIndex);
 
-    private void betikSec(object sender, SelectionChangedEventArgs e)
+    private void BetikSecildi(object sender, SelectionChangedEventArgs e)
     {
         var i = _betikListe.SelectedIndex;
         if (i < 0 || i >= _betikler.Count) return;
@@ -164,7 +164,7 @@ public partial class AyarlarWindow
         _kod.Text = _betikler[i].Kod;
     }
 
-    private void betikKodDegisti(object sender, TextChangedEventArgs e)
+    private void BetikKodDegisti(object sender, TextChangedEventArgs e)
     {
         var i = _betikListe.SelectedIndex;
         if (i >= 0 && i < _betikler.Count) _betikler[i].Kod = _kod.Text;
@@ -177,7 +177,7 @@ public partial class AyarlarWindow
         if (ad.Length == 0) return;
         var i = _betikler.FindIndex(new BetikAdiEsleyici { ad = ad }.Eslesir);
         if (i < 0) { _betikler.Add(new BetikTanimi { Ad = ad }); i = _betikler.Count - 1; }
-        betikListele();
+        BetikListele();
         _betikListe.SelectedIndex = i;
     }
 
@@ -186,7 +186,7 @@ public partial class AyarlarWindow
         var i = _betikListe.SelectedIndex;
         if (i < 0 || i >= _betikler.Count) return;
         _betikler.RemoveAt(i);
-        betikListele();
+        BetikListele();
     }
 
     // ---- Harici: ek DeckLink çıkışları (2‥4) ----

@@ -93,12 +93,12 @@ public partial class AyarlarWindow : Window
                              VerticalScrollBarVisibility = ScrollBarVisibility.Auto, TextWrapping = TextWrapping.NoWrap };
         AutomationProperties.SetAutomationId(_kod, "betik-kod");
         Grid.SetColumn(_kod, 1);
-        var bt = new es { bwz = this, liste = _betikListe };
+        var betikDugmeleri = new BetikDugmeleri { pencere = this, liste = _betikListe };
 
         izgara.Children.Add(_betikListe); izgara.Children.Add(_kod);
-        _betikListe.SelectionChanged += betikSec;
-        _kod.TextChanged += betikKodDegisti;
-        betikListele();
+        _betikListe.SelectionChanged += BetikSecildi;
+        _kod.TextChanged += BetikKodDegisti;
+        BetikListele();
         _pBetik.Children.Add(izgara);
 
         var s = Satir();
@@ -109,14 +109,14 @@ public partial class AyarlarWindow : Window
         var dur = Dugme(Dil.T("bt_durdur"), "betik-durdur");
         ekle.Click += BetikEkle_Click;
         sil.Click += BetikSil_Click;
-        bas.Click += bt.BaslatTiklandi;
-        dur.Click += bt.DurdurTiklandi;
+        bas.Click += betikDugmeleri.BaslatTiklandi;
+        dur.Click += betikDugmeleri.DurdurTiklandi;
         var tumuDur = Dugme(Dil.T("bt_tumunu_durdur"), "betik-tumunu-durdur");
-        tumuDur.Click += bt.TumunuDurdurTiklandi;
+        tumuDur.Click += betikDugmeleri.TumunuDurdurTiklandi;
         var ice = Dugme(Dil.T("ice_aktar"), "betik-ice");
         var disa = Dugme(Dil.T("disa_aktar"), "betik-disa");
-        ice.Click += bt.IceAktarTiklandi;
-        disa.Click += bt.DisaAktarTiklandi;
+        ice.Click += betikDugmeleri.IceAktarTiklandi;
+        disa.Click += betikDugmeleri.DisaAktarTiklandi;
         foreach (var x in new UIElement[] { Yazi(Dil.T("bt_ad") + " "), _betikAd, ekle, sil, bas, dur, tumuDur, ice, disa })
             s.Children.Add(x);
         _pBetik.Children.Add(s);

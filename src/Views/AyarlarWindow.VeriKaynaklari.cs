@@ -13,22 +13,22 @@ namespace CynoBex.Views;
 
 public partial class AyarlarWindow : Window
 {
-    private sealed partial class es
+    private sealed partial class BetikDugmeleri
     {
         /// <summary>
         /// The list index is used directly as an index into _betikler, so the list has to show
         /// scripts in the same order as that collection.
         /// </summary>
-        internal async void BaslatTiklandi(object sender, RoutedEventArgs e) { if (liste.SelectedIndex >= 0) { var t = bwz._betikler[liste.SelectedIndex]; await bwz._m.BetikBaslatAsync(t.Ad, t.Kod); bxa(); } }
-        internal void DurdurTiklandi(object sender, RoutedEventArgs e) { if (liste.SelectedIndex >= 0) { bwz._m.BetikDurdur(bwz._betikler[liste.SelectedIndex].Ad); bxa(); } }
-        internal void TumunuDurdurTiklandi(object sender, RoutedEventArgs e) { bwz._m.TumBetikleriDurdur(); bxa(); }
+        internal async void BaslatTiklandi(object sender, RoutedEventArgs e) { if (liste.SelectedIndex >= 0) { var t = pencere._betikler[liste.SelectedIndex]; await pencere._m.BetikBaslatAsync(t.Ad, t.Kod); ListeyiYenile(); } }
+        internal void DurdurTiklandi(object sender, RoutedEventArgs e) { if (liste.SelectedIndex >= 0) { pencere._m.BetikDurdur(pencere._betikler[liste.SelectedIndex].Ad); ListeyiYenile(); } }
+        internal void TumunuDurdurTiklandi(object sender, RoutedEventArgs e) { pencere._m.TumBetikleriDurdur(); ListeyiYenile(); }
         /// <summary>
         /// An imported script replaces any script with the same file name, ignoring case, so a
         /// repeated import never leaves two entries with one name. The file name without its
         /// extension becomes the script name.
         /// </summary>
-        internal void IceAktarTiklandi(object sender, RoutedEventArgs e) { var dlg = new OpenFileDialog { Filter = "Script|*.vb;*.txt|*.*|*.*", Multiselect = true }; if (dlg.ShowDialog(bwz) != true) return; foreach (var dosya in dlg.FileNames) { var ad = System.IO.Path.GetFileNameWithoutExtension(dosya); bwz._betikler.RemoveAll(x => x.Ad.Equals(ad, StringComparison.OrdinalIgnoreCase)); bwz._betikler.Add(new BetikTanimi { Ad = ad, Kod = System.IO.File.ReadAllText(dosya) }); } bxa(); }
-        internal void DisaAktarTiklandi(object sender, RoutedEventArgs e) { if (liste.SelectedIndex < 0) return; var t = bwz._betikler[liste.SelectedIndex]; var dlg = new SaveFileDialog { FileName = t.Ad + ".vb", Filter = "Script|*.vb;*.txt" }; if (dlg.ShowDialog(bwz) == true) System.IO.File.WriteAllText(dlg.FileName, t.Kod); }
+        internal void IceAktarTiklandi(object sender, RoutedEventArgs e) { var dlg = new OpenFileDialog { Filter = "Script|*.vb;*.txt|*.*|*.*", Multiselect = true }; if (dlg.ShowDialog(pencere) != true) return; foreach (var dosya in dlg.FileNames) { var ad = System.IO.Path.GetFileNameWithoutExtension(dosya); pencere._betikler.RemoveAll(x => x.Ad.Equals(ad, StringComparison.OrdinalIgnoreCase)); pencere._betikler.Add(new BetikTanimi { Ad = ad, Kod = System.IO.File.ReadAllText(dosya) }); } ListeyiYenile(); }
+        internal void DisaAktarTiklandi(object sender, RoutedEventArgs e) { if (liste.SelectedIndex < 0) return; var t = pencere._betikler[liste.SelectedIndex]; var dlg = new SaveFileDialog { FileName = t.Ad + ".vb", Filter = "Script|*.vb;*.txt" }; if (dlg.ShowDialog(pencere) == true) System.IO.File.WriteAllText(dlg.FileName, t.Kod); }
     }
 
     private sealed class BetikAdiEsleyici
@@ -237,7 +237,7 @@ public partial class AyarlarWindow
 
 public partial class AyarlarWindow
 {
-    private sealed partial class fg
+    private sealed partial class GosterimAlanlari
     {
         public System.Windows.Forms.Screen[] ekr;
         public CynoBex.Views.AyarlarWindow pencere;
