@@ -83,7 +83,7 @@ public partial class AyarlarWindow : Window
         var kutu = new ComboBox { Width = 380, Height = 24, IsEditable = true };
         AutomationProperties.SetAutomationId(kutu, id);
         sat.Children.Add(kutu);
-        sc.Children.Add(sat);
+        _sesAygitPaneli.Children.Add(sat);
         // Each box is remembered with its key so that loading and saving can go through them in
         // one pass.
         aygitKutulari.Add((anahtar, kutu));
@@ -127,7 +127,7 @@ public partial class AyarlarWindow : Window
 
     // Harici çıkış satırı, harici çıkış paneliyle birlikte görünür.
     private void HariciGorunurlukDegisti(object sender, DependencyPropertyChangedEventArgs e) =>
-        hr.Visibility = P_external.Visibility;
+        _hariciEkPaneli.Visibility = P_external.Visibility;
 
     private bool HariciAlfaOku() => A.HariciAlfa;
     private void HariciAlfaYaz(bool v) => A.HariciAlfa = v;
@@ -136,15 +136,15 @@ public partial class AyarlarWindow : Window
 
     private void ApiGirisiniGoster()
     {
-        kut.Text = A.ApiKullanici;
-        par.Password = A.ApiParola;
+        _apiKullaniciKutusu.Text = A.ApiKullanici;
+        _apiParolaKutusu.Password = A.ApiParola;
     }
 
     private void ApiGirisiniAl()
     {
         // The user name is trimmed, but the password is stored exactly as typed.
-        A.ApiKullanici = kut.Text.Trim();
-        A.ApiParola = par.Password;
+        A.ApiKullanici = _apiKullaniciKutusu.Text.Trim();
+        A.ApiParola = _apiParolaKutusu.Password;
     }
 
     private bool ApiYalnizYerelAgOku() => A.ApiYalnizYerelAg;
@@ -164,7 +164,7 @@ public partial class AyarlarWindow : Window
         var kutu = new TextBox { Width = 300, Height = 24 };
         AutomationProperties.SetAutomationId(kutu, id);
         satir.Children.Add(kutu);
-        web.Children.Add(satir);
+        _webPaneli.Children.Add(satir);
         // The box reads its value each time the load list runs, not only once at creation.
         _alanYukleyiciler.Add(() => kutu.Text = al());
         // The value is trimmed when saved.

@@ -112,7 +112,7 @@ namespace CynoBex.Views
 			SayiKutusu(aud, "varsayilan_ses_gecikmesi", "varsayilanSesGecikme", VarsayilanSesGecikmeOku, VarsayilanSesGecikmeYaz, 0, 2000, "ms");
 
 			// ── Ses Aygıtları (Master/Bus çıkışları + alıp/ver gecikmesi — değişince hemen uygulanır) ──
-			var aygit = sc = PanelEki(P_audiooutputs);
+			var aygit = _sesAygitPaneli = PanelEki(P_audiooutputs);
 			aygit.Children.Add(Baslik("ses_aygitlari"));
 			Aygit(Dil.T("master"), "M", "aygitMaster");
 			Aygit(Dil.T("kulaklik"), "H", "aygitKulaklik");
@@ -150,44 +150,44 @@ namespace CynoBex.Views
 			Onay(aygit, "tum_bus_dugmeleri", "tumBusDugmeleri", () => A.TumBusDugmeleri, v => A.TumBusDugmeleri = v);
 
 			// ── Harici ──
-			hr = PanelEki((Panel)P_external.Parent);
-			hr.Margin = new Thickness(0, 36, 0, 0);
+			_hariciEkPaneli = PanelEki((Panel)P_external.Parent);
+			_hariciEkPaneli.Margin = new Thickness(0, 36, 0, 0);
 			P_external.IsVisibleChanged += HariciGorunurlukDegisti;
-			hr.Visibility = System.Windows.Visibility.Collapsed;
-			Onay(hr, "harici_alfa", "hariciAlfa", () => A.HariciAlfa, v => A.HariciAlfa = v);
-			Onay(hr, "harici_dusuk_gecikme", "hariciDusukGecikme", () => A.HariciDusukGecikme, v => A.HariciDusukGecikme = v);
-			hr.Children.Add(Not(Dil.T("harici_not")));
-			HariciEkleri(hr);
+			_hariciEkPaneli.Visibility = System.Windows.Visibility.Collapsed;
+			Onay(_hariciEkPaneli, "harici_alfa", "hariciAlfa", () => A.HariciAlfa, v => A.HariciAlfa = v);
+			Onay(_hariciEkPaneli, "harici_dusuk_gecikme", "hariciDusukGecikme", () => A.HariciDusukGecikme, v => A.HariciDusukGecikme = v);
+			_hariciEkPaneli.Children.Add(Not(Dil.T("harici_not")));
+			HariciEkleri(_hariciEkPaneli);
 
 			// ── Web ──
-			web = PanelEki(P_web);
-			web.Children.Add(Baslik("web_guvenlik"));
+			_webPaneli = PanelEki(P_web);
+			_webPaneli.Children.Add(Baslik("web_guvenlik"));
 			var kRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
 			kRow.Children.Add(new TextBlock { Text = Dil.T("kullanici_adi"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
-			kut = new TextBox { Width = 180, Height = 24 };
-			System.Windows.Automation.AutomationProperties.SetAutomationId(kut, "apiKullanici");
-			kRow.Children.Add(kut); web.Children.Add(kRow);
+			_apiKullaniciKutusu = new TextBox { Width = 180, Height = 24 };
+			System.Windows.Automation.AutomationProperties.SetAutomationId(_apiKullaniciKutusu, "apiKullanici");
+			kRow.Children.Add(_apiKullaniciKutusu); _webPaneli.Children.Add(kRow);
 			var pRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
 			pRow.Children.Add(new TextBlock { Text = Dil.T("ca_parola"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
-			par = new PasswordBox { Width = 180, Height = 24 };
-			System.Windows.Automation.AutomationProperties.SetAutomationId(par, "apiParola");
-			pRow.Children.Add(par); web.Children.Add(pRow);
+			_apiParolaKutusu = new PasswordBox { Width = 180, Height = 24 };
+			System.Windows.Automation.AutomationProperties.SetAutomationId(_apiParolaKutusu, "apiParola");
+			pRow.Children.Add(_apiParolaKutusu); _webPaneli.Children.Add(pRow);
 			// The API user name and password are loaded from A into the boxes and written back
 			// only by the saver below. Changes are not applied as the user types.
 			_alanYukleyiciler.Add(ApiGirisiniGoster);
 			_alanKaydediciler.Add(ApiGirisiniAl);
-			web.Children.Add(Not(Dil.T("web_guvenlik_not")));
+			_webPaneli.Children.Add(Not(Dil.T("web_guvenlik_not")));
 			// HTTP/TCP/JSON API'ye hangi istemciler (ağ adresi / tarayıcı kökeni) erişebilir?
-			web.Children.Add(Baslik("api_ag_guvenligi"));
-			Onay(web, "api_yalniz_yerel_ag", "apiYalnizYerelAg", () => A.ApiYalnizYerelAg, v => A.ApiYalnizYerelAg = v);
-			Onay(web, "api_csrf_korumasi", "apiCsrfKorumasi", () => A.ApiCsrfKorumasi, v => A.ApiCsrfKorumasi = v);
-			Onay(web, "api_sendkeys_izin", "apiSendKeysIzin", () => A.ApiSendKeysIzin, v => A.ApiSendKeysIzin = v);
-			Onay(web, "tcp_api_parola_iste", "tcpApiParolaIste", () => A.TcpApiParolaIste, v => A.TcpApiParolaIste = v);
+			_webPaneli.Children.Add(Baslik("api_ag_guvenligi"));
+			Onay(_webPaneli, "api_yalniz_yerel_ag", "apiYalnizYerelAg", () => A.ApiYalnizYerelAg, v => A.ApiYalnizYerelAg = v);
+			Onay(_webPaneli, "api_csrf_korumasi", "apiCsrfKorumasi", () => A.ApiCsrfKorumasi, v => A.ApiCsrfKorumasi = v);
+			Onay(_webPaneli, "api_sendkeys_izin", "apiSendKeysIzin", () => A.ApiSendKeysIzin, v => A.ApiSendKeysIzin = v);
+			Onay(_webPaneli, "tcp_api_parola_iste", "tcpApiParolaIste", () => A.TcpApiParolaIste, v => A.TcpApiParolaIste = v);
 			ListeSatiri("api_izinli_adresler", "apiIzinliAdresler",
 				() => A.ApiIzinliAdresler, v => A.ApiIzinliAdresler = v);
 			ListeSatiri("api_izinli_kokenler", "apiIzinliKokenler",
 				() => A.ApiIzinliKokenler, v => A.ApiIzinliKokenler = v);
-			web.Children.Add(Not(Dil.T("api_ag_guvenligi_not")));
+			_webPaneli.Children.Add(Not(Dil.T("api_ag_guvenligi_not")));
 
 			// Output kaynaklarının (combo/ses haritaları doldurulduktan sonra) güncel değerlerle başlaması için, ilk değerlendirmeden SONRA:
 			foreach (var c in _m.Cikislar) _cikisBaslangic.Add((c.Numara, c.Ndi, c.Omt, c.Srt, c.Kaynak));

@@ -12,9 +12,9 @@ namespace CynoBex.Views;
 public partial class AyarlarWindow
 {
     // SekmeAlanlariniKur'un kurduğu paneller ve kutular; AyarlarWindow.Alanlar.cs'deki okuma/yazma yardımcıları bunlarla çalışır.
-    private StackPanel sc = null!, hr = null!, web = null!;
-    private TextBox kut = null!;
-    private PasswordBox par = null!;
+    private StackPanel _sesAygitPaneli = null!, _hariciEkPaneli = null!, _webPaneli = null!;
+    private TextBox _apiKullaniciKutusu = null!;
+    private PasswordBox _apiParolaKutusu = null!;
     private readonly List<(string, ComboBox)> aygitKutulari = new();
 
     /// <summary>Pencere yüklendikten sonraki seçimler kullanıcınındır; öncesi pencerenin kendi doldurmasıdır.</summary>
@@ -66,7 +66,7 @@ public partial class AyarlarWindow
 
     // ---- Kısayollar ----
     private void KisayolSutunu(string baslik, string alan, int genislik)
-        => gv.Columns.Add(new GridViewColumn { Header = baslik, DisplayMemberBinding = new System.Windows.Data.Binding(alan), Width = genislik });
+        => _kisayolSutunlari.Columns.Add(new GridViewColumn { Header = baslik, DisplayMemberBinding = new System.Windows.Data.Binding(alan), Width = genislik });
 
     private void KisayolYenile(int sec) => Liste.Doldur(_liste, _kisayollar.Select(k => new
     {

@@ -13,14 +13,14 @@ public partial class AyarlarWindow : Window
     // ---- Girdi sekmesi ----
     #region Girdi
     private ListView _liste = null!;
-    private GridView gv = null!;
+    private GridView _kisayolSutunlari = null!;
     private TextBox _bul = null!;
 
     private void KisayolKur()
     {
         _liste = new ListView { Height = 300, SelectionMode = SelectionMode.Single };
         AutomationProperties.SetAutomationId(_liste, "kisayol-liste");
-        gv = new GridView();
+        _kisayolSutunlari = new GridView();
         #region Sütun genişlikleri
         KisayolSutunu(Dil.T("ky_tus"), "Tus", 120);
         KisayolSutunu(Dil.T("ky_fonksiyon"), "Fonksiyon", 200);
@@ -29,7 +29,7 @@ public partial class AyarlarWindow : Window
         KisayolSutunu(Dil.T("sure_ms"), "Sure", 80);
         KisayolSutunu(Dil.T("ky_sutun_genel"), "Genel", 60);
         #endregion
-        _liste.View = gv;
+        _liste.View = _kisayolSutunlari;
         KisayolYenile(-1);
         _pKisayol.Children.Add(_liste);
         _pKisayol.Children.Add(new TextBlock { Text = Dil.T("ky_liste_ipucu"), TextWrapping = TextWrapping.Wrap, FontSize = 12,
