@@ -19,16 +19,16 @@ using HorizontalAlignment = System.Windows.HorizontalAlignment;
 
 namespace CynoBex.Views;
 
-/// <summary>17.B: Ayarlar — SOL sekme listesi + SAĞ içerik.
+/// <summary>Ayarlar — SOL sekme listesi + SAĞ içerik.
 /// Tüm sekmeler tek pencerede.</summary>
 public partial class AyarlarWindow
 {
     private Ayarlar A => _m.Ayarlar;
     private readonly List<AktivatorEslemesi> _aktEslemeler = new();
-    private readonly List<Kisayol> _kisayollar = new();   // 16.B: tam düzenlenebilir liste
-    private readonly List<BetikTanimi> _betikler = new(); // 17: Otomasyon — düzenlenebilir kopya
+    private readonly List<Kisayol> _kisayollar = new();   // tam düzenlenebilir liste
+    private readonly List<BetikTanimi> _betikler = new(); // Otomasyon — düzenlenebilir kopya
     private readonly List<VeriKaynagi> _veriler = new(); // Yerleşimler — düzenlenebilir kopya
-    private string _ilkKonusmaImzasi = ""; // 15.F: yalnız Konuşma ayarları değiştiyse karşılama çalsın
+    private string _ilkKonusmaImzasi = ""; // yalnız Konuşma ayarları değiştiyse karşılama çalsın
     private readonly List<Action> _alanYukleyiciler = new();
     private readonly List<Action> _alanKaydediciler = new();
     private readonly List<(int, bool, bool, bool, string)> _cikisBaslangic = new();
@@ -125,7 +125,7 @@ public partial class AyarlarWindow
 
     private void Doldur()
     {
-        // 17.E: liste kutuları dil dosyasına bakar, Türkçe biçim adı Türkçe aranırdı
+        // liste kutuları biçim adını dil dosyasından çevirir
         var sablon = new DataTemplate();
         var metin = new FrameworkElementFactory(typeof(TextBlock));
         metin.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding { Converter = new Views.BicimAdiCevirici() });
