@@ -112,8 +112,8 @@ namespace CynoBex.Views
 			SayiKutusu(aud, "varsayilan_ses_gecikmesi", "varsayilanSesGecikme", VarsayilanSesGecikmeOku, VarsayilanSesGecikmeYaz, 0, 2000, "ms");
 
 			// ── Ses Aygıtları (Master/Bus çıkışları + alıp/ver gecikmesi — değişince hemen uygulanır) ──
-			var aygit = _sesAygitPaneli = PanelEki(P_audiooutputs);
-			aygit.Children.Add(Baslik("ses_aygitlari"));
+			_sesAygitPaneli = PanelEki(P_audiooutputs);
+			_sesAygitPaneli.Children.Add(Baslik("ses_aygitlari"));
 			Aygit(Dil.T("master"), "M", "aygitMaster");
 			Aygit(Dil.T("kulaklik"), "H", "aygitKulaklik");
 			Aygit("Bus A", "A", "aygitBusA"); Aygit("Bus B", "B", "aygitBusB"); Aygit("Bus C", "C", "aygitBusC");
@@ -122,7 +122,7 @@ namespace CynoBex.Views
 			                          Margin = new Thickness(120, 4, 0, 0) };
 			System.Windows.Automation.AutomationProperties.SetAutomationId(yenile, "aygitlariYenile");
 			yenile.Click += SesAygitlariniYenile;
-			aygit.Children.Add(yenile);
+			_sesAygitPaneli.Children.Add(yenile);
 			_alanYukleyiciler.Add(() => _ = SesAygitlariYuku());
 			_alanKaydediciler.Add(() =>
 			{
@@ -137,9 +137,9 @@ namespace CynoBex.Views
 						try { _ = _m.AygitDegistirAsync(ad, v); } catch { }
 				}
 			});
-			aygit.Children.Add(Not(Dil.T("ses_aygit_not")));
-			aygit.Children.Add(Baslik("varsayilan_buslar"));
-			var varsayilanBuslar = new WrapPanel(); aygit.Children.Add(varsayilanBuslar);
+			_sesAygitPaneli.Children.Add(Not(Dil.T("ses_aygit_not")));
+			_sesAygitPaneli.Children.Add(Baslik("varsayilan_buslar"));
+			var varsayilanBuslar = new WrapPanel(); _sesAygitPaneli.Children.Add(varsayilanBuslar);
 			foreach (char hc in "MABCDEFG")
 			{
 				// Master and buses A to G share one letter string in VarsayilanBuslar, so checking B
@@ -147,7 +147,7 @@ namespace CynoBex.Views
 				var bcb = Onay(varsayilanBuslar, "v_none", "varsayilanBus" + hc, () => VarsayilanBusOku(hc), v => VarsayilanBusYaz(hc, v));
 				bcb.Content = hc == 'M' ? "Master" : "Bus " + hc;
 			}
-			Onay(aygit, "tum_bus_dugmeleri", "tumBusDugmeleri", () => A.TumBusDugmeleri, v => A.TumBusDugmeleri = v);
+			Onay(_sesAygitPaneli, "tum_bus_dugmeleri", "tumBusDugmeleri", () => A.TumBusDugmeleri, v => A.TumBusDugmeleri = v);
 
 			// ── Harici ──
 			_hariciEkPaneli = PanelEki((Panel)P_external.Parent);

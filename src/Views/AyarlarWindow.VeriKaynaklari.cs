@@ -87,7 +87,7 @@ public partial class AyarlarWindow
         internal void KaynaklariGoster()
         { var sec = liste.SelectedIndex; liste.ItemsSource = pencere._veriler.Select(v => $"{v.Ad}   [{VeriTurAdi(VeriKaynaklari.TurCoz(v))}]   {Kisalt(v.Dosya, 60, false)}   {(v.OtoIlerle ? "▶ " : "")}{v.AralikSn.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)} s").ToList(); liste.SelectedIndex = Math.Min(sec, pencere._veriler.Count - 1); EslemeleriGoster(); }
         internal string SeciliTur()
-        { var t = (tur.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "Auto"; return t; }
+        { return (tur.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "Auto"; }
         /// <summary>
         /// "Auto" is resolved from the file text alone, so the path label and the enabled boxes
         /// follow what is typed into the file box. CSV and plain text have no path, and the header
