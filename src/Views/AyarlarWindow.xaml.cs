@@ -62,7 +62,7 @@ namespace CynoBex.Views
             AutomationProperties.SetAutomationId(olay, "ak-olay");
             var girdi = Kutu("1", 90, "ak-girdi"); girdi.ToolTip = Dil.T("ak_girdi_ipucu");
             var tur = new ComboBox { Width = 130, Height = 24, Margin = new Thickness(0, 0, 6, 0),
-                ItemsSource = new[] { "Note", "ControlChange" }, SelectedIndex = 0 };
+                ItemsSource = new[] { MidiCikisi.TurNote, MidiCikisi.TurCc }, SelectedIndex = 0 };
             AutomationProperties.SetAutomationId(tur, "ak-tur");
             olay.SelectionChanged += (_, _) =>
             {
@@ -170,7 +170,7 @@ namespace CynoBex.Views
                     // the control the form's input stays too.
                     olay.Text = CynoBex.Core.Api.Aktivatorler.Ad(durum.Olay) ?? olay.Text;
                     if (durum.Olay.Length > 0) (girdi.Text, girdi.IsEnabled) = (durum.Girdi.ToString(), Aktivatorler.GirdiGerekir(durum.Olay));
-                    tur.SelectedItem = durum.Nota ? "Note" : "ControlChange";
+                    tur.SelectedItem = durum.Nota ? MidiCikisi.TurNote : MidiCikisi.TurCc;
                     kanal.Text = durum.Kanal.ToString(); no.Text = durum.No.ToString();
                     // A captured control always gets the full 0 to 127 range; the value reached
                     // during capture is not used.
