@@ -280,7 +280,7 @@ namespace CynoBex.Views
             if (_ayarlar.PencereKonumuHatirla) YerlesimiKaydet();
             // A failing settings save must not stop the remaining resources from being released.
             try { _m.AyarlariKaydet(); } catch { }
-            _ekran.Stop();
+            _ekranZamani.Stop();
             _ayarYaz?.Stop();
             _api?.Dispose();
             _tcpApi?.Dispose();
@@ -288,7 +288,7 @@ namespace CynoBex.Views
             Midi.Durdur();
             _aktivatorler?.Dispose();
             _m.TumBetikleriDurdur();
-            _kayit?.Dispose();
+            _ornekKaydi?.Dispose();
             _pgm?.Dispose();
             _pvw?.Dispose();
             _src?.Dispose();

@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             }
         });
         _m.ArayuzIstegi += (istek, g) => Dispatcher.BeginInvoke(() => ArayuzIstegiUygula(istek, g));
-        _ekran = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(100), System.Windows.Threading.DispatcherPriority.Render, (_, _) => EkranYenile(), Dispatcher) { IsEnabled = false };
+        _ekranZamani = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(100), System.Windows.Threading.DispatcherPriority.Render, (_, _) => EkranYenile(), Dispatcher) { IsEnabled = false };
 
         PencereKonumu();
         YerlesimiBagla();

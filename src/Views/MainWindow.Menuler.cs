@@ -170,7 +170,7 @@ public partial class MainWindow : Window
 						switch (ad)
 						{
 						case "SLC":
-							MidiSec(_m.Durum.SliderHareketli ? 1 : 0);
+							OnizlemeKaydir(_m.Durum.SliderHareketli ? 1 : 0);
 							break;
 						case "CUT":
 							await _m.KesAsync();
@@ -229,14 +229,14 @@ public partial class MainWindow : Window
 									// already live on the internal stream.
 									if (!(_m.Durum.Yayin && !_m.Durum.Harici && _m.Durum.YayinAcik.Contains(int.Parse(ad.Substring(2)))))
 									{
-										YayinAnahtarSec(int.Parse(ad.Substring(2)));
+										YayinHedefiBaslat(int.Parse(ad.Substring(2)));
 										await _m.GirdiSecAsync(_m.Durum.Program ?? _m.Durum.Program);
 									}
 								}
 								else if (ad.StartsWith("AD:"))
 								{
 									// Passes only the single character right after "AD:".
-									MasterKonum(ad[3]);
+									BusMasterKopyasiDegistir(ad[3]);
 								}
 								else if (ad == "DCUT")
 								{

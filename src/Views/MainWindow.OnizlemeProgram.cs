@@ -9,7 +9,7 @@ namespace CynoBex.Views;
 
 public partial class MainWindow : Window
 {
-    private bool _kayitliSayfa;
+    private bool _ayarlarYazildi;
     private bool _eslemePlanli;
     private MixerMidi? _midiKatmani;
     /// <summary>MIDI öğrenme/yönlendirme katmanı; MIDI girişine ve kısayollara bağlı.</summary>
@@ -121,9 +121,9 @@ public partial class MainWindow : Window
     private void Uyari(string baslik, string ayrinti) =>
         KoyuMesaj.Goster(this, ayrinti, baslik, MessageBoxButton.OK, MessageBoxImage.Warning);
 
-    private void KayitliSayfaKaydet()
+    private void BekleyenAyarlariKaydet()
     {
-        _kayitliSayfa = true;
+        _ayarlarYazildi = true;
         _m.AyarlariDegistiyseKaydet();
     }
 
@@ -160,13 +160,13 @@ public partial class MainWindow : Window
     // ---- MIDI yönlendirme ----
 
     /// <summary>Önizleme seçimini girdiler boyunca <paramref name="yon"/> kadar kaydırır.</summary>
-    private void MidiSec(int yon) => _ = _m.OnizlemeSonrakiAsync(yon);
+    private void OnizlemeKaydir(int yon) => _ = _m.OnizlemeSonrakiAsync(yon);
 
     /// <summary>Bus'ın master'a kopyasını açar/kapatır ("AD:&lt;harf&gt;").</summary>
-    private void MasterKonum(char bus) => _ = _m.BusAsync(bus, "masteradegis");
+    private void BusMasterKopyasiDegistir(char bus) => _ = _m.BusAsync(bus, "masteradegis");
 
     /// <summary>n. yayın hedefini başlatır.</summary>
-    private void YayinAnahtarSec(int n) => _ = _m.YayinAsync(true, n);
+    private void YayinHedefiBaslat(int n) => _ = _m.YayinAsync(true, n);
 
     // ---- Önizleme sunumu ----
 

@@ -111,7 +111,7 @@ namespace CynoBex.Views
                 catch (Exception ex) { Gunluk.Yaz("TCP API: " + ex.Message); }
             }
             PreviewKeyDown += KisayolTusu;
-            _kayit = new OrnekKaydi("CynoBex", _m.Motor.AmcpPort, _ayarlar.ApiPort);
+            _ornekKaydi = new OrnekKaydi("CynoBex", _m.Motor.AmcpPort, _ayarlar.ApiPort);
 
             DurumBicim.Text = BicimAdi(_ayarlar.VideoBicimi);
             DurumBicim.ToolTip = _ayarlar.VideoBicimi;
@@ -121,13 +121,13 @@ namespace CynoBex.Views
             SesMikseriDugme.IsChecked = _ayarlar.SesMikseriAcik;
             // Any settings change marks the page as unsaved; the 3-second background timer writes
             // it back only in that case.
-            _m.AyarlarDegisti += () => { _kayitliSayfa = false; AyarlardanArayuzuYenile(); };
+            _m.AyarlarDegisti += () => { _ayarlarYazildi = false; AyarlardanArayuzuYenile(); };
             PresetYoneticisi.Kaydedildi(_m);
 
             // The restart signature is taken here, after saved state has been applied.
             _motorImzasi = _ayarlar.YenidenBaslatImzasi();
             _ayarYaz = new System.Windows.Threading.DispatcherTimer(TimeSpan.FromSeconds(3), System.Windows.Threading.DispatcherPriority.Background,
-                (_, _) => { if (!_kayitliSayfa) KayitliSayfaKaydet(); }, Dispatcher);
+                (_, _) => { if (!_ayarlarYazildi) BekleyenAyarlariKaydet(); }, Dispatcher);
 
             if (!_ayarlar.AcilistaGelismis) TemelUygula(true);
             if (_ayarlar.AcilistaTamEkran) await _m.TamEkranAsync(true);
@@ -140,7 +140,7 @@ namespace CynoBex.Views
             DurumMotor.Foreground = (Brush)FindResource("Text1");
             Gunluk.Yaz(Dil.T("motor_bilgi", _m.Motor.AmcpPort, _m.Motor.OscPort, Ayarlar.VeriKoku));
 
-            _ekran.Start();
+            _ekranZamani.Start();
             await YenidenBaslatSonrasiAsync();
             await AcilisEkrani.HazirAsync();
 

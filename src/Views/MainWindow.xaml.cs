@@ -44,8 +44,8 @@ namespace CynoBex.Views
         private OnizlemeUstKatmani _pvwUst;
         private DispatcherTimer _gpuBekci;
         private int _gpuBeklemeSn;
-        private readonly DispatcherTimer _ekran;
-        private OrnekKaydi _kayit;
+        private readonly DispatcherTimer _ekranZamani;
+        private OrnekKaydi _ornekKaydi;
         private bool _kapaniyor;
         private string _motorImzasi;
         private DispatcherTimer _ayarYaz;
