@@ -90,7 +90,7 @@ public partial class AyarlarWindow : Window
         return kutu;
     }
 
-    private async Task SesAygitlariYuku()
+    private async Task SesAygitlariniYukle()
     {
         // An empty first entry lets a device box be cleared back to no device.
         var aygitlar = new List<string> { "" };
@@ -98,12 +98,12 @@ public partial class AyarlarWindow : Window
         foreach (var (anahtar, kutu) in aygitKutulari)
         {
             // Buses with no saved device show empty text.
-            string sim = anahtar == "M" ? A.MasterAygiti : anahtar == "H" ? A.KulaklikAygiti : A.BusAygitlari.GetValueOrDefault(anahtar, "");
-            kutu.ItemsSource = aygitlar; kutu.Text = sim;
+            string kayitli = anahtar == "M" ? A.MasterAygiti : anahtar == "H" ? A.KulaklikAygiti : A.BusAygitlari.GetValueOrDefault(anahtar, "");
+            kutu.ItemsSource = aygitlar; kutu.Text = kayitli;
         }
     }
 
-    private async void SesAygitlariniYenile(object a, RoutedEventArgs b) => await SesAygitlariYuku();
+    private async void SesAygitlariniYenile(object sender, RoutedEventArgs e) => await SesAygitlariniYukle();
 
     private void SesAyarlariniGoster()
     {
@@ -182,18 +182,18 @@ public partial class AyarlarWindow : Window
         // Output routing is put back only when the dialog was not confirmed; each tuple holds an
         // output's number and its Ndi, Omt, Srt and source values from when the window opened.
         // Only a value that differs is resent, so untouched outputs get no call.
-        if (DialogResult != true) { foreach (var (nc, ek, snk, prv, out1) in _cikisBaslangic)
+        if (DialogResult != true) { foreach (var (no, ndi, omt, srt, kaynak) in _cikisBaslangic)
         {
             // Output numbers are 1-based, so output 1 is index 0 in Cikislar.
-            var o = _m.Cikislar[nc - 1];
-            if (o.Ndi != ek) await _m.NdiCikisAsync(nc, ek);
-            if (o.Omt != snk) await _m.OmtCikisAsync(nc, snk);
-            if (o.Srt != prv) await _m.SrtCikisAsync(nc, prv, true);
+            var o = _m.Cikislar[no - 1];
+            if (o.Ndi != ndi) await _m.NdiCikisAsync(no, ndi);
+            if (o.Omt != omt) await _m.OmtCikisAsync(no, omt);
+            if (o.Srt != srt) await _m.SrtCikisAsync(no, srt, true);
             // Output 1 is never re-routed here; only outputs from 2 up have their source compared
             // and restored.
-            if (nc > 1 && o.Kaynak != out1)
-                await _m.CikisKaynagiAsync(nc, out1.StartsWith("Input:") ? "input" : out1,
-                    _m.Girdiler.FirstOrDefault(x => "Input:" + x.Anahtar == out1), true);
+            if (no > 1 && o.Kaynak != kaynak)
+                await _m.CikisKaynagiAsync(no, kaynak.StartsWith("Input:") ? "input" : kaynak,
+                    _m.Girdiler.FirstOrDefault(x => "Input:" + x.Anahtar == kaynak), true);
         }
         }
     }
@@ -214,14 +214,14 @@ public partial class AyarlarWindow : Window
         A.CikisOverlay[n - 1] = v;
     }
 
-    private bool VarsayilanBusOku(char hc) => A.VarsayilanBuslar.Contains(hc);
+    private bool VarsayilanBusOku(char harf) => A.VarsayilanBuslar.Contains(harf);
 
-    private void VarsayilanBusYaz(char hc, bool v)
+    private void VarsayilanBusYaz(char harf, bool v)
     {
         // Turning a bus off removes every copy of its letter; turning it on appends the letter
         // only if it is missing, so each letter appears at most once.
-        if (!v) A.VarsayilanBuslar = A.VarsayilanBuslar.Replace(hc.ToString(), "");
-        else if (!A.VarsayilanBuslar.Contains(hc)) A.VarsayilanBuslar = A.VarsayilanBuslar + hc;
+        if (!v) A.VarsayilanBuslar = A.VarsayilanBuslar.Replace(harf.ToString(), "");
+        else if (!A.VarsayilanBuslar.Contains(harf)) A.VarsayilanBuslar = A.VarsayilanBuslar + harf;
         else A.VarsayilanBuslar = A.VarsayilanBuslar;
     }
 

@@ -72,7 +72,7 @@ public partial class AyarlarWindow : Window
             Grid.SetColumn(kaynak, 1);
             g.Children.Add(kaynak);
 
-            void Ip(int kolon, string baslik, bool deger, Func<bool, Task> kaydet)
+            void OzellikKutusu(int kolon, string baslik, bool deger, Func<bool, Task> kaydet)
             {
                 var t = new CheckBox { Content = baslik.ToUpperInvariant(), IsChecked = deger, VerticalAlignment = VerticalAlignment.Center };
                 System.Windows.Automation.AutomationProperties.SetAutomationId(t, $"cikis{baslik}{n}");
@@ -82,9 +82,9 @@ public partial class AyarlarWindow : Window
             }
             // Each click applies the box's new state at once (Cancel puts it back, KapanirkenGeriAl);
             // the slots 0, 1 and 2 select NDI, OMT and SRT for output n.
-            Ip(2, "Ndi", c.Ndi, v => _m.CikisOzelligiKaydetAsync(n, 0, true, v));
-            Ip(3, "Omt", c.Omt, v => _m.CikisOzelligiKaydetAsync(n, 1, true, v));
-            Ip(4, "Srt", c.Srt, v => _m.CikisOzelligiKaydetAsync(n, 2, true, v));
+            OzellikKutusu(2, "Ndi", c.Ndi, v => _m.CikisOzelligiKaydetAsync(n, 0, true, v));
+            OzellikKutusu(3, "Omt", c.Omt, v => _m.CikisOzelligiKaydetAsync(n, 1, true, v));
+            OzellikKutusu(4, "Srt", c.Srt, v => _m.CikisOzelligiKaydetAsync(n, 2, true, v));
 
             var aciklama = new TextBox { Text = A.CikisAyari(n).Aciklama, Height = 22, Margin = new Thickness(6, 0, 4, 0) };
             System.Windows.Automation.AutomationProperties.SetAutomationId(aciklama, $"cikisAciklama{n}");
@@ -141,10 +141,10 @@ public partial class AyarlarWindow : Window
 
     /// <summary>
     /// Returns the clamped value when the text is an integer, otherwise the default; for example
-    /// "70000" with max 60000 gives 60000, and "abc" gives vars.
+    /// "70000" with max 60000 gives 60000, and "abc" gives varsayilan.
     /// </summary>
-    private static int Sayi(string s, int vars, int min, int max) =>
-        int.TryParse(s, out var v) ? Math.Clamp(v, min, max) : vars;
+    private static int Sayi(string s, int varsayilan, int min, int max) =>
+        int.TryParse(s, out var v) ? Math.Clamp(v, min, max) : varsayilan;
 
     private void Tamam_Click(object sender, RoutedEventArgs e)
     {

@@ -123,7 +123,7 @@ namespace CynoBex.Views
 			System.Windows.Automation.AutomationProperties.SetAutomationId(yenile, "aygitlariYenile");
 			yenile.Click += SesAygitlariniYenile;
 			_sesAygitPaneli.Children.Add(yenile);
-			_alanYukleyiciler.Add(() => _ = SesAygitlariYuku());
+			_alanYukleyiciler.Add(() => _ = SesAygitlariniYukle());
 			_alanKaydediciler.Add(() =>
 			{
 				foreach (var (ad, kutu) in aygitKutulari)
@@ -140,12 +140,12 @@ namespace CynoBex.Views
 			_sesAygitPaneli.Children.Add(Not(Dil.T("ses_aygit_not")));
 			_sesAygitPaneli.Children.Add(Baslik("varsayilan_buslar"));
 			var varsayilanBuslar = new WrapPanel(); _sesAygitPaneli.Children.Add(varsayilanBuslar);
-			foreach (char hc in "MABCDEFG")
+			foreach (char harf in "MABCDEFG")
 			{
 				// Master and buses A to G share one letter string in VarsayilanBuslar, so checking B
 				// appends "B", unchecking removes every "B", and bus order follows click order.
-				var bcb = Onay(varsayilanBuslar, "v_none", "varsayilanBus" + hc, () => VarsayilanBusOku(hc), v => VarsayilanBusYaz(hc, v));
-				bcb.Content = hc == 'M' ? "Master" : "Bus " + hc;
+				var kutu = Onay(varsayilanBuslar, "v_none", "varsayilanBus" + harf, () => VarsayilanBusOku(harf), v => VarsayilanBusYaz(harf, v));
+				kutu.Content = harf == 'M' ? "Master" : "Bus " + harf;
 			}
 			Onay(_sesAygitPaneli, "tum_bus_dugmeleri", "tumBusDugmeleri", () => A.TumBusDugmeleri, v => A.TumBusDugmeleri = v);
 

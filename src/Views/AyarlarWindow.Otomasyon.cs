@@ -60,7 +60,7 @@ public partial class AyarlarWindow : Window
         _pKisayol.Children.Add(b);
 
         // MIDI girdisi: etkinlik ve aygıt seçimi.
-        var d = Satir();
+        var midiSatiri = Satir();
         _midiEtkin = new CheckBox { Content = Dil.T("midi_etkin"), IsChecked = A.MidiEtkin, VerticalAlignment = VerticalAlignment.Center,
                                     Margin = new Thickness(0, 0, 10, 0) };
         AutomationProperties.SetAutomationId(_midiEtkin, "midiEtkin");
@@ -69,8 +69,8 @@ public partial class AyarlarWindow : Window
         _midiAygit = new ComboBox { Width = 260, Height = 24, ItemsSource = aygitlar,
                                     SelectedIndex = Math.Max(0, aygitlar.IndexOf(A.MidiAygiti ?? "")) };
         AutomationProperties.SetAutomationId(_midiAygit, "midiAygit");
-        d.Children.Add(_midiEtkin); d.Children.Add(_midiAygit);
-        _pKisayol.Children.Add(d);
+        midiSatiri.Children.Add(_midiEtkin); midiSatiri.Children.Add(_midiAygit);
+        _pKisayol.Children.Add(midiSatiri);
         _pKisayol.Children.Add(Yazi(Dil.T("ky_midi_bilgi")));
     }
 
@@ -130,9 +130,9 @@ public partial class AyarlarWindow : Window
     /// <summary>
     /// Sayı metni → aralığa kıskaçlanmış değer. Virgül/nokta ayracı ondalık; sayı değilse verilen varsayılan döner.
     /// </summary>
-    private static double Ondalik(string s, double vars, double min, double max)
+    private static double Ondalik(string s, double varsayilan, double min, double max)
         => double.TryParse(s.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float,
-               System.Globalization.CultureInfo.InvariantCulture, out var d) ? Math.Clamp(d, min, max) : vars;
+               System.Globalization.CultureInfo.InvariantCulture, out var d) ? Math.Clamp(d, min, max) : varsayilan;
     #endregion
 
     // ---- Veri ----
@@ -198,20 +198,20 @@ public partial class AyarlarWindow : Window
                                      MaxHeight = 34, Margin = new Thickness(0, 2, 0, 2) };
         AutomationProperties.SetAutomationId(_veriDurum, "veri-durum");
         _veriSatirlar.ToolTip = Dil.T("vk_satir_sec_ipucu");
-        var vs = new VeriKaynagiSekmesi { pencere = this, liste = _veriListe, esl = _veriEsl, satirlar = _veriSatirlar, ad = _veriAd, tur = _veriTur,
+        var sekme = new VeriKaynagiSekmesi { pencere = this, liste = _veriListe, esl = _veriEsl, satirlar = _veriSatirlar, ad = _veriAd, tur = _veriTur,
             dosya = _veriDosya, yolEtiket = _veriYolEtiket, yol = _veriYol, alanlar = _veriAlanlar, baslik = _veriBaslik, oto = _veriOto,
             aralik = _veriAralik, dongu = _veriDongu, yenile = _veriYenile, onizle = _veriOnizle, durum = _veriDurum };
-        _veriTur.SelectionChanged += vs.TurDegisti;
-        _veriDosya.TextChanged += vs.DosyaDegisti;
-        vs.TureGoreAyarla();
-        _veriListe.SelectionChanged += vs.KaynakSecildi;
-        gozat.Click += vs.GozatTiklandi;
-        ekle.Click += vs.EkleTiklandi;
-        sil.Click += vs.SilTiklandi;
+        _veriTur.SelectionChanged += sekme.TurDegisti;
+        _veriDosya.TextChanged += sekme.DosyaDegisti;
+        sekme.TureGoreAyarla();
+        _veriListe.SelectionChanged += sekme.KaynakSecildi;
+        gozat.Click += sekme.GozatTiklandi;
+        ekle.Click += sekme.EkleTiklandi;
+        sil.Click += sekme.SilTiklandi;
         _veriOnizlenen = null;
-        _veriOnizle.Click += vs.OnizleTiklandi;
-        _veriSatirlar.MouseDoubleClick += vs.SatirCiftTiklandi;
-        vs.KaynaklariGoster();
+        _veriOnizle.Click += sekme.OnizleTiklandi;
+        _veriSatirlar.MouseDoubleClick += sekme.SatirCiftTiklandi;
+        sekme.KaynaklariGoster();
         _pVeri.Children.Add(_veriListe);
         var s1 = Satir();
         foreach (var x in new UIElement[] { Yazi(Dil.T("bt_ad") + " "), _veriAd, Yazi(Dil.T("vk_tur") + " "), _veriTur, Yazi(Dil.T("vk_kaynak") + " "), _veriDosya, gozat })
@@ -239,26 +239,25 @@ public partial class AyarlarWindow : Window
         _veriEslemeTur = new ComboBox { Width = 170, Height = 24, Margin = new Thickness(0, 0, 6, 0),
             ItemsSource = new[] { Dil.T("vk_alan_otomatik"), Dil.T("vk_metin"), Dil.T("vk_gorsel") }, SelectedIndex = 0 };
         AutomationProperties.SetAutomationId(_veriEslemeTur, "veri-esleme-tur");
-        var esEkle = Dugme(Dil.T("ky_ekle"), "veri-esleme-ekle");
-        var esSil = Dugme(Dil.T("kaldir"), "veri-esleme-sil");
-        (vs.sut, vs.gir, vs.alan, vs.tablo, vs.satir, vs.bicim, vs.eTur) = (_veriSut, _veriGir, _veriAlan, _veriTablo, _veriSatir, _veriBicim, _veriEslemeTur);
-        _veriEsl.SelectionChanged += vs.EslemeSecildi;
-        esEkle.Click += vs.EslemeEkleTiklandi;
-        esSil.Click += vs.EslemeSilTiklandi;
+        var eslemeEkle = Dugme(Dil.T("ky_ekle"), "veri-esleme-ekle");
+        var eslemeSil = Dugme(Dil.T("kaldir"), "veri-esleme-sil");
+        (sekme.sut, sekme.gir, sekme.alan, sekme.tablo, sekme.satir, sekme.bicim, sekme.eTur) = (_veriSut, _veriGir, _veriAlan, _veriTablo, _veriSatir, _veriBicim, _veriEslemeTur);
+        _veriEsl.SelectionChanged += sekme.EslemeSecildi;
+        eslemeEkle.Click += sekme.EslemeEkleTiklandi;
+        eslemeSil.Click += sekme.EslemeSilTiklandi;
         var s4 = Satir();
         foreach (var x in new UIElement[] { Yazi(Dil.T("vk_sutun") + " "), _veriSut, Yazi(Dil.T("ky_girdi") + " "), _veriGir, Yazi(Dil.T("vk_alan") + " "), _veriAlan, Yazi(Dil.T("vk_tablo") + " "), _veriTablo })
             s4.Children.Add(x);
         _pVeri.Children.Add(s4);
         var s5 = Satir();
-        foreach (var x in new UIElement[] { Yazi(Dil.T("vk_satir") + " "), _veriSatir, Yazi(Dil.T("vk_bicim") + " "), _veriBicim, _veriEslemeTur, esEkle, esSil})
+        foreach (var x in new UIElement[] { Yazi(Dil.T("vk_satir") + " "), _veriSatir, Yazi(Dil.T("vk_bicim") + " "), _veriBicim, _veriEslemeTur, eslemeEkle, eslemeSil})
             s5.Children.Add(x);
         _pVeri.Children.Add(s5);
         var s6 = Satir();
-        foreach ((string lbl, string sim) in new[] { ("vk_onceki", "previous"), ("vk_sonraki", "next"), ("vk_oto_dugme", "autotoggle") })
+        foreach ((string dilAnahtari, string islem) in new[] { ("vk_onceki", "previous"), ("vk_sonraki", "next"), ("vk_oto_dugme", "autotoggle") })
         {
-            var islem = sim;
-            var b = Dugme(Dil.T(lbl), "veri-" + islem);
-            b.Click += new VeriKaynagiIslemi { islem = islem, sekme = vs }.Tiklandi;
+            var b = Dugme(Dil.T(dilAnahtari), "veri-" + islem);
+            b.Click += new VeriKaynagiIslemi { islem = islem, sekme = sekme }.Tiklandi;
             s6.Children.Add(b);
         }
         _pVeri.Children.Add(s6);

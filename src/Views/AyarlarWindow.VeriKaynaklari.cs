@@ -128,8 +128,8 @@ public partial class AyarlarWindow
         { var v = SeciliKaynak(); if (v != null) { pencere._veriler.Remove(v); KaynaklariGoster(); } }
         internal async void OnizleTiklandi(object sender, RoutedEventArgs e)
         {
-            var okuyucu = new OnizlemeOkuyucu { v = KaynakOlustur() };
-            if (okuyucu.v == null) return;
+            var okuyucu = new OnizlemeOkuyucu { kaynak = KaynakOlustur() };
+            if (okuyucu.kaynak == null) return;
             onizle.IsEnabled = false;
             durum.Text = Dil.T("vk_yukleniyor");
             try
@@ -141,13 +141,13 @@ public partial class AyarlarWindow
                 // The table named by the path box is preferred, and the first table is the
                 // fallback. With no tables at all the result is null and the summary leaves the
                 // column list blank.
-                var bicimleyici = new SatirBicimleyici { t = VeriKaynaklari.TabloBul(tablolar, okuyucu.v.Yol) ?? tablolar.FirstOrDefault() };
-                onizlenen = bicimleyici.t;
-                durum.Text = Dil.T("vk_onizleme_ozet", string.Join(", ", tablolar.Select(x => $"{x.Ad} ({x.Satirlar.Count})")), bicimleyici.t == null ? "" : string.Join(", ", bicimleyici.t.Sutunlar.Take(40)));
+                var bicimleyici = new SatirBicimleyici { tablo = VeriKaynaklari.TabloBul(tablolar, okuyucu.kaynak.Yol) ?? tablolar.FirstOrDefault() };
+                onizlenen = bicimleyici.tablo;
+                durum.Text = Dil.T("vk_onizleme_ozet", string.Join(", ", tablolar.Select(x => $"{x.Ad} ({x.Satirlar.Count})")), bicimleyici.tablo == null ? "" : string.Join(", ", bicimleyici.tablo.Sutunlar.Take(40)));
                 // Only the first 500 rows are listed. A row is sent by its position in this list,
                 // so this stays right only while the list order matches the source table's row
                 // order.
-                satirlar.ItemsSource = bicimleyici.t?.Satirlar.Take(500).Select(bicimleyici.SatirMetni).ToList();
+                satirlar.ItemsSource = bicimleyici.tablo?.Satirlar.Take(500).Select(bicimleyici.SatirMetni).ToList();
             }
             catch (VeriKaynagiHatasi ex)
             {
@@ -200,20 +200,20 @@ public partial class AyarlarWindow
 
     private sealed class OnizlemeOkuyucu
     {
-        public CynoBex.Core.VeriKaynagi v;
+        public CynoBex.Core.VeriKaynagi kaynak;
         internal System.Threading.Tasks.Task<System.Collections.Generic.List<CynoBex.Core.Mixer.VeriTablosu>> Oku()
-        { return CynoBex.Core.Mixer.VeriKaynaklari.OkuAsync(v, default(System.Threading.CancellationToken)); }
+        { return CynoBex.Core.Mixer.VeriKaynaklari.OkuAsync(kaynak, default(System.Threading.CancellationToken)); }
     }
 
     private sealed class SatirBicimleyici
     {
-        public CynoBex.Core.Mixer.VeriTablosu t;
+        public CynoBex.Core.Mixer.VeriTablosu tablo;
         /// <summary>
         /// Each row shows its one-based number and at most 8 columns, each cut to 40 characters by Kisalt. A
         /// key missing from the row shows as empty.
         /// </summary>
         internal string SatirMetni(System.Collections.Generic.Dictionary<string, string> s, int i)
-        { return $"{i + 1}.  " + string.Join("  |  ", t.Sutunlar.Take(8).Select(c => Kisalt(s.GetValueOrDefault(c, ""), 40))); }
+        { return $"{i + 1}.  " + string.Join("  |  ", tablo.Sutunlar.Take(8).Select(c => Kisalt(s.GetValueOrDefault(c, ""), 40))); }
     }
 
     private sealed class VeriKaynagiIslemi

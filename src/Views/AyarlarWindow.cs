@@ -31,7 +31,7 @@ public partial class AyarlarWindow
     private string _ilkKonusmaImzasi = ""; // yalnız Konuşma ayarları değiştiyse karşılama çalsın
     private readonly List<Action> _alanYukleyiciler = new();
     private readonly List<Action> _alanKaydediciler = new();
-    private readonly List<(int, bool, bool, bool, string)> _cikisBaslangic = new();
+    private readonly List<(int No, bool Ndi, bool Omt, bool Srt, string Kaynak)> _cikisBaslangic = new();
 
     public bool YenidenBaslatGerekli { get; private set; }
 

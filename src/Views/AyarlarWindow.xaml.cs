@@ -45,8 +45,8 @@ namespace CynoBex.Views
                 aygitlar.Add(kayitli);                             // bağlı değilse de yitmesin
             // Index 0 is the "none" entry, so an empty saved name maps to 0; FindIndex starts at 1
             // and returns -1 on no match, which Math.Max below turns back into 0.
-            var oz = kayitli.Length == 0 ? 0 : aygitlar.FindIndex(1, a => a.Equals(kayitli, System.StringComparison.OrdinalIgnoreCase));
-            _midiCikisAygit = new ComboBox { Width = 260, Height = 24, ItemsSource = aygitlar, SelectedIndex = Math.Max(0, oz), VerticalAlignment = VerticalAlignment.Center };
+            var kayitliSira = kayitli.Length == 0 ? 0 : aygitlar.FindIndex(1, a => a.Equals(kayitli, System.StringComparison.OrdinalIgnoreCase));
+            _midiCikisAygit = new ComboBox { Width = 260, Height = 24, ItemsSource = aygitlar, SelectedIndex = Math.Max(0, kayitliSira), VerticalAlignment = VerticalAlignment.Center };
             AutomationProperties.SetAutomationId(_midiCikisAygit, "ak-cikis-aygit");
             oge.Children.Add(_midiCikisAygit);
             _pAktivator!.Children.Add(oge);
@@ -56,7 +56,7 @@ namespace CynoBex.Views
             liste.FontFamily = new FontFamily("Consolas");
             _pAktivator.Children.Add(liste);
 
-            var gir = Satir();
+            var olaySatiri = Satir();
             var olay = new ComboBox { Width = 170, Height = 24, IsEditable = true, Margin = new Thickness(0, 0, 6, 0),
                 ItemsSource = CynoBex.Core.Api.Aktivatorler.Adlar, Text = "Input" };
             AutomationProperties.SetAutomationId(olay, "ak-olay");
@@ -81,31 +81,31 @@ namespace CynoBex.Views
             // elle yazılan olay adı nota/denetime de uygulansın (yalnız açılır listedekiler değil)
             olay.LostFocus += (_, _) => { if (olay.SelectedItem == null) olay.SelectedItem = olay.Text; };
             foreach (UIElement e in new UIElement[] { Yazi(Dil.T("ak_olay") + " "), olay, Yazi(Dil.T("ky_girdi") + " "), girdi, Yazi(Dil.T("ak_tur") + " "), tur })
-                gir.Children.Add(e);
-            _pAktivator.Children.Add(gir);
+                olaySatiri.Children.Add(e);
+            _pAktivator.Children.Add(olaySatiri);
 
-            var h = Satir();
+            var degerSatiri = Satir();
             var kanal = Kutu("1", 56, "ak-kanal"); var no = Kutu("0", 60, "ak-numara");
             var acik = Kutu("127", 60, "ak-acik"); var kapali = Kutu("0", 60, "ak-kapali");
             acik.ToolTip = kapali.ToolTip = Dil.T("ak_deger_ipucu");
             foreach (UIElement e in new UIElement[] { Yazi(Dil.T("ak_kanal") + " "), kanal, Yazi(Dil.T("ak_numara") + " "), no,
                                                       Yazi(Dil.T("ak_acik") + " "), acik, Yazi(Dil.T("ak_kapali") + " "), kapali })
-                h.Children.Add(e);
-            _pAktivator.Children.Add(h);
+                degerSatiri.Children.Add(e);
+            _pAktivator.Children.Add(degerSatiri);
 
-            var b = Satir();
+            var dugmeSatiri = Satir();
             var ekle = Dugme(Dil.T("ky_ekle"), "ak-ekle"); var guncelle = Dugme(Dil.T("ak_guncelle"), "ak-guncelle");
             var sil = Dugme(Dil.T("kaldir"), "ak-sil");
             var bul = Dugme(Dil.T("ak_bul"), "ak-bul"); bul.ToolTip = Dil.T("ak_bul_ipucu");
-            foreach (UIElement e in new UIElement[] { ekle, guncelle, sil, bul }) b.Children.Add(e);
-            _pAktivator.Children.Add(b);
+            foreach (UIElement e in new UIElement[] { ekle, guncelle, sil, bul }) dugmeSatiri.Children.Add(e);
+            _pAktivator.Children.Add(dugmeSatiri);
 
             _pAktivator.Children.Add(Yazi(Dil.T("ak_cikis_bilgi")));
 
             int? bekleyen = null;
             // Copies the selected mapping into the edit fields. An unknown type string leaves the
             // type box as it was, and with no selection the form is left unchanged.
-            void Formu()
+            void FormuDoldur()
             {
                 var d = liste.SelectedIndex;
                 if (d >= 0 && d < _aktEslemeler.Count)
@@ -129,7 +129,7 @@ namespace CynoBex.Views
                 if (hedef < 0) hedef = oncekiSira >= 0 ? oncekiSira : s.Count - 1;
                 Liste.Doldur(liste, s.Select(AktMetin), hedef);
             }
-            liste.SelectionChanged += (_, _) => Formu();
+            liste.SelectionChanged += (_, _) => FormuDoldur();
             ekle.Click += (_, _) =>
             {
                 // The form parser returns null on invalid input, and nothing is added or saved in
@@ -179,7 +179,7 @@ namespace CynoBex.Views
                 }));
             };
             Yenile();
-            Formu();
+            FormuDoldur();
         }
 
         private void AktivatorKaydet()
