@@ -21,22 +21,22 @@ namespace CynoBex.Views;
 
 public partial class MainWindow : Window
 {
-	public async System.Threading.Tasks.Task<CynoBex.Core.Mixer.Girdi> DosyaGirdisiEkleAsync(string y)
+	public async System.Threading.Tasks.Task<CynoBex.Core.Mixer.Girdi> DosyaGirdisiEkleAsync(string yol)
 	{
 		// The extension is lower-cased and prefixed with "*" so it can be compared straight
 		// against the ";"-separated filter patterns.
-		string ext = "*" + Path.GetExtension(y).ToLowerInvariant();
+		string uzanti = "*" + Path.GetExtension(yol).ToLowerInvariant();
 		GirdiTuru turu;
 		// A folder is checked first and becomes a photo input whatever its name looks like.
-		if (Directory.Exists(y))
+		if (Directory.Exists(yol))
 		{
 			turu = GirdiTuru.Photos;
 		}
-		else if (ext == "*.pptx" || ext == "*.ppt")
+		else if (uzanti == "*.pptx" || uzanti == "*.ppt")
 		{
 			turu = GirdiTuru.PowerPoint;
 		}
-		else if (MixerMotoru.ResimFiltresi.Split(';').Contains(ext) && ext != "*.gif")
+		else if (MixerMotoru.ResimFiltresi.Split(';').Contains(uzanti) && uzanti != "*.gif")
 		{
 			turu = GirdiTuru.Image;
 		}
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
 		{
 			"*.mp3", "*.wav", "*.aac", "*.m4a", "*.flac", "*.ogg", "*.wma", "*.opus", "*.aif", "*.aiff",
 			"*.ac3"
-		}.Contains(ext))
+		}.Contains(uzanti))
 		{
 			turu = GirdiTuru.Audio;
 		}
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 			// Any extension not recognised above is handed to the engine as video.
 			turu = GirdiTuru.Video;
 		}
-		Girdi girdi = await _m.GirdiEkleAsync(turu, y);
+		Girdi girdi = await _m.GirdiEkleAsync(turu, yol);
 		if (girdi != null)
 		{
 			GirdiTuru girdiTuru = turu;
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
 			}
 			// The add is recorded only when the engine returned an input, so failed adds never
 			// reach the recent list.
-			GirdiEkleWindow.SonaEkle(tur, y);
+			GirdiEkleWindow.SonaEkle(tur, yol);
 		}
 		return girdi;
 	}
@@ -123,10 +123,10 @@ public partial class MainWindow : Window
 		{
 			_uyariDenetim = new DispatcherTimer(TimeSpan.FromSeconds(2.0), DispatcherPriority.Background, delegate
 			{
-				string text = _m.UyarilariDenetle();
-				if (text != null)
+				string uyari = _m.UyarilariDenetle();
+				if (uyari != null)
 				{
-					DurumMesaj.Text = "⚠ " + text;
+					DurumMesaj.Text = "⚠ " + uyari;
 					DurumMesaj.Foreground = (Brush)FindResource("HataYazi");
 					if (_ayarlar.UyariSesli)
 					{
@@ -295,13 +295,13 @@ public partial class MainWindow : Window
 		// Builds a label from a format code. Example: "1080p2997" gives "1080p29.97", "720p5000"
 		// gives "720p50", and "1080i5994" gives "1080i59.94". Anything that does not match comes
 		// back unchanged, and null becomes "".
-		string text = ((match.Groups[4].Value == "00") ? "" : ("." + match.Groups[4].Value.TrimEnd('0')));
-		string value = match.Groups[1].Value;
-		string value2 = match.Groups[2].Value;
+		string kesir = ((match.Groups[4].Value == "00") ? "" : ("." + match.Groups[4].Value.TrimEnd('0')));
+		string yukseklik = match.Groups[1].Value;
+		string tarama = match.Groups[2].Value;
 		string value3 = match.Groups[3].Value;
 		// int.Parse drops a leading zero in the rate, so "0800" gives "8".
 		int num = int.Parse(value3);
-		return $"{value}{value2}{num}{text}";
+		return $"{yukseklik}{tarama}{num}{kesir}";
 	}
 
 	private void GostergeleriYaz()
@@ -320,56 +320,56 @@ public partial class MainWindow : Window
 			("FTB", durum.FadeToBlack, "#E03A2E")
 		})
 		{
-			string text = item.Metin;
+			string metin = item.Metin;
 			bool acik = item.Acik;
 			string renk = item.Renk;
-			string key = text.Split(' ')[0];
+			string anahtar = metin.Split(' ')[0];
 			// Badges are created lazily, one per first word of their text, and reused after that.
 			// Their Border starts hidden until the first update sets its state.
-			if (!_gostergeler.TryGetValue(key, out var value))
+			if (!_gostergeler.TryGetValue(anahtar, out var yazi))
 			{
-				value = new TextBlock
+				yazi = new TextBlock
 				{
 					VerticalAlignment = VerticalAlignment.Center,
 					FontWeight = FontWeights.Bold,
 					FontSize = 13.0,
 					Foreground = Brushes.White
 				};
-				value.Typography.NumeralAlignment = FontNumeralAlignment.Tabular;
-				AutomationProperties.SetAutomationId(value, "gosterge" + key);
-				Border border = new Border
+				yazi.Typography.NumeralAlignment = FontNumeralAlignment.Tabular;
+				AutomationProperties.SetAutomationId(yazi, "gosterge" + anahtar);
+				Border yeniCerceve = new Border
 				{
 					CornerRadius = new CornerRadius(3.0),
 					Padding = new Thickness(8.0, 0.0, 8.0, 0.0),
 					Margin = new Thickness(0.0, 0.0, 6.0, 0.0),
 					Height = 24.0,
-					Child = value,
+					Child = yazi,
 					Visibility = Visibility.Collapsed
 				};
-				_gostergeler[key] = value;
-				((Panel)DurumGostergeleri).Children.Add(border);
+				_gostergeler[anahtar] = yazi;
+				((Panel)DurumGostergeleri).Children.Add(yeniCerceve);
 			}
-			value.Text = (acik ? "● " : "") + text;
+			yazi.Text = (acik ? "● " : "") + metin;
 			// Visibility and colour sit on the parent Border, so an inactive badge takes up no
 			// space.
-			if (value.Parent is Border border2)
+			if (yazi.Parent is Border cerceve)
 			{
-				border2.Visibility = (acik ? Visibility.Visible : Visibility.Collapsed);
-				border2.Background = (acik ? GostergeFircasi(renk) : GostergeKapali);
+				cerceve.Visibility = (acik ? Visibility.Visible : Visibility.Collapsed);
+				cerceve.Background = (acik ? GostergeFircasi(renk) : GostergeKapali);
 			}
-			AutomationProperties.SetName(value, text.Split(' ')[0] + (acik ? " on" : " off"));
+			AutomationProperties.SetName(yazi, metin.Split(' ')[0] + (acik ? " on" : " off"));
 		}
 	}
 
 	private static Brush GostergeFircasi(string renk)
 	{
-		if (!_gostergeFircalari.TryGetValue(renk, out var value))
+		if (!_gostergeFircalari.TryGetValue(renk, out var firca))
 		{
 			// Brushes are frozen and cached per colour string, so a redraw reuses one shared brush
 			// instead of making a new one each time.
-			_gostergeFircalari[renk] = (value = Dondur(new SolidColorBrush((Color)ColorConverter.ConvertFromString(renk))));
+			_gostergeFircalari[renk] = (firca = Dondur(new SolidColorBrush((Color)ColorConverter.ConvertFromString(renk))));
 		}
-		return value;
+		return firca;
 	}
 
 	private static Brush Dondur(Brush b)
@@ -393,10 +393,10 @@ public partial class MainWindow : Window
 
 	private void BaslikYaz()
 	{
-		string text = "cynoBex " + Surum;
-		if (base.Title != text)
+		string baslik = "cynoBex " + Surum;
+		if (base.Title != baslik)
 		{
-			base.Title = text;
+			base.Title = baslik;
 		}
 	}
 
@@ -440,13 +440,13 @@ public partial class MainWindow : Window
 		{
 			// An open project is saved in place. Otherwise the user is asked for a path, and null
 			// means they backed out.
-			string text = (ProjeAcik ? _ayarlar.SonPreset : PresetSec(kaydet: true));
-			if (text == null)
+			string yol = (ProjeAcik ? _ayarlar.SonPreset : PresetSec(kaydet: true));
+			if (yol == null)
 			{
 				return false;
 			}
-			PresetYoneticisi.Kaydet(_m, text);
-			PresetAdi.Text = Path.GetFileNameWithoutExtension(text);
+			PresetYoneticisi.Kaydet(_m, yol);
+			PresetAdi.Text = Path.GetFileNameWithoutExtension(yol);
 			return true;
 		}
 		}
@@ -460,10 +460,10 @@ public partial class MainWindow : Window
 		{
 			// A non-null result is an error message, and the project name and restart are then
 			// skipped.
-			string text = await PresetYoneticisi.AcAsync(_m, yol, ekle, EksikDosyaBul);
-			if (text != null)
+			string hata = await PresetYoneticisi.AcAsync(_m, yol, ekle, EksikDosyaBul);
+			if (hata != null)
 			{
-				DurumMesaj.Text = "⚠ " + text;
+				DurumMesaj.Text = "⚠ " + hata;
 				return;
 			}
 			if (!ekle)
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
 			return null;
 		default:
 		{
-			OpenFileDialog openFileDialog = new OpenFileDialog
+			OpenFileDialog dosyaSecici = new OpenFileDialog
 			{
 				Title = Path.GetFileName(eksik),
 				FileName = Path.GetFileName(eksik),
@@ -508,66 +508,66 @@ public partial class MainWindow : Window
 			};
 			try
 			{
-				string text = Path.GetDirectoryName(eksik);
+				string klasor = Path.GetDirectoryName(eksik);
 				// Walks up to the nearest parent folder that still exists, so the dialog opens
 				// near where the file used to be.
-				while (!string.IsNullOrEmpty(text) && !Directory.Exists(text))
+				while (!string.IsNullOrEmpty(klasor) && !Directory.Exists(klasor))
 				{
-					text = Path.GetDirectoryName(text);
+					klasor = Path.GetDirectoryName(klasor);
 				}
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(klasor))
 				{
-					openFileDialog.InitialDirectory = text;
+					dosyaSecici.InitialDirectory = klasor;
 				}
 			}
 			catch
 			{
 			}
-			if (!openFileDialog.ShowDialog(this).GetValueOrDefault())
+			if (!dosyaSecici.ShowDialog(this).GetValueOrDefault())
 			{
 				return null;
 			}
-			return openFileDialog.FileName;
+			return dosyaSecici.FileName;
 		}
 		}
 	}
 
 	private void PaketKaydetSorarak()
 	{
-		List<(string Yol, long Boyut)> source = PresetYoneticisi.PaketDosyalari(_m);
-		long num = source.Sum(((string Yol, long Boyut) x) => x.Boyut);
+		List<(string Yol, long Boyut)> dosyalar = PresetYoneticisi.PaketDosyalari(_m);
+		long toplamBoyut = dosyalar.Sum(((string Yol, long Boyut) x) => x.Boyut);
 		// The list shows at most 25 files, and the rest are summed up as "+n". Sizes are shown in
 		// MiB.
-		string message = Dil.T("paket_onay", source.Count, ((double)num / 1048576.0).ToString("0.0")) + "\n\n" + string.Join("\n", source.Take(25).Select(((string Yol, long Boyut) x) => $"  {Path.GetFileName(x.Yol)}  ({(double)x.Boyut / 1048576.0:0.0} MB)")) + ((source.Count > 25) ? $"\n  … +{source.Count - 25}" : "");
-		if (KoyuMesaj.Goster(this, message, Dil.T("paket_kaydet"), MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
+		string mesaj = Dil.T("paket_onay", dosyalar.Count, ((double)toplamBoyut / 1048576.0).ToString("0.0")) + "\n\n" + string.Join("\n", dosyalar.Take(25).Select(((string Yol, long Boyut) x) => $"  {Path.GetFileName(x.Yol)}  ({(double)x.Boyut / 1048576.0:0.0} MB)")) + ((dosyalar.Count > 25) ? $"\n  … +{dosyalar.Count - 25}" : "");
+		if (KoyuMesaj.Goster(this, mesaj, Dil.T("paket_kaydet"), MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
 		{
 			return;
 		}
-		Microsoft.Win32.OpenFolderDialog openFolderDialog = new Microsoft.Win32.OpenFolderDialog
+		Microsoft.Win32.OpenFolderDialog klasorSecici = new Microsoft.Win32.OpenFolderDialog
 		{
 			Title = Dil.T("paket_kaydet")
 		};
-		if (!openFolderDialog.ShowDialog(this).GetValueOrDefault())
+		if (!klasorSecici.ShowDialog(this).GetValueOrDefault())
 		{
 			return;
 		}
 		try
 		{
-			DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(openFolderDialog.FolderName));
+			DriveInfo surucu = new DriveInfo(Path.GetPathRoot(klasorSecici.FolderName));
 			// The free-space check is best effort. If drive info throws, for example on a network
 			// path, the save goes ahead anyway.
-			if (driveInfo.AvailableFreeSpace < num)
+			if (surucu.AvailableFreeSpace < toplamBoyut)
 			{
-				KoyuMesaj.Goster(this, Dil.T("paket_yer_yok", ((double)driveInfo.AvailableFreeSpace / 1048576.0).ToString("0")), Dil.T("paket_kaydet"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				KoyuMesaj.Goster(this, Dil.T("paket_yer_yok", ((double)surucu.AvailableFreeSpace / 1048576.0).ToString("0")), Dil.T("paket_kaydet"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
 				return;
 			}
 		}
 		catch
 		{
 		}
-		string text = PresetYoneticisi.PaketKaydet(_m, openFolderDialog.FolderName);
+		string hata = PresetYoneticisi.PaketKaydet(_m, klasorSecici.FolderName);
 		// PaketKaydet returns an error text, or null when it succeeds.
-		DurumMesaj.Text = text ?? Dil.T("paket_kaydedildi", openFolderDialog.FolderName);
+		DurumMesaj.Text = hata ?? Dil.T("paket_kaydedildi", klasorSecici.FolderName);
 	}
 
 	private void KayitBilgi_Click(object sender, MouseButtonEventArgs e)
@@ -601,12 +601,12 @@ public partial class MainWindow : Window
 
 	private void OzelSureSor(GecisDugmesi d)
 	{
-		string text = KoyuMesaj.Sor(this, Dil.T("sure_ms"), Dil.T("ozel_sure_etiket"), d.SureMs.ToString());
-		if (text != null && int.TryParse(text.Trim(), out var result) && result >= 0)
+		string yanit = KoyuMesaj.Sor(this, Dil.T("sure_ms"), Dil.T("ozel_sure_etiket"), d.SureMs.ToString());
+		if (yanit != null && int.TryParse(yanit.Trim(), out var sure) && sure >= 0)
 		{
 			// Negative or non-numeric input is ignored, and any duration above 60000 ms is capped
 			// at 60 s.
-			d.SureMs = Math.Min(result, 60000);
+			d.SureMs = Math.Min(sure, 60000);
 			_m.AyarlariKaydet();
 		}
 	}
@@ -615,19 +615,19 @@ public partial class MainWindow : Window
 	{
 		((UIElement)OnizlemeKonum).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
-			Girdi onizleme3 = _m.Durum.Onizleme;
-			if (onizleme3 != null)
+			Girdi onizleme = _m.Durum.Onizleme;
+			if (onizleme != null)
 			{
-				IsaretMenusu(OnizlemeKonum, onizleme3);
+				IsaretMenusu(OnizlemeKonum, onizleme);
 				e.Handled = true;
 			}
 		};
 		((UIElement)ProgramKonum).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
-			Girdi program3 = _m.Durum.Program;
-			if (program3 != null)
+			Girdi program = _m.Durum.Program;
+			if (program != null)
 			{
-				IsaretMenusu(ProgramKonum, program3);
+				IsaretMenusu(ProgramKonum, program);
 				e.Handled = true;
 			}
 		};
@@ -666,20 +666,20 @@ public partial class MainWindow : Window
 			e.Handled = true;
 		};
 		Button[] array = new Button[3] { BtnYayinAyar, BtnMultiCorderAyar, BtnPlayListAyar };
-		foreach (Button button in array)
+		foreach (Button dugme in array)
 		{
-			((UIElement)button).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
+			((UIElement)dugme).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
 			{
 				CikisMenusu((UIElement)s);
 				e.Handled = true;
 			};
 		}
 		// Every sibling button tagged "external" gets the same outputs menu as the buttons above.
-		foreach (Button item in from x in LogicalTreeHelper.GetChildren(((FrameworkElement)BtnHarici).Parent).OfType<Button>()
+		foreach (Button dugme in from x in LogicalTreeHelper.GetChildren(((FrameworkElement)BtnHarici).Parent).OfType<Button>()
 			where ((FrameworkElement)x).Tag as string == "external"
 			select x)
 		{
-			((UIElement)item).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
+			((UIElement)dugme).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
 			{
 				CikisMenusu((UIElement)s);
 				e.Handled = true;
@@ -687,28 +687,28 @@ public partial class MainWindow : Window
 		}
 		((UIElement)GirdiAra).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
-			string text = KoyuMesaj.Sor(this, Dil.T("girdi_ara"), Dil.T("girdi_ara"), GirdiAra.Text);
-			if (text != null)
+			string arama = KoyuMesaj.Sor(this, Dil.T("girdi_ara"), Dil.T("girdi_ara"), GirdiAra.Text);
+			if (arama != null)
 			{
-				GirdiAra.Text = text;
+				GirdiAra.Text = arama;
 			}
 			e.Handled = true;
 		};
 		((UIElement)PvwGoruntu).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
-			Girdi onizleme2 = _m.Durum.Onizleme;
-			if (onizleme2 != null)
+			Girdi onizleme = _m.Durum.Onizleme;
+			if (onizleme != null)
 			{
-				GirdiGoruntuMenusu(onizleme2, PvwGoruntu);
+				GirdiGoruntuMenusu(onizleme, PvwGoruntu);
 				e.Handled = true;
 			}
 		};
 		((UIElement)PgmGoruntu).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
-			Girdi program2 = _m.Durum.Program;
-			if (program2 != null)
+			Girdi program = _m.Durum.Program;
+			if (program != null)
 			{
-				GirdiGoruntuMenusu(program2, PgmGoruntu);
+				GirdiGoruntuMenusu(program, PgmGoruntu);
 				e.Handled = true;
 			}
 		};
@@ -745,14 +745,14 @@ public partial class MainWindow : Window
 			}
 			// Plain moves are throttled to one every 50 ms, but moves with the left button held
 			// always go through so drags stay smooth.
-			bool flag = DateTime.Now >= son;
-			bool num = flag || e.LeftButton == MouseButtonState.Pressed;
+			bool siraGeldi = DateTime.Now >= son;
+			bool gonder = siraGeldi || e.LeftButton == MouseButtonState.Pressed;
 			e.Handled = true;
-			if (!num)
+			if (!gonder)
 			{
 				return;
 			}
-			if (flag)
+			if (siraGeldi)
 			{
 				// The next free slot is set only when the throttle let the move through, so
 				// held-button moves never push the window forward.
@@ -760,13 +760,13 @@ public partial class MainWindow : Window
 			}
 			// The point is taken relative to the sender and then mapped into the image, so the
 			// offset is correct even when the handler sits on a parent.
-			System.Windows.Point point = ((Visual)goruntu).TransformToVisual((Visual)s).Transform(e.GetPosition((IInputElement)s));
-			double num2 = ((FrameworkElement)goruntu).ActualWidth - 4.0;
+			System.Windows.Point nokta = ((Visual)goruntu).TransformToVisual((Visual)s).Transform(e.GetPosition((IInputElement)s));
+			double genislik = ((FrameworkElement)goruntu).ActualWidth - 4.0;
 			// Maps the pointer to 0–1 of the displayed image, treating 2 px at each edge as inset,
 			// and then to page pixels of the input. Max(1, …) keeps a tiny or unmeasured image from
 			// dividing by zero or a negative width.
-			double num4 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
-			var (x, y) = _m.TarayiciPikseli(g, (point.X - 2.0) / Math.Max(1.0, num2), (point.Y - 2.0) / Math.Max(1.0, num4));
+			double yukseklik = ((FrameworkElement)goruntu).ActualHeight - 4.0;
+			var (x, y) = _m.TarayiciPikseli(g, (nokta.X - 2.0) / Math.Max(1.0, genislik), (nokta.Y - 2.0) / Math.Max(1.0, yukseklik));
 			_ = _m.TarayiciOlayAsync(g, $"MOUSE MOVE {x} {y} 0 0 {(e.LeftButton == MouseButtonState.Pressed ? 16 : 0)}");
 		};
 		((UIElement)goruntu).PreviewMouseDown += delegate(object s, MouseButtonEventArgs e)
@@ -776,10 +776,10 @@ public partial class MainWindow : Window
 			{
 				e.Handled = true;
 				((UIElement)s).Focus();
-				System.Windows.Point position = e.GetPosition((IInputElement)s);
-				double num = ((FrameworkElement)goruntu).ActualWidth - 4.0;
-				double num3 = ((FrameworkElement)goruntu).ActualHeight - 4.0;
-				var (x, y) = _m.TarayiciPikseli(g, (position.X - 2.0) / Math.Max(1.0, num), (position.Y - 2.0) / Math.Max(1.0, num3));
+				System.Windows.Point konum = e.GetPosition((IInputElement)s);
+				double genislik = ((FrameworkElement)goruntu).ActualWidth - 4.0;
+				double yukseklik = ((FrameworkElement)goruntu).ActualHeight - 4.0;
+				var (x, y) = _m.TarayiciPikseli(g, (konum.X - 2.0) / Math.Max(1.0, genislik), (konum.Y - 2.0) / Math.Max(1.0, yukseklik));
 				((UIElement)s).CaptureMouse();
 				_ = _m.TarayiciOlayAsync(g, $"MOUSE DOWN {x} {y} {TarayiciDugmesi(e.ChangedButton)} {Math.Max(1, e.ClickCount)} 0");
 			}
