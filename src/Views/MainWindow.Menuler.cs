@@ -56,9 +56,8 @@ public partial class MainWindow : Window
 		Girdi girdi = await _m.GirdiEkleAsync(turu, yol);
 		if (girdi != null)
 		{
-			GirdiTuru girdiTuru = turu;
 			string tur;
-			switch (girdiTuru)
+			switch (turu)
 			{
 			case GirdiTuru.Image:
 				tur = "image";
@@ -230,7 +229,7 @@ public partial class MainWindow : Window
 									if (!(_m.Durum.Yayin && !_m.Durum.Harici && _m.Durum.YayinAcik.Contains(int.Parse(ad.Substring(2)))))
 									{
 										YayinHedefiBaslat(int.Parse(ad.Substring(2)));
-										await _m.GirdiSecAsync(_m.Durum.Program ?? _m.Durum.Program);
+										await _m.GirdiSecAsync(_m.Durum.Program);
 									}
 								}
 								else if (ad.StartsWith("AD:"))
@@ -298,16 +297,14 @@ public partial class MainWindow : Window
 		string kesir = ((match.Groups[4].Value == "00") ? "" : ("." + match.Groups[4].Value.TrimEnd('0')));
 		string yukseklik = match.Groups[1].Value;
 		string tarama = match.Groups[2].Value;
-		string value3 = match.Groups[3].Value;
 		// int.Parse drops a leading zero in the rate, so "0800" gives "8".
-		int num = int.Parse(value3);
-		return $"{yukseklik}{tarama}{num}{kesir}";
+		return $"{yukseklik}{tarama}{int.Parse(match.Groups[3].Value)}{kesir}";
 	}
 
 	private void GostergeleriYaz()
 	{
 		CynoBex.Core.Mixer.MikserDurumu durum = _m.Durum;
-		foreach (var item in new List<(string Metin, bool Acik, string Renk)>
+		foreach (var (metin, acik, renk) in new List<(string Metin, bool Acik, string Renk)>
 		{
 			("REC" + (durum.Kayit ? (" " + durum.KayitSuresi.ToString("hh\\:mm\\:ss")) : ""), durum.Kayit, "#E03A2E"),
 			("STREAM" + ((durum.YayinAcik.Count > 0) ? (" " + string.Join(",", from x in durum.YayinAcik
@@ -320,9 +317,6 @@ public partial class MainWindow : Window
 			("FTB", durum.FadeToBlack, "#E03A2E")
 		})
 		{
-			string metin = item.Metin;
-			bool acik = item.Acik;
-			string renk = item.Renk;
 			string anahtar = metin.Split(' ')[0];
 			// Badges are created lazily, one per first word of their text, and reused after that.
 			// Their Border starts hidden until the first update sets its state.
@@ -641,8 +635,7 @@ public partial class MainWindow : Window
 			PresetAcOk_Click(BtnPresetAcOk, e);
 			e.Handled = true;
 		};
-		object obj = ((FrameworkElement)this).FindName("BtnAyarlar");
-		if (obj is Button ayar)
+		if (BtnAyarlar is Button ayar)
 		{
 			((UIElement)ayar).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 			{
@@ -665,8 +658,7 @@ public partial class MainWindow : Window
 			PresetFarkliOk_Click(BtnPresetFarkliOk, e);
 			e.Handled = true;
 		};
-		Button[] array = new Button[3] { BtnYayinAyar, BtnMultiCorderAyar, BtnPlayListAyar };
-		foreach (Button dugme in array)
+		foreach (Button dugme in new[] { BtnYayinAyar, BtnMultiCorderAyar, BtnPlayListAyar })
 		{
 			((UIElement)dugme).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
 			{
@@ -874,13 +866,11 @@ public partial class MainWindow : Window
 	private void AyarSekmeMenusu(UIElement hedef)
 	{
 		ContextMenu menu = Menu(hedef, PlacementMode.Top);
-		foreach (var item in AyarlarWindow.SekmeListesi)
+		foreach (var (anahtar, dilAnahtari) in AyarlarWindow.SekmeListesi)
 		{
-			string tag = item.Anahtar;
-			string kimlik = item.DilAnahtari;
-			menu.Items.Add(Oge(Dil.T(kimlik), delegate
+			menu.Items.Add(Oge(Dil.T(dilAnahtari), delegate
 			{
-				AyarlarAc(tag);
+				AyarlarAc(anahtar);
 			}));
 		}
 		menu.IsOpen = true;
