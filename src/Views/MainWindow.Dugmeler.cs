@@ -54,45 +54,45 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         }
         // Only reached when no source is being dragged; each dropped file is added in the order
         // given, one after another.
-        string[] array = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
-        if (array == null)
+        string[] dosyalar = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
+        if (dosyalar == null)
         {
             return;
         }
-        foreach (string path in array)
+        foreach (string dosya in dosyalar)
         {
-            await DosyaGirdisiEkleAsync(path);
+            await DosyaGirdisiEkleAsync(dosya);
         }
     }
 
     private async void OverlayDugmesi_Click(object sender, RoutedEventArgs e)
     {
-        CynoBex.Core.Mixer.Girdi senderGiris = G(sender);
-        if (senderGiris == null)
+        CynoBex.Core.Mixer.Girdi girdi = G(sender);
+        if (girdi == null)
         {
             return;
         }
-        if (!int.TryParse((sender as Button)?.Tag?.ToString(), out var result))
+        if (!int.TryParse((sender as Button)?.Tag?.ToString(), out var kanal))
         {
             return;
         }
-        await _m.OverlayAsync(result, senderGiris, "toggle");
+        await _m.OverlayAsync(kanal, girdi, "toggle");
     }
 
     private async void OverlayOnizle_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        CynoBex.Core.Mixer.Girdi senderGiris = G(sender);
-        if (senderGiris == null)
+        CynoBex.Core.Mixer.Girdi girdi = G(sender);
+        if (girdi == null)
         {
             return;
         }
         // The button Tag must hold the overlay channel number as an integer text; otherwise the
         // click is ignored.
-        if (!int.TryParse((sender as Button)?.Tag?.ToString(), out var result))
+        if (!int.TryParse((sender as Button)?.Tag?.ToString(), out var kanal))
         {
             return;
         }
-        await _m.OverlayAsync(result, senderGiris, "preview");
+        await _m.OverlayAsync(kanal, girdi, "preview");
         // Marked handled only after the await, so the event keeps routing before the preview call
         // completes.
         e.Handled = true;
@@ -220,60 +220,60 @@ public sealed class AnaModel : Gozlenebilir
     public AnaModel(CynoBex.Core.Mixer.MixerMotoru m)
     {
         M = m;
-        ICollectionView collectionView = new CollectionViewSource { Source = m.Girdiler }.View;
-        collectionView.Filter = delegate (object o)
+        ICollectionView sesliGorunum = new CollectionViewSource { Source = m.Girdiler }.View;
+        sesliGorunum.Filter = delegate (object o)
         {
-            CynoBex.Core.Mixer.Girdi o2 = o as CynoBex.Core.Mixer.Girdi;
+            CynoBex.Core.Mixer.Girdi girdi = o as CynoBex.Core.Mixer.Girdi;
             // Audio strips follow the category only when MikserKategoriGizle is set; category 0
             // means all categories.
-            return o2 != null && o2.SesVar && o2.MikserdeGoster && (!m.Ayarlar.MikserKategoriGizle || m.Durum.Kategori == 0 || o2.Kategori == m.Durum.Kategori);
+            return girdi != null && girdi.SesVar && girdi.MikserdeGoster && (!m.Ayarlar.MikserKategoriGizle || m.Durum.Kategori == 0 || girdi.Kategori == m.Durum.Kategori);
         };
-        SesliGirdiler = collectionView;
+        SesliGirdiler = sesliGorunum;
         // Filters read the category when they run, so both views must be refreshed when it
         // changes.
         m.Durum.PropertyChanged += delegate (object _, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Kategori")
             {
-                collectionView.Refresh();
+                sesliGorunum.Refresh();
             }
         };
-        ICollectionView collectionView2 = new CollectionViewSource { Source = m.Girdiler }.View;
-        collectionView2.Filter = delegate (object o)
+        ICollectionView kartGorunumu = new CollectionViewSource { Source = m.Girdiler }.View;
+        kartGorunumu.Filter = delegate (object o)
         {
-            CynoBex.Core.Mixer.Girdi i = o as CynoBex.Core.Mixer.Girdi;
+            CynoBex.Core.Mixer.Girdi girdi = o as CynoBex.Core.Mixer.Girdi;
             // The card list always follows the category, unlike the audio strips, and reads _ara
             // directly, so Ara must refresh it on change.
-            return i != null && (m.Durum.Kategori == 0 || i.Kategori == m.Durum.Kategori) && AramaEslesir(i, _ara);
+            return girdi != null && (m.Durum.Kategori == 0 || girdi.Kategori == m.Durum.Kategori) && AramaEslesir(girdi, _ara);
         };
-        GorunenGirdiler = collectionView2;
+        GorunenGirdiler = kartGorunumu;
         m.Durum.PropertyChanged += delegate (object _, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Kategori")
             {
-                collectionView2.Refresh();
+                kartGorunumu.Refresh();
             }
         };
     }
 
     private static bool AramaEslesir(CynoBex.Core.Mixer.Girdi g, string ara)
     {
-        string text = Sade(ara);
-        if (text.Length == 0)
+        string aranan = Sade(ara);
+        if (aranan.Length == 0)
         {
             return true;
         }
         // An exact source number also matches, so typing "3" shows source 3 as well as any title
         // or file name that contains "3".
-        if (g.Numara.ToString() == text)
+        if (g.Numara.ToString() == aranan)
         {
             return true;
         }
-        if (!Sade(g.Baslik).Contains(text))
+        if (!Sade(g.Baslik).Contains(aranan))
         {
             // Falls back to the file name without its folder, so folder names in Kaynak never
             // produce a match; a null Kaynak counts as no match.
-            return Sade(Path.GetFileName(g.Kaynak ?? "")).Contains(text);
+            return Sade(Path.GetFileName(g.Kaynak ?? "")).Contains(aranan);
         }
         return true;
     }
@@ -286,19 +286,19 @@ public sealed class AnaModel : Gozlenebilir
         {
             return "";
         }
-        StringBuilder stringBuilder = new StringBuilder(s.Length);
+        StringBuilder sonuc = new StringBuilder(s.Length);
         // FormD splits accented letters into a base letter plus combining marks; the loop below
         // drops those marks, so "é" and "e" compare equal.
-        string text = s.Trim().Normalize(NormalizationForm.FormD);
-        for (int i = 0; i < text.Length; i++)
+        string ayrik = s.Trim().Normalize(NormalizationForm.FormD);
+        for (int i = 0; i < ayrik.Length; i++)
         {
-            char c = text[i];
+            char c = ayrik[i];
             if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
             {
                 char c2 = ((c != 'I' && c != 'İ' && c != 'ı') ? char.ToLowerInvariant(c) : 'i');
-                stringBuilder.Append(c2);
+                sonuc.Append(c2);
             }
         }
-        return stringBuilder.ToString();
+        return sonuc.ToString();
     }
 }
