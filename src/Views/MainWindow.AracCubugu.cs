@@ -496,9 +496,9 @@ namespace CynoBex.Views
                 {
                     // A non-null result names the server that removed the licence, and the user is
                     // warned unless the window is closing.
-                    var solanSunucu = await CynoBex.Core.Lisans.YenileAsync(false);
-                    if (solanSunucu != null && !_kapaniyor)
-                        KoyuMesaj.Goster(this, Dil.T("ls_kaldirildi_uyari", solanSunucu), "cynoBex", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    var kaldiranSunucu = await CynoBex.Core.Lisans.YenileAsync(false);
+                    if (kaldiranSunucu != null && !_kapaniyor)
+                        KoyuMesaj.Goster(this, Dil.T("ls_kaldirildi_uyari", kaldiranSunucu), "cynoBex", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 await Task.Delay(TimeSpan.FromHours(6));
             }
@@ -594,8 +594,8 @@ namespace CynoBex.Views
                 _ayarlar.PencereSol = sinir.Left; _ayarlar.PencereUst = sinir.Top;
                 _ayarlar.PencereGenislik = sinir.Width; _ayarlar.PencereYukseklik = sinir.Height;
             }
-            var ds = WindowState == WindowState.Minimized ? _simgedenOnce : WindowState;
-            _ayarlar.PencereBuyuk = ds == WindowState.Maximized;
+            var pencereDurumu = WindowState == WindowState.Minimized ? _simgedenOnce : WindowState;
+            _ayarlar.PencereBuyuk = pencereDurumu == WindowState.Maximized;
         }
     }
 }

@@ -89,9 +89,9 @@ public partial class MainWindow : Window
                 }, secili: !özel));
                 kutu.ContextMenu = menü;
 
-                var kutuyaz = new TextBox { Text = adlar[n] };
-                AutomationProperties.SetAutomationId(kutuyaz, "ad");
-                kutuyaz.TextChanged += (_, _) => adlar[n] = kutuyaz.Text;
+                var adKutusu = new TextBox { Text = adlar[n] };
+                AutomationProperties.SetAutomationId(adKutusu, "ad");
+                adKutusu.TextChanged += (_, _) => adlar[n] = adKutusu.Text;
                 // Built-in categories cannot be removed or recoloured; only added ones (stored
                 // after Kategoriler.Temel in EkKategoriRenkleri) can.
                 var sil = new Button { Content = "✕", Width = 28, Height = 26, Margin = new Thickness(4, 0, 0, 0), IsEnabled = n >= Kategoriler.Temel.Length, ToolTip = Dil.T("izgaralari_sil") };
@@ -111,14 +111,14 @@ public partial class MainWindow : Window
                         ekRenk.RemoveAt(n);
                     Yenile();
                 };
-                var sıradaki = new DockPanel { Margin = new Thickness(0, 3, 0, 0) };
-                sıradaki.Children.Add(new TextBlock { Text = (n + 1).ToString(), Width = 26, Foreground = (System.Windows.Media.Brush)FindResource("Text2"), VerticalAlignment = VerticalAlignment.Center });
+                var satir = new DockPanel { Margin = new Thickness(0, 3, 0, 0) };
+                satir.Children.Add(new TextBlock { Text = (n + 1).ToString(), Width = 26, Foreground = (System.Windows.Media.Brush)FindResource("Text2"), VerticalAlignment = VerticalAlignment.Center });
                 DockPanel.SetDock(kutu, Dock.Left);
-                sıradaki.Children.Add(kutu);
+                satir.Children.Add(kutu);
                 DockPanel.SetDock(sil, Dock.Right);
-                sıradaki.Children.Add(sil);
-                sıradaki.Children.Add(kutuyaz);
-                liste.Children.Add(sıradaki);
+                satir.Children.Add(sil);
+                satir.Children.Add(adKutusu);
+                liste.Children.Add(satir);
             }
         }
 
@@ -467,9 +467,9 @@ public partial class MainWindow : Window
     void TarayiciMenusu(System.Windows.Controls.ContextMenu m, Girdi g)
     {
         // Guest call rooms get the call menu instead of browser controls.
-        if (AramaOdalari.OdaAdi(g) is { } odaAciklama)
+        if (AramaOdalari.OdaAdi(g) is { } oda)
         {
-            AramaMenusu(m, g, odaAciklama);
+            AramaMenusu(m, g, oda);
             return;
         }
 

@@ -416,16 +416,16 @@ public partial class MainWindow : Window
     private void ZamanYaz(Girdi? g, System.Windows.Controls.TextBlock gecen,
                                       System.Windows.Controls.TextBlock toplam,
                                       System.Windows.Controls.TextBlock kalan,
-                                      System.Windows.FrameworkElement sureler, ZamanCubugu s)
+                                      System.Windows.FrameworkElement sureler, ZamanCubugu cubuk)
     {
         if (g == null || !g.OynatilabilirVideo)
         {
             sureler.Visibility = Visibility.Hidden;
-            s.Visibility = Visibility.Hidden;
+            cubuk.Visibility = Visibility.Hidden;
             return;
         }
         sureler.Visibility = Visibility.Visible;
-        s.Visibility = Visibility.Visible;
+        cubuk.Visibility = Visibility.Visible;
         double kalanMs = Math.Max(0, g.SureMs - g.KonumMs);
         // The timeline turns red in the last 10 seconds. Zero length never warns, and the
         // remaining time is clamped at zero.
@@ -445,16 +445,16 @@ public partial class MainWindow : Window
             kalan.Foreground = yaziRenk;
             toplam.Foreground = sonukRenk;
         }
-        s.Uyari = uyari;
+        cubuk.Uyari = uyari;
         // In and out marks become fractions of the duration. Any mark below 0, or a zero duration,
         // gives -1, which means no mark. A 30 s mark on a 120 s clip gives 0.25.
-        s.Giris = g.IsaretGiris >= 0 && g.SureMs > 0 ? g.IsaretGiris / g.SureMs : -1;
-        s.Cikis = g.IsaretCikis >= 0 && g.SureMs > 0 ? g.IsaretCikis / g.SureMs : -1;
-        bool program = s == ProgramKonum;
+        cubuk.Giris = g.IsaretGiris >= 0 && g.SureMs > 0 ? g.IsaretGiris / g.SureMs : -1;
+        cubuk.Cikis = g.IsaretCikis >= 0 && g.SureMs > 0 ? g.IsaretCikis / g.SureMs : -1;
+        bool program = cubuk == ProgramKonum;
         bool surukleniyor = program ? _konumSurukleniyorP : _konumSurukleniyorO;
         // Kullanıcı bıraktı ama motor bir sonraki tip kadar geri dönebilir: o
         // hedefe gelinene dek gösterilen o olsun (zıplama yok).
-        if (!(surukleniyor || s.IsMouseCaptureWithin))
+        if (!(surukleniyor || cubuk.IsMouseCaptureWithin))
         {
             double? hedef = program ? _konumHedefP : _konumHedefO;
             if (hedef is double h)
@@ -466,12 +466,12 @@ public partial class MainWindow : Window
                 { /* motor yetişti, bırak */ }
                 else if (DateTime.UtcNow < (program ? _konumBitisP : _konumBitisO))
                 {
-                    s.Value = h;
+                    cubuk.Value = h;
                     return;
                 }
                 if (program) _konumHedefP = null; else _konumHedefO = null;
             }
-            s.Value = g.Ilerleme;
+            cubuk.Value = g.Ilerleme;
         }
     }
 

@@ -275,19 +275,19 @@ public partial class MainWindow : Window
     // Sistem kullanımı toplam süreleri toplanarak ve farkı alınarak hesaplanıyor.
     double? SistemCpu()
     {
-        if (!GetSystemTimes(out long bos, out long cek, out long kul)) return null;
+        if (!GetSystemTimes(out long bos, out long cekirdek, out long kullanici)) return null;
         // Idle, kernel and user times are cumulative, and only differences from the last call
         // matter. Total busy-capable time is kernel plus user, so kernel time must include idle
         // time for the busy share to come out as total minus idle.
-        long calisma = bos - _sonBos, toplam = cek - _sonCekirdek + (kul - _sonKullanici);
+        long bosFark = bos - _sonBos, toplam = cekirdek - _sonCekirdek + (kullanici - _sonKullanici);
         // A zero stored kernel time means no earlier sample exists. The first call then just
         // stores the readings and returns null.
         bool ilk = _sonCekirdek == 0;
-        _sonBos = bos; _sonCekirdek = cek; _sonKullanici = kul;
+        _sonBos = bos; _sonCekirdek = cekirdek; _sonKullanici = kullanici;
         if (ilk || toplam <= 0) return null;
         // For example, an idle delta of 300 over a total delta of 1000 gives 70%. The clamp keeps
         // the result within 0 to 100.
-        return Math.Clamp(100.0 * (toplam - calisma) / toplam, 0, 100);
+        return Math.Clamp(100.0 * (toplam - bosFark) / toplam, 0, 100);
     }
 
     // Sayılar sabit genişlikle yazılır (rakam genişliğinde boşlukla doldurulur).
@@ -327,37 +327,37 @@ public partial class MainWindow : Window
                 // Render süresi vaziyeti anlatır, FPS tek başına anlatmaz.
                 string render = "";
                 bool darBogaz = false;
-                double[]? rt = _m.Osc?.Taze("/channel/1/profiler/time", 2000);
-                if (rt is { Length: >= 2 })
+                double[]? renderSure = _m.Osc?.Taze("/channel/1/profiler/time", 2000);
+                if (renderSure is { Length: >= 2 })
                 {
                     // Exponential smoothing: 70% of the previous average plus 30% of the new
                     // sample. The first sample, while the average is zero or below, seeds it
                     // directly. For example, an average of 0.020 and a sample of 0.030 give 0.023.
-                    _renderOrt = _renderOrt <= 0 ? rt[0] : _renderOrt * 0.7 + rt[0] * 0.3;
+                    _renderOrt = _renderOrt <= 0 ? renderSure[0] : _renderOrt * 0.7 + renderSure[0] * 0.3;
                     render = "   Render: " + Deger(_renderOrt * 1000, "0.0", 4, " ms");
                     // This marks a bottleneck when the smoothed render time passes 80% of the
                     // second value, and only when that value is positive. For example, with 0.040
                     // the limit is 0.032.
-                    darBogaz = rt[1] > 0 && _renderOrt > rt[1] * 0.8;                    // darboğazsa turuncu
+                    darBogaz = renderSure[1] > 0 && _renderOrt > renderSure[1] * 0.8;                    // darboğazsa turuncu
                 }
 
                 // Geciken kare sayacında taban tutulup farkı alınıyor.
                 string gecikti = "";
-                double[]? late = _m.Osc?.Sayilar("/channel/1/profiler/late");
-                if (late is { Length: >= 1 })
+                double[]? gecikenKare = _m.Osc?.Sayilar("/channel/1/profiler/late");
+                if (gecikenKare is { Length: >= 1 })
                 {
                     // The late counter is cumulative, so a baseline is kept and only growth since
                     // then is shown. A negative baseline means unset, and a reading below the
                     // baseline means the counter restarted, so the baseline moves down to it.
-                    if (_gecikenTaban < 0 || late[0] < _gecikenTaban) _gecikenTaban = late[0];  // sayaç sıfırlanınca
-                    double fark = late[0] - _gecikenTaban;
+                    if (_gecikenTaban < 0 || gecikenKare[0] < _gecikenTaban) _gecikenTaban = gecikenKare[0];  // sayaç sıfırlanınca
+                    double fark = gecikenKare[0] - _gecikenTaban;
                     if (fark > 0) gecikti = $"   {CynoBex.Core.Dil.T("perf_gec")}: {fark:0}";
                 }
 
                 // Sistemin genel yükü ve GPU belleği.
                 string sistem = "";
-                var sys = SistemCpu();
-                if (sys is double sc) sistem = "   " + CynoBex.Core.Dil.T("perf_toplam") + ": " + Deger(sc, "0", 3, "%");
+                var sistemCpu = SistemCpu();
+                if (sistemCpu is double yuzde) sistem = "   " + CynoBex.Core.Dil.T("perf_toplam") + ": " + Deger(yuzde, "0", 3, "%");
                 double[]? gpu = _m.Osc?.Taze("/channel/1/gpu/memory", 3000);
                 // A zero total is skipped, so the percentage below never divides by zero.
                 if (gpu is { Length: >= 2 } && gpu[0] > 0)

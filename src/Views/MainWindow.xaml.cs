@@ -107,7 +107,7 @@ namespace CynoBex.Views
             foreach (var id in _genelKisayollar.Keys) UnregisterHotKey(h, id);
             _genelKisayollar.Clear();
 
-            var id0 = 0x4100;
+            var siradakiId = 0x4100;
             // Several shortcut entries may share the same key text; Distinct ignoring case keeps
             // "ctrl+d1" and "Ctrl+D1" from being registered twice, which the system would refuse.
             foreach (var tus in _ayarlar.Kisayollar.Where(k => k.Genel).Select(k => k.Tus).Distinct(StringComparer.OrdinalIgnoreCase))
@@ -117,7 +117,7 @@ namespace CynoBex.Views
                 // auto-repeating. The id advances only on success, so ids stay contiguous from
                 // 0x4100 and a rejected key leaves no gap; a key taken by another program is
                 // logged and skipped.
-                if (RegisterHotKey(h, id0, mod | 0x4000, vk)) _genelKisayollar[id0++] = tus;
+                if (RegisterHotKey(h, siradakiId, mod | 0x4000, vk)) _genelKisayollar[siradakiId++] = tus;
                 else Gunluk.Yaz("Genel kısayol kaydedilemedi (başka program kullanıyor olabilir): " + tus);
             }
         }
