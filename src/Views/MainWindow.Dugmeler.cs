@@ -295,8 +295,7 @@ public sealed class AnaModel : Gozlenebilir
             char c = ayrik[i];
             if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
             {
-                char c2 = ((c != 'I' && c != 'İ' && c != 'ı') ? char.ToLowerInvariant(c) : 'i');
-                sonuc.Append(c2);
+                sonuc.Append((c != 'I' && c != 'İ' && c != 'ı') ? char.ToLowerInvariant(c) : 'i');
             }
         }
         return sonuc.ToString();

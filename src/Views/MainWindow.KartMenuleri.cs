@@ -304,7 +304,7 @@ public partial class MainWindow : Window
             await YenidenBaslatAsync();
         else
         {
-            DilSecim.SelectedIndex = Array.FindIndex(Dil.Diller, d => d.Item1 == Dil.Kod);
+            DilSecim.SelectedIndex = Array.FindIndex(Dil.Diller, d => d.Kod == Dil.Kod);
             KategorileriCiz(); TemelUygula(_model.Temel);
             _model.BuslariYenile();
             _model.KartBoyutunuUygula();

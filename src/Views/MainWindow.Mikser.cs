@@ -311,8 +311,7 @@ public partial class MainWindow : Window
             var simdi = DateTime.UtcNow;
             TimeSpan uygCpu;
             using (var p = System.Diagnostics.Process.GetCurrentProcess()) uygCpu = p.TotalProcessorTime;
-            var motorSurecleri = _m.Motor.MotorSurecleri();
-            var motorCpu = motorSurecleri.Item1;
+            var motorCpu = _m.Motor.MotorSurecleri().Item1;
             // The first measured call only records baselines. The percentages need a previous
             // sample, so nothing is written until the second measured call.
             if (_sonCpuZaman != DateTime.MinValue)

@@ -65,20 +65,17 @@ namespace CynoBex.Views
 
             GeriGetirIpucu();
 
-            Func<bool> gorunur = () => GorunurMu();
             // All three previews share one visibility check, so bitmap copies can be skipped while
             // the window is not visible.
-            _pgm.KopyalaGerekli = _pvw.KopyalaGerekli = _src.KopyalaGerekli = gorunur;
+            _pgm.KopyalaGerekli = _pvw.KopyalaGerekli = _src.KopyalaGerekli = GorunurMu;
 
             // GPU önizlemesi: bitmap kopyalamak yerine çıkış penceresi pikseli doğrudan işler
             if (_m.GpuOnizlemeEtkin)
             {
                 _pgmSunum = new GpuOnizlemeHost(_m.OnizlemeAdiPgm);
                 _pvwSunum = new GpuOnizlemeHost(_m.OnizlemeAdiPvw);
-                var pgmUst = UstKatmanKur(PgmGoruntu, PgmCizgi, _pgmSunum);
-                var pvwUst = UstKatmanKur(PvwGoruntu, PvwCizgi, _pvwSunum);
-                _pgmUst = pgmUst;
-                _pvwUst = pvwUst;
+                _pgmUst = UstKatmanKur(PgmGoruntu, PgmCizgi, _pgmSunum);
+                _pvwUst = UstKatmanKur(PvwGoruntu, PvwCizgi, _pvwSunum);
                 _srcYuzey = new SrcYuzeyi(_m.OnizlemeAdiSrc, new System.Windows.Interop.WindowInteropHelper(this).Handle);
                 // The overlay layers are realigned after every layout pass so they follow the
                 // monitors.
