@@ -239,7 +239,7 @@ public partial class MainWindow : Window
                 Ipucu = i == 0 ? Dil.T("kategori_tumu")
                     // Kategori adı boşsa rengin adını ya da kodunu göster.
                     : Dil.T("kategori_ipucu", ad.Length > 0 ? ad
-                        : (i < 7 ? Dil.T("kategori_renk" + i) : r)),
+                        : (i < Kategoriler.Temel.Length ? Dil.T("kategori_renk" + i) : r)),
             };
         }).ToList();
         // The input view is refreshed so filtering follows the newly selected category; `_model`
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
     {
         Directory.CreateDirectory(PresetYoneticisi.VarsayilanKlasor);
         Microsoft.Win32.FileDialog d = kaydet
-            ? new Microsoft.Win32.SaveFileDialog { DefaultExt = ".ikramix" }
+            ? new Microsoft.Win32.SaveFileDialog { DefaultExt = PresetYoneticisi.Uzanti }
             : new Microsoft.Win32.OpenFileDialog();
         d.Filter = kaydet ? "cynoBex Preset|*.ikramix" : "cynoBex / vMix Preset|*.ikramix;*.vmix|cynoBex Preset|*.ikramix|vMix Preset (*.vmix)|*.vmix";
         d.InitialDirectory = PresetYoneticisi.VarsayilanKlasor;
@@ -323,8 +323,6 @@ public partial class MainWindow : Window
         DurumMesaj.Text = Dil.T("kaydet") + ": " + _ayarlar.SonPreset;
         BaslikYaz();
     }
-
-    #region Platform yeniliği
 
     private void PencereKonumu()
     {
@@ -552,6 +550,4 @@ public partial class MainWindow : Window
         // window.
         TekPencere.Goster("buyuk:" + g.Anahtar, () => new BuyukOnizlemeWindow(_m, g) { Owner = this });
     }
-
-    #endregion
 }

@@ -323,7 +323,7 @@ namespace CynoBex.Views
             e.Handled = true;
             // Each wheel notch of 120 moves one second; e.g. at 5000 ms, two notches forward (240)
             // gives 7000 ms, clamped to 0..length.
-            var ms = Math.Clamp(g.KonumMs + e.Delta / 120d * 1000, 0, g.SureMs); //120 = bir tekerlek tıkı
+            var ms = Math.Clamp(g.KonumMs + e.Delta / (double)Mouse.MouseWheelDeltaForOneLine * 1000, 0, g.SureMs);
             var oran = ms / g.SureMs;
             s.Value = oran;
             // The target ratio is held for two seconds so position updates arriving before the
