@@ -92,13 +92,13 @@ public partial class MainWindow : Window
 			}
 			return Visibility.Visible;
 		}
-		((UIElement)BtnQuickPlay).Visibility = V(_ayarlar.GosterQuickPlay);
-		((UIElement)BtnKes).Visibility = V(_ayarlar.GosterGecisler);
-		((UIElement)GecisListesi).Visibility = V(_ayarlar.GosterGecisler);
-		((UIElement)BtnFtb).Visibility = V(_ayarlar.GosterFtb);
-		((UIElement)OverlaySutunu).Visibility = V(_ayarlar.GosterOverlay);
-		((UIElement)Tbar).Visibility = V(_ayarlar.GosterTbar);
-		((UIElement)UretimSaatleri).Visibility = V(_ayarlar.GosterSaat);
+		BtnQuickPlay.Visibility = V(_ayarlar.GosterQuickPlay);
+		BtnKes.Visibility = V(_ayarlar.GosterGecisler);
+		GecisListesi.Visibility = V(_ayarlar.GosterGecisler);
+		BtnFtb.Visibility = V(_ayarlar.GosterFtb);
+		OverlaySutunu.Visibility = V(_ayarlar.GosterOverlay);
+		Tbar.Visibility = V(_ayarlar.GosterTbar);
+		UretimSaatleri.Visibility = V(_ayarlar.GosterSaat);
 		// Strips are rebuilt only when the hide-category setting actually changes, because this
 		// method runs on every settings apply.
 		if (_sonKategoriGizle != _ayarlar.MikserKategoriGizle)
@@ -106,8 +106,8 @@ public partial class MainWindow : Window
 			_sonKategoriGizle = _ayarlar.MikserKategoriGizle;
 			_model.SeritleriYenile();
 		}
-		((UIElement)MasterMetre).Visibility = V(_ayarlar.MasterMetreGoster);
-		((UIElement)GecisMetre).Visibility = V(_ayarlar.MasterMetreGoster);
+		MasterMetre.Visibility = V(_ayarlar.MasterMetreGoster);
+		GecisMetre.Visibility = V(_ayarlar.MasterMetreGoster);
 		_model.KartMetreGizli = !_ayarlar.GirdiMetreGoster;
 		MidiYenile();
 		_ = _m.BusAygitlariniUygulaAsync();
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
 
 	private void SaatYaz()
 	{
-		if (((UIElement)UretimSaatleri).Visibility == Visibility.Visible)
+		if (UretimSaatleri.Visibility == Visibility.Visible)
 		{
 			SaatYazi.Text = DateTime.Now.ToString("HH:mm:ss");
 			CynoBex.Core.Mixer.MikserDurumu durum = _m.Durum;
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
 					Visibility = Visibility.Collapsed
 				};
 				_gostergeler[anahtar] = yazi;
-				((Panel)DurumGostergeleri).Children.Add(yeniCerceve);
+				DurumGostergeleri.Children.Add(yeniCerceve);
 			}
 			yazi.Text = (acik ? "● " : "") + metin;
 			// Visibility and colour sit on the parent Border, so an inactive badge takes up no
@@ -532,7 +532,7 @@ public partial class MainWindow : Window
 		long toplamBoyut = dosyalar.Sum(((string Yol, long Boyut) x) => x.Boyut);
 		// The list shows at most 25 files, and the rest are summed up as "+n". Sizes are shown in
 		// MiB.
-		string mesaj = Dil.T("paket_onay", dosyalar.Count, ((double)toplamBoyut / 1048576.0).ToString("0.0")) + "\n\n" + string.Join("\n", dosyalar.Take(25).Select(((string Yol, long Boyut) x) => $"  {Path.GetFileName(x.Yol)}  ({(double)x.Boyut / 1048576.0:0.0} MB)")) + ((dosyalar.Count > 25) ? $"\n  … +{dosyalar.Count - 25}" : "");
+		string mesaj = Dil.T("paket_onay", dosyalar.Count, (toplamBoyut / 1048576.0).ToString("0.0")) + "\n\n" + string.Join("\n", dosyalar.Take(25).Select(((string Yol, long Boyut) x) => $"  {Path.GetFileName(x.Yol)}  ({x.Boyut / 1048576.0:0.0} MB)")) + ((dosyalar.Count > 25) ? $"\n  … +{dosyalar.Count - 25}" : "");
 		if (KoyuMesaj.Goster(this, mesaj, Dil.T("paket_kaydet"), MessageBoxButton.OKCancel, MessageBoxImage.Information) != MessageBoxResult.OK)
 		{
 			return;
@@ -552,7 +552,7 @@ public partial class MainWindow : Window
 			// path, the save goes ahead anyway.
 			if (surucu.AvailableFreeSpace < toplamBoyut)
 			{
-				KoyuMesaj.Goster(this, Dil.T("paket_yer_yok", ((double)surucu.AvailableFreeSpace / 1048576.0).ToString("0")), Dil.T("paket_kaydet"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				KoyuMesaj.Goster(this, Dil.T("paket_yer_yok", (surucu.AvailableFreeSpace / 1048576.0).ToString("0")), Dil.T("paket_kaydet"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
 				return;
 			}
 		}
@@ -607,7 +607,7 @@ public partial class MainWindow : Window
 
 	private void SagTikMenuleriniBagla()
 	{
-		((UIElement)OnizlemeKonum).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		OnizlemeKonum.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			Girdi onizleme = _m.Durum.Onizleme;
 			if (onizleme != null)
@@ -616,7 +616,7 @@ public partial class MainWindow : Window
 				e.Handled = true;
 			}
 		};
-		((UIElement)ProgramKonum).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		ProgramKonum.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			Girdi program = _m.Durum.Program;
 			if (program != null)
@@ -625,59 +625,59 @@ public partial class MainWindow : Window
 				e.Handled = true;
 			}
 		};
-		((UIElement)BtnGirdiEkle).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		BtnGirdiEkle.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			GirdiEkleOk_Click(BtnGirdiEkleOk, e);
 			e.Handled = true;
 		};
-		((UIElement)BtnPresetAc).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		BtnPresetAc.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			PresetAcOk_Click(BtnPresetAcOk, e);
 			e.Handled = true;
 		};
 		if (BtnAyarlar is Button ayar)
 		{
-			((UIElement)ayar).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+			ayar.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 			{
 				AyarSekmeMenusu(ayar);
 				e.Handled = true;
 			};
 		}
-		((UIElement)KategoriCubugu).PreviewMouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		KategoriCubugu.PreviewMouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			KategoriAdlari();
 			e.Handled = true;
 		};
-		((UIElement)BtnTamEkran).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		BtnTamEkran.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			TamEkranOk_Click(BtnTamEkranOk, e);
 			e.Handled = true;
 		};
-		((UIElement)BtnPresetFarkli).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		BtnPresetFarkli.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			PresetFarkliOk_Click(BtnPresetFarkliOk, e);
 			e.Handled = true;
 		};
 		foreach (Button dugme in new[] { BtnYayinAyar, BtnMultiCorderAyar, BtnPlayListAyar })
 		{
-			((UIElement)dugme).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
+			dugme.MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
 			{
 				CikisMenusu((UIElement)s);
 				e.Handled = true;
 			};
 		}
 		// Every sibling button tagged "external" gets the same outputs menu as the buttons above.
-		foreach (Button dugme in from x in LogicalTreeHelper.GetChildren(((FrameworkElement)BtnHarici).Parent).OfType<Button>()
-			where ((FrameworkElement)x).Tag as string == "external"
+		foreach (Button dugme in from x in LogicalTreeHelper.GetChildren(BtnHarici.Parent).OfType<Button>()
+			where x.Tag as string == "external"
 			select x)
 		{
-			((UIElement)dugme).MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
+			dugme.MouseRightButtonUp += delegate(object s, MouseButtonEventArgs e)
 			{
 				CikisMenusu((UIElement)s);
 				e.Handled = true;
 			};
 		}
-		((UIElement)GirdiAra).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		GirdiAra.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			string arama = KoyuMesaj.Sor(this, Dil.T("girdi_ara"), Dil.T("girdi_ara"), GirdiAra.Text);
 			if (arama != null)
@@ -686,7 +686,7 @@ public partial class MainWindow : Window
 			}
 			e.Handled = true;
 		};
-		((UIElement)PvwGoruntu).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		PvwGoruntu.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			Girdi onizleme = _m.Durum.Onizleme;
 			if (onizleme != null)
@@ -695,7 +695,7 @@ public partial class MainWindow : Window
 				e.Handled = true;
 			}
 		};
-		((UIElement)PgmGoruntu).MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
+		PgmGoruntu.MouseRightButtonUp += delegate(object _, MouseButtonEventArgs e)
 		{
 			Girdi program = _m.Durum.Program;
 			if (program != null)
@@ -728,7 +728,7 @@ public partial class MainWindow : Window
 		// Shared by the move handler of this one image only; each call of this method gets its own
 		// throttle.
 		DateTime son = DateTime.MinValue;
-		((UIElement)goruntu).PreviewMouseMove += delegate(object s, MouseEventArgs e)
+		goruntu.PreviewMouseMove += delegate(object s, MouseEventArgs e)
 		{
 			Girdi g = girdi();
 			if (!TarayiciFareVar(g))
@@ -752,16 +752,16 @@ public partial class MainWindow : Window
 			}
 			// The point is taken relative to the sender and then mapped into the image, so the
 			// offset is correct even when the handler sits on a parent.
-			System.Windows.Point nokta = ((Visual)goruntu).TransformToVisual((Visual)s).Transform(e.GetPosition((IInputElement)s));
-			double genislik = ((FrameworkElement)goruntu).ActualWidth - 4.0;
+			System.Windows.Point nokta = goruntu.TransformToVisual((Visual)s).Transform(e.GetPosition((IInputElement)s));
+			double genislik = goruntu.ActualWidth - 4.0;
 			// Maps the pointer to 0–1 of the displayed image, treating 2 px at each edge as inset,
 			// and then to page pixels of the input. Max(1, …) keeps a tiny or unmeasured image from
 			// dividing by zero or a negative width.
-			double yukseklik = ((FrameworkElement)goruntu).ActualHeight - 4.0;
+			double yukseklik = goruntu.ActualHeight - 4.0;
 			var (x, y) = _m.TarayiciPikseli(g, (nokta.X - 2.0) / Math.Max(1.0, genislik), (nokta.Y - 2.0) / Math.Max(1.0, yukseklik));
 			_ = _m.TarayiciOlayAsync(g, $"MOUSE MOVE {x} {y} 0 0 {(e.LeftButton == MouseButtonState.Pressed ? 16 : 0)}");
 		};
-		((UIElement)goruntu).PreviewMouseDown += delegate(object s, MouseButtonEventArgs e)
+		goruntu.PreviewMouseDown += delegate(object s, MouseButtonEventArgs e)
 		{
 			Girdi g = girdi();
 			if (TarayiciFareVar(g))
@@ -769,14 +769,14 @@ public partial class MainWindow : Window
 				e.Handled = true;
 				((UIElement)s).Focus();
 				System.Windows.Point konum = e.GetPosition((IInputElement)s);
-				double genislik = ((FrameworkElement)goruntu).ActualWidth - 4.0;
-				double yukseklik = ((FrameworkElement)goruntu).ActualHeight - 4.0;
+				double genislik = goruntu.ActualWidth - 4.0;
+				double yukseklik = goruntu.ActualHeight - 4.0;
 				var (x, y) = _m.TarayiciPikseli(g, (konum.X - 2.0) / Math.Max(1.0, genislik), (konum.Y - 2.0) / Math.Max(1.0, yukseklik));
 				((UIElement)s).CaptureMouse();
 				_ = _m.TarayiciOlayAsync(g, $"MOUSE DOWN {x} {y} {TarayiciDugmesi(e.ChangedButton)} {Math.Max(1, e.ClickCount)} 0");
 			}
 		};
-		((UIElement)goruntu).PreviewMouseUp += delegate(object s, MouseButtonEventArgs e)
+		goruntu.PreviewMouseUp += delegate(object s, MouseButtonEventArgs e)
 		{
 			Girdi g = girdi();
 			if (TarayiciFareVar(g))
@@ -788,7 +788,7 @@ public partial class MainWindow : Window
 				_ = _m.TarayiciOlayAsync(g, $"MOUSE UP 0 0 {TarayiciDugmesi(e.ChangedButton)} 1 0");
 			}
 		};
-		((UIElement)goruntu).PreviewMouseWheel += delegate(object _, MouseWheelEventArgs e)
+		goruntu.PreviewMouseWheel += delegate(object _, MouseWheelEventArgs e)
 		{
 			Girdi g = girdi();
 			if (TarayiciFareVar(g))

@@ -161,7 +161,7 @@ namespace CynoBex.Views
             {
                 // Only keys listed in the configured shortcuts are acted on, matched without
                 // regard to case.
-                if (!_ayarlar.Kisayollar.Any((Func<Kisayol, bool>)(k => k.Tus.Equals(ad, StringComparison.OrdinalIgnoreCase))))
+                if (!_ayarlar.Kisayollar.Any(k => k.Tus.Equals(ad, StringComparison.OrdinalIgnoreCase)))
                     return;
                 bool midi = ad.StartsWith("MIDI CC", StringComparison.OrdinalIgnoreCase);
                 // MIDI CC always passes its value through, even 0. Other inputs fire only for a

@@ -232,7 +232,7 @@ namespace CynoBex.Views
             if (pvw) _pvwKapsamTur = tur; else _pgmKapsamTur = tur;
             if (once != (tur != "None")) _ = _m.CpuOnizlemeAsync(pvw, tur != "None");
 
-            var host = pvw ? (Panel)PvwKapsam : PgmKapsam;
+            var host = pvw ? PvwKapsam : PgmKapsam;
             var goruntu = pvw ? PvwGoruntu : PgmGoruntu;
             var cizgi = pvw ? PvwCizgi : PgmCizgi;
             // A type containing "Preview" shows the picture beside the scope: the image shrinks to
