@@ -42,11 +42,10 @@ public partial class MainWindow : Window
         m.Items.Add(Oge(CynoBex.Core.Dil.T("mix_sadece_cikis"), () => g.MixSadeceCikis = !g.MixSadeceCikis, g.MixSadeceCikis));
         var alt = new MenuItem { Header = CynoBex.Core.Dil.T("mix_cikis_girdisi") };
         // Lists every other input except the mix itself and any Mix-type input.
-        foreach (var other in _m.Girdiler.Where(x => !ReferenceEquals(x, g) && x.Tur != GirdiTuru.Mix))
+        foreach (var hedef in _m.Girdiler.Where(x => !ReferenceEquals(x, g) && x.Tur != GirdiTuru.Mix))
         {
-            // Copied into a per-iteration local so each menu item's closure targets its own input.
-            var hedef = other;
-            alt.Items.Add(Oge($"{other.Numara}  {other.Baslik}", async () => await _m.MixGecisAsync(g, hedef, "Cut")));
+            // A foreach variable is new on each pass, so each menu item's closure targets its own input.
+            alt.Items.Add(Oge($"{hedef.Numara}  {hedef.Baslik}", async () => await _m.MixGecisAsync(g, hedef, "Cut")));
         }
         m.Items.Add(alt);
         m.Items.Add(Oge(CynoBex.Core.Dil.T("gt_mix"), () => TekPencere.Goster("mix:" + g.Anahtar, () => new MixWindow(_m, g) { Owner = this })));
