@@ -48,19 +48,19 @@ namespace CynoBex.Views
 			var outs = PanelEki(P_outputs);
 			outs.Children.Add(Baslik("cikis_kaynaklari"));
 			// The stored source is the output number as a string, "1" to "4".
-			var oVal = new[] { "1", "2", "3", "4" };
-			Secim(outs, "kayit_kaynagi", "kayitKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, alanlar.KayitKaynagiAl, alanlar.KayitKaynagiAyarla, 140);
-			Secim(outs, "yayin_kaynagi", "yayinKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, alanlar.YayinKaynagiAl, YayinKaynagiYaz, 140);
-			Secim(outs, "harici_kaynagi", "hariciKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], oVal, HariciKaynagiOku, HariciKaynagiYaz, 140);
+			var cikisDegerleri = new[] { "1", "2", "3", "4" };
+			Secim(outs, "kayit_kaynagi", "kayitKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], cikisDegerleri, alanlar.KayitKaynagiAl, alanlar.KayitKaynagiAyarla, 140);
+			Secim(outs, "yayin_kaynagi", "yayinKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], cikisDegerleri, alanlar.YayinKaynagiAl, YayinKaynagiYaz, 140);
+			Secim(outs, "harici_kaynagi", "hariciKaynagi", ["Output 1", "Output 2", "Output 3", "Output 4"], cikisDegerleri, HariciKaynagiOku, HariciKaynagiYaz, 140);
 			// Kaydın / yayının / harici çıkışın gideceği ses yolu ("Output ses gitmesi")
-			var sesSeg = new[] { "Master" }.Concat("ABCDEFG".Select(c => "Bus " + c)).ToArray();
-			var sesDgr = new[] { "M" }.Concat("ABCDEFG".Select(c => c.ToString())).ToArray();
-			Secim(outs, "kayit_sesi", "kayitSesi", sesSeg, sesDgr, () => A.KayitSesi, v => A.KayitSesi = v, 140);
-			Secim(outs, "yayin_sesi", "yayinSesi", sesSeg, sesDgr, () => A.YayinSesi, v => A.YayinSesi = v, 140);
-			Secim(outs, "harici_sesi", "hariciSesi", sesSeg, sesDgr, () => A.HariciSesi, v => A.HariciSesi = v, 140);
+			var sesSecenekleri = new[] { "Master" }.Concat("ABCDEFG".Select(c => "Bus " + c)).ToArray();
+			var sesDegerleri = new[] { "M" }.Concat("ABCDEFG".Select(c => c.ToString())).ToArray();
+			Secim(outs, "kayit_sesi", "kayitSesi", sesSecenekleri, sesDegerleri, () => A.KayitSesi, v => A.KayitSesi = v, 140);
+			Secim(outs, "yayin_sesi", "yayinSesi", sesSecenekleri, sesDegerleri, () => A.YayinSesi, v => A.YayinSesi = v, 140);
+			Secim(outs, "harici_sesi", "hariciSesi", sesSecenekleri, sesDegerleri, () => A.HariciSesi, v => A.HariciSesi = v, 140);
 			// Çıkış ekranlarının üzerinde üretim bilgileri (Output 2-4; Output 1 — çoğu kişinin yayın kaynağı — etkilenmez)
-			var ovRow = new StackPanel { Orientation = Orientation.Horizontal };
-			ovRow.Children.Add(new TextBlock { Text = Dil.T("cikis_overlaylar"), Width = 230, TextWrapping = TextWrapping.Wrap,
+			var overlaySatiri = new StackPanel { Orientation = Orientation.Horizontal };
+			overlaySatiri.Children.Add(new TextBlock { Text = Dil.T("cikis_overlaylar"), Width = 230, TextWrapping = TextWrapping.Wrap,
 				Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
 			// Only Outputs 2 to 4 get an overlay checkbox, so index 0 of CikisOverlay is never set
 			// from this page.
@@ -69,10 +69,10 @@ namespace CynoBex.Views
 				int n = i;
 				// Output n is stored at index n-1. The copy into n keeps each lambda on its own
 				// output and not on the loop variable's final value.
-				var cb = Onay(ovRow, "v_output", "cikisOverlay" + n, () => A.CikisOverlay[n - 1], v => A.CikisOverlay[n - 1] = v);
+				var cb = Onay(overlaySatiri, "v_output", "cikisOverlay" + n, () => A.CikisOverlay[n - 1], v => A.CikisOverlay[n - 1] = v);
 				cb.Content = "Output " + n;
 			}
-			outs.Children.Add(ovRow);
+			outs.Children.Add(overlaySatiri);
 			outs.Children.Add(Baslik("mv_baslik"));
 			outs.Children.Add(Not(Dil.T("mv_aciklama")));
 			MultiViewSecici(outs);
@@ -92,13 +92,13 @@ namespace CynoBex.Views
 			Onay(acilis, "acilis_srt", "acilisSrt", AcilistaSrtOku, AcilistaSrtYaz);
 			Onay(acilis, "pencere_konumu", "pencereKonumu", PencereKonumuHatirlaOku, PencereKonumuHatirlaYaz);
 			sec.Children.Add(Baslik("gecis_gorunumu"));
-			var gor = new WrapPanel(); sec.Children.Add(gor);
-			Onay(gor, "quickplay", "gosterQp", () => A.GosterQuickPlay, v => A.GosterQuickPlay = v);
-			Onay(gor, "gecisler_1_4", "gosterGecis", () => A.GosterGecisler, v => A.GosterGecisler = v);
-			Onay(gor, "ftb", "gosterFtb", () => A.GosterFtb, v => A.GosterFtb = v);
-			Onay(gor, "overlay", "gosterOverlay", () => A.GosterOverlay, v => A.GosterOverlay = v);
-			Onay(gor, "tbar", "gosterTbar", () => A.GosterTbar, v => A.GosterTbar = v);
-			Onay(gor, "uretim_saati", "gosterSaat", GosterSaatOku, GosterSaatYaz);
+			var gecisGorunumu = new WrapPanel(); sec.Children.Add(gecisGorunumu);
+			Onay(gecisGorunumu, "quickplay", "gosterQp", () => A.GosterQuickPlay, v => A.GosterQuickPlay = v);
+			Onay(gecisGorunumu, "gecisler_1_4", "gosterGecis", () => A.GosterGecisler, v => A.GosterGecisler = v);
+			Onay(gecisGorunumu, "ftb", "gosterFtb", () => A.GosterFtb, v => A.GosterFtb = v);
+			Onay(gecisGorunumu, "overlay", "gosterOverlay", () => A.GosterOverlay, v => A.GosterOverlay = v);
+			Onay(gecisGorunumu, "tbar", "gosterTbar", () => A.GosterTbar, v => A.GosterTbar = v);
+			Onay(gecisGorunumu, "uretim_saati", "gosterSaat", GosterSaatOku, GosterSaatYaz);
 
 			// ── Ses Kontrol ──
 			var aud = PanelEki(P_audio);
@@ -162,16 +162,16 @@ namespace CynoBex.Views
 			// ── Web ──
 			_webPaneli = PanelEki(P_web);
 			_webPaneli.Children.Add(Baslik("web_guvenlik"));
-			var kRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
-			kRow.Children.Add(new TextBlock { Text = Dil.T("kullanici_adi"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
+			var kullaniciSatiri = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
+			kullaniciSatiri.Children.Add(new TextBlock { Text = Dil.T("kullanici_adi"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
 			_apiKullaniciKutusu = new TextBox { Width = 180, Height = 24 };
 			System.Windows.Automation.AutomationProperties.SetAutomationId(_apiKullaniciKutusu, "apiKullanici");
-			kRow.Children.Add(_apiKullaniciKutusu); _webPaneli.Children.Add(kRow);
-			var pRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
-			pRow.Children.Add(new TextBlock { Text = Dil.T("ca_parola"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
+			kullaniciSatiri.Children.Add(_apiKullaniciKutusu); _webPaneli.Children.Add(kullaniciSatiri);
+			var parolaSatiri = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
+			parolaSatiri.Children.Add(new TextBlock { Text = Dil.T("ca_parola"), Width = 230, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center });
 			_apiParolaKutusu = new PasswordBox { Width = 180, Height = 24 };
 			System.Windows.Automation.AutomationProperties.SetAutomationId(_apiParolaKutusu, "apiParola");
-			pRow.Children.Add(_apiParolaKutusu); _webPaneli.Children.Add(pRow);
+			parolaSatiri.Children.Add(_apiParolaKutusu); _webPaneli.Children.Add(parolaSatiri);
 			// The API user name and password are loaded from A into the boxes and written back
 			// only by the saver below. Changes are not applied as the user types.
 			_alanYukleyiciler.Add(ApiGirisiniGoster);
@@ -218,7 +218,7 @@ namespace CynoBex.Views
 			bool eskiEtiket = A.MultiViewEtiketleri;
 			// A copy is taken before the savers run so the loop below can compare old and new
 			// overlay flags per output.
-			var eskiOvr = A.CikisOverlay.ToList();
+			var eskiOverlay = A.CikisOverlay.ToList();
 			foreach (var k in _alanKaydediciler) k();
 			// The MultiView is rebuilt only when its layout or label setting actually changed.
 			if (eskiDuzen != A.MultiViewDuzeni || eskiEtiket != A.MultiViewEtiketleri)
@@ -226,7 +226,7 @@ namespace CynoBex.Views
 			// gösterim overlay değişti → MultiView kaynaklı Output 2-4'ü bayat bırakmamak için kaynağı yeniden uygula
 			// (Output / Preview kaynaklı çıktı hiç değişmez — titremesin)
 			for (int n = 2; n <= 4; n++)
-				if (n - 1 < eskiOvr.Count && eskiOvr[n - 1] != A.CikisOverlay[n - 1] && _m.Cikislar[n - 1].Kaynak == "Output")
+				if (n - 1 < eskiOverlay.Count && eskiOverlay[n - 1] != A.CikisOverlay[n - 1] && _m.Cikislar[n - 1].Kaynak == "Output")
 					_ = _m.CikisKaynagiAsync(n, "output", null);
 		}
         /// <summary>
