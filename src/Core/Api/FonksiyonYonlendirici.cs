@@ -412,13 +412,13 @@ public static class FonksiyonYonlendirici
                 string gor;
                 if ((gor = await FonksiyonYonlendirici.GorunumFonksiyonuAsync(m, f, g ?? m.Durum.Program, dval, prm)) != "?") return gor;
                 string ses;
-                if ((ses = await Fonksiyonlar2.CalistirAsync(m, f, g, dval, prm)) != "?") return ses;
+                if ((ses = await GirdiFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return ses;
                 string smi;
-                if ((smi = await Fonksiyonlar3.CalistirAsync(m, f, g, dval, prm)) != "?") return smi;
+                if ((smi = await SesVeKatmanFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return smi;
                 string dav;
-                if ((dav = await Fonksiyonlar4.CalistirAsync(m, f, g, dval, prm)) != "?") return dav;
+                if ((dav = await BaslikVeListeFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return dav;
                 string givv;
-                if ((givv = await Fonksiyonlar567.CalistirAsync(m, f, g, dval, prm)) != "?") return givv;
+                if ((givv = await BetikVeriPtzFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return givv;
                 return "No suitable Function could be found.";
         }
         return null;

@@ -6,7 +6,7 @@ namespace CynoBex.Core.Api;
 /// <summary>
 /// Fonksiyonlar 40-48: title preset, countdown, playlist, stinger, çizim.
 /// </summary>
-public static class Fonksiyonlar4
+public static class BaslikVeListeFonksiyonlari
 {
     /// <summary>
     /// Dispatches one remote command by name. Returns a status string for the caller, or null when

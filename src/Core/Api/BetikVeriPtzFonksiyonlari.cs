@@ -10,7 +10,7 @@ using static CynoBex.Core.Mixer.MixerMotoru;
 
 namespace CynoBex.Core.Api
 {
-    public static class Fonksiyonlar567
+    public static class BetikVeriPtzFonksiyonlari
     {
         static int _dinamikSayac;
         /// <summary>

@@ -16,7 +16,7 @@ namespace CynoBex.Core.Api;
 /// seçimi, tarayıcı ve arama girdileri, işaretleme, kategori, çıkış kaynakları
 /// ve SRT / NDI / OMT çıkışları.
 /// </summary>
-public static class Fonksiyonlar2
+public static class GirdiFonksiyonlari
 {
     /// <summary>
     /// Reads key k from the argument map as an invariant-culture number and rounds it to the

@@ -19,7 +19,7 @@ namespace CynoBex.Core.Api;
 /// gelişmiş görünüm (keskinleştirme, deinterlace, kare gecikmesi),
 /// MultiCorder, katman / multi-view overlay ve kayıt günlüğü.
 /// </summary>
-public static class Fonksiyonlar3
+public static class SesVeKatmanFonksiyonlari
 {
     /// <summary>
     /// Parses an invariant-culture number and rounds it to int, returning vars when parsing fails.
