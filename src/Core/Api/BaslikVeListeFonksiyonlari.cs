@@ -4,7 +4,7 @@ using CynoBex.Core.Mixer;
 namespace CynoBex.Core.Api;
 
 /// <summary>
-/// Fonksiyonlar 40-48: title preset, countdown, playlist, stinger, çizim.
+/// Title preset, countdown, playlist, stinger, çizim.
 /// </summary>
 public static class BaslikVeListeFonksiyonlari
 {
@@ -28,7 +28,7 @@ public static class BaslikVeListeFonksiyonlari
 
         switch (d)
         {
-            // ---- Fonksiyonlar 41: Main Video ----
+            // ---- Main Video ----
             case "settext":
                 {
                     if (Hedef(m,g) is not {} h0) return "Input not found";
@@ -103,7 +103,7 @@ public static class BaslikVeListeFonksiyonlari
                 m.CizimDuraklatildi = false;
                 return null;
 
-            // ---- Fonksiyonlar 45: Title preset ----
+            // ---- Title preset ----
             case "selecttitlepreset":
                 if (g is null) return "Input not found";
                 // The preset value is parsed with the invariant culture so "2.6" reads the same on
@@ -120,7 +120,7 @@ public static class BaslikVeListeFonksiyonlari
                 m.BaslikPresetiKaydet(g);
                 return null;
 
-            // ---- Fonksiyonlar 46: Countdown ----
+            // ---- Countdown ----
             case "setcountdown":
                 {
                     if (Hedef(m,g) is not {} h01) return "Input not found";
@@ -157,7 +157,7 @@ public static class BaslikVeListeFonksiyonlari
                     return await m.GeriSayimAsync(h01, "adjust", deger);
                 }
 
-            // ---- Fonksiyonlar 47: Playlist ----
+            // ---- Playlist ----
             case "startplaylist":
                 // Playlist commands ignore the target input and always pass -1.
                 return await m.PlayListBaslatAsync("start", -1);
@@ -171,7 +171,7 @@ public static class BaslikVeListeFonksiyonlari
                 return m.PlayListSec(deger ?? "");
 
             default:
-        // ---- Fonksiyonlar 48: Stinger ----
+        // ---- Stinger ----
         {
             // Only a digit from 1 to 8 matches, so "stinger9" and "stinger10" fall through to "?".
             var stingerM = Regex.Match(d, "^stinger([1-8])$");
