@@ -16,8 +16,8 @@ public static class BaslikVeListeFonksiyonlari
     {
         // Matching ignores case, so "SetText" and "settext" reach the same branch; the invariant
         // lowercasing keeps this independent of the machine's culture.
-        string d = f.ToLowerInvariant();
-        a.TryGetValue("selectedname", out var sizin);
+        string komut = f.ToLowerInvariant();
+        a.TryGetValue("selectedname", out var alanAdi);
         // A missing or non-numeric selectedindex leaves index null, so "abc" selects no field by
         // position rather than field 0.
         int? index = a.TryGetValue("selectedindex", out var idxStr) && int.TryParse(idxStr, out int idx) ? idx : null;
@@ -26,72 +26,72 @@ public static class BaslikVeListeFonksiyonlari
         // preset and stinger input commands require an explicit input instead.
         static Girdi? Hedef(MixerMotoru m, Girdi? g) => g ?? m.Durum.Program;
 
-        switch (d)
+        switch (komut)
         {
             // ---- Main Video ----
             case "settext":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
-                    return await m.MetinAsync(h0, sizin, index, deger ?? "");
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.MetinAsync(hedef, alanAdi, index, deger ?? "");
                 }
             case "setimage":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
-                    return await m.GorselAsync(h0, sizin, index, deger ?? "");
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GorselAsync(hedef, alanAdi, index, deger ?? "");
                 }
             case "setcolor":
             case "settextcolour":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
                     // With no value the field colour is set to "#FFFFFFFF".
-                    return await m.AlanRengiAsync(h0, sizin, index, deger ?? "#FFFFFFFF");
+                    return await m.AlanRengiAsync(hedef, alanAdi, index, deger ?? "#FFFFFFFF");
                 }
             case "settextvisible":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
                     // A null state is passed for the plain visible commands and true or false for
                     // the on and off forms; the bool before it picks image fields over text
                     // fields.
-                    return await m.AlanGorunurAsync(h0, sizin, index, false, null);
+                    return await m.AlanGorunurAsync(hedef, alanAdi, index, false, null);
                 }
             case "settextvisibleon":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
-                    return await m.AlanGorunurAsync(h0, sizin, index, false, true);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.AlanGorunurAsync(hedef, alanAdi, index, false, true);
                 }
             case "settextvisibleoff":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
-                    return await m.AlanGorunurAsync(h0, sizin, index, false, false);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.AlanGorunurAsync(hedef, alanAdi, index, false, false);
                 }
             case "setimagevisible":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
-                    return await m.AlanGorunurAsync(h0, sizin, index, true, null);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.AlanGorunurAsync(hedef, alanAdi, index, true, null);
                 }
             case "setimagevisibleon":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
-                    return await m.AlanGorunurAsync(h0, sizin, index, true, true);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.AlanGorunurAsync(hedef, alanAdi, index, true, true);
                 }
             case "setimagevisibleoff":
                 {
-                    if (Hedef(m,g) is not {} h0) return "Input not found";
-                    return await m.AlanGorunurAsync(h0, sizin, index, true, false);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.AlanGorunurAsync(hedef, alanAdi, index, true, false);
                 }
             case "settickerspeed":
                 {
                     // Ticker speed and title animation fail silently when there is no target
                     // input, unlike the text commands, which report "Input not found".
-                    if (Hedef(m,g) is not {} h01) return null;
+                    if (Hedef(m,g) is not {} hedef) return null;
                     // A missing or non-integer value falls back to a speed of 100.
-                    await m.KayanHizAsync(h01, int.TryParse(deger, out int hz) ? hz : 100);
+                    await m.KayanHizAsync(hedef, int.TryParse(deger, out int hz) ? hz : 100);
                     return null;
                 }
             case "titlebeginanimation":
                 {
-                    if (Hedef(m,g) is not {} h01) return null;
-                    await m.BaslikAnimasyonuAsync(h01, deger ?? "TransitionIn");
+                    if (Hedef(m,g) is not {} hedef) return null;
+                    await m.BaslikAnimasyonuAsync(hedef, deger ?? "TransitionIn");
                     return null;
                 }
             case "pauserender":
@@ -108,7 +108,7 @@ public static class BaslikVeListeFonksiyonlari
                 if (g is null) return "Input not found";
                 // The preset value is parsed with the invariant culture so "2.6" reads the same on
                 // any locale, then rounded, giving preset 3; an unparsable value selects preset 0.
-                return await m.BaslikPresetiSecAsync(g, (int)Math.Round(double.TryParse(deger, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double pi) ? pi : 0));
+                return await m.BaslikPresetiSecAsync(g, (int)Math.Round(double.TryParse(deger, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double presetNo) ? presetNo : 0));
             case "nexttitlepreset":
                 if (g is null) return "Input not found";
                 return await m.BaslikPresetiKaydirAsync(g, 1);
@@ -123,38 +123,38 @@ public static class BaslikVeListeFonksiyonlari
             // ---- Countdown ----
             case "setcountdown":
                 {
-                    if (Hedef(m,g) is not {} h01) return "Input not found";
-                    return await m.GeriSayimAsync(h01, "set", deger);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GeriSayimAsync(hedef, "set", deger);
                 }
             case "changecountdown":
                 {
-                    if (Hedef(m,g) is not {} h01) return "Input not found";
-                    return await m.GeriSayimAsync(h01, "change", deger);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GeriSayimAsync(hedef, "change", deger);
                 }
             case "startcountdown":
                 {
-                    if (Hedef(m,g) is not {} h01) return "Input not found";
-                    return await m.GeriSayimAsync(h01, "start", deger);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GeriSayimAsync(hedef, "start", deger);
                 }
             case "stopcountdown":
                 {
-                    if (Hedef(m,g) is not {} h01) return "Input not found";
-                    return await m.GeriSayimAsync(h01, "stop", deger);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GeriSayimAsync(hedef, "stop", deger);
                 }
             case "pausecountdown":
                 {
-                    if (Hedef(m,g) is not {} h01) return "Input not found";
-                    return await m.GeriSayimAsync(h01, "pause", deger);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GeriSayimAsync(hedef, "pause", deger);
                 }
             case "suspendcountdown":
                 {
-                    if (Hedef(m,g) is not {} h01) return "Input not found";
-                    return await m.GeriSayimAsync(h01, "suspend", deger);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GeriSayimAsync(hedef, "suspend", deger);
                 }
             case "adjustcountdown":
                 {
-                    if (Hedef(m,g) is not {} h01) return "Input not found";
-                    return await m.GeriSayimAsync(h01, "adjust", deger);
+                    if (Hedef(m,g) is not {} hedef) return "Input not found";
+                    return await m.GeriSayimAsync(hedef, "adjust", deger);
                 }
 
             // ---- Playlist ----
@@ -174,9 +174,9 @@ public static class BaslikVeListeFonksiyonlari
         // ---- Stinger ----
         {
             // Only a digit from 1 to 8 matches, so "stinger9" and "stinger10" fall through to "?".
-            var stingerM = Regex.Match(d, "^stinger([1-8])$");
+            var stingerM = Regex.Match(komut, "^stinger([1-8])$");
             if (stingerM.Success) return await m.StingerAsync(int.Parse(stingerM.Groups[1].Value), g);
-            var stingerGt = Regex.Match(d, "^setstingergtinput([1-8])$");
+            var stingerGt = Regex.Match(komut, "^setstingergtinput([1-8])$");
             if (stingerGt.Success)
             {
                 if (g is null) return "Input not found";
