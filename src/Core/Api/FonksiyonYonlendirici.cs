@@ -99,20 +99,20 @@ public static class FonksiyonYonlendirici
         return false;
     }
 
-    private static int Int(Dictionary<string, string> p, string k, int vars)
+    private static int Int(Dictionary<string, string> p, string k, int varsayilan)
     {
         // "Value=0-100[,ms]": the number before a comma is the value.
         if (!p.TryGetValue(k, out string? s)
             || !double.TryParse(s.Split(',')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
-            return vars;
+            return varsayilan;
         return (int)Math.Round(d);
     }
 
-    private static double Dbl(Dictionary<string, string> p, string k, double vars)
+    private static double Dbl(Dictionary<string, string> p, string k, double varsayilan)
     {
         if (!p.TryGetValue(k, out string? s)
             || !double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
-            return vars;
+            return varsayilan;
         return d;
     }
 
@@ -227,17 +227,17 @@ public static class FonksiyonYonlendirici
         {
             case "go":
                 {
-                    Girdi? ip = g ?? m.Durum.Onizleme;
-                    if (ip is null) return "Input not found";
-                    return await m.GoAsync(ip);
+                    Girdi? hedef = g ?? m.Durum.Onizleme;
+                    if (hedef is null) return "Input not found";
+                    return await m.GoAsync(hedef);
                 }
             case "undo":
                 return await m.SonKapatilaniGeriGetirAsync() is not null ? null : "Nothing to undo";
             case "liveplaypause":
                 {
-                    Girdi? ol = g ?? m.Durum.Program;
-                    if (ol is null) return "Input not found";
-                    await m.CanliDuraklatAsync(ol);
+                    Girdi? hedef = g ?? m.Durum.Program;
+                    if (hedef is null) return "Input not found";
+                    await m.CanliDuraklatAsync(hedef);
                 }
                 break;
             case "waitforcompletion": await m.BitisBekleAsync(prm, CancellationToken.None); break;
@@ -255,9 +255,9 @@ public static class FonksiyonYonlendirici
                 break;
             case "setmastervolumefade":
                 {
-                    string[] hr = (dval ?? "100").Split(',');
-                    await m.MasterSesAsync(int.Parse(hr[0], CultureInfo.InvariantCulture),
-                        hr.Length > 1 ? int.Parse(hr[1], CultureInfo.InvariantCulture) : 0);
+                    string[] parcalar = (dval ?? "100").Split(',');
+                    await m.MasterSesAsync(int.Parse(parcalar[0], CultureInfo.InvariantCulture),
+                        parcalar.Length > 1 ? int.Parse(parcalar[1], CultureInfo.InvariantCulture) : 0);
                 }
                 break;
             case "audiomixershowhide": m.ArayuzIste("audiomixer", null); break;
@@ -340,47 +340,47 @@ public static class FonksiyonYonlendirici
             case "setinputname": if (g is null) return "Input not found"; m.GirdiAdiDegistir(g, dval ?? ""); break;
             case "moveinput":
                 if (g is null) return "Input not found";
-                int kedi = Int(prm, "value", g.Numara);
-                if (kedi >= 1 && kedi <= m.Girdiler.Count) await m.GirdiTasiAsync(g, kedi);
+                int hedefNumara = Int(prm, "value", g.Numara);
+                if (hedefNumara >= 1 && hedefNumara <= m.Girdiler.Count) await m.GirdiTasiAsync(g, hedefNumara);
                 break;
-            case "play": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.OynatAsync(ol); } break;
-            case "pause": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.DuraklatAsync(ol); } break;
-            case "playpause": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.OynatDuraklatAsync(ol); } break;
-            case "restart": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.BasaSarAsync(ol); } break;
-            case "loop": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.DonguAsync(ol, null); } break;
-            case "loopon": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.DonguAsync(ol, true); } break;
-            case "loopoff": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.DonguAsync(ol, false); } break;
-            case "setposition": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.KonumAsync(ol, Dbl(prm, "value", 0)); } break;
-            case "audio": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.SesAcKapatAsync(ol, null); } break;
-            case "audioon": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.SesAcKapatAsync(ol, true); } break;
-            case "audiooff": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.SesAcKapatAsync(ol, false); } break;
-            case "audioauto": { Girdi? ol = g ?? m.Durum.Program; if (ol is not null) ol.OtomatikSes = !ol.OtomatikSes; } break;
-            case "audioautoon": { Girdi? ol = g ?? m.Durum.Program; if (ol is not null) ol.OtomatikSes = true; } break;
-            case "audioautooff": { Girdi? ol = g ?? m.Durum.Program; if (ol is not null) ol.OtomatikSes = false; } break;
-            case "setvolume": { Girdi? ol = g ?? m.Durum.Program; if (ol is null) break; await m.SesDuzeyiAsync(ol, Int(prm, "value", 100), 0); } break;
+            case "play": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.OynatAsync(hedef); } break;
+            case "pause": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.DuraklatAsync(hedef); } break;
+            case "playpause": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.OynatDuraklatAsync(hedef); } break;
+            case "restart": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.BasaSarAsync(hedef); } break;
+            case "loop": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.DonguAsync(hedef, null); } break;
+            case "loopon": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.DonguAsync(hedef, true); } break;
+            case "loopoff": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.DonguAsync(hedef, false); } break;
+            case "setposition": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.KonumAsync(hedef, Dbl(prm, "value", 0)); } break;
+            case "audio": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.SesAcKapatAsync(hedef, null); } break;
+            case "audioon": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.SesAcKapatAsync(hedef, true); } break;
+            case "audiooff": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.SesAcKapatAsync(hedef, false); } break;
+            case "audioauto": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is not null) hedef.OtomatikSes = !hedef.OtomatikSes; } break;
+            case "audioautoon": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is not null) hedef.OtomatikSes = true; } break;
+            case "audioautooff": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is not null) hedef.OtomatikSes = false; } break;
+            case "setvolume": { Girdi? hedef = g ?? m.Durum.Program; if (hedef is null) break; await m.SesDuzeyiAsync(hedef, Int(prm, "value", 100), 0); } break;
             case "setvolumefade":
                 {
-                    Girdi? ol = g ?? m.Durum.Program;
-                    if (ol is null || dval is null) return "Invalid";
+                    Girdi? hedef = g ?? m.Durum.Program;
+                    if (hedef is null || dval is null) return "Invalid";
                     string[] vv = dval.Split(',');
-                    await m.SesDuzeyiAsync(ol, int.Parse(vv[0], CultureInfo.InvariantCulture),
+                    await m.SesDuzeyiAsync(hedef, int.Parse(vv[0], CultureInfo.InvariantCulture),
                         vv.Length > 1 ? int.Parse(vv[1], CultureInfo.InvariantCulture) : 0);
                 }
                 break;
             case "setbalance":
                 {
-                    Girdi? ol = g ?? m.Durum.Program;
-                    if (ol is null) break;
-                    ol.Denge = Dbl(prm, "value", 0);
-                    await m.SesleriUygulaAsync(ol);
+                    Girdi? hedef = g ?? m.Durum.Program;
+                    if (hedef is null) break;
+                    hedef.Denge = Dbl(prm, "value", 0);
+                    await m.SesleriUygulaAsync(hedef);
                     break;
                 }
             case "setgain":
                 {
-                    Girdi? ol = g ?? m.Durum.Program;
-                    if (ol is null) break;
-                    ol.KazancDb = Dbl(prm, "value", 0);
-                    await m.SesleriUygulaAsync(ol);
+                    Girdi? hedef = g ?? m.Durum.Program;
+                    if (hedef is null) break;
+                    hedef.KazancDb = Dbl(prm, "value", 0);
+                    await m.SesleriUygulaAsync(hedef);
                     break;
                 }
             case "autoplayon": if (g is not null) g.OtomatikOynat = true; break;
@@ -409,16 +409,12 @@ public static class FonksiyonYonlendirici
             case "startstopstreaming": await m.YayinAsync(null, string.IsNullOrWhiteSpace(dval) ? null : Int(prm, "value", 0) + 1); break;
             default:
                 // Görünüm Function'ları
-                string gor;
-                if ((gor = await FonksiyonYonlendirici.GorunumFonksiyonuAsync(m, f, g ?? m.Durum.Program, dval, prm)) != "?") return gor;
-                string ses;
-                if ((ses = await GirdiFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return ses;
-                string smi;
-                if ((smi = await SesVeKatmanFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return smi;
-                string dav;
-                if ((dav = await BaslikVeListeFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return dav;
-                string givv;
-                if ((givv = await BetikVeriPtzFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return givv;
+                string sonuc;
+                if ((sonuc = await FonksiyonYonlendirici.GorunumFonksiyonuAsync(m, f, g ?? m.Durum.Program, dval, prm)) != "?") return sonuc;
+                if ((sonuc = await GirdiFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return sonuc;
+                if ((sonuc = await SesVeKatmanFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return sonuc;
+                if ((sonuc = await BaslikVeListeFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return sonuc;
+                if ((sonuc = await BetikVeriPtzFonksiyonlari.CalistirAsync(m, f, g, dval, prm)) != "?") return sonuc;
                 return "No suitable Function could be found.";
         }
         return null;
@@ -467,7 +463,7 @@ public static class FonksiyonYonlendirici
                 // SetCCLiftRGB / SetCCGammaB / SetCCGainR / SetCCLiftY vb.
                 var cm = Regex.Match(k, @"^setcc(lift|gamma|gain)(rgb|r|g|b|y)$");
                 if (!cm.Success) return "No suitable Function could be found.";
-                double[] o = cm.Groups[1].Value switch
+                double[] kanallar = cm.Groups[1].Value switch
                 {
                     "lift" => gr.CcLift, "gamma" => gr.CcGamma,
                     _ => gr.CcGain
@@ -478,8 +474,8 @@ public static class FonksiyonYonlendirici
                 {
                     "r" => [0], "g" => [1], "b" => [2], _ => [0, 1, 2]
                 };
-                foreach (int ch in sec) o[ch] = Math.Clamp(v, alt, ust);
-                o[3] = cm.Groups[2].Value == "y" ? Math.Clamp(v, alt, ust) : (o.Take(3).Max() + o.Take(3).Min()) / 2;
+                foreach (int ch in sec) kanallar[ch] = Math.Clamp(v, alt, ust);
+                kanallar[3] = cm.Groups[2].Value == "y" ? Math.Clamp(v, alt, ust) : (kanallar.Take(3).Max() + kanallar.Take(3).Min()) / 2;
                 break;
         }
         await m.GorunumYenileAsync(g);
