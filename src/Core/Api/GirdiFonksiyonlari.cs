@@ -21,12 +21,12 @@ public static class GirdiFonksiyonlari
     /// <summary>
     /// Reads key k from the argument map as an invariant-culture number and rounds it to the
     /// nearest int, so "2.6" gives 3 and "1e1" gives 10. A missing key or an unparsable value both
-    /// yield vars.
+    /// yield varsayilan.
     /// </summary>
-    private static int Int(Dictionary<string, string> a, string k, int vars)
+    private static int Int(Dictionary<string, string> a, string k, int varsayilan)
     {
         if (!a.TryGetValue(k, out var s) || !double.TryParse(s, NumberStyles.Float,
-            CultureInfo.InvariantCulture, out var d)) return vars;
+            CultureInfo.InvariantCulture, out var d)) return varsayilan;
         // Math.Round uses banker's rounding here, so "2.5" becomes 2 and "3.5" becomes 4. Values
         // outside the int range are not checked before the cast.
         return (int)Math.Round(d);
@@ -381,10 +381,10 @@ public static class GirdiFonksiyonlari
             {
                 // The value is 0-based and output numbers are 1-based, so value=0 selects output
                 // 1. The result is checked against the number of outputs.
-                int j = Int(a, "value", 0) + 1;
-                if (j < 1 || j > m.Cikislar.Count) return "Invalid output";
+                int cikisNo = Int(a, "value", 0) + 1;
+                if (cikisNo < 1 || cikisNo > m.Cikislar.Count) return "Invalid output";
                 await m.SrtCikisAsync(
-                    j,
+                    cikisNo,
                     komut == "startsrtoutput" ? true : komut == "stopsrtoutput" ? false : null);
                 return null;
             }

@@ -22,19 +22,19 @@ namespace CynoBex.Core.Api;
 public static class SesVeKatmanFonksiyonlari
 {
     /// <summary>
-    /// Parses an invariant-culture number and rounds it to int, returning vars when parsing fails.
+    /// Parses an invariant-culture number and rounds it to int, returning varsayilan when parsing fails.
     /// Unlike the dictionary version, it is called with deger! below, so a null value must parse as
     /// a failure and return the default.
     /// </summary>
-    private static int Int(string s, int vars) =>
+    private static int Int(string s, int varsayilan) =>
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)
             ? (int)Math.Round(d)
-            : vars;
+            : varsayilan;
 
-    private static double Dbl(string s, double vars) =>
+    private static double Dbl(string s, double varsayilan) =>
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)
             ? d
-            : vars;
+            : varsayilan;
 
     public static async Task<string?> CalistirAsync(MixerMotoru m, string f, Girdi? g,
         string? deger, Dictionary<string, string> a)
