@@ -65,10 +65,10 @@ public static class XmlDurum
             // title.
             bool listeli = g.Tur is GirdiTuru.List or GirdiTuru.Photos or GirdiTuru.PowerPoint;
             // Listelerde başlık "liste - aktif madde" biçimindedir.
-            string tuzluk = listeli && g.Tur != GirdiTuru.PowerPoint && g.Liste.Count > 0
+            string gorunenBaslik = listeli && g.Tur != GirdiTuru.PowerPoint && g.Liste.Count > 0
                 ? $"{g.Baslik} - {Path.GetFileName(g.Liste[Math.Clamp(g.ListeIndex, 0, g.Liste.Count - 1)])}"
                 : g.Baslik;
-            sb.Append($"<input key=\"{g.Anahtar}\" number=\"{g.Numara}\" type=\"{GirdiTuruUzanti.VmixTuru(g.Tur)}\" title=\"{E(tuzluk)}\" shortTitle=\"{E(g.Baslik)}\" ")
+            sb.Append($"<input key=\"{g.Anahtar}\" number=\"{g.Numara}\" type=\"{GirdiTuruUzanti.VmixTuru(g.Tur)}\" title=\"{E(gorunenBaslik)}\" shortTitle=\"{E(g.Baslik)}\" ")
               .Append($"state=\"{g.VmixDurumu}\" position=\"{(long)g.KonumMs}\" duration=\"{(long)g.SureMs}\"");
             // A negative mark means unset, and the attribute is left out in that case.
             if (g.IsaretGiris >= 0) sb.Append($" markIn=\"{(long)g.IsaretGiris}\"");
@@ -83,24 +83,24 @@ public static class XmlDurum
                 // Başlıkta seçili preset sırası gösterilir.
                 sb.Append($" selectedIndex=\"{Math.Max(0, g.BaslikPresetSirasi)}\"");
             sb.Append('>')
-              .Append(E(tuzluk))
+              .Append(E(gorunenBaslik))
               .Append(m.KatmanXml(g))
               .Append(g.Gorunum.XmlParcasi());
             // Text and image fields have separate zero-based index counters, so with fields text,
             // image, text the texts get 0 and 1 and the image gets 0.
-            int gsY = 0, ggY = 0;
+            int metinSira = 0, gorselSira = 0;
             foreach (var a in g.Alanlar)
                 sb.Append(a.Gorsel
-                    ? $"<image index=\"{ggY++}\" name=\"{E(a.Ad)}\">{E(a.Deger)}</image>"
-                    : $"<text index=\"{gsY++}\" name=\"{E(a.Ad)}\">{E(a.Deger)}</text>");
+                    ? $"<image index=\"{gorselSira++}\" name=\"{E(a.Ad)}\">{E(a.Deger)}</image>"
+                    : $"<text index=\"{metinSira++}\" name=\"{E(a.Ad)}\">{E(a.Deger)}</text>");
             if (g.Tur == GirdiTuru.List)
             {
                 sb.Append("<list>");
                 // Only the item whose index equals ListeIndex is marked selected; an out-of-range
                 // index marks none.
-                for (int mi = 0; mi < g.Liste.Count; mi++)
-                    sb.Append(mi == g.ListeIndex ? "<item selected=\"true\">" : "<item>")
-                        .Append(E(g.Liste[mi])).Append("</item>");
+                for (int i = 0; i < g.Liste.Count; i++)
+                    sb.Append(i == g.ListeIndex ? "<item selected=\"true\">" : "<item>")
+                        .Append(E(g.Liste[i])).Append("</item>");
                 sb.Append("</list>");
             }
             sb.Append("</input>");
