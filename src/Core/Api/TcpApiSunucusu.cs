@@ -243,7 +243,7 @@ public sealed class TcpApiSunucusu : IDisposable
                     switch (komut)
                     {
                         case "TALLY":
-                            { var t = ist; var y = await _ui.InvokeAsync(() => Tally(_m)); await t.YazAsync("TALLY OK " + y); break; }
+                            { var y = await _ui.InvokeAsync(() => Tally(_m)); await ist.YazAsync("TALLY OK " + y); break; }
                         case "FUNCTION":
                             if (p.Length < 2) { await ist.YazAsync("FUNCTION ER Function missing"); break; }
                             if (FonksiyonYonlendirici.ApiyeKapali(p[1], _m.Ayarlar))
@@ -285,7 +285,7 @@ public sealed class TcpApiSunucusu : IDisposable
                                 break;
                             }
                         case "ACTS":
-                            { var i = ist; var s = await _ui.InvokeAsync(() => _akt.Sorgula(p.Length > 1 ? p[1] : null, p.Length > 2 ? p[2] : null)); await i.YazAsync(s); break; }
+                            { var s = await _ui.InvokeAsync(() => _akt.Sorgula(p.Length > 1 ? p[1] : null, p.Length > 2 ? p[2] : null)); await ist.YazAsync(s); break; }
                         case "SUBSCRIBE":
                             if (p.Length > 1 && p[1].Equals("ACTS", StringComparison.OrdinalIgnoreCase))
                             { ActsAbone(ist, true); await ist.YazAsync("SUBSCRIBE OK ACTS Subscribed"); break; }
@@ -293,7 +293,7 @@ public sealed class TcpApiSunucusu : IDisposable
                             // UNSUBSCRIBE whether there is anything to remove.
                             lock (_aboneler) { if (!abone) { abone = true; _aboneler.Add(ist); } }
                             await ist.YazAsync("SUBSCRIBE OK TALLY Subscribed");
-                            { var i = ist; var y = await _ui.InvokeAsync(() => Tally(_m)); await i.YazAsync("TALLY OK " + y); }
+                            { var y = await _ui.InvokeAsync(() => Tally(_m)); await ist.YazAsync("TALLY OK " + y); }
                             break;
                         case "UNSUBSCRIBE":
                             if (p.Length > 1 && p[1].Equals("ACTS", StringComparison.OrdinalIgnoreCase))
