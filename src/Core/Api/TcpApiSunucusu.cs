@@ -254,9 +254,9 @@ public sealed class TcpApiSunucusu : IDisposable
                             // The double await is needed: InvokeAsync yields the Task that
                             // UzaktanCalistirAsync started on the UI thread, and that Task gives
                             // the error text or null.
-                            var h = await await _ui.InvokeAsync(() => FonksiyonYonlendirici.UzaktanCalistirAsync(_m, p[1], a));
-                            if (h != null) Gunluk.Yaz($"TCP {p[1]}: {h}");
-                            await ist.YazAsync(h == null ? "FUNCTION OK Completed" : "FUNCTION ER " + h);
+                            var hata = await await _ui.InvokeAsync(() => FonksiyonYonlendirici.UzaktanCalistirAsync(_m, p[1], a));
+                            if (hata != null) Gunluk.Yaz($"TCP {p[1]}: {hata}");
+                            await ist.YazAsync(hata == null ? "FUNCTION OK Completed" : "FUNCTION ER " + hata);
                             break;
                         case "XML":
                             {
