@@ -212,7 +212,7 @@ public sealed class TcpApiSunucusu : IDisposable
                 string? satir;
                 // Returns null at end of stream; a line over 65536 characters throws
                 // SatirCokUzunException instead.
-                while ((satir = await reader.SatirAsync(65536, _iptal.Token)) != null)
+                while ((satir = await reader.SatirAsync(ApiGuvenlik.EnCokSatir, _iptal.Token)) != null)
                 {
                     if (ApiGuvenlik.HttpIstegiMi(satir)) { ApiGuvenlik.RedGunlugu($"TCP {ip}: HTTP isteği (tarayıcıdan cross-protocol) — bağlantı kapatıldı"); return; }
                     // Split into at most 3 parts, so p[2] keeps the rest of the line, spaces

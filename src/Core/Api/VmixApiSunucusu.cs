@@ -95,15 +95,15 @@ public sealed class VmixApiSunucusu : IDisposable
             var okur = new ApiGuvenlik.SatirOkuyucu(akis, Encoding.ASCII);
             // Every header line shares one 15 second budget, so a slow client cannot hold a
             // connection slot longer than that; each line is capped at 64 KB.
-            var ilk = await okur.SatirAsync(64 * 1024, sure.Token);
+            var ilk = await okur.SatirAsync(ApiGuvenlik.EnCokSatir, sure.Token);
             if (ilk is null) return;
             var bl = new ApiGuvenlik.Basliklar();
             string? satir;
             // An empty line ends the headers and null means the stream closed; both leave the
             // loop. At most 100 header lines are accepted before a 431 response.
-            while (!string.IsNullOrEmpty(satir = await okur.SatirAsync(64 * 1024, sure.Token)))
+            while (!string.IsNullOrEmpty(satir = await okur.SatirAsync(ApiGuvenlik.EnCokSatir, sure.Token)))
             {
-                if (bl.Sayi >= 100)
+                if (bl.Sayi >= ApiGuvenlik.EnCokBaslik)
                 {
                     await YazAsync(akis, "HTTP/1.1 431 Request Header Fields Too Large\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                     return;
@@ -160,7 +160,7 @@ public sealed class VmixApiSunucusu : IDisposable
                 var sorguS = yol.IndexOf('?'); string oda;
                 // A missing or malformed room id closes the connection without any response.
                 if (!SorguCoz(sorguS >= 0 ? yol[(sorguS + 1)..] : "").TryGetValue("oda", out oda!)
-                    || !Regex.IsMatch(oda, "^[A-Za-z0-9_-]{6,40}$"))
+                    || !OdaKalibi.IsMatch(oda))
                     return;
                 // InvokeAsync returns a task that wraps the engine's own task, so the double await
                 // first waits for the UI thread and then for the subscription itself.
@@ -343,7 +343,7 @@ public sealed class VmixApiSunucusu : IDisposable
 
         // API'ye kapalı fonksiyonlar reddedilir; diğerleri UI iş parçacığında çalıştırılır.
         if (FonksiyonYonlendirici.ApiyeKapali(fn, _m.Ayarlar))
-            return (500, "text/plain", "Function not supported over API");
+            return (500, "text/plain", FonksiyonYonlendirici.ApiKapaliMesaji);
         // The router returns null on success and an error text otherwise; the double await waits
         // for the UI thread call and then for the command.
         string? sonuc = await await _ui.InvokeAsync(() => FonksiyonYonlendirici.UzaktanCalistirAsync(_m, fn, p));
