@@ -171,7 +171,7 @@ public sealed class VmixApiSunucusu : IDisposable
                 // Each packet written also calls the liveness callback, so the engine sees the
                 // listener as alive only while writes succeed; a write failure ends the loop
                 // through the empty catch.
-                try { await foreach (var amac in kanal.Reader.ReadAllAsync()) { await akis.WriteAsync(amac); canli(); } }
+                try { await foreach (var paket in kanal.Reader.ReadAllAsync()) { await akis.WriteAsync(paket); canli(); } }
                 catch { }
                 return;
             }
@@ -242,9 +242,9 @@ public sealed class VmixApiSunucusu : IDisposable
                 if (kare != null) await akis.WriteAsync(kare);
                 return;
             }
-            var (kod, tur, gvde) = await IsleAsync(yol);
+            var (kod, tur, govdeMetni) = await IsleAsync(yol);
 
-            var govde = Encoding.UTF8.GetBytes(gvde);
+            var govde = Encoding.UTF8.GetBytes(govdeMetni);
             // CSRF koruması açıkken HTML sayfalar yalnızca aynı kökenden çerçevelenebilir.
             var cerceve = _m.Ayarlar.ApiCsrfKorumasi && tur == "text/html"
                 ? "X-Frame-Options: SAMEORIGIN\r\nContent-Security-Policy: frame-ancestors 'self'\r\n"
