@@ -68,13 +68,13 @@ namespace CynoBex.Views
             {
                 if (olay.SelectedItem is not string ad) return;
                 var o = CynoBex.Core.Api.Aktivatorler.BulAd(ad);
-                // Named events and chip-prefixed names take a fixed input, so the input box stays
-                // enabled for them; the play-start tick event also enables it.
-                var sabit = o >= 0 || ad.StartsWith(CynoBex.Core.Api.Aktivatorler.Cip, StringComparison.Ordinal);
-                girdi.IsEnabled = sabit || (o == CynoBex.Core.Api.Aktivatorler.BulAd(CynoBex.Core.Api.Aktivatorler.OynatmaBasTik));
+                // Named events and names with the input prefix take a fixed input, so the input box stays
+                // enabled for them; the input-playing event also enables it.
+                var sabit = o >= 0 || ad.StartsWith(CynoBex.Core.Api.Aktivatorler.GirdiOneki, StringComparison.Ordinal);
+                girdi.IsEnabled = sabit || (o == CynoBex.Core.Api.Aktivatorler.BulAd(CynoBex.Core.Api.Aktivatorler.OynatmaAktivatoru));
                 // Meter events send continuous values, so they are forced to ControlChange and the
                 // type box is locked.
-                var olcum = o == CynoBex.Core.Api.Aktivatorler.OlcumTik || o == CynoBex.Core.Api.Aktivatorler.OlcumPik;
+                var olcum = o == CynoBex.Core.Api.Aktivatorler.SolMetreSirasi || o == CynoBex.Core.Api.Aktivatorler.SagMetreSirasi;
                 tur.SelectedItem = olcum ? "ControlChange" : "Note";
                 tur.IsEnabled = !olcum;
             };

@@ -432,13 +432,13 @@ public sealed class Aktivatorler : IDisposable
         }
 
         // Birden fazla olay varsa 0'a dusen degerler once yayilir.
-        var siralaniyor = _toplu.Count == 1
+        var sirali = _toplu.Count == 1
             ? _toplu.ToArray()
             : _toplu.Where(o => o.Deger == 0d).Concat(_toplu.Where(o => o.Deger != 0d)).ToArray();
         // _toplu is cleared before any handler runs, so a handler that changes state and re-enters
         // Topla/Yay starts a fresh batch instead of having this one sent twice.
         _toplu.Clear();
-        foreach (var o in siralaniyor)
+        foreach (var o in sirali)
         {
             Bildir(o);
         }
@@ -698,17 +698,17 @@ public sealed class Aktivatorler : IDisposable
         nameof(Girdi.SesAcik), nameof(Girdi.OtomatikSes), nameof(Girdi.Solo), nameof(Girdi.Buslar) };
 
     /// <summary>Girdiye bağlı aktivatörlerin ortak ad öneki; elle yazılan bu önekli adlar da girdi alır.</summary>
-    public const string Cip = "Input";
+    public const string GirdiOneki = "Input";
 
     /// <summary>Girdinin oynatma durumunu veren aktivatör.</summary>
-    public const string OynatmaBasTik = "InputPlaying";
+    public const string OynatmaAktivatoru = "InputPlaying";
 
     /// <summary>Girdi alan aktivatörün <see cref="Adlar"/> içindeki sırası; girdisiz ya da bilinmeyen adda -1.</summary>
     public static int BulAd(string ad)
         => Sozluk.TryGetValue((ad ?? "").Trim(), out var t) && t.GirdiVar ? Array.IndexOf(Tanimlar, t) : -1;
 
     /// <summary>Girdi seviye metrelerinin (sol, sağ) <see cref="BulAd"/> sıraları.</summary>
-    public static readonly int OlcumTik = BulAd("InputMeterF1"), OlcumPik = BulAd("InputMeterF2");
+    public static readonly int SolMetreSirasi = BulAd("InputMeterF1"), SagMetreSirasi = BulAd("InputMeterF2");
 
     /// <summary>Olay adının tanımdaki yazılışı; bilinmeyen adda null.</summary>
     public static string? Ad(string olay) => Sozluk.TryGetValue((olay ?? "").Trim(), out var t) ? t.Ad : null;
