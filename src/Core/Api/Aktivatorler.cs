@@ -602,7 +602,7 @@ public sealed class Aktivatorler : IDisposable
             new() { Ad = "InputPreview", Grup = Grup.Capraz, GirdiDeger = (a, g) => B(a._durum.Onizleme == g),
                 Atanan = a => a._durum.Onizleme },
 
-            new() { Ad = "InputPlaying", Grup = Grup.Yerel, GirdiDeger = (_, g) => B(g.Oynuyor) },
+            new() { Ad = OynatmaAktivatoru, Grup = Grup.Yerel, GirdiDeger = (_, g) => B(g.Oynuyor) },
             new() { Ad = "InputVolume", Grup = Grup.Yerel, GirdiDeger = (_, g) => MixerMotoru.FaderGenligi(g.Ses),
                 GirdiMidi = (_, g) => Fader(g.Ses) },
             new() { Ad = "InputHeadphones", Grup = Grup.Yerel, GirdiDeger = (_, g) => B(g.Solo) },
