@@ -160,7 +160,7 @@ namespace CynoBex.Views
                 if (!A.MidiEtkin) MainWindow.Midi.Baslat(A.MidiAygiti ?? "");
                 // The callback can run off the UI thread, so every control update is marshalled
                 // through the Dispatcher.
-                _midi.KonumFiltreli(durum => Dispatcher.Invoke(() =>
+                _midi.SonrakiDenetimiYakala(durum => Dispatcher.Invoke(() =>
                 {
                     // The reply can arrive after the button has left the listening state; in that
                     // case it is ignored so a late reply does not overwrite the form.

@@ -159,7 +159,7 @@ public partial class MainWindow : Window
 					// on. A name that is already known is learned again only in learn mode.
 					if (!_midi.YonlendirmeEtkin || flag)
 					{
-						if (!_midi.OrnekleriniAl.Any((MixerMidi.Ornek o) => o.Ad == ad) || flag)
+						if (!_midi.Ornekler.Any((MixerMidi.Ornek o) => o.Ad == ad) || flag)
 						{
 							_midi.Ogren(ad);
 						}

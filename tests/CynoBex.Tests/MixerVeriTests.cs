@@ -139,7 +139,7 @@ public sealed class MixerVeriTests : IDisposable
         ayarlar.Kisayollar.Add(new Kisayol { Tus = "MIDI CC 7", Fonksiyon = "InputVolume", Girdi = "3" });
         var midi = new MixerMidi(giris, ayarlar);
         MixerMidi.Yakalama? y = null;
-        midi.KonumFiltreli(s => y = s);
+        midi.SonrakiDenetimiYakala(s => y = s);
         var cagri = typeof(MidiGirisi).GetMethod("GeriCagri", BindingFlags.NonPublic | BindingFlags.Instance)!;
         void Gonder(int p1) => cagri.Invoke(giris, [(nint)0, 0x3C3u, (nint)0, (nint)p1, (nint)0]);
         Gonder(0x003C90);
@@ -152,7 +152,7 @@ public sealed class MixerVeriTests : IDisposable
         midi.Ogren("MIDI Note 1");
         midi.Ogren("MIDI Note 2");
         midi.Ogren("MIDI Note 1");
-        Assert.Equal(["MIDI Note 2", "MIDI Note 1"], midi.OrnekleriniAl.Select(o => o.Ad));
+        Assert.Equal(["MIDI Note 2", "MIDI Note 1"], midi.Ornekler.Select(o => o.Ad));
     }
 
     [Fact]

@@ -20,7 +20,7 @@ public sealed class MixerMidi(MidiGirisi giris, Ayarlar ayarlar)
     /// <summary>Kapalıyken mesajlar işlenmez, yalnız öğrenilir.</summary>
     public bool YonlendirmeEtkin { get; set; } = true;
 
-    public IEnumerable<Ornek> OrnekleriniAl { get { lock (_ornekler) return _ornekler.ToList(); } }
+    public IEnumerable<Ornek> Ornekler { get { lock (_ornekler) return _ornekler.ToList(); } }
 
     /// <summary>Etiketi öğrenir; bilinen etiket listenin sonuna (en yeni) taşınır.</summary>
     public void Ogren(string ad)
@@ -36,7 +36,7 @@ public sealed class MixerMidi(MidiGirisi giris, Ayarlar ayarlar)
     /// Sonraki nota (hız &gt; 0) ya da CC mesajını yakalar; nota kapanışı ve diğer mesajlar süzülür.
     /// 10 sn içinde gelmezse Ad null döner. Geri çağrı MIDI iş parçacığından gelir.
     /// </summary>
-    public void KonumFiltreli(Action<Yakalama> geri)
+    public void SonrakiDenetimiYakala(Action<Yakalama> geri)
     {
         int bitti = 0;
         Action<int, int, int>? dinle = null;
