@@ -49,11 +49,11 @@ public static class GecisAnimasyonu
     /// <summary>
     /// Belirli efekt adı için gelen katmanın başlangıç/bitiş durumlarını ve, efekt giden katmanı
     /// da hareket ettiriyorsa, giden katmanın başlangıç/bitiş durumlarını üretir.
-    /// <paramref name="bHedef"/>: gelen katmanın hedef dikdörtgeni;
-    /// <paramref name="aHedef"/>: giden katmanın dikdörtgeni.
+    /// <paramref name="gelenHedef"/>: gelen katmanın hedef dikdörtgeni;
+    /// <paramref name="gidenHedef"/>: giden katmanın dikdörtgeni.
     /// </summary>
     public static (KatmanDurumu BasS, KatmanDurumu SonS, KatmanDurumu? ArkaBas, KatmanDurumu? ArkaSon)
-        Hesapla(string efekt, Rect bHedef, Rect aHedef)
+        Hesapla(string efekt, Rect gelenHedef, Rect gidenHedef)
     {
         Rect Kay(Rect r, double dx, double dy) => new(r.X + dx, r.Y + dy, r.Width, r.Height);
         // Scales a rectangle by o about its own centre; with o = 0.6 on (0,0,1,1) it gives
@@ -63,57 +63,57 @@ public static class GecisAnimasyonu
             r.Width * o, r.Height * o);
 
         // Every effect ends on this state, so only the start states differ between cases.
-        var gelen = Dur(bHedef);                    // Gelen her zaman tam boyut birebir
+        var gelen = Durum(gelenHedef);                    // Gelen her zaman tam boyut birebir
         // Names are matched lower-case, so any casing of an effect name selects the same case;
         // unknown names fall to the default.
         switch (efekt.ToLowerInvariant())
         {
             case "zoom": // Gelen merkezde %0 ölçekten tam boyuta
-                return (Dur(Merkez(bHedef, 0), 0), gelen, null, null);
+                return (Durum(Merkez(gelenHedef, 0), 0), gelen, null, null);
             case "cubezoom": // Gelen %60 ölçekten büyür, giden %60'a küçülerek söner
-                return (Dur(Merkez(bHedef, .6), 0), gelen, Dur(aHedef), Dur(Merkez(aHedef, .6), 0));
+                return (Durum(Merkez(gelenHedef, .6), 0), gelen, Durum(gidenHedef), Durum(Merkez(gidenHedef, .6), 0));
             case "crosszoom": // Giden 2x büyüyerek kaybolur, gelen 2x'ten 1'e iner
-                return (Dur(Merkez(bHedef, 2), 0), gelen, Dur(aHedef), Dur(Merkez(aHedef, 2), 0));
+                return (Durum(Merkez(gelenHedef, 2), 0), gelen, Durum(gidenHedef), Durum(Merkez(gidenHedef, 2), 0));
             case "wipe": // Kesit soldan sağa açılır
                 // A zero-width crop at the left edge grows to the full crop as the transition
                 // runs.
-                return (Dur(bHedef, k: new Rect(0, 0, 0, 1)), gelen, null, null);
+                return (Durum(gelenHedef, kesit: new Rect(0, 0, 0, 1)), gelen, null, null);
             case "wipereverse": // Sağdan sola
-                return (Dur(bHedef, k: new Rect(1, 0, 0, 1)), gelen, null, null);
+                return (Durum(gelenHedef, kesit: new Rect(1, 0, 0, 1)), gelen, null, null);
             case "verticalwipe": // Yukarıdan aşağı
-                return (Dur(bHedef, k: new Rect(0, 0, 1, 0)), gelen, null, null);
+                return (Durum(gelenHedef, kesit: new Rect(0, 0, 1, 0)), gelen, null, null);
             case "rollerdoor": // Dikey ortadan yukarı ve aşağı
-                return (Dur(bHedef, k: new Rect(0, .5, 1, 0)), gelen, null, null);
+                return (Durum(gelenHedef, kesit: new Rect(0, .5, 1, 0)), gelen, null, null);
             case "verticalwipereverse":
-                return (Dur(bHedef, k: new Rect(0, 1, 1, 0)), gelen, null, null);
+                return (Durum(gelenHedef, kesit: new Rect(0, 1, 1, 0)), gelen, null, null);
             case "barndoor": // Yatay ortadan sola ve sağa
-                return (Dur(bHedef, k: new Rect(.5, 0, 0, 1)), gelen, null, null);
+                return (Durum(gelenHedef, kesit: new Rect(.5, 0, 0, 1)), gelen, null, null);
             case "slide": // Soldan kaydırma
                 // Start one screen width to the left, since rectangles are in screen-relative
                 // units.
-                return (Dur(Kay(bHedef, -1, 0)), gelen, null, null);
-            case "slidereverse":  return (Dur(Kay(bHedef, 1, 0)), gelen, null, null);
-            case "verticalslide": return (Dur(Kay(bHedef, 0, -1)), gelen, null, null);
-            case "verticalslidereverse": return (Dur(Kay(bHedef, 0, 1)), gelen, null, null);
+                return (Durum(Kay(gelenHedef, -1, 0)), gelen, null, null);
+            case "slidereverse":  return (Durum(Kay(gelenHedef, 1, 0)), gelen, null, null);
+            case "verticalslide": return (Durum(Kay(gelenHedef, 0, -1)), gelen, null, null);
+            case "verticalslidereverse": return (Durum(Kay(gelenHedef, 0, 1)), gelen, null, null);
             case "fly": // Gelen sağdan girer, giden sola çıkar
-                return (Dur(Kay(bHedef, 1, 0)), gelen, Dur(aHedef), Dur(Kay(aHedef, -1, 0)));
+                return (Durum(Kay(gelenHedef, 1, 0)), gelen, Durum(gidenHedef), Durum(Kay(gidenHedef, -1, 0)));
             case "flyrotate": // Merkezden -90 dereceden dönerek büyür
-                return (Dur(Merkez(bHedef, 0), 0, r: -90), gelen, null, null);
+                return (Durum(Merkez(gelenHedef, 0), 0, donme: -90), gelen, null, null);
             case "cube": // Fly gibi, kenarda %60 opaklıkla
-                return (Dur(Kay(bHedef, 1, 0), .6), gelen,
-                        Dur(aHedef), Dur(Kay(aHedef, -1, 0), .6));
+                return (Durum(Kay(gelenHedef, 1, 0), .6), gelen,
+                        Durum(gidenHedef), Durum(Kay(gidenHedef, -1, 0), .6));
             case "merge": // Gelen belirir, giden söner
                 // The incoming layer starts at the outgoing layer's rectangle, and the outgoing
                 // layer ends at the incoming target, both at zero opacity.
-                return (Dur(aHedef, 0), gelen, Dur(aHedef), Dur(bHedef, 0));
+                return (Durum(gidenHedef, 0), gelen, Durum(gidenHedef), Durum(gelenHedef, 0));
             case "alphafade": // Gelen belirir, giden yerinde söner
-                return (Dur(bHedef, 0), gelen, Dur(aHedef), Dur(aHedef, 0));
+                return (Durum(gelenHedef, 0), gelen, Durum(gidenHedef), Durum(gidenHedef, 0));
             // Cut is not listed, so it gets the same fade-in start state as Fade.
             default: // Fade, Cut
-                return (Dur(bHedef, 0), gelen, null, null);
+                return (Durum(gelenHedef, 0), gelen, null, null);
         }
     }
 
-    internal static KatmanDurumu Dur(Rect d, double op = 1, Rect? k = null, double r = 0)
-        => new(d, k ?? Tam, op, r);
+    internal static KatmanDurumu Durum(Rect d, double opaklik = 1, Rect? kesit = null, double donme = 0)
+        => new(d, kesit ?? Tam, opaklik, donme);
 }
