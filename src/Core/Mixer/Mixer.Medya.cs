@@ -108,11 +108,11 @@ public sealed partial class MixerMotoru
                 string boyut = m.Groups[5].Value;
                 string fps = m.Groups[6].Value;
                 // Only the max size and max fps of each range are used.
-                if (double.TryParse(fps, NumberStyles.Float, CultureInfo.InvariantCulture, out double kayanNokta))
+                if (double.TryParse(fps, NumberStyles.Float, CultureInfo.InvariantCulture, out double fpsDegeri))
                 {
                     // Fractional rates are rounded to two places with invariant culture, e.g.
                     // 29.970029 becomes 29.97, so the dot never turns into a comma.
-                    fps = Math.Round(kayanNokta, 2).ToString(CultureInfo.InvariantCulture);
+                    fps = Math.Round(fpsDegeri, 2).ToString(CultureInfo.InvariantCulture);
                 }
 
                 string ozgu = $"video_size={boyut}&framerate={fps}&{tur}={deger}&rtbufsize=256M";
@@ -435,13 +435,13 @@ public sealed partial class MixerMotoru
             // Output 1 is never routed to a single input. Only outputs 2 to 4 can take an "Input:"
             // source.
             var girdi = i > 1 ? KaynakGirdisi(kaynak) : null;
-            string birinci = girdi is not null ? "input"
+            string kaynakTuru = girdi is not null ? "input"
                 : kaynak is "Preview" or "MultiView" ? kaynak : "Output";
-            bool kipFarkli = d.Kaynak != (girdi is not null ? kaynak : birinci);
+            bool kipFarkli = d.Kaynak != (girdi is not null ? kaynak : kaynakTuru);
             // Çıkış kipi projeyle uyumlu değilse ya da tüketici açıksa kaynağı yeniden uygula.
             if (i > 1 && (kipFarkli || d.Ndi || d.Omt || d.Srt))
             {
-                await CikisKaynagiAsync(i, birinci, girdi, sakla: false);
+                await CikisKaynagiAsync(i, kaynakTuru, girdi, sakla: false);
             }
 
             // The SRT key covers the address plus the per-output and global bitrates. A change in
@@ -472,10 +472,10 @@ public sealed partial class MixerMotoru
             await CikisTuketicisiAsync(i, "srt", c.Srt);
         }
 
-        var tgGirdi = KaynakGirdisi(Ayarlar.TamEkranKaynak);
-        string tamEkranKaynak = tgGirdi is not null ? "input"
+        var tamEkranGirdisi = KaynakGirdisi(Ayarlar.TamEkranKaynak);
+        string tamEkranKaynak = tamEkranGirdisi is not null ? "input"
             : Ayarlar.TamEkranKaynak is "preview" or "multiview" ? Ayarlar.TamEkranKaynak : "output";
-        await TamEkranKaynagiAsync(tamEkranKaynak, tgGirdi, sakla: false);
+        await TamEkranKaynagiAsync(tamEkranKaynak, tamEkranGirdisi, sakla: false);
     }
 
     #region Otomatik altyazı ve dublaj (Selvabex.Konusma)
@@ -490,7 +490,7 @@ public sealed partial class MixerMotoru
     /// <summary>
     /// An unknown language or voice falls back to the given default.
     /// </summary>
-    private static string DilSec(string d, string[] izinli, string vars) => izinli.Contains(d) ? d : vars;
+    private static string DilSec(string d, string[] izinli, string varsayilan) => izinli.Contains(d) ? d : varsayilan;
 
     private string AltyaziDili => DilSec(Ayarlar.AltyaziDili, AltyaziDilleri, "tr");
 
@@ -625,23 +625,23 @@ public sealed partial class MixerMotoru
             Gunluk.Yaz($"Konuşma aynası kuruldu: kanal {kanal}, {kur.Count} komut");
         }
 
-        var on = new List<string>();
+        var hedefDiller = new List<string>();
         // Turkish is the source language, so it is never asked for as a translation target.
         if (Ayarlar.AltyaziGoster && AltyaziDili != "tr")
         {
-            on.Add(AltyaziDili);
+            hedefDiller.Add(AltyaziDili);
         }
 
         if (Ayarlar.Dublaj && DublajDili != "tr")
         {
-            on.Add(DublajDili);
+            hedefDiller.Add(DublajDili);
         }
 
         // The port is held to 1025 to 65535, outside the reserved range.
         int port = Math.Clamp(Ayarlar.KonusmaSesPortu, 1025, 65535);
         try
         {
-            await _konusma.OturumAcAsync(KonusmaOturumu, port, "tr", on, "tr");
+            await _konusma.OturumAcAsync(KonusmaOturumu, port, "tr", hedefDiller, "tr");
         }
         catch (Exception ex)
         {
