@@ -365,7 +365,7 @@ public sealed partial class MixerMotoru
         foreach (var ba in Ayarlar.BusAyarlari)
         {
             // A bus letter must be exactly one character. Anything else is ignored.
-            var b = ba.Harf is { Length: 1 } h ? Buslar.FirstOrDefault(x => x.Harf == ba.Harf[0]) : null;
+            var b = ba.Harf is { Length: 1 } ? Buslar.FirstOrDefault(x => x.Harf == ba.Harf[0]) : null;
             if (b is not null)
             {
                 // Saved volume is clamped to 0 to 100 before use.
@@ -511,8 +511,7 @@ public sealed partial class MixerMotoru
     {
         // While a setup or teardown is in progress, a second toggle is rejected rather than
         // queued.
-        bool kuruluyor = _konusmaKuruluyor;
-        if (kuruluyor)
+        if (_konusmaKuruluyor)
         {
             Hata?.Invoke(Dil.T("oa_kuruluyor"));
             return Dil.T("oa_kuruluyor");
