@@ -329,9 +329,9 @@ public static class PresetYoneticisi
             // Once the user relinks one file from a folder, other files from that same folder are
             // looked up in the new folder with no prompt. The mapping is stored only when the
             // chosen file exists.
-            if (klasorEslesme.TryGetValue(dizin, out var kim)) // aynı klasöre bir kez sor
+            if (klasorEslesme.TryGetValue(dizin, out var yeniKlasor)) // aynı klasöre bir kez sor
             {
-                var aday = Path.Combine(kim, Path.GetFileName(y));
+                var aday = Path.Combine(yeniKlasor, Path.GetFileName(y));
                 if (File.Exists(aday)) return aday;
             }
             // The fallback order is: a remembered folder, then next to the project, then the
@@ -412,10 +412,10 @@ public static class PresetYoneticisi
             g.MultiCorder = pg.MultiCorder;
             if (pg.BaslikPresetleri != null) g.BaslikPresetleri = pg.BaslikPresetleri;
             if (pg.BusMikser != null)
-                foreach (var (rumuz, oran) in pg.BusMikser)
-                    if (rumuz.Length == 1) g.BusMikser[rumuz[0]] = oran;
+                foreach (var (harf, deger) in pg.BusMikser)
+                    if (harf.Length == 1) g.BusMikser[harf[0]] = deger;
             if (pg.KanalSes != null)
-                foreach (var (gorunum, db) in pg.KanalSes) g.KanalSes[gorunum] = db;
+                foreach (var (anahtar, deger) in pg.KanalSes) g.KanalSes[anahtar] = deger;
             if (uzaktanAg)
                 foreach (var t in g.Tetikleyiciler) if (t is not null) t.UzaktanYuklendi = true;
             g.PtzAdres = pg.PtzAdres ?? "";
@@ -486,18 +486,18 @@ public static class PresetYoneticisi
             // For delay and virtual inputs the source starts with the source input's key followed
             // by "|"-separated options. Only the key is replaced, for example "oldGuid|5" becomes
             // "newGuid|5".
-            string[] ayr = (pg.Kaynak ?? "").Split('|');
-            if (!Guid.TryParse(ayr[0], out var disk)
-                || !eslesme.TryGetValue(disk, out var yeni)) continue;
-            ayr[0] = yeni.ToString();
-            g.Kaynak = string.Join("|", ayr);
+            string[] parcalar = (pg.Kaynak ?? "").Split('|');
+            if (!Guid.TryParse(parcalar[0], out var kaynakAnahtari)
+                || !eslesme.TryGetValue(kaynakAnahtari, out var yeni)) continue;
+            parcalar[0] = yeni.ToString();
+            g.Kaynak = string.Join("|", parcalar);
             await m.SifirlaAsync(g); // girdiyi yeni kaynakla yeniden kur
         }
         foreach (var (pg, g) in eklenen.Where(x => x.pg.PtzUst != Guid.Empty))
             g.PtzUst = eslesme.TryGetValue(pg.PtzUst, out var u) ? u : Guid.Empty;
         foreach (var (pg, g) in eklenen.Where(x => x.g.Tur == GirdiTuru.Mix))
         {
-            if (eslesme.TryGetValue(pg.MixOnizleme, out var ov)) g.MixOnizleme = ov;
+            if (eslesme.TryGetValue(pg.MixOnizleme, out var onizlemeAnahtari)) g.MixOnizleme = onizlemeAnahtari;
             if (eslesme.TryGetValue(pg.MixProgram, out var prg)
                 && m.Girdiler.FirstOrDefault(x => x.Anahtar == prg) is { } prog)
                 await m.MixGecisAsync(g, prog, "Cut", 0);
