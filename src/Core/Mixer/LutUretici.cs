@@ -187,14 +187,14 @@ public static class LutUretici
 
         if (ayar && r != null)
         {
-            var bk = r.SiyahGerdirme / 255.0;
+            var siyah = r.SiyahGerdirme / 255.0;
             // White is held at least one step of 1/255 above black, so the divisor below never
             // reaches zero or goes negative.
-            var bg = Math.Max(bk + 1.0 / 255.0, r.BeyazGerdirme / 255.0);
+            var beyaz = Math.Max(siyah + 1.0 / 255.0, r.BeyazGerdirme / 255.0);
             var ofs = new[] { r.AyarR, r.AyarG, r.AyarB };
             for (var i = 0; i < 3; i++)
             {
-                c[i] = (c[i] - bk) / (bg - bk) + ofs[i];
+                c[i] = (c[i] - siyah) / (beyaz - siyah) + ofs[i];
             }
 
             if (r.AyarDoygunluk != 0)
