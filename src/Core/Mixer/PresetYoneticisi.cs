@@ -361,7 +361,7 @@ public static class PresetYoneticisi
         var eklenen = new List<(PresetGirdi pg, Girdi g)>();
         foreach (var pg in p.Girdiler)
         {
-            if (pg.Kaynak == "#vmix-colour-bars") pg.Kaynak = m.RenkCubuklariYolu();
+            if (pg.Kaynak == VmixPresetIceAktarici.RenkCubuklari) pg.Kaynak = m.RenkCubuklariYolu();
             // Only these types are relinked and skipped when missing; other types keep their
             // stored path as is. A List is relinked item by item below (its source may be a
             // '|'-joined path list).
