@@ -130,9 +130,8 @@ public static class LutUretici
         // The file name is the first 16 hex characters of the SHA-1 of the key, so identical
         // settings reuse one file and any changed value gives a new name.
         var hash = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(anahtar)))[..16];
-        var ad = hash + ".cube";
         var dizin = Path.Combine(Ayarlar.VeriKoku, "lut-onbellek");
-        var yol = Path.Combine(dizin, ad);
+        var yol = Path.Combine(dizin, hash + ".cube");
         // An existing file is returned without rewriting, so the key must carry every input that
         // changes the output.
         if (File.Exists(yol))
