@@ -10,16 +10,16 @@ using System.Xml.Linq;
 namespace CynoBex.Core.Mixer;
 
 /// <summary>
-/// vMix preset (.vmix) ÅŸemasÄ±nÄ± CynoBex girdi kimlikli JSON preset modeline Ã§evirir.
-/// vMix XML'indeki renk/dil kodlarÄ± CynoBex katÄ± enumâ€™larÄ±yla eÅŸlenir; bilinmeyen
-/// baÅŸlangÄ±Ã§ deÄŸerleri sessizce gÃ¶z ardÄ± edilmez, sonuÃ§taki uyarÄ± listesine dÃ¼ÅŸÃ¼rÃ¼lÃ¼r.
+/// vMix preset (.vmix) şemasını CynoBex girdi kimlikli JSON preset modeline çevirir.
+/// vMix XML'indeki renk/dil kodları CynoBex katı enum’larıyla eşlenir; bilinmeyen
+/// başlangıç değerleri sessizce göz ardı edilmez, sonuçtaki uyarı listesine düşürülür.
 /// </summary>
 public static class VmixPresetIceAktarici
 {
     public const string Uzanti = ".vmix";
     /// <summary>Okunacak preset dosyasının azami boyutu (64 MB).</summary>
     public const long AzamiBoyut = 64L * 1024 * 1024;
-    /// <summary>Girdi baÅŸÄ±na XML parÃ§asÄ± bundan bÃ¼yÃ¼kse (ÅŸÃ¼pheli) ayrÄ±ÅŸtÄ±rÄ±lmaz.</summary>
+    /// <summary>Girdi başına XML parçası bundan büyükse (şüpheli) ayrıştırılmaz.</summary>
     public const int AzamiIcXml = 1024 * 1024;
     /// <summary>Aktarılacak azami girdi sayısı; fazlası uyarıyla kesilir.</summary>
     public const int AzamiGirdi = 1000;
@@ -32,7 +32,7 @@ public static class VmixPresetIceAktarici
     public static bool VmixMi(string yol) =>
         yol != null && yol.EndsWith(Uzanti, StringComparison.OrdinalIgnoreCase);
 
-    // ğŸ“Œ â”€â”€ GiriÅŸ â”€â”€
+    // 📌 ── Giriş ──
 
     /// <summary>
     /// Son <see cref="Donustur"/> çağrısının sonucu; uyarılar sonradan incelenebilsin diye tutulur.
@@ -90,7 +90,7 @@ public static class VmixPresetIceAktarici
         IgnoreWhitespace = true,
     };
 
-    // ğŸ“Œ â”€â”€ XML → model â”€â”€
+    // 📌 ── XML → model ──
 
     private static Sonuc Cevir(XElement kok)
     {
@@ -137,8 +137,8 @@ public static class VmixPresetIceAktarici
             p.MasterSesAcik = !Bool(Oznitelik(mm, "Muted"));
         }
 
-        // OverlaySettings/CategorySettings iÃ§erikleri ve kÄ±sayollar bu release kapsamÄ±nÄ±n
-        // dÄ±ÅŸÄ±nda; varlÄ±klarÄ± sessizce yutulmaz, uyarÄ± verilir.
+        // OverlaySettings/CategorySettings içerikleri ve kısayollar bu release kapsamının
+        // dışında; varlıkları sessizce yutulmaz, uyarı verilir.
         var ov = kok.Element("OverlaySettings");
         if (ov != null && ov.HasElements) s.Uyarilar.Add(Dil.T("ia_overlay"));
         int kisayol = kok.Element("Shortcuts")?.Descendants().Count(x => x.Name.LocalName == "Shortcut") ?? 0;
@@ -510,7 +510,7 @@ public static class VmixPresetIceAktarici
         return efektler;
     }
 
-    /// <summary>vMix'in 10 bantlÄ± grafik EQ'su CynoBex 3 bandÄ±na ortalamayla indirgenir:
+    /// <summary>vMix'in 10 bantlı grafik EQ'su CynoBex 3 bandına ortalamayla indirgenir:
     /// 0/1/2 bas, 4/5/6 orta, 8/9 tiz.</summary>
     private static SesIsleme SesIslemeOku(XElement e, Sonuc s, string ad)
     {
@@ -535,7 +535,7 @@ public static class VmixPresetIceAktarici
         return si;
     }
 
-    // ğŸ“Œ â”€â”€ YardÄ±mcÄ±lar â”€â”€
+    // 📌 ── Yardımcılar ──
 
     private static string Oznitelik(XElement e, string ad) => (string)e.Attribute(ad);
 
@@ -619,7 +619,7 @@ public static class VmixPresetIceAktarici
 
     private static readonly string[] AkisSemalari = ["srt", "rtmp", "rtmps", "rtsp", "rtp", "udp", "tcp", "hls"];
 
-    // ğŸ“Œ â”€â”€ SonuÃ§ modeli â”€â”€
+    // 📌 ── Sonuç modeli ──
 
     public sealed class Sonuc
     {
