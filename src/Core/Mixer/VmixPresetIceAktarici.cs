@@ -121,30 +121,30 @@ public static class VmixPresetIceAktarici
             // In the State element, Main and Preview are 0-based indexes. A missing value becomes
             // -1 and is ignored.
             int prog = Int(Oznitelik(durum, "Main"), -1);
-            int ons = Int(Oznitelik(durum, "Preview"), -1);
+            int onizleme = Int(Oznitelik(durum, "Preview"), -1);
             // An index outside the kept inputs, including one cut by the limit, leaves the model
             // default unchanged.
             if (prog >= 0 && prog < p.Girdiler.Count) p.Program = prog + 1;
-            if (ons >= 0 && ons < p.Girdiler.Count) p.Onizleme = ons + 1;
+            if (onizleme >= 0 && onizleme < p.Girdiler.Count) p.Onizleme = onizleme + 1;
         }
 
         // vMix doğrusal seviye; model 0..100 perceptual (fader=100·level^0.25).
-        var mm = kok.Element("AudioMaster");
-        if (mm != null)
+        var master = kok.Element("AudioMaster");
+        if (master != null)
         {
             // A missing Volume counts as 1, which gives fader 100.
-            p.MasterSes = Fader(Dbl(Oznitelik(mm, "Volume"), 1));
-            p.MasterSesAcik = !Bool(Oznitelik(mm, "Muted"));
+            p.MasterSes = Fader(Dbl(Oznitelik(master, "Volume"), 1));
+            p.MasterSesAcik = !Bool(Oznitelik(master, "Muted"));
         }
 
         // OverlaySettings/CategorySettings içerikleri ve kısayollar bu release kapsamının
         // dışında; varlıkları sessizce yutulmaz, uyarı verilir.
-        var ov = kok.Element("OverlaySettings");
-        if (ov != null && ov.HasElements) s.Uyarilar.Add(Dil.T("ia_overlay"));
+        var overlayAyarlari = kok.Element("OverlaySettings");
+        if (overlayAyarlari != null && overlayAyarlari.HasElements) s.Uyarilar.Add(Dil.T("ia_overlay"));
         int kisayol = kok.Element("Shortcuts")?.Descendants().Count(x => x.Name.LocalName == "Shortcut") ?? 0;
         if (kisayol > 0) s.Uyarilar.Add(Dil.T("ia_kisayol", kisayol));
-        ov = kok.Element("CategorySettings");
-        if (ov != null && ov.HasElements) s.Uyarilar.Add(Dil.T("ia_kategori_ad"));
+        var kategoriAyarlari = kok.Element("CategorySettings");
+        if (kategoriAyarlari != null && kategoriAyarlari.HasElements) s.Uyarilar.Add(Dil.T("ia_kategori_ad"));
 
         return s;
     }
@@ -166,7 +166,7 @@ public static class VmixPresetIceAktarici
                 ? Path.GetFileName(icerik.TrimEnd('\\', '/'))
                 : tur?.ToString() ?? "Input " + sira;
         // This label identifies the input in every warning below.
-        string susturucuTanimi = $"{sira} '{baslik}'";
+        string girdiEtiketi = $"{sira} '{baslik}'";
 
         var g = new PresetGirdi { Baslik = baslik, Kaynak = icerik };
         // The Key is kept only if it parses as a Guid; otherwise the model's own value stays.
@@ -181,7 +181,7 @@ public static class VmixPresetIceAktarici
             g.Tur = GirdiTuru.Blank;
             g.Kaynak = "";
             g.Baslik = baslik + " (vMix Type " + kod + ")";
-            s.Uyarilar.Add(Dil.T("ia_tur", susturucuTanimi, kod));
+            s.Uyarilar.Add(Dil.T("ia_tur", girdiEtiketi, kod));
             s.Turler.Add(new TurKaydi(sira, kod, "Blank (yer tutucu)", yontem, baslik));
             return g;
         }
@@ -208,7 +208,7 @@ public static class VmixPresetIceAktarici
                 break;
             case GirdiTuru.Mix:
                 g.Kaynak = "";
-                s.Uyarilar.Add(Dil.T("ia_mix", susturucuTanimi));
+                s.Uyarilar.Add(Dil.T("ia_mix", girdiEtiketi));
                 break;
             case GirdiTuru.Camera:
                 // A device moniker is replaced by the readable OriginalTitle, or by the title.
@@ -218,7 +218,7 @@ public static class VmixPresetIceAktarici
                     g.Kaynak = icerik;
                 break;
             case GirdiTuru.Title:
-                if (e.HasElements) s.Uyarilar.Add(Dil.T("ia_baslik", susturucuTanimi));
+                if (e.HasElements) s.Uyarilar.Add(Dil.T("ia_baslik", girdiEtiketi));
                 break;
         }
         // The record uses the final type, so colour bars are logged as Image.
@@ -242,16 +242,16 @@ public static class VmixPresetIceAktarici
         if (kategori >= 0 && kategori < Kategoriler.Renkler.Length)
             g.Kategori = kategori;
         else
-            s.Uyarilar.Add(Dil.T("ia_kategori", susturucuTanimi, kategori));
+            s.Uyarilar.Add(Dil.T("ia_kategori", girdiEtiketi, kategori));
 
         g.Ses = Fader(Dbl(Oznitelik(e, "VolumeF"), 1));
         g.SesAcik = !Bool(Oznitelik(e, "Muted"));
         g.OtomatikSes = Bool(Oznitelik(e, "AutoAudioMixing"), true);
         g.Denge = Math.Clamp(Dbl(Oznitelik(e, "BalanceF")), -1, 1);
-        double kaz = Dbl(Oznitelik(e, "AudioGain"), 1);
+        double kazanc = Dbl(Oznitelik(e, "AudioGain"), 1);
         // The gain is stored in dB and clipped to 0..24. For example, 2 gives about 6.02 dB, and
         // anything up to 1, or 0 and below, gives 0.
-        g.KazancDb = kaz > 0 ? Math.Clamp(20 * Math.Log10(kaz), 0, 24) : 0;
+        g.KazancDb = kazanc > 0 ? Math.Clamp(20 * Math.Log10(kazanc), 0, 24) : 0;
         g.SesGecikmeMs = Math.Max(0, Int(Oznitelik(e, "AudioDelay")));
         g.MikserdeGoster = Bool(Oznitelik(e, "MixerVisible"), true);
 
@@ -265,33 +265,33 @@ public static class VmixPresetIceAktarici
             case 1: g.SesKanali = "L"; break; // vMix gözüyle 'Left' = kaynağın kendi sol izi
             case 2: g.SesKanali = "R"; break;
             case 0: break;
-            default: s.Uyarilar.Add(Dil.T("ia_ses_kanal", susturucuTanimi, kanal)); break;
+            default: s.Uyarilar.Add(Dil.T("ia_ses_kanal", girdiEtiketi, kanal)); break;
         }
 
         // AudioEQEnabled bulunmayan satır için ses işleme kurulmaz.
-        if (e.Attribute("AudioEQEnabled") != null) g.SesIsleme = SesIslemeOku(e, s, susturucuTanimi);
-        if (Bool(Oznitelik(e, "AudioPad"))) s.Uyarilar.Add(Dil.T("ia_pad", susturucuTanimi));
+        if (e.Attribute("AudioEQEnabled") != null) g.SesIsleme = SesIslemeOku(e, s, girdiEtiketi);
+        if (Bool(Oznitelik(e, "AudioPad"))) s.Uyarilar.Add(Dil.T("ia_pad", girdiEtiketi));
         if ((Oznitelik(e, "AudioRackXML") ?? "").Contains("<plugin ", StringComparison.OrdinalIgnoreCase))
-            s.Uyarilar.Add(Dil.T("ia_vst", susturucuTanimi));
+            s.Uyarilar.Add(Dil.T("ia_vst", girdiEtiketi));
 
-        g.Gorunum = GorunumOku(e, s, susturucuTanimi);
-        g.EfektYuvalari = EfektleriOku(e, s, susturucuTanimi);
+        g.Gorunum = GorunumOku(e, s, girdiEtiketi);
+        g.EfektYuvalari = EfektleriOku(e, s, girdiEtiketi);
 
         // Tetikler aktarılmaz; sayıları uyarı olarak bildirilir.
-        var tetik = IcXml(Oznitelik(e, "Triggers"), s, susturucuTanimi + " Triggers");
+        var tetik = IcXml(Oznitelik(e, "Triggers"), s, girdiEtiketi + " Triggers");
         int tetikSayisi = tetik?.Elements().Count() ?? 0;
-        if (tetikSayisi > 0) s.Uyarilar.Add(Dil.T("ia_tetik", susturucuTanimi, tetikSayisi));
+        if (tetikSayisi > 0) s.Uyarilar.Add(Dil.T("ia_tetik", girdiEtiketi, tetikSayisi));
 
         double hiz = Dbl(Oznitelik(e, "Rate"), 1);
         // Any rate more than 0.001 away from 1 is reported, because playback speed is not carried
         // over.
-        if (Math.Abs(hiz - 1) > 0.001) s.Uyarilar.Add(Dil.T("ia_hiz", susturucuTanimi));
+        if (Math.Abs(hiz - 1) > 0.001) s.Uyarilar.Add(Dil.T("ia_hiz", girdiEtiketi));
         if (Dbl(Oznitelik(e, "RangeStart")) > 0 || Dbl(Oznitelik(e, "RangeStop")) > 0)
-            s.Uyarilar.Add(Dil.T("ia_mark", susturucuTanimi));
+            s.Uyarilar.Add(Dil.T("ia_mark", girdiEtiketi));
 
-        if ((Oznitelik(e, "PTZConnection") ?? "").Length > 0) s.Uyarilar.Add(Dil.T("ia_ptz", susturucuTanimi));
+        if ((Oznitelik(e, "PTZConnection") ?? "").Length > 0) s.Uyarilar.Add(Dil.T("ia_ptz", girdiEtiketi));
         if (Oznitelik(e, "TallyCOMPort") is { Length: > 0 } kom && kom != "None")
-            s.Uyarilar.Add(Dil.T("ia_tally", susturucuTanimi));
+            s.Uyarilar.Add(Dil.T("ia_tally", girdiEtiketi));
 
         return g;
     }
@@ -539,27 +539,27 @@ public static class VmixPresetIceAktarici
 
     private static string Oznitelik(XElement e, string ad) => (string)e.Attribute(ad);
 
-    private static bool Bool(string s, bool vars = false)
+    private static bool Bool(string s, bool varsayilan = false)
     {
         // Text is accepted as true or false in any case, or as an integer where non-zero means
         // true. Any other text returns the default.
-        if (string.IsNullOrWhiteSpace(s)) return vars;
+        if (string.IsNullOrWhiteSpace(s)) return varsayilan;
         if (bool.TryParse(s.Trim(), out bool b)) return b;
-        if (!int.TryParse(s, out int i)) return vars;
+        if (!int.TryParse(s, out int i)) return varsayilan;
         return i != 0;
     }
 
-    private static double Dbl(string s, double vars = 0)
+    private static double Dbl(string s, double varsayilan = 0)
     {
-        if (string.IsNullOrWhiteSpace(s)) return vars;
+        if (string.IsNullOrWhiteSpace(s)) return varsayilan;
         s = s.Trim();
         // Ondalık ayıracı virgül yazılmış değerler için ikinci deneme yapılır.
         if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && double.IsFinite(d)) return d;
-        return double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out d) && double.IsFinite(d) ? d : vars;
+        return double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out d) && double.IsFinite(d) ? d : varsayilan;
     }
 
-    private static int Int(string s, int vars = 0)
-        => int.TryParse(s?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : (int)Math.Round(Dbl(s, vars));
+    private static int Int(string s, int varsayilan = 0)
+        => int.TryParse(s?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : (int)Math.Round(Dbl(s, varsayilan));
 
     /// <summary>Doğrusal genliği (0–1'e kırpılır) 0–100 fader konumuna çevirir: 100·genlik^0.25.</summary>
     public static int Fader(double genlik) => (int)Math.Round(100 * Math.Pow(Math.Clamp(genlik, 0, 1), 0.25));
@@ -575,15 +575,15 @@ public static class VmixPresetIceAktarici
         return (u >> 24) == 0xFF ? $"#{u & 0xFFFFFFu:X6}" : $"#{u:X8}";
     }
 
-    private static string HtmlRenk(string ad, string vars)
+    private static string HtmlRenk(string ad, string varsayilan)
     {
-        if (string.IsNullOrWhiteSpace(ad)) return vars;
+        if (string.IsNullOrWhiteSpace(ad)) return varsayilan;
         try
         {
             var c = System.Drawing.ColorTranslator.FromHtml(ad.Trim());
             return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
         }
-        catch { return vars; }
+        catch { return varsayilan; }
     }
 
     private static double RenkTonu(uint u)
