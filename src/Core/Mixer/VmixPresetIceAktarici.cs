@@ -137,8 +137,8 @@ public static class VmixPresetIceAktarici
             p.MasterSesAcik = !Bool(Oznitelik(master, "Muted"));
         }
 
-        // OverlaySettings/CategorySettings içerikleri ve kısayollar bu release kapsamının
-        // dışında; varlıkları sessizce yutulmaz, uyarı verilir.
+        // OverlaySettings/CategorySettings içerikleri ve kısayollar içe aktarılmaz;
+        // varlıkları sessizce yutulmaz, uyarı verilir.
         var overlayAyarlari = kok.Element("OverlaySettings");
         if (overlayAyarlari != null && overlayAyarlari.HasElements) s.Uyarilar.Add(Dil.T("ia_overlay"));
         int kisayol = kok.Element("Shortcuts")?.Descendants().Count(x => x.Name.LocalName == "Shortcut") ?? 0;
