@@ -165,12 +165,12 @@ namespace CynoBex.Core.Api
                     if (g == null) { c = "Input not found"; break; }
                     // "Virtual" changes only the type and leaves the stored address as it is. A
                     // blank value clears both the address and the type.
-                    if (string.Equals(d.deger, "Virtual", StringComparison.OrdinalIgnoreCase)) { g.PtzTur = "Virtual"; c = null; }
-                    else { if (string.IsNullOrWhiteSpace(d.deger)) { g.PtzAdres = ""; g.PtzTur = "None"; c = null; break; }
+                    if (string.Equals(d.deger, "Virtual", StringComparison.OrdinalIgnoreCase)) { g.PtzTur = PtzTuru.Sanal; c = null; }
+                    else { if (string.IsNullOrWhiteSpace(d.deger)) { g.PtzAdres = ""; g.PtzTur = PtzTuru.Yok; c = null; break; }
                         g.PtzAdres = d.deger ?? "";
                         // A new address sets the type to "VISCA over IP" only when no type is
                         // chosen yet, so an existing type is kept.
-                        if (g.PtzAdres.Length > 0 && g.PtzTur == "None") g.PtzTur = "VISCA over IP"; c = null; }
+                        if (g.PtzAdres.Length > 0 && g.PtzTur == PtzTuru.Yok) g.PtzTur = PtzTuru.ViscaIp; c = null; }
                     break;
                 case "ikrascriptadd":
                     {

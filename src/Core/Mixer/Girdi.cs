@@ -184,7 +184,7 @@ public sealed class Girdi : Gozlenebilir, INamedInput
     public int PtzPreset { get; set; } = -1;
     public string TallyCom { get; set; } = "";
     public int TallyNo { get; set; } = 1;
-    public string PtzTur { get; set; } = "None";
+    public string PtzTur { get; set; } = PtzTuru.Yok;
     public Guid PtzUst { get; set; }
     public int KareGecikmesi { get; set; }
     public bool Deinterlace { get; set; } = true;
