@@ -190,9 +190,7 @@ public sealed class Ayarlar
         get => ApiParolaSifreli is { } s && s.StartsWith("dpapi:")
             ? GizliCoz(s)
             : ApiParolaSifreli;
-        set => ApiParolaSifreli = string.IsNullOrEmpty(value) ? ""
-            : "dpapi:" + Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
-                Encoding.UTF8.GetBytes(value), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+        set => ApiParolaSifreli = GizliSifrele(value);
     }
     public bool ApiSendKeysIzin { get; set; }
     public bool ApiYalnizYerelAg { get; set; } = true;
