@@ -47,10 +47,10 @@ public sealed class OrnekKaydi : IDisposable
         // A registry entry is checked before the process name, so a playout that registered under
         // another executable name is still found.
         if (Oku().Any(o => o.Ad.StartsWith("SelvabexPlayout", StringComparison.OrdinalIgnoreCase))) return true;
-        Process[] adli = Process.GetProcessesByName("SelvabexPlayoutStudio");
+        Process[] surecler = Process.GetProcessesByName("SelvabexPlayoutStudio");
         // GetProcessesByName returns handles that must be released; only the count is used.
-        foreach (var s in adli) s.Dispose();
-        return adli.Length > 0;
+        foreach (var s in surecler) s.Dispose();
+        return surecler.Length > 0;
     }
 
     static bool SurecVar(int pid)
