@@ -128,11 +128,11 @@ public sealed class MidiCikisi : IDisposable
     public void Senkronla()
     {
         if (_akt == null) return;
-        List<AktivatorEslemesi> ps;
+        List<AktivatorEslemesi> eslemeler;
         // Iterate over a snapshot so that a concurrent Uygula can replace the list without
         // breaking this loop; the last-sent values are forgotten so every mapping goes out.
-        lock (_kilit) { ps = [.. _eslemeler]; _son.Clear(); }
-        foreach (var e in ps)
+        lock (_kilit) { eslemeler = [.. _eslemeler]; _son.Clear(); }
+        foreach (var e in eslemeler)
         {
             string? g = CynoBex.Core.Api.Aktivatorler.GirdiGerekir(e.Olay) ? e.Girdi : null;
             if (g is not null && g.Trim().Length == 0) continue;   // henüz seçilmemiş
@@ -144,11 +144,11 @@ public sealed class MidiCikisi : IDisposable
 
     private void OlayGeldi(CynoBex.Core.Api.AktivatorOlayi o)
     {
-        List<AktivatorEslemesi> ps;
+        List<AktivatorEslemesi> eslemeler;
         // The list is replaced, never changed in place, so holding a reference to it is enough
         // here.
-        lock (_kilit) { if (_h == nint.Zero) return; ps = _eslemeler; }
-        foreach (var e in ps)
+        lock (_kilit) { if (_h == nint.Zero) return; eslemeler = _eslemeler; }
+        foreach (var e in eslemeler)
         {
             if (!e.Olay.Equals(o.Ad, StringComparison.OrdinalIgnoreCase)) continue;
             if (!GirdiEslesir(e.Girdi, o)) continue;
