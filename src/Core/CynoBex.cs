@@ -55,13 +55,13 @@ namespace CynoBex.Core
         {
             // Null and whitespace count as empty, and an empty address is accepted so that an
             // unused target can be saved.
-            string degerli = (adres ?? "").Trim();
-            if (degerli.Length == 0) return true;
-            int baslik = degerli.IndexOf("://", StringComparison.Ordinal);
+            string temiz = (adres ?? "").Trim();
+            if (temiz.Length == 0) return true;
+            int semaSonu = temiz.IndexOf("://", StringComparison.Ordinal);
             // A scheme separator at position 0 means there is no scheme name, so the address is
             // rejected.
-            if (baslik <= 0) return false;
-            string protokol = degerli[..baslik].ToLowerInvariant();
+            if (semaSonu <= 0) return false;
+            string protokol = temiz[..semaSonu].ToLowerInvariant();
             return protokol is "rtmp" or "rist" or "http" or "rtmps" or "https" or "rtmpt"
                 or "rtmpe" or "rtmpte" or "rtmpts" or "srt" or "udp" or "rtp" or "tcp";
         }
