@@ -180,7 +180,7 @@ namespace CynoBex.Core
         public string Olay { get; set; } = "Input";   // Scene | Input
         public string Girdi { get; set; } = "";
         public int KapaliDeger { get; set; }
-        public string Tur { get; set; } = "Note";           // Note | Control | Aftertouch
+        public string Tur { get; set; } = MidiCikisi.TurNote;           // Note | Control | Aftertouch
         public int Kanal { get; set; } = 1;           // MIDI kanalı
         public int AcikDeger { get; set; } = 127;
         /// <summary>
