@@ -81,23 +81,23 @@ public sealed class AgKaynakOnizleyici : IDisposable
             {
                 // NDIlib_recv_create_v3_t: kaynak adı, BGRX/BGRA renk, en düşük bant, alıcı adı.
                 nint ayar = Marshal.AllocHGlobal(64);
-                nint cad = Marshal.StringToCoTaskMemUTF8(ad);
-                nint cinsim = Marshal.StringToCoTaskMemUTF8("cynoBex önizleme");
+                nint kaynakAdi = Marshal.StringToCoTaskMemUTF8(ad);
+                nint aliciAdi = Marshal.StringToCoTaskMemUTF8("cynoBex önizleme");
                 try
                 {
                     // Zero the whole 64-byte struct first so fields not written below have defined
                     // values.
                     for (int i = 0; i < 64; i += 8) Marshal.WriteInt64(ayar, i, 0);
-                    Marshal.WriteIntPtr(ayar, 0, cad);     // NDIlib_source_t.p_ndi_name
+                    Marshal.WriteIntPtr(ayar, 0, kaynakAdi);     // NDIlib_source_t.p_ndi_name
                     Marshal.WriteInt32(ayar, 16, 0);                  // BGRX/BGRA
                     Marshal.WriteInt32(ayar, 20, 0);                  // en düşük bant
                     Marshal.WriteByte(ayar, 24, 0);                   // video alanları kapalı
-                    Marshal.WriteIntPtr(ayar, 32, cinsim); // p_ndi_recv_name
+                    Marshal.WriteIntPtr(ayar, 32, aliciAdi); // p_ndi_recv_name
                     // The create call must copy the strings it needs, because the struct and both
                     // strings are freed right after it returns.
                     alici = _ndiOlustur(ayar);
                 }
-                finally { Marshal.FreeHGlobal(ayar); Marshal.FreeCoTaskMem(cad); Marshal.FreeCoTaskMem(cinsim); }
+                finally { Marshal.FreeHGlobal(ayar); Marshal.FreeCoTaskMem(kaynakAdi); Marshal.FreeCoTaskMem(aliciAdi); }
                 // A failed create is not cached, so the next call tries again.
                 if (alici == 0) return null;
                 _ndi[ad] = alici;
@@ -121,8 +121,8 @@ public sealed class AgKaynakOnizleyici : IDisposable
                 for (int i = 0; i < 128; i += 8) Marshal.WriteInt64(cerceve, i, 0);
                 // A new receiver waits 1500 ms for its first frame, a known one 120 ms, and
                 // further captures in the loop do not wait.
-                int sonuc2 = _ndiYakala(alici, cerceve, 0, 0, (uint)(kare == 0 && yeni ? 1500 : kare == 0 ? 120 : 0));
-                if (sonuc2 != 1)  // 1: video karesi
+                int kareTuru = _ndiYakala(alici, cerceve, 0, 0, (uint)(kare == 0 && yeni ? 1500 : kare == 0 ? 120 : 0));
+                if (kareTuru != 1)  // 1: video karesi
                 {
                     if (kare > 0) break;
                     // A new receiver retries after a non-video result such as a status change,
@@ -306,8 +306,8 @@ public sealed class AgKaynakOnizleyici : IDisposable
             return kopya;
         }
         // Both axes use the same factor: 1920×1080 becomes 384×216.
-        var dilim = new TransformedBitmap(b, new ScaleTransform(384.0 / b.PixelWidth, 384.0 / b.PixelWidth));
-        var w = new WriteableBitmap(dilim);
+        var olcekli = new TransformedBitmap(b, new ScaleTransform(384.0 / b.PixelWidth, 384.0 / b.PixelWidth));
+        var w = new WriteableBitmap(olcekli);
         w.Freeze();
         return w;
     }

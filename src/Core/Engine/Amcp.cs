@@ -15,10 +15,10 @@ public static class Amcp
     {
         // CR, LF and NUL are dropped rather than escaped, so a value can never end the command
         // line.
-        var bozun = (deger ?? "").Replace("\r", "").Replace("\n", "").Replace("\0", "");
+        var temiz = (deger ?? "").Replace("\r", "").Replace("\n", "").Replace("\0", "");
         // Backslashes are escaped before quotes; in the other order the backslashes added for
         // quotes would be doubled again.
-        return "\"" + bozun.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        return "\"" + temiz.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 
     /// <summary>
