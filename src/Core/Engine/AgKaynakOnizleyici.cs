@@ -252,8 +252,7 @@ public sealed class AgKaynakOnizleyici : IDisposable
                     }
                 }
             }
-            var w = BitmapSource.Create(genislik, yukseklik, 96, 96, PixelFormats.Bgr32, null, (Array)bgra, genislik * 4);
-            return Kucult(w);
+            return Kucult(BitmapSource.Create(genislik, yukseklik, 96, 96, PixelFormats.Bgr32, null, bgra, genislik * 4));
         }
         catch (Exception ex) { Gunluk.Yaz($"OMT küçük resim ({ad}): {ex.Message}"); return null; }
     }
