@@ -93,7 +93,7 @@ public sealed partial class GpuOnizlemeKaynagi : IDisposable
             GpuOnizlemeKaynagi[] liste;
             lock (_izlenenler) liste = _izlenenler.ToArray();
             var simdi = Environment.TickCount64;
-            var miras = false;
+            var topluCizimGerekli = false;
             foreach (var p in liste)
             {
                 if (!p.Yokla(simdi)) continue;
@@ -102,12 +102,12 @@ public sealed partial class GpuOnizlemeKaynagi : IDisposable
                 if (!p.Lider && liste.Any(x => x.Lider && !x._kapandi && x._acc != null)
                     && simdi - p._istekZamani < 40)
                     continue;
-                miras = true;
+                topluCizimGerekli = true;
             }
             // 40 ms'den uzun bekleyen bir istek varsa yine toplu çizim yapılır.
-            if (!miras && liste.Any(p => Volatile.Read(ref p._istek) == 1 && simdi - p._istekZamani >= 40))
-                miras = true;
-            if (miras)
+            if (!topluCizimGerekli && liste.Any(p => Volatile.Read(ref p._istek) == 1 && simdi - p._istekZamani >= 40))
+                topluCizimGerekli = true;
+            if (topluCizimGerekli)
             {
                 Thread.Sleep(2);
                 simdi = Environment.TickCount64;
@@ -259,13 +259,13 @@ public sealed partial class GpuOnizlemeKaynagi : IDisposable
 
         // İki kare birden ilerlediyse önce aradaki kare gösterilir, en yenisi
         // bir sonraki WPF render turunda çizilir.
-        var ilerlik = kare;
+        var gosterilecekKare = kare;
         if (_sonKare >= 0 && kare == _sonKare + 2)
         {
             var eski = (n + 2) % 3;
             if (_yuzeyler[eski] != IntPtr.Zero)
             {
-                ilerlik = kare - 1;
+                gosterilecekKare = kare - 1;
                 n = eski;
                 if (!_sonrakiTurBekliyor)
                 {
@@ -274,15 +274,15 @@ public sealed partial class GpuOnizlemeKaynagi : IDisposable
                 }
             }
         }
-        if (KopyalamaKapali) { _sonKare = ilerlik; if (!Bagli) { Bagli = true; Baglandi?.Invoke(); } return; }
+        if (KopyalamaKapali) { _sonKare = gosterilecekKare; if (!Bagli) { Bagli = true; Baglandi?.Invoke(); } return; }
 
         var t0 = Stopwatch.GetTimestamp();
         Goruntu.Lock();
         if (Olc && (Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency > 4) KilitBekledi++;
-        if (_sonKare >= 0 && ilerlik > _sonKare + 1) Atlanan += ilerlik - _sonKare - 1;
+        if (_sonKare >= 0 && gosterilecekKare > _sonKare + 1) Atlanan += gosterilecekKare - _sonKare - 1;
         Basilan++;
-        _sonKare = ilerlik;
-        KareSayisi = ilerlik;
+        _sonKare = gosterilecekKare;
+        KareSayisi = gosterilecekKare;
         try
         {
             if (_gosterilen < 0) { Goruntu.SetBackBuffer(D3DResourceType.IDirect3DSurface9, _arka, true); _gosterilen = 0; }
