@@ -47,10 +47,10 @@ public sealed unsafe class KareJpeg : IDisposable
             if (kare == _sonKare) return _jpeg;
 
             int gen = acc.ReadInt32(8), yuk = acc.ReadInt32(12), satirBayt = acc.ReadInt32(16);
-            int ofs = acc.ReadInt32(24), doln = acc.ReadInt32(28), yen = acc.ReadInt32(32);
+            int tamponOfseti = acc.ReadInt32(24), tamponBoyu = acc.ReadInt32(28), tamponNo = acc.ReadInt32(32);
             // Header values are bounded before any pointer math: at most 4096 by 4096, buffer
             // index 0 to 2, and a row stride of at least 4 bytes per pixel.
-            if (gen <= 0 || yuk <= 0 || gen > 4096 || yuk > 4096 || yen < 0 || yen > 2 || satirBayt < gen * 4) return _jpeg;
+            if (gen <= 0 || yuk <= 0 || gen > 4096 || yuk > 4096 || tamponNo < 0 || tamponNo > 2 || satirBayt < gen * 4) return _jpeg;
             // The frame is marked as seen only after it passes validation, so a bad header is read
             // again on the next call.
             _sonKare = kare;
@@ -62,8 +62,8 @@ public sealed unsafe class KareJpeg : IDisposable
             try
             {
                 // The source is the view start plus the buffer offset plus the index times the
-                // buffer size. For example, ofs 64, doln 8294400 and yen 1 give 8294464.
-                var kaynak = f + acc.PointerOffset + ofs + (long)yen * doln;
+                // buffer size. For example, offset 64, size 8294400 and index 1 give 8294464.
+                var kaynak = f + acc.PointerOffset + tamponOfseti + (long)tamponNo * tamponBoyu;
                 for (int y = 0; y < yuk; y++)
                     Buffer.MemoryCopy(kaynak + (long)y * satirBayt, (void*)(bd.Scan0 + (nint)((long)y * bd.Stride)), bd.Stride, (long)gen * 4);
             }
