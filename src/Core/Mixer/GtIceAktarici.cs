@@ -386,10 +386,10 @@ public static class GtIceAktarici
                     ?? za.Entries.FirstOrDefault(e => e.FullName.EndsWith(".gtxml", StringComparison.OrdinalIgnoreCase))
                     ?? throw new InvalidDataException("Arşivde document.xml yok");
                 xmlVeri = Oku(belge, AzamiBelge);
-                ZipArchiveEntry? rk = za.Entries.FirstOrDefault(e =>
+                ZipArchiveEntry? kaynaklarGirdisi = za.Entries.FirstOrDefault(e =>
                     e.FullName.Equals("resources.xml", StringComparison.OrdinalIgnoreCase));
                 // resources.xml is limited to 1 MiB.
-                if (rk is not null) KaynaklariOku(XmlYukle(MetinCoz(Oku(rk, 1 << 20))));
+                if (kaynaklarGirdisi is not null) KaynaklariOku(XmlYukle(MetinCoz(Oku(kaynaklarGirdisi, 1 << 20))));
             }
 
             XElement kok = XmlYukle(MetinCoz(xmlVeri!)).Root
@@ -422,9 +422,9 @@ public static class GtIceAktarici
 
         void Eksik(string ne)
         {
-            string emin = new(ne.Where(c => char.IsLetterOrDigit(c) || c == '.').Take(48).ToArray());
-            if (emin.Length == 0) emin = "?";
-            _eksik[emin] = _eksik.GetValueOrDefault(emin) + 1;
+            string temizAd = new(ne.Where(c => char.IsLetterOrDigit(c) || c == '.').Take(48).ToArray());
+            if (temizAd.Length == 0) temizAd = "?";
+            _eksik[temizAd] = _eksik.GetValueOrDefault(temizAd) + 1;
         }
 
         void KaynaklariOku(XDocument r)
@@ -450,7 +450,7 @@ public static class GtIceAktarici
             if (string.IsNullOrWhiteSpace(kaynak) || kaynak.Length > 1024) return null;
             string a = Anahtar(kaynak);
             // The cache holds failures as null too, so a missing image is counted once per key.
-            if (_resimler.TryGetValue(a, out string? var)) return var;
+            if (_resimler.TryGetValue(a, out string? onceki)) return onceki;
             string? url = null;
             try
             {
@@ -517,12 +517,12 @@ public static class GtIceAktarici
 
         static string? ResimTuru(byte[] b)
         {
-            bool ilg(params byte[] i) => b.Length >= i.Length && i.Select((x, k) => b[k] == x).All(x => x);
-            if (ilg(0x89, 0x50, 0x4E, 0x47)) return ".png";
-            if (ilg(0xFF, 0xD8, 0xFF)) return ".jpg";
-            if (ilg(0x47, 0x49, 0x46, 0x38)) return ".gif";
-            if (ilg(0x42, 0x4D)) return ".bmp";
-            if (b.Length >= 12 && ilg(0x52, 0x49, 0x46, 0x46) && b[8] == 0x57 && b[9] == 0x45 && b[10] == 0x42 && b[11] == 0x50) return ".webp";
+            bool ImzaVar(params byte[] i) => b.Length >= i.Length && i.Select((x, k) => b[k] == x).All(x => x);
+            if (ImzaVar(0x89, 0x50, 0x4E, 0x47)) return ".png";
+            if (ImzaVar(0xFF, 0xD8, 0xFF)) return ".jpg";
+            if (ImzaVar(0x47, 0x49, 0x46, 0x38)) return ".gif";
+            if (ImzaVar(0x42, 0x4D)) return ".bmp";
+            if (b.Length >= 12 && ImzaVar(0x52, 0x49, 0x46, 0x46) && b[8] == 0x57 && b[9] == 0x45 && b[10] == 0x42 && b[11] == 0x50) return ".webp";
             return null;
         }
 
@@ -659,8 +659,8 @@ public static class GtIceAktarici
             string tur = el.Name.LocalName;
             Nesne n = Ac(el, sb, ox, oy, sx, sy, out double w, out double h);
             var s = new StringBuilder(Ortak(el, tur, out string? golge));
-            Firca? on = FircaOku(el.Element(tur + ".Fill"));
-            Firca? us = FircaOku(el.Element(tur + ".Stroke"));
+            Firca? dolgu = FircaOku(el.Element(tur + ".Fill"));
+            Firca? cizgi = FircaOku(el.Element(tur + ".Stroke"));
             XElement? tmpl = kayan ? el.Element("Ticker.Template")?.Elements().FirstOrDefault(e => e.Name.LocalName == "TextBlock") : null;
 
             // A Ticker falls back to its template TextBlock for each font attribute the Ticker
@@ -679,14 +679,14 @@ public static class GtIceAktarici
 
             // A gradient fill is painted as a clipped background. color keeps the first stop as
             // the fallback for the stroke and anything that ignores background-clip.
-            if (on is not null && on.Gradyan && !kayan)
-                s.Append("color:").Append(on.Duraklar[0].Renk.Css).Append(";background:")
-                 .Append(Gradyan(on, w, h)).Append(";-webkit-background-clip:text;background-clip:text;-webkit-text-fill-color:transparent;");
-            else s.Append("color:").Append((on?.Tur == "Transparent" ? Saydam : on?.Gradyan == true ? on.Duraklar[0].Renk : on?.Renk ?? Beyaz).Css).Append(';');
+            if (dolgu is not null && dolgu.Gradyan && !kayan)
+                s.Append("color:").Append(dolgu.Duraklar[0].Renk.Css).Append(";background:")
+                 .Append(Gradyan(dolgu, w, h)).Append(";-webkit-background-clip:text;background-clip:text;-webkit-text-fill-color:transparent;");
+            else s.Append("color:").Append((dolgu?.Tur == "Transparent" ? Saydam : dolgu?.Gradyan == true ? dolgu.Duraklar[0].Renk : dolgu?.Renk ?? Beyaz).Css).Append(';');
 
-            double ink = Math.Clamp(Sayi(At(el, "StrokeThickness"), 0), 0, 100);
-            if (ink > 0 && us is not null)
-                s.Append("-webkit-text-stroke:").Append(F(ink)).Append("px ").Append(us.Renk.Css).Append(';');
+            double cizgiKalinligi = Math.Clamp(Sayi(At(el, "StrokeThickness"), 0), 0, 100);
+            if (cizgiKalinligi > 0 && cizgi is not null)
+                s.Append("-webkit-text-stroke:").Append(F(cizgiKalinligi)).Append("px ").Append(cizgi.Renk.Css).Append(';');
             if (golge is not null) s.Append("text-shadow:").Append(golge).Append(';');
 
             string hiza = At(el, "TextAlign") ?? "Left";
@@ -759,9 +759,9 @@ public static class GtIceAktarici
                 string? arka = ArkaPlan(dolgu, w, h);
                 if (arka is not null) s.Append("background:").Append(arka).Append(';');
             }
-            double ink = Math.Clamp(Sayi(At(el, "StrokeThickness"), 0), 0, 1000);
-            if (ink > 0 && cizgi is not null && cizgi.Tur != "Transparent")
-                s.Append("border:").Append(F(ink)).Append("px solid ")
+            double cizgiKalinligi = Math.Clamp(Sayi(At(el, "StrokeThickness"), 0), 0, 1000);
+            if (cizgiKalinligi > 0 && cizgi is not null && cizgi.Tur != "Transparent")
+                s.Append("border:").Append(F(cizgiKalinligi)).Append("px solid ")
                  .Append((cizgi.Gradyan ? cizgi.Duraklar[0].Renk : cizgi.Renk).Css).Append(';');
             if (tur == "Ellipse") s.Append("border-radius:50%;");
             else
@@ -792,7 +792,7 @@ public static class GtIceAktarici
                 ? $"{F(gw / 2)},0 {F(gw)},{F(gh)} 0,{F(gh)}" : $"0,0 {F(gw)},{F(gh)} 0,{F(gh)}";
             // The gradient id comes from the shared counter, so triangles never clash within one
             // page.
-            string id = "lg" + ++_id, dgr = "", dol;
+            string id = "lg" + ++_id, tanimlar = "", dolguDegeri;
             if (dolgu is not null && dolgu.Gradyan)
             {
                 var g = new StringBuilder(dolgu.Tur == "RadialGradient"
@@ -801,19 +801,19 @@ public static class GtIceAktarici
                 foreach (var (konum, renk) in dolgu.Duraklar)
                     g.Append($"<stop offset=\"{F(Math.Clamp(konum, 0, 1))}\" stop-color=\"{renk.Rgb}\" stop-opacity=\"{F(renk.A / 255.0)}\"/>");
                 g.Append(dolgu.Tur == "RadialGradient" ? "</radialGradient>" : "</linearGradient>");
-                dgr = "<defs>" + g + "</defs>";
-                dol = "url(#" + id + ")";
+                tanimlar = "<defs>" + g + "</defs>";
+                dolguDegeri = "url(#" + id + ")";
             }
-            else dol = dolgu is null || dolgu.Tur == "Transparent" ? "none" : dolgu.Renk.Css;
+            else dolguDegeri = dolgu is null || dolgu.Tur == "Transparent" ? "none" : dolgu.Renk.Css;
 
-            double ink = Math.Clamp(Sayi(At(el, "StrokeThickness"), 0), 0, 1000);
-            string cz = ink > 0 && cizgi is not null && cizgi.Tur != "Transparent"
-                ? $" stroke=\"{cizgi.Renk.Css}\" stroke-width=\"{F(ink)}\" stroke-linejoin=\"round\"" : "";
+            double cizgiKalinligi = Math.Clamp(Sayi(At(el, "StrokeThickness"), 0), 0, 1000);
+            string cizgiOznitelikleri = cizgiKalinligi > 0 && cizgi is not null && cizgi.Tur != "Transparent"
+                ? $" stroke=\"{cizgi.Renk.Css}\" stroke-width=\"{F(cizgiKalinligi)}\" stroke-linejoin=\"round\"" : "";
             sb.Append("<svg class=\"i\" data-sekil=\"").Append(Oz(Temiz(At(el, "Name"))))
               .Append("\" viewBox=\"0 0 ").Append(F(gw)).Append(' ').Append(F(gh))
               .Append("\" preserveAspectRatio=\"none\" style=\"").Append(Oz(s)).Append("\">")
-              .Append(dgr).Append("<polygon points=\"").Append(noktalar).Append("\" fill=\"").Append(dol)
-              .Append('"').Append(cz).Append("/></svg></div>");
+              .Append(tanimlar).Append("<polygon points=\"").Append(noktalar).Append("\" fill=\"").Append(dolguDegeri)
+              .Append('"').Append(cizgiOznitelikleri).Append("/></svg></div>");
         }
 
         // =================================================================
