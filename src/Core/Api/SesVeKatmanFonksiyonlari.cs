@@ -265,58 +265,58 @@ public static class SesVeKatmanFonksiyonlari
 
             default:
                 // setbus*volume[fade]
-                var mb = Regex.Match(f.ToLowerInvariant(),
+                var busSesi = Regex.Match(f.ToLowerInvariant(),
                     @"^setbus([a-g])volume(fade)?$");
-                if (mb.Success)
+                if (busSesi.Success)
                 {
                     var p = (deger ?? "").Split(',');
-                    await m.BusAsync(char.ToUpperInvariant(mb.Groups[1].Value[0]),
-                        "ses", Int(p[0], 100), mb.Groups[2].Success && p.Length > 1 ? Int(p[1], 0) : 0);
+                    await m.BusAsync(char.ToUpperInvariant(busSesi.Groups[1].Value[0]),
+                        "ses", Int(p[0], 100), busSesi.Groups[2].Success && p.Length > 1 ? Int(p[1], 0) : 0);
                     return null;
                 }
                 // busXaudio[on|off]
-                var mbax = Regex.Match(f.ToLowerInvariant(), @"^bus([ab])audio(on|off)?$");
-                if (mbax.Success)
+                var busAcKapa = Regex.Match(f.ToLowerInvariant(), @"^bus([ab])audio(on|off)?$");
+                if (busAcKapa.Success)
                 {
-                    await m.BusAsync(char.ToUpperInvariant(mbax.Groups[1].Value[0]),
-                        mbax.Groups[2].Value switch
+                    await m.BusAsync(char.ToUpperInvariant(busAcKapa.Groups[1].Value[0]),
+                        busAcKapa.Groups[2].Value switch
                         { "on" => "ac", "off" => "kapa", _ => "degis" });
                     return null;
                 }
                 // effectXon/off
-                var me1 = Regex.Match(f.ToLowerInvariant(), @"^effect([1-4])(on|off)?$");
-                if (me1.Success)
+                var efektAcKapa = Regex.Match(f.ToLowerInvariant(), @"^effect([1-4])(on|off)?$");
+                if (efektAcKapa.Success)
                 {
                     var hedef = Hedef();
                     if (hedef != null)
-                        await m.EfektAsync(hedef, me1.Groups[1].Value[0] - '0',
-                            me1.Groups[2].Value switch { "on" => true, "off" => false, _ => null });
+                        await m.EfektAsync(hedef, efektAcKapa.Groups[1].Value[0] - '0',
+                            efektAcKapa.Groups[2].Value switch { "on" => true, "off" => false, _ => null });
                     return null;
                 }
                 // seteffectXstrength
-                var me2 = Regex.Match(f.ToLowerInvariant(), @"^seteffect([1-4])strength$");
-                if (me2.Success)
+                var efektGucu = Regex.Match(f.ToLowerInvariant(), @"^seteffect([1-4])strength$");
+                if (efektGucu.Success)
                 {
                     var hedef = Hedef();
                     if (hedef != null)
-                        await m.EfektAsync(hedef, me2.Groups[1].Value[0] - '0', null,
+                        await m.EfektAsync(hedef, efektGucu.Groups[1].Value[0] - '0', null,
                             Math.Clamp(Dbl(deger!, 1), 0, 1));
                     return null;
                 }
                 // setlayer1x/y/width/height/zoom/panx/pany/rectangle/crop/...
-                var ml1 = Regex.Match(f.ToLowerInvariant(),
+                var katmanOzelligi = Regex.Match(f.ToLowerInvariant(),
                     @"^setlayer(10|[1-9])(x|y|width|height|zoom|panx|pany|rectangle|crop|cropx1|cropx2|cropy1|cropy2)$");
-                if (ml1.Success)
+                if (katmanOzelligi.Success)
                 {
                     var katman = Hedef();
                     if (katman == null) return "Input not found";
                     return await m.KatmanKonumuAsync(katman,
-                        int.Parse(ml1.Groups[1].Value), ml1.Groups[2].Value, deger, sure);
+                        int.Parse(katmanOzelligi.Groups[1].Value), katmanOzelligi.Groups[2].Value, deger, sure);
                 }
                 // setlayerdynamicX (katman no DynamicValue1'den)
-                var ml2 = Regex.Match(f.ToLowerInvariant(),
+                var dinamikKatman = Regex.Match(f.ToLowerInvariant(),
                     @"^setlayerdynamic(x|y|width|height|zoom|panx|pany|rectangle|crop|cropx1|cropx2|cropy1|cropy2)$");
-                if (ml2.Success)
+                if (dinamikKatman.Success)
                 {
                     var katman = Hedef();
                     if (katman == null) return "Input not found";
@@ -324,54 +324,54 @@ public static class SesVeKatmanFonksiyonlari
                     // trimming. A null, blank or out-of-range value is rejected.
                     if (!int.TryParse(m.DinamikDeger[0]?.Trim(), out var kno) || kno is < 1 or > 10)
                         return "Invalid layer (DynamicValue1)";
-                    return await m.KatmanKonumuAsync(katman, kno, ml2.Groups[1].Value, deger, sure);
+                    return await m.KatmanKonumuAsync(katman, kno, dinamikKatman.Groups[1].Value, deger, sure);
                 }
                 // setvolumebusmixer[A-G,M]
-                var amix = Regex.Match(f.ToLowerInvariant(), @"^setvolumebusmixer([a-gm])$");
-                if (amix.Success)
+                var busMikser = Regex.Match(f.ToLowerInvariant(), @"^setvolumebusmixer([a-gm])$");
+                if (busMikser.Success)
                 {
                     var hedef = Hedef();
                     if (hedef == null) return "Input not found";
-                    await m.BusGonderimAsync(hedef, char.ToUpperInvariant(amix.Groups[1].Value[0]),
+                    await m.BusGonderimAsync(hedef, char.ToUpperInvariant(busMikser.Groups[1].Value[0]),
                         Math.Clamp(Int(deger!, 100), 0, 100));
                     return null;
                 }
                 // setvolume/gainchannel[1|2]
-                var av = Regex.Match(f.ToLowerInvariant(),
+                var kanalSesi = Regex.Match(f.ToLowerInvariant(),
                     @"^(setvolumechannel|setgainchannel)([12])$");
-                if (av.Success)
+                if (kanalSesi.Success)
                 {
                     var hedef = Hedef();
                     if (hedef == null) return "Input not found";
                     // Gain channels are keyed G1 and G2, and volume channels S1 and S2. Gain
                     // defaults to 0 and volume to 100 when the value is unparsable.
-                    await m.KanalSesAsync(hedef, (av.Groups[1].Value == "setgainchannel" ? "G" : "S") + av.Groups[2].Value,
-                        Dbl(deger!, av.Groups[1].Value == "setgainchannel" ? 0 : 100));
+                    await m.KanalSesAsync(hedef, (kanalSesi.Groups[1].Value == "setgainchannel" ? "G" : "S") + kanalSesi.Groups[2].Value,
+                        Dbl(deger!, kanalSesi.Groups[1].Value == "setgainchannel" ? 0 : 100));
                     return null;
                 }
                 // setvolumechannelmixer[1-16]  veya  "Kanal,Ses" (deger)
-                var amc = Regex.Match(f.ToLowerInvariant(), @"^setvolumechannelmixer(1[0-6]|[1-9])?$");
-                if (amc.Success)
+                var kanalMikser = Regex.Match(f.ToLowerInvariant(), @"^setvolumechannelmixer(1[0-6]|[1-9])?$");
+                if (kanalMikser.Success)
                 {
                     var hedef = Hedef();
                     if (hedef == null) return "Input not found";
-                    int kan;
-                    double dB;
-                    if (amc.Groups[1].Success)
+                    int kanal;
+                    double ses;
+                    if (kanalMikser.Groups[1].Success)
                     {
-                        kan = int.Parse(amc.Groups[1].Value);
-                        dB = Dbl(deger!, 100);
+                        kanal = int.Parse(kanalMikser.Groups[1].Value);
+                        ses = Dbl(deger!, 100);
                     }
                     else
                     {
                         // The value is split on the first comma only, so a level field that
                         // contains a comma is parsed whole and falls back to 100.
                         var p = (deger ?? "").Split(',', 2);
-                        if (p.Length != 2 || !int.TryParse(p[0].Trim(), out kan)
-                            || kan is < 1 or > 16) return "Invalid";
-                        dB = Dbl(p[1].Trim(), 100);
+                        if (p.Length != 2 || !int.TryParse(p[0].Trim(), out kanal)
+                            || kanal is < 1 or > 16) return "Invalid";
+                        ses = Dbl(p[1].Trim(), 100);
                     }
-                    await m.KanalSesAsync(hedef, "KM" + kan, dB);
+                    await m.KanalSesAsync(hedef, "KM" + kanal, ses);
                     return null;
                 }
                 // setvolumebusmixer / audiochannelmatrixapplypreset /
