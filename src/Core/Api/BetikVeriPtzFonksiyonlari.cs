@@ -18,7 +18,7 @@ namespace CynoBex.Core.Api
         /// caller; all other data-source and PTZ errors come back as null, so the request reads as
         /// a success.
         /// </summary>
-        static string Sessiz(string h) { if (h != null) Gunluk.Yaz("API: " + h); return h == "Invalid PTZ command" ? h : null; }
+        static string Sessiz(string hata) { if (hata != null) Gunluk.Yaz("API: " + hata); return hata == "Invalid PTZ command" ? hata : null; }
 
         public static async Task<string> CalistirAsync(MixerMotoru m, string f, Girdi g, string deger, Dictionary<string, string> a)
         {
@@ -31,9 +31,9 @@ namespace CynoBex.Core.Api
             // writes slot index 2. A null value is stored as an empty string.
             if (e.Length == 16 && (e.StartsWith("setdynamicinput") || e.StartsWith("setdynamicvalue")) && e[15] >= '1' && e[15] <= '4')
             {
-                int j = e[15] - '1';
-                if (e.StartsWith("setdynamicinput")) m.DinamikGirdi[j] = d.deger ?? "";
-                else m.DinamikDeger[j] = d.deger ?? "";
+                int yuva = e[15] - '1';
+                if (e.StartsWith("setdynamicinput")) m.DinamikGirdi[yuva] = d.deger ?? "";
+                else m.DinamikDeger[yuva] = d.deger ?? "";
                 return null;
             }
             switch (e)
@@ -136,14 +136,14 @@ namespace CynoBex.Core.Api
                         srtAyar.SrtHost = (p.ElementAtOrDefault(2) ?? "").Trim();
                         // Out-of-range numbers are clamped instead of rejected, so port 70000
                         // becomes 65535. A missing latency defaults to 200 ms.
-                        srtAyar.SrtPort = int.TryParse(p.ElementAtOrDefault(3), out var spn) ? Math.Clamp(spn, 0, 65535) : 0;
-                        srtAyar.SrtGecikmeMs = int.TryParse(p.ElementAtOrDefault(4), out var sge) ? Math.Clamp(sge, 0, 10000) : 200;
+                        srtAyar.SrtPort = int.TryParse(p.ElementAtOrDefault(3), out var port) ? Math.Clamp(port, 0, 65535) : 0;
+                        srtAyar.SrtGecikmeMs = int.TryParse(p.ElementAtOrDefault(4), out var gecikme) ? Math.Clamp(gecikme, 0, 10000) : 200;
                         srtAyar.SrtParola = p.ElementAtOrDefault(5) ?? "";
                         // The key length is kept only if it is 16, 24 or 32; any other value is
                         // stored as 0.
-                        srtAyar.SrtAnahtarUzunluk = int.TryParse(p.ElementAtOrDefault(6), out var san) && (san == 16 || san == 24 || san == 32) ? san : 0;
+                        srtAyar.SrtAnahtarUzunluk = int.TryParse(p.ElementAtOrDefault(6), out var anahtarUzunlugu) && (anahtarUzunlugu == 16 || anahtarUzunlugu == 24 || anahtarUzunlugu == 32) ? anahtarUzunlugu : 0;
                         srtAyar.SrtStreamId = p.ElementAtOrDefault(7) ?? "";
-                        srtAyar.SrtBitrateKbps = int.TryParse(p.ElementAtOrDefault(8), out var sbh) ? Math.Clamp(sbh, 0, 100000) : 0;
+                        srtAyar.SrtBitrateKbps = int.TryParse(p.ElementAtOrDefault(8), out var bitHizi) ? Math.Clamp(bitHizi, 0, 100000) : 0;
                         m.Ayarlar.Kaydet();
                         // Settings are saved before the SRT output is refreshed, so the refresh
                         // works from the stored values.
@@ -154,9 +154,9 @@ namespace CynoBex.Core.Api
                 case "ikraoutputdescription":
                     {
                         // Splits at the first '|' only, so the description itself can contain '|'.
-                        var com = (d.deger ?? "").Split('|', 2);
-                        if (com.Length < 2 || !int.TryParse(com[0], out var no) || no < 1 || no > 4) { c = "Invalid"; break; }
-                        m.Ayarlar.CikisAyari(no).Aciklama = com[1];
+                        var parcalar = (d.deger ?? "").Split('|', 2);
+                        if (parcalar.Length < 2 || !int.TryParse(parcalar[0], out var no) || no < 1 || no > 4) { c = "Invalid"; break; }
+                        m.Ayarlar.CikisAyari(no).Aciklama = parcalar[1];
                         m.Ayarlar.Kaydet();
                         c = null;
                         break;
@@ -196,7 +196,7 @@ namespace CynoBex.Core.Api
                         // so one key can trigger several functions.
                         if (e == "ikrashortcutadd") m.Ayarlar.Kisayollar.RemoveAll(x => x.Tus.Equals(p[0], StringComparison.OrdinalIgnoreCase));
                         m.Ayarlar.Kisayollar.Add(new Kisayol { Tus = p[0], Fonksiyon = p[1], Girdi = p.ElementAtOrDefault(2) ?? "", Deger = p.ElementAtOrDefault(3) ?? "",
-                            SureMs = int.TryParse(p.ElementAtOrDefault(4), out var kn) ? kn : 0 });
+                            SureMs = int.TryParse(p.ElementAtOrDefault(4), out var sure) ? sure : 0 });
                         m.Ayarlar.Kaydet();
                         c = null; break;
                     }
@@ -212,8 +212,8 @@ namespace CynoBex.Core.Api
                         var tur = (p.ElementAtOrDefault(3) ?? "").Trim();
                         if (tur.Length > 0 && !VeriKaynaklari.Turler.Contains(tur, StringComparer.OrdinalIgnoreCase)) { c = "Invalid type"; break; }
                         var yeni = new VeriKaynagi { Ad = p[0].Trim(), Dosya = p[1].Trim(), Tur = tur, Yol = (p.ElementAtOrDefault(4) ?? "").Trim(),
-                            AralikSn = double.TryParse(p.ElementAtOrDefault(2), NumberStyles.Float, CultureInfo.InvariantCulture, out double dkn) ? dkn : 5,
-                            YenilemeSn = double.TryParse(p.ElementAtOrDefault(5), NumberStyles.Float, CultureInfo.InvariantCulture, out double dga) ? dga : 60,
+                            AralikSn = double.TryParse(p.ElementAtOrDefault(2), NumberStyles.Float, CultureInfo.InvariantCulture, out double aralik) ? aralik : 5,
+                            YenilemeSn = double.TryParse(p.ElementAtOrDefault(5), NumberStyles.Float, CultureInfo.InvariantCulture, out double yenileme) ? yenileme : 60,
                             OtoIlerle = (p.ElementAtOrDefault(6) ?? "").Trim().ToLowerInvariant() is "1" or "true",
                             Alanlar = p.ElementAtOrDefault(7) ?? "" };
                         var degisenAd = yeni.Ad;
@@ -235,7 +235,7 @@ namespace CynoBex.Core.Api
                         var kaynak = m.Ayarlar.VeriKaynaklari.FirstOrDefault(x => x.Ad.Equals(p[0].Trim(), StringComparison.OrdinalIgnoreCase));
                         if (kaynak == null || p.Length < 4) { c = "Invalid"; break; }
                         kaynak.Eslemeler.Add(new VeriEsleme { Sutun = p[1], Girdi = p[2], Alan = p[3], Tablo = (p.ElementAtOrDefault(4) ?? "").Trim(),
-                            Satir = int.TryParse(p.ElementAtOrDefault(5), out var es) ? Math.Max(-1, es) : -1,
+                            Satir = int.TryParse(p.ElementAtOrDefault(5), out var satir) ? Math.Max(-1, satir) : -1,
                             Bicim = p.ElementAtOrDefault(6) ?? "",
                             Gorsel = (p.ElementAtOrDefault(7) ?? "").Trim().ToLowerInvariant() switch { "1" or "true" or "image" => true, "0" or "false" or "text" => false, _ => null } });
                         m.Ayarlar.Kaydet(); await m.VeriEslemeleriniUygulaAsync(kaynak.Ad); c = null; break;
@@ -253,11 +253,11 @@ namespace CynoBex.Core.Api
                         else if (e == "ptzmovetovirtualinputposition") c = await m.PtzSanalaGitAsync(d.g);
                         else if (e == "ptzmovetovirtualinputpositionbyindex")
                         {
-                            var yer = m.Girdiler.Where(x => x.PtzUst == d.g.Anahtar).ToList();
+                            var sanalGirdiler = m.Girdiler.Where(x => x.PtzUst == d.g.Anahtar).ToList();
                             // If the value cannot be parsed, v is 0, so the command goes to the
                             // first virtual position.
                             int i = (int)Math.Round(v);
-                            c = i >= 0 && i < yer.Count ? await m.PtzSanalaGitAsync(yer[i]) : "Invalid";
+                            c = i >= 0 && i < sanalGirdiler.Count ? await m.PtzSanalaGitAsync(sanalGirdiler[i]) : "Invalid";
                         }
                         else
                         {
