@@ -216,14 +216,13 @@ namespace CynoBex.Core.Api
                             YenilemeSn = double.TryParse(p.ElementAtOrDefault(5), NumberStyles.Float, CultureInfo.InvariantCulture, out double yenileme) ? yenileme : 60,
                             OtoIlerle = (p.ElementAtOrDefault(6) ?? "").Trim().ToLowerInvariant() is "1" or "true",
                             Alanlar = p.ElementAtOrDefault(7) ?? "" };
-                        var degisenAd = yeni.Ad;
                         // Builds a new list without any source of the same name and appends the
                         // new one, so re-adding a name replaces that source.
                         var kaynaklar = m.Ayarlar.VeriKaynaklari.Where(x => !x.Ad.Equals(yeni.Ad, StringComparison.OrdinalIgnoreCase)).ToList();
                         kaynaklar.Add(yeni);
                         // The old state for the name is reset before the new definitions are
                         // applied, so the replaced source does not keep its previous row position.
-                        m.VeriKaynagiSifirla(degisenAd); m.VeriTanimlariniUygula(kaynaklar);
+                        m.VeriKaynagiSifirla(yeni.Ad); m.VeriTanimlariniUygula(kaynaklar);
                         m.Ayarlar.Kaydet();
                         c = null; break;
                     }
