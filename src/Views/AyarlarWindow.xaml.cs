@@ -75,7 +75,7 @@ namespace CynoBex.Views
                 // Meter events send continuous values, so they are forced to ControlChange and the
                 // type box is locked.
                 var olcum = o == CynoBex.Core.Api.Aktivatorler.SolMetreSirasi || o == CynoBex.Core.Api.Aktivatorler.SagMetreSirasi;
-                tur.SelectedItem = olcum ? "ControlChange" : "Note";
+                tur.SelectedItem = olcum ? MidiCikisi.TurCc : MidiCikisi.TurNote;
                 tur.IsEnabled = !olcum;
             };
             // elle yazılan olay adı nota/denetime de uygulansın (yalnız açılır listedekiler değil)

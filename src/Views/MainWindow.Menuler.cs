@@ -154,12 +154,12 @@ public partial class MainWindow : Window
 				// dispatcher.
 				base.Dispatcher.BeginInvoke((Func<Task>)async delegate
 				{
-					bool flag = _midi.OgrenmeModu;
+					bool ogrenmeModu = _midi.OgrenmeModu;
 					// In learn mode, or when routing is off, messages are learned instead of acted
 					// on. A name that is already known is learned again only in learn mode.
-					if (!_midi.YonlendirmeEtkin || flag)
+					if (!_midi.YonlendirmeEtkin || ogrenmeModu)
 					{
-						if (!_midi.Ornekler.Any((MixerMidi.Ornek o) => o.Ad == ad) || flag)
+						if (!_midi.Ornekler.Any((MixerMidi.Ornek o) => o.Ad == ad) || ogrenmeModu)
 						{
 							_midi.Ogren(ad);
 						}
