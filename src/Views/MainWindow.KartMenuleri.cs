@@ -17,6 +17,17 @@ namespace CynoBex.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// Moves every input and the category filter to the new index of their category; sira holds,
+    /// for each new index, the category's old index (-1 for added ones). A deleted category falls
+    /// back to 0.
+    /// </summary>
+    private void KategoriSirasiniUygula(List<int> sira)
+    {
+        foreach (var g in _m.Girdiler) g.Kategori = Math.Max(0, sira.IndexOf(g.Kategori));
+        _m.Durum.Kategori = Math.Max(0, sira.IndexOf(_m.Durum.Kategori));
+    }
+
     private void KategoriAdlari()
     {
         var pencere = new Window { Style = (Style)Application.Current.FindResource("KoyuPencere"), Title = Dil.T("kategori_adlari"), Width = 520, Height = 560, FontSize = 13,
@@ -172,8 +183,7 @@ public partial class MainWindow : Window
             _ayarlar.EkKategoriRenkleri.AddRange(ekRenk.Skip(Kategoriler.Temel.Length).Select((h, j) => h.Length > 0 ? h : Kategoriler.Renkler[(j + Kategoriler.Temel.Length) % Kategoriler.Renkler.Length]));
             // Inputs and the category filter move to their category's new index; a deleted
             // category falls back to 0.
-            foreach (var g in _m.Girdiler) g.Kategori = Math.Max(0, sira.IndexOf(g.Kategori));
-            _m.Durum.Kategori = Math.Max(0, sira.IndexOf(_m.Durum.Kategori));
+            KategoriSirasiniUygula(sira);
             _ayarlar.Kaydet();
             // Any open settings window is closed first so it does not keep showing the old
             // category names.

@@ -254,8 +254,7 @@ namespace CynoBex.Views
                 // Inputs and the selected category filter move to their category's new index, and
                 // those that point at a removed category fall back to 0 before saving, so no input is
                 // left with an index past the end.
-                foreach (var g in _m.Girdiler) { int yeniK = sira.IndexOf(g.Kategori); if (yeniK != g.Kategori) g.Kategori = Math.Max(0, yeniK); }
-                _m.Durum.Kategori = Math.Max(0, sira.IndexOf(_m.Durum.Kategori));
+                KategoriSirasiniUygula(sira);
                 // Slot 0 is always saved with an empty name, and the other names are trimmed.
                 _ayarlar.KategoriAdlari = adlar.Take(toplam).Select((f, i) => i == 0 ? "" : f.Trim()).ToList();
                 _ayarlar.EkKategoriRenkleri = ekRenk;

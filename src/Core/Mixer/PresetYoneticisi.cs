@@ -535,11 +535,11 @@ public static class PresetYoneticisi
         }
 
         // Program and preview are restored by their input's position in the file last, once every
-        // input and setting is in place.
-        if (p.Program > 0 && p.Program <= p.Girdiler.Count
-            && eklenen.FirstOrDefault(x => ReferenceEquals(x.pg, p.Girdiler[p.Program - 1])).g is { } gp) await m.DogrudanKesAsync(gp);
-        if (p.Onizleme > 0 && p.Onizleme <= p.Girdiler.Count
-            && eklenen.FirstOrDefault(x => ReferenceEquals(x.pg, p.Girdiler[p.Onizleme - 1])).g is { } go) await m.OnizlemeyeAlAsync(go);
+        // input and setting is in place; an input that was skipped gives null.
+        Girdi? SiradakiGirdi(int no) => no > 0 && no <= p.Girdiler.Count
+            ? eklenen.FirstOrDefault(x => ReferenceEquals(x.pg, p.Girdiler[no - 1])).g : null;
+        if (SiradakiGirdi(p.Program) is { } gp) await m.DogrudanKesAsync(gp);
+        if (SiradakiGirdi(p.Onizleme) is { } go) await m.OnizlemeyeAlAsync(go);
         m.Ayarlar.SonPreset = Path.GetFullPath(yol);
         SonaEkle(m, m.Ayarlar.SonPreset);
         m.AyarlariKaydet();
