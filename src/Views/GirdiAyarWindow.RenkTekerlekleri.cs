@@ -118,14 +118,15 @@ namespace CynoBex.Views
                 if (Dolduruluyor) return;
                 double[] kayma = RenkTekerlegi.Kayma(Tekerlek.Nokta, Kaynak.Olcek);
                 double parlaklik = Parlak.Deger;
+                // The undo snapshot is taken before the array is written, so undo restores the
+                // values from before the change.
+                Kaynak.Renk.GeriAlKaydet();
                 double[] d = Kaynak.Dizi();
                 for (int i = 0; i < 3; i++)
                     d[i] = Math.Clamp(parlaklik + kayma[i], Kaynak.Notr - 1d, Kaynak.Notr + 1d);
                 // The fourth element stores the brightness bar value itself, without offset or
                 // clamping.
                 d[3] = parlaklik;
-                // The undo snapshot is taken after the array has already been written.
-                Kaynak.Renk.GeriAlKaydet();
                 // Refilling shows the clamped values, so the wheel point can move back inside the
                 // allowed range after a drag past it.
                 Doldur();

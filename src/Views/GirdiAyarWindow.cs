@@ -159,11 +159,12 @@ namespace CynoBex.Views
                 // trigger is saved with a zero duration.
                 int.TryParse(sure.Text.Trim(), out int sn);
                 t.SureMs = sn;
-                int.TryParse(gec.Text.Trim(), out int gc);
+                double.TryParse(gec.Text.Trim(), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out double gc);
                 // The delay box is entered in seconds and stored in milliseconds; negatives clamp
-                // to 0. For example, "2" becomes 2000, while "1.5" fails int parsing and becomes
-                // 0, even though the selection handler can show "1.5" for 1500 ms.
-                t.GecikmeMs = Math.Max(0, gc) * 1000;
+                // to 0. For example, "2" becomes 2000 and "1.5", as the selection handler shows
+                // 1500 ms, becomes 1500.
+                t.GecikmeMs = (int)Math.Round(Math.Max(0, gc) * 1000);
                 t.Deger = deger.Text.Trim();
                 // Parsing uses the invariant culture, so "1.5" means 1.5 seconds whatever the
                 // system locale is. A failed parse gives 0, which means instant.

@@ -36,9 +36,10 @@ public sealed class PlayListWindow : Window
         ust.Children.Add(_listeler);
         var yeni = Dugme("+", "plYeni", 34);
         // Sakla runs before the new list becomes current, so text typed into the name box and the
-        // three check boxes are written to the old list, not the new one. The name is the list
-        // count plus one, so with three lists the new one is "PlayList 4".
-        yeni.Click += (_, _) => { Sakla(); var t = new PlayListTanimi { Ad = "PlayList " + (m.Ayarlar.PlayListler.Count + 1) }; m.Ayarlar.PlayListler.Add(t); m.Ayarlar.SeciliPlayList = t.Ad; Doldur(); };
+        // three check boxes are written to the old list, not the new one. The name is the first
+        // unused number from the list count plus one, so with three lists the new one is
+        // "PlayList 4", or "PlayList 5" when a list already has that name.
+        yeni.Click += (_, _) => { Sakla(); int n = m.Ayarlar.PlayListler.Count + 1; while (m.Ayarlar.PlayListler.Any(x => x.Ad == "PlayList " + n)) n++; var t = new PlayListTanimi { Ad = "PlayList " + n }; m.Ayarlar.PlayListler.Add(t); m.Ayarlar.SeciliPlayList = t.Ad; Doldur(); };
         ust.Children.Add(yeni);
         var sil = Dugme(Dil.T("pl_sil"), "plSil", 110);
         sil.Click += (_, _) =>

@@ -13,7 +13,8 @@ public sealed class AgKaynakOnizleyici : IDisposable
     readonly string _klasor;
     /// <summary>
     /// Receivers are cached per source name so each frame reuses one connection; Temizle and
-    /// Dispose destroy them.
+    /// Dispose destroy them. A capture holds _kilit until its frame is released, so no receiver
+    /// is destroyed while it is in use.
     /// </summary>
     readonly Dictionary<string, nint> _ndi = new();
     readonly Dictionary<string, nint> _omt = new();
@@ -103,57 +104,57 @@ public sealed class AgKaynakOnizleyici : IDisposable
                 _ndi[ad] = alici;
                 yeni = true;
             }
-        }
-        // NDIlib_video_frame_v2_t: xres +0, yres +4, p_data +40, line_stride_in_bytes +48.
-        nint cerceve = Marshal.AllocHGlobal(128);
-        // The second buffer holds the newest frame header, so the one being captured can be freed
-        // without losing it.
-        nint kopya = Marshal.AllocHGlobal(128);
-        BitmapSource? sonuc = null;
-        try
-        {
-            // Bekleyen kareler boşaltılır, en yenisi tutulur; yeni alıcıda ilk kare için 1,5 sn beklenir.
-            bool sonKopya = false;
-            // At most 12 frames are drained in one call, limiting time spent when the queue is
-            // long.
-            for (int kare = 0; kare < 12; kare++)
+            // NDIlib_video_frame_v2_t: xres +0, yres +4, p_data +40, line_stride_in_bytes +48.
+            nint cerceve = Marshal.AllocHGlobal(128);
+            // The second buffer holds the newest frame header, so the one being captured can be freed
+            // without losing it.
+            nint kopya = Marshal.AllocHGlobal(128);
+            BitmapSource? sonuc = null;
+            try
             {
-                for (int i = 0; i < 128; i += 8) Marshal.WriteInt64(cerceve, i, 0);
-                // A new receiver waits 1500 ms for its first frame, a known one 120 ms, and
-                // further captures in the loop do not wait.
-                int kareTuru = _ndiYakala(alici, cerceve, 0, 0, (uint)(kare == 0 && yeni ? 1500 : kare == 0 ? 120 : 0));
-                if (kareTuru != 1)  // 1: video karesi
+                // Bekleyen kareler boşaltılır, en yenisi tutulur; yeni alıcıda ilk kare için 1,5 sn beklenir.
+                bool sonKopya = false;
+                // At most 12 frames are drained in one call, limiting time spent when the queue is
+                // long.
+                for (int kare = 0; kare < 12; kare++)
                 {
-                    if (kare > 0) break;
-                    // A new receiver retries after a non-video result such as a status change,
-                    // because the first frame may not have arrived yet.
-                    if (yeni) continue;
-                    break;
+                    for (int i = 0; i < 128; i += 8) Marshal.WriteInt64(cerceve, i, 0);
+                    // A new receiver waits 1500 ms for its first frame, a known one 120 ms, and
+                    // further captures in the loop do not wait.
+                    int kareTuru = _ndiYakala(alici, cerceve, 0, 0, (uint)(kare == 0 && yeni ? 1500 : kare == 0 ? 120 : 0));
+                    if (kareTuru != 1)  // 1: video karesi
+                    {
+                        if (kare > 0) break;
+                        // A new receiver retries after a non-video result such as a status change,
+                        // because the first frame may not have arrived yet.
+                        if (yeni) continue;
+                        break;
+                    }
+                    // Every captured video frame must be freed; the previous kept frame is released
+                    // before it is overwritten.
+                    if (sonKopya) _ndiBirak(alici, kopya);
+                    Buffer.MemoryCopy((void*)cerceve, (void*)kopya, 128, 128);
+                    sonKopya = true;
                 }
-                // Every captured video frame must be freed; the previous kept frame is released
-                // before it is overwritten.
-                if (sonKopya) _ndiBirak(alici, kopya);
-                Buffer.MemoryCopy((void*)cerceve, (void*)kopya, 128, 128);
-                sonKopya = true;
+                if (sonKopya)
+                {
+                    int en = Marshal.ReadInt32(kopya, 0);
+                    int boy = Marshal.ReadInt32(kopya, 4);
+                    int satir = Marshal.ReadInt32(kopya, 48);
+                    nint veri = Marshal.ReadIntPtr(kopya, 40);
+                    // Rows need at least 4 bytes per pixel; 1920 wide means a stride of at least 7680
+                    // bytes.
+                    if (en > 0 && boy > 0 && veri != 0 && satir >= en * 4)
+                        sonuc = Kucult(BitmapSource.Create(en, boy, 96, 96, PixelFormats.Bgr32, null, veri, satir * boy, satir));
+                    // Kucult copies the pixels into a frozen bitmap first, so the native frame can be
+                    // freed afterwards.
+                    _ndiBirak(alici, kopya);
+                }
             }
-            if (sonKopya)
-            {
-                int en = Marshal.ReadInt32(kopya, 0);
-                int boy = Marshal.ReadInt32(kopya, 4);
-                int satir = Marshal.ReadInt32(kopya, 48);
-                nint veri = Marshal.ReadIntPtr(kopya, 40);
-                // Rows need at least 4 bytes per pixel; 1920 wide means a stride of at least 7680
-                // bytes.
-                if (en > 0 && boy > 0 && veri != 0 && satir >= en * 4)
-                    sonuc = Kucult(BitmapSource.Create(en, boy, 96, 96, PixelFormats.Bgr32, null, veri, satir * boy, satir));
-                // Kucult copies the pixels into a frozen bitmap first, so the native frame can be
-                // freed afterwards.
-                _ndiBirak(alici, kopya);
-            }
+            catch (Exception ex) { Gunluk.Yaz($"NDI küçük resim ({ad}): {ex.Message}"); }
+            finally { Marshal.FreeHGlobal(cerceve); Marshal.FreeHGlobal(kopya); }
+            return sonuc;
         }
-        catch (Exception ex) { Gunluk.Yaz($"NDI küçük resim ({ad}): {ex.Message}"); }
-        finally { Marshal.FreeHGlobal(cerceve); Marshal.FreeHGlobal(kopya); }
-        return sonuc;
     }
 
     // ---------------- OMT (libomt + libvmx; kütüphane yüklenemezse boş) ----------------
@@ -205,56 +206,56 @@ public sealed class AgKaynakOnizleyici : IDisposable
                 _omt[ad] = alici;
                 yeni = true;
             }
-        }
-        try
-        {
-            // Yeni alıcıda ilk kare için 1,5 sn, sonrasında 200 ms beklenir.
-            nint t = _omtAl(alici, 2, yeni ? 1500 : 200);
-            if (t == 0) return null;
+            try
+            {
+                // Yeni alıcıda ilk kare için 1,5 sn, sonrasında 200 ms beklenir.
+                nint t = _omtAl(alici, 2, yeni ? 1500 : 200);
+                if (t == 0) return null;
 
-            const int FourCCUYVY = 1498831189; // 'UYVY' fourcc
-            int kodek = Marshal.ReadInt32(t, 16), genislik = Marshal.ReadInt32(t, 20);
-            int yukseklik = Marshal.ReadInt32(t, 24), satir = Marshal.ReadInt32(t, 28);
-            nint veri = Marshal.ReadIntPtr(t, 64);
-            int boyut = Marshal.ReadInt32(t, 72);
-            // Reject a frame whose buffer is smaller than stride times height, so no read goes
-            // past it.
-            if (genislik <= 0 || yukseklik <= 0 || veri == 0 || boyut < satir * yukseklik) return null;
+                const int FourCCUYVY = 1498831189; // 'UYVY' fourcc
+                int kodek = Marshal.ReadInt32(t, 16), genislik = Marshal.ReadInt32(t, 20);
+                int yukseklik = Marshal.ReadInt32(t, 24), satir = Marshal.ReadInt32(t, 28);
+                nint veri = Marshal.ReadIntPtr(t, 64);
+                int boyut = Marshal.ReadInt32(t, 72);
+                // Reject a frame whose buffer is smaller than stride times height, so no read goes
+                // past it.
+                if (genislik <= 0 || yukseklik <= 0 || veri == 0 || boyut < satir * yukseklik) return null;
 
-            // Piksel başına 4 bayt ve UYVY değilse kare doğrudan BGRX olarak alınır.
-            if (satir >= genislik * 4 && kodek != FourCCUYVY)
-                return Kucult(BitmapSource.Create(genislik, yukseklik, 96, 96, PixelFormats.Bgr32, null, veri, satir * yukseklik, satir));
-            // UYVY needs 2 bytes per pixel; 1920 wide needs a stride of at least 3840.
-            if (satir < genislik * 2) return null;
+                // Piksel başına 4 bayt ve UYVY değilse kare doğrudan BGRX olarak alınır.
+                if (satir >= genislik * 4 && kodek != FourCCUYVY)
+                    return Kucult(BitmapSource.Create(genislik, yukseklik, 96, 96, PixelFormats.Bgr32, null, veri, satir * yukseklik, satir));
+                // UYVY needs 2 bytes per pixel; 1920 wide needs a stride of at least 3840.
+                if (satir < genislik * 2) return null;
 
-            byte[] bgra = new byte[genislik * yukseklik * 4];
-            fixed (byte* d = bgra)
-            {   // UYVY: U Y0 V Y1, 2 px/4 bayt; Rec.709 dönüşümü.
-                for (int y = 0; y < yukseklik; y++)
-                {
-                    // The long cast keeps the offset from overflowing int on large frames.
-                    byte* s = (byte*)veri + (long)y * satir;
-                    byte* o = d + (long)y * genislik * 4;
-                    // On odd widths the last column is never written and stays zero, which shows
-                    // as black.
-                    for (int x = 0; x + 1 < genislik; x += 2)
+                byte[] bgra = new byte[genislik * yukseklik * 4];
+                fixed (byte* d = bgra)
+                {   // UYVY: U Y0 V Y1, 2 px/4 bayt; Rec.709 dönüşümü.
+                    for (int y = 0; y < yukseklik; y++)
                     {
-                        double u = s[0] - 128, v = s[2] - 128;
-                        double y0 = 1.164 * (s[1] - 16), y1 = 1.164 * (s[3] - 16);
-                        // Studio-range YUV to RGB: Y 16..235 maps to 0..255, and the chroma
-                        // factors come from the Rec.709 matrix.
-                        double cr = 1.793 * v, cg = -0.213 * u - 0.533 * v, cb = 2.112 * u;
-                        o[0] = Kis(y0 + cb); o[1] = Kis(y0 + cg);
-                        o[2] = Kis(y0 + cr); o[3] = 255;
-                        o[4] = Kis(y1 + cb); o[5] = Kis(y1 + cg);
-                        o[6] = Kis(y1 + cr); o[7] = 255;
-                        s += 4; o += 8;
+                        // The long cast keeps the offset from overflowing int on large frames.
+                        byte* s = (byte*)veri + (long)y * satir;
+                        byte* o = d + (long)y * genislik * 4;
+                        // On odd widths the last column is never written and stays zero, which shows
+                        // as black.
+                        for (int x = 0; x + 1 < genislik; x += 2)
+                        {
+                            double u = s[0] - 128, v = s[2] - 128;
+                            double y0 = 1.164 * (s[1] - 16), y1 = 1.164 * (s[3] - 16);
+                            // Studio-range YUV to RGB: Y 16..235 maps to 0..255, and the chroma
+                            // factors come from the Rec.709 matrix.
+                            double cr = 1.793 * v, cg = -0.213 * u - 0.533 * v, cb = 2.112 * u;
+                            o[0] = Kis(y0 + cb); o[1] = Kis(y0 + cg);
+                            o[2] = Kis(y0 + cr); o[3] = 255;
+                            o[4] = Kis(y1 + cb); o[5] = Kis(y1 + cg);
+                            o[6] = Kis(y1 + cr); o[7] = 255;
+                            s += 4; o += 8;
+                        }
                     }
                 }
+                return Kucult(BitmapSource.Create(genislik, yukseklik, 96, 96, PixelFormats.Bgr32, null, bgra, genislik * 4));
             }
-            return Kucult(BitmapSource.Create(genislik, yukseklik, 96, 96, PixelFormats.Bgr32, null, bgra, genislik * 4));
+            catch (Exception ex) { Gunluk.Yaz($"OMT küçük resim ({ad}): {ex.Message}"); return null; }
         }
-        catch (Exception ex) { Gunluk.Yaz($"OMT küçük resim ({ad}): {ex.Message}"); return null; }
     }
 
     // ---------------- Ekran bölgesi: 384×216 küçük resim ----------------

@@ -157,7 +157,9 @@ public sealed partial class MixerMotoru : IDisposable
         }
         foreach (var n in Durum.YayinAcik.ToList())
         {
-            var cikti = await KanalBilgisiAsync(_yayinAktifKanal.GetValueOrDefault(n, 1));
+            // The channel is read before reconnecting, as a stop meanwhile removes its entry.
+            var kanal = _yayinAktifKanal.GetValueOrDefault(n, 1);
+            var cikti = await KanalBilgisiAsync(kanal);
             // Yanıt GELMEDİYSE müdahale YOK (kayıtla aynı gerekçe — meşgul bir tur, çıkışı kapatmaz).
             if (!cikti.StartsWith("201")) continue;
             if (cikti.Contains($"<port_{CikisYayinTaban + n}>")) { _yayinDeneme.Remove(n); continue; }
@@ -176,7 +178,7 @@ public sealed partial class MixerMotoru : IDisposable
             else if (!Durum.YayinAcik.Contains(n))
             {
                 // Yeniden bağlanırken yayın kapatıldıysa yeni açılan çıkış kaldırılır.
-                await K($"REMOVE {_yayinAktifKanal.GetValueOrDefault(n, 1)}-{CikisYayinTaban + n}");
+                await K($"REMOVE {kanal}-{CikisYayinTaban + n}");
             }
             else { YayinYenidenBaglanma++; YayinGunlugeYaz($"Stream {n}: " + Dil.T("yd_yeniden_baglandi")); }
         }

@@ -101,7 +101,8 @@ public sealed partial class MixerMotoru : IDisposable
     public async Task<string?> PlayListBaslatAsync(string islem, int baslangic = -1)
     {
         var p = SeciliPlayList;
-        if (p is null || p.Ogeler.Count == 0) return "PlayList has not been configured.";
+        // Stop needs no list, so it still cancels the running playlist after its items are removed.
+        if ((p is null || p.Ogeler.Count == 0) && islem != "stop") return "PlayList has not been configured.";
         if (islem == "stop")
         {
             _playListIptal?.Cancel();
